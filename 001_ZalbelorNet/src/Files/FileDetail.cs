@@ -1,0 +1,5 @@
+using System.Text.Json;
+using Zalbelor.Net.Crypto;
+using Zalbelor.Net.Networking;
+
+namespace Zalbelor.Net.Files;

@@ -1,0 +1,14 @@
+namespace Talrovik.Desktop.Features.Preview;
+
+public enum PreviewShortcutAction
+{
+    /// <summary>
+    /// By contrast with Swallow, this claims nothing, so the key is left for other handlers.
+    /// </summary>
+    None,
+    GoPrev,
+    GoNext,
+    Close,
+    /// <summary>Claim the key but do nothing.</summary>
+    Swallow,
+}

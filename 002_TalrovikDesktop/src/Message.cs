@@ -1,0 +1,12 @@
+using CommunityToolkit.Mvvm.Messaging;
+
+namespace Talrovik.Desktop;
+
+/// <summary>
+/// Sent when an extract task finishes.
+/// </summary>
+public sealed record ExtractTaskCompletedMessage(string DirId);
+/// <summary>
+/// Sent when a family share folder changes.
+/// </summary>
+public sealed record FamilyShareDirectoryChangedMessage(string DirId);
