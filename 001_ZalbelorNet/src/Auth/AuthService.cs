@@ -421,8 +421,8 @@ public sealed class AuthService
         // null field, no credential is sent.
         switch (provider)
         {
-            case ThirdPartyProvider.WeChat:
-            case ThirdPartyProvider.QQ:
+            case ThirdPartyProvider.Wechat:
+            case ThirdPartyProvider.Qq:
                 if (credential.Code is not null) form["code"] = credential.Code;
                 break;
             case ThirdPartyProvider.Alipay:

@@ -25,6 +25,6 @@ public static class UploadSigner
     }
 
     /// <summary>计算最终 sig:优先 <paramref name="sigProvider"/>,其返回 null 时回退密钥算法。</summary>
-    public static string Compute(Contracts.IUploadSigProvider sigProvider, long userId, string sha1, string target, string userKey, int appId = 100, string appKey = "")
+    public static string Compute(IUploadSigProvider sigProvider, long userId, string sha1, string target, string userKey, int appId = 100, string appKey = "")
         => sigProvider.Sign(SignSource(userId, sha1, target, appId, userKey)) ?? Sig(userId, sha1, "", "", target, appId, userKey, appKey);
 }

@@ -3,8 +3,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using Zalbelor.Net;
-using Zalbelor.Net.Logging;
-using Zalbelor.Net.Models;
 using Microsoft.Extensions.Logging;
 
 namespace Zalbelor.Net.Files;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Zalbelor.Net.Http;
 
 namespace Zalbelor.Net.Files;
 

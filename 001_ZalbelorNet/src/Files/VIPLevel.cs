@@ -14,5 +14,12 @@ public enum VIPLevel
     Advanced = 5,    // 高级会员
     Premium = 6,     // 超前VIP
     Supreme = 7,     // 至尊VIP
-    LongTerm = 8     // 永久VIP
+    LongTerm = 8,    // 永久VIP
+    LongTermAdvanced = 9,
+    LongTermSpecial = 10,
+    LongTermSuper = 11,
+    Normal = Stone,
+    Burgeoning = Monthly,
+    MonthlyAdvanced = Monthly,
+    AnnualAdvanced = Annual,
 }

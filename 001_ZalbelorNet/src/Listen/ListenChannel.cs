@@ -33,15 +33,3 @@ public enum ListenFileSort
     Custom
 }
 
-/// <summary>
-/// The IDs start at 1, so a value of 0 names no platform.
-/// </summary>
-public enum ListenRatingPlatform
-{
-    Douban = 1,
-    Maoyan = 2,            // 猫眼
-    RottenTomatoes = 3,    // 烂番茄
-    Youku = 4,             // 优酷
-    P115 = 5,              // 115
-    Imdb = 6
-}

@@ -1,13 +1,5 @@
 namespace Zalbelor.Net.Purchase;
 
-/// <summary>选项卡语义（决定余额字段与支付参数）。</summary>
-public enum PurchaseTab { Vip, Space, Odq, Nld, Fengbi }
-
-/// <summary>
-/// Unknown absorbs product codes that do not map onto a known type.
-/// </summary>
-public enum ProductType { Vip, AutoRenew, Space, Odp, Odq, Nld, Fengbi, Coin, Unknown }
-
 public enum PaymentMethodKind { WechatQr, Alipay, Bank, Fengbi, BalanceFull }
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Zalbelor.Net.Models;
 
 namespace Zalbelor.Net.Transfer;
 

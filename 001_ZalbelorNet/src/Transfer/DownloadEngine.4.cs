@@ -3,8 +3,6 @@ using System.ComponentModel;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
-using Zalbelor.Net.Download;
-using Zalbelor.Net.FileManager;
 using Zalbelor.Net.Networking;
 
 namespace Zalbelor.Net.Transfer;

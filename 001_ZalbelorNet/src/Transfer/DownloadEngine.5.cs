@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Zalbelor.Net.Contracts;
 using Zalbelor.Net.Networking;
 using Zalbelor.Net.Storage;
 using Microsoft.Extensions.Logging;

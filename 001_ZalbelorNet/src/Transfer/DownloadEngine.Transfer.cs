@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net.Http.Headers;
-using Zalbelor.Net.Download;
 
 namespace Zalbelor.Net.Transfer;
 

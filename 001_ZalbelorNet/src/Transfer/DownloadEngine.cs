@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using Zalbelor.Net.Cloud;
 using Zalbelor.Net.Video;
 
 namespace Zalbelor.Net.Transfer;
@@ -21,7 +20,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
     /// <summary>
     /// Follows the per-user fallback limit rather than a fixed constant.
     /// </summary>
-    internal static int MaxConcurrentCdnRequests => Cloud.DownloadLinkLimits.Fallback.PerUser;
+    internal static int MaxConcurrentCdnRequests => DownloadLinkLimits.Fallback.PerUser;
     private readonly object _sync = new();
     internal const int FinalizeMoveMaxAttempts = 3;
     private readonly DownloadService _downloadService;
@@ -56,7 +55,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
     /// <summary>
     /// Starts at the fallback per-user limit, the same value the directory switch resets it to.
     /// </summary>
-    private int _currentUserBudget = Cloud.DownloadLinkLimits.Fallback.PerUser;
+    private int _currentUserBudget = DownloadLinkLimits.Fallback.PerUser;
     private readonly Dictionary<string, int> _perLinkLimits = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Dictionary<int, int>> _salvageCounts = new(StringComparer.Ordinal);
     private readonly HashSet<string> _singleStreamTasks = new(StringComparer.Ordinal);
@@ -484,7 +483,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
             _perLinkLimits.Clear();
             // The per-user budget returns to the fallback value, just as it starts in a fresh
             // engine.
-            _currentUserBudget = Cloud.DownloadLinkLimits.Fallback.PerUser;
+            _currentUserBudget = DownloadLinkLimits.Fallback.PerUser;
             _resolvers.Clear();
             _networkInterruptedIds.Clear();
             _httpRetryAttempts.Clear();

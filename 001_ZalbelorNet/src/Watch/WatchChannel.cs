@@ -21,20 +21,6 @@ public enum WatchSection
     Unlistened = 3   // 未看
 }
 
-/// <summary>影视专属文件排序维度（watch/files 的 asc 参数）。</summary>
-public enum WatchFileSort
-{
-    /// <summary>
-    /// The order defines the implicit values sent as asc; do not reorder.
-    /// </summary>
-    UploadTime,
-    FileName,
-    FileSize,
-    /// <summary>最近关联日期。</summary>
-    RelatedTime,
-    Custom
-}
-
 /// <summary>平台评分行平台 ID（obj.json[i].id）。</summary>
 public enum WatchRatingPlatform
 {

@@ -260,7 +260,7 @@ public partial class LoginWindow : Window
 
     private void OnQqLoginClick(object? sender, RoutedEventArgs e)
     {
-        Vm?.StartThirdPartyLogin(ThirdPartyProvider.QQ);
+        Vm?.StartThirdPartyLogin(ThirdPartyProvider.Qq);
     }
 
     private void OnAlipayLoginClick(object? sender, RoutedEventArgs e)
