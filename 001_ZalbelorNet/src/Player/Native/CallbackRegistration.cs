@@ -11,6 +11,9 @@ namespace Zalbelor.Net.Player.Native;
 /// </summary>
 internal static class FFCoreCallbacks
 {
+    /// <summary>Address of <see cref="RefreshBridge"/> handed to ffcore_set_refresh_url_callback.</summary>
+    internal static unsafe IntPtr BridgePointer => (IntPtr)(delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr>)&RefreshBridge;
+
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     internal static IntPtr RefreshBridge(IntPtr userdata, IntPtr reason)
     {

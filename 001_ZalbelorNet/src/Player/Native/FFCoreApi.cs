@@ -125,7 +125,7 @@ internal unsafe struct FFReshapeCurve
 /// FF_AGAIN means retry later rather than fail; FF_EOF is positive, so checking only for a negative
 /// result misses end of stream.
 /// </summary>
-internal enum FFStatus { FF_OK = 0, FF_EOF = 1, FF_AGAIN = 2, FF_ERR = -1 }
+internal enum FFStatus { FF_OK = 0, FF_EOF = 1, FF_AGAIN = 2, FF_ERR = -1, Ok = FF_OK, Eof = FF_EOF, Again = FF_AGAIN }
 
 internal enum FFStreamType { FF_STREAM_VIDEO = 0, FF_STREAM_AUDIO = 1 }
 
