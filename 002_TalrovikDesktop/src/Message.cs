@@ -10,3 +10,7 @@ public sealed record ExtractTaskCompletedMessage(string DirId);
 /// Sent when a family share folder changes.
 /// </summary>
 public sealed record FamilyShareDirectoryChangedMessage(string DirId);
+/// <summary>
+/// Sent after the interface language changes; carries the new language code.
+/// </summary>
+public sealed record AppLanguageChangedMessage(string Language);

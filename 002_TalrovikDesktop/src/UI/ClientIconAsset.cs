@@ -86,5 +86,10 @@ public enum ClientIconAsset
     ColumnThreeColumnsVertical,
     ColumnThreeColumnsHorizontal,
     ColumnFourColumnsHorizontal,
-    ColumnFourColumnsVertical
+    ColumnFourColumnsVertical,
+
+    Visible, Viewing,
+    Bookmark, BookmarkFilled, BookmarkSolid, ChevronDown, ChevronRight, CsvUpload, Fastlink, FileText,
+    HomeShortcut, PinFilled, PinOff, PinOutline, PinSolid, RuleWarning, SortAsc, SortDesc, SquiggleArrowLeft,
+    StarFilled, StarOutline, StarSolid, VideoPlayerThreeDot, Warning,
 }

@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Talrovik.Desktop.Services;
 
 namespace Talrovik.Desktop.UI
 {

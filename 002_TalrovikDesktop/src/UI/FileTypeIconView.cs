@@ -93,7 +93,7 @@ public class FileTypeIconView : Viewbox
         };
         foreach (var source in glyph.Shapes)
         {
-            var path = new Path { Data = source.Geometry };
+            var path = new Avalonia.Controls.Shapes.Path { Data = source.Geometry };
             // Fill and stroke are applied only when both the flag and a brush are present, so a
             // shape can be stroke-only or fill-only.
             if (source.Filled && source.FillBrush is { } fill)

@@ -4,6 +4,7 @@ using Avalonia.Data;
 using Avalonia.Media;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Styling;
 
 namespace Talrovik.Desktop.UI;
 
@@ -41,7 +42,7 @@ public class LoadingSpinner : ContentControl
 
         // Template priority lets a Foreground set locally or by a style override the resource
         // default.
-        Bind(ForegroundProperty, GetResourceObservable("DORVIDOR.TextMuted"), BindingPriority.Template);
+        Bind(ForegroundProperty, this.GetResourceObservable("DORVIDOR.TextMuted"), BindingPriority.Template);
         _arc.Bind(Shape.StrokeProperty, this.GetObservable(ForegroundProperty));
         ApplyDiameter(Diameter);
 

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Modules.Backup;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
