@@ -31,7 +31,7 @@ public sealed class ClientWebSocketAdapter : IPushSocket, IAsyncDisposable
             _socket.Options.SetRequestHeader(header.Key, header.Value);
         }
 
-        await _socket.ConnectAsync(url, ct).ConfigureAwait(false);
+        await _socket.ConnectAsync(Zalbelor.Net.Networking.HostOverride.Apply(url), ct).ConfigureAwait(false);
     }
 
     public Task SendTextAsync(string text, CancellationToken ct)
