@@ -30,7 +30,7 @@ public partial class BindMobileView : UserControl
         var window = new InfoPageWindow(
             "重置密码",
             new Uri("https://security.example/"),
-            AppWebViewFactory.Create().Runtime);
+            AppWebViewFactory.Create().View);
         // Modal over the owning window if hosted in one; otherwise a free-standing window.
         if (TopLevel.GetTopLevel(this) is Window parent) window.ShowDialog(parent);
         else window.Show();

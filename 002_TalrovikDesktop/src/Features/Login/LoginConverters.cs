@@ -36,3 +36,47 @@ public sealed class SmsCountdownTextConverter : IValueConverter
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
+
+/// <summary>BGRA pixels of a square image (one pixel a QR module) -> bitmap; anything else -> null.</summary>
+public sealed class ByteArrayToBitmapConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        if (value is not byte[] { Length: > 0 } pixels) return null;
+        var side = (int)Math.Sqrt(pixels.Length / 4);
+        if (side * side * 4 != pixels.Length) return null;
+        var handle = System.Runtime.InteropServices.GCHandle.Alloc(pixels, System.Runtime.InteropServices.GCHandleType.Pinned);
+        try
+        {
+            return new Avalonia.Media.Imaging.Bitmap(Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Opaque,
+                handle.AddrOfPinnedObject(), new Avalonia.PixelSize(side, side), new Avalonia.Vector(96, 96), side * 4);
+        }
+        finally
+        {
+            handle.Free();
+        }
+    }
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}
+
+/// <summary>The failed phase's message; other phases show none.</summary>
+public sealed class QrPhaseMessageConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        value is LoginViewModel.QrPhase.Failed ? L.T("二维码获取失败") : "";
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}
+
+/// <summary>The code image shows once a code is there: ready, scanned (under its mask) or expired.</summary>
+public sealed class QrPhaseShowsImageConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        value is LoginViewModel.QrPhase.Ready or LoginViewModel.QrPhase.Scanned or LoginViewModel.QrPhase.Expired;
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}

@@ -1,5 +1,5 @@
 using System; using System.Collections.Generic; using System.Linq; using System.Reflection; using System.Threading.Tasks;
-using Avalonia; using Avalonia.Controls; using Avalonia.Input; using Avalonia.Interactivity; using Avalonia.Layout; using Avalonia.Media; using Avalonia.Markup.Xaml; using Avalonia.Styling; using Avalonia.Media.Immutable; using Talrovik.Desktop.Models; using Talrovik.Desktop.Services; using Talrovik.Desktop.Storage; using Talrovik.Desktop.UI;
+using Avalonia; using Avalonia.Controls; using Avalonia.Input; using Avalonia.Interactivity; using Avalonia.Layout; using Avalonia.Media; using Avalonia.Markup.Xaml; using Avalonia.Styling; using Avalonia.Media.Immutable; using Talrovik.Desktop.UI;
 namespace Talrovik.Desktop.Features.Login;
 public partial class SmsLoginView : UserControl
 {

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Talrovik.Desktop.Features.Captcha;
 using Talrovik.Desktop.Platform.Web;
 
 namespace Talrovik.Desktop.Features.Login;
