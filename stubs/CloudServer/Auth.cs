@@ -105,7 +105,7 @@ public static class Auth
     // MARK: - login replies
 
     /// <summary>Opens a session for the account and answers what LoginPayload decodes.</summary>
-    private static IResult SignIn(HttpContext ctx, Account a, Dictionary<string, string> args)
+    internal static IResult SignIn(HttpContext ctx, Account a, Dictionary<string, string> args)
     {
         var cookies = new Dictionary<string, string>
         {
@@ -156,7 +156,7 @@ public static class Auth
     }
 
     /// <summary>Takes the newest unused code sent to the mobile for tpl within 10 minutes.</summary>
-    private static bool UseCode(string mobile, string tpl, string code)
+    internal static bool UseCode(string mobile, string tpl, string code)
     {
         var sms = SmsSent.LastOrDefault(s => s.Mobile == mobile && s.Tpl == tpl && !s.Used);
         if (sms is null || sms.Code != code || State.Now - sms.Sent > TimeSpan.FromMinutes(10)) return false;

@@ -693,8 +693,12 @@ public partial class LoginViewModel : ObservableObject
         return RunBusy(async () =>
         {
             var mobile = BindMobile.Trim();
-            BindMobileRegistered = await _env.AuthService.IsMobileRegisteredAsync(mobile, CountryCode);
-            if (BindMobileRegistered) return;
+            if (_thirdPartyCredential is null)
+            {
+                // Binding during sign-in wants a number no account has yet.
+                BindMobileRegistered = await _env.AuthService.IsMobileRegisteredAsync(mobile, CountryCode);
+                if (BindMobileRegistered) return;
+            }
             if (_thirdPartyCredential is not null)
                 await _env.AuthService.SendThirdPartyBindCodeAsync(ThirdPartyProvider, mobile, CountryCode, aliCaptcha);
             else

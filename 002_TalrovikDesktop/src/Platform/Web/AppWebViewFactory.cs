@@ -2,14 +2,19 @@ using Avalonia.Controls;
 
 namespace Talrovik.Desktop.Platform.Web;
 
-/// <summary>
-/// Makes the platform's web view. WebKitGtkAppWebView is not in the build yet (its WebKitGtkInterop
-/// table is missing), so no engine is offered and the windows show their "open in browser" notice.
-/// </summary>
+/// <summary>Makes the platform's web view: WebKitGTK on Linux; none where no engine is usable.</summary>
 public static class AppWebViewFactory
 {
-    public static WebCapabilities Capabilities { get; } = WebCapabilities.None;
+    private static WebCapabilities? _capabilities;
+
+    public static WebCapabilities Capabilities => _capabilities ??=
+        OperatingSystem.IsLinux() ? WebKitGtkAppWebView.DetectCapabilities() : WebCapabilities.None;
 
     /// <summary>The view as a control to place (Runtime) and as the web API (View); both null without an engine.</summary>
-    public static (Control? Runtime, IAppWebView? View) Create(bool inPrivate = false) => (null, null);
+    public static (Control? Runtime, IAppWebView? View) Create(bool inPrivate = false)
+    {
+        if (!OperatingSystem.IsLinux() || !Capabilities.Available) return (null, null);
+        var view = new WebKitGtkAppWebView(inPrivate && WebKitGtkAppWebView.SupportsPrivateSession);
+        return (view, view);
+    }
 }

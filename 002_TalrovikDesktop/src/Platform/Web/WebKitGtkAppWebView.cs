@@ -6,6 +6,7 @@ using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.X11.Interop;
 using Talrovik.Desktop.Localization;
+using Zalbelor.Net.Networking;
 
 namespace Talrovik.Desktop.Platform.Web;
 
@@ -246,7 +247,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
         // The URI is marshalled to UTF-8 and freed on the GLib thread by InvokeOnWebViewAsync, so
         // the pointer never outlives the call.
         await InvokeOnWebViewAsync(static (view, arg) => WebKitGtkInterop.webkit_web_view_load_uri(view, arg),
-            url.ToString());
+            HostOverride.Apply(url).ToString());
     }
 
     public async Task NavigateToStringAsync(string html)
