@@ -163,4 +163,26 @@ public class LoginTests
         Assert.Empty(_history.Entries);
         Assert.Null(new SavedLoginStore(_savedLogin).Credential);
     }
+
+    [Fact]
+    public async Task ThirdPartyCallbackAsksToBindAMobileThenSignsIn()
+    {
+        var vm = NewViewModel();
+        vm.StartThirdPartyLogin(ThirdPartyProvider.Wechat);
+        Assert.True(vm.ShowThirdPartyAuth);
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var page = await http.PostAsync(StubServer.Url + "/_h/passportapi.115.com/third_party_login/wechat/authorize",
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["identity"] = Guid.NewGuid().ToString("N") }));
+        var callback = page.Headers.Location!;
+
+        await vm.ThirdPartyAuthFinished(ThirdPartyOAuth.Credential(callback, ThirdPartyProvider.Wechat));
+        Assert.True(vm.ShowBindMobile);
+        vm.BindMobile = "137" + Random.Shared.Next(10_000_000, 99_999_999);
+        await vm.SendBindCodeAsync();
+        vm.BindCode = await LastSmsCodeAsync(vm.BindMobile);
+        await vm.SubmitBindMobileAsync();
+
+        Assert.DoesNotContain((await _loggedIn.Task.WaitAsync(TimeSpan.FromSeconds(10))).UserId, new long[] { 100001, 100002 });
+        Assert.False(vm.ShowBindMobile);
+    }
 }
