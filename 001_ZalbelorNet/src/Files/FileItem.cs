@@ -121,7 +121,7 @@ public sealed record FileItem
     /// <summary>
     /// 父级名称。
     /// </summary>
-    public string? ParentName { get; init; }
+    public string? ParentName { get; set; }
     /// <summary>
     /// 是否为多文件。
     /// </summary>

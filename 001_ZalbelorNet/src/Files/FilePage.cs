@@ -5,8 +5,8 @@ namespace Zalbelor.Net.Files;
 /// </summary>
 public sealed record FilePage {
     /// <summary>
-    /// The constructor is internal, so pages are built only inside this library. All four required
-    /// members must be set at creation.
+    /// The constructor is internal, so pages are built only inside this library. Items must be set at
+    /// creation; the other members may be filled in afterwards.
     /// </summary>
     internal FilePage() {
     }
@@ -14,25 +14,25 @@ public sealed record FilePage {
     /// <summary>当前页条目</summary>
     public required IReadOnlyList<FileItem> Items { get; init; }
     /// <summary>目录总条数</summary>
-    public required int TotalCount { get; init; }
+    public int TotalCount { get; internal set; }
     /// <summary>当前页起始偏移量</summary>
-    public required int Offset { get; init; }
+    public int Offset { get; internal set; }
     /// <summary>面包屑路径（从根到当前目录）</summary>
-    public required IReadOnlyList<PathNode> Path { get; init; }
+    public IReadOnlyList<PathNode> Path { get; internal set; }
 
     /// <summary>本页是否来自本地目录缓存（而非网络）</summary>
     public bool UsedCache { get; init; }
 
     /// <summary>生成本结果的目录 ID；可能为 null</summary>
-    public string? DirectoryId { get; init; }
+    public string? DirectoryId { get; internal set; }
     /// <summary>服务端确认的每页条数 <c>limit</c></summary>
-    public int? ServerPageSize { get; init; }
+    public int? ServerPageSize { get; internal set; }
     /// <summary>服务端时间 <c>utime</c>（UNIX 秒）</summary>
-    public long ServerUtime { get; init; }
+    public long ServerUtime { get; internal set; }
     /// <summary>本页查询时生效的排序字段（如 <c>user_utime</c>）</summary>
-    public string? ServerOrder { get; init; }
+    public string? ServerOrder { get; internal set; }
     /// <summary>本页查询时生效的排序方向（true=升序）</summary>
-    public bool? ServerAscending { get; init; }
+    public bool? ServerAscending { get; internal set; }
     /// <summary>本页查询时生效的"文件夹置顶"开关</summary>
-    public bool? ServerFolderFirst { get; init; }
+    public bool? ServerFolderFirst { get; internal set; }
 }

@@ -38,7 +38,7 @@ public sealed partial class FileService
 
     #region 所有权
 
-    public async Task<string> AddLabelAsync(string name, CancellationToken ct = default)
+    public async Task<string> CreateLabelAsync(string name, CancellationToken ct = default)
     {
         var envelope = await _client
                              .EnvelopeAsync<CreateLabelData>(Endpoint.Post(LabelAddUrl, form: new Dictionary<string, string>{ ["name"] = name }),
@@ -61,7 +61,7 @@ public sealed partial class FileService
     /// <summary>新建空白 Office 文档：〖parentId〗为父目录 fid、〖name〗为文件名（含扩展名）、
     /// 〖type〗决定模板。返回 (newFileId, pickCode, fileName)。</summary>
     public async Task<(string FileId, string PickCode, string FileName)> CreateBlankDocAsync(
-            string parentId, string name, BlankDocType type = BlankDocType.Document,
+            string parentId, string name, BlankDocType type = BlankDocType.Word,
             CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(parentId);
@@ -142,10 +142,10 @@ public sealed partial class FileService
     #region 列表 / 搜索
 
     public async Task<FilePage> ListAsync(
-            string directoryId, FileSort? sort = null, int offset = 0, int limit = 30,
-            bool useServerSortMemory = false, long lastUtime = 0, bool folderFirst = true,
-            string? suffix = null, FileTypeFilter typeFilter = FileTypeFilter.All,
-            bool starredOnly = false, CancellationToken ct = default)
+            string directoryId, int offset = 0, int limit = 30, FileSort? sort = null,
+            FileTypeFilter typeFilter = FileTypeFilter.All, string? extFilter = null,
+            bool starredOnly = false, bool folderPin = true, long lastOpenedSinceTicks = 0,
+            bool useServerSortMemory = false, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(directoryId);
         // The default order is newest update time first.
@@ -160,7 +160,7 @@ public sealed partial class FileService
             ["custom_order"] = useServerSortMemory ? "0" : "1",
             ["natsort"] = "1",
             ["format"] = "json",
-            ["last_utime"] = lastUtime.ToString(CultureInfo.InvariantCulture)
+            ["last_utime"] = lastOpenedSinceTicks.ToString(CultureInfo.InvariantCulture)
         };
         // Sort fields are sent only when the server's remembered order is not used. With
         // custom_order "0" the server picks the order, and the page reports it back through
@@ -169,16 +169,16 @@ public sealed partial class FileService
         {
             p["o"] = sort.SortField.ToApiValue();
             p["asc"] = sort.Ascending ? "1" : "0";
-            // The flag is inverted: folderFirst true sends "0". MapPage reads the same field back
+            // The flag is inverted: folderPin true sends "0". MapPage reads the same field back
             // with the same inversion.
-            p["fc_mix"] = folderFirst ? "0" : "1";
+            p["fc_mix"] = folderPin ? "0" : "1";
         }
 
         // A non-empty suffix wins over typeFilter, and only one of the two is sent. An empty
         // string counts as no suffix.
-        if (!string.IsNullOrEmpty(suffix))
+        if (!string.IsNullOrEmpty(extFilter))
         {
-            p["suffix"] = suffix; // 按后缀过滤优先于类型
+            p["suffix"] = extFilter; // 按后缀过滤优先于类型
         }
         else if (typeFilter != FileTypeFilter.All)
         {
@@ -271,45 +271,6 @@ public sealed partial class FileService
         page.Offset = offset;
         page.Path = [];
         return page;
-    }
-
-    public async Task<FilePage> SearchAsync(
-            string keyword, string? directoryId = null, int offset = 0, int limit = 30,
-            string? suffix = null, FileTypeFilter typeFilter = FileTypeFilter.All,
-            CancellationToken ct = default)
-    {
-        ArgumentException.ThrowIfNullOrWhiteSpace(keyword);
-        // The keyword is percent-encoded here before it goes into the query map.
-        string q = Uri.EscapeDataString(keyword);
-
-        AppLogger.D("API", $"文件搜索请求: 关键词={keyword}, offset={offset}, limit={limit}, type={typeFilter}");
-        string? cid = directoryId;
-        Dictionary<string, string?> p = new()
-        {
-            ["aid"] = "1",
-            ["cid"] = cid ?? "",
-            ["search_value"] = q,
-            ["offset"] = offset.ToString(CultureInfo.InvariantCulture),
-            ["limit"] = limit.ToString(CultureInfo.InvariantCulture),
-            ["format"] = "json"
-        };
-        if (!string.IsNullOrEmpty(suffix))
-        {
-            p["suffix"] = suffix;
-        }
-        else if (typeFilter != FileTypeFilter.All)
-        {
-            p["type"] = ((int)typeFilter).ToString(CultureInfo.InvariantCulture);
-        }
-
-        byte[] raw = await _client.RawAsync(Endpoint.Get(SearchUrl, p), ct).ConfigureAwait(false);
-        ListResponse decoded = DecodeListResponse(raw);
-        if (!decoded.State)
-        {
-            throw ApiException.FromCode(decoded.ErrNo ?? 0, decoded.Error ?? "");
-        }
-
-        return MapPage(decoded, offset);
     }
 
     #endregion

@@ -111,7 +111,7 @@ public sealed partial class FileService
             ["show"] = show ? "1" : "0",
         };
         var envelope = await _client.EnvelopeAsync<CoverDisplayData>(
-            Endpoint.Post(CoverUrl, query: null, data: data), ct).ConfigureAwait(false);
+            Endpoint.Post(CoverUrl, query: null, form: data), ct).ConfigureAwait(false);
         envelope.CheckState();
         // Missing counts in the response become 0 rather than null.
         return new CoverDisplayResult(

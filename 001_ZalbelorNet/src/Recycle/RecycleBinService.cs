@@ -41,7 +41,7 @@ public sealed class RecycleBinService
     {
         // 显式要求 format=json。
         var response = await _client
-            .RawAsync(Endpoint.Get("https://webapi.115.com/rb", new()
+            .RawAsync(Endpoint.Get("https://webapi.115.com/rb", new Dictionary<string, string>()
             {
                 ["offset"] = offset.ToString(CultureInfo.InvariantCulture),
                 ["limit"] = limit.ToString(CultureInfo.InvariantCulture),
@@ -70,22 +70,22 @@ public sealed class RecycleBinService
         // and a missing cid falls back to "0".
         var items = (decoded.Data ?? [])
             .Select(raw => new RecycleBinItem(
-                id: raw.Id.Value,
-                name: raw.FileName,
-                isFolder: raw.Type?.Value == 2,
-                size: raw.FileSize?.Value ?? 0,
-                deletedTime: ParseDeletedTime(raw.Dtime),
-                originalPath: raw.ParentName ?? "",
-                parentCategoryId: raw.Cid?.Value ?? "0"))
+                Id: raw.Id.Value,
+                FileName: raw.FileName,
+                IsFolder: raw.Type?.Value == 2,
+                Size: raw.FileSize?.Value ?? 0,
+                DeletedTime: ParseDeletedTime(raw.Dtime),
+                ParentName: raw.ParentName ?? "",
+                ParentId: raw.Cid?.Value ?? "0"))
             .ToList();
 
         // When the server leaves out offset, the offset from the request is echoed back. rb_pass
         // is true only when its value is exactly 1.
         return new RecycleBinPage(
             items,
-            total: decoded.Count?.Value ?? 0,
-            offset: decoded.Offset ?? offset,
-            rbPass: (decoded.RbPass?.Value ?? 0) == 1);
+            TotalCount: decoded.Count?.Value ?? 0,
+            Offset: decoded.Offset ?? offset,
+            HasPassword: (decoded.RbPass?.Value ?? 0) == 1);
     }
 
     /// <summary>
