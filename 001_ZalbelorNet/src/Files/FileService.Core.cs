@@ -99,7 +99,7 @@ public sealed partial class FileService
         return new FileSearchResults(items, total);
     }
 
-    public async Task<Dictionary<string, DateTime>> StarTimesAsync(IReadOnlyList<string> fileIds, CancellationToken ct = default)
+    public async Task<Dictionary<string, DateTime>> StarTimesAsync(IEnumerable<string> fileIds, CancellationToken ct = default)
     {
         var data = await _client.SendAsync<Dictionary<string, FlexibleLong>>(Endpoint.Post(StarTimesUrl, form: Ids("file_ids", fileIds)), ct).ConfigureAwait(false);
         var result = new Dictionary<string, DateTime>();

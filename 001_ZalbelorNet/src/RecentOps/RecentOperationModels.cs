@@ -10,4 +10,7 @@ public sealed record RecentOperationGroup(int Total, DateTime? UpdateTime, strin
     string TabTitle, string RelationId, IReadOnlyList<RecentOperationItem> Items);
 
 /// <summary>一次操作涉及的文件；改名时带旧名。</summary>
-public sealed record RecentOperationItem(FileItem FileItem, string? OldName);
+public sealed record RecentOperationItem(FileItem FileItem, string? OldName)
+{
+    public string Id => FileItem.Id;
+}

@@ -77,11 +77,11 @@ public sealed partial class CoverPickerViewModel : ObservableObject
     {
         SortKey.NameAsc => new FileSort(FileSort.Field.Name, ascending: true),
         SortKey.NameDesc => new FileSort(FileSort.Field.Name, ascending: false),
-        SortKey.DateNew => new FileSort(FileSort.Field.TimeModified, ascending: false),
-        SortKey.DateOld => new FileSort(FileSort.Field.TimeModified, ascending: true),
+        SortKey.DateNew => new FileSort(FileSort.Field.UpdateTime, ascending: false),
+        SortKey.DateOld => new FileSort(FileSort.Field.UpdateTime, ascending: true),
         SortKey.SizeBig => new FileSort(FileSort.Field.Size, ascending: false),
         SortKey.SizeSmall => new FileSort(FileSort.Field.Size, ascending: true),
-        _ => new FileSort(FileSort.Field.TimeModified, ascending: false),
+        _ => new FileSort(FileSort.Field.UpdateTime, ascending: false),
     };
 
     private bool IsSearching => !string.IsNullOrEmpty(Search.Trim());
@@ -102,9 +102,9 @@ public sealed partial class CoverPickerViewModel : ObservableObject
             var page = await _fileService.ListAsync(
                 id,
                 offset: 0,
-                pageSize: 1000,
+                limit: 1000,
                 sort: ToFileSort(),
-                type: FileTypeFilter.All).ConfigureAwait(false);
+                typeFilter: FileTypeFilter.All).ConfigureAwait(false);
             // Keeps folders for navigation and image files as candidates. Other files are hidden.
             var entries = page.Items.Where(item => item.IsFolder || IsImage(item)).ToList();
 
@@ -240,10 +240,10 @@ public sealed partial class CoverPickerViewModel : ObservableObject
         {
             var page = await _fileService.SearchAsync(
                 keyword,
-                spaceId: "0",
+                directoryId: "0",
                 offset: _searchOffset,
                 limit: SearchPageSize,
-                type: FileTypeFilter.Images).ConfigureAwait(false);
+                typeFilter: FileTypeFilter.Image).ConfigureAwait(false);
 
             // Drops the page if the search text changed while the request was in flight, leaving
             // offset and total untouched so the newer search starts clean.

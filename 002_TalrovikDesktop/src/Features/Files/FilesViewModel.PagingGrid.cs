@@ -169,7 +169,7 @@ public sealed partial class FilesViewModel
             bool has = remark.Trim().Length > 0;
             Dispatch(() =>
             {
-                item.IsRemark = has;
+                item.HasRemark = has;
             });
             // Patch the cached listing of the item's parent (or of the folder
             // shown now when the parent is unknown) so the remark badge stays
@@ -177,7 +177,7 @@ public sealed partial class FilesViewModel
             string parentCid = string.IsNullOrEmpty(item.ParentId) ? CurrentDirectoryId : item.ParentId;
             // The cache is patched only after the server call succeeds; on failure the flag and
             // the cache stay untouched.
-            _env.FileListCache.UpdateItem(parentCid, item.Id, target => target.IsRemark = has);
+            _env.FileListCache.UpdateItem(parentCid, item.Id, target => target.HasRemark = has);
         }
         catch (Exception ex)
         {

@@ -14,7 +14,7 @@ public sealed partial class FilesViewModel
     /// <summary>
     /// "0" is the search root used when the scope is all documents.
     /// </summary>
-    public string SearchDirectoryId => SearchScope == FileSearchScope.AllDocuments ? "0" : CurrentDirectoryId;
+    public string SearchDirectoryId => SearchScope == FileSearchScope.AllFiles ? "0" : CurrentDirectoryId;
     /// <summary>
     /// True when the server reported more hits than it returned.
     /// </summary>
@@ -91,7 +91,7 @@ public sealed partial class FilesViewModel
         _searchReturnState = null;
         PersistCurrentDirectory();
         MarkLoaded();
-        OnPropertyChanged(null);
+        OnPropertyChanged((string?)null);
     }
 
     public Task SetSearchScopeAsync(FileSearchScope scope, CancellationToken ct = default)
@@ -138,9 +138,9 @@ public sealed partial class FilesViewModel
     {
         // Search results have no last-opened time, so that sort or column falls back to
         // last-modified with the same direction.
-        if (Sort.SortField == FileSort.Field.LastOpened || TimeColumn == FileTimeColumn.Opened)
+        if (Sort.SortField == FileSort.Field.OpenTime || TimeColumn == FileTimeColumn.Opened)
             ApplyResolvedSort(new ResolvedSort(
-                Sort.SortField == FileSort.Field.LastOpened ? new FileSort(FileSort.Field.LastModified, Sort.Ascending) : Sort,
+                Sort.SortField == FileSort.Field.OpenTime ? new FileSort(FileSort.Field.UpdateTime, Sort.Ascending) : Sort,
                 FolderPin,
                 FileTimeColumn.Modified));
         if (_searchItems is null) return;
@@ -263,7 +263,7 @@ public sealed partial class FilesViewModel
             WillNavigateDirectory?.Invoke(CurrentDirectoryId);
             // Entering search from the root searches all documents; from anywhere else it searches
             // the current folder.
-            SearchScope = CurrentDirectoryId == "0" ? FileSearchScope.AllDocuments : FileSearchScope.CurrentDirectory;
+            SearchScope = CurrentDirectoryId == "0" ? FileSearchScope.AllFiles : FileSearchScope.CurrentDirectory;
         }
         string key = $"{keyword}|{SearchDirectoryId}|{TypeFilter}|{ExtFilter}";
         // The same search already in flight is not started again, and is not added to history

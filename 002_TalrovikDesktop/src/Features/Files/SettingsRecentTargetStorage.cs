@@ -1,4 +1,4 @@
-using Talrovik.Desktop.Settings;
+using Talrovik.Desktop;
 
 namespace Talrovik.Desktop.Features.Files;
 

@@ -113,7 +113,7 @@ public sealed partial class TagsViewModel : ObservableObject
             // A cancelled request shows nothing. An expired session invokes the callback instead
             // of setting an error message.
             if (a.IsCancelled) return;
-            if (a.Kind == ApiErrorKind.SessionExpired) { _dispatch(_onSessionExpired); return; }
+            if (a.IsSessionExpired) { _dispatch(_onSessionExpired); return; }
         }
         _dispatch(() => ErrorMessage = (ex as ApiException)?.LocalizedMessage ?? ex.Message);
     }

@@ -18,7 +18,7 @@ public static class BreadcrumbFold
 
         var head = nodes[0];
         if (nodes.Count == 1)
-            return [new CrumbDisplay.Node(head, IsFirst: true, IsLast: true)];
+            return [new CrumbDisplay.Node(head, IsRoot: true, IsCurrent: true)];
 
         var tail = nodes[^1];
         // 收集中间节点（Root 与 last 之间）
@@ -33,9 +33,9 @@ public static class BreadcrumbFold
         if (total <= availableWidth)
         {
             var full = new List<CrumbDisplay>((nodes.Count));
-            full.Add(new CrumbDisplay.Node(head, IsFirst: true, IsLast: false));
-            foreach (var m in middle) full.Add(new CrumbDisplay.Node(m, IsFirst: false, IsLast: false));
-            full.Add(new CrumbDisplay.Node(tail, IsFirst: false, IsLast: true));
+            full.Add(new CrumbDisplay.Node(head, IsRoot: true, IsCurrent: false));
+            foreach (var m in middle) full.Add(new CrumbDisplay.Node(m, IsRoot: false, IsCurrent: false));
+            full.Add(new CrumbDisplay.Node(tail, IsRoot: false, IsCurrent: true));
             return full;
         }
 
@@ -63,12 +63,12 @@ public static class BreadcrumbFold
         }
 
         // Head and tail are always kept, even when they alone exceed the available width.
-        var res = new List<CrumbDisplay> { new CrumbDisplay.Node(head, IsFirst: true, IsLast: false) };
+        var res = new List<CrumbDisplay> { new CrumbDisplay.Node(head, IsRoot: true, IsCurrent: false) };
         if (hidden.Count > 0)
             res.Add(new CrumbDisplay.Ellipsis([.. hidden.Select(n => n.Id)], hidden));
         foreach (var v in visible)
-            res.Add(new CrumbDisplay.Node(v, IsFirst: false, IsLast: false));
-        res.Add(new CrumbDisplay.Node(tail, IsFirst: false, IsLast: true));
+            res.Add(new CrumbDisplay.Node(v, IsRoot: false, IsCurrent: false));
+        res.Add(new CrumbDisplay.Node(tail, IsRoot: false, IsCurrent: true));
         return res;
     }
 }
