@@ -115,6 +115,7 @@ public static class Files
             var hits = Alive(a).Where(n => n.LabelIds.Any(l => l.ToString() == args.Arg("label_id"))).OrderBy(n => n.Name, StringComparer.Ordinal).ToList();
             return Page(a, hits, args, "0");
         });
+        Extract.Map(Route);
         Route("GET", "rb", RecycleList);
         Route("POST", "rb/revert", RecycleRevert);
         Route("POST", "rb/clean", RecycleClean);
@@ -136,7 +137,7 @@ public static class Files
 
     // ---- tree helpers
 
-    private static IResult Missing() => Api.Fail(NotFound, "文件不存在或已删除");
+    internal static IResult Missing() => Api.Fail(NotFound, "文件不存在或已删除");
 
     private static IEnumerable<string> Ids(Dictionary<string, string> args, string key) =>
         args.Arg(key).Split(',', StringSplitOptions.RemoveEmptyEntries);
@@ -150,7 +151,7 @@ public static class Files
         return n;
     }
 
-    private static IEnumerable<Node> Alive(Account a) => a.Nodes.Where(n => Find(a, n.Id.ToString()) is not null);
+    internal static IEnumerable<Node> Alive(Account a) => a.Nodes.Where(n => Find(a, n.Id.ToString()) is not null);
 
     private static IEnumerable<Node> Children(Account a, long pid) => a.Nodes.Where(n => n.ParentId == pid && !n.Deleted);
 
@@ -170,7 +171,7 @@ public static class Files
         return path;
     }
 
-    private static Node NewNode(Account a, long pid, string name, bool dir)
+    internal static Node NewNode(Account a, long pid, string name, bool dir)
     {
         var n = new Node
         {
@@ -181,7 +182,7 @@ public static class Files
         return n;
     }
 
-    private static string FreeName(Account a, long pid, string name)
+    internal static string FreeName(Account a, long pid, string name)
     {
         var dot = name.LastIndexOf('.');
         var (stem, ext) = dot > 0 ? (name[..dot], name[dot..]) : (name, "");

@@ -18,12 +18,15 @@ public class FilesTests
         return client;
     }
 
-    private static async Task<string> PutFileAsync(string pid, string name, string text = "hello")
+    private static async Task<string> PutFileAsync(string pid, string name, string text = "hello") =>
+        (await PutAsync(pid, name, new StringContent(text))).Id;
+
+    private static async Task<(string Id, string PickCode)> PutAsync(string pid, string name, HttpContent content)
     {
         using var http = new HttpClient();
-        var response = await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={pid}&name={Uri.EscapeDataString(name)}", new StringContent(text));
+        var response = await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={pid}&name={Uri.EscapeDataString(name)}", content);
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
-        return doc.RootElement.GetProperty("id").GetString()!;
+        return (doc.RootElement.GetProperty("id").GetString()!, doc.RootElement.GetProperty("pick_code").GetString()!);
     }
 
     private static async Task<(FileService Files, string Dir)> FolderAsync(ApiClient client)
@@ -129,6 +132,30 @@ public class FilesTests
         Assert.Contains(await files.LabelListAsync(force: true), l => l.Id == label && l.FileCount == 1);
         await files.DeleteLabelsAsync([label]);
         Assert.Empty((await files.ListAsync(dir)).Items[0].Labels);
+    }
+
+    [Fact]
+    public async Task AnArchiveIsBrowsedAndExtractedInTheCloud()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var zipBytes = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(zipBytes, System.IO.Compression.ZipArchiveMode.Create, true))
+            foreach (var name in new[] { "a.txt", "docs/b.txt", "docs/c.txt" })
+                using (var w = new StreamWriter(zip.CreateEntry(name).Open())) w.Write(name);
+        var (_, pickCode) = await PutAsync(dir, "pack.zip", new ByteArrayContent(zipBytes.ToArray()));
+        var extract = new Zalbelor.Net.Extract.ExtractService(client);
+
+        Assert.Equal(Zalbelor.Net.Extract.UnzipStatus.Success, await extract.PushExtractAsync(pickCode, null));
+        var root = await extract.ExtractInfoAsync(pickCode, 1, "", null, null);
+        Assert.True(root.HasMore);
+        Assert.Equal(("docs", true), (root.List[0].FileName, root.List[0].IsFolder));
+        var inDocs = await extract.ExtractInfoAsync(pickCode, 100, "", "docs", null);
+        Assert.Equal(["b.txt", "c.txt"], inDocs.List.Select(e => e.FileName));
+
+        var id = await extract.AddToCloudAsync(pickCode, ["c.txt"], [], dir, "docs");
+        Assert.Equal(100, await extract.AddStatusAsync(id));
+        Assert.Contains((await files.ListAsync(dir)).Items, i => i.Name == "c.txt" && i.Size == "docs/c.txt".Length);
     }
 
     [Fact]
