@@ -24,8 +24,12 @@ public static class LinuxInputMethod
 
     public static bool ForcedXim { get; private set; }
 
-    internal static Type StockFcitxFactoryType =>
-        typeof(DBusInputMethodFactory<FcitxX11TextInputMethod>);
+    // Avalonia 12 keeps its D-Bus input-method types internal, so they are found by name.
+    internal static Type? StockFcitxFactoryType =>
+        FreeDesktopType("DBusInputMethodFactory`1")?.MakeGenericType(FreeDesktopType("FcitxX11TextInputMethod")!);
+
+    private static Type? FreeDesktopType(string name) =>
+        Assembly.Load("Avalonia.FreeDesktop").GetTypes().FirstOrDefault(t => t.Name == name);
 
     /// <summary>
     /// Must run before Avalonia reads its IM environment variables, because it works only by
@@ -85,20 +89,12 @@ public static class LinuxInputMethod
         var fcitxHintApplied = false;
         try
         {
-            currentFactoryType = ResolveFromLocator(typeof(IX11InputMethodFactory))?.GetType();
+            currentFactoryType = ResolveFromLocator(FreeDesktopType("IX11InputMethodFactory")!)?.GetType();
             if (ShouldApplyFcitxDisplayHint(mode, currentFactoryType))
             {
-                var connection = DBusHelper.DefaultConnection;
-                // With no D-Bus session connection, the stock factory stays bound.
-                if (connection is not null)
-                {
-                    BindConstantInLocator(
-                        typeof(IX11InputMethodFactory),
-                        new DBusInputMethodFactory<FcitxDisplayHintInputMethod>(
-                            _ => new FcitxDisplayHintInputMethod(connection)));
-                    fcitxHintApplied = ResolveFromLocator(typeof(IX11InputMethodFactory))
-                        is DBusInputMethodFactory<FcitxDisplayHintInputMethod>;
-                }
+                // FcitxDisplayHintInputMethod derives from FcitxX11TextInputMethod, which Avalonia 12
+                // keeps internal, so it is not built; the stock factory stays bound.
+                Console.Error.WriteLine("[ime] display hint unavailable: Fcitx input method type is internal");
             }
         }
         catch (Exception e)
