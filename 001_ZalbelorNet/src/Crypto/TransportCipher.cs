@@ -140,7 +140,7 @@ public static class TransportCipher
                     v.Sha1 ?? v.FileSha1 ?? v.Sha);
             }
 
-            return new DownloadBatchOutcome(addresses, errors, isMultiObject: true);
+            return new DownloadBatchOutcome(addresses, errors, IsBatchResponse: true);
         }
 
         // When there is no per-item data map, a top-level URL is treated as a single result stored
@@ -152,7 +152,7 @@ public static class TransportCipher
                 DecodeFlexibleLong(inner.FileSize),
                 inner.FileUrl!,
                 inner.Sha1 ?? inner.FileSha1 ?? inner.Sha);
-            return new DownloadBatchOutcome(addresses, errors, isMultiObject: false);
+            return new DownloadBatchOutcome(addresses, errors, IsBatchResponse: false);
         }
 
         throw ApiException.FromCode(inner.MsgCode ?? 0, inner.Msg ?? "获取下载地址失败");

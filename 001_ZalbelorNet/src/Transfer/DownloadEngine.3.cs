@@ -253,7 +253,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
         UpdateLocked(task.Id, t => t with
         {
             TaskStatus = DownloadTaskState.Status.Running,
-            Error = null,
+            ErrorMessage = null,
             Cancelling = false,
             Failed = false,
             Completed = false,
@@ -282,7 +282,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
                 if (generation != _addressGeneration || TaskIndexOf(taskId) is not { } index) { return; }
                 task = _tasks[index];
             }
-            info = await AcquireDownloadInfoAsync(task, ct).ConfigureAwait(false);
+            info = await ResolveDownloadInfoAsync(task, ct).ConfigureAwait(false);
         }
         catch (Exception error)
         {
@@ -306,7 +306,8 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
                         _addressAttempts.TryGetValue(taskId, out var attemptCount) ? attemptCount : 1,
                         Zalbelor.Net.Transfer.TransferFailure.UnderlyingChain(error, 4),
                         null, null, null, null, null, null, null, null, null, null, null, null);
-                    UpdateLocked(taskId, t => t with { Error = error.Message, ErrorCode = code, ErrorKind = kind });
+                    UpdateLocked(taskId, t => t with { ErrorCode = code, ErrorKind = kind });
+                    MarkFailed(taskId, error.Message);
                 }
                 _addressAttempts.Remove(taskId);
                 Pump();
@@ -380,7 +381,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
 
             PreallocatePart(destination, fileSize);
 
-            var pending = segments.Where(s => !s.Completed).ToList();
+            var pending = segments.Where(s => !s.IsComplete).ToList();
             // A task with no pending segments finalizes only when the segments cover the full
             // size; otherwise blocks are still allocated below.
             if (pending.Count == 0 && IsFullyAllocated(segments, fileSize))

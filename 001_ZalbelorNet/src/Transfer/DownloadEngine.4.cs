@@ -10,7 +10,10 @@ namespace Zalbelor.Net.Transfer;
 /// <summary>115 下载引擎。</summary>
 public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
 {
-    private sealed partial record PendingFailure;
+    private sealed partial record PendingFailure(
+        string Phase, int? Code, string? Category, int? Attempt, string? Underlying,
+        string? Endpoint, int? SegIndex, string? SegRange, int? RetryCount, string? HttpOrigin, string? HttpBody,
+        int? Redirects, int? CookieCount, int? CookieBytes, int? UrlAgeMs, int? ExpiresInMs, string? RequestRange);
 
     private sealed class CdnCircuitState
     {

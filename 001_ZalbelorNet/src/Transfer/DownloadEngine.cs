@@ -131,7 +131,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
     private readonly Dictionary<string, ActiveDownload> _downloadUrls = new();
     private readonly Dictionary<string, CancellationTokenSource> _proactiveRefreshCancellations = new();
     private readonly Dictionary<string, int> _redirectCounts = new();
-    private readonly Dictionary<string, (DownloadInfo Info, DateTime CachedAt)> _downloadInfoCache = new();
+    private readonly Dictionary<string, (DownloadInfo Info, DateTime StoredAt)> _downloadInfoCache = new();
     // 懒惰哈希校验生成令牌：停止/删除/续传取消或重置任务时立即作废，避免延迟校验。
     private readonly Dictionary<string, Guid> _integrityVerificationTokens = new();
     private readonly Dictionary<string, Guid> _finalizeRetryTokens = new();
@@ -449,7 +449,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
                 // Waiting, Preparing and Downloading tasks are paused and saved to the old store
                 // before it is disposed. The old directory then holds no task that would start
                 // again by itself the next time it is loaded.
-                if (_tasks[i].TaskStatus is DownloadTaskState.Status.Waiting or DownloadTaskState.Status.Preparing or DownloadTaskState.Status.Downloading)
+                if (_tasks[i].TaskStatus is DownloadTaskState.Status.Waiting or DownloadTaskState.Status.Preparing or DownloadTaskState.Status.Running)
                 {
                     _tasks[i] = _tasks[i] with { TaskStatus = DownloadTaskState.Status.Paused };
                     paused = true;

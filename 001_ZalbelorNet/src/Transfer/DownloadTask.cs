@@ -11,11 +11,17 @@ public sealed record DownloadTaskState
     public required string FileName { get; init; }
     public required long TotalBytes { get; init; }
     public string? ExpectedSha1 { get; init; }
-    public SubtitleDownloadSource SubtitleSource { get; init; } = SubtitleDownloadSource.None;
+    public SubtitleDownloadSource? SubtitleSource { get; init; }
     public long ReceivedBytes { get; init; }
     public Status TaskStatus { get; init; } = Status.Waiting;
     public required string DestinationPath { get; init; }
     public string? ErrorMessage { get; init; }
+    public int? ErrorCode { get; init; }
+    public string? ErrorKind { get; init; }
+    public bool Cancelling { get; init; }
+    public bool Failed { get; init; }
+    public bool Completed { get; init; }
+    public DateTime? AttentionEndTime { get; init; }
     public required DateTime AddedAt { get; init; }
     public IReadOnlyList<DownloadSegment> Segments { get; init; } = [];
 

@@ -54,7 +54,7 @@ internal sealed class DownloadThroughputTracker
     /// <summary>
     /// 计算最近区间的下载速率和单个请求的平均速率。
     /// </summary>
-    public (long DownloadSpeed, long Concurrent) Measure(DateTime now)
+    public (long Speed, long Concurrent) Measure(DateTime now)
     {
         Advance(now);
         // Clamp to the latest time seen, so an earlier clock value cannot make the elapsed time

@@ -106,7 +106,7 @@ public sealed class TransferFailureLogger
         // Any kind other than Upload is written as "download".
         var record = new Record(
             Time: time,
-            Kind: failure.FailureKind == TransferKind.Upload ? "upload" : "download",
+            Kind: failure.FailureKind == TransferFailure.Kind.Upload ? "upload" : "download",
             Phase: failure.Phase,
             File: failure.FileName,
             Size: failure.FileSize,

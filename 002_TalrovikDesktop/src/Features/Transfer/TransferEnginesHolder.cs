@@ -116,7 +116,7 @@ public sealed class TransferEnginesHolder : IDisposable
         }
         if (download is not null)
         {
-            await download.PrepareForTerminationAsync().ConfigureAwait(false);
+            await download.SaveForApplicationExitAsync().ConfigureAwait(false);
         }
     }
 
