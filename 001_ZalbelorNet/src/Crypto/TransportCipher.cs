@@ -100,7 +100,7 @@ public static class TransportCipher
 
     /// <summary>
     /// 批量下载响应：遍历多下载对象；
-    /// 单对象时退化为 <see cref="DownloadBatchOutcome.IsMultiObject"/> 为 <c>false</c>。
+    /// 单对象时退化为 <see cref="DownloadBatchOutcome.IsBatchResponse"/> 为 <c>false</c>。
     /// </summary>
     public static DownloadBatchOutcome DecodeDownloadResponseBatch(
         IEc115Codec ec115,
