@@ -66,13 +66,13 @@ internal sealed class AppLockWindowConcealer : IDisposable
         }
 
         private static readonly MethodInfo? HideMethod =
-            typeof(IWindowBaseImpl).GetMethod(nameof(IWindowBaseImpl.Hide),
+            typeof(IWindowBaseImpl).GetMethod("Hide",
                 Type.EmptyTypes);
         private static readonly MethodInfo? ShowMethod =
-            typeof(IWindowBaseImpl).GetMethod(nameof(IWindowBaseImpl.Show),
+            typeof(IWindowBaseImpl).GetMethod("Show",
                 [typeof(bool), typeof(bool)]);
         private static readonly MethodInfo? SetEnabledMethod =
-            typeof(IWindowImpl).GetMethod(nameof(IWindowImpl.SetEnabled),
+            typeof(IWindowImpl).GetMethod("SetEnabled",
                 [typeof(bool)]);
     }
 

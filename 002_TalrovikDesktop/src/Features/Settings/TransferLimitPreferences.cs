@@ -54,7 +54,7 @@ internal static class TransferLimitPreferences
         // Integrity checking stays on unless the setting is stored as false.
         limits.SetDownloadIntegrityCheckEnabled(settings.GetBool(
             "downloadIntegrityCheckEnabled",
-            defaultValue: true));
+            @default: true));
         // Concurrency counts are passed through unclamped, defaulting to 3 each.
         limits.SetMaxConcurrentDownloads(settings.GetInt("maxConcurrentDownloads", 3));
         limits.SetMaxConcurrentUploads(settings.GetInt("maxConcurrentUploads", 3));
@@ -72,11 +72,11 @@ internal static class TransferLimitPreferences
 
         // Cap keys end in MB but hold the value in the stored unit, either KB or MB.
         limits.SetDownloadSpeedLimit(BytesPerSecond(
-            settings.GetBool("downloadSpeedLimited", defaultValue: false),
+            settings.GetBool("downloadSpeedLimited", @default: false),
             settings.GetInt("downloadSpeedCapMB", MinSpeedCapKB),
             ParseUnit(settings.GetString("downloadSpeedCapUnit", "MB"))));
         limits.SetUploadSpeedLimit(BytesPerSecond(
-            settings.GetBool("uploadSpeedLimited", defaultValue: false),
+            settings.GetBool("uploadSpeedLimited", @default: false),
             settings.GetInt("uploadSpeedCapMB", MinSpeedCapKB),
             ParseUnit(settings.GetString("uploadSpeedCapUnit", "MB"))));
     }

@@ -13,5 +13,5 @@ public interface IExternalCommandRunner
     /// Each list item is passed as its own argv entry, so an item that contains spaces must not be
     /// quoted by the caller.
     /// </summary>
-    ExternalCommandResult Run(string fileName, IReadOnlyList<string> arguments);
+    ExternalCommandResult Run(string fileName, params IReadOnlyList<string> arguments);
 }

@@ -1,29 +1,6 @@
 namespace Talrovik.Desktop.Platform.Association;
 
 /// <summary>
-/// 操作系统侧的协议关联注册器。负责把 <c>talrovik://</c> 指向当前可执行文件，
-/// 本身<b>不依赖</b>任何协议解析逻辑。
-/// </summary>
-public interface IProtocolRegistrar
-{
-    /// <summary>
-    /// This is the scheme name without the colon. On Windows it is also the registry subkey under
-    /// Software\Classes.
-    /// </summary>
-    string Scheme { get; }
-
-    /// <summary>检查 <c>talrovik://</c> 关联是否已指向传入的可执行文件。</summary>
-    bool IsRegisteredFor(string executablePath);
-
-    /// <summary>把 <c>talrovik://</c> 关联指向指定的可执行文件。</summary>
-    /// <param name="executablePath">待写入的可执行文件绝对路径。</param>
-    void Register(string executablePath);
-
-    /// <summary>移除 <c>talrovik://</c> 关联。</summary>
-    void Unregister();
-}
-
-/// <summary>
 /// 不支持协议关联的平台上的空实现：始终视为已注册。
 /// </summary>
 public sealed class NoOpProtocolRegistrar : IProtocolRegistrar

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Talrovik.Desktop.Services;
 
 namespace Talrovik.Desktop.Platform.Tray;
 

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Threading;
-using Talrovik.Desktop.Services;
 
 namespace Talrovik.Desktop.Platform.Tray;
 

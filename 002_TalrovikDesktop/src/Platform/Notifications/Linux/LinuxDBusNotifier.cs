@@ -111,8 +111,8 @@ public sealed class LinuxDBusNotifier : ISystemNotifier, ISystemNotificationAuth
 	public Task<SystemNotificationSettings> GetSettingsAsync(CancellationToken ct = default) =>
 		Task.FromResult(new SystemNotificationSettings(
 			SystemNotificationAuthorization.Authorized,
-			ShowsBanners: true,
-			PlaysSound: true));
+			AlertEnabled: true,
+			SoundEnabled: true));
 
 	public Task<bool> RequestAuthorizationAsync(CancellationToken ct = default) =>
 		Task.FromResult(true);

@@ -279,7 +279,7 @@ public sealed class WindowsToastNotifier : ISystemNotifier, ISystemNotificationA
                     ? Authorized()
                     : new SystemNotificationSettings(
                         SystemNotificationAuthorization.Denied,
-                        IsEnabled: false, AreTimelineEntriesEnabled: false);
+                        AlertEnabled: false, SoundEnabled: false);
             }
             finally
             {
@@ -332,7 +332,7 @@ public sealed class WindowsToastNotifier : ISystemNotifier, ISystemNotificationA
     /// <summary>读取失败或不可用时的回落值：已授权且全部开启。</summary>
     private static SystemNotificationSettings Authorized() =>
         new(SystemNotificationAuthorization.Authorized,
-            IsEnabled: true, AreTimelineEntriesEnabled: true);
+            AlertEnabled: true, SoundEnabled: true);
 
     /// <summary>
     /// Exceptions not listed here propagate out of the Try* helpers, ShowCore and GetSettingsCore.
