@@ -15,7 +15,7 @@ public partial class NotifyPanel : UserControl
         // Read before promoting, so the overlay is given this panel's view model directly when
         // Promote returns true.
         object? dataContext = DataContext;
-        if (Desktop.UI.AppOverlay.Promote(this, NotificationGuideOverlay))
+        if (Desktop.UI.AppOverlay.Promote(this, NotificationGuideOverlay, Desktop.UI.AppOverlay.DialogZIndex))
             NotificationGuideOverlay.DataContext = dataContext;
     }
 

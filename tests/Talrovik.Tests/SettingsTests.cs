@@ -1,0 +1,111 @@
+using Talrovik.Desktop;
+using Talrovik.Desktop.Features.Settings;
+using Talrovik.Desktop.Features.Update;
+using Talrovik.Desktop.Platform.Association;
+using Talrovik.Desktop.Platform.Startup;
+using Zalbelor.Net.Update;
+
+namespace Talrovik.Tests;
+
+/// <summary>App lock, autostart, the scheme registration and the start-up update decision.</summary>
+public class SettingsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("talrovik-settings-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private SettingsStore Store() => new(Path.Combine(_dir, "settings.json"));
+
+    [Fact]
+    public void AppLockPasswordSurvivesRestartAndOnlyTheRightPasswordUnlocks()
+    {
+        using (var settings = Store())
+        {
+            settings.SetBool("appLock", true);
+            new AppLockManager(settings).SetPassword("1234");
+            settings.Flush();
+        }
+        using var reopened = Store();
+        var appLock = new AppLockManager(reopened);
+        appLock.Bootstrap();
+
+        Assert.True(appLock.IsLocked);
+        Assert.False(appLock.Unlock("4321"));
+        Assert.True(appLock.IsLocked);
+        Assert.True(appLock.Unlock("1234"));
+        Assert.False(appLock.IsLocked);
+    }
+
+    [Fact]
+    public void AutostartEntryIsWrittenRepairedAndRemoved()
+    {
+        string exe = "/opt/talrovik/Talrovik";
+        var autostart = new XdgAutostartLaunchAtLogin(Path.Combine(_dir, "autostart"), () => exe);
+
+        autostart.Register();
+        Assert.True(autostart.IsEnabled);
+        Assert.Contains("Exec=\"/opt/talrovik/Talrovik\" --autostart\n", File.ReadAllText(autostart.EntryPath));
+
+        exe = "/home/u/Talrovik";
+        Assert.False(autostart.IsRegisteredForCurrentExecutable);
+        Assert.True(autostart.TryRepair());
+        Assert.True(autostart.IsRegisteredForCurrentExecutable);
+
+        autostart.Unregister();
+        Assert.False(autostart.IsEnabled);
+        Assert.False(autostart.TryRepair());
+    }
+
+    private sealed class RecordingRunner : IExternalCommandRunner
+    {
+        public List<string> Calls { get; } = [];
+        public ExternalCommandResult Run(string fileName, params IReadOnlyList<string> arguments)
+        {
+            Calls.Add(fileName + " " + string.Join(' ', arguments));
+            return new ExternalCommandResult(0, "talrovik.desktop\n");
+        }
+    }
+
+    [Fact]
+    public void ProtocolRegistrationWritesTheDesktopEntryIntoTheXdgHome()
+    {
+        var paths = new LinuxAssociationPaths(
+            Path.Combine(_dir, "applications"), Path.Combine(_dir, "mimeapps.list"), Path.Combine(_dir, "prev"));
+        var runner = new RecordingRunner();
+        var registrar = new LinuxProtocolRegistrar(paths, runner);
+
+        Assert.False(registrar.IsRegisteredFor("/opt/talrovik/Talrovik"));
+        registrar.Register("/opt/talrovik/Talrovik");
+
+        string entry = File.ReadAllText(Path.Combine(paths.ApplicationsDirectory, "talrovik.desktop"));
+        Assert.Contains("Exec=\"/opt/talrovik/Talrovik\" %U\n", entry);
+        Assert.Contains("x-scheme-handler/talrovik;", entry);
+        Assert.Contains("xdg-mime default talrovik.desktop x-scheme-handler/talrovik", runner.Calls);
+        Assert.True(registrar.IsRegisteredFor("/opt/talrovik/Talrovik"));
+        Assert.False(registrar.IsRegisteredFor("/elsewhere/Talrovik"));
+    }
+
+    private sealed class FixedChecker(UpdateInfo? info) : IUpdateChecking
+    {
+        public Task<UpdateInfo?> CheckForUpdateAsync(CancellationToken ct) => Task.FromResult(info);
+    }
+
+    private static UpdateInfo Info(string version, UpdateUrgency urgency) =>
+        new(new AppVersion(version), version, "", null, urgency, "");
+
+    [Fact]
+    public async Task StartupCheckSkipsASkippedVersionUnlessForcedAndObeysTheSetting()
+    {
+        using var settings = Store();
+        settings.SetString(UpdateCheckViewModel.SkippedVersionKey, "2.0.0");
+        async Task<bool> Run(UpdateInfo? info) => await new StartupUpdateCoordinator(
+            () => new FixedChecker(info), settings, _ => null, _ => { }, a => a()).RunAsync();
+
+        Assert.False(await Run(null));
+        Assert.False(await Run(Info("2.0.0", UpdateUrgency.Optional)));
+        Assert.True(await Run(Info("2.0.0", UpdateUrgency.Force)));
+        Assert.True(await Run(Info("2.1.0", UpdateUrgency.Optional)));
+        settings.SetBool("autoCheckUpdate", false);
+        Assert.False(await Run(Info("2.1.0", UpdateUrgency.Optional)));
+    }
+}
