@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using Zalbelor.Net.Files;
 using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Features.Transfer;
-using Talrovik.Desktop.Infrastructure;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
 
@@ -1087,6 +1086,9 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     /// <summary>The scope being cleared, or null while no clear runs.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsClearingCache))] private CacheClearScope? clearingScope;
 
+    /// <summary>Whether a clear runs.</summary>
+    public bool IsClearingCache => ClearingScope != null;
+
     /// <summary>The freed-bytes note.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasCacheClearedMessage))] private string? cacheClearedMessage;
 
@@ -1104,6 +1106,9 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPendingClearScope)),
      NotifyPropertyChangedFor(nameof(PendingClearTitle)), NotifyPropertyChangedFor(nameof(PendingClearMessage))]
     private CacheClearScope? pendingClearScope;
+
+    /// <summary>Whether the confirmation sheet shows.</summary>
+    public bool HasPendingClearScope => PendingClearScope != null;
 
     private static string CacheSizeText(long? bytes)
     {
