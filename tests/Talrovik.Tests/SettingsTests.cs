@@ -108,4 +108,24 @@ public class SettingsTests : IDisposable
         settings.SetBool("autoCheckUpdate", false);
         Assert.False(await Run(Info("2.1.0", UpdateUrgency.Optional)));
     }
+
+    [Fact]
+    public async Task ClearingTheVideoCacheKeepsFilesInUseAndTheRoot()
+    {
+        string video = Path.Combine(_dir, "streamcache"), inUse = Path.Combine(video, "a", "playing.bin");
+        Directory.CreateDirectory(Path.Combine(video, "a"));
+        Directory.CreateDirectory(Path.Combine(video, "b"));
+        File.WriteAllBytes(inUse, new byte[10]);
+        File.WriteAllBytes(Path.Combine(video, "a", "old.bin"), new byte[20]);
+        File.WriteAllBytes(Path.Combine(video, "b", "old.bin"), new byte[30]);
+        var cache = new DirectoryCacheMaintenance(video, [], Path.Combine(_dir, "tmp"), () => [inUse], () => [video]);
+
+        Assert.Equal(new CacheSizes(60, 0, 0), await cache.ComputeSizesAsync());
+        await cache.ClearVideoCacheAsync();
+
+        Assert.Equal(new CacheSizes(10, 0, 0), await cache.ComputeSizesAsync());
+        Assert.True(File.Exists(inUse));
+        Assert.False(Directory.Exists(Path.Combine(video, "b")));
+        Assert.True(Directory.Exists(video));
+    }
 }
