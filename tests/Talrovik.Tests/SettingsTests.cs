@@ -3,6 +3,7 @@ using Talrovik.Desktop.Features.Settings;
 using Talrovik.Desktop.Features.Update;
 using Talrovik.Desktop.Platform.Association;
 using Talrovik.Desktop.Platform.Startup;
+using Talrovik.Desktop.Platform.Tray;
 using Zalbelor.Net.Update;
 
 namespace Talrovik.Tests;
@@ -127,5 +128,36 @@ public class SettingsTests : IDisposable
         Assert.True(File.Exists(inUse));
         Assert.False(Directory.Exists(Path.Combine(video, "b")));
         Assert.True(Directory.Exists(video));
+    }
+
+    private sealed class Shell(bool trayWorks) : ITrayController, IShellHost
+    {
+        public string Last = "";
+        public bool IsShown { get; private set; }
+        public bool TryShow() => IsShown = trayWorks;
+        public void Hide() => IsShown = false;
+        public void RefreshTexts() { }
+        public event EventHandler? ShowMainWindowRequested { add { } remove { } }
+        public event EventHandler? QuitRequested { add { } remove { } }
+        public void Dispose() { }
+        public void HideToTray() => Last = "tray";
+        public void MinimizeToTaskbar() => Last = "minimize";
+        public void ShowAndActivate() => Last = "show";
+        public void Quit() => Last = "quit";
+    }
+
+    [Theory]
+    [InlineData(null, true, true, "tray")]
+    [InlineData("tray", false, true, "minimize")]
+    [InlineData("quit", true, false, "quit")]
+    public void CloseActionSettingDecidesWhatClosingTheMainWindowDoes(string? closeAction, bool trayWorks, bool cancelsClose, string outcome)
+    {
+        using var settings = Store();
+        if (closeAction is not null) settings.SetString("closeAction", closeAction);
+        var shell = new Shell(trayWorks);
+        using var coordinator = new CloseActionCoordinator(settings, shell, shell);
+
+        Assert.Equal(cancelsClose, coordinator.HandleCloseRequested());
+        Assert.Equal(outcome, shell.Last);
     }
 }
