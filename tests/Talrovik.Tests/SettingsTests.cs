@@ -1,0 +1,163 @@
+using Talrovik.Desktop;
+using Talrovik.Desktop.Features.Settings;
+using Talrovik.Desktop.Features.Update;
+using Talrovik.Desktop.Platform.Association;
+using Talrovik.Desktop.Platform.Startup;
+using Talrovik.Desktop.Platform.Tray;
+using Zalbelor.Net.Update;
+
+namespace Talrovik.Tests;
+
+/// <summary>App lock, autostart, the scheme registration and the start-up update decision.</summary>
+public class SettingsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("talrovik-settings-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private SettingsStore Store() => new(Path.Combine(_dir, "settings.json"));
+
+    [Fact]
+    public void AppLockPasswordSurvivesRestartAndOnlyTheRightPasswordUnlocks()
+    {
+        using (var settings = Store())
+        {
+            settings.SetBool("appLock", true);
+            new AppLockManager(settings).SetPassword("1234");
+            settings.Flush();
+        }
+        using var reopened = Store();
+        var appLock = new AppLockManager(reopened);
+        appLock.Bootstrap();
+
+        Assert.True(appLock.IsLocked);
+        Assert.False(appLock.Unlock("4321"));
+        Assert.True(appLock.IsLocked);
+        Assert.True(appLock.Unlock("1234"));
+        Assert.False(appLock.IsLocked);
+    }
+
+    [Fact]
+    public void AutostartEntryIsWrittenRepairedAndRemoved()
+    {
+        string exe = "/opt/talrovik/Talrovik";
+        var autostart = new XdgAutostartLaunchAtLogin(Path.Combine(_dir, "autostart"), () => exe);
+
+        autostart.Register();
+        Assert.True(autostart.IsEnabled);
+        Assert.Contains("Exec=\"/opt/talrovik/Talrovik\" --autostart\n", File.ReadAllText(autostart.EntryPath));
+
+        exe = "/home/u/Talrovik";
+        Assert.False(autostart.IsRegisteredForCurrentExecutable);
+        Assert.True(autostart.TryRepair());
+        Assert.True(autostart.IsRegisteredForCurrentExecutable);
+
+        autostart.Unregister();
+        Assert.False(autostart.IsEnabled);
+        Assert.False(autostart.TryRepair());
+    }
+
+    private sealed class RecordingRunner : IExternalCommandRunner
+    {
+        public List<string> Calls { get; } = [];
+        public ExternalCommandResult Run(string fileName, params IReadOnlyList<string> arguments)
+        {
+            Calls.Add(fileName + " " + string.Join(' ', arguments));
+            return new ExternalCommandResult(0, "talrovik.desktop\n");
+        }
+    }
+
+    [Fact]
+    public void ProtocolRegistrationWritesTheDesktopEntryIntoTheXdgHome()
+    {
+        var paths = new LinuxAssociationPaths(
+            Path.Combine(_dir, "applications"), Path.Combine(_dir, "mimeapps.list"), Path.Combine(_dir, "prev"));
+        var runner = new RecordingRunner();
+        var registrar = new LinuxProtocolRegistrar(paths, runner);
+
+        Assert.False(registrar.IsRegisteredFor("/opt/talrovik/Talrovik"));
+        registrar.Register("/opt/talrovik/Talrovik");
+
+        string entry = File.ReadAllText(Path.Combine(paths.ApplicationsDirectory, "talrovik.desktop"));
+        Assert.Contains("Exec=\"/opt/talrovik/Talrovik\" %U\n", entry);
+        Assert.Contains("x-scheme-handler/talrovik;", entry);
+        Assert.Contains("xdg-mime default talrovik.desktop x-scheme-handler/talrovik", runner.Calls);
+        Assert.True(registrar.IsRegisteredFor("/opt/talrovik/Talrovik"));
+        Assert.False(registrar.IsRegisteredFor("/elsewhere/Talrovik"));
+    }
+
+    private sealed class FixedChecker(UpdateInfo? info) : IUpdateChecking
+    {
+        public Task<UpdateInfo?> CheckForUpdateAsync(CancellationToken ct) => Task.FromResult(info);
+    }
+
+    private static UpdateInfo Info(string version, UpdateUrgency urgency) =>
+        new(new AppVersion(version), version, "", null, urgency, "");
+
+    [Fact]
+    public async Task StartupCheckSkipsASkippedVersionUnlessForcedAndObeysTheSetting()
+    {
+        using var settings = Store();
+        settings.SetString(UpdateCheckViewModel.SkippedVersionKey, "2.0.0");
+        async Task<bool> Run(UpdateInfo? info) => await new StartupUpdateCoordinator(
+            () => new FixedChecker(info), settings, _ => null, _ => { }, a => a()).RunAsync();
+
+        Assert.False(await Run(null));
+        Assert.False(await Run(Info("2.0.0", UpdateUrgency.Optional)));
+        Assert.True(await Run(Info("2.0.0", UpdateUrgency.Force)));
+        Assert.True(await Run(Info("2.1.0", UpdateUrgency.Optional)));
+        settings.SetBool("autoCheckUpdate", false);
+        Assert.False(await Run(Info("2.1.0", UpdateUrgency.Optional)));
+    }
+
+    [Fact]
+    public async Task ClearingTheVideoCacheKeepsFilesInUseAndTheRoot()
+    {
+        string video = Path.Combine(_dir, "streamcache"), inUse = Path.Combine(video, "a", "playing.bin");
+        Directory.CreateDirectory(Path.Combine(video, "a"));
+        Directory.CreateDirectory(Path.Combine(video, "b"));
+        File.WriteAllBytes(inUse, new byte[10]);
+        File.WriteAllBytes(Path.Combine(video, "a", "old.bin"), new byte[20]);
+        File.WriteAllBytes(Path.Combine(video, "b", "old.bin"), new byte[30]);
+        var cache = new DirectoryCacheMaintenance(video, [], Path.Combine(_dir, "tmp"), () => [inUse], () => [video]);
+
+        Assert.Equal(new CacheSizes(60, 0, 0), await cache.ComputeSizesAsync());
+        await cache.ClearVideoCacheAsync();
+
+        Assert.Equal(new CacheSizes(10, 0, 0), await cache.ComputeSizesAsync());
+        Assert.True(File.Exists(inUse));
+        Assert.False(Directory.Exists(Path.Combine(video, "b")));
+        Assert.True(Directory.Exists(video));
+    }
+
+    private sealed class Shell(bool trayWorks) : ITrayController, IShellHost
+    {
+        public string Last = "";
+        public bool IsShown { get; private set; }
+        public bool TryShow() => IsShown = trayWorks;
+        public void Hide() => IsShown = false;
+        public void RefreshTexts() { }
+        public event EventHandler? ShowMainWindowRequested { add { } remove { } }
+        public event EventHandler? QuitRequested { add { } remove { } }
+        public void Dispose() { }
+        public void HideToTray() => Last = "tray";
+        public void MinimizeToTaskbar() => Last = "minimize";
+        public void ShowAndActivate() => Last = "show";
+        public void Quit() => Last = "quit";
+    }
+
+    [Theory]
+    [InlineData(null, true, true, "tray")]
+    [InlineData("tray", false, true, "minimize")]
+    [InlineData("quit", true, false, "quit")]
+    public void CloseActionSettingDecidesWhatClosingTheMainWindowDoes(string? closeAction, bool trayWorks, bool cancelsClose, string outcome)
+    {
+        using var settings = Store();
+        if (closeAction is not null) settings.SetString("closeAction", closeAction);
+        var shell = new Shell(trayWorks);
+        using var coordinator = new CloseActionCoordinator(settings, shell, shell);
+
+        Assert.Equal(cancelsClose, coordinator.HandleCloseRequested());
+        Assert.Equal(outcome, shell.Last);
+    }
+}
