@@ -1,6 +1,5 @@
 using System.IO;
 using Talrovik.Desktop.Features.Settings;
-using Talrovik.Desktop.Settings;
 
 namespace Talrovik.Desktop.Features.Player;
 

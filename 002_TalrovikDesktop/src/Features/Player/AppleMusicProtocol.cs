@@ -3,15 +3,6 @@ using Talrovik.Desktop.Localization;
 namespace Talrovik.Desktop.Features.Player;
 
 /// <summary>播放顺序</summary>
-public enum AudioPlayMode
-{
-    ListLoop,
-    ShuffleLoop,
-    SingleLoop,
-    Sequential,
-    Shuffle,
-    Single
-}
 
 public static class AudioPlayModeExtensions
 {

@@ -5,7 +5,6 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Zalbelor.Net;
-using Talrovik.Desktop.Services;
 using Microsoft.Extensions.Logging;
 
 namespace Talrovik.Desktop.Features.Player;

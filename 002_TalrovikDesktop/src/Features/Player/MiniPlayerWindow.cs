@@ -6,8 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.ViewModels;
-using Talrovik.Desktop.Views;
 
 namespace Talrovik.Desktop.Features.Player;
 

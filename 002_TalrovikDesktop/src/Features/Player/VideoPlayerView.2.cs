@@ -16,13 +16,10 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Input;
 using Zalbelor.Net;
-using Zalbelor.Net.App;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Features.Common;
 using Talrovik.Desktop.Features.Login;
 using Talrovik.Desktop.Features.Main;
 using Talrovik.Desktop.UI;
-using Talrovik.Desktop.UI.MaterialComponents;
 using Zalbelor.Net.Video;
 
 namespace Talrovik.Desktop.Features.Player;

@@ -13,7 +13,6 @@ using Talrovik.Desktop.UI;
 using SkRect = SkiaSharp.SKRect;
 using Layout = Avalonia.Layout;
 using Zalbelor.Net;
-using Zalbelor.Net.Models;
 using Zalbelor.Net.Video;
 
 namespace Talrovik.Desktop.Features.Player;

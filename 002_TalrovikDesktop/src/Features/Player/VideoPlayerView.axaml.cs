@@ -16,7 +16,6 @@ using Avalonia.Skia;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Services;
 using Talrovik.Desktop.UI;
 using Microsoft.Win32;
 using SkiaSharp;

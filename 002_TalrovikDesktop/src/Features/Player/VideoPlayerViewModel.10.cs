@@ -11,13 +11,9 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Zalbelor.Net;
 using Zalbelor.Net.Files;
-using Zalbelor.Net.Security;
 using Zalbelor.Net.Transfer;
 using Zalbelor.Net.Video;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Services;
-using Talrovik.Desktop.Services.Library;
-using Talrovik.Desktop.Services.Offline;
 
 namespace Talrovik.Desktop.Features.Player;
 

@@ -14,17 +14,12 @@ using CommunityToolkit.Mvvm.Messaging;
 using Zalbelor.Net;
 using Zalbelor.Net.Contacts;
 using Zalbelor.Net.Files;
-using Zalbelor.Net.Overseas;
 using Zalbelor.Net.Sharing;
 using Zalbelor.Net.Transfer;
 using Zalbelor.Net.Video;
 using QRCoder;
 using SkiaSharp;
-using Talrovik.Desktop.Diagnostics;
-using Talrovik.Desktop.Features.Overseas;
-using Talrovik.Desktop.Features.Sharing;
 using Talrovik.Desktop.Features.Files;
-using Talrovik.Desktop.Services;
 using Talrovik.Desktop.Platform.Power;
 using Talrovik.Desktop.Localization;
 

@@ -3,7 +3,6 @@ using Zalbelor.Net.Networking;
 using Zalbelor.Net.Video;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -8,20 +8,11 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Zalbelor.Net.Files;
-using Zalbelor.Net.Internal;
 using Zalbelor.Net.Networking;
-using Zalbelor.Net.Plugins.CloudNotes;
 using Zalbelor.Net.Sharing;
 using Zalbelor.Net.Video;
 using Zalbelor.Net.Video.Play;
-using Zalbelor.Net.Video.Play.Mpv;
-using Zalbelor.Net.Video.Play.Transcode;
-using Talrovik.Desktop.Infrastructure.Storage;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Plugins;
-using Talrovik.Desktop.Services;
-using Talrovik.Desktop.Services.Ffmpeg;
-using static Talrovik.Desktop.Features.Player.MediaTransport;
 
 namespace Talrovik.Desktop.Features.Player;
 

@@ -8,7 +8,6 @@ using Zalbelor.Net;
 using Zalbelor.Net.Video;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Talrovik.Desktop.Services;
 
 namespace Talrovik.Desktop.Features.Player;
 

@@ -7,11 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using Talrovik.Desktop.Localization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Talrovik.Desktop.Infrastructure.CrashHandlers;
-using Talrovik.Desktop.Infrastructure.Preferences;
-using Zalbelor.Net.Account;
 using Zalbelor.Net.Networking;
-using Zalbelor.Net.Share;
 using Zalbelor.Net.Transfer;
 using Zalbelor.Net.Video;
 

@@ -4,20 +4,11 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading.Channels;
 using Avalonia.Threading;
-using Zalbelor.Auth;
-using Zalbelor.Download;
 using Zalbelor.Net;
 using Zalbelor.Net.Files;
 using Zalbelor.Net.Video;
-using Zalbelor.Util;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Talrovik.Desktop.Installer;
-using Talrovik.Desktop.Linux;
-using Talrovik.Desktop.Native;
-using Talrovik.Desktop.Player;
-using Talrovik.Desktop.Services;
-using Talrovik.Desktop.Util;
 
 namespace Talrovik.Desktop.Features.Player;
 

@@ -11,7 +11,6 @@ using Zalbelor.Net.Sharing;
 using Zalbelor.Net.Video;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.Platform.Power;
-using Talrovik.Desktop.Services;
 
 namespace Talrovik.Desktop.Features.Player;
 
