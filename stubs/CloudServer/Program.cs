@@ -36,6 +36,7 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 });
 
 Auth.Map(app);
+Media.Map(app);
 Push.Map(app);
 
 app.MapFallback((HttpContext ctx) =>

@@ -112,11 +112,11 @@ public sealed class VideoPlayInfo
         IReadOnlyDictionary<string, int> defIndex = raw.DefinitionIndex ?? new Dictionary<string, int>(StringComparer.Ordinal);
 
         // Definition keys that don't parse as an int are dropped, not rejected. Entries are sorted
-        // by bitrate and a missing bitrate is null, which sorts first. For example,
+        // by bitrate and a missing bitrate is 0, which sorts first. For example,
         // {"1":"SD","x":"?"} with index {"1":800} gives one entry with Vdi 1 and Bitrate 800.
         var definitions = dlist
             .Select(pair => int.TryParse(pair.Key, out int vdi)
-                ? new VideoDefinition(vdi, pair.Value, defIndex.TryGetValue(pair.Key, out int bitrate) ? bitrate : null)
+                ? new VideoDefinition(defIndex.TryGetValue(pair.Key, out int bitrate) ? bitrate : 0, pair.Value, vdi)
                 : (VideoDefinition?)null)
             .Where(static def => def.HasValue)
             .Select(static def => def!.Value)
