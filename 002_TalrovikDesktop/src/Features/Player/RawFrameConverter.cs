@@ -114,7 +114,7 @@ public static class RawFrameConverter
     {
         var (bgra, w, h) = RawFrameToBgra(frame);
         var bmp = new WriteableBitmap(
-            new PixelSize(w, h),
+            new Avalonia.PixelSize(w, h),
             new Vector(96, 96),
             PixelFormat.Bgra8888,
             AlphaFormat.Premul);
