@@ -226,8 +226,8 @@ public sealed class FamilyShareService : IDisposable
         foreach (var raw in envelope.Data?.List ?? Array.Empty<ListRawItem>())
         {
             // Any share_type other than "others", including a missing one, is treated as
-            // MyUploaded.
-            var kind = raw.ShareType == "others" ? FamilyShareKind.JoinedByOthers : FamilyShareKind.MyUploaded;
+            // Mine.
+            var kind = raw.ShareType == "others" ? FamilyShareKind.Others : FamilyShareKind.Mine;
             items.Add(new FamilyShareItem(
                 ShareId: raw.ShareId?.Value ?? "",
                 ShareUid: raw.ShareUid?.Value ?? "",
@@ -239,7 +239,7 @@ public sealed class FamilyShareService : IDisposable
                 FileName: raw.FileName ?? "",
                 PickCode: raw.PickCode ?? "",
                 FileType: raw.FileType ?? "folder",
-                Kind: kind,
+                ShareKind: kind,
                 FileCount: raw.FileCount?.Value ?? 0,
                 TotalSize: raw.TotalSize?.Value ?? 0));
         }
@@ -265,10 +265,10 @@ public sealed class FamilyShareService : IDisposable
             ShareId: d.ShareId?.Value ?? "",
             ShareUid: d.ShareUid?.Value ?? "",
             ShareFid: d.ShareFid?.Value ?? "",
-            ShareCtime: TsDate(d.ShareCtime?.Value),
+            CreateTime: TsDate(d.ShareCtime?.Value),
             FileName: d.FileName ?? "",
             FileCount: d.FileCount?.Value ?? 0,
-            ShareCountLimit: d.ShareCountLimit?.Value ?? 0);
+            CountLimit: d.ShareCountLimit?.Value ?? 0);
     }
 
     /// <summary>提取可忽略继续的设置异常的警告码；其它异常返回 null。</summary>
@@ -378,7 +378,7 @@ public sealed class FamilyShareService : IDisposable
         envelope.CheckState();
         var d = envelope.Data;
         return new ShareSelfInfo(
-            Notified: (d?.NoticeSet?.Value ?? 0) == 1,
+            NoticeOn: (d?.NoticeSet?.Value ?? 0) == 1,
             Role: ResolveRole(d?.UserRole?.Value),
             Privileges: SharePrivilegeExtensions.ParseCsv(d?.UserPrivi),
             JoinTime: TsDate(d?.JoinTime?.Value));
@@ -500,9 +500,9 @@ public sealed class FamilyShareService : IDisposable
             InviteCode: d.InviteCode ?? "",
             ShareId: shareId,
             FileName: "",
-            UserName: "",
-            Face: null,
-            UserIsJoined: false,
+            InviterName: "",
+            InviterFace: null,
+            Joined: false,
             WechatLink: "");
     }
 
@@ -526,9 +526,9 @@ public sealed class FamilyShareService : IDisposable
             InviteCode: d.InviteCode ?? code,
             ShareId: d.ShareId?.Value ?? "",
             FileName: d.FileName ?? "",
-            UserName: d.UserName ?? "",
-            Face: FaceUrl(d.Face),
-            UserIsJoined: (d.UserIsJoined?.Value ?? 0) == 1,
+            InviterName: d.UserName ?? "",
+            InviterFace: FaceUrl(d.Face),
+            Joined: (d.UserIsJoined?.Value ?? 0) == 1,
             WechatLink: d.WechatLink ?? "");
     }
 
@@ -567,9 +567,9 @@ public sealed class FamilyShareService : IDisposable
             InviteCode: d.InviteCode ?? "",
             ShareId: "",
             FileName: "",
-            UserName: "",
-            Face: null,
-            UserIsJoined: false,
+            InviterName: "",
+            InviterFace: null,
+            Joined: false,
             WechatLink: "");
     }
 
@@ -603,7 +603,7 @@ public sealed class FamilyShareService : IDisposable
                 UserId: userId,
                 UserName: raw.UserName ?? "",
                 Face: FaceUrl(raw.Face),
-                ActionDetail: raw.ActionDetail ?? "",
+                Detail: raw.ActionDetail ?? "",
                 CreateTime: TsDate(raw.CreateTime?.Value));
         }).ToList();
         // If count is absent, the total is only this page's length.

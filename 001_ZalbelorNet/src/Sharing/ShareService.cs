@@ -299,16 +299,16 @@ public sealed class ShareService
                 ShareCode: code,
                 Title: ShareTitle ?? "",
                 // 直接用列表返回的 share_url；缺失时由 ShareCode 构造。
-                Url: string.IsNullOrEmpty(ShareUrl) ? "https://115.com/s/" + code : ShareUrl!,
+                ShareUrl: string.IsNullOrEmpty(ShareUrl) ? "https://115.com/s/" + code : ShareUrl!,
                 ReceiveCode: ReceiveCode ?? "",
-                TotalSize: FileSize?.Value ?? 0,
+                FileSize: FileSize?.Value ?? 0,
                 FileCategory: FileCategory?.Value ?? 1,
                 FolderCount: Math.Max(0, FolderCount?.Value ?? 0),
                 FileCount: Math.Max(0, FileCount?.Value ?? 0),
                 CreateTime: created,
                 ExpireTime: expire,
-                ShareState: ShareState?.Value ?? 0,
-                ShareStateText: ShareStateText ?? "",
+                State: ShareState?.Value ?? 0,
+                StateText: ShareStateText ?? "",
                 ReceiveCount: ReceiveCount?.Value ?? 0,
                 ReceiveUserLimit: ReceiveUserLimit?.Value ?? 0,
                 ReceiveUserNums: ReceiveUserNums?.Value ?? 0,
@@ -318,8 +318,8 @@ public sealed class ShareService
                 SkipLoginDownFlow: SkipLoginDownFlow?.Value ?? 0,
                 SkipLoginDownFlowLimit: SkipLoginDownFlowLimit?.Value ?? 0,
                 AutoRenewal: AutoRenewal?.Value == 1,
-                CanDefineReceiveCode: canDefineCode,
-                MustBindReceiveCode: mustBindCode);
+                DefineReceiveCode: canDefineCode,
+                BindReceiveCode: mustBindCode);
         }
     }
 
@@ -590,7 +590,7 @@ public sealed class ShareService
                 FileName: name,
                 FileSize: size,
                 FileType: type,
-                DownloadTimeText: formatted,
+                DownloadTime: formatted,
                 ShareUrl: r.ShareUrl ?? "");
         }).ToList();
         return new SkipDownDetailsPage(
