@@ -36,6 +36,8 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 });
 
 Auth.Map(app);
+Share.Map(app);
+Cloud.Map(app);
 Push.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
