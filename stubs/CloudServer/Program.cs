@@ -37,6 +37,8 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 
 Auth.Map(app);
 Media.Map(app);
+Share.Map(app);
+Cloud.Map(app);
 Push.Map(app);
 Files.Map(app);
 Update.Map(app);
