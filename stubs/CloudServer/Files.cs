@@ -130,6 +130,7 @@ public static class Files
                 var a = State.Accounts.First(x => x.UserId == user_id);
                 var n = NewNode(a, long.Parse(pid), name, false);
                 n.Data = body.ToArray();
+                RecentOps.Record(a, "upload", n);
                 return Results.Json(new { id = n.Id.ToString(), pick_code = n.PickCode });
             }
         });
@@ -304,7 +305,9 @@ public static class Files
         if (name.Length == 0) return Api.Fail(20001, "文件夹名称不能为空");
         if (pid != 0 && Find(a, pid.ToString()) is not { IsDir: true }) return Missing();
         if (Children(a, pid).Any(c => c.Name == name)) return Api.Fail(Exists, "该目录名称已存在");
-        return Api.Ok(new { cid = NewNode(a, pid, name, true).Id.ToString(), cname = name });
+        var folder = NewNode(a, pid, name, true);
+        RecentOps.Record(a, "new_folder", folder);
+        return Api.Ok(new { cid = folder.Id.ToString(), cname = name });
     }
 
     private static IResult Rename(HttpContext ctx, Account a, Dictionary<string, string> args)
@@ -314,6 +317,7 @@ public static class Files
             if (Find(a, key[15..^1]) is not { } n) return Missing();
             if (name.Trim().Length == 0) return Api.Fail(20001, "文件名不能为空");
             if (Children(a, n.ParentId).Any(c => c.Id != n.Id && c.Name == name)) return Api.Fail(Exists, "该名称已存在");
+            RecentOps.Record(a, "rename", n, n.Name);
             n.Name = name;
             n.Modified = State.Now;
         }
@@ -336,7 +340,7 @@ public static class Files
                 has_conflict = true, move_total = sources.Count,
                 conflict_list = conflicts.Select(c => new { source_fid = c.s.Id.ToString(), source_name = c.s.Name, source_type = c.s.IsDir ? 0 : 1, target_name = c.d!.Name, conflict_type = ConflictKind(c.s, c.d) }),
             });
-        foreach (var s in sources) MoveOne(a, s, pid, actions.GetValueOrDefault(s.Id.ToString()) ?? "keep_both");
+        foreach (var s in sources) { MoveOne(a, s, pid, actions.GetValueOrDefault(s.Id.ToString()) ?? "keep_both"); RecentOps.Record(a, "move", s); }
         return Api.Ok(new { has_conflict = false, move_total = sources.Count, conflict_list = Array.Empty<object>() });
     }
 
@@ -364,15 +368,16 @@ public static class Files
         if (pid != 0 && Find(a, pid.ToString()) is not { IsDir: true }) return Missing();
         var sources = Ids(args, "fid").Select(id => Find(a, id)).OfType<Node>().ToList();
         if (sources.Any(n => IsUnder(a, pid, n.Id))) return Api.Fail(20018, "不能复制到自身或子目录");
-        foreach (var s in sources) CopyOne(a, s, pid);
+        foreach (var s in sources) RecentOps.Record(a, "copy", CopyOne(a, s, pid));
         return Api.Ok();
     }
 
-    private static void CopyOne(Account a, Node s, long pid)
+    private static Node CopyOne(Account a, Node s, long pid)
     {
         var n = NewNode(a, pid, FreeName(a, pid, s.Name), s.IsDir);
         n.Data = s.Data;
         foreach (var child in Children(a, s.Id).ToList()) CopyOne(a, child, n.Id);
+        return n;
     }
 
     private static IResult Delete(HttpContext ctx, Account a, Dictionary<string, string> args)
@@ -381,7 +386,7 @@ public static class Files
         if (targets.Count == 0) return Missing();
         if (args.Arg("ignore_warn") != "1" && targets.Any(n => n.Hidden))
             return Api.Fail(DeleteWarning, "所选内容包含隐藏文件，确定删除吗？");
-        foreach (var n in targets) { n.Deleted = true; n.DeletedAt = State.Now; a.Shortcuts.Remove(n.Id); }
+        foreach (var n in targets) { n.Deleted = true; n.DeletedAt = State.Now; a.Shortcuts.Remove(n.Id); RecentOps.Record(a, "delete", n); }
         return Api.Ok();
     }
 

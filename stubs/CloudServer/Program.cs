@@ -41,6 +41,7 @@ Share.Map(app);
 Cloud.Map(app);
 Push.Map(app);
 Files.Map(app);
+RecentOps.Map(app);
 Update.Map(app);
 
 app.MapFallback((HttpContext ctx) =>

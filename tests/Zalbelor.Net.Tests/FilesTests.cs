@@ -159,6 +159,29 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task RecentOperationsAreGroupedDeletedAndCleared()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var ops = new Zalbelor.Net.RecentOps.RecentOperationsService(client);
+        await ops.ClearAsync();
+        var a = await PutFileAsync(dir, "a.txt");
+        var b = await PutFileAsync(dir, "b.txt");
+        await files.RenameAsync(a, "a2.txt");
+
+        var page = await ops.ListAsync();
+        var renamed = Assert.Single(page.Groups, g => g.BehaviorType == "rename");
+        Assert.Equal(("a2.txt", "a.txt"), (renamed.Items[0].FileItem.Name, renamed.Items[0].OldName));
+        var uploads = Assert.Single(page.Groups, g => g.BehaviorType == "upload");
+        Assert.Equal(2, (await ops.ItemsAsync(uploads.Date, "upload")).Count);
+
+        await ops.DeleteAsync([(renamed.BehaviorType, renamed.RelationId)]);
+        Assert.DoesNotContain((await ops.ListAsync()).Groups, g => g.BehaviorType == "rename");
+        await ops.ClearAsync();
+        Assert.Empty((await ops.ListAsync()).Groups);
+    }
+
+    [Fact]
     public void RenameRulesBecomeFormFields()
     {
         var rule = new RenameRule(RenameRuleType.DelStr, new Dictionary<string, RuleConfigValue>
