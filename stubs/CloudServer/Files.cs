@@ -116,6 +116,7 @@ public static class Files
             return Page(a, hits, args, "0");
         });
         Extract.Map(Route);
+        BatchRename.Map(Route);
         Route("GET", "rb", RecycleList);
         Route("POST", "rb/revert", RecycleRevert);
         Route("POST", "rb/clean", RecycleClean);

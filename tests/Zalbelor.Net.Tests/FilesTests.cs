@@ -182,6 +182,35 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task BatchRenamePreviewsSavesAndKeepsHistory()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        await PutFileAsync(dir, "IMG_1.jpg");
+        await PutFileAsync(dir, "IMG_2.jpg");
+        var items = (await files.ListAsync(dir, sort: new FileSort(FileSort.Field.Name, true))).Items;
+        var rules = new List<RenameRule>
+        {
+            new(RenameRuleType.FindAndReplace, new Dictionary<string, RuleConfigValue> { ["find_str"] = new RuleConfigValue.StringVariant("img_"), ["replace_str"] = new RuleConfigValue.StringVariant("trip-") }),
+            new(RenameRuleType.AddStr, new Dictionary<string, RuleConfigValue> { ["str"] = new RuleConfigValue.StringVariant("-2024"), ["pos"] = new RuleConfigValue.IntVariant(2) }),
+        };
+
+        var reqId = await files.BatchRenameSetNamesAsync(items.Select(i => new BatchRenameEntry(i, i.Name)).ToList());
+        var preview = await files.BatchRenameResetNamesAsync(reqId, rules);
+        Assert.Equal(["trip-1-2024.jpg", "trip-2-2024.jpg"], preview.Names.Select(n => n.NewName));
+        await files.BatchRenameSaveAsync(preview.Names.ToDictionary(n => n.FileId, n => n.NewName));
+        await files.BatchRenameCleanNamesAsync(reqId);
+
+        Assert.Equal(["trip-1-2024.jpg", "trip-2-2024.jpg"], (await files.ListAsync(dir, sort: new FileSort(FileSort.Field.Name, true))).Items.Select(i => i.Name));
+        var history = await files.BatchRenameHistoryAsync(items.Select(i => i.Id).ToList(), 0, 100);
+        Assert.Equal(["IMG_1.jpg", "IMG_2.jpg"], history.Items.Select(h => h.OldName).Order());
+        await files.BatchRenameAddCommonRuleAsync("trip", rules);
+        var saved = Assert.Single(await files.BatchRenameCommonRulesAsync(), r => r.Name == "trip");
+        Assert.Equal(rules, await files.BatchRenameCommonRuleDetailAsync(saved.Id));
+        await files.BatchRenameDeleteCommonRuleAsync(saved.Id);
+    }
+
+    [Fact]
     public void RenameRulesBecomeFormFields()
     {
         var rule = new RenameRule(RenameRuleType.DelStr, new Dictionary<string, RuleConfigValue>
