@@ -37,6 +37,7 @@ public static class Files
 {
     /// <summary>The stand-in's safe password for hidden mode (the account config has none).</summary>
     public const string SafePassword = "123456";
+    private static readonly Dictionary<string, Node> Exports = [];
     private const int NotFound = 70002, Exists = 20004, DeleteWarning = 990102;
 
     public static void Map(WebApplication app)
@@ -117,6 +118,73 @@ public static class Files
         });
         Extract.Map(Route);
         BatchRename.Map(Route);
+        Route("POST", "files/blank_doc", (_, a, args) =>
+        {
+            var pid = long.TryParse(args.Arg("pid"), out var p) ? p : 0;
+            if (args.Arg("file_name").Trim().Length == 0) return Api.Fail(20001, "文件名不能为空");
+            var doc = NewNode(a, pid, FreeName(a, pid, args.Arg("file_name").Trim()), false);
+            doc.Data = [];
+            RecentOps.Record(a, "upload", doc);
+            return Api.Ok(new { file_id = doc.Id.ToString(), pick_code = doc.PickCode, file_name = doc.Name });
+        });
+        Route("POST", "files/export_dir", (_, a, args) =>
+        {
+            var roots = Ids(args, "file_ids").Select(id => Find(a, id)).OfType<Node>().ToList();
+            int depth = int.TryParse(args.Arg("layer_limit"), out var d) ? d : 25;
+            var text = new System.Text.StringBuilder();
+            void Walk(Node n, int level)
+            {
+                text.Append(new string(' ', level * 2)).AppendLine(n.Name);
+                if (level + 1 < depth) foreach (var c in Children(a, n.Id).OrderBy(c => c.Name, StringComparer.Ordinal)) Walk(c, level + 1);
+            }
+            roots.ForEach(r => Walk(r, 0));
+            var file = NewNode(a, roots.FirstOrDefault()?.ParentId ?? 0, FreeName(a, roots.FirstOrDefault()?.ParentId ?? 0, "目录树.txt"), false);
+            file.Data = System.Text.Encoding.UTF8.GetBytes(text.ToString());
+            Exports[file.Id.ToString()] = file;
+            return Api.Ok(new { export_id = file.Id.ToString() });
+        });
+        Route("GET", "files/export_dir", (_, a, args) => Exports.TryGetValue(args.Arg("export_id"), out var f)
+            ? Api.Ok(new { file_id = f.Id.ToString(), pick_code = f.PickCode, file_name = f.Name }) : Missing());
+        Route("POST", "files/cover_display", (_, a, args) =>
+        {
+            var targets = Ids(args, "file_id").Select(id => Find(a, id)).OfType<Node>().ToList();
+            foreach (var n in targets) n.ShowPlayLong = args.Arg("show") == "1";
+            string Ext(Node n) => Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant();
+            return Api.Ok(new { affected = targets.Count, video = targets.Count(n => TypeExts["4"].Contains(Ext(n))), audio = targets.Count(n => TypeExts["3"].Contains(Ext(n))) });
+        });
+        Route("GET", "files/duplicates", (_, a, args) => Find(a, args.Arg("file_id")) is { IsDir: false } n
+            ? Api.Ok(Alive(a).Where(x => !x.IsDir && x.Id != n.Id && x.Sha1 == n.Sha1).Select(x => new
+            {
+                file_id = x.Id.ToString(), sha1 = x.Sha1, pick_code = x.PickCode, user_ptime = x.Created.ToUnixTimeSeconds(), file_name = x.Name,
+                file_size = x.Data?.Length ?? 0, status = 1, ico = Path.GetExtension(x.Name).TrimStart('.'), parent_id = x.ParentId.ToString(),
+                parent_name = x.ParentId == 0 ? "根目录" : a.Nodes.FirstOrDefault(p => p.Id == x.ParentId)?.Name ?? "",
+            }))
+            : Missing());
+        Route("GET", "history/list", (_, a, args) =>
+        {
+            var rows = a.Operations.Where(o => o.Behavior == "upload" && Find(a, o.NodeId.ToString()) is not null).OrderByDescending(o => o.Time).ToList();
+            int offset = int.TryParse(args.Arg("offset"), out var o) ? o : 0, limit = int.TryParse(args.Arg("limit"), out var l) ? l : 30;
+            return Api.Ok(new
+            {
+                total = rows.Count,
+                list = rows.Skip(offset).Take(limit).Select(op => a.Nodes.First(n => n.Id == op.NodeId) is var n ? new
+                {
+                    id = op.Id.ToString(), file_id = n.Id.ToString(), parent_id = n.ParentId.ToString(), file_name = n.Name, file_category = n.IsDir ? 0 : 1,
+                    file_size = n.Data?.Length ?? 0, sha1 = n.Sha1, pick_code = n.PickCode, ico = Path.GetExtension(n.Name).TrimStart('.'),
+                    update_time = op.Time.ToUnixTimeSeconds(), parent_name = n.ParentId == 0 ? "" : a.Nodes.FirstOrDefault(p => p.Id == n.ParentId)?.Name ?? "",
+                } : null),
+            });
+        });
+        Route("GET", "history/receive_list", (_, _, _) => Api.Ok(new { total = 0, list = Array.Empty<object>() }));
+        Route("POST", "history/delete", (_, a, args) =>
+        {
+            var ids = Ids(args, "ids").ToHashSet();
+            var gone = a.Operations.Where(o => o.Behavior == "upload" && (args.Arg("all") == "1" || ids.Contains(o.Id.ToString()))).ToList();
+            if (args.Arg("delete_source") == "1")
+                foreach (var n in gone.Select(o => Find(a, o.NodeId.ToString())).OfType<Node>()) { n.Deleted = true; n.DeletedAt = State.Now; }
+            a.Operations.RemoveAll(gone.Contains);
+            return Api.Ok();
+        });
         Route("GET", "rb", RecycleList);
         Route("POST", "rb/revert", RecycleRevert);
         Route("POST", "rb/clean", RecycleClean);

@@ -211,6 +211,36 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task RecentUploadsAreListedAndRecordsDeleted()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var id = await PutFileAsync(dir, "up-" + dir + ".txt");
+
+        var row = Assert.Single((await files.ListHistoryAsync(0, 100)).Items, i => i.Id == id);
+        await files.DeleteHistoryAsync([row.HistoryId!], receive: false);
+
+        Assert.DoesNotContain((await files.ListHistoryAsync(0, 100)).Items, i => i.Id == id);
+        Assert.Single((await files.ListAsync(dir)).Items);
+    }
+
+    [Fact]
+    public async Task BlankDocumentTreeExportAndDuplicates()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var (docId, _, docName) = await files.CreateBlankDocAsync(dir, "plan.docx", BlankDocType.Word);
+        var one = await PutFileAsync(dir, "one.txt", "same");
+        await PutFileAsync(dir, "two.txt", "same");
+
+        Assert.Equal("plan.docx", docName);
+        Assert.Equal("two.txt", Assert.Single(await files.DuplicatesAsync(one)).Name);
+        var export = await files.GetExportDirStatusAsync(await files.ExportDirTreeAsync([dir]));
+        Assert.Contains((await files.ListAsync("0")).Items, i => i.Id == export!.FileId);
+        Assert.Contains((await files.ListAsync(dir)).Items, i => i.Id == docId);
+    }
+
+    [Fact]
     public void RenameRulesBecomeFormFields()
     {
         var rule = new RenameRule(RenameRuleType.DelStr, new Dictionary<string, RuleConfigValue>
