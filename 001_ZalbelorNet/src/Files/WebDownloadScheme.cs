@@ -81,6 +81,16 @@ public static class WebDownloadScheme {
       => index >= 0 && index < names.Length && names[index].Length > 0 ? names[index] : null;
   }
 
+  /// <summary>A name from the link made safe as a local file or folder name; an empty or unusable
+  /// name becomes <paramref name="fallback"/> (the pick code or cid).</summary>
+  public static string SanitizeDisplayName(string? name, string fallback) {
+    var chars = (name ?? "").Select(c => c < 32 || c is '/' or '\\' or ':' or '*' or '?' or '"' or '<' or '>' or '|' ? '_' : c);
+    var s = new string(chars.ToArray()).Trim().TrimEnd('.', ' ');
+    if (s.Length == 0 || s is "." or "..") return fallback;
+    int dot = s.IndexOf('.');
+    return IsReservedDeviceName(dot < 0 ? s : s[..dot]) ? "_" + s : s;
+  }
+
   private static bool IsReservedDeviceName(string stem) {
     if (stem.Length is < 3 or > 4) return false;
     if (stem.Length == 3) return stem.Equals("CON", StringComparison.OrdinalIgnoreCase)
