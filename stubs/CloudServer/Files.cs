@@ -185,6 +185,25 @@ public static class Files
             a.Operations.RemoveAll(gone.Contains);
             return Api.Ok();
         });
+        Route("GET", "files/image", (ctx, a, args) =>
+        {
+            if (Alive(a).FirstOrDefault(n => !n.IsDir && n.PickCode == args.Arg("pickcode")) is not { } n) return Missing();
+            ctx.Response.Headers.Append("Set-Cookie", $"img_token={State.Sha1Hex(n.PickCode)}; path=/");
+            string Url(int width) => $"https://webapi.{State.Domain(ctx)}/files/image_data/{n.PickCode}_{width}";
+            return Api.Ok(new { url = Url(800), all_url = new[] { Url(200), Url(800), Url(1440) }, origin_url = Url(0), source_url = Url(0), file_name = n.Name, file_sha1 = n.Sha1, pick_code = n.PickCode });
+        });
+        app.MapGet("/webapi/files/image_data/{name}", (HttpContext ctx, string name) =>
+        {
+            lock (State.Gate)
+            {
+                var pickCode = name[..Math.Max(0, name.LastIndexOf('_'))];
+                var n = State.Accounts.SelectMany(x => x.Nodes).FirstOrDefault(x => x.PickCode == pickCode && !x.Deleted);
+                return n is not null && ctx.Request.Cookies["img_token"] == State.Sha1Hex(pickCode)
+                    ? Results.Bytes(n.Data ?? [], "image/" + Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant()) : Results.StatusCode(403);
+            }
+        });
+        Route("GET", "files/exif", (_, a, args) => Find(a, args.Arg("file_id")) is { IsDir: false } n
+            ? Api.Ok(ImageSize(n.Data ?? []) is var (w, h) ? new { w, h, e = new Dictionary<string, string>() } : null) : Missing());
         Route("GET", "rb", RecycleList);
         Route("POST", "rb/revert", RecycleRevert);
         Route("POST", "rb/clean", RecycleClean);
@@ -203,6 +222,16 @@ public static class Files
                 return Results.Json(new { id = n.Id.ToString(), pick_code = n.PickCode });
             }
         });
+    }
+
+    /// <summary>Width and height from a PNG header or a JPEG frame marker; 0, 0 for anything else.</summary>
+    private static (int, int) ImageSize(byte[] d)
+    {
+        if (d.Length > 24 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G')
+            return (d[16] << 24 | d[17] << 16 | d[18] << 8 | d[19], d[20] << 24 | d[21] << 16 | d[22] << 8 | d[23]);
+        for (var i = 2; d.Length > 1 && d[0] == 0xFF && d[1] == 0xD8 && i + 9 < d.Length; i += 2 + (d[i + 2] << 8 | d[i + 3]))
+            if (d[i + 1] is 0xC0 or 0xC1 or 0xC2) return (d[i + 7] << 8 | d[i + 8], d[i + 5] << 8 | d[i + 6]);
+        return (0, 0);
     }
 
     // ---- tree helpers

@@ -241,6 +241,27 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task ImagePreviewExifAndTheLivePhotoVideo()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 1, 64, 0, 0, 0, 240, 8, 2, 0, 0, 0];
+        byte[] mov = [0, 0, 0, 20, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'q', (byte)'t', 32, 32, 0, 0, 0, 0, (byte)'q', (byte)'t', 32, 32, 0, 0, 0, 8, (byte)'m', (byte)'o', (byte)'o', (byte)'v'];
+        var (id, pickCode) = await PutAsync(dir, "live.png", new ByteArrayContent([.. png, .. mov]));
+
+        var (preview, cookies) = await files.ImagePreviewWithCookiesAsync(pickCode);
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Get, HostOverride.Apply(preview.SourceUrl!));
+        request.Headers.Add("Cookie", string.Join("; ", cookies.Select(c => $"{c.Key}={c.Value}")));
+        var bytes = await (await http.SendAsync(request)).Content.ReadAsByteArrayAsync();
+
+        Assert.Equal(mov, FileService.ExtractLivePhotoVideo(bytes));
+        Assert.Null(FileService.ExtractLivePhotoVideo(png));
+        var exif = await files.PhotoExifAsync(id, preview.FileSha1);
+        Assert.Equal((320, 240), (exif!.Width, exif.Height));
+    }
+
+    [Fact]
     public void RenameRulesBecomeFormFields()
     {
         var rule = new RenameRule(RenameRuleType.DelStr, new Dictionary<string, RuleConfigValue>

@@ -37,6 +37,8 @@ public sealed partial class FileService
     private static readonly string ShortcutUrl = Api + "/files/shortcut";
     private static readonly string DuplicatesUrl = Api + "/files/duplicates";
     private static readonly string HiddenModeUrl = Api + "/files/hidden_mode";
+    private static readonly string ImageUrl = Api + "/files/image";
+    private static readonly string ExifUrl = Api + "/files/exif";
     private static readonly string RenameSetNamesUrl = Api + "/batch_rename/set_names";
     private static readonly string RenameResetNamesUrl = Api + "/batch_rename/reset_names";
     private static readonly string RenameCleanNamesUrl = Api + "/batch_rename/clean_names";
@@ -345,6 +347,46 @@ public sealed partial class FileService
 
     public Task BatchRenameDeleteCommonRuleAsync(int id, CancellationToken ct = default) =>
         PostAsync(RenameRulesUrl, new() { ["op"] = "delete", ["id"] = Num(id) }, ct);
+
+    #endregion
+
+    #region 图片预览
+
+    public async Task<ImagePreviewInfo?> ImagePreviewAsync(string pickCode, CancellationToken ct = default) =>
+        (await ImagePreviewWithCookiesAsync(pickCode, ct).ConfigureAwait(false)).Preview;
+
+    /// <summary>The preview addresses and the cookies the image host wants with them.</summary>
+    public async Task<(ImagePreviewInfo Preview, IReadOnlyDictionary<string, string> Cookies)> ImagePreviewWithCookiesAsync(string pickCode, CancellationToken ct = default)
+    {
+        var (body, response) = await _client.RawResponseAsync(Endpoint.Get(ImageUrl, new Dictionary<string, string> { ["pickcode"] = pickCode }), ct).ConfigureAwait(false);
+        using (response)
+        {
+            var preview = ApiEnvelope<ImagePreviewInfo>.Parse(body).Result();
+            var cookies = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (var (name, value) in SetCookieParser.Parse(response)) cookies[name] = value;
+            return (preview, cookies);
+        }
+    }
+
+    public async Task<PhotoExifInfo?> PhotoExifAsync(string fileId, string? sha1, CancellationToken ct = default) =>
+        await _client.SendAsync<PhotoExifInfo>(Endpoint.Get(ExifUrl, new Dictionary<string, string> { ["file_id"] = fileId, ["sha1"] = sha1 ?? "" }), ct).ConfigureAwait(false);
+
+    /// <summary>The video a live photo carries after its image: the MP4/QuickTime data from its
+    /// <c>ftyp</c> box to the end, or null when the image holds none.</summary>
+    public static byte[]? ExtractLivePhotoVideo(byte[] imageBytes)
+    {
+        if (imageBytes.Length < 16) return null;
+        ReadOnlySpan<byte> ftyp = "ftyp"u8;
+        for (int at = imageBytes.AsSpan(8).IndexOf(ftyp) + 8; at >= 8; )
+        {
+            int start = at - 4;
+            long size = (long)imageBytes[start] << 24 | (long)imageBytes[start + 1] << 16 | (long)imageBytes[start + 2] << 8 | imageBytes[start + 3];
+            if (size is >= 8 and <= 4096 && start + size <= imageBytes.Length) return imageBytes[start..];
+            int next = imageBytes.AsSpan(at + 4).IndexOf(ftyp);
+            at = next < 0 ? -1 : at + 4 + next;
+        }
+        return null;
+    }
 
     #endregion
 
