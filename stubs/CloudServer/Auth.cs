@@ -31,7 +31,7 @@ public static class Auth
 
     private static readonly Dictionary<long, DateTimeOffset> TwoStepPending = [];
     private static readonly List<Sms> SmsSent = [];
-    private static readonly Dictionary<string, Qr> QrTokens = [];
+    internal static readonly Dictionary<string, Qr> QrTokens = [];
     private static readonly string QrSecret = State.RandomHex(16);
 
     private sealed record Sms(string Mobile, string Tpl, string Code, DateTimeOffset Sent)
@@ -39,7 +39,7 @@ public static class Auth
         public bool Used { get; set; }
     }
 
-    private sealed class Qr(long time)
+    internal sealed class Qr(long time)
     {
         public long Time { get; } = time;
         public int Status { get; set; }
@@ -219,7 +219,7 @@ public static class Auth
     private static string Sign(string uid, long time) => State.Sha1Hex($"{QrSecret}{uid}{time}");
 
     /// <summary>0 waiting, 1 scanned, 2 confirmed, -1 expired, -2 canceled, 3 used.</summary>
-    private static int Status(Qr qr) => qr.Status is 0 or 1 && State.Now.ToUnixTimeSeconds() - qr.Time > State.QrTtl.TotalSeconds ? -1 : qr.Status;
+    internal static int Status(Qr qr) => qr.Status is 0 or 1 && State.Now.ToUnixTimeSeconds() - qr.Time > State.QrTtl.TotalSeconds ? -1 : qr.Status;
 
     private static IResult QrStatus(HttpContext ctx)
     {

@@ -2,7 +2,8 @@
 // the captcha page (a plain "verify" button instead of a slider), the WeChat/QQ/Alipay authorisation page
 // (a plain "authorise as ..." form that redirects to the talrovik://third-party-auth callback), and the
 // passport endpoints that take its code: login/auth<Provider> and open/rebind. Third-party identities are
-// bound to accounts in memory; /_admin/third_party lists the bindings.
+// bound to accounts in memory; /_admin/third_party lists the bindings. Also the desktop's answer to a web
+// QR login (prompt / slogin / cancel on the QR host): the signed-in desktop scans, confirms or cancels it.
 using System.Net;
 
 namespace CloudServer;
@@ -35,6 +36,11 @@ public static class Login
             lock (State.Gate) Codes[code] = $"{provider}:{(identity.Length > 0 ? identity : provider + "-user")}";
             var param = provider == "alipay" ? "auth_code" : "code";
             return Results.Redirect($"talrovik://third-party-auth?provider={provider}&{param}={code}");
+        });
+        app.MapPost("/qrcodeapi/api/1.0/{type}/{ver}/{action}", async (HttpContext ctx, string action) =>
+        {
+            var uid = (await Api.Args(ctx)).Arg("uid");
+            lock (State.Gate) return WebQr(ctx, action, uid);
         });
         app.MapGet("/_admin/third_party", () =>
         {
@@ -97,6 +103,22 @@ public static class Login
         }
         Bindings[key] = account.UserId;
         return Auth.SignIn(ctx, account, args);
+    }
+
+    /// <summary>prompt marks the web's QR token scanned, slogin confirms it for the desktop's user, cancel ends it.</summary>
+    private static IResult WebQr(HttpContext ctx, string action, string uid)
+    {
+        if (State.User(ctx, out var error) is not { } user) return error;
+        if (!Auth.QrTokens.TryGetValue(uid, out var qr) || Auth.Status(qr) is not (0 or 1))
+            return Api.Fail(40105000, "二维码已失效");
+        switch (action)
+        {
+            case "prompt": qr.Status = 1; break;
+            case "slogin": (qr.Status, qr.UserId) = (2, user.UserId); break;
+            case "cancel": qr.Status = -2; break;
+            default: return Results.NotFound();
+        }
+        return Api.Ok();
     }
 
     /// <summary>rebind=1 moves the provider's binding to the new identity; either way the account signs in.</summary>

@@ -185,4 +185,34 @@ public class LoginTests
         Assert.DoesNotContain((await _loggedIn.Task.WaitAsync(TimeSpan.FromSeconds(10))).UserId, new long[] { 100001, 100002 });
         Assert.False(vm.ShowBindMobile);
     }
+
+    [Fact]
+    public async Task WebLoginIsConfirmedFromTheSignedInDesktopOverLoopback()
+    {
+        await new AuthService(_client).PasswordLoginAsync("tester", "test-pass-1");
+        using var web = StubServer.Client();
+        var token = await new QrLoginService(web).FetchTokenAsync();
+        var webAuth = new WebAuthService(_client);
+        var coordinator = new WebLoginAuthCoordinator(() => _client.SessionStore.Session is not null,
+            uid => webAuth.ScanAsync(uid), uid => webAuth.ConfirmAsync(uid), uid => webAuth.CancelAsync(uid));
+        using var bridge = new WebLoginAuthBridge(post: a => a())
+        {
+            StatusProvider = () => new WebLoginBridge.StatusPayload("1.0.0", new(100001, "tester", null), "Linux"),
+        };
+        bridge.OnAuthorize = coordinator.ReceiveAuthorize;
+        bridge.Start();
+
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{bridge.ListeningPort}/authorize")
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string>
+                { ["uid"] = token.Uid, ["time"] = token.Time.ToString(), ["sign"] = token.Sign }),
+        };
+        request.Headers.Add("Origin", "https://115.com");
+        Assert.Equal(System.Net.HttpStatusCode.Accepted, (await http.SendAsync(request)).StatusCode);
+        Assert.Null(await coordinator.ConfirmAsync());
+
+        Assert.Equal(QrStatus.Confirmed, await new QrLoginService(web).PollStatusAsync(token));
+        Assert.Equal(100001, Assert.IsType<LoginOutcome.Success>(await new QrLoginService(web).FinishLoginAsync(token)).Session.UserId);
+    }
 }
