@@ -70,6 +70,10 @@ public sealed class SessionMaintenance : IDisposable
         if (!_isLoggedIn())
             return;
 
+        // A new session starts unkicked; otherwise a second kick in the same run would go unnoticed.
+        SessionKicked = false;
+        SessionKickedMessage = "";
+
         // 启动即续期一次（确认生效），随后定时续期 + 推送长连接
         LastImmediateRenewalTask = RenewSessionAsync();
 
