@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using System.Collections.Generic;
+using static Talrovik.Desktop.Localization.L;
 using Talrovik.Desktop.Localization;
 
 namespace Talrovik.Desktop.Features.Player;
