@@ -51,4 +51,18 @@ public sealed class MediaListItem : IEquatable<MediaListItem>
     /// </summary>
     public override int GetHashCode() => HashCode.Combine(
         FileId, Name, PickCode, Size, PlayDuration, CurrentPlayTime, IsPlayedEnd, HashCode.Combine(CoverUrl, Definition, LastPlayTime));
+
+    /// <summary>Playlist entries from a folder listing (files without a pick code are skipped).</summary>
+    public static IReadOnlyList<MediaListItem> FromFileItems(IEnumerable<Files.FileItem> items) =>
+        items.Where(f => !string.IsNullOrEmpty(f.PickCode)).Select(f => new MediaListItem
+        {
+            FileId = f.Id,
+            Name = f.Name,
+            PickCode = f.PickCode!,
+            Size = f.Size,
+            PlayDuration = f.PlayDuration ?? 0,
+            CurrentPlayTime = f.WatchedSeconds,
+            IsPlayedEnd = f.IsPlayedEnd,
+            CoverUrl = f.ThumbUrl,
+        }).ToList();
 }

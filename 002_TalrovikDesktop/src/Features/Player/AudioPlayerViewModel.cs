@@ -356,7 +356,7 @@ public sealed partial class AudioPlayerViewModel : ObservableObject, IDisposable
                 {
                     ApplyMetadata(sharedMeta, sharedLyrics);
                     ScheduleLyricRefetch(pickCode, int.TryParse(shareId, out var id) ? id : 0, generation, ct);
-                    StartPlayback(shared.Url, shared.Cookies, item.Ext, 0, generation);
+                    StartPlayback(shared.Url, shared.CdnCookies, item.Ext, 0, generation);
                 });
                 return;
             }
@@ -1229,7 +1229,7 @@ public sealed partial class AudioPlayerViewModel : ObservableObject, IDisposable
         {
             // _shareId is non-null here because IsShareContext checks it.
             var shared = await _shareService.DownloadUrlAsync(_currentPickCode, _shareId!, ct).ConfigureAwait(false);
-            return (shared.Url, shared.Cookies);
+            return (shared.Url, shared.CdnCookies);
         }
         if (IsDisc) return await ResolveDiscSourceAsync(_currentPickCode, ct).ConfigureAwait(false);
         return await OriginalFileSourceAsync(_currentPickCode, ct).ConfigureAwait(false);

@@ -17,10 +17,8 @@ internal sealed class FFCoreThumbnailSession : ISeekThumbnailSession
         // Clears any abort left by an earlier AbortInFlight so that it cannot cancel this new
         // open.
         _handle.ClearAbort();
-        // The file cache is used only when a cache path is given; the memory cache is always on.
         var rc = _handle.Open(url, userAgent, cookie, referer, 0.0, false, discIso,
-            playbackCachePath, 0L, 1_500_000L, 700_000L, 8_000_000L, false, 0L,
-            useFileCache: playbackCachePath != null, useMemCache: true, disableSeekingDemuxFd: false);
+            playbackCachePath, 0L, 1_500_000L, 700_000L, 8_000_000L, false, 0L);
         if (rc == 0)
         {
             // Tone mapping is set only after a successful open; a failing code is returned

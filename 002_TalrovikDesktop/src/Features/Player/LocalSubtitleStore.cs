@@ -15,14 +15,12 @@ public sealed record LocalSubtitleEntry(
     /// </summary>
     [JsonIgnore]
     public SubtitleTrack Track => new SubtitleTrack(
-        TrackId: "local:" + Path,
-        LangCode: "",
-        DisplayName: Name,
-        FileUrl: null,
+        Sid: "local:" + Path,
+        Language: "",
+        Title: Name,
+        Url: null,
         Type: Type,
-        Source: SubtitleSource.Local,
-        Title: "",
-        Label: "");
+        Source: SubtitleSource.External);
 }
 
 public sealed record LocalSubtitleVideo(

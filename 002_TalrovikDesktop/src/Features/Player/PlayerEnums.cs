@@ -12,22 +12,6 @@ public enum PlayMode
     SingleOnce,
 }
 
-/// <summary>Why playback failed.</summary>
-public enum PlaybackFailureKind
-{
-    /// <summary>
-    /// Failure categories that callers can tell apart.
-    /// </summary>
-    Unknown,
-    Network,
-    Forbidden,
-    /// <summary>
-    /// The disc image could not be scanned.
-    /// </summary>
-    DiscScanFailed,
-    Decode,
-}
-
 /// <summary>
 /// HLS streams or origin files decoded by FFmpeg.
 /// </summary>

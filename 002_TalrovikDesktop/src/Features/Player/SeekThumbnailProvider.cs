@@ -281,7 +281,7 @@ public sealed class SeekThumbnailProvider : IDisposable
         for (var attempt = 0; attempt < MaxFrameAttempts; attempt++)
         {
             var status = session.TryReadNextVideoFrame(out var frame);
-            if (status == VideoReadStatus.Success && frame is not null)
+            if (status == VideoReadStatus.Ok && frame is not null)
             {
                 var image = MakeThumbnail(frame);
                 if (image is null)
@@ -424,7 +424,7 @@ public sealed class SeekThumbnailProvider : IDisposable
         if (frame.Width <= 0 || frame.Height <= 0) return null;
         try
         {
-            var bitmap = new WriteableBitmap(new PixelSize(frame.Width, frame.Height),
+            var bitmap = new WriteableBitmap(new Avalonia.PixelSize(frame.Width, frame.Height),
                                new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
             using (var locked = bitmap.Lock())
                 RawFrameConverter.WriteFrameInto(frame, locked.Address, locked.RowBytes);

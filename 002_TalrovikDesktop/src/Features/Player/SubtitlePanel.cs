@@ -721,7 +721,7 @@ public partial class SubtitlePanel : UserControl
     private string SourceDescription(SubtitleTrack track)
         => track.Source switch
         {
-            SubtitleSource.Server => L.T("在线字幕"),
+            SubtitleSource.Online => L.T("在线字幕"),
             SubtitleSource.Builtin => L.T("视频自带字幕"),
             _ when track.IsLocalFile => L.T("电脑本地"),
             _ when _vm?.IsDriveAddedSubtitle(track) == true => L.T("网盘添加"),
@@ -1048,10 +1048,10 @@ public partial class SubtitlePanel : UserControl
     /// </summary>
     internal static string? SourceLabel(SubtitleSource source) => source switch
     {
-        SubtitleSource.Server => L.T("在线"),
-        SubtitleSource.Local => L.T("外挂"),
+        SubtitleSource.Online => L.T("在线"),
+        SubtitleSource.External => L.T("外挂"),
         SubtitleSource.Builtin => L.T("内置"),
-        SubtitleSource.Bundled => L.T("静态"),
+        SubtitleSource.Statical => L.T("静态"),
         _ => null,
     };
 

@@ -18,7 +18,7 @@ internal static class SubtitleTrackLabel
             return string.Join(" / ", names);
         // With no language found, numbered generic titles such as "Sub 2" or "字幕1" show as 其他, and
         // anything else shows as the trimmed title.
-        return IsPlaceholderTitle(raw) ? "其他".T() : raw;
+        return IsPlaceholderTitle(raw) ? L.T("其他") : raw;
     }
 
     private static bool IsPlaceholderTitle(string value)

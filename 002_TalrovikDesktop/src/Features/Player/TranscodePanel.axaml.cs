@@ -109,7 +109,7 @@ public partial class TranscodePanel : UserControl
                 AddOriginFileButton(stack, vm);
                 break;
 
-            case TranscodeStatus.State.Waiting:
+            case TranscodeStatus.State.Queued:
                 // Safe to dereference, because matching Waiting means TranscodeStatus was
                 // non-null.
                 var s = vm.TranscodeStatus!;
@@ -143,7 +143,7 @@ public partial class TranscodePanel : UserControl
                 AddOriginFileButton(stack, vm);
                 break;
 
-            case TranscodeStatus.State.Processing:
+            case TranscodeStatus.State.Transcoding:
                 var p = vm.TranscodeStatus!;
                 stack.Children.Add(Spinner(PlayerPanelKit.Brand));
                 var procText = new StackPanel { Spacing = 6, HorizontalAlignment = HorizontalAlignment.Center };

@@ -37,12 +37,12 @@ public static class VideoPlayerKeyBindings
             case Key.Escape: return new VideoKeyResolution(VideoShortcutAction.EscapeStep);
             case Key.Left:
                 return new VideoKeyResolution(shift
-                    ? VideoShortcutAction.SeekBackwardLong
-                    : VideoShortcutAction.SeekBackward);
+                    ? VideoShortcutAction.SeekBackward10
+                    : VideoShortcutAction.SeekBackward5);
             case Key.Right:
                 return new VideoKeyResolution(shift
-                    ? VideoShortcutAction.SeekForwardLong
-                    : VideoShortcutAction.SeekForward);
+                    ? VideoShortcutAction.SeekForward10
+                    : VideoShortcutAction.SeekForward5);
             case Key.Up: return new VideoKeyResolution(VideoShortcutAction.VolumeUp);
             case Key.Down: return new VideoKeyResolution(VideoShortcutAction.VolumeDown);
             case Key.Home: return new VideoKeyResolution(VideoShortcutAction.PlayFirst);

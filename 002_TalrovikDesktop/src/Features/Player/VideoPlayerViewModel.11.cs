@@ -19,7 +19,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     {
         try
         {
-            var download = DownloadDriveFileAsync(pc, CancellationToken.None).ConfigureAwait(false);
+            var download = DownloadDriveSubtitleAsync(pc, CancellationToken.None).ConfigureAwait(false);
             var (data, url) = await download;
             var isPgs = IsBitmapSubtitle(ext, url, data);
             // Look up the cloud index only when the data looks like VobSub.
@@ -44,7 +44,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
             }
             catch (Exception) { }
             // A failure to remember the pick does not undo the loaded subtitle.
-            try { await _subtitleService.RememberSubtitleAsync(_currentPickCode, new SubtitleTrack("0", string.Empty, item.Name, null, ext, SubtitleSource.Device, item.Sha1 ?? string.Empty, string.Empty).RememberSid).ConfigureAwait(false); }
+            try { await _subtitleService.RememberSubtitleAsync(_currentPickCode, new SubtitleTrack("0", string.Empty, item.Name, null, ext, SubtitleSource.External, item.Sha1 ?? string.Empty, string.Empty).RememberSid).ConfigureAwait(false); }
             catch (Exception) { }
             return;
         }

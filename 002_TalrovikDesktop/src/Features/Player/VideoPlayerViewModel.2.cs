@@ -329,12 +329,12 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
                     // a video, after a newer load has started.
                     if (generation != _loadGeneration || ct.IsCancellationRequested) { done = true; return; } // 已被新视频取代
                     TranscodeStatus = status;
-                    if (status.Status is TranscodeStatus.State.Completed or TranscodeStatus.State.NativePlay)
+                    if (status.Status is TranscodeStatus.State.Success or TranscodeStatus.State.Done)
                     {
                         Open(pickCode, fileName);
                         done = true;
                     }
-                    else if (status.Status == TranscodeStatus.State.ReEncoding) // 转码失败不重试，落地显式失败态。
+                    else if (status.Status == TranscodeStatus.State.Failed) // 转码失败不重试，落地显式失败态。
                     {
                         TranscodeWaiting = false;
                         EngineState = EngineState.Idle;
@@ -667,12 +667,12 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
             {
                 await _contactService.SendMultimediaAsync(
                     multimediaId: ctx.MultimediaId,
-                    multimediaSubType: shareRelated ? 1 : 0,
-                    message: ctx.Title,
-                    messagePicUrl: ctx.CoverUrl,
-                    messageUrl: null,
-                    fileSize: ctx.TotalFilesSize,
-                    userId: c.Id,
+                    subLevel: shareRelated ? 1 : 0,
+                    title: ctx.Title,
+                    coverUrl: ctx.CoverUrl,
+                    coverSha1: null,
+                    totalFilesSize: ctx.TotalFilesSize,
+                    contactId: c.Id,
                     channelId: ctx.ChannelId).ConfigureAwait(false);
             }
             _dispatch(() => ShowToast(Talrovik.Desktop.Localization.L.F("已分享给 {0} 位老乡", contacts.Count)));

@@ -363,7 +363,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
                 int attempt = _discRetries;
                 // 链接失效类失败走较长退避，其它按 800ms 递增
                 bool linkExpired =
-                    (_currentEngine?.RecentNetwork403 == true) || kind is PlaybackFailureKind.ConnectionRefused or PlaybackFailureKind.InvalidStream;
+                    (_currentEngine?.RecentNetwork403 == true) || kind is PlaybackFailureKind.Forbidden;
                 // The index is capped at 1, so any retry past the second reuses the second backoff
                 // entry.
                 var backoff = linkExpired
@@ -372,7 +372,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
                 // Loading, not Failed, keeps the error text hidden during the backoff wait.
                 EngineState = EngineState.Loading; // 重试等待期保持加载界面
                 StartDiscLoading();
-                _ = RunDiscRetryAsync(attempt, msg, generation, backoff);
+                RunDiscRetryAsync(attempt, msg, generation, backoff);
                 return;
             }
             // Once retries are used up, the state falls through to Failed below, like the HLS

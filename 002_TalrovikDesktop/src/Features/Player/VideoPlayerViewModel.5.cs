@@ -27,8 +27,8 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
 		if (string.IsNullOrWhiteSpace(folder)) return;
 		try {
 			var page = await _fileService.ListAsync(
-				folder, 0, 1000, _listSort ?? new FileSort(FileSort.Field.UpdatedAt, false), FileTypeFilter.All,
-				"", asc: false, allFolder: true, cid: 0L, userOrder: false, ct: ct).ConfigureAwait(false);
+				folder, 0, 1000, _listSort ?? new FileSort(FileSort.Field.UpdateTime, false), FileTypeFilter.All,
+				"", ct: ct).ConfigureAwait(false);
 			// A newer open may have started while the listing was in flight; its results must not
 			// land on the new media.
 			if (Stale(generation, ct)) return;
@@ -76,7 +76,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
 			playlistProvider,
 			listSort,
 			item.ParentId,
-			Apply: () => {
+			CommitSelection: () => {
 				_currentFileId = item.Id;
 				IsStarred = item.IsStarred;
 				CurrentItem = item;
@@ -180,7 +180,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
 		var cid = item.ParentId;   // list the current directory
 		if (cid == null || cid.Length <= 0) return;
 		try {
-			var page = await _fileService.ListAsync(cid, 0, 500, _listSort ?? new FileSort(FileSort.Field.UpdatedAt, false), FileTypeFilter.All, "", false, true, ct: ct).ConfigureAwait(false);
+			var page = await _fileService.ListAsync(cid, 0, 500, _listSort ?? new FileSort(FileSort.Field.UpdateTime, false), FileTypeFilter.All, "", false, true, ct: ct).ConfigureAwait(false);
 			_dispatch.Invoke(() => {
 				if (ct.IsCancellationRequested || generation != _loadGeneration) return;
 				var items = MediaListItem.FromFileItems(page.Items);
@@ -227,7 +227,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
 					if (ct.IsCancellationRequested || generation != _loadGeneration) return;
 					// An audio disc hands off to the handler and skips the video load entirely;
 					// history is never awaited on this path.
-					if (kind == DiscImageKind.Audio) {
+					if (kind == DiscImageKind.Sacd) {
 						_dispatch.Invoke(() => {
 							if (!ct.IsCancellationRequested && generation == _loadGeneration) audioDiscDetected(item, info);
 						});

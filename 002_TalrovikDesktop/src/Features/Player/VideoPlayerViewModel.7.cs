@@ -130,9 +130,9 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     {
         // Asking with tryLocal false first favours the original-file link. The second call is made
         // only when no original URL came back.
-        var info = await _playService.PlayInfoAsync(pickCode, tryLocal: false, cid: "0", ct).ConfigureAwait(false);
+        var info = await _playService.PlayInfoAsync(pickCode, tryLocal: false, ct: ct).ConfigureAwait(false);
         if (info.OriginFileUrl != null) return info;
-        return await _playService.PlayInfoAsync(pickCode, tryLocal: true, cid: "0", ct).ConfigureAwait(false);
+        return await _playService.PlayInfoAsync(pickCode, tryLocal: true, ct: ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     private Task<VideoPlayInfo> CurrentPlayInfoAsync(bool tryLocal, CancellationToken ct = default) =>
         _isShareMode
             ? _playService.PlayInfoAsync(_sharePickCode!, tryLocal, _shareId, ct)
-            : _playService.PlayInfoAsync(_currentPickCode, tryLocal, cid: "0", ct);
+            : _playService.PlayInfoAsync(_currentPickCode, tryLocal, ct: ct);
 
     // MARK: Definition (quality) selection
 
@@ -279,7 +279,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
                     _discCdnCookies = new Dictionary<string, string>(info.CdnCookies, StringComparer.Ordinal);
                     StartDiscLoading();
                 }
-                StartPlayback(info, isOrigin: true, startAt: resumeAt, generation);
+                StartPlayback(info, wantOrigin: true, startAt: resumeAt, generation);
             });
         }
         catch (Exception ex)
@@ -318,7 +318,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
                 if (Stale(generation, ct)) return;
                 _currentInfo = info;
                 QualityAccess = info.QualityAccess;
-                StartPlayback(info, isOrigin: false, startAt: resumeAt, generation);
+                StartPlayback(info, wantOrigin: false, startAt: resumeAt, generation);
             });
         }
         catch (Exception ex)
@@ -353,7 +353,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     }
 
     private static IEnumerable<KeyValuePair<string, string>> CdnCookiesOf(VideoPlayInfo? info) =>
-        info?.CdnCookies ?? Array.Empty<KeyValuePair<string, string>>();
+        info?.CdnCookies ?? new Dictionary<string, string>();
 
     /// <summary>指定换链结果的播放头（同 BuildPlaybackHeaders 合成：账号 Cookie + CDN Cookie + UA）。</summary>
     private Dictionary<string, string> PlaybackHeadersFor(VideoPlayInfo info) =>
@@ -625,7 +625,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
             var provider = new SeekThumbnailProvider(
                 new SeekThumbnailProvider.Config(request.MediaUrl, request.UserAgent, request.Cookie,
                     null, Duration, _isDiscMode, mcioPath),
-                helperPath: null, _dispatch, _now);
+                sessionFactory: null, _dispatch, _now);
             provider.OnThumbnail = (bucket, image) => SeekThumbnail = new SeekThumbnailFrame(bucket, image);
             provider.RefreshUrl = () =>
             {

@@ -556,7 +556,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     private static bool IsEmbeddedSubtitleCopy(SubtitleTrack track) {
         // A server track is treated as a copy of an embedded one by source, by the title prefix,
         // or by a sid ending in "builtin" (case-insensitive).
-        return track.Source == SubtitleSource.Embedded
+        return track.Source == SubtitleSource.Builtin
             || track.Title.StartsWith("[内置字幕]", StringComparison.Ordinal)
             || track.Sid.EndsWith("builtin", StringComparison.OrdinalIgnoreCase);
     }
