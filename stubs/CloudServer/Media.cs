@@ -1,7 +1,7 @@
 // Stands in for the media part of the web API and for the media CDN: video play info (/files/video) with
 // definitions and play_quality_access from the account's level (non-VIP gets SD/HD, 1080P and the original
 // file answer with an upgrade tip), HLS playlists cut over the stored file's bytes, the original file with
-// Range, audio play info and audio_info (lyrics from a sibling .lrc file), subtitles (sibling .srt/.ass/.vtt
+// Range, audio play info, the plain download link (from_play) and audio_info (lyrics from a sibling .lrc file), subtitles (sibling .srt/.ass/.vtt
 // files) and the remembered choice, the definition choice, the media list of a folder, and play history.
 // Media links carry a token; POST /_admin/media/expire makes every link given out so far answer 403, as an
 // expired CDN link does, so the client must fetch fresh play info. POST /_admin/media/put adds a file.
@@ -39,6 +39,11 @@ public static class Media
             return Api.Ok();
         }));
         app.MapGet("/webapi/files/audio", (HttpContext ctx) => Locked(ctx, AudioInfo));
+        // The plain (unencrypted) download link the audio player asks for with from_play=1.
+        app.MapGet("/webapi/files/download", (HttpContext ctx) => Locked(ctx, (c, a, q) =>
+            FindNode(a, q.Arg("pick_code")) is { } n
+                ? Results.Json(new { state = true, file_url = Cdn(c, n, "file." + Ext(n.Name)) + $"?duration={Duration(n)}", msg = "", msg_code = 0 })
+                : Results.Json(new { state = false, file_url = "", msg = "文件不存在", msg_code = 50028 })));
         app.MapGet("/webapi/files/audio_info", (HttpContext ctx) => Locked(ctx, AudioMeta));
         app.MapGet("/webapi/movies/subtitle", (HttpContext ctx) => Locked(ctx, Subtitles));
         app.MapPost("/webapi/movies/user_subtitle", Task<IResult> (HttpContext ctx) => LockedForm(ctx, (a, args) =>

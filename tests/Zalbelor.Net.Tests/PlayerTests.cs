@@ -96,6 +96,8 @@ public class PlayerTests
 
         var cues = SubtitleParser.Parse(await http.GetStringAsync(track.Url), track.Type);
         Assert.Equal([new SubtitleCue(1.5, 3, "Hello"), new SubtitleCue(4, 5.25, "World")], cues);
+        Assert.Equal("Hello", SubtitleParser.CueAt(2, cues)?.Text);
+        Assert.Null(SubtitleParser.CueAt(3.5, cues));
     }
 
     [Fact]
@@ -112,5 +114,6 @@ public class PlayerTests
         Assert.Equal((2, 4.5), (cues[0].Start, cues[0].End));
         Assert.Equal("Bold line\nsecond", cues[0].Text);
         Assert.Equal(60, cues[1].Start);
+        Assert.Equal("Later", SubtitleParser.CueAt(60.5, cues)?.Text);
     }
 }
