@@ -1,19 +1,85 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Player;
+using Zalbelor.Net.Auth;
+using Zalbelor.Net.Contacts;
+using Zalbelor.Net.Files;
+using Zalbelor.Net.Music;
+using Zalbelor.Net.Networking;
+using Zalbelor.Net.Sharing;
+using Zalbelor.Net.Transfer;
+using Zalbelor.Net.Video;
 
 namespace Talrovik.Tests;
 
-/// <summary>FFCoreVideoPlayerEngine over the ffcore stand-in (stubs/ffcore/out), reading from a 127.0.0.1 server.</summary>
-public class PlayerTests
+/// <summary>
+/// The players through their view models against the stub server (run in this process on 127.0.0.1) and the
+/// ffcore stand-in (stubs/ffcore/out).
+/// </summary>
+public class PlayerTests : IDisposable
 {
+    private static readonly string Base = FreePort();
+    private static readonly Lazy<string> Server = new(StartServer);
+    private readonly string _dir = Directory.CreateTempSubdirectory("talrovik-player-").FullName;
+    private readonly Lock _ui = new();
+
     [ModuleInitializer]
-    internal static void UseStandIn()
+    internal static void UseStandIns()
     {
+        Environment.SetEnvironmentVariable("TALROVIK_SERVER", Base);
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             if (File.Exists(Path.Combine(dir.FullName, "stubs/ffcore/out/libffcore.so")))
                 Environment.SetEnvironmentVariable("FFCORE_NATIVE_PATH", Path.Combine(dir.FullName, "stubs/ffcore/out/libffcore.so"));
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static string FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return $"http://127.0.0.1:{port}";
+    }
+
+    private static string StartServer()
+    {
+        var entry = typeof(CloudServer.Media).Assembly.EntryPoint!;
+        new Thread(() => entry.Invoke(null, [new[] { "--urls", Base }])) { IsBackground = true }.Start();
+        using var http = new HttpClient();
+        for (var i = 0; ; i++)
+        {
+            try { http.GetAsync(Base + "/_admin/sms").GetAwaiter().GetResult().EnsureSuccessStatusCode(); return Base; }
+            catch (HttpRequestException) when (i < 100) { Thread.Sleep(100); }
+        }
+    }
+
+    private static async Task<ApiClient> SignedInAsync()
+    {
+        _ = Server.Value;
+        var api = new ApiClient(new SessionStore(new InMemorySessionStorage()), new ClientInfo("1.0.0", "TESTDEVICE", "test-host"));
+        await new AuthService(api).PasswordLoginAsync("tester", "test-pass-1");
+        return api;
+    }
+
+    private static async Task<string> PutAsync(string name, int size)
+    {
+        using var http = new HttpClient();
+        using var put = await http.PostAsync($"{Base}/_admin/media/put?user_id=100001&parent=0&name={name}", new ByteArrayContent(new byte[size]));
+        using var doc = JsonDocument.Parse(await put.Content.ReadAsStringAsync());
+        return doc.RootElement.GetProperty("pick_code").GetString()!;
+    }
+
+    private static Func<string>? Diag;
+
+    private static async Task Until(Func<bool> condition, string what)
+    {
+        for (var i = 0; i < 150 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition(), what + " " + Diag?.Invoke());
     }
 
     private sealed class Sink : IVideoFrameSink
@@ -25,78 +91,140 @@ public class PlayerTests
         public void Clear() { }
     }
 
-    /// <summary>Answers 403 for paths starting with /expired, the bytes otherwise.</summary>
-    private static (string Base, HttpListener Listener) Serve()
+    private FFCoreVideoPlayerEngine Engine(Sink sink) =>
+        new(() => new FFCoreVideoSession(), sink, () => sink, Ui, sessionRunner: a => Task.Run(a));
+
+    private void Ui(Action action)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(async () =>
+        lock (_ui) action();
+    }
+
+    private VideoPlayerViewModel VideoPlayer(ApiClient api, Sink sink) => new(
+        new VideoPlayService(api), new MediaListService(api), new PlayHistoryService(api), new VideoSubtitleService(api),
+        new FileService(api), new FamilyShareService(api), new ContactService(api), new DownloadService(api),
+        Engine(sink), Engine(sink), new HttpMediaDownloader(), new LoopbackHlsMasterProxy(new TcpLoopbackHlsServer()),
+        ExternalAssRendererFactories.TextFallback, new PlayerPreferencesStore(new SettingsStore(Path.Combine(_dir, "settings.json"))),
+        () => "", () => "test", () => false, dispatch: Ui);
+
+    [Fact]
+    public async Task VideoOpensPlaysSeeksHoldsAndResumesWhereItStopped()
+    {
+        var api = await SignedInAsync();
+        var pc = await PutAsync("movie.mp4", 200 * 1024);
+        var sink = new Sink();
+        var vm = VideoPlayer(api, sink);
+
+        Diag = () => $"{vm.EngineState} err={vm.ErrorMessage} t={vm.CurrentTime}";
+        vm.Open(pc, "movie.mp4");
+        await Until(() => vm.EngineState == EngineState.Playing && vm.CurrentTime > 0.5, "plays");
+        Assert.True(sink.Frames > 0);
+        vm.Seek(20);
+        await Until(() => vm.CurrentTime >= 20.2, "seek lands");
+        Assert.InRange(vm.CurrentTime, 20, 22);
+        vm.Pause();
+        await Task.Delay(300);
+        var held = vm.CurrentTime;
+        await Task.Delay(700);
+        Assert.Equal(held, vm.CurrentTime, 1);
+        vm.Close();
+        await Until(() => new PlayHistoryService(api).PlayHistoryAsync(pc, 1).Result == (int)held, "progress reported");
+
+        var again = VideoPlayer(api, new Sink());
+        again.Open(pc, "movie.mp4");
+        await Until(() => again.EngineState == EngineState.Playing && again.CurrentTime >= held - 1, "resumes");
+        Assert.NotNull(again.ResumeToast);
+        again.Close();
+    }
+
+    [Fact]
+    public async Task ExpiredOriginLinkAsksForOneFreshLinkAndPlaysOn()
+    {
+        var api = await SignedInAsync();
+        var pc = await PutAsync("origin.mkv", 200 * 1024);
+        using var http = new HttpClient();
+        (await http.PostAsync($"{Base}/_admin/vip?user_id=100001&mark=1&name=VIP", null)).Dispose();
+        try
         {
-            while (listener.IsListening)
-            {
-                var ctx = await listener.GetContextAsync();
-                ctx.Response.StatusCode = ctx.Request.Url!.AbsolutePath.StartsWith("/expired") ? 403 : 200;
-                if (ctx.Response.StatusCode == 200) await ctx.Response.OutputStream.WriteAsync(new byte[64 * 1024]);
-                ctx.Response.Close();
-            }
-        });
-        return ($"http://127.0.0.1:{port}", listener);
+            var sink = new Sink();
+            var ffmpeg = Engine(sink);
+            var vm = new VideoPlayerViewModel(
+                new VideoPlayService(api), new MediaListService(api), new PlayHistoryService(api), new VideoSubtitleService(api),
+                new FileService(api), new FamilyShareService(api), new ContactService(api), new DownloadService(api),
+                Engine(new Sink()), ffmpeg, new HttpMediaDownloader(), new LoopbackHlsMasterProxy(new TcpLoopbackHlsServer()),
+                ExternalAssRendererFactories.TextFallback, new PlayerPreferencesStore(new SettingsStore(Path.Combine(_dir, "s.json"))),
+                () => "", () => "test", () => false, dispatch: Ui);
+            Diag = () => $"{vm.EngineState} err={vm.ErrorMessage} t={vm.CurrentTime}";
+            vm.Open(pc, "origin.mkv");
+            await Until(() => vm.EngineState == EngineState.Playing && vm.CurrentTime > 0.3, "plays");
+            vm.SwitchDefinition(new DefinitionChoice.Origin());
+            await Until(() => vm.CurrentDefinition is DefinitionChoice.Origin && vm.EngineState == EngineState.Playing && ffmpeg.OnRequestFreshUrl != null, "origin plays");
+            var asked = 0;
+            var inner = ffmpeg.OnRequestFreshUrl!;
+            ffmpeg.OnRequestFreshUrl = reason => { asked++; return inner(reason); };
+
+            (await http.PostAsync($"{Base}/_admin/media/expire", null)).Dispose();
+            vm.Seek(30);
+            await Until(() => asked > 0 && vm.CurrentTime > 30.5 && vm.EngineState == EngineState.Playing, "plays on after the fresh link");
+
+            Assert.Equal(1, asked);
+            vm.Close();
+        }
+        finally
+        {
+            (await http.PostAsync($"{Base}/_admin/vip?user_id=100001&mark=0", null)).Dispose();
+        }
     }
 
-    private static FFCoreVideoPlayerEngine NewEngine(Sink sink) =>
-        new(() => new FFCoreVideoSession(), sink, () => sink, a => { lock (sink) a(); });
-
-    [Fact]
-    public async Task PlaysSeeksAndHoldsWhilePaused()
+    private sealed class FakeAudioEngine : IAudioPlayerEngine
     {
-        var (url, listener) = Serve();
-        using var _ = listener;
-        var sink = new Sink();
-        var engine = NewEngine(sink);
-        var states = new List<EngineState>();
-        engine.OnStateChanged = states.Add;
-
-        engine.Load(new Uri(url + "/clip.mp4?duration=30"), null, 0);
-        await engine.LoadTask;
-        await Task.Delay(1000);
-        Assert.Contains(EngineState.Playing, states);
-        Assert.InRange(engine.Position, 0.5, 2);
-        Assert.True(sink.Frames > 10);
-
-        engine.Seek(20);
-        await Task.Delay(400);
-        Assert.InRange(engine.LastFramePts, 20, 21);
-
-        engine.Pause();
-        await Task.Delay(200);
-        var held = engine.Position;
-        await Task.Delay(500);
-        Assert.Equal(held, engine.Position, 2);
-        engine.TearDown();
+        public readonly List<Uri> Loads = [];
+        public int Seeks;
+        public Action<double>? OnTimeChanged { get; set; }
+        public Action<double>? OnDurationChanged { get; set; }
+        public Action<AudioEngineState>? OnStateChanged { get; set; }
+        public float Rate { get; set; }
+        public float Volume { get; set; }
+        public void Load(Uri url, IReadOnlyDictionary<string, string> headers, double startAt) { lock (Loads) Loads.Add(url); }
+        public void Play() => OnStateChanged?.Invoke(AudioEngineState.Playing.Instance);
+        public void Pause() { }
+        public void Seek(double seconds) => Seeks++;
+        public void SetEqualizer(bool enabled, float preamp, IReadOnlyList<float> gains) { }
+        public void TearDown() { }
     }
 
-    [Fact]
-    public async Task A403AsksForOneFreshLinkAndPlaysIt()
+    [Theory]
+    [InlineData(AudioPlayMode.ListLoop, 2, 0)]
+    [InlineData(AudioPlayMode.Sequential, 0, 1)]
+    [InlineData(AudioPlayMode.Sequential, 2, 2)]
+    [InlineData(AudioPlayMode.SingleLoop, 1, 1)]
+    [InlineData(AudioPlayMode.Shuffle, 0, 2)]
+    public async Task AudioEndedPlaysTheNextTrackOfThePlayMode(AudioPlayMode mode, int from, int expected)
     {
-        var (url, listener) = Serve();
-        using var _ = listener;
-        var sink = new Sink();
-        var engine = NewEngine(sink);
-        var asked = 0;
-        engine.OnRequestFreshUrl = _ => { asked++; return url + "/fresh.mp4?duration=30"; };
+        var api = await SignedInAsync();
+        var items = new List<FileItem>();
+        for (var i = 0; i < 3; i++)
+        {
+            var name = $"track{i}.mp3";
+            items.Add(new FileItem { Id = i.ToString(), ParentId = "0", Name = name, IsFolder = false, Size = 4096, Ext = "mp3", PickCode = await PutAsync(name, 4096) });
+        }
+        var engine = new FakeAudioEngine();
+        var vm = new AudioPlayerViewModel(new MusicService(api), new MusicInfoService(api), new PlayHistoryService(api),
+            new FileService(api), new FamilyShareService(api), items, from, engine,
+            new SettingsStore(Path.Combine(_dir, "audio.json")), () => "", () => "test", dispatch: Ui, randomDraw: _ => 2);
+        vm.PlayMode = mode;
 
-        engine.Load(new Uri(url + "/expired.mp4?duration=30"), null, 0);
-        await engine.LoadTask;
-        await Task.Delay(500);
+        Diag = () => $"{vm.EngineState} err={vm.ErrorMessage} toast={vm.Toast}";
+        vm.OpenCurrent();
+        await Until(() => engine.Loads.Count == 1, "first track loads");
+        Ui(() => engine.OnStateChanged!(AudioEngineState.Ended.Instance));
 
-        Assert.Equal(1, asked);
-        Assert.True(engine.RecentNetwork403);
-        Assert.True(engine.Position > 0);
-        engine.TearDown();
+        if (expected != from)
+            await Until(() => engine.Loads.Count == 2, "next track loads");
+        else
+            await Task.Delay(500);
+        Assert.Equal(expected, vm.CurrentIndex);
+        Assert.Contains(items[expected].PickCode!, engine.Loads[^1].AbsoluteUri);
+        Assert.Equal(mode == AudioPlayMode.SingleLoop ? 1 : 0, engine.Seeks);
+        vm.Close();
     }
 }
