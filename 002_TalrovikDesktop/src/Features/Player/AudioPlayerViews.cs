@@ -25,6 +25,7 @@ public sealed class AudioPlayerView : UserControl
     private readonly Button _sleepButton;
     private readonly Border _tipBar = new() { IsVisible = false, Padding = new Thickness(12, 8), CornerRadius = new CornerRadius(6), Background = PlayerColors.UpgradeCardBg };
     private bool _syncing;
+    private readonly Panel _root = new();
 
     public Action? MinimizeRequested { get; set; }
     public Action? CloseRequested { get; set; }
@@ -78,7 +79,7 @@ public sealed class AudioPlayerView : UserControl
             Children =
             {
                 _modeButton, Btn(L.T("上一首"), () => _vm?.PlayPrevious()), _playButton, Btn(L.T("下一首"), () => _vm?.PlayNext()),
-                _speedButton, Btn(L.T("静音"), () => _vm?.ToggleMute()), _starButton, _sleepButton, Btn(L.T("均衡器"), () => _vm?.ToggleEqualizer()),
+                _speedButton, Btn(L.T("静音"), () => _vm?.ToggleMute()), _starButton, _sleepButton, Btn(L.T("均衡器"), ShowEqualizer),
             },
         };
         var bottom = new StackPanel { Margin = new Thickness(24, 8, 24, 16), Children = { _progress, _timeText, controls } };
@@ -94,8 +95,16 @@ public sealed class AudioPlayerView : UserControl
         body.Children.Add(Dock(info, Avalonia.Controls.Dock.Left));
         body.Children.Add(Dock(_list, Avalonia.Controls.Dock.Right));
         body.Children.Add(_lyrics);
-        Content = body;
+        _root.Children.Add(body);
+        Content = _root;
         DataContextChanged += (_, _) => Attach(DataContext as AudioPlayerViewModel);
+    }
+
+    private void ShowEqualizer()
+    {
+        var eq = new EqualizerView { DataContext = _vm };
+        eq.Closed = () => _root.Children.Remove(eq);
+        _root.Children.Add(eq);
     }
 
     private void Attach(AudioPlayerViewModel? vm)
@@ -210,4 +219,44 @@ public sealed class MiniAudioPlayerView : UserControl
     }
 
     private void Update(AudioPlayerViewModel vm) => _play.Content = vm.IsPlaying ? L.T("暂停") : L.T("播放");
+}
+
+/// <summary>均衡器单段的垂直增益滑杆（-12 ~ +12 dB）；只有用户拖动才触发 <see cref="ValueChanged"/>。</summary>
+internal sealed class VerticalDbSlider : UserControl
+{
+    private readonly Slider _slider;
+    private bool _setting;
+
+    public VerticalDbSlider(DbSliderStyle style)
+    {
+        _slider = new Slider
+        {
+            Orientation = Orientation.Vertical, Minimum = AudioEqualizer.GainMin, Maximum = AudioEqualizer.GainMax,
+            HorizontalAlignment = HorizontalAlignment.Center, Width = style == DbSliderStyle.Full ? 32 : 20,
+        };
+        _slider.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty && !_setting) ValueChanged?.Invoke((float)_slider.Value);
+        };
+        Content = _slider;
+    }
+
+    public event Action<float>? ValueChanged;
+
+    public bool Interactive
+    {
+        get => _slider.IsHitTestVisible;
+        set => _slider.IsHitTestVisible = value;
+    }
+
+    public float Value
+    {
+        get => (float)_slider.Value;
+        set
+        {
+            _setting = true;
+            try { _slider.Value = value; }
+            finally { _setting = false; }
+        }
+    }
 }
