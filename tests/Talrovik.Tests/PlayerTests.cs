@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Talrovik.Desktop;
@@ -11,6 +9,7 @@ using Zalbelor.Net.Music;
 using Zalbelor.Net.Networking;
 using Zalbelor.Net.Sharing;
 using Zalbelor.Net.Transfer;
+using Zalbelor.Net.Tests;
 using Zalbelor.Net.Video;
 
 namespace Talrovik.Tests;
@@ -21,15 +20,12 @@ namespace Talrovik.Tests;
 /// </summary>
 public class PlayerTests : IDisposable
 {
-    private static readonly string Base = FreePort();
-    private static readonly Lazy<string> Server = new(StartServer);
     private readonly string _dir = Directory.CreateTempSubdirectory("talrovik-player-").FullName;
     private readonly Lock _ui = new();
 
     [ModuleInitializer]
-    internal static void UseStandIns()
+    internal static void UseStandIn()
     {
-        Environment.SetEnvironmentVariable("TALROVIK_SERVER", Base);
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             if (File.Exists(Path.Combine(dir.FullName, "stubs/ffcore/out/libffcore.so")))
                 Environment.SetEnvironmentVariable("FFCORE_NATIVE_PATH", Path.Combine(dir.FullName, "stubs/ffcore/out/libffcore.so"));
@@ -37,31 +33,10 @@ public class PlayerTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static string FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return $"http://127.0.0.1:{port}";
-    }
-
-    private static string StartServer()
-    {
-        var entry = typeof(CloudServer.Media).Assembly.EntryPoint!;
-        new Thread(() => entry.Invoke(null, [new[] { "--urls", Base }])) { IsBackground = true }.Start();
-        using var http = new HttpClient();
-        for (var i = 0; ; i++)
-        {
-            try { http.GetAsync(Base + "/_admin/sms").GetAwaiter().GetResult().EnsureSuccessStatusCode(); return Base; }
-            catch (HttpRequestException) when (i < 100) { Thread.Sleep(100); }
-        }
-    }
-
     private static async Task<ApiClient> SignedInAsync()
     {
-        _ = Server.Value;
-        var api = new ApiClient(new SessionStore(new InMemorySessionStorage()), new ClientInfo("1.0.0", "TESTDEVICE", "test-host"));
+        _ = StubServer.Url;
+        var api = StubServer.Client();
         await new AuthService(api).PasswordLoginAsync("tester", "test-pass-1");
         return api;
     }
@@ -69,7 +44,7 @@ public class PlayerTests : IDisposable
     private static async Task<string> PutAsync(string name, int size)
     {
         using var http = new HttpClient();
-        using var put = await http.PostAsync($"{Base}/_admin/media/put?user_id=100001&parent=0&name={name}", new ByteArrayContent(new byte[size]));
+        using var put = await http.PostAsync($"{StubServer.Url}/_admin/media/put?user_id=100001&parent=0&name={name}", new ByteArrayContent(new byte[size]));
         using var doc = JsonDocument.Parse(await put.Content.ReadAsStringAsync());
         return doc.RootElement.GetProperty("pick_code").GetString()!;
     }
@@ -142,7 +117,7 @@ public class PlayerTests : IDisposable
         var api = await SignedInAsync();
         var pc = await PutAsync("origin.mkv", 200 * 1024);
         using var http = new HttpClient();
-        (await http.PostAsync($"{Base}/_admin/vip?user_id=100001&mark=1&name=VIP", null)).Dispose();
+        (await http.PostAsync($"{StubServer.Url}/_admin/vip?user_id=100001&mark=1&name=VIP", null)).Dispose();
         try
         {
             var sink = new Sink();
@@ -162,7 +137,7 @@ public class PlayerTests : IDisposable
             var inner = ffmpeg.OnRequestFreshUrl!;
             ffmpeg.OnRequestFreshUrl = reason => { asked++; return inner(reason); };
 
-            (await http.PostAsync($"{Base}/_admin/media/expire", null)).Dispose();
+            (await http.PostAsync($"{StubServer.Url}/_admin/media/expire", null)).Dispose();
             vm.Seek(30);
             await Until(() => asked > 0 && vm.CurrentTime > 30.5 && vm.EngineState == EngineState.Playing, "plays on after the fresh link");
 
@@ -171,7 +146,7 @@ public class PlayerTests : IDisposable
         }
         finally
         {
-            (await http.PostAsync($"{Base}/_admin/vip?user_id=100001&mark=0", null)).Dispose();
+            (await http.PostAsync($"{StubServer.Url}/_admin/vip?user_id=100001&mark=0", null)).Dispose();
         }
     }
 
