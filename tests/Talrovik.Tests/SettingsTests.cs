@@ -2,6 +2,7 @@ using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Settings;
 using Talrovik.Desktop.Features.Update;
 using Talrovik.Desktop.Platform.Association;
+using Talrovik.Desktop.Platform.Notifications;
 using Talrovik.Desktop.Platform.Startup;
 using Talrovik.Desktop.Platform.Tray;
 using Zalbelor.Net.Update;
@@ -159,5 +160,37 @@ public class SettingsTests : IDisposable
 
         Assert.Equal(cancelsClose, coordinator.HandleCloseRequested());
         Assert.Equal(outcome, shell.Last);
+    }
+
+    private sealed class RecordingNotifier : ISystemNotifier
+    {
+        public List<SystemNotification> Shown { get; } = [];
+        public bool IsAvailable => true;
+        public Task ShowAsync(SystemNotification notification, CancellationToken ct = default)
+        {
+            Shown.Add(notification);
+            return Task.CompletedTask;
+        }
+        public Task<SystemNotificationSettings> GetSettingsAsync(CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<bool> RequestAuthorizationAsync(CancellationToken ct = default) => throw new NotSupportedException();
+        public void OpenSystemNotificationSettings() { }
+    }
+
+    [Fact]
+    public void CompletionNotificationsFollowTheNotifySettings()
+    {
+        using var settings = Store();
+        var notifier = new RecordingNotifier();
+        var completion = new TransferCompletionNotifier(notifier, new SettingsNotificationPreferences(settings));
+
+        settings.SetBool("notifyDone", true);
+        settings.SetBool("notifySound", false);
+        completion.HandleExtractCompleted("a.zip");
+        settings.SetBool("notifyDone", false);
+        completion.HandleExtractCompleted("b.zip");
+
+        var shown = Assert.Single(notifier.Shown);
+        Assert.Contains("a.zip", shown.Body);
+        Assert.False(shown.PlaySound);
     }
 }
