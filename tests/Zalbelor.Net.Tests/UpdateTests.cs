@@ -25,4 +25,16 @@ public class UpdateTests
         await StubServer.AdminAsync(HttpMethod.Post, "/_admin/update?version=1.2.0");
         Assert.Null(await service.CheckForUpdateAsync());
     }
+
+    [Fact]
+    public async Task ReleaseNotesLinkComesFromTheVersionAboutEndpoint()
+    {
+        using var client = StubServer.Client();
+        using var http = new HttpClient();
+
+        var url = await new VersionAboutService(client, "1.2.0", "pc_linux_x64").VersionAboutUrlAsync();
+
+        Assert.Equal("/_about/1.2.0", url.AbsolutePath);
+        Assert.Contains("1.2.0", await http.GetStringAsync(url));
+    }
 }
