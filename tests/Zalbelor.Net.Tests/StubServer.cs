@@ -3,6 +3,9 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using Zalbelor.Net.Networking;
 
+// Tests share the one stub server and its clock, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Zalbelor.Net.Tests;
 
 /// <summary>
