@@ -37,6 +37,7 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 
 Auth.Map(app);
 Push.Map(app);
+Transfer.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
 {

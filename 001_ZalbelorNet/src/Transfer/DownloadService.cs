@@ -382,7 +382,7 @@ public sealed class DownloadService
     public HttpRequestMessage AuthorizedRequest(Uri url, IReadOnlyDictionary<string, string>? extraCookies = null)
     {
         ArgumentNullException.ThrowIfNull(url);
-        HttpRequestMessage request = new(HttpMethod.Get, url);
+        HttpRequestMessage request = new(HttpMethod.Get, HostOverride.Apply(url));
         request.Headers.TryAddWithoutValidation("User-Agent", _client.ClientInfo.UserAgent);
         // Session CDN cookies come first. Extra cookies follow in ordinal name order, so the same
         // inputs always give the same header, e.g. "a=1; b=2".
