@@ -51,6 +51,7 @@ public sealed record DownloadTaskState
         Paused,
         Completed,
         Failed,
+        Canceled,
     }
 
 }

@@ -1,7 +1,10 @@
 namespace Zalbelor.Net.Transfer;
 
 /// <summary>Done and total bytes of the current transfer batch.</summary>
-public readonly record struct TransferBatchProgress(long DoneBytes, long TotalBytes);
+public readonly record struct TransferBatchProgress(long DoneBytes, long TotalBytes)
+{
+    public double Fraction => TotalBytes <= 0 ? 0 : (double)DoneBytes / TotalBytes;
+}
 
 /// <summary>One task's bytes as the batch aggregator sees them.</summary>
 internal readonly record struct TransferBatchSample(string Id, string? GroupId, long DoneBytes, long TotalBytes, bool IsActiveWork);

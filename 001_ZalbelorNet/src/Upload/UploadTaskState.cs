@@ -22,6 +22,8 @@ public sealed record UploadTaskState
         Failed,
         /// <summary>任务上传完成。</summary>
         Completed,
+        /// <summary>任务已取消。</summary>
+        Canceled,
     }
 
     /// <summary>内部唯一稳定主键；多个任务即使文件相同也不能共享。</summary>

@@ -102,7 +102,7 @@ public static class AppFontScale
     /// <see cref="ClientIcon.SizeProperty"/> as the property; any other property is treated
     /// as text.
     /// </summary>
-    public static void SetBase(AvaloniaObject target, StyledProperty<double> property, double pt)
+    public static void SetBase(this AvaloniaObject target, StyledProperty<double> property, double pt)
     {
         ArgumentNullException.ThrowIfNull(target);
         ArgumentNullException.ThrowIfNull(property);

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Services.Settings;
 
 namespace Talrovik.Desktop.Features.LocalPicker;
 

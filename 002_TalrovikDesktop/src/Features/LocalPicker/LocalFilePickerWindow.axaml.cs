@@ -261,7 +261,7 @@ public sealed class LocalFilePickerWindow : Window
         Grid.SetColumn(_searchBox, 1);
         row.Children.Add(_searchBox);
 
-        var clearIcon = new Path
+        var clearIcon = new Avalonia.Controls.Shapes.Path
         {
             Data = Geometry.Parse("M 0,0 L 8,8 M 8,0 L 0,8"),
             Stroke = Brush("DORVIDOR.Meta"),

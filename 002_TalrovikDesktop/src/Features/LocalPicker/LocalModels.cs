@@ -9,20 +9,6 @@ public sealed record LocalEntry(
     DateTime? Modified,
     bool IsHidden);
 
-/// <summary>左侧快捷入口的种类（文档 / 桌面 / 下载 / 盘符 / 自定义路径）。</summary>
-public enum LocalShortcutKind
-{
-    /// <summary>
-    /// Members get numbers from declaration order, so inserting one shifts the numbers of all that
-    /// follow.
-    /// </summary>
-    Documents,
-    Desktop,
-    Downloads,
-    Drive,
-    CustomPath
-}
-
 /// <summary>左侧快捷栏中的一项。</summary>
 public sealed record LocalShortcut(string Path, string Name, LocalShortcutKind Kind);
 

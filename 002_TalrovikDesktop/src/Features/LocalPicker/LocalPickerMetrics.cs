@@ -1,4 +1,3 @@
-using Talrovik.Desktop.Services;
 
 namespace Talrovik.Desktop.Features.LocalPicker;
 

@@ -51,4 +51,6 @@ public enum LocalShortcutKind
     Pinned,
     Drive,
     Network,
+    Special,
+    Library,
 }

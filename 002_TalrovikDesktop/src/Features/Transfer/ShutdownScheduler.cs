@@ -76,7 +76,7 @@ public sealed class ShutdownScheduler : IDisposable
     {
         ArgumentNullException.ThrowIfNull(settings);
         // A one-time choice survives only when always is on; otherwise it is cleared.
-        if (!settings.GetBool("shutdownAfterTransferAlways", defaultValue: false))
+        if (!settings.GetBool("shutdownAfterTransferAlways", @default: false))
             settings.SetBool("shutdownAfterTransferOnce", false);
     }
 
@@ -85,8 +85,8 @@ public sealed class ShutdownScheduler : IDisposable
     {
         // Either stored switch is enough to enable; with both unset, or missing (default false),
         // the scheduler is disabled.
-        bool b = _settings.GetBool("shutdownAfterTransferOnce", defaultValue: false)
-                 || _settings.GetBool("shutdownAfterTransferAlways", defaultValue: false);
+        bool b = _settings.GetBool("shutdownAfterTransferOnce", @default: false)
+                 || _settings.GetBool("shutdownAfterTransferAlways", @default: false);
         ApplyEnabled(b);
     }
 
@@ -227,7 +227,7 @@ public sealed class ShutdownScheduler : IDisposable
     /// <summary>一轮倒计时结束：未开持续开关时清除单次开关，并通知静止判定。</summary>
     private void FinishRound()
     {
-        bool stillAlways = _settings.GetBool("shutdownAfterTransferAlways", defaultValue: false);
+        bool stillAlways = _settings.GetBool("shutdownAfterTransferAlways", @default: false);
         if (!stillAlways)
             _settings.SetBool("shutdownAfterTransferOnce", false);
         // Active work is sampled only when the always switch keeps the feature armed for another
@@ -288,7 +288,7 @@ public static class TransferBulkActions
         // The ids are copied into a list so Pause receives a fixed snapshot and does not run over
         // Tasks while it changes.
         var ids = new System.Collections.Generic.List<string>(System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(downloads.Tasks, t => t.TaskStatus is DownloadTaskState.Status.Waiting or DownloadTaskState.Status.Stopped),
+            System.Linq.Enumerable.Where(downloads.Tasks, t => t.TaskStatus is DownloadTaskState.Status.Waiting or DownloadTaskState.Status.Running),
             t => t.Id));
         downloads.Pause(ids);
     }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Zalbelor.Net;
 using Zalbelor.Net.Networking;
-using Zalbelor.Net.Persistence;
 using Zalbelor.Net.Transfer;
 using Zalbelor.Net.Upload;
 using Zalbelor.Net.Video;

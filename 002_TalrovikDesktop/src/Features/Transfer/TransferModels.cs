@@ -1,4 +1,3 @@
-using Zalbelor.Net.Persistence;
 using Talrovik.Desktop.Localization;
 
 namespace Talrovik.Desktop.Features.Transfer;

@@ -12,6 +12,8 @@ public sealed class FolderUploadInterruptedException : Exception
     public enum Reason { Suspended, GroupCancelled }
 
     public Reason Cause { get; }
+
+    public FolderUploadInterruptedException(Reason cause) : base(cause.ToString()) => Cause = cause;
 }
 
 /// <summary>
@@ -328,7 +330,7 @@ public sealed class FolderUploadDirectoryResolver(FolderUploadDirectoryResolver.
     /// message contains the "already exists" text.
     /// </summary>
     private static bool IsDuplicateName(Zalbelor.Net.Networking.ApiException error) =>
-        error.Kind == Zalbelor.Net.Networking.ApiErrorKind.Business
+        error.Kind == Zalbelor.Net.Networking.ApiErrorKind.Server
         && (error.Code == 20004
             || error.LocalizedMessage.Contains("已存在", StringComparison.Ordinal));
 
