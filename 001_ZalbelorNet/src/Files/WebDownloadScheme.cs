@@ -123,12 +123,6 @@ public static class WebDownloadScheme {
 
   /// <param name="PickCode">Single-file pickcode, 115's 32-char alphanumeric identifier.</param>
   /// <param name="Name">Display name. null means not provided — UI falls back to pickcode.</param>
-  /// <summary>A local file or folder name for an entry: its display name made safe, or the fallback (its code) when none is left.</summary>
-  public static string SanitizeDisplayName(string? name, string fallback) {
-    string safe = string.IsNullOrWhiteSpace(name) ? "" : Transfer.LocalFileName.Sanitize(name);
-    return safe.Length == 0 || safe == "_" ? fallback : safe;
-  }
-
   public sealed record FileEntry(string PickCode, string? Name);
 
   /// <param name="Cid">Folder ID (numeric).</param>
