@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using Talrovik.Desktop.Features.Transfer;
 using Zalbelor.Net.Auth;
 using Zalbelor.Net.Crypto;
+using Zalbelor.Net.Files;
 using Zalbelor.Net.Transfer;
 using Zalbelor.Net.Upload;
 using Zalbelor.Net.Tests;
@@ -48,5 +49,41 @@ public class TransferTests : IDisposable
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(vm.DownloadItems[0].RevealPath!));
         vm.ClearCompletedCommand.Execute(null);
         await Until(() => vm.DownloadItems.Count == 0);
+    }
+
+    [Fact]
+    public async Task FolderUploadedAsAGroupDownloadsBackWhole()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var crypto = CryptoServices.Create();
+        var files = new FileService(client);
+        var folderName = "album-" + Guid.NewGuid().ToString("N")[..6];
+        var cid = await files.CreateFolderReturningIdAsync("0", folderName);
+        var local = Directory.CreateDirectory(Path.Combine(_dir, folderName)).FullName;
+        var items = Enumerable.Range(1, 3).Select(i =>
+        {
+            var path = Path.Combine(local, $"f{i}.bin");
+            File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(200_000 * i));
+            return new UploadItem { FilePath = path, TargetDirectoryId = cid, RelativePath = $"{folderName}/f{i}.bin" };
+        }).ToList();
+        using var up = new UploadEngine(new UploadService(client, crypto.TokenProvider, crypto.Ec115, crypto.SigProvider) { AppId = 100 }, Path.Combine(_dir, "up"));
+        UploadGroupCompletion? uploaded = null;
+        up.OnGroupFinished = c => uploaded = c;
+        up.EnqueueGroup(items, "g1", folderName);
+        up.SealGroup("g1");
+        await Until(() => uploaded is not null);
+        Assert.True(uploaded!.IsSuccessful);
+
+        var folder = (await files.ListAsync("0", limit: 200)).Items.Single(i => i.IsFolder && i.Name == folderName);
+        using var down = new DownloadEngine(new DownloadService(client, crypto.M115, crypto.Ec115), Path.Combine(_dir, "down")) { MaxConcurrent = 2, IntegrityCheckEnabled = true };
+        DownloadGroupCompletion? downloaded = null;
+        down.OnGroupFinished = c => downloaded = c;
+        down.EnqueuePreparingFolder("d1", folderName, Path.Combine(_dir, "out"));
+        new TransferFolderOrchestrator(client, down).StartFolderEnumeration("d1", folderName, cid, folder.PickCode!, Path.Combine(_dir, "out", folderName));
+        await Until(() => downloaded is not null);
+
+        foreach (var item in items)
+            Assert.Equal(File.ReadAllBytes(item.FilePath), File.ReadAllBytes(Path.Combine(_dir, "out", folderName, Path.GetFileName(item.FilePath))));
     }
 }
