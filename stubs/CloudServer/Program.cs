@@ -44,6 +44,7 @@ Push.Map(app);
 Files.Map(app);
 RecentOps.Map(app);
 Update.Map(app);
+Transfer.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
 {
