@@ -171,7 +171,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
             }
             finally { _dispatch(() => AddProgress = null); }
         }
-        catch (ApiException ex) when (ex.Kind == ApiErrorKind.Api)
+        catch (ApiException ex) when (ex.Kind == ApiErrorKind.Server)
         {
             // A missing code becomes 0. HandleUpsell matches no 0 case, so that error goes to the
             // message path.
@@ -263,7 +263,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
             {
                 info = await _service.ParseTorrentAsync(sha1, null, ct).ConfigureAwait(true);
             }
-            catch (ApiException ex) when (ex.Kind == ApiErrorKind.Api && ex.Code == 10001)
+            catch (ApiException ex) when (ex.Kind == ApiErrorKind.Server && ex.Code == 10001)
             {
                 var pickCode = await _torrentFiles.UploadAsync(filePath, Path.GetFileName(filePath), "0", ct)
                     .ConfigureAwait(true);
@@ -320,7 +320,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
             ShowToast(L.T("BT任务添加成功"));
             AfterAddSuccess();
         }
-        catch (ApiException ex) when (ex.Kind == ApiErrorKind.Api)
+        catch (ApiException ex) when (ex.Kind == ApiErrorKind.Server)
         {
             if (HandleUpsell(ex.Code ?? 0))
             {
@@ -1020,7 +1020,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
     private void Handle(Exception error)
     {
         // Unauthorized logs out and shows no error message.
-        if (error is ApiException { Kind: ApiErrorKind.Unauthorized }) { _env.Logout(); return; }
+        if (error is ApiException { Kind: ApiErrorKind.NotLoggedIn }) { _env.Logout(); return; }
         var message = (error as ApiException)?.LocalizedMessage ?? error.Message;
         _dispatch(() => ErrorMessage = message);
     }
@@ -1041,7 +1041,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
 
     [ObservableProperty] private CloudTab _tab;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(SortedTasks))] private IReadOnlyList<CloudTask> _tasks = Array.Empty<CloudTask>();
-    [ObservableProperty] private CloudTaskCounts _counts = new(Downloading: 0, Failed: 0, Finished: 0, Preview: 0);
+    [ObservableProperty] private CloudTaskCounts _counts = new(Downloading: 0, Failed: 0, Finished: 0, Total: 0);
     [ObservableProperty] private int _totalCount;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(PageNumbers))] private int _pageCount = 1;
     [ObservableProperty][NotifyPropertyChangedFor(nameof(PageNumbers))] private int _page = 1;

@@ -201,7 +201,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
     {
         // Only member shares read privileges. Every other kind gets full upload, download and
         // copy.
-        if (Share.ShareKind != FamilyShareKind.Member)
+        if (Share.ShareKind != FamilyShareKind.Others)
         {
             _dispatch(() =>
             {
@@ -539,7 +539,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
         // where the files go.
         var targetCid = CurrentCid;
         // Only member shares pass their share id. Other kinds pass null.
-        var uploadShareId = Share.ShareKind == FamilyShareKind.Member ? Share.ShareId : null;
+        var uploadShareId = Share.ShareKind == FamilyShareKind.Others ? Share.ShareId : null;
         var spaceGuide = await _env.EnsureSpaceAsync(totalBytes, ct).ConfigureAwait(true);
         if (spaceGuide is not null)
             _env.ShowMembershipGuide(spaceGuide);

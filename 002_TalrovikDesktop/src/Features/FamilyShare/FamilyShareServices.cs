@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Zalbelor.Net.Transfer.DownloadEngine;
+using static Zalbelor.Net.Transfer.DownloadEngine;
 
 namespace Talrovik.Desktop.Features.FamilyShare;
 

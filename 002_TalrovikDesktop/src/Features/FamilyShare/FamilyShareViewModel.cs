@@ -6,8 +6,6 @@ using Zalbelor.Net.Files;
 using Zalbelor.Net.Networking;
 using Zalbelor.Net.Sharing;
 using Zalbelor.Net.Transfer;
-using Talrovik.Desktop.Features.Download;
-using Talrovik.Desktop.Features.Download.Transfer;
 using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.Platform.Web;
@@ -218,8 +216,8 @@ public sealed partial class FamilyShareViewModel : ObservableObject
             IEnumerable<FamilyShareItem> f = Items;
             if (TypeFilter != ShareTypeTab.All)
             {
-                // Any tab other than All and Others filters to folders.
-                var kind = TypeFilter == ShareTypeTab.Others ? FamilyShareKind.Other : FamilyShareKind.Folder;
+                // Any tab other than All and Others filters to my own shares.
+                var kind = TypeFilter == ShareTypeTab.Others ? FamilyShareKind.Others : FamilyShareKind.Mine;
                 f = f.Where(i => i.ShareKind == kind);
             }
             // A search of only whitespace applies no filter.
@@ -349,6 +347,40 @@ public sealed partial class FamilyShareViewModel : ObservableObject
         if (!_env.IsVip) { _env.ShowMembershipGuide(MembershipGuideConfig.FamilyShare); return; }
         await OpenShareAsync(new ShareWarnPrompt(folderId, folderName, "", 0, false, 0), false, null, ct)
             .ConfigureAwait(true);
+    }
+
+    /// Shares the target folder. A warning the user may skip shows ShareWarn (up to ShareWarnMaxRounds
+    /// rounds); another refusal may mean the folder is shared already, which then opens. Returns the
+    /// error for the security-key form when a key was sent, otherwise null.
+    private async Task<string?> OpenShareAsync(ShareWarnPrompt target, bool ignoreWarn, string? safePwd, CancellationToken ct)
+    {
+        string shareId;
+        try
+        {
+            shareId = await _service.SetShareAsync(target.FileId, 1, ignoreWarn, safePwd, ct).ConfigureAwait(true);
+        }
+        catch (ApiException ex) when (FamilyShareService.ShareWarningCode(ex) is { } code && target.Round < ShareWarnMaxRounds)
+        {
+            var prompt = target with { Message = ex.LocalizedMessage, Round = target.Round + 1, Errno = code };
+            _dispatch(() => { ShareSafePwd = null; ShareWarn = prompt; });
+            return null;
+        }
+        catch (ApiException ex) when (ex.Kind == ApiErrorKind.Server)
+        {
+            if (safePwd is not null) return ex.LocalizedMessage;
+            if (!await TryOpenExistingShareAsync(target, ct).ConfigureAwait(true)) Handle(ex);
+            return null;
+        }
+        catch (Exception ex)
+        {
+            Handle(ex);
+            return null;
+        }
+        _dispatch(() => { ShareSafePwd = null; ShareWarn = null; });
+        ShowToast(L.T("共享成功"), false);
+        OpenManageById(shareId, target.FolderName, target.FileId);
+        await ReloadAsync(ct).ConfigureAwait(true);
+        return null;
     }
 
     /// Non-risk new-share refusal can mean the folder already has a share. Reload that internal
@@ -481,22 +513,22 @@ public sealed partial class FamilyShareViewModel : ObservableObject
     public void OpenManageById(string shareId, string fileName, string fileId)
     {
         // Only ShareId, ShareFid and FileName come from the caller. The owner, size and count
-        // fields hold fixed values, and ShareCid is the current user's id, empty when no user is
+        // fields hold fixed values, and ShareUid is the current user's id, empty when no user is
         // signed in.
         var managed = new FamilyShareItem(
             ShareId: shareId,
-            ShareCid: CurrentUserId,
+            ShareUid: CurrentUserId,
             ShareFid: fileId,
-            OwnerUserId: 0,
-            OwnerUserName: "",
-            AvatarUrl: null,
-            SharedAt: null,
+            ShareState: 0,
+            ShareUserName: "",
+            ShareUserAvatar: null,
+            JoinTime: null,
             FileName: fileName,
-            FileSize: "",
-            TypeRaw: "folder",
-            ShareKind: FamilyShareKind.Folder,
-            SkipItemCount: 0,
-            FolderItemCount: 0);
+            PickCode: "",
+            FileType: "folder",
+            ShareKind: FamilyShareKind.Mine,
+            FileCount: 0,
+            TotalSize: 0);
         OpenManage(managed);
     }
 
@@ -893,7 +925,7 @@ public sealed partial class FamilyShareViewModel : ObservableObject
         if (ex is ApiException api)
         {
             if (api.IsCancelled) return;
-            if (api.Kind == ApiErrorKind.Unauthorized)
+            if (api.Kind == ApiErrorKind.NotLoggedIn)
             {
                 _env.Logout();
                 return;

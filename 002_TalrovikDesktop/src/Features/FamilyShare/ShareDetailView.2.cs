@@ -12,11 +12,9 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Talrovik.Desktop.Features.Docs;
-using Talrovik.Desktop.Features.Properties;
 using Avalonia.VisualTree;
 using Zalbelor.Net.Files;
 using Zalbelor.Net.Sharing;
-using Talrovik.Desktop.Features.Downloads;
 using Talrovik.Desktop.Features.LocalPicker;
 using Talrovik.Desktop.Localization;
 

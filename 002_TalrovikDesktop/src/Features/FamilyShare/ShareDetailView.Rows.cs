@@ -12,7 +12,6 @@ using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
 using AvaloniaInput = Avalonia.Input;
 using AvaloniaInterop = Avalonia.Interactivity;
-using Models = Talrovik.Desktop.Features.Files.Models;
 
 namespace Talrovik.Desktop.Features.FamilyShare;
 

@@ -15,7 +15,6 @@ using Avalonia.Media;
 using Avalonia.Input;
 using Zalbelor.Net.Transfer;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Services;
 
 namespace Talrovik.Desktop.Features.FamilyShare;
 

@@ -12,13 +12,9 @@ using Avalonia.Threading;
 using Zalbelor.Net.Files;
 using Zalbelor.Net.Sharing;
 using Talrovik.Desktop.Features.Files;
-using Talrovik.Desktop.Features.Files.Dialogs;
 using Talrovik.Desktop.Features.Files.Virtualization;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Media;
-using Talrovik.Desktop.Services;
 using Talrovik.Desktop.UI;
-using Talrovik.Desktop.UI.Dialogs;
 
 namespace Talrovik.Desktop.Features.FamilyShare;
 
