@@ -30,6 +30,10 @@ public static class LocBindings
     public static T Bind<T>(T target, AvaloniaProperty property, string key) where T : AvaloniaObject
         => Bind(target, property, () => L.T(key));
 
+    /// <summary>Any property of any object (a run's text, an empty state's title).</summary>
+    public static T LocBind<T>(this T target, AvaloniaProperty property, string key) where T : AvaloniaObject
+        => Bind(target, property, key);
+
     /// <summary>The text of a text block, the content of a button, the header of a menu item.</summary>
     public static T LocText<T>(this T target, string key) where T : AvaloniaObject
         => Bind(target, TextProperty(target), () => L.T(key));

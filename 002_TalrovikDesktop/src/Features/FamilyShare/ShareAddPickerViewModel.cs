@@ -118,7 +118,7 @@ public sealed partial class ShareAddPickerViewModel : ObservableObject
     private FileTypeFilter _typeFilter;
 
     /// <summary>Whether a sort or type filter other than the default is set.</summary>
-    public bool HasCustomSortFilter => Sort != SortKey.NameAsc || TypeFilter != FileTypeFilter.None;
+    public bool HasCustomSortFilter => Sort != SortKey.NameAsc || TypeFilter != FileTypeFilter.All;
 
     /// <summary>
     /// Whether the search box holds a keyword.
@@ -149,15 +149,15 @@ public sealed partial class ShareAddPickerViewModel : ObservableObject
     {
         SortKey.NameAsc => new FileSort(FileSort.Field.Name, true),
         SortKey.NameDesc => new FileSort(FileSort.Field.Name, false),
-        SortKey.DateNew => new FileSort(FileSort.Field.Updated, false),
-        SortKey.DateOld => new FileSort(FileSort.Field.Updated, true),
+        SortKey.DateNew => new FileSort(FileSort.Field.UpdateTime, false),
+        SortKey.DateOld => new FileSort(FileSort.Field.UpdateTime, true),
         SortKey.SizeBig => new FileSort(FileSort.Field.Size, false),
         SortKey.SizeSmall => new FileSort(FileSort.Field.Size, true),
         _ => throw new InvalidOperationException($"未知的排序键 {Sort}"),
     };
 
     /// <summary>A folder-only picker ignores the type filter.</summary>
-    private FileTypeFilter EffectiveType => FoldersOnly ? FileTypeFilter.None : TypeFilter;
+    private FileTypeFilter EffectiveType => FoldersOnly ? FileTypeFilter.All : TypeFilter;
 
     /// <summary>Lists the root folder.</summary>
     public void Start() => Load("0", reset: true);
@@ -213,7 +213,7 @@ public sealed partial class ShareAddPickerViewModel : ObservableObject
         _fetched = 0;
         _total = 0;
         _dispatch(() => Items = []);
-        LoadTask = LoadCoreAsync(folder.Id, reset: false);
+        LoadTask = LoadCoreAsync(folder.Id, clearErrorOnSuccess: false);
     }
 
     /// <summary>Fetches the first page of a folder and shows it.</summary>
@@ -479,7 +479,7 @@ public sealed partial class ShareAddPickerViewModel : ObservableObject
                 "0",
                 _searchOffset,
                 PageSize,
-                EffectiveType).ConfigureAwait(false);
+                typeFilter: EffectiveType).ConfigureAwait(false);
             // Comparing against the box after the await drops results for a keyword the user has
             // already replaced. The catch below is not affected, so failures still show.
             if (keyword != Search.Trim()) return;
