@@ -311,7 +311,7 @@ public static class Share
 
     private static IResult Update(HttpContext ctx, Account a, Dictionary<string, string> args)
     {
-        string? newCode = null;
+        var codes = new Dictionary<string, object>();
         var r = Each(a, args, l =>
         {
             switch (args.Arg("action"))
@@ -320,14 +320,16 @@ public static class Share
                 case "delete": l.Deleted = true; break;
             }
             if (int.TryParse(args.Arg("share_duration"), out var days)) l.Days = days;
-            if (args.TryGetValue("receive_code", out var code)) l.ReceiveCode = newCode = code.Length == 0 && args.Arg("is_custom_code") != "1" ? State.RandomHex(2) : code;
+            // is_custom_code=0 asks for a new random code; otherwise receive_code is the code ("" for none).
+            if (args.TryGetValue("receive_code", out var code)) l.ReceiveCode = args.Arg("is_custom_code") == "0" ? State.RandomHex(2) : code;
+            if (args.ContainsKey("receive_code")) codes[l.Code] = new { receive_code = l.ReceiveCode };
             if (int.TryParse(args.Arg("receive_user_limit"), out var limit)) l.ReceiveUserLimit = limit;
             if (args.ContainsKey("auto_renewal")) l.AutoRenewal = args.Arg("auto_renewal") == "1";
             if (args.ContainsKey("access_user_ids")) l.AccessUserIds = [.. args.Arg("access_user_ids").Split(',', StringSplitOptions.RemoveEmptyEntries)];
             if (args.Arg("reset_receive_user") == "1") l.Receivers.Clear();
             if (long.TryParse(args.Arg("skip_login_down_flow_limit"), out var flow)) l.FlowLimit = flow;
         });
-        return r ?? Api.Ok(newCode is null ? null : new { receive_code = newCode });
+        return r ?? Api.Ok(codes.Count == 0 ? null : codes);
     }
 
     /// <summary>The live link named by share_code (null if none) and whether receive_code matches.</summary>
