@@ -159,6 +159,109 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task RecentOperationsAreGroupedDeletedAndCleared()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var ops = new Zalbelor.Net.RecentOps.RecentOperationsService(client);
+        await ops.ClearAsync();
+        var a = await PutFileAsync(dir, "a.txt");
+        var b = await PutFileAsync(dir, "b.txt");
+        await files.RenameAsync(a, "a2.txt");
+
+        var page = await ops.ListAsync();
+        var renamed = Assert.Single(page.Groups, g => g.BehaviorType == "rename");
+        Assert.Equal(("a2.txt", "a.txt"), (renamed.Items[0].FileItem.Name, renamed.Items[0].OldName));
+        var uploads = Assert.Single(page.Groups, g => g.BehaviorType == "upload");
+        Assert.Equal(2, (await ops.ItemsAsync(uploads.Date, "upload")).Count);
+
+        await ops.DeleteAsync([(renamed.BehaviorType, renamed.RelationId)]);
+        Assert.DoesNotContain((await ops.ListAsync()).Groups, g => g.BehaviorType == "rename");
+        await ops.ClearAsync();
+        Assert.Empty((await ops.ListAsync()).Groups);
+    }
+
+    [Fact]
+    public async Task BatchRenamePreviewsSavesAndKeepsHistory()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        await PutFileAsync(dir, "IMG_1.jpg");
+        await PutFileAsync(dir, "IMG_2.jpg");
+        var items = (await files.ListAsync(dir, sort: new FileSort(FileSort.Field.Name, true))).Items;
+        var rules = new List<RenameRule>
+        {
+            new(RenameRuleType.FindAndReplace, new Dictionary<string, RuleConfigValue> { ["find_str"] = new RuleConfigValue.StringVariant("img_"), ["replace_str"] = new RuleConfigValue.StringVariant("trip-") }),
+            new(RenameRuleType.AddStr, new Dictionary<string, RuleConfigValue> { ["str"] = new RuleConfigValue.StringVariant("-2024"), ["pos"] = new RuleConfigValue.IntVariant(2) }),
+        };
+
+        var reqId = await files.BatchRenameSetNamesAsync(items.Select(i => new BatchRenameEntry(i, i.Name)).ToList());
+        var preview = await files.BatchRenameResetNamesAsync(reqId, rules);
+        Assert.Equal(["trip-1-2024.jpg", "trip-2-2024.jpg"], preview.Names.Select(n => n.NewName));
+        await files.BatchRenameSaveAsync(preview.Names.ToDictionary(n => n.FileId, n => n.NewName));
+        await files.BatchRenameCleanNamesAsync(reqId);
+
+        Assert.Equal(["trip-1-2024.jpg", "trip-2-2024.jpg"], (await files.ListAsync(dir, sort: new FileSort(FileSort.Field.Name, true))).Items.Select(i => i.Name));
+        var history = await files.BatchRenameHistoryAsync(items.Select(i => i.Id).ToList(), 0, 100);
+        Assert.Equal(["IMG_1.jpg", "IMG_2.jpg"], history.Items.Select(h => h.OldName).Order());
+        await files.BatchRenameAddCommonRuleAsync("trip", rules);
+        var saved = Assert.Single(await files.BatchRenameCommonRulesAsync(), r => r.Name == "trip");
+        Assert.Equal(rules, await files.BatchRenameCommonRuleDetailAsync(saved.Id));
+        await files.BatchRenameDeleteCommonRuleAsync(saved.Id);
+    }
+
+    [Fact]
+    public async Task RecentUploadsAreListedAndRecordsDeleted()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var id = await PutFileAsync(dir, "up-" + dir + ".txt");
+
+        var row = Assert.Single((await files.ListHistoryAsync(0, 100)).Items, i => i.Id == id);
+        await files.DeleteHistoryAsync([row.HistoryId!], receive: false);
+
+        Assert.DoesNotContain((await files.ListHistoryAsync(0, 100)).Items, i => i.Id == id);
+        Assert.Single((await files.ListAsync(dir)).Items);
+    }
+
+    [Fact]
+    public async Task BlankDocumentTreeExportAndDuplicates()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var (docId, _, docName) = await files.CreateBlankDocAsync(dir, "plan.docx", BlankDocType.Word);
+        var one = await PutFileAsync(dir, "one.txt", "same");
+        await PutFileAsync(dir, "two.txt", "same");
+
+        Assert.Equal("plan.docx", docName);
+        Assert.Equal("two.txt", Assert.Single(await files.DuplicatesAsync(one)).Name);
+        var export = await files.GetExportDirStatusAsync(await files.ExportDirTreeAsync([dir]));
+        Assert.Contains((await files.ListAsync("0")).Items, i => i.Id == export!.FileId);
+        Assert.Contains((await files.ListAsync(dir)).Items, i => i.Id == docId);
+    }
+
+    [Fact]
+    public async Task ImagePreviewExifAndTheLivePhotoVideo()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 1, 64, 0, 0, 0, 240, 8, 2, 0, 0, 0];
+        byte[] mov = [0, 0, 0, 20, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'q', (byte)'t', 32, 32, 0, 0, 0, 0, (byte)'q', (byte)'t', 32, 32, 0, 0, 0, 8, (byte)'m', (byte)'o', (byte)'o', (byte)'v'];
+        var (id, pickCode) = await PutAsync(dir, "live.png", new ByteArrayContent([.. png, .. mov]));
+
+        var (preview, cookies) = await files.ImagePreviewWithCookiesAsync(pickCode);
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Get, HostOverride.Apply(preview.SourceUrl!));
+        request.Headers.Add("Cookie", string.Join("; ", cookies.Select(c => $"{c.Key}={c.Value}")));
+        var bytes = await (await http.SendAsync(request)).Content.ReadAsByteArrayAsync();
+
+        Assert.Equal(mov, FileService.ExtractLivePhotoVideo(bytes));
+        Assert.Null(FileService.ExtractLivePhotoVideo(png));
+        var exif = await files.PhotoExifAsync(id, preview.FileSha1);
+        Assert.Equal((320, 240), (exif!.Width, exif.Height));
+    }
+
+    [Fact]
     public void RenameRulesBecomeFormFields()
     {
         var rule = new RenameRule(RenameRuleType.DelStr, new Dictionary<string, RuleConfigValue>
