@@ -37,6 +37,7 @@ public static class Files
 {
     /// <summary>The stand-in's safe password for hidden mode (the account config has none).</summary>
     public const string SafePassword = "123456";
+    private static readonly Dictionary<string, Node> Exports = [];
     private const int NotFound = 70002, Exists = 20004, DeleteWarning = 990102;
 
     public static void Map(WebApplication app)
@@ -116,6 +117,93 @@ public static class Files
             return Page(a, hits, args, "0");
         });
         Extract.Map(Route);
+        BatchRename.Map(Route);
+        Route("POST", "files/blank_doc", (_, a, args) =>
+        {
+            var pid = long.TryParse(args.Arg("pid"), out var p) ? p : 0;
+            if (args.Arg("file_name").Trim().Length == 0) return Api.Fail(20001, "文件名不能为空");
+            var doc = NewNode(a, pid, FreeName(a, pid, args.Arg("file_name").Trim()), false);
+            doc.Data = [];
+            RecentOps.Record(a, "upload", doc);
+            return Api.Ok(new { file_id = doc.Id.ToString(), pick_code = doc.PickCode, file_name = doc.Name });
+        });
+        Route("POST", "files/export_dir", (_, a, args) =>
+        {
+            var roots = Ids(args, "file_ids").Select(id => Find(a, id)).OfType<Node>().ToList();
+            int depth = int.TryParse(args.Arg("layer_limit"), out var d) ? d : 25;
+            var text = new System.Text.StringBuilder();
+            void Walk(Node n, int level)
+            {
+                text.Append(new string(' ', level * 2)).AppendLine(n.Name);
+                if (level + 1 < depth) foreach (var c in Children(a, n.Id).OrderBy(c => c.Name, StringComparer.Ordinal)) Walk(c, level + 1);
+            }
+            roots.ForEach(r => Walk(r, 0));
+            var file = NewNode(a, roots.FirstOrDefault()?.ParentId ?? 0, FreeName(a, roots.FirstOrDefault()?.ParentId ?? 0, "目录树.txt"), false);
+            file.Data = System.Text.Encoding.UTF8.GetBytes(text.ToString());
+            Exports[file.Id.ToString()] = file;
+            return Api.Ok(new { export_id = file.Id.ToString() });
+        });
+        Route("GET", "files/export_dir", (_, a, args) => Exports.TryGetValue(args.Arg("export_id"), out var f)
+            ? Api.Ok(new { file_id = f.Id.ToString(), pick_code = f.PickCode, file_name = f.Name }) : Missing());
+        Route("POST", "files/cover_display", (_, a, args) =>
+        {
+            var targets = Ids(args, "file_id").Select(id => Find(a, id)).OfType<Node>().ToList();
+            foreach (var n in targets) n.ShowPlayLong = args.Arg("show") == "1";
+            string Ext(Node n) => Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant();
+            return Api.Ok(new { affected = targets.Count, video = targets.Count(n => TypeExts["4"].Contains(Ext(n))), audio = targets.Count(n => TypeExts["3"].Contains(Ext(n))) });
+        });
+        Route("GET", "files/duplicates", (_, a, args) => Find(a, args.Arg("file_id")) is { IsDir: false } n
+            ? Api.Ok(Alive(a).Where(x => !x.IsDir && x.Id != n.Id && x.Sha1 == n.Sha1).Select(x => new
+            {
+                file_id = x.Id.ToString(), sha1 = x.Sha1, pick_code = x.PickCode, user_ptime = x.Created.ToUnixTimeSeconds(), file_name = x.Name,
+                file_size = x.Data?.Length ?? 0, status = 1, ico = Path.GetExtension(x.Name).TrimStart('.'), parent_id = x.ParentId.ToString(),
+                parent_name = x.ParentId == 0 ? "根目录" : a.Nodes.FirstOrDefault(p => p.Id == x.ParentId)?.Name ?? "",
+            }))
+            : Missing());
+        Route("GET", "history/list", (_, a, args) =>
+        {
+            var rows = a.Operations.Where(o => o.Behavior == "upload" && Find(a, o.NodeId.ToString()) is not null).OrderByDescending(o => o.Time).ToList();
+            int offset = int.TryParse(args.Arg("offset"), out var o) ? o : 0, limit = int.TryParse(args.Arg("limit"), out var l) ? l : 30;
+            return Api.Ok(new
+            {
+                total = rows.Count,
+                list = rows.Skip(offset).Take(limit).Select(op => a.Nodes.First(n => n.Id == op.NodeId) is var n ? new
+                {
+                    id = op.Id.ToString(), file_id = n.Id.ToString(), parent_id = n.ParentId.ToString(), file_name = n.Name, file_category = n.IsDir ? 0 : 1,
+                    file_size = n.Data?.Length ?? 0, sha1 = n.Sha1, pick_code = n.PickCode, ico = Path.GetExtension(n.Name).TrimStart('.'),
+                    update_time = op.Time.ToUnixTimeSeconds(), parent_name = n.ParentId == 0 ? "" : a.Nodes.FirstOrDefault(p => p.Id == n.ParentId)?.Name ?? "",
+                } : null),
+            });
+        });
+        Route("GET", "history/receive_list", (_, _, _) => Api.Ok(new { total = 0, list = Array.Empty<object>() }));
+        Route("POST", "history/delete", (_, a, args) =>
+        {
+            var ids = Ids(args, "ids").ToHashSet();
+            var gone = a.Operations.Where(o => o.Behavior == "upload" && (args.Arg("all") == "1" || ids.Contains(o.Id.ToString()))).ToList();
+            if (args.Arg("delete_source") == "1")
+                foreach (var n in gone.Select(o => Find(a, o.NodeId.ToString())).OfType<Node>()) { n.Deleted = true; n.DeletedAt = State.Now; }
+            a.Operations.RemoveAll(gone.Contains);
+            return Api.Ok();
+        });
+        Route("GET", "files/image", (ctx, a, args) =>
+        {
+            if (Alive(a).FirstOrDefault(n => !n.IsDir && n.PickCode == args.Arg("pickcode")) is not { } n) return Missing();
+            ctx.Response.Headers.Append("Set-Cookie", $"img_token={State.Sha1Hex(n.PickCode)}; path=/");
+            string Url(int width) => $"https://webapi.{State.Domain(ctx)}/files/image_data/{n.PickCode}_{width}";
+            return Api.Ok(new { url = Url(800), all_url = new[] { Url(200), Url(800), Url(1440) }, origin_url = Url(0), source_url = Url(0), file_name = n.Name, file_sha1 = n.Sha1, pick_code = n.PickCode });
+        });
+        app.MapGet("/webapi/files/image_data/{name}", (HttpContext ctx, string name) =>
+        {
+            lock (State.Gate)
+            {
+                var pickCode = name[..Math.Max(0, name.LastIndexOf('_'))];
+                var n = State.Accounts.SelectMany(x => x.Nodes).FirstOrDefault(x => x.PickCode == pickCode && !x.Deleted);
+                return n is not null && ctx.Request.Cookies["img_token"] == State.Sha1Hex(pickCode)
+                    ? Results.Bytes(n.Data ?? [], "image/" + Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant()) : Results.StatusCode(403);
+            }
+        });
+        Route("GET", "files/exif", (_, a, args) => Find(a, args.Arg("file_id")) is { IsDir: false } n
+            ? Api.Ok(ImageSize(n.Data ?? []) is var (w, h) ? new { w, h, e = new Dictionary<string, string>() } : null) : Missing());
         Route("GET", "rb", RecycleList);
         Route("POST", "rb/revert", RecycleRevert);
         Route("POST", "rb/clean", RecycleClean);
@@ -130,9 +218,20 @@ public static class Files
                 var a = State.Accounts.First(x => x.UserId == user_id);
                 var n = NewNode(a, long.Parse(pid), name, false);
                 n.Data = body.ToArray();
+                RecentOps.Record(a, "upload", n);
                 return Results.Json(new { id = n.Id.ToString(), pick_code = n.PickCode });
             }
         });
+    }
+
+    /// <summary>Width and height from a PNG header or a JPEG frame marker; 0, 0 for anything else.</summary>
+    private static (int, int) ImageSize(byte[] d)
+    {
+        if (d.Length > 24 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G')
+            return (d[16] << 24 | d[17] << 16 | d[18] << 8 | d[19], d[20] << 24 | d[21] << 16 | d[22] << 8 | d[23]);
+        for (var i = 2; d.Length > 1 && d[0] == 0xFF && d[1] == 0xD8 && i + 9 < d.Length; i += 2 + (d[i + 2] << 8 | d[i + 3]))
+            if (d[i + 1] is 0xC0 or 0xC1 or 0xC2) return (d[i + 7] << 8 | d[i + 8], d[i + 5] << 8 | d[i + 6]);
+        return (0, 0);
     }
 
     // ---- tree helpers
@@ -304,7 +403,9 @@ public static class Files
         if (name.Length == 0) return Api.Fail(20001, "文件夹名称不能为空");
         if (pid != 0 && Find(a, pid.ToString()) is not { IsDir: true }) return Missing();
         if (Children(a, pid).Any(c => c.Name == name)) return Api.Fail(Exists, "该目录名称已存在");
-        return Api.Ok(new { cid = NewNode(a, pid, name, true).Id.ToString(), cname = name });
+        var folder = NewNode(a, pid, name, true);
+        RecentOps.Record(a, "new_folder", folder);
+        return Api.Ok(new { cid = folder.Id.ToString(), cname = name });
     }
 
     private static IResult Rename(HttpContext ctx, Account a, Dictionary<string, string> args)
@@ -314,6 +415,7 @@ public static class Files
             if (Find(a, key[15..^1]) is not { } n) return Missing();
             if (name.Trim().Length == 0) return Api.Fail(20001, "文件名不能为空");
             if (Children(a, n.ParentId).Any(c => c.Id != n.Id && c.Name == name)) return Api.Fail(Exists, "该名称已存在");
+            RecentOps.Record(a, "rename", n, n.Name);
             n.Name = name;
             n.Modified = State.Now;
         }
@@ -336,7 +438,7 @@ public static class Files
                 has_conflict = true, move_total = sources.Count,
                 conflict_list = conflicts.Select(c => new { source_fid = c.s.Id.ToString(), source_name = c.s.Name, source_type = c.s.IsDir ? 0 : 1, target_name = c.d!.Name, conflict_type = ConflictKind(c.s, c.d) }),
             });
-        foreach (var s in sources) MoveOne(a, s, pid, actions.GetValueOrDefault(s.Id.ToString()) ?? "keep_both");
+        foreach (var s in sources) { MoveOne(a, s, pid, actions.GetValueOrDefault(s.Id.ToString()) ?? "keep_both"); RecentOps.Record(a, "move", s); }
         return Api.Ok(new { has_conflict = false, move_total = sources.Count, conflict_list = Array.Empty<object>() });
     }
 
@@ -364,15 +466,16 @@ public static class Files
         if (pid != 0 && Find(a, pid.ToString()) is not { IsDir: true }) return Missing();
         var sources = Ids(args, "fid").Select(id => Find(a, id)).OfType<Node>().ToList();
         if (sources.Any(n => IsUnder(a, pid, n.Id))) return Api.Fail(20018, "不能复制到自身或子目录");
-        foreach (var s in sources) CopyOne(a, s, pid);
+        foreach (var s in sources) RecentOps.Record(a, "copy", CopyOne(a, s, pid));
         return Api.Ok();
     }
 
-    private static void CopyOne(Account a, Node s, long pid)
+    private static Node CopyOne(Account a, Node s, long pid)
     {
         var n = NewNode(a, pid, FreeName(a, pid, s.Name), s.IsDir);
         n.Data = s.Data;
         foreach (var child in Children(a, s.Id).ToList()) CopyOne(a, child, n.Id);
+        return n;
     }
 
     private static IResult Delete(HttpContext ctx, Account a, Dictionary<string, string> args)
@@ -381,7 +484,7 @@ public static class Files
         if (targets.Count == 0) return Missing();
         if (args.Arg("ignore_warn") != "1" && targets.Any(n => n.Hidden))
             return Api.Fail(DeleteWarning, "所选内容包含隐藏文件，确定删除吗？");
-        foreach (var n in targets) { n.Deleted = true; n.DeletedAt = State.Now; a.Shortcuts.Remove(n.Id); }
+        foreach (var n in targets) { n.Deleted = true; n.DeletedAt = State.Now; a.Shortcuts.Remove(n.Id); RecentOps.Record(a, "delete", n); }
         return Api.Ok();
     }
 
