@@ -78,12 +78,12 @@ public static class CouponListDecoder
                     Id: id,
                     Name: Get(item, "name") is {ValueKind: JsonValueKind.String} ? item.GetProperty("name").GetString() ?? "" : "",
                     CashMoney: PurchaseMoney.Parse(PaymentResponseParser.Stringify(Get(item, "cash_money"))) ?? 0m,
-                    MaxMoney: PurchaseMoney.Parse(PaymentResponseParser.Stringify(Get(item, "max_money"))) ?? 0m,
+                    MinSpend: PurchaseMoney.Parse(PaymentResponseParser.Stringify(Get(item, "max_money"))) ?? 0m,
                     ValidEnd: validEnd <= 0 ? null : DateTimeOffset.FromUnixTimeSeconds(validEnd).UtcDateTime,
                     IsExpired: PaymentResponseParser.ToInt(Get(item, "is_expired")) == 1,
                     IsLocked: lockOrder.Length > 0 && lockOrder != "0",
                     Description: Get(item, "description") is {ValueKind: JsonValueKind.String} ? item.GetProperty("description").GetString() : null,
-                    VipProductIds: vipProductIds));
+                    AllowedProductIds: vipProductIds));
             }
 
             // 可用优先：未过期者，按满减金额降序。

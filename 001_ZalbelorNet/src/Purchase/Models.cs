@@ -107,12 +107,12 @@ public sealed class PurchaseCatalog
 public static class BankKindExtensions
 {
     /// <summary>
-    /// Every kind other than Pnr maps to "soopay_web", so a new bank kind silently uses that
+    /// Every kind other than OnlineBank maps to "soopay_web", so a new bank kind silently uses that
     /// gateway.
     /// </summary>
     public static string RawValue(this BankKind kind) => kind switch
     {
-        BankKind.Pnr => "pnr_new",
+        BankKind.OnlineBank => "pnr_new",
         _ => "soopay_web",
     };
 }

@@ -365,15 +365,15 @@ public static class PaymentResponseParser
             : 1800;
 
         return new PreOrder(
-            appId: outAppId,
-            orderId: orderId,
-            amount: form.GetValueOrDefault("amount", ""),
-            subject: form.GetValueOrDefault("subject", ""),
-            timeOut: timeOut,
-            payment: form.GetValueOrDefault("payment", ""),
-            submitUrl: submitUrl,
-            submitForm: form,
-            isDirectDeduct: form.GetValueOrDefault("cut") == "1");
+            AppId: outAppId,
+            OrderId: orderId,
+            AmountCny: form.GetValueOrDefault("amount", ""),
+            Subject: form.GetValueOrDefault("subject", ""),
+            TimeoutSeconds: timeOut,
+            Payment: form.GetValueOrDefault("payment", ""),
+            SubmitUrl: submitUrl,
+            SubmitForm: form,
+            IsDirectDeduct: form.GetValueOrDefault("cut") == "1");
     }
 
     /// <summary>把 dpm 响应解析成付款界面；对齐 Rust <c>cashier_surface_from</c>。</summary>
@@ -421,10 +421,10 @@ public static class PaymentResponseParser
                         orderId = oid;
                     }
                     return new CashierSurface.WechatQr(new WeChatQrPayload(
-                        qrCodeUrl: qrUrl,
-                        statusUrl: statusUrl,
-                        bizInfo: WeChatQrSource.DecodeBizPayUrl(qrUrl),
-                        orderId: orderId));
+                        QrcodeUrl: qrUrl,
+                        StatusUrl: statusUrl,
+                        BizPayUrl: WeChatQrSource.DecodeBizPayUrl(qrUrl),
+                        PayOrderId: orderId));
                 }
                 if (Get(payload, "url") is { ValueKind: JsonValueKind.String } u
                     && Uri.TryCreate(u.GetString(), UriKind.Absolute, out Uri? ext))

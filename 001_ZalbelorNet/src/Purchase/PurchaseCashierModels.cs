@@ -40,9 +40,9 @@ public abstract record CashierSurface
 public sealed record OrderPollResult(OrderPollState State, string? Message = null)
 {
     /// <summary>
-    /// Every state except Pending counts as terminal, so a poll loop stops on any other value of
-    /// OrderPollState, including ones it does not handle specifically. Only Pending means polling
+    /// Every state except Waiting counts as terminal, so a poll loop stops on any other value of
+    /// OrderPollState, including ones it does not handle specifically. Only Waiting means polling
     /// should continue.
     /// </summary>
-    public bool IsTerminal => State != OrderPollState.Pending;
+    public bool IsTerminal => State != OrderPollState.Waiting;
 }

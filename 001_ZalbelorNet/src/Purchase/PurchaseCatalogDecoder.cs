@@ -149,9 +149,9 @@ public static class PurchaseCatalogDecoder {
             Tab = tab,
             Name = PurchaseText.StripHtmlTags(
                 PurchaseText.NonEmpty(detail?.Name) ?? PurchaseText.NonEmpty(item.ProductName) ?? PurchaseText.NonEmpty(detail?.ProductName) ?? pid,
-                isSpace: false
+                preservingLineBreaks: true
             ),
-            Desc = PurchaseText.NonEmpty(detail?.Desc) is { } d ? PurchaseText.StripHtmlTags(d, isSpace: true) : "",
+            Desc = PurchaseText.NonEmpty(detail?.Desc) is { } d ? PurchaseText.StripHtmlTags(d) : "",
             PriceCny = price,
             OriginalPriceCny = orig,
             PriceShow = PurchaseText.NonEmpty(item.PriceShow),

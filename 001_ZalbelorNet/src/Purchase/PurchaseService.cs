@@ -81,7 +81,7 @@ public sealed class PurchaseService
         // value like 19.999999 becomes 20.00 rather than carrying binary noise into money
         // arithmetic.
         return new CashDiscount(
-            PurchaseMoney.Round2((decimal)envelope.Data.PayMoney.Value),
+            PurchaseMoney.Round2((decimal)envelope.Data.PayMoney.Value.Value),
             PurchaseMoney.Round2((decimal)(envelope.Data.CashMoney?.Value ?? 0)),
             PurchaseMoney.Round2((decimal)(envelope.Data.CashMoneyPzv?.Value ?? 0)));
     }

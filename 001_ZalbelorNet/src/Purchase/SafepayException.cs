@@ -6,4 +6,6 @@ public sealed class SafepayException : Exception
     /// Tells the caller which verification, SMS code or password, is still needed.
     /// </summary>
     public SafepayErrorKind Kind { get; }
+
+    public SafepayException(SafepayErrorKind kind) => Kind = kind;
 }
