@@ -43,6 +43,7 @@ Push.Map(app);
 Files.Map(app);
 RecentOps.Map(app);
 Update.Map(app);
+Purchase.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
 {
