@@ -43,7 +43,7 @@ public static class PurchaseTabExtensions
     /// Unlike FromRawValue, this never returns null and also accepts the "fengbi" alias; any
     /// unknown anchor, including "default" and "vip", falls back to Vip.
     /// </summary>
-    public static PurchaseTab FromAnchor(string anchor) => anchor switch
+    public static PurchaseTab FromAnchor(this string? anchor) => anchor switch
     {
         "space" => PurchaseTab.Space,
         "odq" => PurchaseTab.Odq,

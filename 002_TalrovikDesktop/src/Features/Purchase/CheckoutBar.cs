@@ -143,7 +143,7 @@ public sealed class CheckoutBar : PurchaseSection
         // The price shown is the gross amount for the current count from the view model, not the
         // product's unit price.
         var price = PurchaseParts.PriceLine(
-            PurchaseMoneyFormat.WebPrice(this.Vm.GrossCny),
+            PurchaseMoney.WebPriceString(this.Vm.GrossCny),
             currencySize: 18,
             amountSize: 36,
             yuanSize: 14,
@@ -156,7 +156,7 @@ public sealed class CheckoutBar : PurchaseSection
         if (this.Vm.GrossOriginalCny is { } original)
         {
             var orig = Text(
-                L.F("原价{0}元", PurchaseMoneyFormat.WebPrice(original)),
+                L.F("原价{0}元", PurchaseMoney.WebPriceString(original)),
                 13,
                 theme.SummaryOrig);
             orig.TextDecorations = TextDecorations.Strikethrough;
@@ -166,7 +166,7 @@ public sealed class CheckoutBar : PurchaseSection
             if (this.Vm.GrossSavingsCny is { } saved)
             {
                 var savings = Text(
-                    L.F("立省{0}元", PurchaseMoneyFormat.WebPrice(saved)),
+                    L.F("立省{0}元", PurchaseMoney.WebPriceString(saved)),
                     13,
                     theme.SummarySave,
                     FontWeight.Medium);

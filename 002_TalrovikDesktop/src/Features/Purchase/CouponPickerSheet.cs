@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Zalbelor.Net.Purchase;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.ViewModels;
 using Avalonia.Interactivity;
 using System;
 using System.Linq;

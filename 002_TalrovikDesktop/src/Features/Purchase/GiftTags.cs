@@ -4,7 +4,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using Zalbelor.Net.Purchase;
-using Talrovik.Desktop.ViewModels;
 using System.Collections.Generic;
 
 namespace Talrovik.Desktop.Features.Purchase;

@@ -161,7 +161,7 @@ public sealed class ProductCard : Button
             Text = product.Name,
             FontSize = 18,
             FontWeight = FontWeight.Medium,
-            Foreground = Brush(isSelected ? theme.SelectedTitle : VipTheme.WithOpacity(VipTheme.TextMain, 0.85)),
+            Foreground = PurchaseSection.Brush(isSelected ? theme.SelectedTitle : VipTheme.WithOpacity(VipTheme.TextMain, 0.85)),
             TextWrapping = TextWrapping.Wrap,
             MaxLines = 2,
             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -172,7 +172,7 @@ public sealed class ProductCard : Button
         content.Children.Add(title);
 
         var priceColor = isSelected ? theme.SelectedPrice : (isPromo ? theme.PriceColor : VipTheme.PriceDark);
-        var priceLine = PurchaseParts.PriceLine(PurchaseMoneyFormat.WebPrice(product.PriceCny), 16, 44, 16, priceColor);
+        var priceLine = PurchaseParts.PriceLine(PurchaseMoney.WebPriceString(product.PriceCny), 16, 44, 16, priceColor);
         priceLine.HorizontalAlignment = HorizontalAlignment.Center;
         content.Children.Add(priceLine);
         content.Children.Add(SubLine(product, isSelected, theme));
@@ -223,8 +223,8 @@ public sealed class ProductCard : Button
             Height = CardHeight,
             CornerRadius = new CornerRadius(Radius),
             BorderThickness = new Thickness(isSelected ? 2 : 1),
-            BorderBrush = Brush(isSelected ? theme.SelectedBorder : theme.CardBorder),
-            Background = isSelected ? theme.SelectedCardGradient : Brush(VipTheme.CardBg),
+            BorderBrush = PurchaseSection.Brush(isSelected ? theme.SelectedBorder : theme.CardBorder),
+            Background = isSelected ? theme.SelectedCardGradient : PurchaseSection.Brush(VipTheme.CardBg),
             BoxShadow = isSelected
                 ? new BoxShadows(new BoxShadow
                 {
@@ -270,7 +270,7 @@ public sealed class ProductCard : Button
         if (product.OriginalPriceCny is { } original)
         {
             var strike = PurchaseSection.Text(
-                L.F("原价{0}元", PurchaseMoneyFormat.WebPrice(original)),
+                L.F("原价{0}元", PurchaseMoney.WebPriceString(original)),
                 12,
                 isSelected ? theme.SelectedOriginalPrice : theme.OriginalPriceColor);
             strike.TextDecorations = TextDecorations.Strikethrough;

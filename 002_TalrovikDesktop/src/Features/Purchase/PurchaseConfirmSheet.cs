@@ -210,17 +210,17 @@ public sealed class PurchaseConfirmSheet : PurchaseSection
         var host = new StackPanel { Orientation = Orientation.Vertical, Spacing = 8 };
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         row.Children.Add(LocText("已选权益：", 13, VipTheme.TextSub));
-        // On the Xiaomi tab the product line shows the coin amount instead of SelectedProduct, so
+        // On the coin tab the product line shows the coin amount instead of SelectedProduct, so
         // it has a value even when no product is selected.
-        var productName = Vm.ActiveTab == PurchaseTab.Xiaomi
+        var productName = Vm.ActiveTab == PurchaseTab.Fengbi
             ? L.F("枫币 {0} 个", PurchaseCenterViewModel.FormatFengbi(Vm.FengbiAmount))
             : Vm.SelectedProduct?.Name ?? "";
         row.Children.Add(Text(productName, 15, VipTheme.Brand, FontWeight.SemiBold));
         host.Children.Add(row);
 
-        // The description box is skipped on the Xiaomi tab even if a product is still selected
+        // The description box is skipped on the coin tab even if a product is still selected
         // from another tab.
-        if (Vm.SelectedProduct is { } product && Vm.ActiveTab != PurchaseTab.Xiaomi)
+        if (Vm.SelectedProduct is { } product && Vm.ActiveTab != PurchaseTab.Fengbi)
         {
             var infoHost = new StackPanel { Orientation = Orientation.Vertical, Spacing = 6 };
             if (product.Desc.Length > 0)
@@ -261,13 +261,13 @@ public sealed class PurchaseConfirmSheet : PurchaseSection
         _targetRow.IsVisible = Vm.ShowsTargetField;
         // The label depends on both the tab and the recharge mode; visibility comes separately
         // from ShowsTargetField.
-        _targetLabel.Text = L.T(Vm.ActiveTab == PurchaseTab.Xiaomi ? "赠送老乡" : Vm.IsXiaomiRechargeMode ? "充值手机号" : "开通账号");
+        _targetLabel.Text = L.T(Vm.ActiveTab == PurchaseTab.Fengbi ? "赠送老乡" : Vm.IsXiaomiRechargeMode ? "充值手机号" : "开通账号");
     }
 
     // 购买方式（小米）
     private void RefreshMode()
     {
-        if (Vm.ActiveTab != PurchaseTab.Xiaomi)
+        if (Vm.ActiveTab != PurchaseTab.Fengbi)
         {
             Fill(_modeHost, null);
             // Fill already hides the host when given null; this line repeats that.
@@ -299,9 +299,9 @@ public sealed class PurchaseConfirmSheet : PurchaseSection
     // 购买份数
     private void RefreshCount()
     {
-        // The stepper is hidden on the Xiaomi tab, when MaxCount is zero or less, or when no
+        // The stepper is hidden on the coin tab, when MaxCount is zero or less, or when no
         // product is selected.
-        if (Vm.ActiveTab == PurchaseTab.Xiaomi || Vm.MaxCount <= 0) { Fill(_countHost, null); return; }
+        if (Vm.ActiveTab == PurchaseTab.Fengbi || Vm.MaxCount <= 0) { Fill(_countHost, null); return; }
         var product = Vm.SelectedProduct; if (product is null) { Fill(_countHost, null); return; }
         // Only this product id gets the quick-pick counts; all other products get an empty array.
         var quickCounts = product.Id == "25091501" ? PurchaseCatalog.SpecialQuickCounts : Array.Empty<int>();

@@ -23,14 +23,6 @@ public interface IPurchaseHost
     void Notify(string title, string body);
 }
 
-public enum PaymentMethodOption
-{
-    Wechat,
-    Alipay,
-    Bank,
-    Fengbi,
-}
-
 public enum PurchasePhase
 {
     /// <summary>

@@ -4,6 +4,7 @@ using Avalonia.Controls.Documents;
 using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Talrovik.Desktop.Features.Purchase;
 
@@ -15,14 +16,14 @@ internal static class PurchaseParts
     /// number is shown as given, so the caller formats it; the three sizes let the ¥, digits and 元
     /// use different scales.
     /// </summary>
-    public static TextBlock PriceLine(string number, double prefixSize, double numberSize, double suffixSize, Color color)
+    public static TextBlock PriceLine(string number, double currencySize, double amountSize, double yuanSize, Color color)
     {
         var block = new TextBlock { Foreground = PurchaseSection.Brush(color), TextWrapping = TextWrapping.NoWrap, VerticalAlignment = VerticalAlignment.Center };
         // Inlines may be null on a new TextBlock and is created before the runs are added.
         block.Inlines ??= new InlineCollection();
-        block.Inlines.Add(new Run("¥") { FontSize = prefixSize, FontWeight = FontWeight.Medium });
-        block.Inlines.Add(new Run(number) { FontSize = numberSize, FontWeight = FontWeight.Bold });
-        block.Inlines.Add(new Run(Talrovik.Desktop.Localization.L.T("元")) { FontSize = suffixSize });
+        block.Inlines.Add(new Run("¥") { FontSize = currencySize, FontWeight = FontWeight.Medium });
+        block.Inlines.Add(new Run(number) { FontSize = amountSize, FontWeight = FontWeight.Bold });
+        block.Inlines.Add(new Run(Talrovik.Desktop.Localization.L.T("元")) { FontSize = yuanSize });
         return block;
     }
 

@@ -204,7 +204,7 @@ public sealed class TargetAccountField : PurchaseSection
 				if (string.IsNullOrEmpty(_textBox.Text) && !Vm.IsXiaomiRechargeMode)
 				{
 					_statusHost.Children.Add(PurchaseSection.LocText(
-Vm.ActiveTab == Zalbelor.Net.Purchase.PurchaseTab.Gift
+Vm.ActiveTab == Zalbelor.Net.Purchase.PurchaseTab.Fengbi
 								? "输入后自动校验，赠送必填"
 								: "不填则为自己购买",
 							11, VipTheme.TextMuted, FontWeight.Normal));
@@ -252,7 +252,7 @@ Vm.ActiveTab == Zalbelor.Net.Purchase.PurchaseTab.Gift
 			Spacing = 6,
 		};
 		text.Children.Add(PurchaseSection.LocText("开通说明", 12, VipTheme.TextMain, FontWeight.SemiBold));
-		var lines = Vm.ActiveTab == Zalbelor.Net.Purchase.PurchaseTab.Gift
+		var lines = Vm.ActiveTab == Zalbelor.Net.Purchase.PurchaseTab.Fengbi
 			? new[]
 			{
 				"1. " + "输入手机号或 soldato 账号，将为该老乡充值枫币",
@@ -336,7 +336,7 @@ Vm.ActiveTab == Zalbelor.Net.Purchase.PurchaseTab.Gift
 		if (Vm.IsBuyingForOthers)
 		{
 			row.Children.Add(PurchaseSection.LocText(
-				Vm.ActiveTab == Zalbelor.Net.Purchase.PurchaseTab.Gift
+				Vm.ActiveTab == Zalbelor.Net.Purchase.PurchaseTab.Fengbi
 						? "将为该老乡充值"
 						: "将为该账号购买",
 					11, VipTheme.TextSub, FontWeight.Normal));
