@@ -45,6 +45,7 @@ Files.Map(app);
 RecentOps.Map(app);
 Update.Map(app);
 Transfer.Map(app);
+Purchase.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
 {
