@@ -1,0 +1,608 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Zalbelor.Net.Files;
+using Zalbelor.Net.Networking;
+
+namespace Talrovik.Desktop.Features.Files;
+
+/// <summary>
+/// 文件列表 ViewModel 的核心：当前目录、列表状态、选择与各项文件操作。
+/// 分页/搜索/宫格取数在 FilesViewModel.*.cs 其余部分。
+/// </summary>
+public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost, IDisposable
+{
+    public enum FileViewMode { List, Grid }
+    public enum FileTimeColumn { Modified, Created, Opened }
+    public enum HistoryKind { Upload, Receive }
+
+    public sealed record TreeExportRequest(IReadOnlyList<string> FileIds, int? LayerLimit);
+    public sealed record TreeExportResult(DirTreeExport? File, string? Error);
+
+    private sealed record ModePage(IReadOnlyList<FileItem> Items, int Total, int Offset, int RawCount,
+        IReadOnlyList<PathNode>? Path, long ServerUtime, FilePage? Raw);
+    private readonly record struct ReloadResult(bool Applied, int Epoch);
+    private readonly record struct ResolvedSort(FileSort Sort, bool FolderPin, FileTimeColumn TimeColumn);
+    private sealed record HistoryPage(IReadOnlyList<FileItem> Items, int Total, int Offset, int RawCount);
+    private sealed record SearchReturnState(string Keyword, string InputText, string DirectoryId, FileSearchScope Scope,
+        IReadOnlyList<PathNode> Path, IReadOnlyList<FileItem> AllItems, IReadOnlyList<FileItem> VisibleItems, int ReportedCount,
+        ResolvedSort Sort, FileTypeFilter TypeFilter, string ExtFilter, int Page, int NextPageOffset, HashSet<string> Selection,
+        string? SelectionAnchorId, bool IsHistoryList, bool HistoryReturnPending, Guid ScrollId);
+
+    public const int PageSize = 100;
+    private const int SearchHistoryMax = 10;
+    private static readonly TimeSpan StaleAfter = TimeSpan.FromSeconds(30);
+
+    private readonly FilesEnvironment _env;
+    private readonly Action<Action> _dispatch;
+    private readonly HistoryKind? _historyKind;
+    private readonly bool _persistDirectory;
+    private int _totalCount, _nextPageOffset, _reloadEpoch;
+    private string _lastPagingContext = "";
+    private bool _restoringLastDirectory, _useServerSortMemory = true;
+    private List<FileItem>? _searchItems;
+    private SearchReturnState? _searchReturnState;
+    private CancellationTokenSource? _searchCancellation;
+    private string? _searchRequestKey;
+    private DateTime? _loadedAt;
+
+    [ObservableProperty] private IReadOnlyList<FileItem> _items = [];
+    [ObservableProperty] private HashSet<string> _selection = new(StringComparer.Ordinal);
+    [ObservableProperty] private string _currentDirectoryId = "0";
+    [ObservableProperty] private IReadOnlyList<PathNode> _path = [];
+    [ObservableProperty] private int _page = 1;
+    [ObservableProperty] private bool _hasMore;
+    [ObservableProperty] private bool _isLoading;
+    [ObservableProperty] private string? _errorMessage;
+    [ObservableProperty] private FileSort _sort = new(FileSort.Field.UpdateTime, false);
+    [ObservableProperty] private bool _folderPin = true;
+    [ObservableProperty] private FileTimeColumn _timeColumn = FileTimeColumn.Modified;
+    [ObservableProperty] private FileTypeFilter _typeFilter = FileTypeFilter.All;
+    [ObservableProperty] private string _extFilter = "";
+    [ObservableProperty] private bool _starredOnly;
+    [ObservableProperty] private FileLabel? _activeLabelFilter;
+    [ObservableProperty] private bool _isHistoryList;
+    [ObservableProperty] private bool _historyReturnPending;
+    [ObservableProperty] private bool _isSearchResult;
+    [ObservableProperty] private string _searchText = "";
+    [ObservableProperty] private FileSearchScope _searchScope = FileSearchScope.AllFiles;
+    [ObservableProperty] private IReadOnlyList<string> _searchHistory = [];
+    [ObservableProperty] private string _searchReturnKeyword = "";
+    [ObservableProperty] private string _activeSearchKeyword = "";
+    [ObservableProperty] private int _searchReportedCount;
+    [ObservableProperty] private int _searchAvailableCount;
+    [ObservableProperty] private FileViewMode _viewMode = FileViewMode.List;
+    [ObservableProperty] private ToastMessage? _toast;
+    [ObservableProperty] private MoveConflictPrompt? _moveConflictPrompt;
+    [ObservableProperty] private MoveProgressState? _movingProgress;
+    [ObservableProperty] private PathMoveRequest? _pendingPathMove;
+    [ObservableProperty] private ShareDeleteWarning? _pendingShareDelete;
+    [ObservableProperty] private IReadOnlyList<FileLabel> _allLabels = [];
+    [ObservableProperty] private IReadOnlyDictionary<string, int> _folderDurations = new Dictionary<string, int>();
+
+    /// <param name="env">服务与回调。</param>
+    /// <param name="starredOnly">星标页：只列星标文件。</param>
+    /// <param name="historyKind">最近上传/接收页：列历史记录而不是目录。</param>
+    /// <param name="labelFilter">标签页：只列此标签的文件。</param>
+    /// <param name="dispatch">切到 UI 线程；默认 Avalonia 调度器。</param>
+    /// <param name="restoreLastDirectory">启动时回到上次打开的目录。</param>
+    /// <param name="persistDirectory">记住当前目录供下次启动。</param>
+    public FilesViewModel(FilesEnvironment env, bool starredOnly = false, HistoryKind? historyKind = null, FileLabel? labelFilter = null,
+        Action<Action>? dispatch = null, bool restoreLastDirectory = false, bool persistDirectory = false)
+    {
+        _env = env ?? throw new ArgumentNullException(nameof(env));
+        _dispatch = dispatch ?? (a => { if (Dispatcher.UIThread.CheckAccess()) a(); else Dispatcher.UIThread.Post(a); });
+        _starredOnly = starredOnly;
+        _historyKind = historyKind;
+        _isHistoryList = historyKind is not null;
+        _activeLabelFilter = labelFilter;
+        _persistDirectory = persistDirectory;
+        if (restoreLastDirectory && _env.Settings.GetString(LastDirectoryKey, "0") is { Length: > 0 } last)
+        {
+            _currentDirectoryId = last;
+            _restoringLastDirectory = last != "0";
+        }
+        LoadHistory();
+        _env.Settings.SettingChanged += OnSettingChanged;
+    }
+
+    /// <summary>Raised with the directory being left, before a navigation.</summary>
+    public event Action<string>? WillNavigateDirectory;
+
+    public FilesEnvironment Environment => _env;
+    public HistoryKind? HistoryKindValue => _historyKind;
+    public string? SelectionAnchorId { get; set; }
+    public Guid SearchScrollId { get; private set; } = Guid.NewGuid();
+    /// <summary>The last reload started by a paging change (awaited by tests).</summary>
+    internal Task PendingWorkForTests { get; private set; } = Task.CompletedTask;
+    public string CurrentFolderName => Path.Count > 0 ? Path[^1].Name : "";
+    public bool UseServerSortMemory => _useServerSortMemory && !IsSearchResult;
+    private FileSort EffectiveSort => Sort;
+    private bool EffectiveStarredOnly => StarredOnly;
+    private bool IsFiltering => TypeFilter != FileTypeFilter.All || ExtFilter.Length > 0;
+    private ResolvedSort CurrentResolvedSort => new(Sort, FolderPin, TimeColumn);
+    private long EffectiveUserId => _env.CurrentUserId() ?? 0;
+    private string LastDirectoryKey => $"lastDirectory_{EffectiveUserId}";
+
+    private void OnSettingChanged(object? sender, string key)
+    {
+        if (key is FilesPagingSettings.ModeKey or FilesPagingSettings.SizeKey) OnPagingSettingChanged();
+    }
+
+    // ------------------------------------------------------------------ helpers
+
+    private void Dispatch(Action action) => _dispatch(action);
+
+    private bool StillCurrent(int epoch) => Volatile.Read(ref _reloadEpoch) == epoch;
+
+    private void MarkLoaded() => _loadedAt = DateTime.UtcNow;
+
+    private void Handle(Exception ex)
+    {
+        if (ex is OperationCanceledException) return;
+        if (ex is ApiException { IsSessionExpired: true }) { _env.OnSessionExpired(); return; }
+        if (_env.PresentSpaceGuideIfNeeded(ex)) return;
+        string message = ApiClient.UserFacingMessage(ex);
+        Dispatch(() => { ErrorMessage = message; ShowToast(message, true); });
+    }
+
+    public void ShowToast(string text, bool isError) => Dispatch(() => Toast = new ToastMessage(text, isError));
+
+    private void SetPageState(IReadOnlyList<FileItem> items, int total, int nextOffset)
+    {
+        Volatile.Write(ref _totalCount, total);
+        Volatile.Write(ref _nextPageOffset, nextOffset);
+        Items = items;
+        HasMore = IsPaged ? Page < PageCount : nextOffset < total;
+        ErrorMessage = null;
+        OnPropertyChanged(nameof(TotalCount));
+    }
+
+    private void SetPathState(IReadOnlyList<PathNode> path)
+    {
+        Path = path;
+        OnPropertyChanged(nameof(CurrentFolderName));
+    }
+
+    private static List<FileItem> MergeDistinctById(IEnumerable<FileItem> existing, IEnumerable<FileItem> more)
+    {
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+        return existing.Concat(more).Where(item => seen.Add(item.Id)).ToList();
+    }
+
+    /// <summary>Offset of the next page: where the server says this page started, plus the rows it sent.</summary>
+    private static int PageEndOffset(int rangeStart, int offset, int rawCount, int total) =>
+        Math.Min(Math.Max(rangeStart, offset) + rawCount, Math.Max(total, rawCount));
+
+    /// <summary>A listing answered for another folder means the requested one is gone.</summary>
+    private static FilePage EnsureDirectoryAlive(string requestDir, FilePage page) =>
+        page.DirectoryId is { } dir && dir != requestDir
+            ? throw ApiException.FromCode(FileService.NotFoundCode, "目录不存在或已删除")
+            : page;
+
+    private ResolvedSort? ResolveServerSort(bool useSortMemory, FilePage raw)
+    {
+        if (!useSortMemory || FileSortFieldExtensions.FromApiValue(raw.ServerOrder) is not { } field) return null;
+        var column = field switch
+        {
+            FileSort.Field.CreateTime => FileTimeColumn.Created,
+            FileSort.Field.OpenTime => FileTimeColumn.Opened,
+            FileSort.Field.UpdateTime => FileTimeColumn.Modified,
+            _ => TimeColumn,
+        };
+        return new ResolvedSort(new FileSort(field, raw.ServerAscending ?? false), raw.ServerFolderFirst ?? FolderPin, column);
+    }
+
+    private void ApplyResolvedSort(ResolvedSort sort)
+    {
+        Sort = sort.Sort;
+        FolderPin = sort.FolderPin;
+        TimeColumn = sort.TimeColumn;
+    }
+
+    private void RememberServerSortLocally(string directoryId, ResolvedSort sort)
+    {
+        if (_env.CurrentUserId() is { } uid) _env.SortMemory?.Save(uid, directoryId, sort.Sort, sort.FolderPin);
+    }
+
+    private void ResetSortMemoryScope()
+    {
+        _useServerSortMemory = true;
+        Sort = new FileSort(FileSort.Field.UpdateTime, false);
+        FolderPin = true;
+    }
+
+    private void ApplyLocalSortMemory(string directoryId)
+    {
+        if (_env.CurrentUserId() is not { } uid || _env.SortMemory?.Preference(uid, directoryId) is not { } pref) return;
+        _useServerSortMemory = false;
+        Sort = pref.Sort;
+        FolderPin = pref.FolderFirst;
+    }
+
+    private void PersistCurrentDirectory()
+    {
+        if (_persistDirectory) _env.Settings.SetString(LastDirectoryKey, CurrentDirectoryId);
+    }
+
+    private async Task<HistoryPage> FetchHistoryAsync(int offset, CancellationToken ct, int? limit = null)
+    {
+        int size = limit ?? PageSize;
+        var page = _historyKind == HistoryKind.Receive
+            ? await _env.FileService.ListReceiveAsync(offset, size, TypeFilter, ct).ConfigureAwait(false)
+            : await _env.FileService.ListHistoryAsync(offset, size, TypeFilter, ct).ConfigureAwait(false);
+        return new HistoryPage(page.Items, page.TotalCount, page.Offset, page.Items.Count);
+    }
+
+    /// <summary>Looks up the total play length of folders that show it.</summary>
+    private async void RefreshFolderDurationsAsync(CancellationToken ct)
+    {
+        var folders = Items.Where(item => item.IsFolder && item.ShowsPlayDuration).ToList();
+        if (folders.Count == 0) return;
+        var durations = new Dictionary<string, int>(StringComparer.Ordinal);
+        foreach (var folder in folders)
+        {
+            try { durations[folder.Id] = (await _env.FileService.FileInfoAsync(folder.Id, true, ct).ConfigureAwait(false)).PlayLong; }
+            catch (Exception) { }
+        }
+        Dispatch(() => FolderDurations = durations);
+    }
+
+    /// <summary>Fills in the parent-folder names of search hits (shown under each row).</summary>
+    private async void ScheduleHistoryParentsResolve()
+    {
+        var rows = _searchItems?.Where(item => item.ParentName is null && item.ParentId.Length > 0).ToList() ?? [];
+        foreach (var group in rows.GroupBy(item => item.ParentId))
+        {
+            string name;
+            try { name = group.Key == "0" ? "" : (await _env.FileService.FolderPathNamesAsync(group.Key).ConfigureAwait(false))?.LastOrDefault() ?? ""; }
+            catch (Exception) { continue; }
+            foreach (var item in group) item.ParentName = name;
+        }
+    }
+
+    // ------------------------------------------------------------------ loading
+
+    public Task OpenDirectoryAsync(string directoryId, CancellationToken ct = default)
+    {
+        ArgumentException.ThrowIfNullOrEmpty(directoryId);
+        WillNavigateDirectory?.Invoke(CurrentDirectoryId);
+        if (IsSearchResult)
+        {
+            _searchReturnState = CaptureSearchState();
+            SearchReturnKeyword = ActiveSearchKeyword;
+            CancelSearchRequest();
+            _searchItems = null;
+            IsSearchResult = false;
+            ActiveSearchKeyword = "";
+        }
+        ActiveLabelFilter = IsHistoryList ? null : ActiveLabelFilter;
+        CurrentDirectoryId = directoryId;
+        Page = 1;
+        Selection = new HashSet<string>(StringComparer.Ordinal);
+        SelectionAnchorId = null;
+        ResetSortMemoryScope();
+        ApplyLocalSortMemory(directoryId);
+        PersistCurrentDirectory();
+        return ReloadAsync(ct);
+    }
+
+    public async Task ReloadAsync(CancellationToken ct = default)
+    {
+        if (IsSearchResult)
+        {
+            await SearchCoreAsync(ActiveSearchKeyword, ct, resetPage: false, preserveLoadedOffset: Items.Count).ConfigureAwait(false);
+            return;
+        }
+        int epoch = Interlocked.Increment(ref _reloadEpoch);
+        string dir = CurrentDirectoryId;
+        bool sortMemory = UseServerSortMemory;
+        Dispatch(() => IsLoading = true);
+        try
+        {
+            if (IsPaged)
+            {
+                await ReloadPagedAsync(epoch, dir, sortMemory, ct).ConfigureAwait(false);
+                return;
+            }
+            var fetched = await FetchCurrentModePageAsync(0, ct, Math.Max(PageSize, Items.Count), sortMemory).ConfigureAwait(false);
+            if (!StillCurrent(epoch)) return;
+            var resolved = fetched.Raw is { } raw ? ResolveServerSort(sortMemory, raw) : null;
+            var items = MergeDistinctById([], fetched.Items);
+            int next = PageEndOffset(0, fetched.Offset, fetched.RawCount, fetched.Total);
+            Dispatch(() =>
+            {
+                if (!StillCurrent(epoch)) return;
+                if (resolved is { } rs) { ApplyResolvedSort(rs); RememberServerSortLocally(dir, rs); }
+                SetPageState(items, fetched.Total, next);
+                SetPathState(fetched.Path ?? []);
+                Selection = Selection.Intersect(items.Select(i => i.Id)).ToHashSet(StringComparer.Ordinal);
+                if (!IsHistoryList) RefreshFolderDurationsAsync(ct);
+            });
+            MarkLoaded();
+            _restoringLastDirectory = false;
+        }
+        catch (Exception ex) when (StillCurrent(epoch))
+        {
+            // A remembered folder that is gone falls back to the root instead of showing an error.
+            if (_restoringLastDirectory && ex is ApiException { Code: FileService.NotFoundCode })
+            {
+                _restoringLastDirectory = false;
+                await OpenDirectoryAsync("0", ct).ConfigureAwait(false);
+                return;
+            }
+            Handle(ex);
+        }
+        finally
+        {
+            Dispatch(() => { if (StillCurrent(epoch)) IsLoading = false; });
+        }
+    }
+
+    /// <summary>Scrolling mode: fetches the next page once the list nears its end.</summary>
+    public async Task LoadMoreIfNeededAsync(CancellationToken ct = default)
+    {
+        if (!HasMore || IsLoading || IsPaged) return;
+        if (IsSearchResult) { ApplySearchPage(visibleCount: Items.Count + FetchLimit); return; }
+        int epoch = Volatile.Read(ref _reloadEpoch);
+        Dispatch(() => IsLoading = true);
+        try
+        {
+            var fetched = await FetchCurrentModePageAsync(Volatile.Read(ref _nextPageOffset), ct).ConfigureAwait(false);
+            Dispatch(() =>
+            {
+                if (!StillCurrent(epoch)) return;
+                SetPageState(MergeDistinctById(Items, fetched.Items), fetched.Total, PageEndOffset(_nextPageOffset, fetched.Offset, fetched.RawCount, fetched.Total));
+            });
+        }
+        catch (Exception ex) { Handle(ex); }
+        finally { Dispatch(() => IsLoading = false); }
+    }
+
+    public Task RefreshIfStaleAsync(CancellationToken ct = default) =>
+        _loadedAt is { } at && DateTime.UtcNow - at < StaleAfter ? Task.CompletedTask : ReloadAsync(ct);
+
+    public Task RefreshAfterOperationAsync(CancellationToken ct = default)
+    {
+        _env.FileListCache.Invalidate(CurrentDirectoryId);
+        return ReloadAsync(ct);
+    }
+
+    public Task SelectSortFieldAsync(FileSort.Field field, CancellationToken ct = default)
+    {
+        _useServerSortMemory = false;
+        Sort = new FileSort(field, field == Sort.SortField ? !Sort.Ascending : field == FileSort.Field.Name);
+        RememberServerSortLocally(CurrentDirectoryId, CurrentResolvedSort);
+        if (IsSearchResult) { ApplySearchSort(); return Task.CompletedTask; }
+        return ReloadAsync(ct);
+    }
+
+    public Task ApplyFiltersAsync(FileTypeFilter type, string ext, CancellationToken ct = default)
+    {
+        TypeFilter = type;
+        ExtFilter = ext.Trim().TrimStart('.');
+        return IsSearchResult ? SearchCoreAsync(ActiveSearchKeyword, ct) : ReloadAsync(ct);
+    }
+
+    // ------------------------------------------------------------------ selection
+
+    public IReadOnlyList<string> SelectedIds => Selection.ToList();
+
+    public void ToggleSelect(string id)
+    {
+        var next = new HashSet<string>(Selection, StringComparer.Ordinal);
+        if (!next.Remove(id)) next.Add(id);
+        Selection = next;
+        SelectionAnchorId = id;
+    }
+
+    public void ToggleSelectAll() =>
+        Selection = Selection.Count == Items.Count ? new HashSet<string>(StringComparer.Ordinal) : Items.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
+
+    public void ClearSelection()
+    {
+        Selection = new HashSet<string>(StringComparer.Ordinal);
+        SelectionAnchorId = null;
+    }
+
+    // ------------------------------------------------------------------ operations
+
+    private IReadOnlyList<string> IdsOf(IEnumerable<FileItem> items) => items.Select(i => i.Id).ToList();
+
+    private async Task<bool> RunAsync(Func<Task> operation, string? doneText, bool reload = true)
+    {
+        try
+        {
+            await operation().ConfigureAwait(false);
+            if (doneText is not null) ShowToast(doneText, false);
+            if (reload) await RefreshAfterOperationAsync().ConfigureAwait(false);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Handle(ex);
+            return false;
+        }
+    }
+
+    /// <summary>Creates a folder in the current directory; an empty name is refused without a request.</summary>
+    public Task<bool> CreateFolderAsync(string name, CancellationToken ct = default)
+    {
+        string trimmed = (name ?? "").Trim();
+        if (trimmed.Length == 0)
+        {
+            ShowToast("请输入文件夹名称", true);
+            return Task.FromResult(false);
+        }
+        return RunAsync(() => _env.FileService.CreateFolderReturningIdAsync(CurrentDirectoryId, trimmed, ct), "新建文件夹成功");
+    }
+
+    public async Task<bool> RenameAsync(FileItem item, string newName, CancellationToken ct = default)
+    {
+        string trimmed = (newName ?? "").Trim();
+        if (trimmed.Length == 0) { ShowToast("文件名不能为空", true); return false; }
+        bool ok = await RunAsync(() => _env.FileService.RenameAsync(item.Id, trimmed, ct), null).ConfigureAwait(false);
+        if (ok) _env.WriteNotifications?.NotifyFileRenamed(this, item.ParentId);
+        return ok;
+    }
+
+    /// <summary>Moves the items; name clashes come back as <see cref="MoveConflictPrompt"/> for the user to resolve.</summary>
+    public async Task MoveAsync(IReadOnlyList<FileItem> items, string targetId, CancellationToken ct = default)
+    {
+        var ids = IdsOf(items);
+        var sources = items.Select(i => i.ParentId).Distinct().ToList();
+        try
+        {
+            var check = await _env.FileService.MoveAsync(ids, targetId, checkConflict: true, ct: ct).ConfigureAwait(false);
+            if (check.HasConflict)
+            {
+                Dispatch(() => MoveConflictPrompt = new MoveConflictPrompt(ids, targetId, "", check, sources));
+                return;
+            }
+            await AfterMoveAsync(ids, targetId, sources).ConfigureAwait(false);
+        }
+        catch (Exception ex) { Handle(ex); }
+    }
+
+    public async Task ResolveMoveConflictsAsync(MoveConflictPrompt prompt, IReadOnlyDictionary<string, MoveConflictAction> actions, CancellationToken ct = default)
+    {
+        try
+        {
+            await _env.FileService.MoveAsync(prompt.Ids, prompt.TargetId, checkConflict: true, actions, ct).ConfigureAwait(false);
+            await AfterMoveAsync(prompt.Ids, prompt.TargetId, prompt.SourceDirectoryIds ?? []).ConfigureAwait(false);
+        }
+        catch (Exception ex) { Handle(ex); }
+    }
+
+    private Task AfterMoveAsync(IReadOnlyList<string> ids, string targetId, IReadOnlyList<string> sources)
+    {
+        ShowToast("移动成功", false);
+        _env.FileListCache.Invalidate(targetId);
+        _env.WriteNotifications?.NotifyFilesMoved(this, sources.Append(targetId).ToList(), ids);
+        return RefreshAfterOperationAsync();
+    }
+
+    public Task<bool> CopyAsync(IReadOnlyList<FileItem> items, string targetId, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.CopyAsync(IdsOf(items), targetId, ct), "复制成功");
+
+    /// <summary>Deletes to the recycle bin. A server warning asks first (<see cref="PendingShareDelete"/>);
+    /// a warning about hidden files alone is confirmed at once.</summary>
+    public async Task<bool> DeleteAsync(IReadOnlyList<FileItem> targets, bool confirmed = false, CancellationToken ct = default)
+    {
+        try
+        {
+            await _env.FileService.DeleteAsync(IdsOf(targets), CurrentDirectoryId, confirmed, ct).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (!confirmed && FileService.IsDeleteWarning(ex))
+        {
+            if (FileService.IsHiddenFileDeleteWarning(ex)) return await DeleteAsync(targets, true, ct).ConfigureAwait(false);
+            Dispatch(() => PendingShareDelete = new ShareDeleteWarning(targets, ex.Message));
+            return false;
+        }
+        catch (Exception ex)
+        {
+            Handle(ex);
+            return false;
+        }
+        ShowToast("已删除到回收站", false);
+        await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
+        return true;
+    }
+
+    public Task<bool> SetStarAsync(IReadOnlyList<FileItem> items, bool starred, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.SetStarAsync(IdsOf(items), starred, ct), starred ? "已星标" : "已取消星标");
+
+    public Task<bool> SetTopAsync(IReadOnlyList<FileItem> items, bool top, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.SetTopAsync(IdsOf(items), top, ct), top ? "已置顶" : "已取消置顶");
+
+    public Task<bool> SetHiddenAsync(IReadOnlyList<FileItem> items, bool hidden, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.SetHiddenAsync(IdsOf(items), hidden, ct), hidden ? "已隐藏" : "已取消隐藏");
+
+    public Task<bool> SetScoreAsync(FileItem item, int score, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.SetScoreAsync([item.Id], score, ct), null);
+
+    public Task<bool> SetShowPlayDurationAsync(FileItem item, bool show, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.SetShowPlayDurationAsync([item.Id], show, ct), null);
+
+    public Task<bool> SetCoverAsync(FileItem folder, string imageFileId, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.SetCoverAsync(folder.Id, imageFileId, ct), "封面设置成功");
+
+    public Task<bool> SetCoverDisplayAsync(IReadOnlyList<FileItem> items, bool show, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.SwitchCoverDisplayAsync(IdsOf(items), show, ct), null);
+
+    public async Task<bool> VerifyAndEnterHiddenModeAsync(string password, CancellationToken ct = default)
+    {
+        bool ok;
+        try { ok = await _env.FileService.VerifyHiddenModeAsync(password, ct).ConfigureAwait(false); }
+        catch (Exception ex) { Handle(ex); return false; }
+        if (!ok) { ShowToast("安全密钥错误", true); return false; }
+        await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
+        return true;
+    }
+
+    public Task<bool> ExitHiddenModeAsync(CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.ExitHiddenModeAsync(ct), null);
+
+    public Task<bool> DeleteHistoryRecordsAsync(IReadOnlyList<FileItem> items, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.DeleteHistoryAsync(items.Select(i => i.HistoryId ?? i.Id).ToList(), _historyKind == HistoryKind.Receive, ct), null);
+
+    public Task<bool> ClearHistoryAsync(bool deleteSources, CancellationToken ct = default) =>
+        RunAsync(() => _env.FileService.ClearHistoryAsync(_historyKind == HistoryKind.Receive, deleteSources, ct), null);
+
+    public async Task<FileProperties?> LoadPropertiesAsync(FileItem item, CancellationToken ct = default)
+    {
+        try { return await _env.FileService.FileInfoAsync(item.Id, item.IsFolder, ct).ConfigureAwait(false); }
+        catch (Exception ex) { Handle(ex); return null; }
+    }
+
+    public async Task<IReadOnlyList<DuplicateFile>> LoadDuplicateFilesAsync(FileItem item, CancellationToken ct = default)
+    {
+        try { return await _env.FileService.DuplicatesAsync(item.Id, ct).ConfigureAwait(false); }
+        catch (Exception ex) { Handle(ex); return []; }
+    }
+
+    // ------------------------------------------------------------------ labels (ILabelDialogHost)
+
+    public async Task LoadLabelsAsync()
+    {
+        try
+        {
+            var labels = await _env.FileService.LabelListAsync(force: true).ConfigureAwait(false);
+            Dispatch(() => AllLabels = labels);
+        }
+        catch (Exception ex) { Handle(ex); }
+    }
+
+    public Task AddLabelsAsync(IReadOnlyList<string> labelIds, IReadOnlyList<FileItem> targets) =>
+        RunAsync(() => _env.FileService.SetFileLabelsAsync(IdsOf(targets), labelIds, FileLabelAction.Add), null);
+
+    public Task<bool> RemoveLabelAsync(string labelId, FileItem item) =>
+        RunAsync(() => _env.FileService.SetFileLabelsAsync([item.Id], [labelId], FileLabelAction.Remove), null);
+
+    public async Task<string> CreateLabelAndAssignAsync(string name, string color, IReadOnlyList<FileItem> targets)
+    {
+        try
+        {
+            string id = await _env.FileService.CreateLabelAsync(name).ConfigureAwait(false);
+            if (color.Length > 0) await _env.FileService.EditLabelAsync(id, null, color).ConfigureAwait(false);
+            if (targets.Count > 0) await AddLabelsAsync([id], targets).ConfigureAwait(false);
+            await LoadLabelsAsync().ConfigureAwait(false);
+            return id;
+        }
+        catch (Exception ex)
+        {
+            Handle(ex);
+            return "";
+        }
+    }
+
+    public void Dispose()
+    {
+        _env.Settings.SettingChanged -= OnSettingChanged;
+        CancelSearchRequest();
+    }
+}
