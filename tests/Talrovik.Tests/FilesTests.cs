@@ -1,0 +1,125 @@
+using Talrovik.Desktop;
+using Talrovik.Desktop.Features.Files;
+using Talrovik.Desktop.Features.RecycleBin;
+using Zalbelor.Net.Auth;
+using Zalbelor.Net.Files;
+using Zalbelor.Net.Networking;
+using Zalbelor.Net.Recycle;
+
+namespace Talrovik.Tests;
+
+/// <summary>The file list as the program joins it: FilesViewModel over FileService over a signed-in ApiClient, against the stub server.</summary>
+public class FilesTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("files-tests").FullName;
+    private ApiClient? _client;
+
+    public FilesTests() => _ = StubServer.Url;
+
+    public void Dispose()
+    {
+        _client?.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private async Task<FilesViewModel> OpenFreshFolderAsync()
+    {
+        _client = StubServer.Client();
+        await new AuthService(_client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(_client);
+        var env = new FilesEnvironment
+        {
+            FileService = files,
+            FileListCache = new FileListCache(Path.Combine(_dir, "cache")),
+            Settings = new SettingsStore(Path.Combine(_dir, "settings.json")),
+            CurrentUserId = () => 100001,
+        };
+        var vm = new FilesViewModel(env, dispatch: a => a());
+        var folder = await files.CreateFolderReturningIdAsync("0", "vm-" + Guid.NewGuid().ToString("N")[..8]);
+        await vm.OpenDirectoryAsync(folder);
+        return vm;
+    }
+
+    private static FileItem Named(FilesViewModel vm, string name) => vm.Items.Single(i => i.Name == name);
+
+    [Fact]
+    public async Task FolderJobsShowInTheList()
+    {
+        var vm = await OpenFreshFolderAsync();
+
+        Assert.False(await vm.CreateFolderAsync("   "));
+        Assert.Equal(new ToastMessage("请输入文件夹名称", true), vm.Toast);
+        Assert.True(await vm.CreateFolderAsync("target"));
+        Assert.True(await vm.CreateFolderAsync("draft"));
+        Assert.True(await vm.RenameAsync(Named(vm, "draft"), "notes"));
+        Assert.Equal(["notes", "target"], vm.Items.Select(i => i.Name).Order());
+        Assert.Equal(vm.CurrentDirectoryId, vm.Path[^1].Id);
+
+        await vm.SetStarAsync([Named(vm, "notes")], true);
+        Assert.True(Named(vm, "notes").IsStarred);
+
+        await vm.MoveAsync([Named(vm, "notes")], Named(vm, "target").Id);
+        Assert.Equal("target", Assert.Single(vm.Items).Name);
+    }
+
+    [Fact]
+    public async Task MoveConflictIsAskedAndResolved()
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("a");
+        await vm.CreateFolderAsync("b");
+        var b = Named(vm, "b");
+        await vm.OpenDirectoryAsync(b.Id);
+        await vm.CreateFolderAsync("a");
+        await vm.OpenDirectoryAsync(b.ParentId);
+
+        await vm.MoveAsync([Named(vm, "a")], b.Id);
+        var prompt = Assert.IsType<MoveConflictPrompt>(vm.MoveConflictPrompt);
+        Assert.Equal(MoveConflictKind.FolderFolder, Assert.Single(prompt.Check.Conflicts).Kind);
+        await vm.ResolveMoveConflictsAsync(prompt, new Dictionary<string, MoveConflictAction> { [prompt.Ids[0]] = MoveConflictAction.KeepBoth });
+
+        Assert.Equal("b", Assert.Single(vm.Items).Name);
+        await vm.OpenDirectoryAsync(b.Id);
+        Assert.Equal(["a", "a(1)"], vm.Items.Select(i => i.Name).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public async Task DeleteGoesToTheRecycleBinAndRestores()
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("old");
+        await vm.CreateFolderAsync("keep");
+        var old = Named(vm, "old");
+
+        Assert.True(await vm.DeleteAsync([old]));
+        Assert.Equal("keep", Assert.Single(vm.Items).Name);
+
+        var bin = new RecycleBinViewModel(new RecycleBinService(_client!), dispatch: a => a());
+        await bin.ReloadAsync();
+        Assert.Contains(bin.Items, r => r.Id == old.Id && r.IsFolder);
+        await bin.RestoreAsync([old.Id]);
+        Assert.DoesNotContain(bin.Items, r => r.Id == old.Id);
+
+        await vm.ReloadAsync();
+        Assert.Equal(["keep", "old"], vm.Items.Select(i => i.Name).Order());
+    }
+
+    [Fact]
+    public async Task SearchListsHitsAndReturnsToTheFolder()
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("report-2024");
+        await vm.CreateFolderAsync("photos");
+        var folder = vm.CurrentDirectoryId;
+
+        vm.SearchText = "report";
+        await vm.PerformSearchAsync();
+        Assert.True(vm.IsSearchResult);
+        Assert.Equal("report-2024", Assert.Single(vm.Items).Name);
+
+        await vm.ClearSearchAsync();
+        Assert.False(vm.IsSearchResult);
+        Assert.Equal(folder, vm.CurrentDirectoryId);
+        Assert.Equal(2, vm.Items.Count);
+    }
+}
