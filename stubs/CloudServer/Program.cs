@@ -36,8 +36,13 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 });
 
 Auth.Map(app);
+Media.Map(app);
+Share.Map(app);
+Cloud.Map(app);
 Push.Map(app);
 Files.Map(app);
+RecentOps.Map(app);
+Update.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
 {

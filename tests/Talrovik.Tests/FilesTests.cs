@@ -5,6 +5,7 @@ using Zalbelor.Net.Auth;
 using Zalbelor.Net.Files;
 using Zalbelor.Net.Networking;
 using Zalbelor.Net.Recycle;
+using Zalbelor.Net.Tests;
 
 namespace Talrovik.Tests;
 

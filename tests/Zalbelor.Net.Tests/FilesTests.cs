@@ -159,6 +159,88 @@ public class FilesTests
     }
 
     [Fact]
+    public async Task RecentOperationsAreGroupedDeletedAndCleared()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var ops = new Zalbelor.Net.RecentOps.RecentOperationsService(client);
+        await ops.ClearAsync();
+        var a = await PutFileAsync(dir, "a.txt");
+        var b = await PutFileAsync(dir, "b.txt");
+        await files.RenameAsync(a, "a2.txt");
+
+        var page = await ops.ListAsync();
+        var renamed = Assert.Single(page.Groups, g => g.BehaviorType == "rename");
+        Assert.Equal(("a2.txt", "a.txt"), (renamed.Items[0].FileItem.Name, renamed.Items[0].OldName));
+        var uploads = Assert.Single(page.Groups, g => g.BehaviorType == "upload");
+        Assert.Equal(2, (await ops.ItemsAsync(uploads.Date, "upload")).Count);
+
+        await ops.DeleteAsync([(renamed.BehaviorType, renamed.RelationId)]);
+        Assert.DoesNotContain((await ops.ListAsync()).Groups, g => g.BehaviorType == "rename");
+        await ops.ClearAsync();
+        Assert.Empty((await ops.ListAsync()).Groups);
+    }
+
+    [Fact]
+    public async Task BatchRenamePreviewsSavesAndKeepsHistory()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        await PutFileAsync(dir, "IMG_1.jpg");
+        await PutFileAsync(dir, "IMG_2.jpg");
+        var items = (await files.ListAsync(dir, sort: new FileSort(FileSort.Field.Name, true))).Items;
+        var rules = new List<RenameRule>
+        {
+            new(RenameRuleType.FindAndReplace, new Dictionary<string, RuleConfigValue> { ["find_str"] = new RuleConfigValue.StringVariant("img_"), ["replace_str"] = new RuleConfigValue.StringVariant("trip-") }),
+            new(RenameRuleType.AddStr, new Dictionary<string, RuleConfigValue> { ["str"] = new RuleConfigValue.StringVariant("-2024"), ["pos"] = new RuleConfigValue.IntVariant(2) }),
+        };
+
+        var reqId = await files.BatchRenameSetNamesAsync(items.Select(i => new BatchRenameEntry(i, i.Name)).ToList());
+        var preview = await files.BatchRenameResetNamesAsync(reqId, rules);
+        Assert.Equal(["trip-1-2024.jpg", "trip-2-2024.jpg"], preview.Names.Select(n => n.NewName));
+        await files.BatchRenameSaveAsync(preview.Names.ToDictionary(n => n.FileId, n => n.NewName));
+        await files.BatchRenameCleanNamesAsync(reqId);
+
+        Assert.Equal(["trip-1-2024.jpg", "trip-2-2024.jpg"], (await files.ListAsync(dir, sort: new FileSort(FileSort.Field.Name, true))).Items.Select(i => i.Name));
+        var history = await files.BatchRenameHistoryAsync(items.Select(i => i.Id).ToList(), 0, 100);
+        Assert.Equal(["IMG_1.jpg", "IMG_2.jpg"], history.Items.Select(h => h.OldName).Order());
+        await files.BatchRenameAddCommonRuleAsync("trip", rules);
+        var saved = Assert.Single(await files.BatchRenameCommonRulesAsync(), r => r.Name == "trip");
+        Assert.Equal(rules, await files.BatchRenameCommonRuleDetailAsync(saved.Id));
+        await files.BatchRenameDeleteCommonRuleAsync(saved.Id);
+    }
+
+    [Fact]
+    public async Task RecentUploadsAreListedAndRecordsDeleted()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var id = await PutFileAsync(dir, "up-" + dir + ".txt");
+
+        var row = Assert.Single((await files.ListHistoryAsync(0, 100)).Items, i => i.Id == id);
+        await files.DeleteHistoryAsync([row.HistoryId!], receive: false);
+
+        Assert.DoesNotContain((await files.ListHistoryAsync(0, 100)).Items, i => i.Id == id);
+        Assert.Single((await files.ListAsync(dir)).Items);
+    }
+
+    [Fact]
+    public async Task BlankDocumentTreeExportAndDuplicates()
+    {
+        using var client = await SignedInAsync();
+        var (files, dir) = await FolderAsync(client);
+        var (docId, _, docName) = await files.CreateBlankDocAsync(dir, "plan.docx", BlankDocType.Word);
+        var one = await PutFileAsync(dir, "one.txt", "same");
+        await PutFileAsync(dir, "two.txt", "same");
+
+        Assert.Equal("plan.docx", docName);
+        Assert.Equal("two.txt", Assert.Single(await files.DuplicatesAsync(one)).Name);
+        var export = await files.GetExportDirStatusAsync(await files.ExportDirTreeAsync([dir]));
+        Assert.Contains((await files.ListAsync("0")).Items, i => i.Id == export!.FileId);
+        Assert.Contains((await files.ListAsync(dir)).Items, i => i.Id == docId);
+    }
+
+    [Fact]
     public void RenameRulesBecomeFormFields()
     {
         var rule = new RenameRule(RenameRuleType.DelStr, new Dictionary<string, RuleConfigValue>
