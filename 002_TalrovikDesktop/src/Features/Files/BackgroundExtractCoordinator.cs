@@ -20,7 +20,7 @@ namespace Talrovik.Desktop.Features.Files;
 /// ④ 轮询 AddStatusAsync 到 percent>=100，发送 ExtractTaskCompletedMessage 刷新目标目录。
 /// 全程可取消；取消时若已有远端任务，则尝试让服务端一并取消。
 /// </summary>
-public sealed class BackgroundExtractCoordinator : ObservableObject
+public sealed partial class BackgroundExtractCoordinator : ObservableObject
 {
     private static readonly TimeSpan PushPollInterval = TimeSpan.FromSeconds(1.5);
     private static readonly TimeSpan AddPollInterval = TimeSpan.FromSeconds(2);

@@ -336,7 +336,7 @@ public sealed partial class BatchRenameViewModel : ObservableObject, IDisposable
             }
             // Checked after the upload because the rules may have been edited while it ran; the
             // pick code is then discarded without an error.
-            if (ruleIndex < 0 || ruleIndex >= Rules.Count || Rules[ruleIndex].Type != RenameRuleType.Custom) return;
+            if (ruleIndex < 0 || ruleIndex >= Rules.Count || Rules[ruleIndex].Type != RenameRuleType.Csv) return;
             var updatedConfig = new Dictionary<string, RuleConfigValue>(Rules[ruleIndex].Config)
             {
                 ["file_pick_code"] = new RuleConfigValue.StringVariant(pickCode),
@@ -661,7 +661,7 @@ public sealed partial class BatchRenameViewModel : ObservableObject, IDisposable
 
     /// <summary>Observable property backing store.</summary>
     [ObservableProperty]
-    private IReadOnlyList<RenameRule> _rules = [new RenameRule(RenameRuleType.Sequence)];
+    private IReadOnlyList<RenameRule> _rules = [new RenameRule(RenameRuleType.FindAndReplace)];
 
     /// <summary>Observable property backing store.</summary>
     [ObservableProperty]

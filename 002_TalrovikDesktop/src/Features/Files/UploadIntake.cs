@@ -41,7 +41,7 @@ public sealed class UploadIntake
     private static (string Name, bool IsDirectory)? DefaultResolve(string path)
     {
         var r = UploadFolderScanner.ResolveTopLevelItem(path);
-        return r is null ? null : (r.Value.Name, r.Value.IsDirectory);
+        return r is null ? null : (r.Value.Item1, r.Value.Item2);
     }
 
     /// <summary>是否把文件系统探测放到线程池。</summary>
