@@ -1,0 +1,74 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Talrovik.Desktop.Localization;
+using Zalbelor.Net.RecentOps;
+
+namespace Talrovik.Desktop.Features.Files;
+
+/// <summary>The recent-operations page: type tabs, one block per day and kind with its files, delete / clear / recording switch.</summary>
+public sealed class RecentOperationsView : UserControl
+{
+    public RecentOperationsView()
+    {
+        var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(16, 12) };
+        foreach (var tab in RecentOperationsViewModel.DefaultTabs)
+            bar.Children.Add(Action(tab.Name, vm => vm.SetType(tab.Type)));
+        bar.Children.Add(Action(L.T("删除"), vm => _ = vm.DeleteSelectedAsync()));
+        bar.Children.Add(Action(L.T("清空"), vm => _ = vm.ClearAllAsync()));
+        var recording = new CheckBox { Content = L.T("记录最近操作") };
+        recording.Bind(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, new Binding(nameof(RecentOperationsViewModel.RecordingEnabled)) { Mode = BindingMode.OneWay });
+        recording.Click += (_, _) => { if (DataContext is RecentOperationsViewModel vm) _ = vm.ToggleRecordingAsync(); };
+        bar.Children.Add(recording);
+
+        var toast = new TextBlock { Margin = new Thickness(16, 0) };
+        toast.Bind(TextBlock.TextProperty, new Binding(nameof(RecentOperationsViewModel.Toast)));
+        var list = new ItemsControl { ItemTemplate = new FuncDataTemplate<RecentOperationGroup>((g, _) => Group(g), true) };
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(RecentOperationsViewModel.Groups)));
+        var more = Action(L.T("加载更多"), vm => _ = vm.LoadMoreAsync());
+        more.Bind(IsVisibleProperty, new Binding(nameof(RecentOperationsViewModel.HasMore)));
+
+        var top = new StackPanel { Children = { bar, toast } };
+        var root = new DockPanel();
+        DockPanel.SetDock(top, Dock.Top);
+        root.Children.Add(top);
+        root.Children.Add(new ScrollViewer { Content = new StackPanel { Children = { list, more } }, Margin = new Thickness(16, 0, 16, 16) });
+        Content = root;
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (DataContext is RecentOperationsViewModel vm) _ = vm.LoadAsync();
+    }
+
+    private Button Action(string text, Action<RecentOperationsViewModel> run)
+    {
+        var button = new Button { Content = text };
+        button.Click += (_, _) => { if (DataContext is RecentOperationsViewModel vm) run(vm); };
+        return button;
+    }
+
+    private Control Group(RecentOperationGroup? group)
+    {
+        if (group is null) return new Panel();
+        var check = new CheckBox
+        {
+            Content = $"{group.Date}  {group.TabTitle}  ({group.Total})",
+            IsChecked = (DataContext as RecentOperationsViewModel)?.IsGroupSelected(group) == true,
+            FontWeight = FontWeight.SemiBold,
+        };
+        check.Click += (_, _) => { if (DataContext is RecentOperationsViewModel vm) vm.ToggleGroup(group); };
+        var block = new StackPanel { Margin = new Thickness(0, 8), Children = { check } };
+        foreach (var item in group.Items)
+        {
+            var line = item.OldName is { Length: > 0 } old ? $"{old} → {item.FileItem.Name}" : item.FileItem.Name;
+            block.Children.Add(new TextBlock { Text = line, Margin = new Thickness(28, 2, 0, 2), TextTrimming = TextTrimming.CharacterEllipsis });
+        }
+        return new Border { Child = block, BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = Brushes.Gainsboro };
+    }
+}
