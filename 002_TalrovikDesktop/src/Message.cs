@@ -13,4 +13,4 @@ public sealed record FamilyShareDirectoryChangedMessage(string DirId);
 /// <summary>
 /// Sent after the interface language changes; carries the new language code.
 /// </summary>
-public sealed record AppLanguageChangedMessage(string Language);
+public sealed record AppLanguageChangedMessage(string LanguageCode);

@@ -12,6 +12,7 @@ namespace Talrovik.Desktop.Localization;
 /// </summary>
 public sealed class L10n : INotifyPropertyChanged
 {
+    private static readonly IAssetLoader Assets = new StandardAssetLoader(typeof(L10n).Assembly);
     public static L10n Instance { get; } = new();
 
     private readonly Dictionary<string, IReadOnlyDictionary<string, string>> _loaded = new(StringComparer.Ordinal);
@@ -72,10 +73,10 @@ public sealed class L10n : INotifyPropertyChanged
             if (_loaded.TryGetValue(code, out var t)) return t;
             try
             {
-                using var s = AssetLoader.Open(new Uri($"avares://Talrovik/Assets/Strings/{code}.json"));
+                using var s = Assets.Open(new Uri($"avares://Talrovik/Assets/Strings/{code}.json"));
                 t = JsonSerializer.Deserialize<Dictionary<string, string>>(s) ?? new Dictionary<string, string>();
             }
-            catch (Exception ex) when (ex is IOException or JsonException or InvalidOperationException or ArgumentException)
+            catch (Exception ex) when (ex is IOException or JsonException or ArgumentException)
             {
                 t = new Dictionary<string, string>();
             }

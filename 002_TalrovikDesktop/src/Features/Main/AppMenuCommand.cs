@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Input;
-using Talrovik.Desktop.Services;
 
 namespace Talrovik.Desktop.Features.Main;
 

@@ -4,18 +4,6 @@ using Microsoft.Win32;
 namespace Talrovik.Desktop.Features.Main;
 
 /// <summary>
-/// Which root view the main window shows.
-/// </summary>
-public enum RootView
-{
-    /// <summary>
-    /// The login view is shown until a session exists.
-    /// </summary>
-    Login,
-    Main,
-}
-
-/// <summary>
 /// Groups of the sidebar.
 /// </summary>
 public enum SidebarGroup
@@ -26,30 +14,5 @@ public enum SidebarGroup
     Drive,
     Transfer,
     Share,
-    Settings,
-}
-
-/// <summary>
-/// Destinations of the sidebar.
-/// </summary>
-public enum SidebarRoute
-{
-    /// <summary>
-    /// Routes shown as sidebar entries.
-    /// </summary>
-    AllFiles,
-    RecentUpload,
-    RecentReceive,
-    RecentOperation,
-    Listen,
-    Watch,
-    Starred,
-    Tags,
-    RecycleBin,
-    Transfer,
-    CloudDownload,
-    Share,
-    FamilyShare,
-    UploadTest,
     Settings,
 }
