@@ -110,7 +110,7 @@ public static class AppBootstrap
             services.PushService,
             services.ClientInfo,
             () => services.SessionStore.Session?.CookieHeader,
-            connectionFactory: () => new ClientWebSocketAdapter())
+            socketFactory: () => new ClientWebSocketAdapter())
         {
             OnPurchaseQrCodeEvent = e => services.OnPurchaseQrCodeEvent?.Invoke(e),
         };

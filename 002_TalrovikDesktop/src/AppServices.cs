@@ -827,7 +827,7 @@ public sealed partial class AppServices : ObservableObject, IDisposable
         {
             // Only business errors from the server are checked. Transport or parse failures never
             // count as a space shortage, even if their text mentions space.
-            Kind: ApiErrorKind.Business
+            Kind: ApiErrorKind.Server
         } apiError
         && Talrovik.Desktop.Localization.ServerMessageKeywords.MentionsSpace(apiError.LocalizedMessage);
 

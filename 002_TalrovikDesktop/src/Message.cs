@@ -14,3 +14,7 @@ public sealed record FamilyShareDirectoryChangedMessage(string DirId);
 /// Sent after the interface language changes; carries the new language code.
 /// </summary>
 public sealed record AppLanguageChangedMessage(string LanguageCode);
+/// <summary>
+/// Sent after the current account signs out and its session state is cleared.
+/// </summary>
+public sealed record UserDidLogoutMessage;

@@ -226,7 +226,7 @@ public partial class MainWindow : Window
     internal bool MainHostIsVisibleForDiag => MainHost.IsVisible;
     internal bool LoginHostIsVisibleForDiag => LoginHost.IsVisible;
 
-    private SidebarRoute _placeholderRoute = SidebarRoute.Space;
+    private SidebarRoute _placeholderRoute = SidebarRoute.AllFiles;
 
     private void RenderRoutePlaceholder(SidebarRoute route)
     {

@@ -82,7 +82,7 @@ internal static class MainWindowGeometry
         }
         // Applied after size and position, so those remain the normal-state frame the window
         // returns to when un-maximised.
-        if (settings.GetBool("mainWindowMaximized", fallback: false))
+        if (settings.GetBool("mainWindowMaximized", @default: false))
         {
             window.WindowState = WindowState.Maximized;
         }
