@@ -72,6 +72,12 @@ public class SharingTests
     public async Task FamilyShareCreateAddMemberAndCopyOut()
     {
         await StubServer.AdminAsync(HttpMethod.Post, "/_admin/vip?user_id=100001&mark=1&name=vip&days=30");
+        try { await FamilyShareAsVipAsync(); }
+        finally { await StubServer.AdminAsync(HttpMethod.Post, "/_admin/vip?user_id=100001&mark=0"); }
+    }
+
+    private static async Task FamilyShareAsVipAsync()
+    {
         using var owner = await SignInAsync("tester", "test-pass-1");
         var folder = await PutAsync(100001, "family");
         await PutAsync(100001, "photo.jpg", "jpeg bytes", folder);
