@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Talrovik.Desktop.Features.Main;
+using Talrovik.Desktop.Platform.Web;
 
 namespace Talrovik.Desktop.Features.Settings;
 
