@@ -152,4 +152,32 @@ public class TransferTests : IDisposable
         Assert.Equal(DownloadTaskState.Status.Completed, engine.GetTask(pickCode)!.TaskStatus);
         Assert.Equal(Sha1(source), Sha1(Path.Combine(target, "expire.bin")));
     }
+
+    [Fact]
+    public async Task UploadRestoredAfterEngineRestartContinuesFromItsParts()
+    {
+        using var client = await SignedInAsync();
+        var source = RandomFile("resume.bin", 4 << 20);
+        var state = Path.Combine(_dir, "up-restart");
+        string id;
+        using (var first = new UploadEngine(Uploads(client), state) { SpeedLimitBytesPerSec = 2 << 20 })
+        {
+            first.Enqueue([source], "0", null);
+            id = first.Tasks[0].Id;
+            await Until(() => first.GetTask(id)!.Resume?.Parts.Count >= 1);
+            await first.PrepareForTerminationAsync();
+        }
+
+        using var second = new UploadEngine(Uploads(client), state) { SpeedLimitBytesPerSec = 512 << 10 };
+        var restored = second.GetTask(id)!;
+        Assert.Equal(UploadTaskState.Status.Paused, restored.TaskStatus);
+        Assert.NotEmpty(restored.Resume!.Parts);
+        var sentAtResume = new List<long>();
+        second.PropertyChanged += (_, _) => sentAtResume.Add(second.GetTask(id)?.SentBytes ?? 0);
+        second.Resume([id]);
+        await Until(() => second.GetTask(id)!.TaskStatus is UploadTaskState.Status.Completed or UploadTaskState.Status.Failed);
+        // The parts sent before the restart are not sent again.
+        Assert.All(sentAtResume, sent => Assert.True(sent >= 1 << 20));
+        Assert.Equal(UploadTaskState.Status.Completed, second.GetTask(id)!.TaskStatus);
+    }
 }

@@ -337,9 +337,19 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
         {
             if (!File.Exists(task.SourcePath)) throw new UploadSourceFileException("源文件不存在");
             var size = new FileInfo(task.SourcePath).Length;
-            var (sha1, preId) = await UploadService.HashAsync(task.SourcePath, ct).ConfigureAwait(false);
-            lock (_sync) Set(id, t => t with { TotalBytes = size, TaskStatus = UploadTaskState.Status.Running });
-            var init = await _service.InitAsync(task.FileName, size, sha1, preId, task.TargetDirectoryId, ct).ConfigureAwait(false);
+            // A multipart upload under way goes on in its own object; anything else starts with hash and init.
+            InitUploadResult init;
+            if (task.Resume is { } r && r.FileSize == size)
+            {
+                lock (_sync) Set(id, t => t with { TaskStatus = UploadTaskState.Status.Running });
+                init = new InitUploadResult.NeedUpload(r.Bucket, r.ObjectKey, r.Callback, r.CallbackVar, "");
+            }
+            else
+            {
+                var (sha1, preId) = await UploadService.HashAsync(task.SourcePath, ct).ConfigureAwait(false);
+                lock (_sync) Set(id, t => t with { TotalBytes = size, TaskStatus = UploadTaskState.Status.Running });
+                init = await _service.InitAsync(task.FileName, size, sha1, preId, task.TargetDirectoryId, ct).ConfigureAwait(false);
+            }
             string pickCode;
             if (init is InitUploadResult.Instant instant)
             {
