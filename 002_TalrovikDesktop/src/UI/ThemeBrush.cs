@@ -43,6 +43,8 @@ public sealed class ThemeBrush
 
     public IBrush this[string name] => Get(name);
 
+    public IBrush B(string name) => Get(name);
+
     public IBrush Get(string name)
     {
         // Default or null is resolved to Light so resource lookup always gets a concrete variant.

@@ -359,7 +359,7 @@ public partial class FilePropertiesView : UserControl
                     // because the switch already shows the new position.
                     if (v == _coverShown) return;
                     _coverShown = v;
-                    Vm?.SetCoverDisplayAsync(new FileRef<FileItem>(item), v);
+                    Vm?.SetCoverDisplayAsync([item], v);
                 };
                 coverRow.Children.Add(toggle);
                 actions.Children.Add(coverRow);

@@ -20,12 +20,12 @@ internal static class FileTypeThumb
         {
             Size = size,
             IconName = FileTypeIcon.IconNameForItem(
-                clientType: false,
+                isMultiFile: false,
                 isFolder: file.IsFolder,
                 isShared: file.IsShared,
-                name: file.IsFolder ? file.Name : null,
-                definition: file.VideoDefinition,
-                extension: file.Ext),
+                folderName: file.IsFolder ? file.Name : null,
+                videoDefinition: file.VideoDefinition,
+                ext: file.Ext),
             VerticalAlignment = VerticalAlignment.Center,
         };
 
@@ -200,7 +200,7 @@ internal static class FileTypeThumb
         => new()
         {
             Size = size,
-            IconName = FileTypeIcon.FolderIconName(clientType: false, name: name),
+            IconName = FileTypeIcon.FolderIconName(isShared: false, name: name),
             VerticalAlignment = VerticalAlignment.Center,
         };
 

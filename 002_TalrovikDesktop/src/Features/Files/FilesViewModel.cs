@@ -559,6 +559,16 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         catch (Exception ex) { Handle(ex); return null; }
     }
 
+    /// <summary>Duplicate lookup is offered on drive files, not on upload/receive history records.</summary>
+    public bool AllowsDuplicateLookup => !IsHistoryList;
+
+    /// <summary>Total play length (seconds) of a folder's videos; null when it cannot be had.</summary>
+    public async Task<int?> FolderDurationAsync(string folderId, CancellationToken ct = default)
+    {
+        try { return (await _env.FileService.FileInfoAsync(folderId, true, ct).ConfigureAwait(false)).PlayLong; }
+        catch (Exception) { return null; }
+    }
+
     public async Task<IReadOnlyList<DuplicateFile>> LoadDuplicateFilesAsync(FileItem item, CancellationToken ct = default)
     {
         try { return await _env.FileService.DuplicatesAsync(item.Id, ct).ConfigureAwait(false); }

@@ -13,22 +13,22 @@ namespace Talrovik.Desktop.Features.Files;
 /// </summary>
 public partial class MoveConflictView : UserControl
 {
-    private readonly PanelTheme _theme;
+    private readonly ThemeBrush _theme;
     private MoveConflictPrompt? _prompt;
     private FixedLineVirtualizer? _conflictVirtualizer;
 
     /// <summary>
     /// Both strategies start as Rename and go back to it whenever a new prompt is assigned.
     /// </summary>
-    private MoveConflictAction _fileAction = MoveConflictAction.Rename;
-    private MoveConflictAction _folderAction = MoveConflictAction.Rename;
+    private MoveConflictAction _fileAction = MoveConflictAction.KeepBoth;
+    private MoveConflictAction _folderAction = MoveConflictAction.KeepBoth;
 
     internal int MaterializedConflictRowCount
         => _conflictVirtualizer?.MaterializedLineCount ?? 0;
 
     public MoveConflictView()
     {
-        _theme = new PanelTheme(this);
+        _theme = new ThemeBrush(this);
         InitializeComponent();
         // Brushes come from _theme while building, so the whole tree is rebuilt on a theme variant
         // change.
@@ -43,8 +43,8 @@ public partial class MoveConflictView : UserControl
             // Assigning a prompt resets both choices so earlier picks never carry over, then
             // rebuilds at once; null clears the content.
             _prompt = value;
-            _fileAction = MoveConflictAction.Rename;
-            _folderAction = MoveConflictAction.Rename;
+            _fileAction = MoveConflictAction.KeepBoth;
+            _folderAction = MoveConflictAction.KeepBoth;
             Rebuild();
         }
     }
@@ -61,8 +61,8 @@ public partial class MoveConflictView : UserControl
     /// Each access filters the list again; FileConflicts and FolderConflicts are read several times
     /// per rebuild.
     /// </summary>
-    private List<MoveConflict> FileConflicts => Conflicts.Where(c => c.Kind == MoveConflictKind.File).ToList();
-    private List<MoveConflict> FolderConflicts => Conflicts.Where(c => c.Kind == MoveConflictKind.Folder).ToList();
+    private List<MoveConflict> FileConflicts => Conflicts.Where(c => c.Kind == MoveConflictKind.FileFile).ToList();
+    private List<MoveConflict> FolderConflicts => Conflicts.Where(c => c.Kind == MoveConflictKind.FolderFolder).ToList();
     private List<MoveConflict> MismatchConflicts => Conflicts.Where(c => c.Kind.IsTypeMismatch()).ToList();
 
     /// <summary>
@@ -141,8 +141,8 @@ public partial class MoveConflictView : UserControl
                 _fileAction,
                 new (MoveConflictAction, string)[]
                 {
-                        (MoveConflictAction.Rename, L.T("保留两者（自动重命名）")),
-                        (MoveConflictAction.Overwrite, L.T("替换目标文件")),
+                        (MoveConflictAction.KeepBoth, L.T("保留两者（自动重命名）")),
+                        (MoveConflictAction.Replace, L.T("替换目标文件")),
                 },
                 action => { _fileAction = action; Rebuild(); }));
         if (FolderConflicts.Count > 0)
@@ -150,7 +150,7 @@ public partial class MoveConflictView : UserControl
                 _folderAction,
                 new (MoveConflictAction, string)[]
                 {
-                        (MoveConflictAction.Rename, L.T("保留两者（自动重命名）")),
+                        (MoveConflictAction.KeepBoth, L.T("保留两者（自动重命名）")),
                         (MoveConflictAction.Merge, L.T("合并到目标文件夹")),
                 },
                 action => { _folderAction = action; Rebuild(); }));
@@ -229,8 +229,8 @@ public partial class MoveConflictView : UserControl
     /// </summary>
     private static string KindLabel(MoveConflictKind kind) => kind switch
     {
-        MoveConflictKind.File => L.T("同名文件"),
-        MoveConflictKind.Folder => L.T("同名文件夹"),
+        MoveConflictKind.FileFile => L.T("同名文件"),
+        MoveConflictKind.FolderFolder => L.T("同名文件夹"),
         _ => L.T("类型不同"),
     };
 

@@ -24,7 +24,7 @@ namespace Talrovik.Desktop.Features.Files
     /// </summary>
     public partial class RemarkEditorView : UserControl
     {
-        readonly PanelTheme _theme;
+        readonly ThemeBrush _theme;
         readonly TextBox _editor;
 
         // 8 色色卡

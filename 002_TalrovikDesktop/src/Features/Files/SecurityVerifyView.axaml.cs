@@ -18,9 +18,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using Talrovik.Core;
-using Talrovik.Core.Models;
-using Talrovik.Desktop.Infrastructure;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
 
@@ -36,7 +33,7 @@ public partial class SecurityVerifyView : UserControl
 
     public enum VerifyPhase { Input, Verifying, Success, Error }
 
-    private readonly PanelTheme _theme;
+    private readonly ThemeBrush _theme;
     private readonly TextBox _hiddenField;
     private readonly Border _bodyHost = new Border();
     private string _code = "";
@@ -47,7 +44,7 @@ public partial class SecurityVerifyView : UserControl
 
     public SecurityVerifyView()
     {
-        _theme = new PanelTheme(this);
+        _theme = new ThemeBrush(this);
 
         // 隐藏输入框：0.01 透明度下光标不可见，接住键盘与输入法提交的文本。
         // 仅保留数字，满 6 位自动提交。

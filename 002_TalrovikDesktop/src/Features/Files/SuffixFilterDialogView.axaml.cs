@@ -10,7 +10,7 @@ namespace Talrovik.Desktop.Features.Files;
 
 public partial class SuffixFilterDialogView : UserControl
 {
-    private readonly PanelTheme _theme;
+    private readonly ThemeBrush _theme;
     private readonly TextBox _input;
     private string _initial = "";
 
