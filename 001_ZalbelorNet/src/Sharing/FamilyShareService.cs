@@ -391,6 +391,7 @@ public sealed class FamilyShareService : IDisposable
     private static ShareMemberRole ResolveRole(int? rawValue) => rawValue switch
     {
         1 => ShareMemberRole.Creator,
+        3 => ShareMemberRole.Admin,
         2 => ShareMemberRole.Member,
         _ => ShareMemberRole.Member,
     };

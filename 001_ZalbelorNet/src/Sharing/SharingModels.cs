@@ -4,14 +4,15 @@ namespace Zalbelor.Net.Sharing;
 // 协作共享 / 家庭共享 数据模型
 // ---------------------------------------------------------------------------
 
-/// <summary>协作共享成员身份（uinfo.role）。1=创建者，2=成员。</summary>
+/// <summary>协作共享成员身份（uinfo.role）。1=创建者，2=成员，3=管理员。</summary>
 public enum ShareMemberRole
 {
     /// <summary>
     /// The values are role codes from the server; no role 0 exists.
     /// </summary>
     Creator = 1,
-    Member = 2
+    Member = 2,
+    Admin = 3
 }
 
 /// <summary>协作共享文件审核状态（obj.status）。0=正常，1=审核中，2=违规。</summary>

@@ -212,7 +212,7 @@ public partial class AddTaskResultView : UserControl
             Grid.SetRow(sep, 1);
             line.Children.Add(sep);
             return line;
-        }, embeddedOverlay: null, itemHeight: 58, gap: 4);
+        });
 
         virtualizer.AddOverlay(summary);
         _contentVirtualizer = virtualizer;

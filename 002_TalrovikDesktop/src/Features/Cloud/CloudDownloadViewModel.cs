@@ -943,7 +943,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
     {
         IReadOnlyList<CloudSavePath> paths;
         // Failure keeps the current paths and selection.
-        try { paths = await _service.SavePathMemoriesAsync(cloudUseCount: 5, ct).ConfigureAwait(true); }
+        try { paths = await _service.SavePathMemoriesAsync(limit: 5, ct).ConfigureAwait(true); }
         catch { return; }
         var pathSelected = paths.FirstOrDefault(static p => p.IsSelected);
         _dispatch(() =>

@@ -62,7 +62,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(SelectedFiles))]
     [NotifyPropertyChangedFor(nameof(CanDeleteSelected))]
     private IReadOnlySet<string> _selected = new HashSet<string>();
-    [ObservableProperty] private FileSort.Field _sortField = FileSort.Field.Ptime;
+    [ObservableProperty] private FileSort.Field _sortField = FileSort.Field.CreateTime;
     [ObservableProperty] private bool _sortAsc;
     [ObservableProperty] private FileTypeFilter _typeFilter;
     [ObservableProperty] private bool _isLoading;
@@ -632,7 +632,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
     {
         try
         {
-            await _service.CopyFilesAsync(toCid, Share.ShareId, fileIds, storedType: 0, ct).ConfigureAwait(true);
+            await _service.CopyFilesAsync(toCid, Share.ShareId, fileIds, copyType: 0, ct).ConfigureAwait(true);
             ShowToast(L.T("已转存到我的网盘"));
             // Let other views showing this directory refresh.
             NotifyDirectoryChanged(toCid);
@@ -657,7 +657,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
     {
         try
         {
-            await _service.DeleteFilesAsync(Share.ShareId, fileIds, isDelete: true, ct).ConfigureAwait(true);
+            await _service.DeleteFilesAsync(Share.ShareId, fileIds, ignoreWarn: true, ct).ConfigureAwait(true);
             ShowToast(L.T("已删除"));
             // Let other views showing this directory refresh.
             NotifyDirectoryChanged(CurrentCid);
@@ -703,8 +703,8 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
                 return new Zalbelor.Net.Transfer.DownloadInfo(name, size, target.Url, target.CdnCookies, false,
                     target.Sha1 ?? file.Sha1);
             }),
-            pickCode: pc, serverFileName: name, serverFileSize: size,
-            directory: _env.DownloadDirectory.Current);
+            id: pc, fileName: name, fileSize: size,
+            destinationDirectory: _env.DownloadDirectory.Current);
         // Receives the extension without its dot, or an empty string when the name has none.
         _onFileQueuedForDownload?.Invoke(PathExtensionWithoutDot(name));
     }
@@ -756,7 +756,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
 
     // Picker for adding files from my disk into the share.
     public ShareAddPickerViewModel CreateAddFilesPickerViewModel()
-        => new(new Zalbelor.Net.Files.FileService(_env.ApiClient));
+        => new(new Zalbelor.Net.Files.FileService(_env.ApiClient), foldersOnly: false, singleSelect: false);
 
     public Talrovik.Desktop.Features.Files.FolderPickerViewModel CreateTransferPickerViewModel()
         => new(new Zalbelor.Net.Files.FileService(_env.ApiClient), new HashSet<string>(),
@@ -833,7 +833,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
         if (ex is Zalbelor.Net.Networking.ApiException api)
         {
             if (api.IsCancelled) return;
-            if (api.Kind == Zalbelor.Net.Networking.ApiErrorKind.Unauthenticated) { _env.Logout(); return; }
+            if (api.Kind == Zalbelor.Net.Networking.ApiErrorKind.NotLoggedIn) { _env.Logout(); return; }
         }
         if (_env.PresentSpaceGuideIfNeeded(ex))
             return;

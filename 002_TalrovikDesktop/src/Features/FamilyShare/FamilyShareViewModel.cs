@@ -175,10 +175,10 @@ public sealed partial class FamilyShareViewModel : ObservableObject
 
     public ContactService ContactService => _contactService;
 
-    /// 独立视图模型，ShowHiddenFiles/RestrictToDirectories 开启。
+    /// 独立视图模型，只列文件夹、单选。
     /// 每次调用都返回新实例，自身不缓存。
     public ShareAddPickerViewModel CreateShareFolderPickerViewModel() =>
-        new(_fileService, restrictToDirectories: true, showHiddenFiles: true);
+        new(_fileService, foldersOnly: true, singleSelect: true);
 
     /// <summary>
     /// Each call builds a new picker. Recent targets are kept per session user id, which may be
@@ -200,9 +200,9 @@ public sealed partial class FamilyShareViewModel : ObservableObject
             _downloadQueue ?? NullShareTransferDispatcher.Instance,
             _uploadEvents,
             dispatch: _dispatch,
-            onJumpToTransfers: ext =>
+            onFileQueuedForDownload: ext =>
             {
-                _env.FlyToTransfers(intoCompleted: false, fileExtension: ext);
+                _env.FlyToTransfers(false, ext);
             });
     }
 
@@ -693,9 +693,9 @@ public sealed partial class FamilyShareViewModel : ObservableObject
     internal async Task ConfirmPermissionAsync(CancellationToken ct = default)
     {
         if (Managing is not { } item || PermissionTarget is not { } member) return;
-        // CanCheck is always added to the saved bits, whatever the form toggles hold. The form
+        // Preview is always added to the saved bits, whatever the form toggles hold. The form
         // therefore cannot remove it.
-        var privileges = EditingPrivileges | SharePrivilege.CanCheck;
+        var privileges = EditingPrivileges | SharePrivilege.Preview;
         try
         {
             await _service.SetPrivilegeAsync(item.ShareId, member.UserId, privileges, ct).ConfigureAwait(true);

@@ -246,7 +246,7 @@ namespace Talrovik.Desktop.Features.Share {
                 try {
                     // Only the total of an active-only query is used. Asking for one item keeps
                     // the response small.
-                    var active = await _service.ListAsync(0, 1, filter: 1, ct: ct).ConfigureAwait(true);
+                    var active = await _service.ListAsync(0, 1, shareState: 1, ct: ct).ConfigureAwait(true);
                     if (!StillCurrent(generation)) return;
                     _dispatch(() => { if (StillCurrent(generation)) ActiveTotal = active.TotalCount; });
                 } catch { /* active=1 统计失败不阻断列表加载；不显示告警。 */ }
@@ -687,7 +687,7 @@ namespace Talrovik.Desktop.Features.Share {
             });
             try {
                 // Only the first 50 records are requested.
-                var page = await _service.SkipDownDetailsAsync(pageSize: 50, ct: ct).ConfigureAwait(true);
+                var page = await _service.SkipDownDetailsAsync(limit: 50, ct: ct).ConfigureAwait(true);
                 _dispatch(() => { FlowDetails = page.Records; FlowDetailsTotalSize = page.TotalSize; });
             } catch { /* 接口失败时静默，保持弹窗空态 */ }
             finally { _dispatch(() => FlowDetailsLoading = false); }
@@ -731,7 +731,7 @@ namespace Talrovik.Desktop.Features.Share {
         void Handle(Exception error, int? reloadGeneration = null) {
             if (IsCancellation(error)) return;
             // An authentication failure logs the user out instead of showing an error.
-            if (error is Zalbelor.Net.Networking.ApiException { Kind: Zalbelor.Net.Networking.ApiErrorKind.Authentication }) { _env.Logout(); return; }
+            if (error is Zalbelor.Net.Networking.ApiException { Kind: Zalbelor.Net.Networking.ApiErrorKind.NotLoggedIn }) { _env.Logout(); return; }
             string message = error is Zalbelor.Net.Networking.ApiException apiEx ? apiEx.LocalizedMessage : error.Message;
             // Reload errors are shown only if that reload is still current. Action errors always
             // show.

@@ -22,7 +22,7 @@ public sealed record ShareRenewRequest(ShareSnapshot Link)
 public sealed record GuestTrafficPrompt(bool Exhausted);
 
 /// <summary>Confirmation copy for a share action.</summary>
-public sealed record ShareConfirm(string Title, string Message, string ConfirmText, bool Destructive);
+public sealed record ShareConfirm(string Title, string Message, string ConfirmText, bool IsError);
 
 /// <summary>One per-row action, with an optional confirmation.</summary>
-public sealed record ShareRowAction(ShareRowActionKind Kind, string Title, bool Destructive, ShareConfirm? Confirm);
+public sealed record ShareRowAction(ShareRowActionKind Kind, string Title, bool IsDanger = false, ShareConfirm? Confirm = null);
