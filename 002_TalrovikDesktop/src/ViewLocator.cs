@@ -13,6 +13,8 @@ public sealed class ViewLocator : IDataTemplate
         if (param is null) return null;
         // Resolves a view by naming convention: FooViewModel -> FooView.
         var viewName = param.GetType().FullName!.Replace("ViewModel", "View", StringComparison.Ordinal);
+        // The family-share detail view keeps its own name.
+        if (viewName == "Talrovik.Desktop.Features.FamilyShare.FamilyShareDetailView") viewName = "Talrovik.Desktop.Features.FamilyShare.ShareDetailView";
         var type = Type.GetType(viewName);
         if (type is not null && typeof(Control).IsAssignableFrom(type))
             return (Control)Activator.CreateInstance(type)!;
