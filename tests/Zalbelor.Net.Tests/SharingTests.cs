@@ -34,9 +34,9 @@ public class SharingTests
     [Fact]
     public async Task CreateAShareLinkAndCancelIt()
     {
-        using var client = await SignInAsync("tester", "test-pass-1");
+        using var client = await SignInAsync("tester3", "test-pass-3");
         var service = new ShareService(client);
-        var fileId = await PutAsync(100001, "link-me.txt", "hello");
+        var fileId = await PutAsync(100003, "link-me.txt", "hello");
 
         var created = await service.CreateAsync([fileId.ToString()]);
         await service.CancelAsync([created.ShareCode]);
@@ -50,9 +50,9 @@ public class SharingTests
     [Fact]
     public async Task ASecondAccountReceivesALinkOnlyWithTheRightCode()
     {
-        using var owner = await SignInAsync("tester", "test-pass-1");
-        var link = await new ShareService(owner).CreateAsync([(await PutAsync(100001, "received.txt", "shared bytes")).ToString()]);
-        using var receiver = await SignInAsync("tester3", "test-pass-3");
+        using var owner = await SignInAsync("tester3", "test-pass-3");
+        var link = await new ShareService(owner).CreateAsync([(await PutAsync(100003, "received.txt", "shared bytes")).ToString()]);
+        using var receiver = await SignInAsync("tester4", "test-pass-4");
         var service = new ShareReceiveService(receiver);
         var parsed = ShareLinkParser.Parse($"{link.ShareUrl} 访问码：{link.ReceiveCode}")!.Value;
 
@@ -63,23 +63,23 @@ public class SharingTests
         var snap = await service.SnapAsync(parsed.ShareCode, parsed.ReceiveCode!);
         var result = await service.ReceiveAsync(parsed.ShareCode, parsed.ReceiveCode!, [snap.Files.Single().Fid], "0");
 
-        Assert.Equal("tester", snap.Owner.UserName);
+        Assert.Equal("tester3", snap.Owner.UserName);
         Assert.Equal(1, result.FileCount);
-        Assert.Contains("received.txt", await NamesAsync(100003));
+        Assert.Contains("received.txt", await NamesAsync(100004));
     }
 
     [Fact]
     public async Task FamilyShareCreateAddMemberAndCopyOut()
     {
-        await StubServer.AdminAsync(HttpMethod.Post, "/_admin/vip?user_id=100001&mark=1&name=vip&days=30");
-        using var owner = await SignInAsync("tester", "test-pass-1");
-        var folder = await PutAsync(100001, "family");
-        await PutAsync(100001, "photo.jpg", "jpeg bytes", folder);
+        await StubServer.AdminAsync(HttpMethod.Post, "/_admin/vip?user_id=100003&mark=1&name=vip&days=30");
+        using var owner = await SignInAsync("tester3", "test-pass-3");
+        var folder = await PutAsync(100003, "family");
+        await PutAsync(100003, "photo.jpg", "jpeg bytes", folder);
         var ownerService = new FamilyShareService(owner);
 
         var shareId = await ownerService.SetShareAsync(folder.ToString(), 1);
         var invite = await ownerService.GenerateInviteAsync(shareId);
-        using var member = await SignInAsync("tester3", "test-pass-3");
+        using var member = await SignInAsync("tester4", "test-pass-4");
         var memberService = new FamilyShareService(member);
         await memberService.JoinAsync(invite.InviteCode);
         var file = (await memberService.FileListAsync("0", shareId)).Files.Single();
@@ -87,13 +87,13 @@ public class SharingTests
 
         Assert.Equal(2, (await ownerService.MembersAsync(shareId)).Count);
         Assert.Contains((await memberService.ListAsync("others")).Items, i => i.ShareId == shareId && i.ShareKind == FamilyShareKind.Others);
-        Assert.Contains("photo.jpg", await NamesAsync(100003));
+        Assert.Contains("photo.jpg", await NamesAsync(100004));
     }
 
     [Fact]
     public async Task TwoOfflineTasksFinishAndABadLinkIsRefused()
     {
-        using var client = await SignInAsync("tester", "test-pass-1");
+        using var client = await SignInAsync("tester4", "test-pass-4");
         var service = new CloudDownloadService(client);
         string[] urls = [$"{StubServer.Url}/_cloud/src/first.bin", $"{StubServer.Url}/_cloud/src/second.bin?size=300", "not a link"];
 
@@ -104,6 +104,6 @@ public class SharingTests
         for (var i = 0; i < 100 && (await service.TaskListAsync(stat: CloudTaskStat.Finished)).Tasks.Count(t => hashes.Contains(t.InfoHash)) < 2; i++)
             await Task.Delay(100);
         Assert.Equal(2, (await service.TaskListAsync(stat: CloudTaskStat.Finished)).Tasks.Count(t => hashes.Contains(t.InfoHash)));
-        Assert.Contains("second.bin", await NamesAsync(100001));
+        Assert.Contains("second.bin", await NamesAsync(100004));
     }
 }
