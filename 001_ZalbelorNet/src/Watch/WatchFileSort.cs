@@ -9,6 +9,8 @@ public enum WatchFileSort
     RelatedTime,
     /// <summary>WEB 列表接口接受的 <c>custom_sort</c>，并非 UI"自定义排序"；实测其顺序仍为按播放时间。</summary>
     Custom,
+    /// <summary>按码率（选集播放列表）。</summary>
+    BitRate,
 }
 
 /// <summary><see cref="WatchFileSort"/> 到 WEB <c>sort</c> 取值（未知值抛出 <see cref="ArgumentOutOfRangeException"/>）。</summary>
@@ -25,6 +27,7 @@ public static class WatchFileSortExtensions
         WatchFileSort.FileSize => "file_size",
         WatchFileSort.RelatedTime => "created_time",
         WatchFileSort.Custom => "custom_sort",
+        WatchFileSort.BitRate => "bit_rate",
         _ => throw new ArgumentOutOfRangeException(nameof(sort), sort, null)
     };
 }
