@@ -42,6 +42,9 @@ public sealed class ListenService(ApiClient client)
     public Task MarkListenedAsync(int multimediaId, IReadOnlyList<string> fileIds, CancellationToken ct = default) =>
         _api.RelateFilesAsync("listened", multimediaId, fileIds, ct);
 
+    public Task DeleteRecentListenAsync(int multimediaId, IReadOnlyList<string> fileIds, CancellationToken ct = default) =>
+        _api.RelateFilesAsync("unlistened", multimediaId, fileIds, ct);
+
     public Task ClearRecentListenAsync(CancellationToken ct = default) => _api.PostAsync("clear_recent", null, ct);
 
     public Task SetCollectionAsync(int multimediaId, bool collection, CancellationToken ct = default) =>
@@ -71,13 +74,13 @@ public sealed class ListenService(ApiClient client)
         return PageAsync("search", args, offset, cancellationToken);
     }
 
-    public async Task<IReadOnlyList<ListenType>> TypeListAsync(int? parentId = null, CancellationToken ct = default)
+    public async Task<IReadOnlyList<ListenType>> TypeListAsync(int? parentId = null, CancellationToken cancellationToken = default)
     {
-        var data = await _api.GetAsync("types", parentId is { } p ? new() { ["parent_id"] = I(p) } : null, ct).ConfigureAwait(false);
+        var data = await _api.GetAsync("types", parentId is { } p ? new() { ["parent_id"] = I(p) } : null, cancellationToken).ConfigureAwait(false);
         return List(data).Select(Type).ToList();
     }
 
-    public async Task<int> SaveTypeAsync(string name, int? id, int parentId = 0, int isCollection = 0, CancellationToken cancellationToken = default)
+    public async Task<int> SaveTypeAsync(string name, int? id = null, int parentId = 0, int isCollection = 0, CancellationToken cancellationToken = default)
     {
         var form = new Dictionary<string, string> { ["name"] = name, ["parent_id"] = I(parentId), ["is_collection"] = I(isCollection) };
         if (id is > 0) form["id"] = I(id.Value);

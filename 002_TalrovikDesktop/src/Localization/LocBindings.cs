@@ -62,6 +62,9 @@ public static class LocBindings
     public static T LocTitle<T>(this T window, Func<string> text) where T : Window
         => Bind(window, Window.TitleProperty, text);
 
+    public static T LocWatermark<T>(this T box, string key) where T : TextBox
+        => Bind(box, TextBox.PlaceholderTextProperty, () => L.T(key));
+
     /// <summary>Localizes the placeholder (watermark) text the box already holds.</summary>
     public static T LocW<T>(this T box) where T : TextBox
     {

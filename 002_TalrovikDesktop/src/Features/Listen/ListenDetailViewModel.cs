@@ -58,7 +58,7 @@ public sealed partial class ListenDetailViewModel : ObservableObject
 
     /// <summary>当前文件排序（服务端排序；切换后重新拉取全部页）。</summary>
     [ObservableProperty]
-    private ListenFileSort _sort = ListenFileSort.MarkTime;
+    private ListenFileSort _sort = ListenFileSort.RelatedTime;
 
     /// <summary>升序。</summary>
     [ObservableProperty]

@@ -151,12 +151,12 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
     /// </summary>
     private FileSort ToFileSort() => Sort switch
     {
-        SortKey.NameAsc => new FileSort(FileSort.Field.FileName, true),
-        SortKey.NameDesc => new FileSort(FileSort.Field.FileName, false),
+        SortKey.NameAsc => new FileSort(FileSort.Field.Name, true),
+        SortKey.NameDesc => new FileSort(FileSort.Field.Name, false),
         SortKey.DateNew => new FileSort(FileSort.Field.UpdateTime, false),
         SortKey.DateOld => new FileSort(FileSort.Field.UpdateTime, true),
-        SortKey.SizeBig => new FileSort(FileSort.Field.FileSize, false),
-        SortKey.SizeSmall => new FileSort(FileSort.Field.FileSize, true),
+        SortKey.SizeBig => new FileSort(FileSort.Field.Size, false),
+        SortKey.SizeSmall => new FileSort(FileSort.Field.Size, true),
         _ => new FileSort(FileSort.Field.UpdateTime, false),
     };
 

@@ -159,8 +159,8 @@ public sealed partial class ListenFullListViewModel : ObservableObject
     {
         ListenSection.Recent => _service.RecentListenAsync(PageSize, offset, ct),
         ListenSection.Collection => _service.CollectionListenAsync(0, 0, PageSize, offset, ct),
-        ListenSection.RecentAdd => _service.RecentAddedAsync(PageSize, offset, Asc, ct),
-        ListenSection.NotListen => _service.NotListenedAsync(PageSize, offset, ct),
+        ListenSection.Added => _service.RecentAddedAsync(PageSize, offset, Asc, ct),
+        ListenSection.Unlistened => _service.NotListenedAsync(PageSize, offset, ct),
         _ => throw new InvalidOperationException($"未知的 ListenSection: {Section}"),
     };
 

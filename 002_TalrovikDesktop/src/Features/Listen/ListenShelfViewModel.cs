@@ -98,10 +98,10 @@ public sealed partial class ListenShelfViewModel : ObservableObject
             await Task.WhenAll(recentTask, collectionTask, addedTask, unlistenedTask).ConfigureAwait(true);
             var newSections = new Dictionary<ListenSection, ListenPage>
             {
-                [ListenSection.RecentListen] = recentTask.Result,
+                [ListenSection.Recent] = recentTask.Result,
                 [ListenSection.Collection] = collectionTask.Result,
-                [ListenSection.RecentAdded] = addedTask.Result,
-                [ListenSection.NotListened] = unlistenedTask.Result,
+                [ListenSection.Added] = addedTask.Result,
+                [ListenSection.Unlistened] = unlistenedTask.Result,
             };
             // The new dictionary is posted to the dispatcher, so Sections may change after the
             // flags below are already set.
@@ -185,7 +185,7 @@ public sealed partial class ListenShelfViewModel : ObservableObject
         {
             return;
         }
-        if (!Sections.TryGetValue(ListenSection.RecentListen, out var current))
+        if (!Sections.TryGetValue(ListenSection.Recent, out var current))
         {
             return;
         }
@@ -208,7 +208,7 @@ public sealed partial class ListenShelfViewModel : ObservableObject
             // moment. Assigning a new instance makes the property raise its change notification.
             var updated = new Dictionary<ListenSection, ListenPage>(Sections)
             {
-                [ListenSection.RecentListen] = newPage,
+                [ListenSection.Recent] = newPage,
             };
             Sections = updated;
         });

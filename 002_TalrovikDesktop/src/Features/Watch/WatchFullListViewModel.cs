@@ -147,10 +147,10 @@ public sealed partial class WatchFullListViewModel : ObservableObject
     private Task<WatchPage> PageRequestAsync(int offset, bool asc, CancellationToken ct)
         => Section switch
         {
-            WatchSection.RecentPlay => _service.RecentWatchAsync(PageSize, offset, ct),
-            WatchSection.CloudHistory => _service.CollectionWatchAsync(0, 0, PageSize, offset, ct),
-            WatchSection.RecentAdd => _service.RecentAddedAsync(PageSize, offset, asc, ct),
-            WatchSection.WatchLater => _service.NotWatchedAsync(PageSize, offset, ct),
+            WatchSection.Recent => _service.RecentWatchAsync(PageSize, offset, ct),
+            WatchSection.Collection => _service.CollectionWatchAsync(0, 0, PageSize, offset, ct),
+            WatchSection.Added => _service.RecentAddedAsync(PageSize, offset, asc, ct),
+            WatchSection.Unlistened => _service.NotWatchedAsync(PageSize, offset, ct),
             _ => throw new InvalidOperationException($"未知区块: {Section}"),
         };
 
@@ -160,7 +160,7 @@ public sealed partial class WatchFullListViewModel : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(item);
         // Only the recent-play list is reordered, and an item without a FileId cannot be marked.
-        if (Section != WatchSection.RecentPlay || string.IsNullOrEmpty(item.FileId))
+        if (Section != WatchSection.Recent || string.IsNullOrEmpty(item.FileId))
         {
             return;
         }

@@ -262,7 +262,7 @@ namespace Talrovik.Desktop.Features.Watch {
                 ContentHost.Children.Add(WatchViewKit.StateBlock(this, ClientIconAsset.Video, () =>
                     vm.Keyword.Length == 0
                         ? L.T("暂无可关联的详情")
-                        : L.F("没有找到「{0}」相关详情", vm.Keyword)));
+                        : L.F("没有找到「{0}」相关详情", vm.Keyword), null, "X115.TextMuted", "X115.TextSub", "X115.TextMuted"));
                 return;
             }
 
@@ -300,7 +300,7 @@ namespace Talrovik.Desktop.Features.Watch {
             Grid.SetColumn(check, 0);
             row.Children.Add(check);
 
-            var cover = WatchViewKit.CardCover(this, item.CoverUrl, false, 40);
+            var cover = WatchViewKit.CardCover(this, item.CoverUrl, false, 40, null, "X115.SearchBg", "X115.TextMuted");
             cover.Margin = new Thickness(0, 0, 10, 0);
             cover.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(cover, 1);
@@ -346,13 +346,13 @@ namespace Talrovik.Desktop.Features.Watch {
         private void RebuildFooter() {
             StackPanel row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 10 };
             row.Children.Add(WatchViewKit.ModalButton(this, () => L.T("取消"), false,
-                () => OnCancel?.Invoke()));
+                () => OnCancel?.Invoke(), "X115.Brand", "X115.TextMain", "X115.InputBorder"));
             // The count is captured at build time. The footer is rebuilt on SelectedCount changes,
             // so the label and enabled state stay in step.
             int count = Vm?.SelectedCount ?? 0;
             Button confirm = WatchViewKit.ModalButton(this,
                 () => L.T("确认关联") + (count == 0 ? "" : $" ({count})"),
-                true, () => OnConfirm?.Invoke(Vm?.ConfirmedMultimediaIds() ?? Array.Empty<int>()));
+                true, () => OnConfirm?.Invoke(Vm?.ConfirmedMultimediaIds() ?? Array.Empty<int>()), "X115.Brand", "X115.TextMain", "X115.InputBorder");
             // 未选中禁用确认
             confirm.IsEnabled = count > 0;
             confirm.Opacity = count == 0 ? 0.5 : 1.0;

@@ -76,10 +76,10 @@ public sealed partial class WatchShelfViewModel : ObservableObject
 
             var next = new Dictionary<WatchSection, WatchPage>
             {
-                [WatchSection.RecentPlayed] = recentTask.Result,
+                [WatchSection.Recent] = recentTask.Result,
                 [WatchSection.Collection] = collectionTask.Result,
-                [WatchSection.RecentAdded] = addedTask.Result,
-                [WatchSection.NewlyUnlistened] = unlistenedTask.Result,
+                [WatchSection.Added] = addedTask.Result,
+                [WatchSection.Unlistened] = unlistenedTask.Result,
             };
             _dispatch(() => Sections = next);
             // These are set only after a successful load, so after a failure a plain LoadAsync
@@ -143,7 +143,7 @@ public sealed partial class WatchShelfViewModel : ObservableObject
 
         // Sections is read after the delay, so the reorder applies to whatever list is current by
         // then, including one from a reload.
-        if (!Sections.TryGetValue(WatchSection.RecentPlayed, out var page))
+        if (!Sections.TryGetValue(WatchSection.Recent, out var page))
         {
             return;
         }
@@ -177,7 +177,7 @@ public sealed partial class WatchShelfViewModel : ObservableObject
             // new instance raises the change notification.
             var next = new Dictionary<WatchSection, WatchPage>(Sections)
             {
-                [WatchSection.RecentPlayed] = newPage,
+                [WatchSection.Recent] = newPage,
             };
             Sections = next;
         });
