@@ -37,6 +37,7 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 
 Auth.Map(app);
 Media.Map(app);
+Library.Map(app);
 Share.Map(app);
 Cloud.Map(app);
 Push.Map(app);

@@ -110,14 +110,14 @@ public sealed class WatchService(ApiClient client)
     public async Task<WatchDetail> DetailAsync(int multimediaId, CancellationToken ct = default)
     {
         var d = await _api.GetAsync("detail", new() { ["multimedia_id"] = I(multimediaId) }, ct).ConfigureAwait(false);
-        var x = Get(d, "extra");
+        var x = Get(d, "extra") ?? default;
         return new WatchDetail(Int(d, "id"), Int(d, "parent_id"), Str(d, "title") ?? "", Str(d, "cover") ?? "", Url(d, "cover_url"),
             Str(d, "description") ?? "", Str(d, "country") ?? "", Str(d, "language") ?? "", Str(d, "release_date") ?? "", Long(d, "duration"),
             Time(d, "created_time"), Time(d, "updated_time"), Time(d, "visited_time"), Str(d, "last_file_id") ?? "",
             List(d, "types").Select(Type).ToList(),
             List(d, "related_people").Select(p => new WatchRelatedPerson(Int(p, "id"), Int(p, "related_id"), Str(p, "value") ?? "", Str(p, "role_name") ?? "")).ToList(),
             List(d, "ratings").Select(r => new WatchRating(Int(r, "rating_type"), Double(r, "rating_value"), Str(r, "name") ?? "")).ToList(),
-            x is { } e ? new WatchExtraInfo(Str(e, "version") ?? "", Str(e, "timbre") ?? "", Str(e, "track") ?? "", Str(e, "scene") ?? "") : new WatchExtraInfo("", "", "", ""),
+            new WatchExtraInfo(Str(x, "version") ?? "", Str(x, "timbre") ?? "", Str(x, "track") ?? "", Str(x, "scene") ?? ""),
             Int(d, "children_count"), Int(d, "enable_cover"));
     }
 

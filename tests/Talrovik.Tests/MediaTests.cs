@@ -1,0 +1,91 @@
+using System.Text.Json;
+using Talrovik.Desktop.Features.Listen;
+using Zalbelor.Net.Auth;
+using Zalbelor.Net.Contacts;
+using Zalbelor.Net.Listen;
+using Zalbelor.Net.Networking;
+using Zalbelor.Net.Tests;
+
+namespace Talrovik.Tests;
+
+/// <summary>The listen library through its view models and ListenService against the stub server.</summary>
+public class MediaTests
+{
+    private static readonly Action<Action> Inline = a => a();
+
+    private static async Task<ListenService> SignedInAsync()
+    {
+        _ = StubServer.Url;
+        var api = StubServer.Client();
+        await new AuthService(api).PasswordLoginAsync("tester", "test-pass-1");
+        return new ListenService(api);
+    }
+
+    private static async Task<string> PutAsync(string name)
+    {
+        using var http = new HttpClient();
+        using var put = await http.PostAsync($"{StubServer.Url}/_admin/media/put?user_id=100001&parent=0&name={name}", new ByteArrayContent(new byte[50_000]));
+        using var doc = JsonDocument.Parse(await put.Content.ReadAsStringAsync());
+        return doc.RootElement.GetProperty("file_id").GetInt64().ToString();
+    }
+
+    private static async Task<int> CreatePlaylistAsync(ListenService service, string title)
+    {
+        var create = new ListenCreatePlaylistViewModel(service, Inline) { Title = title };
+        var id = 0;
+        await create.CreateAsync(i => id = i);
+        Assert.Null(create.ErrorMessage);
+        return id;
+    }
+
+    [Fact]
+    public async Task PlaylistFromTwoFilesShowsInTheShelf()
+    {
+        var service = await SignedInAsync();
+        string a = await PutAsync("shelf-a.mp3"), b = await PutAsync("shelf-b.mp3");
+        var id = await CreatePlaylistAsync(service, "晨跑歌单");
+        var detail = new ListenDetailViewModel(service, new ContactService(StubServer.Client()), id, "晨跑歌单", null, true, Inline);
+        await detail.AddFilesAsync([a, b]);
+        Assert.Null(detail.ActionError);
+        Assert.Equal(["shelf-a.mp3", "shelf-b.mp3"], detail.Files.Select(f => f.FileName));
+
+        var shelf = new ListenShelfViewModel(service, Inline);
+        await shelf.LoadAsync();
+        var row = Assert.Single(shelf.Items(ListenSection.Collection), i => i.MultimediaId == id);
+        Assert.Equal(2, row.FilesCount);
+        Assert.Equal("晨跑歌单", row.DisplayTitle);
+    }
+
+    [Fact]
+    public async Task EditedRatingReadsBack()
+    {
+        var service = await SignedInAsync();
+        var id = await CreatePlaylistAsync(service, "评分歌单");
+        var edit = new ListenEditViewModel(service, await service.DetailAsync(id), Inline) { Description = "简介" };
+        await edit.AddTypeAsync("民谣");
+        edit.SetRating((int)ListenRatingPlatform.Douban, "8.5");
+        var saved = false;
+        await edit.SaveAsync(() => saved = true);
+        Assert.True(saved, edit.ErrorMessage);
+
+        var detail = await service.DetailAsync(id);
+        var rating = Assert.Single(detail.Ratings);
+        Assert.Equal((int)ListenRatingPlatform.Douban, rating.PlatformId);
+        Assert.Equal(8.5, rating.Rating);
+        Assert.Equal("民谣", Assert.Single(detail.Types).Name);
+    }
+
+    [Fact]
+    public async Task SearchFindsByNameAndNotByAMissingWord()
+    {
+        var service = await SignedInAsync();
+        await PutAsync("searchable-tune.mp3");
+        var found = new ListenSearchViewModel(service, "searchable", Inline);
+        await found.LoadAsync(reset: true);
+        Assert.Contains(found.Results, i => i.DisplayTitle == "searchable-tune.mp3");
+
+        var missing = new ListenSearchViewModel(service, "nowhere-word", Inline);
+        await missing.LoadAsync(reset: true);
+        Assert.Empty(missing.Results);
+    }
+}
