@@ -71,11 +71,8 @@ public static class AppBootstrap
                 fileCacheDirectory: fileCacheDir,
                 transferStateDirectory: transferStateDir),
             sessionMaintenanceFactory: BuildSessionMaintenance);
-        // Only applied on Windows, and before AppServices.Instance is published.
-        if (OperatingSystem.IsWindows())
-        {
-            UpdatePlatformIdentity.Apply(graph.Services);
-        }
+        // Applied before AppServices.Instance is published.
+        UpdatePlatformIdentity.Apply(graph.Services);
         // Set only after the graph is fully built, so global readers never see a half-wired
         // instance.
         AppServices.Instance = graph.Services;

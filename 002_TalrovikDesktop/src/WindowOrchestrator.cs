@@ -135,7 +135,7 @@ public sealed class WindowOrchestrator
             }
 
             UiPost(() => vm.Open(item, presetPlaylist,
-                fallbackPresetProvider: null, listSort: listSort));
+                playlistProvider: null, listSort: listSort));
         }
         return window;
     }
@@ -193,7 +193,7 @@ public sealed class WindowOrchestrator
             ReadCookies,
             ReadAgent,
             () => _services.IsAnnualVip,
-            PlayMode.Sequential,
+            PlayMode.ListSequential,
             PlayerUiPost,
             localVideoInfoProvider: null,
             directLinkProbe: new HttpDirectLinkProbe(),
@@ -299,7 +299,7 @@ public sealed class WindowOrchestrator
             new FileService(api), new FamilyShareService(api),
             playlist, index, NewAudioEngine(), _services.Settings,
             CookieHeader, UserAgent, shareId, UiPost,
-            playbackDirectLinkProbe: new HttpDirectLinkProbe(), playService: new VideoPlayService(api));
+            linkProbe: new HttpDirectLinkProbe(), videoPlayService: new VideoPlayService(api));
         // Without a lock manager, no playback-active state is reported. Loading, buffering and
         // playing count as active; every other state clears the flag for this model.
         if (_appLock is { } appLock)

@@ -146,8 +146,8 @@ public sealed partial class MainViewModel : ObservableObject
         if (ResolveDetail(SidebarRoute.RecentReceive) is FilesViewModel recentReceive) await recentReceive.ReloadAsync(ct).ConfigureAwait(true);
         if (ResolveDetail(SidebarRoute.RecentOperation) is RecentOperationsViewModel recentOperations) await recentOperations.ReloadAsync(ct).ConfigureAwait(true);
         if (ResolveDetail(SidebarRoute.Tags) is TagsPageViewModel tags) { await tags.Tags.LoadAsync(ct).ConfigureAwait(true); await tags.TagFiles.ReloadAsync(ct).ConfigureAwait(true); }
-        if (ResolveDetail(SidebarRoute.Listen) is ListenShelfViewModel listen) await listen.LoadAsync(forceRefresh: true, ct).ConfigureAwait(true);
-        if (ResolveDetail(SidebarRoute.Watch) is WatchShelfViewModel watch) await watch.LoadAsync(forceRefresh: true, ct).ConfigureAwait(true);
+        if (ResolveDetail(SidebarRoute.Listen) is ListenShelfViewModel listen) await listen.LoadAsync(force: true, ct).ConfigureAwait(true);
+        if (ResolveDetail(SidebarRoute.Watch) is WatchShelfViewModel watch) await watch.LoadAsync(force: true, ct).ConfigureAwait(true);
         if (ResolveDetail(SidebarRoute.RecycleBin) is RecycleBinViewModel recycleBin) await recycleBin.ReloadAsync(ct).ConfigureAwait(true);
         if (ResolveDetail(SidebarRoute.Share) is ShareListViewModel share) await share.ReloadAsync(ct).ConfigureAwait(true);
         if (ResolveDetail(SidebarRoute.FamilyShare) is FamilyShareViewModel family) await family.ReloadAsync(ct).ConfigureAwait(true);

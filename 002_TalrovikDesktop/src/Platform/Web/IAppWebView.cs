@@ -16,6 +16,7 @@ public interface IAppWebView
     Task ReloadAsync();
     Task InjectScriptOnDocumentStartAsync(string script);
     Task InjectCookiesAsync(IReadOnlyDictionary<string, string> cookies);
+    Task InjectCookiesAsync(IReadOnlyDictionary<string, string> cookies, string domain);
     Task SetUserAgentAsync(string userAgent);
 
     event EventHandler<string>? MessageReceived;
