@@ -195,14 +195,13 @@ public sealed class WindowOrchestrator
             () => _services.IsAnnualVip,
             PlayMode.ListSequential,
             PlayerUiPost,
-            localVideoInfoProvider: null,
-            directLinkProbe: new HttpDirectLinkProbe(),
-            systemSleepInhibitor: _appLock is { } lockManager
+            linkProbe: new HttpDirectLinkProbe(),
+            sleepInhibitor: _appLock is { } lockManager
                 ? new PlaybackActivitySleepInhibitor(SystemSleepInhibitor.Create(), lockManager)
                 : SystemSleepInhibitor.Create(),
-            mediaCache: AppStreamCache.Shared,
-            subtitleStyleStore: new LocalSubtitleStore(_services.Settings),
-            readCurrentUserId: () => _services.ApiClient.SessionStore.Session?.UserId);
+            streamCache: AppStreamCache.Shared,
+            localSubtitleStore: new LocalSubtitleStore(_services.Settings),
+            currentUserId: () => _services.ApiClient.SessionStore.Session?.UserId);
         vm.ProgressReported = dirId =>
             _services.Messenger.Send(new VideoProgressReportedMessage(dirId));
 

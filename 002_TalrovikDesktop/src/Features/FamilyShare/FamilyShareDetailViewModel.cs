@@ -762,7 +762,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
         => new(new Zalbelor.Net.Files.FileService(_env.ApiClient), new HashSet<string>(),
                preferences: new Talrovik.Desktop.Features.Files.FolderPickerPreferences(
                    new Talrovik.Desktop.Features.Files.SettingsRecentTargetStorage(_env.Settings)),
-               myCid: _env.SessionStore.Session?.UserId);
+               userId: _env.SessionStore.Session?.UserId);
 
     // ---------- upload refresh (listens to the shared queue) ----------
 

@@ -185,10 +185,9 @@ public sealed partial class FamilyShareViewModel : ObservableObject
     /// null.
     /// </summary>
     public FolderPickerViewModel CreateTransferPickerViewModel() => new(
-        _fileService, new HashSet<string>(), targetUserId: null,
-        recentMoveDirectoryStore: null,
-        recentTargets: new FolderPickerPreferences(new SettingsRecentTargetStorage(_env.Settings)),
-        preferencesOwner: _env.SessionStore.Session?.UserId);
+        _fileService, new HashSet<string>(),
+        preferences: new FolderPickerPreferences(new SettingsRecentTargetStorage(_env.Settings)),
+        userId: _env.SessionStore.Session?.UserId);
 
     /// 详情页 ViewModel。
     public FamilyShareDetailViewModel CreateDetailViewModel(FamilyShareItem item)

@@ -111,7 +111,7 @@ public partial class WebDownloadConfirmOverlay : UserControl
         foreach (var folder in context.Folders)
         {
             ItemsPanel.Children.Add(MakeRow(
-                FileTypeIcon.IconName(isDirectory: true, string.Empty), folder.Name ?? L.F("文件夹（{0}）", folder.Cid)));
+                FileTypeIcon.IconName(isFolder: true, string.Empty), folder.Name ?? L.F("文件夹（{0}）", folder.Cid)));
         }
 
         foreach (var file in context.Files)
@@ -119,7 +119,7 @@ public partial class WebDownloadConfirmOverlay : UserControl
             // Falls back to the pick code, and the icon extension comes from that same fallback.
             var name = file.Name ?? file.PickCode;
             ItemsPanel.Children.Add(MakeRow(
-                FileTypeIcon.IconName(isDirectory: false, ExtensionWithoutDot(name)), name));
+                FileTypeIcon.IconName(isFolder: false, ExtensionWithoutDot(name)), name));
         }
     }
 
