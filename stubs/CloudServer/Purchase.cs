@@ -136,7 +136,11 @@ public static class Purchase
         // The VIP-only products stay VIP-only: a non-VIP buyer is refused.
         if ((int?)_config["price_space2"]?[id]?["nonvip_can"] == 0 && !IsVip(a)) return Api.Fail(2, "该商品仅限VIP购买");
         var count = Math.Max(1, int.TryParse(args.Arg("count"), out var n) ? n : 1);
-        var order = NewOrder(a, 1, id, decimal.Parse((string)item["price_cny"]!) * count, args.Arg("payment"));
+        var amount = decimal.Parse((string)item["price_cny"]!) * count;
+        if (_config["coupons"]!.AsArray().FirstOrDefault(c => (string?)c!["id"] == args.Arg("act_coupon_yhq_id")) is { } coupon
+            && amount >= decimal.Parse((string)coupon["max_money"]!))
+            amount -= decimal.Parse((string)coupon["cash_money"]!);
+        var order = NewOrder(a, 1, id, amount, args.Arg("payment"));
         return Api.Ok(new { url = $"https://pay.{State.Domain(ctx)}/order/submit/", param = Param(order) });
     }
 

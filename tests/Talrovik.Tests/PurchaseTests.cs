@@ -37,6 +37,7 @@ public class PurchaseTests
     public async Task AnOrderPaidThroughTheAdminCallEndsThePollAsPaid()
     {
         var vm = await OpenAsync(PurchaseTab.Vip);
+        Assert.Equal(280m, vm.FinalCny);
         vm.BeginCheckout();
         await vm.ConfirmPay();
         Assert.Equal(PurchasePhase.Paying, vm.Phase);

@@ -77,12 +77,12 @@ public sealed class PurchaseCenterViewModel : ObservableObject
         IsLoadingCatalog = true;
         try
         {
-            Catalog = await _purchase.CatalogAsync();
-            Select(Catalog.DefaultSelection(ActiveTab));
+            var catalog = await _purchase.CatalogAsync();
             Coupons = await Try(() => new CouponService(_client).ListAsync()) ?? [];
             WalletBalance = await Try(() => _purchase.WalletBalanceAsync());
             FengbiBalance = await Try<int?>(async () => await _purchase.FengbiBalanceAsync());
-            PricesChanged();
+            Catalog = catalog;
+            Select(catalog.DefaultSelection(ActiveTab));
         }
         catch (ApiException e)
         {
@@ -166,7 +166,7 @@ public sealed class PurchaseCenterViewModel : ObservableObject
     public IReadOnlyList<Coupon> UsableCoupons => SelectedProduct is { } p && Coupon.ProductAllowsCoupon(p)
         ? Coupons.Where(c => c.IsUsable(p, GrossCny)).ToList() : [];
 
-    public bool ShowsCouponRow => !IsFengbiTab && !Method.ExcludesCouponAndBalance && UsableCoupons.Count > 0;
+    public bool ShowsCouponRow => !IsFengbiTab && MethodOption != PaymentMethodOption.Fengbi && UsableCoupons.Count > 0;
 
     private Coupon? _selectedCoupon;
     public Coupon? SelectedCoupon { get => _selectedCoupon; private set => SetProperty(ref _selectedCoupon, value); }
@@ -194,7 +194,7 @@ public sealed class PurchaseCenterViewModel : ObservableObject
     private WalletBalance? _walletBalance;
     public WalletBalance? WalletBalance { get => _walletBalance; private set => SetProperty(ref _walletBalance, value); }
 
-    public bool CanUseBalance => !IsFengbiTab && !Method.ExcludesCouponAndBalance && SelectedProduct?.UseUserCash == true && WalletBalance?.CanWithdraw > 0;
+    public bool CanUseBalance => !IsFengbiTab && MethodOption != PaymentMethodOption.Fengbi && SelectedProduct?.UseUserCash == true && WalletBalance?.CanWithdraw > 0;
 
     private bool _useBalance;
     public bool UseBalance { get => _useBalance; private set => SetProperty(ref _useBalance, value); }

@@ -111,10 +111,11 @@ public sealed partial class PurchaseCenterWindow : Window
     {
         _overlay.Children.Clear();
         if (Vm.Phase == PurchasePhase.Browsing) return;
-        _overlay.Children.Add(new Border { Background = new SolidColorBrush(Color.FromArgb(0x47, 0, 0, 0)) });
         Control? sheet = null;
         if (Vm.QrText is { } qr) sheet = QrPanel(qr);
         else CreateConfirmSheet(Vm, ref sheet);
+        if (sheet is null) return;
+        _overlay.Children.Add(new Border { Background = new SolidColorBrush(Color.FromArgb(0x47, 0, 0, 0)) });
         _overlay.Children.Add(new Border
         {
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
