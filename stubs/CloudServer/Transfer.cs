@@ -227,11 +227,20 @@ public static class Transfer
                 return Api.Fail(10003, "签名无效");
             if (!long.TryParse(f["target"].Replace("U_1_", ""), out var cid) || cid != 0 && !user.Nodes.Any(n => n.Id == cid && n.IsDir && !n.Deleted))
                 return Api.Fail(20001, "目标文件夹不存在");
+            // An upload path ("a/b") is made (or found) under the target; the file goes into its last folder.
+            long? rootCid = null;
+            foreach (var segment in f.GetValueOrDefault("upload_path", "").Split('/', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parent = cid;
+                cid = (user.Nodes.FirstOrDefault(n => n.IsDir && !n.Deleted && n.ParentId == parent && n.Name == segment)
+                       ?? Files.NewNode(user, parent, segment, true)).Id;
+                rootCid ??= cid;
+            }
             object reply;
             if (user.Nodes.FirstOrDefault(n => !n.Deleted && !n.IsDir && n.Data?.Length == size && n.Sha1 == sha1) is { } same)
             {
                 var copy = AddFile(user, cid, f["filename"], same.Data!);
-                reply = new { status = "instant", file_id = copy.Id.ToString(), pick_code = copy.PickCode };
+                reply = new { status = "instant", file_id = copy.Id.ToString(), pick_code = copy.PickCode, root_cid = rootCid?.ToString() };
             }
             else
             {
@@ -239,7 +248,7 @@ public static class Transfer
                 Pending[objectKey] = new PendingUpload(user.UserId, cid, f["filename"], sha1, size);
                 reply = new
                 {
-                    status = "upload", bucket = Bucket, @object = objectKey, pick_code = "",
+                    status = "upload", bucket = Bucket, @object = objectKey, pick_code = "", root_cid = rootCid?.ToString(),
                     callback = JsonSerializer.Serialize(new { callbackUrl = $"https://uplb.{State.Domain(ctx)}/upload/done", callbackBody = "object=${object}&sha1=${x:sha1}" }),
                     callback_var = JsonSerializer.Serialize(new Dictionary<string, string> { ["x:sha1"] = sha1, ["x:user"] = user.UserId.ToString() }),
                 };
@@ -308,12 +317,8 @@ public static class Transfer
 
     private static Node AddFile(Account user, long cid, string name, byte[] data)
     {
-        var node = new Node
-        {
-            Id = State.NextId(), ParentId = cid, Name = name, Data = data, PickCode = "p" + State.RandomHex(8),
-            Created = State.Now, Modified = State.Now,
-        };
-        user.Nodes.Add(node);
+        var node = Files.NewNode(user, cid, name, false);
+        node.Data = data;
         return node;
     }
 

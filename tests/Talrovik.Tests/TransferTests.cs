@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Talrovik.Desktop.Features.Transfer;
+using Talrovik.Desktop.Features.Upload;
 using Zalbelor.Net.Auth;
 using Zalbelor.Net.Crypto;
 using Zalbelor.Net.Files;
@@ -52,26 +53,37 @@ public class TransferTests : IDisposable
     }
 
     [Fact]
-    public async Task FolderUploadedAsAGroupDownloadsBackWhole()
+    public async Task FolderWithASubfolderUploadsAndDownloadsBackWhole()
     {
         using var client = StubServer.Client();
         await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
         var crypto = CryptoServices.Create();
         var files = new FileService(client);
         var folderName = "album-" + Guid.NewGuid().ToString("N")[..6];
-        var cid = await files.CreateFolderReturningIdAsync("0", folderName);
-        var local = Directory.CreateDirectory(Path.Combine(_dir, folderName)).FullName;
-        var items = Enumerable.Range(1, 3).Select(i =>
+        var local = Directory.CreateDirectory(Path.Combine(_dir, folderName, "sub")).Parent!.FullName;
+        var sources = new[] { "f1.bin", "f2.bin", "sub/f3.bin" }.Select((rel, i) =>
         {
-            var path = Path.Combine(local, $"f{i}.bin");
-            File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(200_000 * i));
-            return new UploadItem { FilePath = path, TargetDirectoryId = cid, RelativePath = $"{folderName}/f{i}.bin" };
+            var path = Path.Combine(local, rel);
+            File.WriteAllBytes(path, RandomNumberGenerator.GetBytes(200_000 * (i + 1)));
+            return rel;
         }).ToList();
         using var up = new UploadEngine(new UploadService(client, crypto.TokenProvider, crypto.Ec115, crypto.SigProvider) { AppId = 100 }, Path.Combine(_dir, "up"));
         UploadGroupCompletion? uploaded = null;
         up.OnGroupFinished = c => uploaded = c;
-        up.EnqueueGroup(items, "g1", folderName);
-        up.SealGroup("g1");
+        async Task<(IReadOnlyList<(string Name, string Cid)>, int)> Children(string cid, int offset, int limit, CancellationToken ct)
+        {
+            var page = await files.ListAsync(cid, offset, limit, ct: ct);
+            return (page.Items.Where(i => i.IsFolder).Select(i => (i.Name, i.Id)).ToList(), page.TotalCount);
+        }
+        var coordinator = new FolderUploadCoordinator(new FolderUploadEnvironment
+        {
+            Engine = new UploadEngineGroupSink(up),
+            CreateFolder = (parent, name, ct) => files.CreateFolderReturningIdAsync(parent, name, ct),
+            ListChildFolders = Children,
+            FindChildFolder = async (parent, name, ct) => (await Children(parent, 0, 200, ct)).Item1.FirstOrDefault(f => f.Name == name).Cid,
+        });
+
+        Assert.True(await coordinator.UploadAsync(local, "0"));
         await Until(() => uploaded is not null);
         Assert.True(uploaded!.IsSuccessful);
 
@@ -80,10 +92,10 @@ public class TransferTests : IDisposable
         DownloadGroupCompletion? downloaded = null;
         down.OnGroupFinished = c => downloaded = c;
         down.EnqueuePreparingFolder("d1", folderName, Path.Combine(_dir, "out"));
-        new TransferFolderOrchestrator(client, down).StartFolderEnumeration("d1", folderName, cid, folder.PickCode!, Path.Combine(_dir, "out", folderName));
+        new TransferFolderOrchestrator(client, down).StartFolderEnumeration("d1", folderName, folder.Id, folder.PickCode!, Path.Combine(_dir, "out", folderName));
         await Until(() => downloaded is not null);
 
-        foreach (var item in items)
-            Assert.Equal(File.ReadAllBytes(item.FilePath), File.ReadAllBytes(Path.Combine(_dir, "out", folderName, Path.GetFileName(item.FilePath))));
+        foreach (var rel in sources)
+            Assert.Equal(File.ReadAllBytes(Path.Combine(local, rel)), File.ReadAllBytes(Path.Combine(_dir, "out", folderName, rel)));
     }
 }

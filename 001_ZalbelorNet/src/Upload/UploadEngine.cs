@@ -348,7 +348,9 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
             {
                 var (sha1, preId) = await UploadService.HashAsync(task.SourcePath, ct).ConfigureAwait(false);
                 lock (_sync) Set(id, t => t with { TotalBytes = size, TaskStatus = UploadTaskState.Status.Running });
-                init = await _service.InitAsync(task.FileName, size, sha1, preId, task.TargetDirectoryId, ct).ConfigureAwait(false);
+                (init, var rootCid) = await _service.InitAsync(task.FileName, size, sha1, preId, task.TargetDirectoryId, task.UploadPath, ct).ConfigureAwait(false);
+                // The folder made for an upload path is where a folder upload's other files go.
+                if (rootCid is not null) lock (_sync) Set(id, t => t with { ResultCid = rootCid });
             }
             string pickCode;
             if (init is InitUploadResult.Instant instant)
@@ -369,7 +371,7 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
                 Set(id, t => t with
                 {
                     TaskStatus = UploadTaskState.Status.Completed, SentBytes = t.TotalBytes, PickCode = pickCode,
-                    ResultCid = t.TargetDirectoryId, Resume = null, ErrorMessage = null,
+                    ResultCid = t.ResultCid ?? t.TargetDirectoryId, Resume = null, ErrorMessage = null,
                 });
                 PersistNow();
                 var done = _tasks.First(t => t.Id == id);

@@ -45,7 +45,7 @@ public sealed class UploadService
     {
         var size = new FileInfo(path).Length;
         var (sha1, preId) = await HashAsync(path, ct).ConfigureAwait(false);
-        var init = await InitAsync(fileName, size, sha1, preId, targetCid, ct).ConfigureAwait(false);
+        var (init, _) = await InitAsync(fileName, size, sha1, preId, targetCid, null, ct).ConfigureAwait(false);
         if (init is InitUploadResult.Instant instant)
         {
             onProgress?.Invoke(1);
@@ -75,9 +75,13 @@ public sealed class UploadService
         return (Convert.ToHexString(whole.GetHashAndReset()), preId ?? Convert.ToHexString(SHA1.HashData([])));
     }
 
-    /// <summary>Asks to store a file: the account may already hold its bytes (instant), else where to put them.</summary>
-    public async Task<InitUploadResult> InitAsync(string fileName, long size, string sha1, string preId,
-        string targetCid, CancellationToken ct = default)
+    /// <summary>
+    /// Asks to store a file: the account may already hold its bytes (instant), else where to put them.
+    /// With <paramref name="uploadPath"/> ("a/b") the server makes those folders under the target first;
+    /// RootCid is then the id of "a".
+    /// </summary>
+    public async Task<(InitUploadResult Result, string? RootCid)> InitAsync(string fileName, long size, string sha1, string preId,
+        string targetCid, string? uploadPath = null, CancellationToken ct = default)
     {
         var userId = _client.SessionStore.Session?.UserId ?? 0;
         var userKey = _userKey ??= (await _client.SendAsync<InfoData>(Endpoint.Get(UploadUrl("info")), ct).ConfigureAwait(false)).UserKey;
@@ -97,6 +101,7 @@ public sealed class UploadService
             ["token"] = _tokens.Token(userId, t, size, sha1, preId, AppVersion),
             ["sig"] = UploadSigner.Compute(_sig, userId, sha1, target, userKey, AppId, AppKey),
         };
+        if (!string.IsNullOrEmpty(uploadPath)) form["upload_path"] = uploadPath;
         var body = TransportCipher.BuildInituploadBody(_ec115, userId, form);
         var raw = await _client.RawAsync(Endpoint.PostRaw(UploadUrl("init"), body.Body,
             query: new Dictionary<string, string> { ["k_ec"] = body.KecToken }), ct).ConfigureAwait(false);
@@ -104,9 +109,10 @@ public sealed class UploadService
         try { plain = _ec115.Decode(raw); }
         catch (Exception) { plain = raw; }
         var data = ApiEnvelope<InitData>.Parse(plain).Result();
-        return data.Status == "instant"
+        InitUploadResult result = data.Status == "instant"
             ? new InitUploadResult.Instant(data.FileId ?? "", data.PickCode ?? "")
             : new InitUploadResult.NeedUpload(data.Bucket ?? "", data.Object ?? "", data.Callback ?? "", data.CallbackVar ?? "", data.PickCode ?? "");
+        return (result, data.RootCid);
     }
 
     /// <summary>Temporary object-storage credentials.</summary>
@@ -219,7 +225,8 @@ public sealed class UploadService
         [property: JsonPropertyName("bucket")] string? Bucket,
         [property: JsonPropertyName("object")] string? Object,
         [property: JsonPropertyName("callback")] string? Callback,
-        [property: JsonPropertyName("callback_var")] string? CallbackVar);
+        [property: JsonPropertyName("callback_var")] string? CallbackVar,
+        [property: JsonPropertyName("root_cid")] string? RootCid = null);
 
     /// <summary>Reads <c>length</c> bytes of the file, reporting the count sent and keeping to a speed limit.</summary>
     private sealed class ProgressStream(Stream inner, long length, Action<long> onSent, long speedLimit) : Stream
