@@ -31,7 +31,7 @@ public static class Auth
 
     private static readonly Dictionary<long, DateTimeOffset> TwoStepPending = [];
     private static readonly List<Sms> SmsSent = [];
-    private static readonly Dictionary<string, Qr> QrTokens = [];
+    internal static readonly Dictionary<string, Qr> QrTokens = [];
     private static readonly string QrSecret = State.RandomHex(16);
 
     private sealed record Sms(string Mobile, string Tpl, string Code, DateTimeOffset Sent)
@@ -39,7 +39,7 @@ public static class Auth
         public bool Used { get; set; }
     }
 
-    private sealed class Qr(long time)
+    internal sealed class Qr(long time)
     {
         public long Time { get; } = time;
         public int Status { get; set; }
@@ -105,7 +105,7 @@ public static class Auth
     // MARK: - login replies
 
     /// <summary>Opens a session for the account and answers what LoginPayload decodes.</summary>
-    private static IResult SignIn(HttpContext ctx, Account a, Dictionary<string, string> args)
+    internal static IResult SignIn(HttpContext ctx, Account a, Dictionary<string, string> args)
     {
         var cookies = new Dictionary<string, string>
         {
@@ -156,7 +156,7 @@ public static class Auth
     }
 
     /// <summary>Takes the newest unused code sent to the mobile for tpl within 10 minutes.</summary>
-    private static bool UseCode(string mobile, string tpl, string code)
+    internal static bool UseCode(string mobile, string tpl, string code)
     {
         var sms = SmsSent.LastOrDefault(s => s.Mobile == mobile && s.Tpl == tpl && !s.Used);
         if (sms is null || sms.Code != code || State.Now - sms.Sent > TimeSpan.FromMinutes(10)) return false;
@@ -219,7 +219,7 @@ public static class Auth
     private static string Sign(string uid, long time) => State.Sha1Hex($"{QrSecret}{uid}{time}");
 
     /// <summary>0 waiting, 1 scanned, 2 confirmed, -1 expired, -2 canceled, 3 used.</summary>
-    private static int Status(Qr qr) => qr.Status is 0 or 1 && State.Now.ToUnixTimeSeconds() - qr.Time > State.QrTtl.TotalSeconds ? -1 : qr.Status;
+    internal static int Status(Qr qr) => qr.Status is 0 or 1 && State.Now.ToUnixTimeSeconds() - qr.Time > State.QrTtl.TotalSeconds ? -1 : qr.Status;
 
     private static IResult QrStatus(HttpContext ctx)
     {
