@@ -33,12 +33,22 @@ public static class Crypto
         return output;
     }
 
-    /// <summary>M115 text layer: base64 of the masked bytes; key = the client's key1.</summary>
-    public static string M115Encode(byte[] plain, string key1) =>
-        Convert.ToBase64String(Xor(Fnv(Fnv0, Encoding.UTF8.GetBytes(key1)), plain));
+    /// <summary>M115 text layer: base64 of (key length, key, masked bytes); key = the client's key1.</summary>
+    public static string M115Encode(byte[] plain, string key1)
+    {
+        var key = Encoding.UTF8.GetBytes(key1);
+        return Convert.ToBase64String([(byte)key.Length, .. key, .. Xor(Fnv(Fnv0, key), plain)]);
+    }
 
-    public static byte[] M115Decode(string text, string key1) =>
-        Xor(Fnv(Fnv0, Encoding.UTF8.GetBytes(key1)), Convert.FromBase64String(text));
+    /// <summary>The plain bytes and the key an M115 text carries.</summary>
+    public static (byte[] Plain, string Key) M115Open(string text)
+    {
+        var bytes = Convert.FromBase64String(text);
+        var key = bytes.AsSpan(1, bytes[0]);
+        return (Xor(Fnv(Fnv0, key), bytes.AsSpan(1 + bytes[0])), Encoding.UTF8.GetString(key));
+    }
+
+    public static byte[] M115Decode(string text, string key1) => M115Open(text).Plain;
 
     /// <summary>EC115 body: "EC" + 8-byte nonce + masked bytes. Null when not such a body.</summary>
     public static byte[]? Ec115Decode(byte[] body) =>

@@ -53,7 +53,7 @@ public static class Transfer
         lock (State.Gate)
         {
             if (State.User(ctx, out var error) is not { } user) return error;
-            var (request, stream) = OpenRequest(form["data"].ToString());
+            var (request, key1) = Crypto.M115Open(form["data"].ToString());
             var codes = JsonDocument.Parse(request).RootElement.GetProperty("pickcode").GetString()!.Split(',');
             var domain = State.Domain(ctx);
             var now = State.Now;
@@ -82,56 +82,11 @@ public static class Transfer
                         ? Entry(n, true) : new { state = false, msg = "文件不存在", msg_code = 70004 }),
                 };
             }
-            var data = Convert.ToBase64String(Xor(JsonSerializer.SerializeToUtf8Bytes(inner), stream));
+            var data = Crypto.M115Encode(JsonSerializer.SerializeToUtf8Bytes(inner), key1);
             var outer = JsonSerializer.SerializeToUtf8Bytes(new { state = true, data, msg = "", msg_code = 0 });
             ctx.Response.Headers.Append("Set-Cookie", $"{State.RandomHex(16)}={State.RandomHex(8)}; path=/");
             return Results.Bytes(wrapped is null ? outer : Crypto.Ec115Encode(outer), "application/json");
         }
-    }
-
-    /// <summary>
-    /// The m115 text of the stand-in cipher (stubs/ec115) carries no key, and the client keeps its key
-    /// to itself; the key stream is taken back from the fixed start of the JSON the client always sends
-    /// (<c>{"pickcode":"</c>): its first 8 bytes give the generator's state, which makes the rest of the
-    /// stream, also used for the reply.
-    /// </summary>
-    private static (byte[] Plain, Func<int, byte[]> Stream) OpenRequest(string text)
-    {
-        var cipher = Convert.FromBase64String(text);
-        var known = "{\"pickcode\":\""u8;
-        ulong k0 = 0;
-        for (var i = 0; i < 8; i++) k0 |= (ulong)(byte)(cipher[i] ^ known[i]) << (8 * i);
-        var s1 = k0 * Inverse(2685821657736338717UL);
-        byte[] Stream(int length)
-        {
-            var bytes = new byte[length];
-            ulong s = s1, k = 0;
-            for (var i = 0; i < length; i++)
-            {
-                if (i % 8 == 0)
-                {
-                    if (i > 0) { s ^= s >> 12; s ^= s << 25; s ^= s >> 27; }
-                    k = s * 2685821657736338717UL;
-                }
-                bytes[i] = (byte)(k >> (8 * (i % 8)));
-            }
-            return bytes;
-        }
-        return (Xor(cipher, Stream), Stream);
-    }
-
-    private static ulong Inverse(ulong a)
-    {
-        ulong x = a;
-        for (var i = 0; i < 6; i++) x *= 2 - a * x;
-        return x;
-    }
-
-    private static byte[] Xor(byte[] data, Func<int, byte[]> stream)
-    {
-        var key = stream(data.Length);
-        for (var i = 0; i < data.Length; i++) key[i] ^= data[i];
-        return key;
     }
 
     private static Node? FindFile(Account user, string pickCode) =>

@@ -1,9 +1,10 @@
 /* Stand-in for the transport cipher library that Crypto/CryptoNativeLoader.cs loads (libec115).
  * The real library is not in the repository. This one has the same exports and signatures but its
  * own plain cipher: bytes XOR a key stream (xorshift64* seeded by FNV-1a of a key); the text layer
- * (m115) is base64. Not a copy of any real algorithm. The stub server (stubs/CloudServer/Crypto.cs)
+ * (m115) is base64 and carries its key. Not a copy of any real algorithm. The stub server (stubs/CloudServer/Crypto.cs)
  * does the other side. */
 #include <stdint.h>
+#include <stdlib.h>
 #include <string.h>
 #include <time.h>
 
@@ -109,44 +110,73 @@ EXPORT int ec115_get_token(uint32_t uid, int64_t ts, int64_t size, const unsigne
     return 0;
 }
 
-/* m115: text = base64(xor(in, stream(fnv(key up to NUL)))). */
+/* m115: text = base64(key length, key, xor(in, stream(fnv(key)))); the key (key1 up to NUL) travels with the
+   text, so the other side decodes without knowing it in advance. */
+static uint32_t b64_encode(const unsigned char *in, uint32_t n, unsigned char *out)
+{
+    uint32_t o = 0;
+    for (uint32_t i = 0; i < n; i += 3) {
+        uint32_t k = n - i < 3 ? n - i : 3, v = 0;
+        for (uint32_t j = 0; j < 3; j++) v = v << 8 | (j < k ? in[i + j] : 0);
+        out[o++] = B64[v >> 18 & 63]; out[o++] = B64[v >> 12 & 63];
+        out[o++] = k > 1 ? B64[v >> 6 & 63] : '=';
+        out[o++] = k > 2 ? B64[v & 63] : '=';
+    }
+    return o;
+}
+
+static int b64_decode(const unsigned char *in, uint32_t n, unsigned char *out, uint32_t cap, uint32_t *len)
+{
+    uint32_t o = 0;
+    if (n % 4) return -1;
+    for (uint32_t i = 0; i < n; i += 4) {
+        uint32_t v = 0, k = 3;
+        for (uint32_t j = 0; j < 4; j++) {
+            int d = b64val(in[i + j]);
+            if (in[i + j] == '=' && i + 4 == n && j >= 2) { d = 0; k--; }
+            else if (d < 0) return -1;
+            v = v << 6 | (uint32_t)d;
+        }
+        if (o + k > cap) return -2;
+        for (uint32_t j = 0; j < k; j++) out[o++] = (unsigned char)(v >> (16 - 8 * j));
+    }
+    *len = o;
+    return 0;
+}
+
 EXPORT int m115_encodex(const unsigned char *in, uint32_t inlen, unsigned char *out, uint32_t *outlen,
                         const unsigned char *key1, const unsigned char *key2)
 {
     (void)key2;
-    uint32_t need = (inlen + 2) / 3 * 4;
-    if (*outlen < need) return -1;
-    stream st = stream_new(fnv(FNV0, key1, strlen((const char *)key1)));
-    uint32_t o = 0;
-    for (uint32_t i = 0; i < inlen; i += 3) {
-        uint32_t n = inlen - i < 3 ? inlen - i : 3, v = 0;
-        for (uint32_t j = 0; j < 3; j++) v = v << 8 | (j < n ? (unsigned char)(in[i + j] ^ stream_next(&st)) : 0);
-        out[o++] = B64[v >> 18 & 63]; out[o++] = B64[v >> 12 & 63];
-        out[o++] = n > 1 ? B64[v >> 6 & 63] : '=';
-        out[o++] = n > 2 ? B64[v & 63] : '=';
-    }
-    *outlen = o;
+    size_t klen = strlen((const char *)key1);
+    if (klen > 255) return -1;
+    uint32_t n = 1 + (uint32_t)klen + inlen;
+    if (*outlen < (n + 2) / 3 * 4) return -1;
+    unsigned char *buf = malloc(n);
+    if (!buf) return -3;
+    buf[0] = (unsigned char)klen;
+    memcpy(buf + 1, key1, klen);
+    xor_stream(fnv(FNV0, key1, klen), in, buf + 1 + klen, inlen);
+    *outlen = b64_encode(buf, n, out);
+    free(buf);
     return 0;
 }
 
 EXPORT int m115_decodex(const unsigned char *in, uint32_t inlen, unsigned char *out, uint32_t *outlen,
                         const unsigned char *keyin, unsigned char *keyout)
 {
-    (void)keyout;
-    if (inlen % 4) return -1;
-    stream st = stream_new(fnv(FNV0, keyin, strlen((const char *)keyin)));
-    uint32_t o = 0;
-    for (uint32_t i = 0; i < inlen; i += 4) {
-        uint32_t v = 0, n = 3;
-        for (uint32_t j = 0; j < 4; j++) {
-            int d = b64val(in[i + j]);
-            if (in[i + j] == '=' && i + 4 == inlen && j >= 2) { d = 0; n--; }
-            else if (d < 0) return -1;
-            v = v << 6 | (uint32_t)d;
-        }
-        if (o + n > *outlen) return -2;
-        for (uint32_t j = 0; j < n; j++) out[o++] = (unsigned char)(v >> (16 - 8 * j)) ^ stream_next(&st);
+    (void)keyin; (void)keyout;
+    uint32_t n = 0;
+    unsigned char *buf = malloc(inlen / 4 * 3 + 1);
+    if (!buf) return -3;
+    int rc = b64_decode(in, inlen, buf, inlen / 4 * 3 + 1, &n);
+    if (rc == 0 && (n < 1 || n < 1u + buf[0])) rc = -1;
+    if (rc == 0 && n - 1 - buf[0] > *outlen) rc = -2;
+    if (rc == 0) {
+        uint32_t klen = buf[0];
+        xor_stream(fnv(FNV0, buf + 1, klen), buf + 1 + klen, out, n - 1 - klen);
+        *outlen = n - 1 - klen;
     }
-    *outlen = o;
-    return 0;
+    free(buf);
+    return rc;
 }
