@@ -13,4 +13,8 @@ public sealed record FamilyShareDirectoryChangedMessage(string DirId);
 /// <summary>
 /// Sent after the interface language changes; carries the new language code.
 /// </summary>
-public sealed record AppLanguageChangedMessage(string Language);
+public sealed record AppLanguageChangedMessage(string LanguageCode);
+/// <summary>
+/// Sent after the current account signs out and its session state is cleared.
+/// </summary>
+public sealed record UserDidLogoutMessage;
