@@ -12,6 +12,9 @@ public sealed class ListenService(ApiClient client)
 {
     private readonly MultimediaApi _api = new(client, "listen", ListenChannel.Listen);
 
+    /// <summary>同一会话的客户端（页面取文件、联系人服务时沿用）。</summary>
+    public ApiClient Client => _api.Client;
+
     private Task<ListenPage> SectionAsync(ListenSection section, int limit, int offset, CancellationToken ct, Dictionary<string, string>? extra = null)
     {
         var args = Paging(limit, offset);

@@ -13,7 +13,7 @@ internal sealed class MultimediaApi(ApiClient client, string library, int channe
     private const string Base = "https://webapi.115.com/multimedia/";
     private readonly ApiClient _client = client ?? throw new ArgumentNullException(nameof(client));
 
-    public int Channel => channel;
+    public ApiClient Client => _client;
 
     public Task<JsonElement> GetAsync(string ac, Dictionary<string, string>? args, CancellationToken ct, string? path = null)
     {

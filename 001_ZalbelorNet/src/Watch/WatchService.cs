@@ -13,6 +13,9 @@ public sealed class WatchService(ApiClient client)
 {
     private readonly MultimediaApi _api = new(client, "watch", WatchChannel.Watch);
 
+    /// <summary>同一会话的客户端（页面取文件服务时沿用）。</summary>
+    public ApiClient Client => _api.Client;
+
     private async Task<WatchPage> SectionAsync(WatchSection section, int limit, int offset, CancellationToken ct, Dictionary<string, string>? extra = null)
     {
         var args = Paging(limit, offset);

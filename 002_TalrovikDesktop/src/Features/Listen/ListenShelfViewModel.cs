@@ -63,6 +63,9 @@ public sealed partial class ListenShelfViewModel : ObservableObject
         _delay = delay ?? Task.Delay;
     }
 
+    /// <summary>书架所用的服务（页内打开详情、列表时沿用）。</summary>
+    public ListenService Service => _service;
+
     /// <summary>Items the shelf shows for <paramref name="section"/> ([] until loaded).</summary>
     public IReadOnlyList<ListenItem> Items(ListenSection section) =>
         Sections.TryGetValue(section, out var page) ? page.Items : [];

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Talrovik.Desktop.Features.Watch;
+using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
 
 namespace Talrovik.Desktop.Features.Listen;
@@ -26,4 +27,74 @@ internal static class ListenViewKit
 
     public static Button ModalButton(Control host, Func<string> title, bool filled) =>
         WatchViewKit.ModalButton(host, title, filled, () => { }, "X115.Brand", "X115.TextMain", "X115.InputBorder");
+
+    /// <summary>播放落点：壳层启动时设为 <c>ListenWindowAudioPlayer</c> / <c>WatchWindowVideoPlayer</c>。</summary>
+    public static IListenAudioPlayer? AudioPlayer { get; set; }
+
+    public static IWatchVideoPlayer? VideoPlayer { get; set; }
+
+    // ---- 书架/列表/详情页共用的几块（听、看两页同用）----
+
+    public static Button Action(Control host, string text, Action action, bool primary = false)
+    {
+        var b = WatchViewKit.ModalButton(host, text, primary, action, "X115.Brand", "X115.TextMain", "X115.InputBorder");
+        b.Margin = new Thickness(0, 0, 8, 0);
+        return b;
+    }
+
+    /// <summary>页：返回 + 标题栏，下接可滚动的正文。</summary>
+    public static DockPanel Page(Control host, string title, Action? back, Control body, params Control[] actions)
+    {
+        var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(24, 16, 24, 12), Spacing = 12 };
+        if (back != null) bar.Children.Add(WatchViewKit.IconButton(host, ClientIconAsset.ArrowLeft, () => L.T("返回"), back, "X115.TextMain"));
+        bar.Children.Add(Label(host, title, 18, "X115.TextMain", FontWeight.SemiBold));
+        foreach (var a in actions) bar.Children.Add(a);
+        var page = new DockPanel();
+        DockPanel.SetDock(bar, Dock.Top);
+        page.Children.Add(bar);
+        page.Children.Add(new ScrollViewer { Content = new Border { Padding = new Thickness(24, 0, 24, 24), Child = body } });
+        return page;
+    }
+
+    public static TextBlock Error(Control host, string? message) =>
+        new() { Text = message ?? "", IsVisible = !string.IsNullOrEmpty(message), Foreground = Brushes.IndianRed, Margin = new Thickness(0, 4) };
+
+    /// <summary>封面卡片（书架横排与网格共用）。</summary>
+    public static Button Card(Control host, Uri? cover, string title, string? sub, Action open, MediaDefaultThumbnailKind kind)
+    {
+        var stack = new StackPanel { Width = 132, Spacing = 4 };
+        stack.Children.Add(new Border
+        {
+            Width = 132, Height = 132, CornerRadius = new CornerRadius(8), ClipToBounds = true, Background = Brush(host, "X115.SearchBg"),
+            Child = new CachedThumbImage { Source = cover, Placeholder = MediaDefaultThumbnail.Create(kind, MediaDefaultThumbnailAspect.SmallSquare1By1, 132, 132) },
+        });
+        stack.Children.Add(new TextBlock { Text = title, FontSize = 13, Foreground = Brush(host, "X115.TextMain"), TextTrimming = TextTrimming.CharacterEllipsis });
+        if (!string.IsNullOrEmpty(sub)) stack.Children.Add(Label(host, sub, 12, "X115.TextMuted"));
+        var button = PlainButton(stack);
+        button.Margin = new Thickness(0, 0, 16, 16);
+        button.Click += (_, _) => open();
+        return button;
+    }
+
+    /// <summary>一行文本（文件、搜索结果等）。</summary>
+    public static Button Row(Control host, string text, string? right, Action click)
+    {
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Height = 40, Background = Brushes.Transparent };
+        grid.Children.Add(new TextBlock { Text = text, FontSize = 14, Foreground = Brush(host, "X115.TextMain"), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
+        var r = Label(host, right ?? "", 12, "X115.TextMuted");
+        Grid.SetColumn(r, 1);
+        grid.Children.Add(r);
+        var button = PlainButton(grid);
+        button.HorizontalAlignment = HorizontalAlignment.Stretch;
+        button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+        button.Click += (_, _) => click();
+        return button;
+    }
+
+    public static TextBox Field(string text, string placeholder, Action<string> changed, bool multiline = false)
+    {
+        var box = new TextBox { Text = text, PlaceholderText = L.T(placeholder), AcceptsReturn = multiline, MinHeight = multiline ? 72 : 32, Margin = new Thickness(0, 4, 0, 8) };
+        box.TextChanged += (_, _) => changed(box.Text ?? "");
+        return box;
+    }
 }

@@ -39,6 +39,9 @@ public sealed partial class WatchShelfViewModel : ObservableObject
     [ObservableProperty] public partial bool IsLoading { get; set; }
     [ObservableProperty] public partial string? ErrorMessage { get; set; }
 
+    /// <summary>书架所用的服务（页内打开详情、列表时沿用）。</summary>
+    public WatchService Service => _service;
+
     public IReadOnlyList<WatchItem> Items(WatchSection section) =>
         Sections.TryGetValue(section, out var page) ? page.Items : Array.Empty<WatchItem>();
 

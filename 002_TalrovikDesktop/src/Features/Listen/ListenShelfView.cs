@@ -1,0 +1,199 @@
+using System.ComponentModel;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Talrovik.Desktop.Localization;
+using Talrovik.Desktop.UI;
+using Zalbelor.Net.Contacts;
+using Zalbelor.Net.Files;
+using Zalbelor.Net.Listen;
+using K = Talrovik.Desktop.Features.Listen.ListenViewKit;
+
+namespace Talrovik.Desktop.Features.Listen;
+
+/// <summary>
+/// 我听页（侧栏路由 Listen，<see cref="ListenShelfViewModel"/>）：四栏书架，页内打开全部列表、搜索、筛选、详情、
+/// 编辑与新建听单；返回时回到书架并刷新。
+/// </summary>
+public sealed class ListenShelfView : UserControl
+{
+    private readonly ContentControl _host = new();
+    private ListenShelfViewModel? _vm;
+
+    public ListenShelfView()
+    {
+        this.UseListenColors();
+        Content = _host;
+        DataContextChanged += (_, _) => Attach();
+    }
+
+    private ListenService Service => _vm!.Service;
+
+    private void Attach()
+    {
+        if (DataContext is not ListenShelfViewModel vm || ReferenceEquals(vm, _vm)) return;
+        _vm = vm;
+        vm.PropertyChanged += (_, e) => { if (_host.Content is ShelfPage && e.PropertyName is nameof(vm.Sections) or nameof(vm.ErrorMessage)) ShowShelf(); };
+        ShowShelf();
+        _ = vm.LoadAsync();
+    }
+
+    private sealed class ShelfPage : DockPanel;
+
+    internal void ShowShelf()
+    {
+        var vm = _vm!;
+        var body = new StackPanel { Spacing = 8 };
+        body.Children.Add(K.Error(this, vm.ErrorMessage));
+        foreach (var section in Enum.GetValues<ListenSection>())
+        {
+            var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 8, 0, 4) };
+            head.Children.Add(K.Label(this, L.T(section.Title()), 15, "X115.TextMain", Avalonia.Media.FontWeight.SemiBold));
+            head.Children.Add(K.Label(this, vm.Count(section)?.ToString() ?? "", 12, "X115.TextMuted"));
+            head.Children.Add(K.Action(this, "全部", () => ShowList(section)));
+            body.Children.Add(head);
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
+            foreach (var item in vm.Items(section)) row.Children.Add(ItemCard(item, section == ListenSection.Collection));
+            if (row.Children.Count == 0) row.Children.Add(K.Label(this, L.T("暂无内容"), 13, "X115.TextMuted"));
+            body.Children.Add(new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, Content = row });
+        }
+        var search = new TextBox { Width = 220, PlaceholderText = L.T("搜索") };
+        search.KeyDown += (_, e) => { if (e.Key == Key.Enter && search.Text?.Trim() is { Length: > 0 } kw) ShowSearch(kw); };
+        var page = new ShelfPage();
+        page.Children.Add(K.Page(this, L.T("我听"), null, body, search,
+            K.Action(this, "筛选", () => ShowFilter()), K.Action(this, "新建听单", ShowCreate, true)));
+        _host.Content = page;
+    }
+
+    private Button ItemCard(ListenItem item, bool collection) =>
+        K.Card(this, item.CoverUrl, item.DisplayTitle, item.DurationText, () => ShowDetail(item.MultimediaId, item.DisplayTitle, item.CoverUrl, collection || item.IsMark), MediaDefaultThumbnailKind.Listen);
+
+    private void Back()
+    {
+        ShowShelf();
+        _ = _vm!.LoadAsync(force: true);
+    }
+
+    private void ShowList(ListenSection section)
+    {
+        var vm = new ListenFullListViewModel(Service, section);
+        ItemsPage(L.T(section.Title()), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError);
+        _ = vm.LoadAsync();
+    }
+
+    private void ShowSearch(string keyword)
+    {
+        var vm = new ListenSearchViewModel(Service, keyword);
+        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => vm.ErrorMessage);
+        _ = vm.LoadAsync(reset: true);
+    }
+
+    private void ShowFilter(ListenFilterViewModel.FilterKind kind = ListenFilterViewModel.FilterKind.Style)
+    {
+        var vm = new ListenFilterViewModel(Service, kind, new DefaultPinyinInitialProvider());
+        void Build()
+        {
+            var body = new StackPanel();
+            var kinds = new WrapPanel();
+            foreach (var k in Enum.GetValues<ListenFilterViewModel.FilterKind>())
+                kinds.Children.Add(K.Action(this, k switch { ListenFilterViewModel.FilterKind.Style => "风格", ListenFilterViewModel.FilterKind.Artist => "人物", _ => "年代" }, () => ShowFilter(k), k == kind));
+            body.Children.Add(kinds);
+            var options = new WrapPanel { Margin = new Thickness(0, 8) };
+            if (kind == ListenFilterViewModel.FilterKind.Style)
+                foreach (var t in vm.StyleRoots) options.Children.Add(K.Action(this, t.Name ?? "", () => vm.SelectStyle(t.Id), vm.SelectedStyle == t.Id));
+            else if (kind == ListenFilterViewModel.FilterKind.Artist)
+                foreach (var n in vm.VisibleNames) options.Children.Add(K.Action(this, n, () => vm.SelectName(n), vm.SelectedName == n));
+            else
+                foreach (var y in vm.Years) options.Children.Add(K.Action(this, y, () => vm.SelectYear(y), vm.SelectedYear == y));
+            body.Children.Add(options);
+            body.Children.Add(K.Error(this, vm.ErrorMessage));
+            body.Children.Add(Grid(vm.Results));
+            _host.Content = K.Page(this, L.T("筛选"), Back, body);
+        }
+        vm.PropertyChanged += (_, _) => Build();
+        Build();
+        _ = vm.StartAsync();
+    }
+
+    private WrapPanel Grid(IEnumerable<ListenItem> items)
+    {
+        var grid = new WrapPanel();
+        foreach (var item in items) grid.Children.Add(ItemCard(item, false));
+        return grid;
+    }
+
+    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<ListenItem>> items, Action more, Func<string?> error)
+    {
+        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items()), K.Action(this, "加载更多", more) } });
+        vm.PropertyChanged += (_, _) => Build();
+        Build();
+    }
+
+    internal void ShowDetail(int id, string title, Uri? cover, bool collection)
+    {
+        var vm = new ListenDetailViewModel(Service, new ContactService(Service.Client), id, title, cover, collection);
+        _host.Content = new ListenDetailView(vm, this);
+        _ = vm.LoadAsync();
+    }
+
+    private void ShowCreate()
+    {
+        var vm = new ListenCreatePlaylistViewModel(Service);
+        void Build()
+        {
+            var body = new StackPanel { Width = 420, HorizontalAlignment = HorizontalAlignment.Left };
+            body.Children.Add(K.Field(vm.Title, "听单名称", t => vm.Title = t));
+            body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
+            body.Children.Add(K.Error(this, vm.ErrorMessage));
+            body.Children.Add(K.Action(this, "创建", () => _ = vm.CreateAsync(id => ShowDetail(id, vm.Title.Trim(), null, true)), true));
+            _host.Content = K.Page(this, L.T("新建听单"), Back, body);
+        }
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.ErrorMessage)) Build(); };
+        Build();
+    }
+
+    internal void ShowEdit(ListenDetailViewModel detail)
+    {
+        if (detail.Detail is not { } d) return;
+        var vm = new ListenEditViewModel(Service, d);
+        void Build()
+        {
+            var body = new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left };
+            body.Children.Add(K.Field(vm.Title, "名称", t => vm.Title = t));
+            body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
+            body.Children.Add(K.Field(vm.Country, "国家/地区", t => vm.Country = t));
+            body.Children.Add(K.Field(vm.Language, "语言", t => vm.Language = t));
+            body.Children.Add(K.Field(vm.ReleaseDate, "发行日期", t => vm.ReleaseDate = t));
+            var types = new WrapPanel();
+            foreach (var t in vm.AllTypes)
+                types.Children.Add(K.Action(this, t.Name ?? "", () => vm.SelectedTypeIds = vm.SelectedTypeIds.Contains(t.Id)
+                    ? vm.SelectedTypeIds.Where(x => x != t.Id).ToHashSet() : new HashSet<int>(vm.SelectedTypeIds) { t.Id }, vm.SelectedTypeIds.Contains(t.Id)));
+            body.Children.Add(K.Label(this, L.T("类型"), 13, "X115.TextSub"));
+            body.Children.Add(types);
+            var newType = K.Field("", "新类型，回车添加", _ => { });
+            newType.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = vm.AddTypeAsync(newType.Text ?? ""); };
+            body.Children.Add(newType);
+            body.Children.Add(K.Label(this, L.T("评分"), 13, "X115.TextSub"));
+            foreach (var p in Enum.GetValues<ListenRatingPlatform>())
+                body.Children.Add(K.Field(vm.Ratings.GetValueOrDefault((int)p) ?? "", p.Name(), v => vm.SetRating((int)p, v.Trim().Length == 0 ? null : v)));
+            body.Children.Add(K.Error(this, vm.ErrorMessage));
+            body.Children.Add(K.Action(this, "保存", () => _ = vm.SaveAsync(() => ShowDetail(d.Id, vm.Title, d.CoverUrl, detail.IsCollection)), true));
+            _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(d.Id, d.Title ?? "", d.CoverUrl, detail.IsCollection), body);
+        }
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage)) Build(); };
+        Build();
+        _ = vm.LoadMetadataAsync();
+    }
+
+    internal void ShowPicker(ListenFilePickerViewModel.PickerMode mode, Func<FileItem, bool>? pickable, Action<IReadOnlyList<FileItem>> picked, Control back)
+    {
+        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), mode);
+        _host.Content = new ListenFilePickerView(vm, pickable, files => { _host.Content = back; picked(files); }, () => _host.Content = back);
+        vm.Start();
+    }
+
+    internal void Show(Control page) => _host.Content = page;
+
+    internal void BackToShelf() => Back();
+}

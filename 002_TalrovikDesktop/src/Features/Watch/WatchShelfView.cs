@@ -1,0 +1,241 @@
+using System.ComponentModel;
+using System.Globalization;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Talrovik.Desktop.Features.Listen;
+using Talrovik.Desktop.Localization;
+using Talrovik.Desktop.UI;
+using Zalbelor.Net.Files;
+using Zalbelor.Net.Watch;
+using K = Talrovik.Desktop.Features.Listen.ListenViewKit;
+
+namespace Talrovik.Desktop.Features.Watch;
+
+/// <summary>
+/// 我看页（侧栏路由 Watch，<see cref="WatchShelfViewModel"/>）：四栏书架，页内打开全部列表、搜索、筛选、详情、
+/// 编辑与新建合集；详情按码率拉选集（<see cref="WatchPlaylistBuilder"/>）交给视频播放器。
+/// </summary>
+public sealed class WatchShelfView : UserControl
+{
+    private static readonly string[] VideoExts = ["mp4", "mkv", "avi", "mov", "ts", "flv", "wmv", "rmvb", "m4v", "webm", "iso"];
+    private readonly ContentControl _host = new();
+    private WatchShelfViewModel? _vm;
+
+    public WatchShelfView()
+    {
+        this.UseWatchColors();
+        Content = _host;
+        DataContextChanged += (_, _) => Attach();
+    }
+
+    private WatchService Service => _vm!.Service;
+
+    private void Attach()
+    {
+        if (DataContext is not WatchShelfViewModel vm || ReferenceEquals(vm, _vm)) return;
+        _vm = vm;
+        vm.PropertyChanged += (_, e) => { if (_host.Content is ShelfPage && e.PropertyName is nameof(vm.Sections) or nameof(vm.ErrorMessage)) ShowShelf(); };
+        ShowShelf();
+        _ = vm.LoadAsync();
+    }
+
+    private sealed class ShelfPage : DockPanel;
+
+    private static string Title(WatchSection s) => s switch
+    {
+        WatchSection.Recent => "最近观看", WatchSection.Collection => "我的合集", WatchSection.Added => "最近添加", _ => "还未看过",
+    };
+
+    private void ShowShelf()
+    {
+        var vm = _vm!;
+        var body = new StackPanel { Spacing = 8 };
+        body.Children.Add(K.Error(this, vm.ErrorMessage));
+        foreach (var section in Enum.GetValues<WatchSection>())
+        {
+            var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(0, 8, 0, 4) };
+            head.Children.Add(K.Label(this, L.T(Title(section)), 15, "X115.TextMain", FontWeight.SemiBold));
+            head.Children.Add(K.Label(this, vm.Count(section)?.ToString(CultureInfo.InvariantCulture) ?? "", 12, "X115.TextMuted"));
+            head.Children.Add(K.Action(this, "全部", () => ShowList(section)));
+            body.Children.Add(head);
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
+            foreach (var item in vm.Items(section)) row.Children.Add(ItemCard(item, section == WatchSection.Collection));
+            if (row.Children.Count == 0) row.Children.Add(K.Label(this, L.T("暂无内容"), 13, "X115.TextMuted"));
+            body.Children.Add(new ScrollViewer { HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, Content = row });
+        }
+        var search = new TextBox { Width = 220, PlaceholderText = L.T("搜索") };
+        search.KeyDown += (_, e) => { if (e.Key == Key.Enter && search.Text?.Trim() is { Length: > 0 } kw) ShowSearch(kw); };
+        var page = new ShelfPage();
+        page.Children.Add(K.Page(this, L.T("我看"), null, body, search,
+            K.Action(this, "筛选", () => ShowFilter(WatchFilterViewModel.Kind.Style)), K.Action(this, "新建合集", ShowCreate, true)));
+        _host.Content = page;
+    }
+
+    private Button ItemCard(WatchItem item, bool collection) =>
+        K.Card(this, item.CoverUrl, item.DisplayTitle, item.DurationText, () => ShowDetail(item.MultimediaId, collection || item.IsMark), MediaDefaultThumbnailKind.Watch);
+
+    private void Back()
+    {
+        ShowShelf();
+        _ = _vm!.LoadAsync(force: true);
+    }
+
+    private WrapPanel Grid(IEnumerable<WatchItem> items)
+    {
+        var grid = new WrapPanel();
+        foreach (var item in items) grid.Children.Add(ItemCard(item, false));
+        return grid;
+    }
+
+    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<WatchItem>> items, Action more, Func<string?> error)
+    {
+        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items()), K.Action(this, "加载更多", more) } });
+        vm.PropertyChanged += (_, _) => Build();
+        Build();
+    }
+
+    private void ShowList(WatchSection section)
+    {
+        var vm = new WatchFullListViewModel(Service, section);
+        ItemsPage(L.T(Title(section)), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError);
+        _ = vm.LoadAsync();
+    }
+
+    private void ShowSearch(string keyword)
+    {
+        var vm = new WatchSearchViewModel(Service, keyword);
+        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => null);
+        _ = vm.LoadAsync(reset: true);
+    }
+
+    private void ShowFilter(WatchFilterViewModel.Kind kind)
+    {
+        var vm = new WatchFilterViewModel(Service, kind);
+        void Build()
+        {
+            var body = new StackPanel();
+            var kinds = new WrapPanel();
+            foreach (var k in Enum.GetValues<WatchFilterViewModel.Kind>())
+                kinds.Children.Add(K.Action(this, k switch { WatchFilterViewModel.Kind.Style => "类型", WatchFilterViewModel.Kind.Artist => "人物", _ => "年代" }, () => ShowFilter(k), k == kind));
+            body.Children.Add(kinds);
+            var options = new WrapPanel { Margin = new Thickness(0, 8) };
+            if (kind == WatchFilterViewModel.Kind.Style)
+                foreach (var t in vm.StyleRoots) options.Children.Add(K.Action(this, t.Name, () => vm.SelectStyle(t.Id), vm.SelectedStyle == t.Id));
+            else if (kind == WatchFilterViewModel.Kind.Artist)
+                foreach (var n in vm.Names) options.Children.Add(K.Action(this, n, () => vm.SelectName(n), vm.SelectedName == n));
+            else
+                foreach (var y in vm.Years) options.Children.Add(K.Action(this, y, () => vm.SelectYear(y), vm.SelectedYear == y));
+            body.Children.Add(options);
+            body.Children.Add(Grid(vm.Results));
+            _host.Content = K.Page(this, L.T("筛选"), Back, body);
+        }
+        vm.PropertyChanged += (_, _) => Build();
+        Build();
+        _ = vm.StartAsync();
+    }
+
+    private void ShowCreate()
+    {
+        var vm = new WatchCreateCollectionViewModel(Service);
+        void Build()
+        {
+            var body = new StackPanel { Width = 420, HorizontalAlignment = HorizontalAlignment.Left };
+            body.Children.Add(K.Field(vm.Title, "合集名称", t => vm.Title = t));
+            body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
+            body.Children.Add(K.Error(this, vm.ErrorMessage));
+            body.Children.Add(K.Action(this, "创建", () => _ = vm.CreateAsync(id => ShowDetail(id, true)), true));
+            _host.Content = K.Page(this, L.T("新建合集"), Back, body);
+        }
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.ErrorMessage)) Build(); };
+        Build();
+    }
+
+    /// <summary>详情：信息、选集（按码率取全）、播放第一集或点选一集、添加视频文件、编辑、合集开关、删除。</summary>
+    private async void ShowDetail(int id, bool collection)
+    {
+        var body = new StackPanel { Spacing = 6 };
+        _host.Content = K.Page(this, L.T("详情"), Back, body);
+        WatchDetail detail;
+        IReadOnlyList<WatchPlaylistEntry> playlist;
+        try
+        {
+            detail = await Service.DetailAsync(id).ConfigureAwait(true);
+            playlist = await WatchPlaylistBuilder.CollectionPlaylistAsync(Service, id).ConfigureAwait(true) ?? [];
+        }
+        catch (Exception ex)
+        {
+            body.Children.Add(K.Error(this, Zalbelor.Net.Networking.ApiClient.UserFacingMessage(ex)));
+            return;
+        }
+        var share = new WatchDetailShareContext(id, WatchChannel.Watch, detail.Title, detail.CoverUrl, playlist.Sum(p => p.Size));
+        void Play(WatchPlaylistEntry entry) => K.VideoPlayer?.Open(
+            new FileItem { Id = entry.FileId, ParentId = "", Name = entry.Name, PickCode = entry.PickCode, Size = entry.Size, IsFolder = false, Ext = WatchItem.DeriveExt(entry.Name), ThumbUrl = entry.CoverUrl, PlayDuration = (int)entry.PlayDuration, VideoDefinition = entry.Definition },
+            playlist, share);
+        async void Run(Func<Task> action)
+        {
+            try { await action().ConfigureAwait(true); ShowDetail(id, collection); }
+            catch (Exception ex) { body.Children.Insert(0, K.Error(this, Zalbelor.Net.Networking.ApiClient.UserFacingMessage(ex))); }
+        }
+        body.Children.Add(K.Label(this, detail.Description, 13, "X115.TextSub"));
+        body.Children.Add(K.Label(this, string.Join(" / ", detail.Types.Select(t => t.Name)), 12, "X115.TextMuted"));
+        body.Children.Add(K.Label(this, string.Join("  ", detail.Ratings.Select(r => $"{(Enum.IsDefined((WatchRatingPlatform)r.PlatformId) ? ((WatchRatingPlatform)r.PlatformId).Name() : r.PlatformName)} {r.Rating.ToString(CultureInfo.InvariantCulture)}")), 12, "X115.TextMuted"));
+        var actions = new WrapPanel { Margin = new Thickness(0, 8) };
+        actions.Children.Add(K.Action(this, "播放", () => { if (playlist.Count > 0) Play(playlist[0]); }, true));
+        actions.Children.Add(K.Action(this, "添加视频", () => ShowPicker(files => Run(() => Service.AddFilesAsync(id, files.Select(f => f.Id).ToList(), false)), _host.Content as Control)));
+        actions.Children.Add(K.Action(this, "编辑", () => ShowEdit(detail, collection)));
+        actions.Children.Add(K.Action(this, collection ? "移出合集" : "设为合集", () => { collection = !collection; Run(() => Service.SetCollectionAsync(id, collection)); }));
+        actions.Children.Add(K.Action(this, "删除", () => Run(async () => { await Service.DeleteDetailAsync(id).ConfigureAwait(true); Back(); })));
+        body.Children.Add(actions);
+        body.Children.Add(K.Label(this, L.F("共 {0} 集", playlist.Count), 13, "X115.TextSub"));
+        foreach (var entry in playlist) body.Children.Add(K.Row(this, entry.Name, WatchItem.FormatDuration(entry.PlayDuration), () => Play(entry)));
+        _host.Content = K.Page(this, detail.Title, Back, body);
+    }
+
+    private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back)
+    {
+        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), ListenFilePickerViewModel.PickerMode.AudioMulti);
+        _host.Content = new ListenFilePickerView(vm, f => !f.IsFolder && VideoExts.Contains(f.Ext.ToLowerInvariant()),
+            files => { _host.Content = back; picked(files); }, () => _host.Content = back);
+        vm.Start();
+    }
+
+    private void ShowEdit(WatchDetail detail, bool collection)
+    {
+        var vm = new WatchEditViewModel(Service, detail);
+        void Build()
+        {
+            var body = new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left };
+            body.Children.Add(K.Field(vm.Title, "名称", t => vm.Title = t));
+            body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
+            body.Children.Add(K.Field(vm.Country, "国家/地区", t => vm.Country = t));
+            body.Children.Add(K.Field(vm.Language, "语言", t => vm.Language = t));
+            body.Children.Add(K.Field(vm.ReleaseDate, "上映日期", t => vm.ReleaseDate = t));
+            var types = new WrapPanel();
+            foreach (var t in vm.AllTypes)
+                types.Children.Add(K.Action(this, t.Name, () => vm.SelectedTypeIds = vm.SelectedTypeIds.Contains(t.Id)
+                    ? vm.SelectedTypeIds.Where(x => x != t.Id).ToHashSet() : new HashSet<int>(vm.SelectedTypeIds) { t.Id }, vm.SelectedTypeIds.Contains(t.Id)));
+            body.Children.Add(K.Label(this, L.T("类型"), 13, "X115.TextSub"));
+            body.Children.Add(types);
+            var newType = K.Field("", "新类型，回车添加", _ => { });
+            newType.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = vm.AddTypeAsync(newType.Text ?? ""); };
+            body.Children.Add(newType);
+            body.Children.Add(K.Label(this, L.T("评分"), 13, "X115.TextSub"));
+            foreach (var p in Enum.GetValues<WatchRatingPlatform>())
+                body.Children.Add(K.Field(vm.Ratings.GetValueOrDefault((int)p) ?? "", p.Name(), v =>
+                {
+                    var next = new Dictionary<int, string>(vm.Ratings);
+                    if (v.Trim().Length == 0) next.Remove((int)p); else next[(int)p] = v;
+                    vm.Ratings = next;
+                }));
+            body.Children.Add(K.Error(this, vm.ValidationMessage ?? vm.ErrorMessage));
+            body.Children.Add(K.Action(this, "保存", () => _ = vm.SaveAsync(() => ShowDetail(detail.Id, collection)), true));
+            _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(detail.Id, collection), body);
+        }
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage) or nameof(vm.ValidationMessage)) Build(); };
+        Build();
+        _ = vm.LoadMetadataAsync();
+    }
+}
