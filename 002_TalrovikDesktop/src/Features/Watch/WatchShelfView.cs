@@ -157,7 +157,7 @@ public sealed class WatchShelfView : UserControl
     private async void ShowDetail(int id, bool collection)
     {
         var body = new StackPanel { Spacing = 6 };
-        _host.Content = K.Page(this, L.T("详情"), Back, body);
+        _host.Content = K.Page(this, L.T("详情"), Back, new StackPanel());
         WatchDetail detail;
         IReadOnlyList<WatchPlaylistEntry> playlist;
         try
@@ -167,7 +167,7 @@ public sealed class WatchShelfView : UserControl
         }
         catch (Exception ex)
         {
-            body.Children.Add(K.Error(this, Zalbelor.Net.Networking.ApiClient.UserFacingMessage(ex)));
+            _host.Content = K.Page(this, L.T("详情"), Back, K.Error(this, Zalbelor.Net.Networking.ApiClient.UserFacingMessage(ex)));
             return;
         }
         var share = new WatchDetailShareContext(id, WatchChannel.Watch, detail.Title, detail.CoverUrl, playlist.Sum(p => p.Size));
