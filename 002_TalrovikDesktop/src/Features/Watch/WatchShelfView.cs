@@ -171,9 +171,7 @@ public sealed class WatchShelfView : UserControl
             return;
         }
         var share = new WatchDetailShareContext(id, WatchChannel.Watch, detail.Title, detail.CoverUrl, playlist.Sum(p => p.Size));
-        void Play(WatchPlaylistEntry entry) => K.VideoPlayer?.Open(
-            new FileItem { Id = entry.FileId, ParentId = "", Name = entry.Name, PickCode = entry.PickCode, Size = entry.Size, IsFolder = false, Ext = WatchItem.DeriveExt(entry.Name), ThumbUrl = entry.CoverUrl, PlayDuration = (int)entry.PlayDuration, VideoDefinition = entry.Definition },
-            playlist, share);
+        void Play(WatchPlaylistEntry entry) => K.VideoPlayer?.Open(AsFile(entry), playlist, share);
         async void Run(Func<Task> action)
         {
             try { await action().ConfigureAwait(true); ShowDetail(id, collection); }
@@ -193,6 +191,13 @@ public sealed class WatchShelfView : UserControl
         foreach (var entry in playlist) body.Children.Add(K.Row(this, entry.Name, WatchItem.FormatDuration(entry.PlayDuration), () => Play(entry)));
         _host.Content = K.Page(this, detail.Title, Back, body);
     }
+
+    /// <summary>选集一项转成播放器要的文件条目。</summary>
+    internal static FileItem AsFile(WatchPlaylistEntry entry) => new()
+    {
+        Id = entry.FileId, ParentId = "", Name = entry.Name, PickCode = entry.PickCode, Size = entry.Size, IsFolder = false,
+        Ext = WatchItem.DeriveExt(entry.Name), ThumbUrl = entry.CoverUrl, PlayDuration = (int)entry.PlayDuration, VideoDefinition = entry.Definition,
+    };
 
     private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back)
     {
