@@ -36,6 +36,7 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 });
 
 Auth.Map(app);
+Login.Map(app);
 Media.Map(app);
 Library.Map(app);
 Share.Map(app);
@@ -44,6 +45,8 @@ Push.Map(app);
 Files.Map(app);
 RecentOps.Map(app);
 Update.Map(app);
+Transfer.Map(app);
+Purchase.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
 {
