@@ -15,9 +15,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Microsoft.Win32;
-using Talrovik.Desktop.Core;
-using Talrovik.Desktop.Services;
-using Talrovik.Desktop.Shell;
 using Talrovik.Desktop.UI;
 
 namespace Talrovik.Desktop.Features.Files;

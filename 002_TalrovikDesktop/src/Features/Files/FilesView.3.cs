@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using Zalbelor.Net.Files;
-using Talrovik.Desktop.Config;
 using Talrovik.Desktop.Features.Files.Virtualization;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;

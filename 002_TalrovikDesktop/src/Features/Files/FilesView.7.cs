@@ -8,7 +8,6 @@
   using Avalonia.Interactivity;
   using Avalonia.Layout;
   using Avalonia.Media;
-  using Avalonia.Media.Effects;
   using Avalonia.Media.Imaging;
   using Avalonia.VisualTree;
   using Talrovik.Desktop.Features.Cloud;
@@ -16,7 +15,6 @@
   using Talrovik.Desktop.Localization;
   using Zalbelor.Net.Files;
   using Talrovik.Desktop.UI;
-  using Talrovik.Desktop.UI.Primitives;
 
   namespace Talrovik.Desktop.Features.Files;
 

@@ -7,7 +7,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.VisualTree;
 using Zalbelor.Net.Extract;
 using Zalbelor.Net.Files;
-using Zalbelor.Net.Labels;
 using Zalbelor.Net.Networking;
 using L = Talrovik.Desktop.Localization.L;
 using LocBindings = Talrovik.Desktop.Localization.LocBindings;

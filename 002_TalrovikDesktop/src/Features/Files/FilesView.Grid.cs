@@ -13,7 +13,6 @@ using Avalonia.Markup.Xaml.Styling;
 using Zalbelor.Net.Files;
 using Talrovik.Desktop.Features.Files.Virtualization;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.ScreenSaver;
 using Talrovik.Desktop.UI;
 
 namespace Talrovik.Desktop.Features.Files;

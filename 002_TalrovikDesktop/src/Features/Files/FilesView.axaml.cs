@@ -16,6 +16,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Brushes = Avalonia.Media.Brushes;
+using Path = Avalonia.Controls.Shapes.Path;
 namespace Talrovik.Desktop.Features.Files;
 
 /// <summary>文件夹 Tab — 面包屑 / 搜索 / 两种视图 / 操作栏 / 右键菜单 / 分页。</summary>
@@ -439,4 +440,31 @@ public partial class FilesView : UserControl
         Fill = Brush(colorKey), Width = size, Height = size, Stretch = Stretch.Uniform,
         VerticalAlignment = VerticalAlignment.Center
     };
+
+    // The theme/text/icon builders every FilesView part uses (the same helpers the dialogs beside it carry).
+    IBrush Brush(string key) =>
+        this.TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush brush ? brush : Brushes.Gray;
+
+    Color BrushColor(string key) => Brush(key) is ISolidColorBrush solid ? solid.Color : Colors.Gray;
+
+    ClientIcon Icon(ClientIconAsset asset, double size, string? colorKey = null)
+    {
+        var icon = new ClientIcon { Asset = asset, Size = size };
+        if (colorKey != null) icon.Foreground = Brush(colorKey);
+        return icon;
+    }
+
+    TextBlock Text(string text, double size, string colorKey, FontWeight weight = FontWeight.Normal) =>
+        new() { Text = text, FontSize = size, Foreground = Brush(colorKey), FontWeight = weight, VerticalAlignment = VerticalAlignment.Center };
+
+    static Button PlainButton(Control content, string? tooltip = null)
+    {
+        var button = new Button
+        {
+            Content = content, Background = Brushes.Transparent, BorderThickness = default, Padding = default,
+            MinWidth = 0, MinHeight = 0, Cursor = new Cursor(StandardCursorType.Hand),
+        };
+        if (tooltip != null) ToolTip.SetTip(button, tooltip);
+        return button;
+    }
 }

@@ -19,7 +19,6 @@ using Avalonia.Platform.Storage;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
 using Zalbelor.Net.Files;
-using Talrovik.Desktop.Commands;
 using Talrovik.Desktop.Features.Ebook;
 
 namespace Talrovik.Desktop.Features.Files;

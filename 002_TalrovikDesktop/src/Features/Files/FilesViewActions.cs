@@ -3,12 +3,8 @@
 // 【危险确认弹层】删除确认（预判阻拦 + 回收站告知）/ 路径移动确认 / 清空记录 / 加密隐藏；
 // 【浏览动作】下载入队 / 预览打开 / 文档编辑；
 // 【原地/右键菜单】更多操作菜单 / 菜单辅助（菜单项 ×3）。
-using Talrovik.Desktop.Platform.Visual;
 using Zalbelor.Net.Files;
-using Talrovik.Desktop.Features.Backup;
 using Talrovik.Desktop.Features.Docs;
-using Talrovik.Desktop.Features.Video;
-using AppCommon.Extensions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -17,17 +13,9 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Talrovik.Desktop.Features.Browser;
-using Talrovik.Desktop.Features.Gallery;
-using Talrovik.Desktop.Features.Trash;
-using Talrovik.Desktop.Features.Music;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.Platform;
-using Talrovik.Desktop.Platform.Hotkeys;
 using Talrovik.Desktop.UI;
-using Talrovik.Desktop.UI.Controls;
-using Talrovik.Desktop.UI.Icons;
-using Talrovik.Desktop.UI.Sheets;
 
 namespace Talrovik.Desktop.Features.Files;
 
