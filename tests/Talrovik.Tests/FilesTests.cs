@@ -123,4 +123,36 @@ public class FilesTests : IDisposable
         Assert.Equal(folder, vm.CurrentDirectoryId);
         Assert.Equal(2, vm.Items.Count);
     }
+
+    [Fact]
+    public async Task TagsPageListsTheFilesOfALabel()
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("tagged");
+        await vm.CreateFolderAsync("plain");
+        var name = "tag-" + Guid.NewGuid().ToString("N")[..6];
+        var page = new TagsPageViewModel(new TagsViewModel(new FileService(_client!), a => a()), vm);
+
+        await page.Tags.CreateAsync(name, "#FF0000");
+        var label = page.Tags.Labels.Single(l => l.Name == name);
+        await vm.AddLabelsAsync([label.Id], [Named(vm, "tagged")]);
+        page.TagFiles.ActiveLabelFilter = label;
+        await page.TagFiles.ReloadAsync();
+
+        Assert.Equal("tagged", Assert.Single(page.TagFiles.Items).Name);
+    }
+
+    [Fact]
+    public async Task RecentOperationsShowARename()
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("before");
+        await vm.RenameAsync(Named(vm, "before"), "after");
+        var id = Named(vm, "after").Id;
+
+        var ops = new RecentOperationsViewModel(new Zalbelor.Net.RecentOps.RecentOperationsService(_client!), a => a());
+        await ops.LoadAsync();
+
+        Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == id && i.OldName == "before");
+    }
 }
