@@ -1,6 +1,6 @@
 namespace Zalbelor.Net.Ebook.Reader;
 
 /// <summary>
-/// Original means the text is shown without conversion.
+/// Original (also None) means the text is shown without conversion.
 /// </summary>
-public enum ChineseVariant { Original, Simplified, Traditional }
+public enum ChineseVariant { Original, Simplified, Traditional, None = Original }

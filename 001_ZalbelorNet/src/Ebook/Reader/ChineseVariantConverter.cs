@@ -68,10 +68,12 @@ public static class ChineseVariantConverter
             var index = 0;
             while (index < text.Length)
             {
-                // A char that starts no key is copied as it is.
+                // A char that starts no key is copied as it is (the index moves on even before the
+                // builder exists: with "?." alone the increment would be skipped).
                 if (!_maxLengthByFirstChar.TryGetValue(text[index], out var maxLength))
                 {
-                    output?.Append(text[index++]);
+                    output?.Append(text[index]);
+                    index++;
                     continue;
                 }
                 var remaining = text.Length - index;
@@ -90,7 +92,7 @@ public static class ChineseVariantConverter
                     replaced = true;
                     break;
                 }
-                if (!replaced) output?.Append(text[index++]);
+                if (!replaced) { output?.Append(text[index]); index++; }
             }
             return output?.ToString() ?? text;
         }
