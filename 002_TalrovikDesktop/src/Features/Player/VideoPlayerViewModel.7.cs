@@ -7,11 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using Talrovik.Desktop.Localization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Talrovik.Desktop.Infrastructure.CrashHandlers;
-using Talrovik.Desktop.Infrastructure.Preferences;
-using Zalbelor.Net.Account;
 using Zalbelor.Net.Networking;
-using Zalbelor.Net.Share;
 using Zalbelor.Net.Transfer;
 using Zalbelor.Net.Video;
 
@@ -134,9 +130,9 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     {
         // Asking with tryLocal false first favours the original-file link. The second call is made
         // only when no original URL came back.
-        var info = await _playService.PlayInfoAsync(pickCode, tryLocal: false, cid: "0", ct).ConfigureAwait(false);
+        var info = await _playService.PlayInfoAsync(pickCode, tryLocal: false, ct: ct).ConfigureAwait(false);
         if (info.OriginFileUrl != null) return info;
-        return await _playService.PlayInfoAsync(pickCode, tryLocal: true, cid: "0", ct).ConfigureAwait(false);
+        return await _playService.PlayInfoAsync(pickCode, tryLocal: true, ct: ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -145,7 +141,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     private Task<VideoPlayInfo> CurrentPlayInfoAsync(bool tryLocal, CancellationToken ct = default) =>
         _isShareMode
             ? _playService.PlayInfoAsync(_sharePickCode!, tryLocal, _shareId, ct)
-            : _playService.PlayInfoAsync(_currentPickCode, tryLocal, cid: "0", ct);
+            : _playService.PlayInfoAsync(_currentPickCode, tryLocal, ct: ct);
 
     // MARK: Definition (quality) selection
 
@@ -283,7 +279,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
                     _discCdnCookies = new Dictionary<string, string>(info.CdnCookies, StringComparer.Ordinal);
                     StartDiscLoading();
                 }
-                StartPlayback(info, isOrigin: true, startAt: resumeAt, generation);
+                StartPlayback(info, wantOrigin: true, startAt: resumeAt, generation);
             });
         }
         catch (Exception ex)
@@ -322,7 +318,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
                 if (Stale(generation, ct)) return;
                 _currentInfo = info;
                 QualityAccess = info.QualityAccess;
-                StartPlayback(info, isOrigin: false, startAt: resumeAt, generation);
+                StartPlayback(info, wantOrigin: false, startAt: resumeAt, generation);
             });
         }
         catch (Exception ex)
@@ -357,7 +353,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     }
 
     private static IEnumerable<KeyValuePair<string, string>> CdnCookiesOf(VideoPlayInfo? info) =>
-        info?.CdnCookies ?? Array.Empty<KeyValuePair<string, string>>();
+        info?.CdnCookies ?? new Dictionary<string, string>();
 
     /// <summary>指定换链结果的播放头（同 BuildPlaybackHeaders 合成：账号 Cookie + CDN Cookie + UA）。</summary>
     private Dictionary<string, string> PlaybackHeadersFor(VideoPlayInfo info) =>
@@ -629,7 +625,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
             var provider = new SeekThumbnailProvider(
                 new SeekThumbnailProvider.Config(request.MediaUrl, request.UserAgent, request.Cookie,
                     null, Duration, _isDiscMode, mcioPath),
-                helperPath: null, _dispatch, _now);
+                sessionFactory: null, _dispatch, _now);
             provider.OnThumbnail = (bucket, image) => SeekThumbnail = new SeekThumbnailFrame(bucket, image);
             provider.RefreshUrl = () =>
             {
