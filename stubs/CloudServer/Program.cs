@@ -38,6 +38,7 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 Auth.Map(app);
 Login.Map(app);
 Media.Map(app);
+Ebook.Map(app);
 Share.Map(app);
 Cloud.Map(app);
 Push.Map(app);

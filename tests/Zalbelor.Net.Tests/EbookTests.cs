@@ -2,13 +2,15 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
 using Zalbelor.Net.Ebook;
+using Zalbelor.Net.Auth;
 using Zalbelor.Net.Ebook.Reader;
+using Zalbelor.Net.Networking;
 
 namespace Zalbelor.Net.Tests;
 
 public class EbookTests
 {
-    private static byte[] Zip(params (string Name, string Text)[] entries) => Zip(entries.Select(e => (e.Name, Encoding.UTF8.GetBytes(e.Text))).ToArray());
+    internal static byte[] Zip(params (string Name, string Text)[] entries) => Zip(entries.Select(e => (e.Name, Encoding.UTF8.GetBytes(e.Text))).ToArray());
 
     private static byte[] Zip((string Name, byte[] Data)[] entries)
     {
@@ -24,7 +26,7 @@ public class EbookTests
 
     private const string Container = """<container xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="OEBPS/content.opf"/></rootfiles></container>""";
 
-    private static string Opf(string extraManifest, string spineAttr) => $"""
+    internal static string Opf(string extraManifest, string spineAttr) => $"""
         <package xmlns="http://www.idpf.org/2007/opf" xmlns:dc="http://purl.org/dc/elements/1.1/">
           <metadata><dc:title>小书</dc:title><dc:creator>某人</dc:creator><meta name="cover" content="img"/></metadata>
           <manifest>
@@ -37,7 +39,7 @@ public class EbookTests
         </package>
         """;
 
-    private static (string, string)[] EpubEntries(params (string, string)[] extra) =>
+    internal static (string, string)[] EpubEntries(params (string, string)[] extra) =>
     [
         ("mimetype", "application/epub+zip"),
         ("META-INF/container.xml", Container),
@@ -158,5 +160,67 @@ public class EbookTests
         Assert.Equal("頭髮的後面", ChineseVariantConverter.Convert("头发的后面", ChineseVariant.Traditional));
         Assert.Equal("头发的后面", ChineseVariantConverter.Convert("頭髮的後面", ChineseVariant.Simplified));
         Assert.Equal("头发", ChineseVariantConverter.Convert("头发", ChineseVariant.None));
+    }
+}
+
+/// <summary>The reader's server side through BookReaderService, and a book's download through EbookService, against the stub.</summary>
+public class BookReaderTests
+{
+    public BookReaderTests() => _ = StubServer.Url;
+
+    private static async Task<(ApiClient Client, string PickCode)> BookAsync()
+    {
+        var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var epub = EbookTests.Zip(EbookTests.EpubEntries(("OEBPS/content.opf", EbookTests.Opf("", ""))));
+        using var http = new HttpClient();
+        var response = await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid=0&name=b{Guid.NewGuid():N}.epub", new ByteArrayContent(epub));
+        using var doc = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+        return (client, doc.RootElement.GetProperty("pick_code").GetString()!);
+    }
+
+    [Fact]
+    public async Task ProgressNotesBookmarksAndSearchHistorySurviveReopening()
+    {
+        var (client, pc) = await BookAsync();
+        using var _ = client;
+        var reader = new BookReaderService(client);
+        Assert.Null((await reader.InitReaderAsync(pc)).Progress);
+
+        var scope = LocatorScope.Spine("c1");
+        await reader.SaveProgressAsync(pc, null, BookLocator.Point(LocatorFormat.Epub, scope, 40), 0, "One", 2, 12.5, 50, ReadingMode.Paged);
+        var note = await reader.SaveAnnotationAsync(pc, null, null, AnnotationType.Note, BookLocator.Range(LocatorFormat.Epub, scope, 30, 45), 0, "One", excerpt: "Hello", content: "my note");
+        await reader.SaveAnnotationAsync(pc, null, null, AnnotationType.Bookmark, BookLocator.Point(LocatorFormat.Epub, scope, 20), 0, "One");
+        await reader.SaveSearchHistoryAsync(pc, null, " Hello ");
+
+        var init = await reader.InitReaderAsync(pc);
+        Assert.Equal((40, 12.5), (init.Progress!.Locator.Offset, init.Progress.Progress));
+        Assert.Equal("my note", (await reader.NoteDetailAsync(pc, null, Assert.Single(init.Notes.List).Id)).Content);
+        Assert.Equal(1, init.Bookmarks.Count);
+        Assert.Equal("Hello", Assert.Single(init.SearchHistory).Keyword);
+        Assert.Equal(1, (await reader.AnnotationsAsync(pc, type: AnnotationType.Note, keyword: "my")).Count);
+
+        var hit = Assert.Single(await reader.PositionAnnotationsAsync(pc, null,
+            [new BookReaderService.PositionQuery(BookLocator.Page(LocatorFormat.Epub, scope, 0), BookLocator.Range(LocatorFormat.Epub, scope, 0, 35))]));
+        Assert.NotNull(hit.Bookmark);
+        Assert.Equal(note.Id, Assert.Single(hit.Annotations.List).Id);
+
+        await reader.DeleteAnnotationAsync(pc, null, note.Id);
+        await reader.ClearSearchHistoryAsync(pc);
+        init = await reader.InitReaderAsync(pc);
+        Assert.Equal((0, 0), (init.Notes.Count, init.SearchHistory.Count));
+        await Assert.ThrowsAsync<BookReaderException>(() => reader.NoteDetailAsync(pc, null, note.Id));
+    }
+
+    [Fact]
+    public async Task EbookServiceDownloadsAndParsesTheBook()
+    {
+        var (client, pc) = await BookAsync();
+        using var _ = client;
+        using var service = new EbookService(client);
+        var content = Assert.IsType<EbookContent.Text>(await service.LoadContentAsync(pc, "epub", 1 << 20, "b.epub"));
+        Assert.Equal("小书", content.Document.Metadata.Title);
+        Assert.NotNull(content.Document.Toc[0].Progress);
+        await Assert.ThrowsAsync<EbookParseException>(() => service.LoadContentAsync(pc, "epub", 10));
     }
 }
