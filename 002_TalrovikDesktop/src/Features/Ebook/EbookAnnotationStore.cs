@@ -628,7 +628,7 @@ public sealed partial class EbookAnnotationStore : ObservableObject
         {
             // This error code means the annotation no longer exists on the server; all three lists
             // and the position state are reloaded instead of showing an error.
-            if (readerError.Kind == BookReaderErrorKind.WriteRejected && readerError.Errno == AnnotationMissingErrno)
+            if (readerError.Kind == BookReaderErrorKind.Api && readerError.Errno == AnnotationMissingErrno)
             {
                 await ReloadAsync(AnnotationType.Bookmark).ConfigureAwait(true);
                 await ReloadAsync(AnnotationType.Highlight).ConfigureAwait(true);

@@ -189,7 +189,7 @@ public static class EbookPageCurlGeometry
                 fold + sign * Projection(d0),
                 fold + sign * Projection(d1),
                 ShadeAt(dMid),
-                front: dMid > RollArc / 2));
+                Backside: dMid > RollArc / 2));
         }
     }
 }

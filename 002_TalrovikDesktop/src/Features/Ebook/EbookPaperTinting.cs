@@ -7,14 +7,14 @@ namespace Talrovik.Desktop.Features.Ebook;
 /// </summary>
 public static class EbookPaperTinting
 {
-    public static bool NeedsTint(EbookTheme theme) => theme != EbookTheme.Light;
+    public static bool NeedsTint(EbookTheme theme) => theme != EbookTheme.White;
 
     /// <summary>Inverts the pixel for the dark theme; for other non-light themes multiplies it by the theme's background colour.</summary>
     public static (byte B, byte G, byte R) Tint(byte b, byte g, byte r, EbookTheme theme)
     {
         // Inversion turns white paper black and black text white.
         if (theme == EbookTheme.Dark) return ((byte)(255 - b), (byte)(255 - g), (byte)(255 - r));
-        if (theme == EbookTheme.Light) return (b, g, r);
+        if (theme == EbookTheme.White) return (b, g, r);
 
         var hex = EbookSettingsMetrics.BackgroundHex(theme);
         var red = (byte)((hex >> 16) & 0xFF);

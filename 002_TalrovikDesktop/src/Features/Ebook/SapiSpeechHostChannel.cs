@@ -17,7 +17,7 @@ public static class SapiSpeechHostChannel
     /// 非 Windows 或进程内通道不可用时回退 powershell 驻留宿主进程。
     /// </summary>
     public static ISapiHostChannel Create() =>
-        (OperatingSystem.IsWindows() ? InProcSapiHostChannel.TryCreate() : null)
+        (OperatingSystem.IsWindows() ? (ISapiHostChannel?)InProcSapiHostChannel.TryCreate() : null)
         ?? new ProcessHostChannel();
 
     // ── 回退方案：powershell 驻留宿主，仅当 InProcSapiHostChannel 不可用时启用 ──

@@ -1,5 +1,4 @@
 using Avalonia;
-using Zalbelor.Platform;
 
 namespace Talrovik.Desktop.Features.Ebook;
 

@@ -137,7 +137,7 @@ public sealed class PreviewAudioPlayer : IPreviewAudioPlayer {
         var engine = _engineFactory();
         if (engine is null) throw new InvalidOperationException("音频引擎工厂返回了 null。");
 
-        engine.Load(url, headers, start: 0.0);
+        engine.Load(url, headers, startAt: 0.0);
         engine.Play();
         return engine;
     }

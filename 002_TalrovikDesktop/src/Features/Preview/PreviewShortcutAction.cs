@@ -9,6 +9,8 @@ public enum PreviewShortcutAction
     GoPrev,
     GoNext,
     Close,
+    /// <summary>Leave full screen (Escape while full screen).</summary>
+    CloseFullScreen,
     /// <summary>Claim the key but do nothing.</summary>
     Swallow,
 }
