@@ -29,27 +29,6 @@ public interface IPhotoDownloader
     void Download(Zalbelor.Net.Files.FileItem item, string? shareId);
 }
 
-/// <summary>The file list backing an image window — owned by the host shell.</summary>
-public interface IPhotoFilesHost
-{
-    /// <summary>
-    /// Path and Items belong to the host; ItemsChanged fires when the list changes.
-    /// </summary>
-    IReadOnlyList<Zalbelor.Net.Files.PathNode> Path { get; }
-    IReadOnlyList<Zalbelor.Net.Files.FileItem> Items { get; }
-    bool HasMore { get; }
-    event EventHandler<IReadOnlyList<Zalbelor.Net.Files.FileItem>>? ItemsChanged;
-    /// <summary>
-    /// Pages in more items when current nears the end and HasMore is true.
-    /// </summary>
-    void LoadMoreIfNeeded(Zalbelor.Net.Files.FileItem current);
-    void Delete(IReadOnlyList<Zalbelor.Net.Files.FileItem> items);
-    /// <summary>
-    /// Updates the local star state without a server call.
-    /// </summary>
-    void ApplyStarLocally(string id, bool starred);
-}
-
 /// <summary>Loads image data for the photo viewer.</summary>
 public interface IPhotoImageLoader
 {

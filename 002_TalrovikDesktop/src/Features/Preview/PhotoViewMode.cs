@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using Talrovik.Desktop.Services;
 using Zalbelor.Net.Files;
 using Zalbelor.Net.Transfer;
 using CommunityToolkit.Mvvm.ComponentModel;
