@@ -39,6 +39,7 @@ Auth.Map(app);
 Login.Map(app);
 Media.Map(app);
 Ebook.Map(app);
+Library.Map(app);
 Share.Map(app);
 Cloud.Map(app);
 Push.Map(app);

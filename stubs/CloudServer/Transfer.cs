@@ -53,7 +53,7 @@ public static class Transfer
         lock (State.Gate)
         {
             if (State.User(ctx, out var error) is not { } user) return error;
-            var (request, stream) = OpenRequest(form["data"].ToString());
+            var (request, key1) = Crypto.M115Open(form["data"].ToString());
             var codes = JsonDocument.Parse(request).RootElement.GetProperty("pickcode").GetString()!.Split(',');
             var domain = State.Domain(ctx);
             var now = State.Now;
@@ -82,56 +82,11 @@ public static class Transfer
                         ? Entry(n, true) : new { state = false, msg = "文件不存在", msg_code = 70004 }),
                 };
             }
-            var data = Convert.ToBase64String(Xor(JsonSerializer.SerializeToUtf8Bytes(inner), stream));
+            var data = Crypto.M115Encode(JsonSerializer.SerializeToUtf8Bytes(inner), key1);
             var outer = JsonSerializer.SerializeToUtf8Bytes(new { state = true, data, msg = "", msg_code = 0 });
             ctx.Response.Headers.Append("Set-Cookie", $"{State.RandomHex(16)}={State.RandomHex(8)}; path=/");
             return Results.Bytes(wrapped is null ? outer : Crypto.Ec115Encode(outer), "application/json");
         }
-    }
-
-    /// <summary>
-    /// The m115 text of the stand-in cipher (stubs/ec115) carries no key, and the client keeps its key
-    /// to itself; the key stream is taken back from the fixed start of the JSON the client always sends
-    /// (<c>{"pickcode":"</c>): its first 8 bytes give the generator's state, which makes the rest of the
-    /// stream, also used for the reply.
-    /// </summary>
-    private static (byte[] Plain, Func<int, byte[]> Stream) OpenRequest(string text)
-    {
-        var cipher = Convert.FromBase64String(text);
-        var known = "{\"pickcode\":\""u8;
-        ulong k0 = 0;
-        for (var i = 0; i < 8; i++) k0 |= (ulong)(byte)(cipher[i] ^ known[i]) << (8 * i);
-        var s1 = k0 * Inverse(2685821657736338717UL);
-        byte[] Stream(int length)
-        {
-            var bytes = new byte[length];
-            ulong s = s1, k = 0;
-            for (var i = 0; i < length; i++)
-            {
-                if (i % 8 == 0)
-                {
-                    if (i > 0) { s ^= s >> 12; s ^= s << 25; s ^= s >> 27; }
-                    k = s * 2685821657736338717UL;
-                }
-                bytes[i] = (byte)(k >> (8 * (i % 8)));
-            }
-            return bytes;
-        }
-        return (Xor(cipher, Stream), Stream);
-    }
-
-    private static ulong Inverse(ulong a)
-    {
-        ulong x = a;
-        for (var i = 0; i < 6; i++) x *= 2 - a * x;
-        return x;
-    }
-
-    private static byte[] Xor(byte[] data, Func<int, byte[]> stream)
-    {
-        var key = stream(data.Length);
-        for (var i = 0; i < data.Length; i++) key[i] ^= data[i];
-        return key;
     }
 
     private static Node? FindFile(Account user, string pickCode) =>
@@ -227,11 +182,20 @@ public static class Transfer
                 return Api.Fail(10003, "签名无效");
             if (!long.TryParse(f["target"].Replace("U_1_", ""), out var cid) || cid != 0 && !user.Nodes.Any(n => n.Id == cid && n.IsDir && !n.Deleted))
                 return Api.Fail(20001, "目标文件夹不存在");
+            // An upload path ("a/b") is made (or found) under the target; the file goes into its last folder.
+            long? rootCid = null;
+            foreach (var segment in f.GetValueOrDefault("upload_path", "").Split('/', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parent = cid;
+                cid = (user.Nodes.FirstOrDefault(n => n.IsDir && !n.Deleted && n.ParentId == parent && n.Name == segment)
+                       ?? Files.NewNode(user, parent, segment, true)).Id;
+                rootCid ??= cid;
+            }
             object reply;
             if (user.Nodes.FirstOrDefault(n => !n.Deleted && !n.IsDir && n.Data?.Length == size && n.Sha1 == sha1) is { } same)
             {
                 var copy = AddFile(user, cid, f["filename"], same.Data!);
-                reply = new { status = "instant", file_id = copy.Id.ToString(), pick_code = copy.PickCode };
+                reply = new { status = "instant", file_id = copy.Id.ToString(), pick_code = copy.PickCode, root_cid = rootCid?.ToString() };
             }
             else
             {
@@ -239,7 +203,7 @@ public static class Transfer
                 Pending[objectKey] = new PendingUpload(user.UserId, cid, f["filename"], sha1, size);
                 reply = new
                 {
-                    status = "upload", bucket = Bucket, @object = objectKey, pick_code = "",
+                    status = "upload", bucket = Bucket, @object = objectKey, pick_code = "", root_cid = rootCid?.ToString(),
                     callback = JsonSerializer.Serialize(new { callbackUrl = $"https://uplb.{State.Domain(ctx)}/upload/done", callbackBody = "object=${object}&sha1=${x:sha1}" }),
                     callback_var = JsonSerializer.Serialize(new Dictionary<string, string> { ["x:sha1"] = sha1, ["x:user"] = user.UserId.ToString() }),
                 };
@@ -308,12 +272,8 @@ public static class Transfer
 
     private static Node AddFile(Account user, long cid, string name, byte[] data)
     {
-        var node = new Node
-        {
-            Id = State.NextId(), ParentId = cid, Name = name, Data = data, PickCode = "p" + State.RandomHex(8),
-            Created = State.Now, Modified = State.Now,
-        };
-        user.Nodes.Add(node);
+        var node = Files.NewNode(user, cid, name, false);
+        node.Data = data;
         return node;
     }
 
