@@ -9,6 +9,12 @@ using Avalonia.Styling;
 
 namespace Talrovik.Desktop.Features.Transfer;
 
+/// <summary>飞行执行器：把控件按偏移飞行、缩小、淡出后结束；可取消。</summary>
+public interface ITransferFlightAnimator
+{
+    Task RunAsync(Control flight, Vector offset, CancellationToken ct);
+}
+
 /// <summary>真实的飞行执行器：真正的 Avalonia 属性动画。</summary>
 public sealed class TransferFlightAnimator : ITransferFlightAnimator
 {
