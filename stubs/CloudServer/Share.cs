@@ -174,7 +174,6 @@ public static class Share
             Api.Ok(new { list = new[] { new { id = "0", group_name = "我的好友", cnt = State.Accounts.Count - 1, is_system = true } } }));
         Route("GET", "/pmsg/api/1.0/{type}/{ver}/contact/group_members_v2", (_, a, _) =>
             Api.Ok(new { list = a.MessagesSent.Select(m => m.To).Distinct().Select(id => State.FindAccount(id.ToString())).OfType<Account>().Select(u => new { c_id = u.UserId.ToString(), c_n = u.UserName, face_l = "", is_vip = u.VipMark != 0 ? 1 : 0 }) }));
-        Route("GET", "/msg/", (_, a, _) => Api.Ok(new { session_id = a.UserId.ToString() }));
         Route("POST", "/pmsg/api/1.0/{type}/{ver}/message/send", (_, a, args) =>
         {
             if (State.FindAccount(args.Arg("contact_id")) is not { } to || to.UserId == a.UserId) return Api.Fail(50001, "联系人不存在");
