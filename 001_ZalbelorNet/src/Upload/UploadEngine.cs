@@ -88,6 +88,13 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
             null, null, UploadTaskState.Status.Waiting, null);
     }
 
+    /// <summary>Queues items whose targets were already worked out (no group).</summary>
+    public void EnqueuePrepared(IReadOnlyList<UploadItem> items)
+    {
+        ArgumentNullException.ThrowIfNull(items);
+        Add(items.ToList(), null, null, UploadTaskState.Status.Waiting, null);
+    }
+
     public void EnqueueGroup(IReadOnlyList<UploadItem> items, string groupId, string groupName)
     {
         lock (_sync) { _sealedGroups.Remove(groupId); _notifiedGroups.Remove(groupId); }

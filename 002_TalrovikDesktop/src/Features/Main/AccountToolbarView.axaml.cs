@@ -41,6 +41,9 @@ public partial class AccountToolbarView : UserControl
     {
         if (e.PropertyName is null or nameof(AppServices.CurrentUser))
             Render();
+        // Signing out hides the main window; the menu popup is a window of its own and closes with it.
+        if (e.PropertyName is nameof(AppServices.IsLoggedIn) && _services?.IsLoggedIn == false)
+            MenuPopup.IsOpen = false;
     }
 
     private void Render()

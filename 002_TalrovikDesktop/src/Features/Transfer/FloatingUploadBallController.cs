@@ -106,7 +106,7 @@ public sealed class FloatingUploadBallController : IDisposable
             return Mode switch
             {
                 FloatingBallDisplayMode.Off => false,
-                FloatingBallDisplayMode.WhenActive => _isDragWindowOpen
+                FloatingBallDisplayMode.WhileDragging => _isDragWindowOpen
                     || (_model?.ActiveLineCount ?? 0) > 0,
                 FloatingBallDisplayMode.Always => true,
                 _ => false,
@@ -131,7 +131,7 @@ public sealed class FloatingUploadBallController : IDisposable
     // mode tears the watcher down again.
     private void SyncDragWatcher()
     {
-        if (_isAvailable && Mode == FloatingBallDisplayMode.WhenActive
+        if (_isAvailable && Mode == FloatingBallDisplayMode.WhileDragging
             && FloatingBallDisplayModes.SupportsWhileDragging)
         {
             EnsureModel();
@@ -274,7 +274,7 @@ public sealed class FloatingUploadBallController : IDisposable
         if (_window is { } window && _model is { } model)
             ResizeToLines(window, model.ActiveLineCount);
         // The mode may auto-show the ball the moment a transfer appears.
-        if (Mode == FloatingBallDisplayMode.WhenActive) UpdateVisibility();
+        if (Mode == FloatingBallDisplayMode.WhileDragging) UpdateVisibility();
     }
 
     // The window grows upward as lines appear, keeping its bottom edge anchored.

@@ -315,7 +315,7 @@ public sealed class TransferHost : IDisposable
                 .Where(task => task.TaskStatus is DownloadTaskState.Status.Paused or DownloadTaskState.Status.Waiting && !task.IsFolderPlaceholder)
                 .Select(task => task.Id).ToArray();
             string[] uploadIds = upload.Tasks
-                .Where(task => task.TaskStatus is UploadTaskState.Status.Halted or UploadTaskState.Status.Uploading &&
+                .Where(task => task.TaskStatus is UploadTaskState.Status.Paused or UploadTaskState.Status.Running &&
                                (task.GroupId is null || task.TargetDirectoryId.Length > 0))
                 .Select(task => task.Id).ToArray();
             download.Resume(downloadIds);
