@@ -24,11 +24,12 @@ public static class AppPaths
         Directory.CreateDirectory(LocalDataDir);
     }
 
+    // DoNotVerify: on a fresh profile ~/.config may not exist yet; without it the path comes back empty (relative to the working directory).
     private static string BuildDataDir()
     {
         // Linux uses the lowercase folder name, Windows and macOS the capitalised one.
         var folderName = OperatingSystem.IsLinux() ? LinuxFolderName : WindowsMacFolderName;
-        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         return Path.Combine(appData, folderName);
     }
 
@@ -37,7 +38,7 @@ public static class AppPaths
         // On Linux and macOS, session and login files sit in the settings folder, so
         // EnsureDirectories creates the same folder twice, which does no harm.
         if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS()) return DataDir;
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
         return Path.Combine(local, WindowsMacFolderName);
     }
 }
