@@ -632,7 +632,7 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
         {
             DefinitionChoice.Origin => L.T("原文件"),
             DefinitionChoice.Transcoded t =>
-                _vm.Definitions.FirstOrDefault(d => d.Id == t.Id).Name is { Length: > 0 } name
+                _vm.Definitions.FirstOrDefault(d => d.Bitrate == t.Bitrate).Name is { Length: > 0 } name
                     ? name
                     : _vm.Definitions.Count > 0 ? _vm.Definitions[^1].Name : L.T("自动"),
             _ => L.T("自动"),

@@ -313,7 +313,7 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
             var chapter = chapters[index];
             // An empty title falls back to a 1-based chapter number, so index 0 reads as chapter
             // 1.
-            var title = string.IsNullOrEmpty(chapter.DisplayTitle) ? L.F("第 {0} 章", index + 1) : chapter.DisplayTitle;
+            var title = string.IsNullOrEmpty(chapter.Title) ? L.F("第 {0} 章", index + 1) : chapter.Title;
             // The range is half-open, so at an exact boundary only the chapter starting there is
             // marked active.
             var isActive = _vm.CurrentTime >= chapter.Start && _vm.CurrentTime < chapter.End;

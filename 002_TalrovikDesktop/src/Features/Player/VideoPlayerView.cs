@@ -79,7 +79,7 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
     bool _detailShareRelated;
 
     // Recent target folders for the move/copy picker.
-    readonly RecentTargetFolders _recentTargetFolders = new();
+    RecentTargetFolders? _recentTargetFolders;
 
     Panel IWindowChromeHost.WindowButtonsHost => WindowButtonsHost;
     Control IWindowChromeHost.WindowDragArea => TopBar;
