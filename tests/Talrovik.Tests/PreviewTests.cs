@@ -1,11 +1,18 @@
 using System.Text;
 using Talrovik.Desktop.Features.Ebook;
 using Talrovik.Desktop.Features.Preview;
+using Zalbelor.Net.Auth;
+using Zalbelor.Net.Crypto;
+using Zalbelor.Net.Files;
+using Zalbelor.Net.Tests;
+using Zalbelor.Net.Transfer;
 
 namespace Talrovik.Tests;
 
 public class PreviewTests
 {
+    public PreviewTests() => _ = StubServer.Url;
+
     /// <summary>A two-page PDF written here (PDFium rebuilds the cross-reference table it lacks).</summary>
     private static byte[] Pdf() => Encoding.ASCII.GetBytes("""
         %PDF-1.4
@@ -23,5 +30,34 @@ public class PreviewTests
         var doc = Assert.IsType<PdfiumDocument>(new PdfiumPreviewPdfLoader().Load(Pdf()));
         Assert.Equal(2, doc.PageCount);
         Assert.Null(new PdfiumPreviewPdfLoader().Load(Encoding.ASCII.GetBytes("not a pdf")));
+    }
+
+    [Fact]
+    public async Task MarkdownAndPdfPreviewFromTheStub()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(client);
+        var dir = await files.CreateFolderReturningIdAsync("0", "pv-" + Guid.NewGuid().ToString("N")[..8]);
+        using var http = new HttpClient();
+        await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=a.md", new StringContent("# 标题\n正文"));
+        await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=b.pdf", new ByteArrayContent(Pdf()));
+        var items = (await files.ListAsync(dir, sort: new FileSort(FileSort.Field.Name, true))).Items;
+        var crypto = CryptoServices.Create();
+        var download = new DownloadService(client, crypto.M115, crypto.Ec115);
+        using var vm = new PreviewViewModel(items, 0, new PreviewContentLoader(client, download, http), new AvaloniaPreviewImageDecoder(),
+            new PdfiumPreviewPdfLoader(), new PreviewAudioPlayer(download, () => null!), new DocumentPreviewBrowseRecorder(new DocumentPreviewService(client)), dispatch: a => a());
+
+        vm.Load();
+        await Until(() => vm.Text != null || vm.ErrorMessage != null);
+        Assert.Equal((PreviewKind.Text, "# 标题\n正文"), (vm.Kind, vm.Text));
+        vm.GoNext();
+        await Until(() => vm.PdfDocument != null || vm.ErrorMessage != null);
+        Assert.Equal(2, Assert.IsType<PdfiumDocument>(vm.PdfDocument).PageCount);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
     }
 }
