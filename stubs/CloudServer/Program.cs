@@ -36,13 +36,18 @@ app.MapPost("/_admin/clock/advance", (double seconds) =>
 });
 
 Auth.Map(app);
+Login.Map(app);
 Media.Map(app);
+Ebook.Map(app);
+Library.Map(app);
 Share.Map(app);
 Cloud.Map(app);
 Push.Map(app);
 Files.Map(app);
 RecentOps.Map(app);
 Update.Map(app);
+Transfer.Map(app);
+Purchase.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
 {

@@ -337,9 +337,21 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
         {
             if (!File.Exists(task.SourcePath)) throw new UploadSourceFileException("源文件不存在");
             var size = new FileInfo(task.SourcePath).Length;
-            var (sha1, preId) = await UploadService.HashAsync(task.SourcePath, ct).ConfigureAwait(false);
-            lock (_sync) Set(id, t => t with { TotalBytes = size, TaskStatus = UploadTaskState.Status.Running });
-            var init = await _service.InitAsync(task.FileName, size, sha1, preId, task.TargetDirectoryId, ct).ConfigureAwait(false);
+            // A multipart upload under way goes on in its own object; anything else starts with hash and init.
+            InitUploadResult init;
+            if (task.Resume is { } r && r.FileSize == size)
+            {
+                lock (_sync) Set(id, t => t with { TaskStatus = UploadTaskState.Status.Running });
+                init = new InitUploadResult.NeedUpload(r.Bucket, r.ObjectKey, r.Callback, r.CallbackVar, "");
+            }
+            else
+            {
+                var (sha1, preId) = await UploadService.HashAsync(task.SourcePath, ct).ConfigureAwait(false);
+                lock (_sync) Set(id, t => t with { TotalBytes = size, TaskStatus = UploadTaskState.Status.Running });
+                (init, var rootCid) = await _service.InitAsync(task.FileName, size, sha1, preId, task.TargetDirectoryId, task.UploadPath, ct).ConfigureAwait(false);
+                // The folder made for an upload path is where a folder upload's other files go.
+                if (rootCid is not null) lock (_sync) Set(id, t => t with { ResultCid = rootCid });
+            }
             string pickCode;
             if (init is InitUploadResult.Instant instant)
             {
@@ -359,7 +371,7 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
                 Set(id, t => t with
                 {
                     TaskStatus = UploadTaskState.Status.Completed, SentBytes = t.TotalBytes, PickCode = pickCode,
-                    ResultCid = t.TargetDirectoryId, Resume = null, ErrorMessage = null,
+                    ResultCid = t.ResultCid ?? t.TargetDirectoryId, Resume = null, ErrorMessage = null,
                 });
                 PersistNow();
                 var done = _tasks.First(t => t.Id == id);
