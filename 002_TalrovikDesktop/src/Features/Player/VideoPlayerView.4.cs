@@ -48,6 +48,12 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
             () => TogglePanel(PlayerSidePanel.More)));
     }
 
+    /// <summary>The accessory row (speed and panel buttons) shows with the controls; it is empty without a view model.</summary>
+    private void UpdateTitlebarVisibility()
+    {
+        TitlebarAccessory.IsVisible = _vm is { ControlsVisible: true };
+    }
+
     /// <summary>
     /// A negative rate yields an empty string, which hides the reading. Below 1 MiB the value shows
     /// as whole KB, e.g. 512000 gives "500 KB/s". From 1 MiB up it shows MB with one decimal, e.g.

@@ -305,22 +305,17 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
             vm.ShowAddSubtitlePicker = false;
             return;
         }
-        var view = new ListenFilePickerView
-        {
-            DataContext = new ListenFilePickerViewModel(
-                new FileService(services.ApiClient), ListenFilePickerViewModel.PickerMode.SubtitleSingle),
-            Title = "添加字幕",
-            ApiClient = services.ApiClient,
-            OnCancel = () => vm.ShowAddSubtitlePicker = false,
-        };
-        view.OnConfirm = files =>
+        var pickerVm = new ListenFilePickerViewModel(
+            new FileService(services.ApiClient), ListenFilePickerViewModel.PickerMode.SubtitleSingle);
+        var view = new ListenFilePickerView(pickerVm, null, files =>
         {
             // An empty confirmation is treated as a cancel.
             if (files.Count > 0) vm.AddExternalSubtitle(files[0]);
             else vm.ShowAddSubtitlePicker = false;
-        };
+        }, () => vm.ShowAddSubtitlePicker = false);
         _subtitlePickerSheet = view;
         ShowSheet(view, double.NaN, double.NaN);
+        pickerVm.Start();
     }
 
     async Task PickLocalSubtitleAsync()
@@ -555,6 +550,19 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
             return;
         }
         _ = DownloadAsync(download, item);
+    }
+
+    /// <summary>Queues the file through the app's download entry; a failure shows a toast, a cancel shows nothing.</summary>
+    async Task DownloadAsync(Func<FileItem, Task<bool>> download, FileItem item)
+    {
+        try
+        {
+            await download(item);
+        }
+        catch (Exception)
+        {
+            _vm?.ShowToast(L.T("加入下载列表失败"));
+        }
     }
 
     void NavigateToFolder(string parentId)

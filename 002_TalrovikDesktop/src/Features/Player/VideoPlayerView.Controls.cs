@@ -14,8 +14,6 @@ namespace Talrovik.Desktop.Features.Player;
 
 public partial class VideoPlayerView : UserControl, IWindowChromeHost
 {
-    private static readonly IBrush CachedSegmentBrush = PlayerColors.White(0.45);
-
     private void OnPlayPrevClick(object? s, RoutedEventArgs e) => _vm?.PlayPrevious();
     private void OnPlayNextClick(object? s, RoutedEventArgs e) => _vm?.PlayNext();
     private void OnPlayPauseClick(object? s, RoutedEventArgs e) => _vm?.TogglePlay();
