@@ -135,7 +135,7 @@ public sealed class WindowOrchestrator
             }
 
             UiPost(() => vm.Open(item, presetPlaylist,
-                fallbackPresetProvider: null, listSort: listSort));
+                playlistProvider: null, listSort: listSort));
         }
         return window;
     }
@@ -193,16 +193,15 @@ public sealed class WindowOrchestrator
             ReadCookies,
             ReadAgent,
             () => _services.IsAnnualVip,
-            PlayMode.Sequential,
+            PlayMode.ListSequential,
             PlayerUiPost,
-            localVideoInfoProvider: null,
-            directLinkProbe: new HttpDirectLinkProbe(),
-            systemSleepInhibitor: _appLock is { } lockManager
+            linkProbe: new HttpDirectLinkProbe(),
+            sleepInhibitor: _appLock is { } lockManager
                 ? new PlaybackActivitySleepInhibitor(SystemSleepInhibitor.Create(), lockManager)
                 : SystemSleepInhibitor.Create(),
-            mediaCache: AppStreamCache.Shared,
-            subtitleStyleStore: new LocalSubtitleStore(_services.Settings),
-            readCurrentUserId: () => _services.ApiClient.SessionStore.Session?.UserId);
+            streamCache: AppStreamCache.Shared,
+            localSubtitleStore: new LocalSubtitleStore(_services.Settings),
+            currentUserId: () => _services.ApiClient.SessionStore.Session?.UserId);
         vm.ProgressReported = dirId =>
             _services.Messenger.Send(new VideoProgressReportedMessage(dirId));
 
@@ -299,7 +298,7 @@ public sealed class WindowOrchestrator
             new FileService(api), new FamilyShareService(api),
             playlist, index, NewAudioEngine(), _services.Settings,
             CookieHeader, UserAgent, shareId, UiPost,
-            playbackDirectLinkProbe: new HttpDirectLinkProbe(), playService: new VideoPlayService(api));
+            linkProbe: new HttpDirectLinkProbe(), videoPlayService: new VideoPlayService(api));
         // Without a lock manager, no playback-active state is reported. Loading, buffering and
         // playing count as active; every other state clears the flag for this model.
         if (_appLock is { } appLock)
