@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
-using Zalbelor.Services;
 using Talrovik.Desktop.UI;
 
 namespace Talrovik.Desktop.Features.Ebook;

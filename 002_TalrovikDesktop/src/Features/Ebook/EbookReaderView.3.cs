@@ -9,8 +9,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Preferences;
-using Talrovik.Desktop.Services;
 using Talrovik.Desktop.UI;
 
 namespace Talrovik.Desktop.Features.Ebook;

@@ -16,10 +16,8 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Zalbelor.Net.Ebook.Database;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
-using Talrovik.Desktop.UI.ViewModels;
 
 namespace Talrovik.Desktop.Features.Ebook;
 

@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Talrovik.Desktop.Features.Ebook.Models;
 
 namespace Talrovik.Desktop.Features.Ebook;
 
