@@ -462,11 +462,24 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         _ => LocatorFormat.Epub,
     };
 
-    LocatorScope ScopeFor(int page) => IsImageBook
-        ? LocatorScope.ImagePage(page)
-        : Document is { } d && CurrentChapterIndex < d.Chapters.Count
-            ? Format == LocatorFormat.Epub ? LocatorScope.Spine(d.Chapters[CurrentChapterIndex].Id) : LocatorScope.Stream(d.Chapters[CurrentChapterIndex].Id)
-            : LocatorScope.Whole;
+    /// <summary>EPUB names the chapter's spine item; MOBI its stream; CBZ the image page; TXT and FB2 the whole book.</summary>
+    LocatorScope ScopeFor(int page) => Format switch
+    {
+        LocatorFormat.Cbz => LocatorScope.ImagePage(page),
+        LocatorFormat.Mobi => LocatorScope.Stream("mobi6"),
+        LocatorFormat.Azw3 => LocatorScope.Stream("kf8"),
+        LocatorFormat.Epub when Document is { } d && CurrentChapterIndex < d.Chapters.Count => LocatorScope.Spine(d.Chapters[CurrentChapterIndex].Id),
+        _ => LocatorScope.Whole,
+    };
+
+    /// <summary>A text page is named by the source offset of the block it starts in.</summary>
+    BookLocator? PageLocator(int page)
+    {
+        if (IsImageBook) return page < CurrentChapterPageCount ? BookLocator.Page(Format, ScopeFor(page)) : null;
+        if (CurrentLayout is not { } layout || layout.CharacterRange(page) is not { } r) return null;
+        var map = layout.SourceMap;
+        return BookLocator.Page(Format, ScopeFor(page), map.Runs.Count > 0 ? map.BlockStartForRendered(r.Location) : r.Location);
+    }
 
     SourceByteRange? SourceRangeOfPage(int page)
     {
@@ -478,15 +491,15 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
     }
 
     public BookLocator CurrentPointLocator()
-        => BookLocator.Point(Format, ScopeFor(CurrentPageInChapter), SourceRangeOfPage(CurrentPageInChapter)?.Start ?? 0);
+        => BookLocator.Point(Format, ScopeFor(CurrentPageInChapter), IsImageBook ? 0 : SourceRangeOfPage(CurrentPageInChapter)?.Start ?? 0);
 
-    public BookLocator CurrentPageLocator() => BookLocator.Page(Format, ScopeFor(CurrentPageInChapter));
+    public BookLocator CurrentPageLocator() => PageLocator(CurrentPageInChapter)!;
 
     public BookLocator CurrentRangeLocator()
         => SourceRangeOfPage(CurrentPageInChapter) is { } r ? RangeLocator(r) : null!;
 
     public BookLocator RightPageLocator()
-        => TwoUp && CurrentPageInChapter + 1 < CurrentChapterPageCount ? BookLocator.Page(Format, ScopeFor(CurrentPageInChapter + 1)) : null!;
+        => TwoUp ? PageLocator(CurrentPageInChapter + 1)! : null!;
 
     public BookLocator RightPageRangeLocator()
         => TwoUp && SourceRangeOfPage(CurrentPageInChapter + 1) is { } r ? RangeLocator(r) : null!;

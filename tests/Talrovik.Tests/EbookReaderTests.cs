@@ -1,0 +1,78 @@
+using System.IO.Compression;
+using System.Text;
+using Avalonia;
+using Avalonia.Headless;
+using Talrovik.Desktop;
+using Talrovik.Desktop.Features.Ebook;
+using Zalbelor.Net.Auth;
+using Zalbelor.Net.Ebook;
+using Zalbelor.Net.Ebook.Reader;
+using Zalbelor.Net.Files;
+using Zalbelor.Net.Tests;
+
+namespace Talrovik.Tests;
+
+/// <summary>The reader's view model over the stub: an EPUB opens, the TOC moves it, progress and a bookmark come back on reopen.</summary>
+public class EbookReaderTests
+{
+    static EbookReaderTests()
+    {
+        // Text layout needs a platform; the headless one with headless drawing is enough.
+        // Set up on its own thread so the test's awaits keep xunit's context.
+        if (Application.Current == null)
+            new Thread(() => AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true }).SetupWithoutStarting()) { IsBackground = true }.Start();
+    }
+
+    public EbookReaderTests() => _ = StubServer.Url;
+
+    private static byte[] Epub()
+    {
+        var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            void Add(string name, string text) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(text); }
+            Add("mimetype", "application/epub+zip");
+            Add("META-INF/container.xml", """<container xmlns="urn:oasis:names:tc:opendocument:xmlns:container"><rootfiles><rootfile full-path="c.opf"/></rootfiles></container>""");
+            Add("c.opf", """<package xmlns="http://www.idpf.org/2007/opf" xmlns:dc="http://purl.org/dc/elements/1.1/"><metadata><dc:title>书</dc:title></metadata><manifest><item id="a" href="a.xhtml" media-type="application/xhtml+xml"/><item id="b" href="b.xhtml" media-type="application/xhtml+xml"/></manifest><spine><itemref idref="a"/><itemref idref="b"/></spine></package>""");
+            Add("a.xhtml", "<html><body><h1>One</h1><p>Hello</p></body></html>");
+            Add("b.xhtml", "<html><body><h1>Two</h1>" + string.Concat(Enumerable.Range(0, 80).Select(i => $"<p>Line {i} of the second chapter.</p>")) + "</body></html>");
+        }
+        return ms.ToArray();
+    }
+
+    [Fact]
+    public async Task EpubOpensTocMovesAndProgressAndBookmarkSurviveReopening()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        using var http = new HttpClient();
+        var dir = await new FileService(client).CreateFolderReturningIdAsync("0", "eb-" + Guid.NewGuid().ToString("N")[..8]);
+        await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=book.epub", new ByteArrayContent(Epub()));
+        var item = Assert.Single((await new FileService(client).ListAsync(dir)).Items);
+        var settingsPath = Path.Combine(Path.GetTempPath(), $"eb-{Guid.NewGuid():N}.json");
+
+        async Task<EbookReaderViewModel> OpenAsync()
+        {
+            var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
+                new AvaloniaEbookImageDecoder(), new SettingsStore(settingsPath), item) { PageSize = new EbookPageSize(300, 200) };
+            vm.Settings.Columns = EbookColumns.One;
+            vm.AttachReaderAssets(new BookReaderService(client));
+            await vm.LoadAsync();
+            await vm.BootstrapAssetsAsync();
+            return vm;
+        }
+
+        var vm = await OpenAsync();
+        Assert.Null(vm.ErrorMessage);
+        Assert.Equal(["One", "Two"], vm.FlattenedToc().Select(n => n.Title));
+        vm.SelectTocEntry(vm.FlattenedToc()[1]);
+        vm.NextPage();
+        Assert.Equal((1, 1), (vm.CurrentChapterIndex, vm.CurrentPageInChapter));
+        await vm.Annotations.ToggleBookmarkAsync();
+        await vm.FlushProgressAsync();
+
+        var again = await OpenAsync();
+        Assert.Equal((1, 1), (again.CurrentChapterIndex, again.CurrentPageInChapter));
+        Assert.Single(again.Annotations.Bookmarks);
+    }
+}
