@@ -1,0 +1,96 @@
+using System;
+using System.ComponentModel;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Talrovik.Desktop.Features.Ebook;
+using Talrovik.Desktop.Localization;
+
+namespace Talrovik.Desktop.Features.Preview;
+
+/// <summary>文件预览窗的内容：顶栏（标题、上一个/下一个、关闭）+ 按类型显示图片、文本、PDF 页或播放控制。</summary>
+public sealed class PreviewView : UserControl
+{
+    private readonly TextBlock _title = new() { FontSize = 14, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+    private readonly TextBlock _subtitle = new() { FontSize = 12, Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0) };
+    private readonly Button _prev = new() { Content = "‹" };
+    private readonly Button _next = new() { Content = "›" };
+    private readonly ContentControl _body = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
+    private PreviewViewModel? _vm;
+
+    public event EventHandler? CloseRequested;
+
+    public PreviewView()
+    {
+        var close = new Button { Content = L.T("关闭") };
+        close.Click += (_, _) => CloseRequested?.Invoke(this, EventArgs.Empty);
+        _prev.Click += (_, _) => _vm?.GoPrev();
+        _next.Click += (_, _) => _vm?.GoNext();
+        var bar = new DockPanel { Margin = new Thickness(12, 8) };
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { _prev, _next, close } };
+        DockPanel.SetDock(buttons, Dock.Right);
+        bar.Children.Add(buttons);
+        bar.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { _title, _subtitle } });
+        var root = new DockPanel();
+        DockPanel.SetDock(bar, Dock.Top);
+        root.Children.Add(bar);
+        root.Children.Add(_body);
+        Content = root;
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (_vm != null) _vm.PropertyChanged -= OnVmChanged;
+        _vm = DataContext as PreviewViewModel;
+        if (_vm == null) return;
+        _vm.PropertyChanged += OnVmChanged;
+        Refresh();
+        _vm.Load();
+    }
+
+    private void OnVmChanged(object? sender, PropertyChangedEventArgs e) => Refresh();
+
+    private void Refresh()
+    {
+        if (_vm is not { } vm) return;
+        _title.Text = vm.Title;
+        _subtitle.Text = vm.Subtitle;
+        _prev.IsEnabled = vm.CanGoPrev;
+        _next.IsEnabled = vm.CanGoNext;
+        _body.Content = vm switch
+        {
+            { IsLoading: true } => Centered(L.T("加载中…")),
+            { ErrorMessage: { } error } => Centered(error),
+            { Image: IImage image } => new Image { Source = image, Stretch = Stretch.Uniform },
+            { Text: { } text } => new ScrollViewer { Content = new SelectableTextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(24, 12) } },
+            { PdfDocument: IEbookPdfDocument pdf } => PdfPages(pdf),
+            { Player: not null } => PlayerControls(vm),
+            _ => null,
+        };
+    }
+
+    private static Control Centered(string text)
+        => new TextBlock { Text = text, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
+
+    /// <summary>The document's pages one under another (at most 50, the rest stay unrendered).</summary>
+    private static Control PdfPages(IEbookPdfDocument pdf)
+    {
+        var pages = new StackPanel { Spacing = 12, Margin = new Thickness(12), HorizontalAlignment = HorizontalAlignment.Center };
+        for (var i = 0; i < Math.Min(pdf.PageCount, 50); i++)
+            if (pdf.RenderPage(i).Native is IImage page) pages.Children.Add(new Image { Source = page, Stretch = Stretch.None });
+        return new ScrollViewer { Content = pages };
+    }
+
+    private static Control PlayerControls(PreviewViewModel vm)
+    {
+        var time = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        vm.ObservePlayerProgress((position, duration) => time.Text = $"{TimeSpan.FromSeconds(position):mm\\:ss} / {TimeSpan.FromSeconds(duration):mm\\:ss}");
+        var play = new Button { Content = L.T("播放") };
+        play.Click += (_, _) => vm.ResumePlayer();
+        var pause = new Button { Content = L.T("暂停") };
+        pause.Click += (_, _) => vm.PausePlayerForTransport();
+        return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Children = { play, pause, time } };
+    }
+}
