@@ -1,0 +1,88 @@
+using System;
+using System.ComponentModel;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Talrovik.Desktop.Localization;
+
+namespace Talrovik.Desktop.Features.Preview;
+
+/// <summary>图片查看器窗的内容：图片（缩放、旋转）、上一张/下一张、幻灯片、星标、下载、EXIF 与关闭。</summary>
+public sealed class PhotoViewerView : UserControl
+{
+    private readonly Image _image = new() { Stretch = Stretch.Uniform, RenderTransformOrigin = RelativePoint.Center };
+    private readonly TextBlock _status = new() { Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+    private readonly TextBlock _title = new() { Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0) };
+    private readonly StackPanel _exif = new() { Width = 240, Margin = new Thickness(12), IsVisible = false };
+    private PhotoViewerViewModel? _vm;
+
+    public event EventHandler? CloseRequested;
+
+    public PhotoViewerView()
+    {
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Right };
+        void Add(string text, Action action)
+        {
+            var b = new Button { Content = L.T(text) };
+            b.Click += (_, _) => action();
+            buttons.Children.Add(b);
+        }
+        Add("上一张", () => _vm?.GoPrev());
+        Add("下一张", () => _vm?.GoNext());
+        Add("放大", () => _vm?.ZoomIn());
+        Add("缩小", () => _vm?.ZoomOut());
+        Add("旋转", () => _vm?.Rotate());
+        Add("幻灯片", () => _vm?.ToggleSlideshow());
+        Add("星标", () => _vm?.ToggleStar());
+        Add("下载", () => _vm?.Download());
+        Add("信息", ToggleExif);
+        Add("关闭", () => CloseRequested?.Invoke(this, EventArgs.Empty));
+        var bar = new DockPanel { Margin = new Thickness(8), Children = { buttons } };
+        DockPanel.SetDock(buttons, Dock.Right);
+        bar.Children.Add(_title);
+        var root = new DockPanel { Background = Brushes.Black };
+        DockPanel.SetDock(bar, Dock.Top);
+        DockPanel.SetDock(_exif, Dock.Right);
+        root.Children.Add(bar);
+        root.Children.Add(_exif);
+        root.Children.Add(new Panel { ClipToBounds = true, Children = { _image, _status } });
+        Content = root;
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (_vm != null) _vm.PropertyChanged -= OnVmChanged;
+        _vm = DataContext as PhotoViewerViewModel;
+        if (_vm == null) return;
+        _vm.PropertyChanged += OnVmChanged;
+        Refresh();
+        _vm.Load();
+    }
+
+    private void ToggleExif()
+    {
+        _exif.IsVisible = !_exif.IsVisible;
+        if (_exif.IsVisible) _vm?.LoadExif();
+        Refresh();
+    }
+
+    private void OnVmChanged(object? sender, PropertyChangedEventArgs e) => Refresh();
+
+    private void Refresh()
+    {
+        if (_vm is not { } vm) return;
+        _title.Text = vm.Current?.Name ?? "";
+        _image.Source = (vm.Image as AvaloniaDecodedImage)?.Bitmap;
+        _image.RenderTransform = new TransformGroup
+        {
+            Children = { new ScaleTransform(vm.Scale, vm.Scale), new RotateTransform(vm.Rotation) },
+        };
+        _status.Text = vm.ErrorMessage ?? (vm.IsLoading ? L.T("加载中…") : "");
+        _exif.Children.Clear();
+        if (_exif.IsVisible && vm.ExifInfo is { } info)
+            foreach (var (label, value) in PhotoExifRows.Build(info))
+                _exif.Children.Add(new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, Text = label + "：" + value });
+    }
+}
