@@ -23,6 +23,9 @@ public sealed class CachedThumbImage : Decorator
 
     public Control? Placeholder { get => _placeholder; set { _placeholder = value; Load(); } }
 
+    /// <summary>True once the fetched image (not the placeholder) is shown.</summary>
+    public bool HasBitmap => ReferenceEquals(Child, _image);
+
     public int ReloadToken { get => _reloadToken; set { if (_reloadToken != value) { _reloadToken = value; Load(); } } }
 
     private async void Load()

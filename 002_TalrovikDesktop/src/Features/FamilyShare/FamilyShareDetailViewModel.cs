@@ -869,6 +869,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
     {
         // Both handlers are detached so the event sources stop calling into this instance after
         // disposal. Pending debounce and toast timers are cancelled too.
+        IsAlive = false;
         _uploadEvents.UploadTaskCompleted -= OnUploadTaskCompleted;
         _env.Settings.SettingChanged -= OnSettingChanged;
         _uploadDebounceCts?.Cancel();

@@ -16,6 +16,7 @@ using Avalonia.VisualTree;
 using Zalbelor.Net.Files;
 using Zalbelor.Net.Sharing;
 using Talrovik.Desktop.Features.LocalPicker;
+using Talrovik.Desktop.Features.Share;
 using Talrovik.Desktop.Localization;
 
 namespace Talrovik.Desktop.Features.FamilyShare;
@@ -100,7 +101,7 @@ public partial class ShareDetailView : UserControl
         // A modal picker needs an owner window, so with no Window host the upload is quietly
         // skipped.
         if (owner == null) return;
-        var vmPicker = new LocalFilePickerViewModel(SystemLocalFileSystem.Instance, LocalPickerMode.FilesOnly, initialPath: null, multi: true, settings: AppServices.Instance?.Settings);
+        var vmPicker = new LocalFilePickerViewModel(SystemLocalFileSystem.Instance, LocalPickerMode.FilesOnly, null, true, settings: AppServices.Instance?.Settings);
         var picker = new LocalFilePickerWindow(vmPicker);
         var res = await picker.ShowDialog<IReadOnlyList<string>>(owner);
         // A cancelled dialog returns null and an empty pick has Count 0; neither starts an upload.
@@ -112,7 +113,7 @@ public partial class ShareDetailView : UserControl
         var input = new TextBox { FontSize = 13, Height = 38, VerticalContentAlignment = VerticalAlignment.Center }.LocWatermark("请输入文件夹名称");
         // Enter and the confirm button follow the same rule: whitespace-only names are ignored,
         // and the dialog closes before NewFolder gets the trimmed name.
-        input.KeyDown += (_, e) => { if (e.Key == Key.Enter && !string.IsNullOrWhiteSpace(input.Text)) { HideDialog(); vm.NewFolder(input.Text!.Trim()); } };
+        input.KeyDown += (_, e) => { if (e.Key == Key.Enter && !string.IsNullOrWhiteSpace(input.Text)) { HideDialog(); _ = vm.CreateSubFolderAsync(input.Text!.Trim()); } };
         // Focus is posted instead of set right away, so it runs after the control is attached and
         // laid out.
         input.AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() => input.Focus());
@@ -125,7 +126,7 @@ public partial class ShareDetailView : UserControl
             buttons: new[]
             {
                 BuildDialogButton(DialogRole.Normal, HideDialog).LocText("取消"),
-                BuildDialogButton(DialogRole.Primary, () => { if (!string.IsNullOrWhiteSpace(input.Text)) { HideDialog(); vm.NewFolder(input.Text!.Trim()); } }).LocText("确定"),
+                BuildDialogButton(DialogRole.Primary, () => { if (!string.IsNullOrWhiteSpace(input.Text)) { HideDialog(); _ = vm.CreateSubFolderAsync(input.Text!.Trim()); } }).LocText("确定"),
             }));
     }
 

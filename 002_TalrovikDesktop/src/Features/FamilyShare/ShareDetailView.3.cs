@@ -107,7 +107,7 @@ public partial class ShareDetailView : UserControl
 
             if (isCurrent)
             {
-                var check = new Path
+                var check = new Avalonia.Controls.Shapes.Path
                 {
                     Data = Geometry.Parse("M 0 5 L 4 9 L 11 1"),
                     Stroke = Brush("X115.Brand"),

@@ -398,7 +398,7 @@ public partial class ShareDetailView
 
     private static string RowMeta(ShareDetailFile file) =>
         (file.IsFolder ? L.T("文件夹") : Formatters.FormatBytes(file.Size)) + " · "
-        + Formatters.FormatDateTime(file.ModTime);
+        + (file.ModTime is { } time ? Formatters.FormatDateTime(time) : "-");
 
     /// <summary>
     /// Percent is clamped to 1..100 and uses integer division: 30 seconds of a 120 second video

@@ -94,7 +94,7 @@ public partial class ShareDetailView : UserControl
             Foreground = Brush("X115.TextMuted"),
             VerticalAlignment = VerticalAlignment.Center
         }.LocText(() => file.IsFolder ? L.T("文件夹") : UI.Formatters.FormatBytes(file.Size)));
-        meta.Children.Add(BuildWatchProgress(vm, file, barWidth: 7, labelSize: 10));
+        meta.Children.Add(BuildWatchProgress(vm, file, 7, 10));
         layout.Children.Add(meta);
         // 悬浮操作按钮：叠加显示，不占用文件名/元信息的纵向空间
         var hover = BuildGridHoverActions(vm, file);
