@@ -1,0 +1,82 @@
+using System.Text.Json;
+using Talrovik.Desktop;
+using Talrovik.Desktop.Features.FamilyShare;
+using Talrovik.Desktop.Features.Share;
+using Zalbelor.Net.Auth;
+using Zalbelor.Net.Contacts;
+using Zalbelor.Net.Files;
+using Zalbelor.Net.Networking;
+using Zalbelor.Net.Sharing;
+using Zalbelor.Net.Tests;
+
+namespace Talrovik.Tests;
+
+/// <summary>The share list and the family-share detail page through their view models over a signed-in AppServices, against the stub server.</summary>
+public class SharingTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("sharing-tests").FullName;
+    private AppServices? _services;
+
+    public SharingTests() => _ = StubServer.Url;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private async Task<AppServices> SignInAsync()
+    {
+        _services = new AppServices(new SettingsStore(Path.Combine(_dir, "settings.json")),
+            new SessionStore(new InMemorySessionStorage()), new ClientInfo("1.0.0", "TESTDEVICE", "test-host"),
+            dispatch: a => a(), transferStateDirectory: Path.Combine(_dir, "transfer"));
+        await _services.AuthService.PasswordLoginAsync("tester3", "test-pass-3");
+        return _services;
+    }
+
+    private static async Task<long> PutAsync(string name, string? text = null, long parent = 0)
+    {
+        var query = $"/_admin/node?user_id=100003&parent={parent}&name={Uri.EscapeDataString(name)}" + (text is null ? "&dir=true" : "&text=" + Uri.EscapeDataString(text));
+        using var doc = JsonDocument.Parse(await StubServer.AdminAsync(HttpMethod.Post, query));
+        return doc.RootElement.GetProperty("id").GetInt64();
+    }
+
+    [Fact]
+    public async Task CancellingALinkDropsItFromTheList()
+    {
+        var services = await SignInAsync();
+        var service = new ShareService(services.ApiClient);
+        var created = await service.CreateAsync([(await PutAsync("list-me.txt", "hi")).ToString()]);
+        var vm = new ShareListViewModel(services, service, dispatch: a => a());
+        await vm.ReloadAsync();
+
+        await vm.CancelOneAsync(vm.Items.Single(s => s.ShareCode == created.ShareCode));
+
+        Assert.Equal("已取消分享，链接立即失效", vm.Toast.Current?.Text);
+        Assert.DoesNotContain(vm.Items, s => s.ShareCode == created.ShareCode);
+    }
+
+    [Fact]
+    public async Task FamilyShareDetailBrowsesAndMakesAFolder()
+    {
+        await StubServer.AdminAsync(HttpMethod.Post, "/_admin/vip?user_id=100003&mark=1&name=vip&days=30");
+        var services = await SignInAsync();
+        var folder = await PutAsync("family-" + Guid.NewGuid().ToString("N")[..6]);
+        var inner = await PutAsync("inner", parent: folder);
+        await PutAsync("note.txt", "text", inner);
+        var service = new FamilyShareService(services.ApiClient);
+        var shareId = await service.SetShareAsync(folder.ToString(), 1);
+        var page = new FamilyShareViewModel(services, service, new FileService(services.ApiClient), new ContactService(services.ApiClient), dispatch: a => a());
+        await page.ReloadAsync();
+        using var vm = page.CreateDetailViewModel(page.FilteredItems.Single(i => i.ShareId == shareId));
+
+        await vm.LoadAsync();
+        var sub = Assert.Single(vm.Files);
+        Assert.Equal(["inner"], (await Task.Run(() => vm.Breadcrumb.SubfoldersOf(vm.CurrentCid))).Folders.Select(f => f.Name));
+        vm.OpenFolder(sub);
+        await vm.LoadFilesAsync();
+        Assert.Equal("note.txt", Assert.Single(vm.Files).Name);
+
+        await vm.CreateSubFolderAsync("made-here");
+        Assert.Equal(["made-here", "note.txt"], vm.Files.Select(f => f.Name).Order());
+        vm.Navigate(0);
+        await vm.LoadFilesAsync();
+        Assert.Equal("inner", Assert.Single(vm.Files).Name);
+    }
+}
