@@ -138,8 +138,8 @@ public partial class ShareDetailView : UserControl
     }
 
     /// <summary>
-    /// Refreshers are only ever added in this file, so every rebuild of the panel adds more
-    /// closures, including ones for controls that are no longer shown.
+    /// Refreshers are added in this file; RebuildHeader clears them before it builds a new panel,
+    /// so only the shown panel's controls are refreshed.
     /// </summary>
     private void RefreshSortFilterVisuals()
     {
