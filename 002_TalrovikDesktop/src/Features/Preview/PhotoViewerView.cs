@@ -19,6 +19,9 @@ public sealed class PhotoViewerView : UserControl
 
     public event EventHandler? CloseRequested;
 
+    /// <summary>Where <see cref="LivePhotoPlayer"/> puts a live photo's video view, over the picture.</summary>
+    public ContentControl LiveVideoSink { get; } = new();
+
     public PhotoViewerView()
     {
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Right };
@@ -36,6 +39,7 @@ public sealed class PhotoViewerView : UserControl
         Add("幻灯片", () => _vm?.ToggleSlideshow());
         Add("星标", () => _vm?.ToggleStar());
         Add("下载", () => _vm?.Download());
+        Add("Live", () => { if (_vm is { IsLivePlaying: true }) _vm.StopLive(); else _vm?.StartLive(); });
         Add("信息", ToggleExif);
         Add("关闭", () => CloseRequested?.Invoke(this, EventArgs.Empty));
         var bar = new DockPanel { Margin = new Thickness(8), Children = { buttons } };
@@ -46,7 +50,7 @@ public sealed class PhotoViewerView : UserControl
         DockPanel.SetDock(_exif, Dock.Right);
         root.Children.Add(bar);
         root.Children.Add(_exif);
-        root.Children.Add(new Panel { ClipToBounds = true, Children = { _image, _status } });
+        root.Children.Add(new Panel { ClipToBounds = true, Children = { _image, LiveVideoSink, _status } });
         Content = root;
     }
 
