@@ -56,6 +56,45 @@ public class PreviewTests
         Assert.Equal(2, Assert.IsType<PdfiumDocument>(vm.PdfDocument).PageCount);
     }
 
+    [Fact]
+    public async Task PhotoFromTheStubOpensInTheViewer()
+    {
+        // The reader tests' headless platform decodes the bitmap here too.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(EbookReaderTests).TypeHandle);
+        await Until(() => Avalonia.Application.Current != null);
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAUAAAADCAIAAADUVFKvAAAAEElEQVR4nGP4z8CAjBgI8AF1yA7yBqYM2wAAAABJRU5ErkJggg==");
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(client);
+        var dir = await files.CreateFolderReturningIdAsync("0", "ph-" + Guid.NewGuid().ToString("N")[..8]);
+        using var http = new HttpClient();
+        await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=p.png", new ByteArrayContent(png));
+        var items = (await files.ListAsync(dir)).Items;
+        var crypto = CryptoServices.Create();
+        var download = new DownloadService(client, crypto.M115, crypto.Ec115);
+        var queued = new List<string>();
+        using var vm = new PhotoViewerViewModel(items, 0, null, new PhotoImageLoader(files, download, new Zalbelor.Net.Sharing.FamilyShareService(client)),
+            new AvaloniaImageDecoder(), new LivePhotoPlayer(() => null, () => null!, a => a()),
+            new PhotoDownloader(new Zalbelor.Net.Sharing.FamilyShareService(client), new QueueProbe(queued), () => "/tmp/dl"), dispatch: a => a());
+
+        vm.Load();
+        await Until(() => vm.Image != null || vm.ErrorMessage != null);
+        Assert.IsType<AvaloniaDecodedImage>(vm.Image);
+        vm.LoadExif();
+        await Until(() => vm.ExifInfo != null);
+        Assert.Equal((5, 3), (vm.ExifInfo!.Width, vm.ExifInfo.Height));
+        vm.Download();
+        Assert.Equal([$"{items[0].PickCode} p.png /tmp/dl"], queued);
+    }
+
+    private sealed class QueueProbe(List<string> queued) : IPhotoDownloadDispatcher
+    {
+        public void Enqueue(DownloadEngine.DownloadResolver resolver, string id, string fileName, long fileSize, string destinationDirectory) =>
+            queued.Add($"share {id} {fileName} {destinationDirectory}");
+        public void Enqueue(string pickCode, string fileName, long fileSize, string destinationDirectory, string? expectedSha1 = null) =>
+            queued.Add($"{pickCode} {fileName} {destinationDirectory}");
+    }
+
     private static async Task Until(Func<bool> done)
     {
         for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
