@@ -28,6 +28,10 @@ public class LoginTests
         Assert.Equal(100001, session.UserId);
         Assert.Same(session, client.SessionStore.Session);
         await new AuthService(client).RenewalAsync();
+        var users = new Zalbelor.Net.Files.UserService(client);
+        var user = await users.UserInfoAsync();
+        Assert.Equal((100001, false), (user.UserId, user.IsPaidVIP));
+        Assert.True((await users.SpaceInfoAsync()).TotalBytes > 0);
     }
 
     [Fact]
