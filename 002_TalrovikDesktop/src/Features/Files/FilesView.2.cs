@@ -382,7 +382,7 @@ public partial class FilesView
         string message = error is Zalbelor.Net.Networking.ApiException api ? api.LocalizedMessage : error.Message;
         // A semantic API error with a non-blank message is shown as is. Every other error gets the
         // set/unset prefix, even when the message is empty.
-        if (error is Zalbelor.Net.Networking.ApiException { Kind: Zalbelor.Net.Networking.ApiErrorKind.Semantic } && !string.IsNullOrWhiteSpace(message))
+        if (error is Zalbelor.Net.Networking.ApiException { Kind: Zalbelor.Net.Networking.ApiErrorKind.Server } && !string.IsNullOrWhiteSpace(message))
         {
             return message;
         }

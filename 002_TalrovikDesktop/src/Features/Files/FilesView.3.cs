@@ -104,16 +104,16 @@ public partial class FilesView : UserControl
         {
             var scopeContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
             scopeContent.Children.Add(
-                Text(L.T(vm.SearchScope == FileSearchScope.Global ? "范围：全盘" : "范围：当前目录"), 12));
+                Text(L.T(vm.SearchScope == FileSearchScope.AllFiles ? "范围：全盘" : "范围：当前目录"), 12));
             scopeContent.Children.Add(Icon(ClientIconAsset.ArrowDown, 10, "X115.Meta"));
             var scopeButton = PlainButton(scopeContent);
             scopeButton.Name = "SearchScopeButton";
 
             var menu = new StackPanel { Margin = new Thickness(4), Spacing = 2 };
             var flyout = new X115Flyout { Content = menu };
-            foreach (var scope in new[] { FileSearchScope.Global, FileSearchScope.CurrentDirectory })
+            foreach (var scope in new[] { FileSearchScope.AllFiles, FileSearchScope.CurrentDirectory })
             {
-                var text = scope == FileSearchScope.Global
+                var text = scope == FileSearchScope.AllFiles
                     ? L.T("全盘搜索")
                     : L.F("当前目录：{0}", vm.CurrentFolderName);
                 var item = PlainButton(Text(text, CrumbFontSize, scope == vm.SearchScope ? "X115.Brand" : "X115.TextMain"));

@@ -43,7 +43,7 @@ public partial class FilesView
         // status. Each column that is present advances nextCol, so a missing one leaves no gap.
         if (vm.StarredOnly)
         {
-            var starTimeHeader = BuildHeaderCell(vm, L.T("星标时间"), FileSort.Field.StarredAt);
+            var starTimeHeader = BuildHeaderCell(vm, L.T("星标时间"), FileSort.Field.StarTime);
             starTimeHeader.Width = CrumbMaxNameWidth;
             starTimeHeader.HorizontalAlignment = HorizontalAlignment.Left;
             Grid.SetColumn(starTimeHeader, nextCol++);

@@ -513,7 +513,7 @@ public partial class FilesView : UserControl
 
             if (HasCommand(e.KeyModifiers))
             {
-                vm.ToggleSelection(item.Id);
+                vm.ToggleSelect(item.Id);
                 return;
             }
 

@@ -362,9 +362,9 @@ public partial class FilesView : UserControl
             ShowTextInput(L.T("新建文件夹"), string.Empty, L.T("请输入文件夹名称"), L.T("创建"), string.Empty,
                 name => vm.CreateFolderAsync(name))));
         f.Items.Add(new Separator());
-        f.Items.Add(MenuEntryFileType(L.T("Word 文档"), "docx", () => NewDocumentAsync(vm, BlankDocType.Docx)));
-        f.Items.Add(MenuEntryFileType(L.T("Excel 表格"), "xlsx", () => NewDocumentAsync(vm, BlankDocType.Xlsx)));
-        f.Items.Add(MenuEntryFileType(L.T("PPT 演示"), "pptx", () => NewDocumentAsync(vm, BlankDocType.Pptx)));
+        f.Items.Add(MenuEntryFileType(L.T("Word 文档"), "docx", () => NewDocumentAsync(vm, BlankDocType.Word)));
+        f.Items.Add(MenuEntryFileType(L.T("Excel 表格"), "xlsx", () => NewDocumentAsync(vm, BlankDocType.Excel)));
+        f.Items.Add(MenuEntryFileType(L.T("PPT 演示"), "pptx", () => NewDocumentAsync(vm, BlankDocType.Ppt)));
         return f;
     }
 

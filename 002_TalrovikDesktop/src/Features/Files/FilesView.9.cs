@@ -35,7 +35,7 @@ public partial class FilesView : UserControl
         if (coordinator?.Current is not { } w) return;
 
         var titleRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(20, 16, 20, 14) };
-        var titleText = new TextBlock { Text = w.FileName, FontSize = 15, FontWeight = FontWeight.W600,
+        var titleText = new TextBlock { Text = w.FileName, FontSize = 15, FontWeight = FontWeight.SemiBold,
             Foreground = Brush("X115.TextMain"), TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center };
         var xBtn = PlainButton(new TextBlock { Text = "✕", FontSize = 12, Foreground = Brush("X115.TextSub") });
@@ -48,11 +48,11 @@ public partial class FilesView : UserControl
             ? L.F("正在解压…{0}%", w.Progress)
             : L.T("正在准备解压…"), FontSize = CrumbFontSize,
             Foreground = Brush("X115.TextSub"), HorizontalAlignment = HorizontalAlignment.Center };
-        var cancelBtn = PlainButton(LocBindings.Loc(Text("取消", 12, "X115.TextSub", FontWeight.W400)));
+        var cancelBtn = PlainButton(LocBindings.Loc(Text("取消", 12, "X115.TextSub", FontWeight.Normal)));
         // Cancel stops the extraction itself before closing, unlike the ✕ button and Detach, which
         // only close the panel.
         cancelBtn.Click += (_, _) => { coordinator.Cancel(); CloseSheet(); }; // 停止整包解压
-        var detachBtn = PlainButton(LocBindings.Loc(Text("后台解压", 12, "X115.Brand", FontWeight.W400)));
+        var detachBtn = PlainButton(LocBindings.Loc(Text("后台解压", 12, "X115.Brand", FontWeight.Normal)));
         detachBtn.Click += (_, _) => { coordinator.Detach(); CloseSheet(); };
         var actionRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10,
             HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 0) };
@@ -189,8 +189,8 @@ public partial class FilesView : UserControl
             // remove callbacks, so every entry goes under the user who opened the picker.
             var userId = services.SessionStore.Session?.UserId;
             picker.RecentTargets = recent.Load(RecentTargetFolders.Scope.MoveCopy, userId);
-            picker.OnRecordRecent = (id, name) => recent.Record(RecentTargetFolders.Scope.MoveCopy, id, name, userId);
-            picker.OnRemoveRecent = id => recent.Remove(RecentTargetFolders.Scope.MoveCopy, id, userId);
+            picker.OnRecordRecent = (id, name) => recent.Record(id, name, RecentTargetFolders.Scope.MoveCopy, userId);
+            picker.OnRemoveRecent = id => recent.Remove(id, RecentTargetFolders.Scope.MoveCopy, userId);
         }
         ShowSheet(picker, 560, 540);
     }
@@ -480,7 +480,7 @@ public partial class FilesView : UserControl
 
         // Header
         var titleRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(20, 16, 20, 8) };
-        titleRow.Children.Add(Text(targets.Count > 1 ? L.F("评分（已选 {0} 项）", targets.Count) : L.T("评分"), 15, "X115.TextMain", FontWeight.W600));
+        titleRow.Children.Add(Text(targets.Count > 1 ? L.F("评分（已选 {0} 项）", targets.Count) : L.T("评分"), 15, "X115.TextMain", FontWeight.SemiBold));
         var xBtn = PlainButton(BuildXMark(12, "X115.TextSub"), Talrovik.Desktop.Localization.L.T("关闭"));
         xBtn.Click += (_, _) => CloseSheet();
         Grid.SetColumn(xBtn, 1);

@@ -83,6 +83,9 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     [ObservableProperty] private ShareDeleteWarning? _pendingShareDelete;
     [ObservableProperty] private IReadOnlyList<FileLabel> _allLabels = [];
     [ObservableProperty] private IReadOnlyDictionary<string, int> _folderDurations = new Dictionary<string, int>();
+    [ObservableProperty] private bool _isRenaming;
+    [ObservableProperty] private int _thumbnailReloadToken;
+    [ObservableProperty] private int _uploadingToCurrentDirectoryCount;
 
     /// <param name="env">服务与回调。</param>
     /// <param name="starredOnly">星标页：只列星标文件。</param>
@@ -112,6 +115,8 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
 
     /// <summary>Raised with the directory being left, before a navigation.</summary>
     public event Action<string>? WillNavigateDirectory;
+    /// <summary>Raised when another directory is opened, so the view scrolls back to the top.</summary>
+    public event Action<string>? DirectoryContentChanged;
 
     public FilesEnvironment Environment => _env;
     public HistoryKind? HistoryKindValue => _historyKind;
@@ -150,7 +155,7 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         Dispatch(() => { ErrorMessage = message; ShowToast(message, true); });
     }
 
-    public void ShowToast(string text, bool isError) => Dispatch(() => Toast = new ToastMessage(text, isError));
+    public void ShowToast(string text, bool error = false) => Dispatch(() => Toast = new ToastMessage(text, error));
 
     private void SetPageState(IReadOnlyList<FileItem> items, int total, int nextOffset)
     {
@@ -285,6 +290,7 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         Page = 1;
         Selection = new HashSet<string>(StringComparer.Ordinal);
         SelectionAnchorId = null;
+        DirectoryContentChanged?.Invoke(directoryId);
         ResetSortMemoryScope();
         ApplyLocalSortMemory(directoryId);
         PersistCurrentDirectory();
@@ -408,6 +414,29 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         Selection = new HashSet<string>(StringComparer.Ordinal);
         SelectionAnchorId = null;
     }
+
+    public bool IsSelected(string id) => Selection.Contains(id);
+
+    /// <summary>Selects the range from the anchor to <paramref name="id"/> in list order (Shift+click).</summary>
+    public void ExtendSelection(string id)
+    {
+        var ids = Items.Select(i => i.Id).ToList();
+        int from = SelectionAnchorId is { } anchor ? ids.IndexOf(anchor) : -1, to = ids.IndexOf(id);
+        if (from < 0 || to < 0) { ToggleSelect(id); return; }
+        Selection = ids.Skip(Math.Min(from, to)).Take(Math.Abs(to - from) + 1).ToHashSet(StringComparer.Ordinal);
+    }
+
+    /// <summary>Ids of the rows being dragged out of this list; empty when no drag runs.</summary>
+    public IReadOnlyList<string> DraggingIds { get; set; } = [];
+
+    /// <summary>A drag from a selected row carries the whole selection, otherwise just that row.</summary>
+    public IReadOnlyList<string> DragIds(string id) => IsSelected(id) ? Items.Where(i => Selection.Contains(i.Id)).Select(i => i.Id).ToList() : [id];
+
+    /// <summary>Rows may be dropped into the open folder only while it lists a plain directory.</summary>
+    public bool CanAcceptInternalMoveDrop => !IsSearchResult && !IsHistoryList && ActiveLabelFilter is null && !StarredOnly;
+
+    public bool AcceptsInternalMoveToFolder(FileItem folder, IReadOnlyCollection<string> ids) =>
+        folder.IsFolder && ids.Count > 0 && !ids.Contains(folder.Id, StringComparer.Ordinal);
 
     // ------------------------------------------------------------------ operations
 
