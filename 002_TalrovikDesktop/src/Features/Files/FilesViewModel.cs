@@ -84,6 +84,10 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     [ObservableProperty] private IReadOnlyList<FileLabel> _allLabels = [];
     [ObservableProperty] private IReadOnlyDictionary<string, int> _folderDurations = new Dictionary<string, int>();
     [ObservableProperty] private bool _isRenaming;
+    [ObservableProperty] private bool _hiddenModeOn;
+    [ObservableProperty] private bool _needEnterHiddenPassword;
+    [ObservableProperty] private bool _requestExtFilterDialog;
+    [ObservableProperty] private bool _showCover = true;
     [ObservableProperty] private int _thumbnailReloadToken;
     [ObservableProperty] private int _uploadingToCurrentDirectoryCount;
 
@@ -387,12 +391,34 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         return ReloadAsync(ct);
     }
 
+    private FileSort.Field TimeSortField => TimeColumn switch
+    {
+        FileTimeColumn.Created => FileSort.Field.CreateTime,
+        FileTimeColumn.Opened => FileSort.Field.OpenTime,
+        _ => FileSort.Field.UpdateTime,
+    };
+
+    /// <summary>True while the list is sorted by the field the time column shows.</summary>
+    public bool IsTimeColumnSorted => Sort.SortField == TimeSortField;
+
+    /// <summary>Flips the direction of the time sort (the arrow beside the time column title).</summary>
+    public Task ToggleTimeSortDirectionAsync(CancellationToken ct = default) => SelectSortFieldAsync(TimeSortField, ct);
+
+    /// <summary>Shows another time in the time column and sorts by it.</summary>
+    public Task SelectTimeColumnAsync(FileTimeColumn column, CancellationToken ct = default)
+    {
+        TimeColumn = column;
+        return SelectSortFieldAsync(TimeSortField, ct);
+    }
+
     public Task ApplyFiltersAsync(FileTypeFilter type, string ext, CancellationToken ct = default)
     {
         TypeFilter = type;
         ExtFilter = ext.Trim().TrimStart('.');
         return IsSearchResult ? SearchCoreAsync(ActiveSearchKeyword, ct) : ReloadAsync(ct);
     }
+
+    public Task ApplyExtFilterAsync(string ext, CancellationToken ct = default) => ApplyFiltersAsync(TypeFilter, ext, ct);
 
     // ------------------------------------------------------------------ selection
 
@@ -515,6 +541,14 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         return RefreshAfterOperationAsync();
     }
 
+    /// <summary>Moves the dragged rows <paramref name="ids"/> into <paramref name="folder"/>.</summary>
+    public Task MoveItemsToFolderAsync(FileItem folder, IReadOnlyList<string> ids, CancellationToken ct = default) =>
+        MoveAsync(Items.Where(i => ids.Contains(i.Id, StringComparer.Ordinal)).ToList(), folder.Id, ct);
+
+    /// <summary>Asks the view to confirm moving <paramref name="ids"/> to a folder dropped on (crumb or list).</summary>
+    public void RequestMoveToPath(IReadOnlyList<string> ids, string targetId, string targetName, IReadOnlyList<string>? sourceDirectoryIds = null) =>
+        PendingPathMove = new PathMoveRequest(ids, targetId, targetName, sourceDirectoryIds);
+
     public Task<bool> CopyAsync(IReadOnlyList<FileItem> items, string targetId, CancellationToken ct = default) =>
         RunAsync(() => _env.FileService.CopyAsync(IdsOf(items), targetId, ct), "复制成功");
 
@@ -566,15 +600,31 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     public async Task<bool> VerifyAndEnterHiddenModeAsync(string password, CancellationToken ct = default)
     {
         bool ok;
+        LastVerifyError = null;
         try { ok = await _env.FileService.VerifyHiddenModeAsync(password, ct).ConfigureAwait(false); }
-        catch (Exception ex) { Handle(ex); return false; }
+        catch (Exception ex) { LastVerifyError = ex is ApiException api ? api.LocalizedMessage : null; Handle(ex); return false; }
         if (!ok) { ShowToast("安全密钥错误", true); return false; }
+        Dispatch(() => HiddenModeOn = true);
         await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
         return true;
     }
 
-    public Task<bool> ExitHiddenModeAsync(CancellationToken ct = default) =>
-        RunAsync(() => _env.FileService.ExitHiddenModeAsync(ct), null);
+    public async Task<bool> ExitHiddenModeAsync(CancellationToken ct = default)
+    {
+        bool ok = await RunAsync(() => _env.FileService.ExitHiddenModeAsync(ct), null).ConfigureAwait(false);
+        if (ok) Dispatch(() => HiddenModeOn = false);
+        return ok;
+    }
+
+    /// <summary>The server's reason for the last refused safe password, shown by the verify sheet.</summary>
+    public string? LastVerifyError { get; private set; }
+
+    /// <summary>Moves the chosen duplicates to the recycle bin; throws so the duplicates view can restore its state.</summary>
+    public async Task DeleteDuplicateFilesAsync(IReadOnlyList<DuplicateFile> targets, CancellationToken ct = default)
+    {
+        await _env.FileService.DeleteAsync(targets.Select(f => f.Id).ToList(), null, true, ct).ConfigureAwait(false);
+        await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
+    }
 
     public Task<bool> DeleteHistoryRecordsAsync(IReadOnlyList<FileItem> items, CancellationToken ct = default) =>
         RunAsync(() => _env.FileService.DeleteHistoryAsync(items.Select(i => i.HistoryId ?? i.Id).ToList(), _historyKind == HistoryKind.Receive, ct), null);
