@@ -528,7 +528,7 @@ public partial class FilesView : UserControl
                     && vm.Selection.Count == 1
                     && !vm.IsRenaming)
                 {
-                    vm.BeginRenameSelected();
+                    ShowRenameDialog(vm, item);
                 }
 
                 return;
@@ -540,7 +540,7 @@ public partial class FilesView : UserControl
             if (!vm.IsRenaming)
             {
                 e.Handled = true;
-                vm.Open(item);
+                OpenItem(vm, item);
             }
         };
     }

@@ -176,6 +176,13 @@ public partial class FilesView : UserControl
 
     // ---------------------------------------------------------- 打开 / 预览
 
+    /// <summary>Double-click on a row or cell: a folder opens in the list, a file by its kind.</summary>
+    void OpenItem(FilesViewModel vm, FileItem item)
+    {
+        if (item.IsFolder) _ = vm.OpenDirectoryAsync(item.Id);
+        else OpenFileByKind(vm, item);
+    }
+
     void OpenFileByKind(FilesViewModel vm, FileItem item)
     {
         // ISO is recognised either by the Ext field or by the name's extension, so an item with an

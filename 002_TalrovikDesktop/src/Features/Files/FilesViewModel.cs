@@ -290,6 +290,7 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
             ActiveSearchKeyword = "";
         }
         ActiveLabelFilter = IsHistoryList ? null : ActiveLabelFilter;
+        if (IsHistoryList) { IsHistoryList = false; HistoryReturnPending = true; }
         CurrentDirectoryId = directoryId;
         Page = 1;
         Selection = new HashSet<string>(StringComparer.Ordinal);
@@ -298,6 +299,15 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         ResetSortMemoryScope();
         ApplyLocalSortMemory(directoryId);
         PersistCurrentDirectory();
+        return ReloadAsync(ct);
+    }
+
+    /// <summary>Goes back from a folder opened out of the recent upload/receive list to that list.</summary>
+    public Task ReturnToHistoryListAsync(CancellationToken ct = default)
+    {
+        HistoryReturnPending = false;
+        IsHistoryList = true;
+        Page = 1;
         return ReloadAsync(ct);
     }
 
@@ -424,6 +434,13 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
 
     public IReadOnlyList<string> SelectedIds => Selection.ToList();
 
+    /// <summary>A plain click: only <paramref name="id"/> is selected and becomes the Shift anchor.</summary>
+    public void Select(string id)
+    {
+        Selection = new HashSet<string>(StringComparer.Ordinal) { id };
+        SelectionAnchorId = id;
+    }
+
     public void ToggleSelect(string id)
     {
         var next = new HashSet<string>(Selection, StringComparer.Ordinal);
@@ -440,6 +457,8 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         Selection = new HashSet<string>(StringComparer.Ordinal);
         SelectionAnchorId = null;
     }
+
+    public void ApplyMarqueeSelection(IReadOnlySet<string> ids) => Selection = new HashSet<string>(ids, StringComparer.Ordinal);
 
     public bool IsSelected(string id) => Selection.Contains(id);
 
@@ -548,6 +567,19 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     /// <summary>Asks the view to confirm moving <paramref name="ids"/> to a folder dropped on (crumb or list).</summary>
     public void RequestMoveToPath(IReadOnlyList<string> ids, string targetId, string targetName, IReadOnlyList<string>? sourceDirectoryIds = null) =>
         PendingPathMove = new PathMoveRequest(ids, targetId, targetName, sourceDirectoryIds);
+
+    /// <summary>Creates a blank online document in the open folder; null when the server refused.</summary>
+    public async Task<(string Id, string PickCode, string Ext, string Name)?> CreateDocumentAsync(BlankDocType type, CancellationToken ct = default)
+    {
+        string name = type switch { BlankDocType.Excel => "新建Excel表格", BlankDocType.Ppt => "新建PPT演示", _ => "新建Word文档" };
+        try
+        {
+            var (id, pickCode, fileName) = await _env.FileService.CreateBlankDocAsync(CurrentDirectoryId, name, type, ct).ConfigureAwait(false);
+            await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
+            return (id, pickCode, System.IO.Path.GetExtension(fileName).TrimStart('.'), fileName);
+        }
+        catch (Exception ex) { Handle(ex); return null; }
+    }
 
     public Task<bool> CopyAsync(IReadOnlyList<FileItem> items, string targetId, CancellationToken ct = default) =>
         RunAsync(() => _env.FileService.CopyAsync(IdsOf(items), targetId, ct), "复制成功");
