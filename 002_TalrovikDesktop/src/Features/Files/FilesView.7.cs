@@ -62,7 +62,7 @@
           // opened.
           if (string.IsNullOrEmpty(item.PickCode))
           {
-              vm.ShowToast(L.T("缺少提取码"), error: true);
+              vm.ShowToast(L.T("缺少提取码"), isError: true);
               return;
           }
           // Playback starts at position 0 and carries the current sort.

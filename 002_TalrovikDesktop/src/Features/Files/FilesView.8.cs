@@ -531,7 +531,7 @@ public partial class FilesView : UserControl
                 return verified ? null : vm.LastVerifyError ?? L.T("安全密钥不正确");
             },
             OnForgot = () =>
-                vm.ShowToast(L.T("请前往 115生活网页版，在「设置 → 账号安全」中重置安全密钥。"), error: false),
+                vm.ShowToast(L.T("请前往 115生活网页版，在「设置 → 账号安全」中重置安全密钥。"), isError: false),
             OnClose = () =>
             {
                 CloseSheet();

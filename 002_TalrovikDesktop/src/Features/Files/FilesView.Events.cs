@@ -130,7 +130,7 @@ public partial class FilesView
         // of 390 gives Compact and 719.5 gives Compact.
         FilesToolbarTier target = (width >= 720d)
             ? FilesToolbarTier.Full
-            : (width >= 390d) ? FilesToolbarTier.Compact : FilesToolbarTier.Narrow;
+            : (width >= 390d) ? FilesToolbarTier.Compact : FilesToolbarTier.Minimal;
         Control visible = GetOrCreateTier(target, vm, host);
         // Every host child except the chosen tier is hidden, so ToolbarHost should hold only tier
         // toolbars.

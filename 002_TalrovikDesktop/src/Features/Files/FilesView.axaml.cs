@@ -461,7 +461,7 @@ public partial class FilesView : UserControl
         return icon;
     }
 
-    TextBlock Text(string text, double size, string colorKey, FontWeight weight = FontWeight.Normal) =>
+    TextBlock Text(string text, double size, string colorKey = "X115.TextMain", FontWeight weight = FontWeight.Normal) =>
         new() { Text = text, FontSize = size, Foreground = Brush(colorKey), FontWeight = weight, VerticalAlignment = VerticalAlignment.Center };
 
     static Button PlainButton(Control content, string? tooltip = null)

@@ -225,7 +225,7 @@ public partial class FilesView : UserControl
             BuildXMark(12, "X115.TextSub"),
             L.T("关闭"));
         closeButton.HorizontalAlignment = HorizontalAlignment.Right;
-        closeButton.Click += (_, _) => HideSheet();
+        closeButton.Click += (_, _) => CloseSheet();
         Grid.SetColumn(closeButton, 4);
         titleRow.Children.Add(closeButton);
         Grid.SetRow(titleRow, 0);
@@ -282,7 +282,7 @@ public partial class FilesView : UserControl
         {
             // The sheet is closed before the export is awaited, so the export runs with no dialog
             // open.
-            HideSheet();
+            CloseSheet();
             // Passing false asks for an export with no depth limit, so no depth is sent and the
             // picker's value is ignored.
             _ = await vm.ExportDirectoryTreeAsync(request, false);
@@ -294,9 +294,9 @@ public partial class FilesView : UserControl
         export.Click += async (_, _) =>
         {
             // The depth is 1-based: SelectedIndex 0 maps to depth 1 and index 24 to depth 25. It
-            // is read before HideSheet so the value comes from the picker still on screen.
+            // is read before CloseSheet so the value comes from the picker still on screen.
             var depth = depthPicker.SelectedIndex + 1;
-            HideSheet();
+            CloseSheet();
             _ = await vm.ExportDirectoryTreeAsync(request, true, depth);
         };
         buttons.Children.Add(export);
@@ -315,7 +315,7 @@ public partial class FilesView : UserControl
         var close = PlainButton(
             BuildXMark(12, "X115.TextSub"),
             L.T("关闭"));
-        close.Click += (_, _) => HideSheet();
+        close.Click += (_, _) => CloseSheet();
         Grid.SetColumn(close, 1);
         titleRow.Children.Add(close);
         Grid.SetRow(titleRow, 0);
@@ -354,7 +354,7 @@ public partial class FilesView : UserControl
         footer.Children.Add(saveInfo);
         var closeButton = BuildDialogButton(L.T("关闭"), "X115.SearchBg", "X115.TextMain");
         closeButton.Width = 96;
-        closeButton.Click += (_, _) => HideSheet();
+        closeButton.Click += (_, _) => CloseSheet();
         Grid.SetColumn(closeButton, 1);
         footer.Children.Add(closeButton);
         var copyButton = BuildDialogButton(L.T("复制"), "X115.Brand", null);

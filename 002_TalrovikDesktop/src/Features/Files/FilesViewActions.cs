@@ -149,7 +149,7 @@ public partial class FilesView
         // is queued or shown.
         if (batch is null && downloadAsync is null && download is null)
         {
-            vm.ShowToast("下载引擎尚未接入（由组合根注入 FilesEnvironment.Download）", error: true);
+            vm.ShowToast("下载引擎尚未接入（由组合根注入 FilesEnvironment.Download）", isError: true);
             return;
         }
         var queued = 0;
@@ -206,7 +206,7 @@ public partial class FilesView
         // before the throw.
         if (failed)
         {
-            vm.ShowToast(L.T("加入下载列表失败"), error: true);
+            vm.ShowToast(L.T("加入下载列表失败"), isError: true);
         }
         else if (queued > 0)
         {

@@ -159,7 +159,7 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         Dispatch(() => { ErrorMessage = message; ShowToast(message, true); });
     }
 
-    public void ShowToast(string text, bool error = false) => Dispatch(() => Toast = new ToastMessage(text, error));
+    public void ShowToast(string text, bool isError = false) => Dispatch(() => Toast = new ToastMessage(text, isError));
 
     private void SetPageState(IReadOnlyList<FileItem> items, int total, int nextOffset)
     {
