@@ -260,7 +260,7 @@ public partial class FilesView : UserControl
             handledEventsToo: true);
     }
 
-    private Button BuildDialogButton(string title, string backgroundKey, string? foregroundKey)
+    private Button BuildDialogButton(string title, string backgroundKey, string? foregroundKey = null)
     {
         return new Button
         {

@@ -384,7 +384,7 @@ public partial class FilesView : UserControl
 
         ShowTextInput(
             title: L.T("重命名"),
-            prefill: baseName,
+            initial: baseName,
             placeholder: L.T("请输入新名称"),
             confirmLabel: L.T("确定"),
             suffix: suffix,

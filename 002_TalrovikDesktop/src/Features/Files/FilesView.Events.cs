@@ -314,7 +314,7 @@ public partial class FilesView
                 Foreground = active
                     ? Brush("X115.Brand")
                     : Brush("X115.Text"),
-                Text = shortcut.Label.Truncate(16)
+                Text = shortcut.Name.Truncate(16)
             }
         };
 
