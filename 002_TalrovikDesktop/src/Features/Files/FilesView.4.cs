@@ -499,6 +499,6 @@ public partial class FilesView : UserControl
     private static void TriggerLoadMoreIfNeeded(FilesViewModel vm, VirtualWindow window, int itemsPerLine)
     {
         if (FilesVirtualWindow.ShouldLoadMore(window, vm.Items.Count, itemsPerLine) && vm.Items.Count > 0)
-            vm.LoadMoreIfNeededAsync(vm.Items[^1]);
+            _ = vm.LoadMoreIfNeededAsync();
     }
 }

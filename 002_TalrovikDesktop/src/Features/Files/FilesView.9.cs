@@ -386,7 +386,7 @@ public partial class FilesView : UserControl
             title: L.T("重命名"),
             initial: baseName,
             placeholder: L.T("请输入新名称"),
-            confirmLabel: L.T("确定"),
+            confirmTitle: L.T("确定"),
             suffix: suffix,
             onConfirm: entered =>
             {

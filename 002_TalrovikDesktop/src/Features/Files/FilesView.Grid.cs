@@ -267,7 +267,7 @@ public partial class FilesView
         // built as folder operations that target this item.
         var more = BuildRowActionButton(ClientIconAsset.More, L.T("更多"), accent: false, () => { });
         var menu = new MenuFlyout();
-        foreach (var entry in BuildOperationEntries(vm, TargetsFor(vm, item), forFolder: true, item))
+        foreach (var entry in BuildOperationEntries(vm, TargetsFor(vm, item), includeOpen: true, item))
             menu.Items.Add(entry);
         more.Flyout = menu;
         actions.Children.Add(more);

@@ -51,10 +51,10 @@ public partial class FilesView
         ShowConfirmCore(
             confirmTitle,
             DeleteSelectionSummary(targets),
-            fileAdd: false,
+            inlineButtons: false,
             new (string, bool, Action)[] { (L.T("删除"), true, () => _ = vm.DeleteAsync(targets, default)) },
             cardWidth: WideConfirmCardWidth,
-            note: L.T("删除的文件可在30天内从回收站还原，回收站仍占用网盘的空间容量哦，请及时清理。"));
+            detail: L.T("删除的文件可在30天内从回收站还原，回收站仍占用网盘的空间容量哦，请及时清理。"));
     }
 
     /// <summary>删除确认摘要。只含文件时保留调研文案，含文件夹时言明净子文件。</summary>

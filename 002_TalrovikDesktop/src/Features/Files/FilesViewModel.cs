@@ -564,6 +564,10 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     public Task MoveItemsToFolderAsync(FileItem folder, IReadOnlyList<string> ids, CancellationToken ct = default) =>
         MoveAsync(Items.Where(i => ids.Contains(i.Id, StringComparer.Ordinal)).ToList(), folder.Id, ct);
 
+    /// <summary>Carries out a confirmed <see cref="PathMoveRequest"/>: the rows of this list among <paramref name="ids"/> move to the target.</summary>
+    public Task PerformPathMoveAsync(IReadOnlyList<string> ids, string targetId, string targetName, IReadOnlyList<string>? sourceDirectoryIds, CancellationToken ct = default) =>
+        MoveAsync(Items.Where(i => ids.Contains(i.Id, StringComparer.Ordinal)).ToList(), targetId, ct);
+
     /// <summary>Asks the view to confirm moving <paramref name="ids"/> to a folder dropped on (crumb or list).</summary>
     public void RequestMoveToPath(IReadOnlyList<string> ids, string targetId, string targetName, IReadOnlyList<string>? sourceDirectoryIds = null) =>
         PendingPathMove = new PathMoveRequest(ids, targetId, targetName, sourceDirectoryIds);
