@@ -83,6 +83,13 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     [ObservableProperty] private ShareDeleteWarning? _pendingShareDelete;
     [ObservableProperty] private IReadOnlyList<FileLabel> _allLabels = [];
     [ObservableProperty] private IReadOnlyDictionary<string, int> _folderDurations = new Dictionary<string, int>();
+    [ObservableProperty] private bool _isRenaming;
+    [ObservableProperty] private bool _hiddenModeOn;
+    [ObservableProperty] private bool _needEnterHiddenPassword;
+    [ObservableProperty] private bool _requestExtFilterDialog;
+    [ObservableProperty] private bool _showCover = true;
+    [ObservableProperty] private int _thumbnailReloadToken;
+    [ObservableProperty] private int _uploadingToCurrentDirectoryCount;
 
     /// <param name="env">服务与回调。</param>
     /// <param name="starredOnly">星标页：只列星标文件。</param>
@@ -112,6 +119,8 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
 
     /// <summary>Raised with the directory being left, before a navigation.</summary>
     public event Action<string>? WillNavigateDirectory;
+    /// <summary>Raised when another directory is opened, so the view scrolls back to the top.</summary>
+    public event Action<string>? DirectoryContentChanged;
 
     public FilesEnvironment Environment => _env;
     public HistoryKind? HistoryKindValue => _historyKind;
@@ -150,7 +159,7 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         Dispatch(() => { ErrorMessage = message; ShowToast(message, true); });
     }
 
-    public void ShowToast(string text, bool isError) => Dispatch(() => Toast = new ToastMessage(text, isError));
+    public void ShowToast(string text, bool isError = false) => Dispatch(() => Toast = new ToastMessage(text, isError));
 
     private void SetPageState(IReadOnlyList<FileItem> items, int total, int nextOffset)
     {
@@ -281,13 +290,24 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
             ActiveSearchKeyword = "";
         }
         ActiveLabelFilter = IsHistoryList ? null : ActiveLabelFilter;
+        if (IsHistoryList) { IsHistoryList = false; HistoryReturnPending = true; }
         CurrentDirectoryId = directoryId;
         Page = 1;
         Selection = new HashSet<string>(StringComparer.Ordinal);
         SelectionAnchorId = null;
+        DirectoryContentChanged?.Invoke(directoryId);
         ResetSortMemoryScope();
         ApplyLocalSortMemory(directoryId);
         PersistCurrentDirectory();
+        return ReloadAsync(ct);
+    }
+
+    /// <summary>Goes back from a folder opened out of the recent upload/receive list to that list.</summary>
+    public Task ReturnToHistoryListAsync(CancellationToken ct = default)
+    {
+        HistoryReturnPending = false;
+        IsHistoryList = true;
+        Page = 1;
         return ReloadAsync(ct);
     }
 
@@ -381,6 +401,26 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         return ReloadAsync(ct);
     }
 
+    private FileSort.Field TimeSortField => TimeColumn switch
+    {
+        FileTimeColumn.Created => FileSort.Field.CreateTime,
+        FileTimeColumn.Opened => FileSort.Field.OpenTime,
+        _ => FileSort.Field.UpdateTime,
+    };
+
+    /// <summary>True while the list is sorted by the field the time column shows.</summary>
+    public bool IsTimeColumnSorted => Sort.SortField == TimeSortField;
+
+    /// <summary>Flips the direction of the time sort (the arrow beside the time column title).</summary>
+    public Task ToggleTimeSortDirectionAsync(CancellationToken ct = default) => SelectSortFieldAsync(TimeSortField, ct);
+
+    /// <summary>Shows another time in the time column and sorts by it.</summary>
+    public Task SelectTimeColumnAsync(FileTimeColumn column, CancellationToken ct = default)
+    {
+        TimeColumn = column;
+        return SelectSortFieldAsync(TimeSortField, ct);
+    }
+
     public Task ApplyFiltersAsync(FileTypeFilter type, string ext, CancellationToken ct = default)
     {
         TypeFilter = type;
@@ -388,9 +428,18 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         return IsSearchResult ? SearchCoreAsync(ActiveSearchKeyword, ct) : ReloadAsync(ct);
     }
 
+    public Task ApplyExtFilterAsync(string ext, CancellationToken ct = default) => ApplyFiltersAsync(TypeFilter, ext, ct);
+
     // ------------------------------------------------------------------ selection
 
     public IReadOnlyList<string> SelectedIds => Selection.ToList();
+
+    /// <summary>A plain click: only <paramref name="id"/> is selected and becomes the Shift anchor.</summary>
+    public void Select(string id)
+    {
+        Selection = new HashSet<string>(StringComparer.Ordinal) { id };
+        SelectionAnchorId = id;
+    }
 
     public void ToggleSelect(string id)
     {
@@ -408,6 +457,31 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         Selection = new HashSet<string>(StringComparer.Ordinal);
         SelectionAnchorId = null;
     }
+
+    public void ApplyMarqueeSelection(IReadOnlySet<string> ids) => Selection = new HashSet<string>(ids, StringComparer.Ordinal);
+
+    public bool IsSelected(string id) => Selection.Contains(id);
+
+    /// <summary>Selects the range from the anchor to <paramref name="id"/> in list order (Shift+click).</summary>
+    public void ExtendSelection(string id)
+    {
+        var ids = Items.Select(i => i.Id).ToList();
+        int from = SelectionAnchorId is { } anchor ? ids.IndexOf(anchor) : -1, to = ids.IndexOf(id);
+        if (from < 0 || to < 0) { ToggleSelect(id); return; }
+        Selection = ids.Skip(Math.Min(from, to)).Take(Math.Abs(to - from) + 1).ToHashSet(StringComparer.Ordinal);
+    }
+
+    /// <summary>Ids of the rows being dragged out of this list; empty when no drag runs.</summary>
+    public IReadOnlyList<string> DraggingIds { get; set; } = [];
+
+    /// <summary>A drag from a selected row carries the whole selection, otherwise just that row.</summary>
+    public IReadOnlyList<string> DragIds(string id) => IsSelected(id) ? Items.Where(i => Selection.Contains(i.Id)).Select(i => i.Id).ToList() : [id];
+
+    /// <summary>Rows may be dropped into the open folder only while it lists a plain directory.</summary>
+    public bool CanAcceptInternalMoveDrop => !IsSearchResult && !IsHistoryList && ActiveLabelFilter is null && !StarredOnly;
+
+    public bool AcceptsInternalMoveToFolder(FileItem folder, IReadOnlyCollection<string> ids) =>
+        folder.IsFolder && ids.Count > 0 && !ids.Contains(folder.Id, StringComparer.Ordinal);
 
     // ------------------------------------------------------------------ operations
 
@@ -486,6 +560,31 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         return RefreshAfterOperationAsync();
     }
 
+    /// <summary>Moves the dragged rows <paramref name="ids"/> into <paramref name="folder"/>.</summary>
+    public Task MoveItemsToFolderAsync(FileItem folder, IReadOnlyList<string> ids, CancellationToken ct = default) =>
+        MoveAsync(Items.Where(i => ids.Contains(i.Id, StringComparer.Ordinal)).ToList(), folder.Id, ct);
+
+    /// <summary>Carries out a confirmed <see cref="PathMoveRequest"/>: the rows of this list among <paramref name="ids"/> move to the target.</summary>
+    public Task PerformPathMoveAsync(IReadOnlyList<string> ids, string targetId, string targetName, IReadOnlyList<string>? sourceDirectoryIds, CancellationToken ct = default) =>
+        MoveAsync(Items.Where(i => ids.Contains(i.Id, StringComparer.Ordinal)).ToList(), targetId, ct);
+
+    /// <summary>Asks the view to confirm moving <paramref name="ids"/> to a folder dropped on (crumb or list).</summary>
+    public void RequestMoveToPath(IReadOnlyList<string> ids, string targetId, string targetName, IReadOnlyList<string>? sourceDirectoryIds = null) =>
+        PendingPathMove = new PathMoveRequest(ids, targetId, targetName, sourceDirectoryIds);
+
+    /// <summary>Creates a blank online document in the open folder; null when the server refused.</summary>
+    public async Task<(string Id, string PickCode, string Ext, string Name)?> CreateDocumentAsync(BlankDocType type, CancellationToken ct = default)
+    {
+        string name = type switch { BlankDocType.Excel => "新建Excel表格", BlankDocType.Ppt => "新建PPT演示", _ => "新建Word文档" };
+        try
+        {
+            var (id, pickCode, fileName) = await _env.FileService.CreateBlankDocAsync(CurrentDirectoryId, name, type, ct).ConfigureAwait(false);
+            await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
+            return (id, pickCode, System.IO.Path.GetExtension(fileName).TrimStart('.'), fileName);
+        }
+        catch (Exception ex) { Handle(ex); return null; }
+    }
+
     public Task<bool> CopyAsync(IReadOnlyList<FileItem> items, string targetId, CancellationToken ct = default) =>
         RunAsync(() => _env.FileService.CopyAsync(IdsOf(items), targetId, ct), "复制成功");
 
@@ -537,15 +636,31 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     public async Task<bool> VerifyAndEnterHiddenModeAsync(string password, CancellationToken ct = default)
     {
         bool ok;
+        LastVerifyError = null;
         try { ok = await _env.FileService.VerifyHiddenModeAsync(password, ct).ConfigureAwait(false); }
-        catch (Exception ex) { Handle(ex); return false; }
+        catch (Exception ex) { LastVerifyError = ex is ApiException api ? api.LocalizedMessage : null; Handle(ex); return false; }
         if (!ok) { ShowToast("安全密钥错误", true); return false; }
+        Dispatch(() => HiddenModeOn = true);
         await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
         return true;
     }
 
-    public Task<bool> ExitHiddenModeAsync(CancellationToken ct = default) =>
-        RunAsync(() => _env.FileService.ExitHiddenModeAsync(ct), null);
+    public async Task<bool> ExitHiddenModeAsync(CancellationToken ct = default)
+    {
+        bool ok = await RunAsync(() => _env.FileService.ExitHiddenModeAsync(ct), null).ConfigureAwait(false);
+        if (ok) Dispatch(() => HiddenModeOn = false);
+        return ok;
+    }
+
+    /// <summary>The server's reason for the last refused safe password, shown by the verify sheet.</summary>
+    public string? LastVerifyError { get; private set; }
+
+    /// <summary>Moves the chosen duplicates to the recycle bin; throws so the duplicates view can restore its state.</summary>
+    public async Task DeleteDuplicateFilesAsync(IReadOnlyList<DuplicateFile> targets, CancellationToken ct = default)
+    {
+        await _env.FileService.DeleteAsync(targets.Select(f => f.Id).ToList(), null, true, ct).ConfigureAwait(false);
+        await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
+    }
 
     public Task<bool> DeleteHistoryRecordsAsync(IReadOnlyList<FileItem> items, CancellationToken ct = default) =>
         RunAsync(() => _env.FileService.DeleteHistoryAsync(items.Select(i => i.HistoryId ?? i.Id).ToList(), _historyKind == HistoryKind.Receive, ct), null);
