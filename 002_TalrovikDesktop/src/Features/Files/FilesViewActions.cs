@@ -51,10 +51,10 @@ public partial class FilesView
         ShowConfirmCore(
             confirmTitle,
             DeleteSelectionSummary(targets),
-            fileAdd: false,
+            inlineButtons: false,
             new (string, bool, Action)[] { (L.T("删除"), true, () => _ = vm.DeleteAsync(targets, default)) },
             cardWidth: WideConfirmCardWidth,
-            note: L.T("删除的文件可在30天内从回收站还原，回收站仍占用网盘的空间容量哦，请及时清理。"));
+            detail: L.T("删除的文件可在30天内从回收站还原，回收站仍占用网盘的空间容量哦，请及时清理。"));
     }
 
     /// <summary>删除确认摘要。只含文件时保留调研文案，含文件夹时言明净子文件。</summary>
@@ -149,7 +149,7 @@ public partial class FilesView
         // is queued or shown.
         if (batch is null && downloadAsync is null && download is null)
         {
-            vm.ShowToast("下载引擎尚未接入（由组合根注入 FilesEnvironment.Download）", error: true);
+            vm.ShowToast("下载引擎尚未接入（由组合根注入 FilesEnvironment.Download）", isError: true);
             return;
         }
         var queued = 0;
@@ -206,7 +206,7 @@ public partial class FilesView
         // before the throw.
         if (failed)
         {
-            vm.ShowToast(L.T("加入下载列表失败"), error: true);
+            vm.ShowToast(L.T("加入下载列表失败"), isError: true);
         }
         else if (queued > 0)
         {
