@@ -23,6 +23,7 @@ using Zalbelor.Net.Ebook.Reader;
 using Zalbelor.Net.Files;
 using Zalbelor.Net.Music;
 using Zalbelor.Net.Networking;
+using Zalbelor.Net.Support;
 using Zalbelor.Net.Sharing;
 using Zalbelor.Net.Video;
 
@@ -55,6 +56,8 @@ public sealed class WindowOrchestrator
     /// One client is shared by every preview window and is never disposed.
     /// </summary>
     private static readonly HttpClient PreviewHttp = new();
+    /// <summary>Byte budget of the ebook cache folder (downloaded books).</summary>
+    private const long EbookCacheBytes = 512L * 1024 * 1024;
 
     public WindowOrchestrator(AppServices services, AppLockManager? appLock = null)
     {
@@ -412,7 +415,7 @@ public sealed class WindowOrchestrator
                     () => _services.SettingsOwnerWindow).ChooseAsync,
                 onQueueFeedback: (_, _) => _services.TransferFly.Bounce()),
             filesHost,
-            postToUi: UiPost);
+            dispatch: UiPost);
         photoView = new PhotoViewerView { DataContext = vm };
         var window = HostWindow(photoView, TitleOf(items, index, L.T("图片查看")), fallbackWidth: 1000, fallbackHeight: 640, minWidth: 1000, minHeight: 640);
         window.Background = Brushes.Black;
@@ -443,8 +446,7 @@ public sealed class WindowOrchestrator
             new PreviewAudioPlayer(AppCrypto.NewDownloadService(api), NewAudioEngine),
             new DocumentPreviewBrowseRecorder(new DocumentPreviewService(api)),
             shareId,
-            postToUi: UiPost,
-            playWhenLoaded: true);
+            dispatch: UiPost);
         var view = new PreviewView { DataContext = vm };
         var window = HostWindow(view, TitleOf(items, index, L.T("文件预览")), fallbackWidth: 1000, fallbackHeight: 700, minWidth: 720, minHeight: 480);
         view.CloseRequested += (_, _) => window.Close();
@@ -465,19 +467,19 @@ public sealed class WindowOrchestrator
         if (OperatingSystem.IsWindows())
         {
             primarySynth = new SapiPersistentSynthesizer(SapiSpeechHostChannel.Create(), UiPost);
-            fallbackSynth = new ProcessSpeechSynthesizer(SystemSpeechJobLaunchers.Create(), postToUi: UiPost);
+            fallbackSynth = new ProcessSpeechSynthesizer(SystemSpeechJobLaunchers.Create(), dispatch: UiPost);
         }
         else
         {
-            var primary = new ProcessSpeechSynthesizer(SystemSpeechJobLaunchers.Create(), postToUi: UiPost);
-            var fallback = new ProcessSpeechSynthesizer(SystemSpeechJobLaunchers.Create(), postToUi: UiPost);
+            var primary = new ProcessSpeechSynthesizer(SystemSpeechJobLaunchers.Create(), dispatch: UiPost);
+            var fallback = new ProcessSpeechSynthesizer(SystemSpeechJobLaunchers.Create(), dispatch: UiPost);
             primarySynth = primary;
             fallbackSynth = fallback;
             // macOS `say` 音色列表异步读取 —— 不阻塞 UI 线程。
             _ = LoadSayVoicesAsync(primary, fallback);
         }
         var reader = new EbookReaderViewModel(
-            new EbookServiceLoader(new EbookService(api, AppCacheDirectories.EbookCache)),
+            new EbookServiceLoader(new EbookService(api, new PreviewByteCache(AppCacheDirectories.EbookCache, EbookCacheBytes))),
             new AvaloniaEbookPaginator(),
             new AvaloniaEbookImageDecoder(),
             _services.Settings,
