@@ -56,8 +56,8 @@ public sealed class WindowOrchestrator
     /// One client is shared by every preview window and is never disposed.
     /// </summary>
     private static readonly HttpClient PreviewHttp = new();
-    /// <summary>Byte budget of the ebook cache folder (downloaded books).</summary>
-    private const long EbookCacheBytes = 512L * 1024 * 1024;
+    /// <summary>Byte budget of each preview cache folder (images, downloaded books).</summary>
+    private const long PreviewCacheBytes = 512L * 1024 * 1024;
 
     public WindowOrchestrator(AppServices services, AppLockManager? appLock = null)
     {
@@ -399,7 +399,7 @@ public sealed class WindowOrchestrator
             items,
             index,
             shareId,
-            new PhotoImageLoader(new FileService(api), AppCrypto.NewDownloadService(api), new FamilyShareService(api), imageCacheDirectory: AppCacheDirectories.ImageCache),
+            new PhotoImageLoader(new FileService(api), AppCrypto.NewDownloadService(api), new FamilyShareService(api), imageCache: new PreviewByteCache(AppCacheDirectories.ImageCache, PreviewCacheBytes)),
             new AvaloniaImageDecoder(),
             new LivePhotoPlayer(
                 () => photoView?.LiveVideoSink,
@@ -479,7 +479,7 @@ public sealed class WindowOrchestrator
             _ = LoadSayVoicesAsync(primary, fallback);
         }
         var reader = new EbookReaderViewModel(
-            new EbookServiceLoader(new EbookService(api, new PreviewByteCache(AppCacheDirectories.EbookCache, EbookCacheBytes))),
+            new EbookServiceLoader(new EbookService(api, new PreviewByteCache(AppCacheDirectories.EbookCache, PreviewCacheBytes))),
             new AvaloniaEbookPaginator(),
             new AvaloniaEbookImageDecoder(),
             _services.Settings,
