@@ -176,6 +176,13 @@ public partial class FilesView : UserControl
 
     // ---------------------------------------------------------- 打开 / 预览
 
+    /// <summary>Double-click on a row or cell: a folder opens in the list, a file by its kind.</summary>
+    void OpenItem(FilesViewModel vm, FileItem item)
+    {
+        if (item.IsFolder) _ = vm.OpenDirectoryAsync(item.Id);
+        else OpenFileByKind(vm, item);
+    }
+
     void OpenFileByKind(FilesViewModel vm, FileItem item)
     {
         // ISO is recognised either by the Ext field or by the name's extension, so an item with an
@@ -454,7 +461,7 @@ public partial class FilesView : UserControl
         return icon;
     }
 
-    TextBlock Text(string text, double size, string colorKey, FontWeight weight = FontWeight.Normal) =>
+    TextBlock Text(string text, double size, string colorKey = "X115.TextMain", FontWeight weight = FontWeight.Normal) =>
         new() { Text = text, FontSize = size, Foreground = Brush(colorKey), FontWeight = weight, VerticalAlignment = VerticalAlignment.Center };
 
     static Button PlainButton(Control content, string? tooltip = null)
