@@ -1,7 +1,9 @@
 using System.IO.Compression;
 using System.Text;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.LogicalTree;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Ebook;
 using Zalbelor.Net.Auth;
@@ -74,5 +76,31 @@ public class EbookReaderTests
         var again = await OpenAsync();
         Assert.Equal((1, 1), (again.CurrentChapterIndex, again.CurrentPageInChapter));
         Assert.Single(again.Annotations.Bookmarks);
+    }
+
+    [Fact]
+    public async Task ReaderViewShowsTheBookItsViewModelOpened()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var dir = await new FileService(client).CreateFolderReturningIdAsync("0", "ev-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=view.epub", new ByteArrayContent(Epub()));
+        var item = Assert.Single((await new FileService(client).ListAsync(dir)).Items);
+        var settings = new SettingsStore(Path.Combine(Path.GetTempPath(), $"ev-{Guid.NewGuid():N}.json"));
+
+        using var session = HeadlessUnitTestSession.StartNew(typeof(Application));
+        var (title, texts) = await session.Dispatch(async () =>
+        {
+            var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
+                new AvaloniaEbookImageDecoder(), settings, item) { PageSize = new EbookPageSize(300, 200) };
+            await vm.LoadAsync();
+            var view = new EbookReaderView { DataContext = vm };
+            return (view.FindControl<TextBlock>("TitleText")!.Text,
+                view.GetLogicalDescendants().OfType<SelectableTextBlock>().Select(b => b.Text).ToList());
+        }, CancellationToken.None);
+
+        Assert.Equal("书", title);
+        Assert.Contains(texts, t => t?.Contains("Hello") == true);
     }
 }

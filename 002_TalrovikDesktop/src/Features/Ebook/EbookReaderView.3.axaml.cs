@@ -111,7 +111,7 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
         /// highlight's own alpha.
         /// </summary>
         private static SolidColorBrush HighlightBrush(EbookSpeechHighlight color) => new(
-            color.Base == EbookHighlightBase.White ? Colors.White : Color.FromRgb(255, 204, 0),
+            color.Base == EbookSpeechHighlightBase.White ? Colors.White : Color.FromRgb(255, 204, 0),
             color.Alpha);
 
         private void RebuildText()

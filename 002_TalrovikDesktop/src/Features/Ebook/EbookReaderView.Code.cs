@@ -51,7 +51,7 @@ public partial class EbookReaderView
         }
         // The name carries the colour's raw value, so each chip's name is distinct per colour.
         var chip = new Button { Content = dot, Padding = new Thickness(0), BorderThickness = new Thickness(0), Background = Brushes.Transparent, Cursor = new Cursor(StandardCursorType.Hand), Name = "EbookPopupColor" + color.RawValue() };
-        LocTip(chip, () => EbookHighlightPalette.DisplayName(color));
+        LocBindings.LocTip(chip, () => EbookHighlightPalette.DisplayName(color));
         // Picking a colour applies a highlight with the current style and the chosen colour.
         chip.Click += (_, _) => _selection?.Run(_selection.ApplyHighlightAsync(_selection.Style, color));
         return chip;
@@ -69,11 +69,11 @@ public partial class EbookReaderView
         // The first column toggles: remove when the selection already has a highlight, otherwise
         // add one with the current style and colour.
         grid.Children.Add(selection.ExistingHighlight != null
-            ? ActionButton("取消划线", ClientIconAsset.Delete, dot, () => RunAnnotationAction(assetsOk, () => _selection?.Run(_selection.RemoveHighlightAsync())), 0)
-            : ActionButton("划线", ClientIconAsset.Pencil, dot, () => RunAnnotationAction(assetsOk, () => _selection?.Run(_selection.ApplyHighlightAsync(_selection.Style, _selection.Color))), 0));
-        grid.Children.Add(ActionButton("记事", ClientIconAsset.Remarks, null, () => RunAnnotationAction(assetsOk, () => _selection?.StartNote()), 1));
-        grid.Children.Add(ActionButton("复制", ClientIconAsset.Copy, null, CopySelection, 2));
-        grid.Children.Add(ActionButton("搜索", ClientIconAsset.Search, null, WebSearchSelection, 3));
+            ? CreatePopupActionButton("取消划线", ClientIconAsset.Delete, dot, () => RunAnnotationAction(assetsOk, () => _selection?.Run(_selection.RemoveHighlightAsync())), 0)
+            : CreatePopupActionButton("划线", ClientIconAsset.Pencil, dot, () => RunAnnotationAction(assetsOk, () => _selection?.Run(_selection.ApplyHighlightAsync(_selection.Style, _selection.Color))), 0));
+        grid.Children.Add(CreatePopupActionButton("记事", ClientIconAsset.Remarks, null, () => RunAnnotationAction(assetsOk, () => _selection?.StartNote()), 1));
+        grid.Children.Add(CreatePopupActionButton("复制", ClientIconAsset.Copy, null, CopySelection, 2));
+        grid.Children.Add(CreatePopupActionButton("搜索", ClientIconAsset.Search, null, WebSearchSelection, 3));
         return grid;
     }
 
@@ -206,7 +206,7 @@ public partial class EbookReaderView
         var headCount = new TextBlock { FontSize = 12, Foreground = Res("X115.TextSub"), Margin = new Thickness(14, 8) };
         // The count is read inside the lambda, so it uses the store's count at the time the text
         // is evaluated, not a value captured here.
-        var count = LocText(headCount, () => EbookSelectionController.CountText(_store?.Count(type) ?? 0));
+        var count = LocBindings.LocText(headCount, () => EbookSelectionController.CountText(_store?.Count(type) ?? 0));
         DockPanel.SetDock(count, Dock.Top);
         wrap.Children.Add(count);
 
@@ -242,7 +242,7 @@ public partial class EbookReaderView
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         grid.Children.Add(new ClientIcon { Asset = ClientIconAsset.Search, Size = 14, Foreground = Res("X115.TextMuted"), VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
-        var box = LocW(new TextBox
+        var box = LocBindings.LocW(new TextBox
         {
             Name = "EbookAnnotationSearchBox",
             PlaceholderText = type == AnnotationType.Highlight ? "搜索划线内容…" : "搜索记事内容…",
@@ -294,9 +294,9 @@ public partial class EbookReaderView
             : ("阅读资产暂不可用", "");
         var panel = new StackPanel { Spacing = 6, Margin = new Thickness(24), HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center, VerticalAlignment = global::Avalonia.Layout.VerticalAlignment.Center };
         panel.Children.Add(new ClientIcon { Asset = search ? ClientIconAsset.Search : IconOf(type), Size = 32, Foreground = Res("X115.Placeholder"), HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 4) });
-        panel.Children.Add(Loc(new TextBlock { Text = d.Title, FontSize = 13, Foreground = Res("X115.TextMuted"), HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center }));
+        panel.Children.Add(LocBindings.Loc(new TextBlock { Text = d.Title, FontSize = 13, Foreground = Res("X115.TextMuted"), HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center }));
         if (d.Subtitle.Length > 0)
-            panel.Children.Add(Loc(new TextBlock { Text = d.Subtitle, FontSize = 12, Foreground = Res("X115.Placeholder"), HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap }));
+            panel.Children.Add(LocBindings.Loc(new TextBlock { Text = d.Subtitle, FontSize = 12, Foreground = Res("X115.Placeholder"), HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap }));
         return panel;
     }
 

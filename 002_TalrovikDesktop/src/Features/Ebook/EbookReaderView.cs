@@ -272,7 +272,7 @@ public partial class EbookReaderView : UserControl, UI.IWindowChromeHost, IEbook
         var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Height = 44, Margin = new Thickness(10, 0), VerticalAlignment = VerticalAlignment.Center };
         (HighlightStyle Style, string Title)[] styles =
         {
-            (HighlightStyle.Highlight, "高亮"), (HighlightStyle.Underline, "下划线"), (HighlightStyle.Wavy, "波浪线"),
+            (HighlightStyle.Background, "高亮"), (HighlightStyle.Underline, "下划线"), (HighlightStyle.Wavy, "波浪线"),
         };
         foreach (var (style, title) in styles) row.Children.Add(BuildStyleButton(style, title));
         row.Children.Add(new Border { Width = 1, Height = 24, Background = new SolidColorBrush(Colors.White, .12), Margin = new Thickness(9, 0), VerticalAlignment = VerticalAlignment.Center });
@@ -290,8 +290,8 @@ public partial class EbookReaderView : UserControl, UI.IWindowChromeHost, IEbook
         var face = new Panel { Width = 34, Height = 32 };
         // Only the highlight style gets a tinted background behind the glyph. Underline and wavy
         // draw a bar under it instead, thicker for wavy (3 against 1.8).
-        face.Children.Add(new TextBlock { Text = "A", FontSize = 15, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Background = style == HighlightStyle.Highlight ? new SolidColorBrush(c, .55) : Brushes.Transparent });
-        if (style != HighlightStyle.Highlight)
+        face.Children.Add(new TextBlock { Text = "A", FontSize = 15, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Background = style == HighlightStyle.Background ? new SolidColorBrush(c, .55) : Brushes.Transparent });
+        if (style != HighlightStyle.Background)
             face.Children.Add(new Rectangle { Height = style == HighlightStyle.Wavy ? 3 : 1.8, Width = 19, Fill = new SolidColorBrush(c, 1), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 5) });
         var host = new Button
         {

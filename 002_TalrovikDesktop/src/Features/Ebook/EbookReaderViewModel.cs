@@ -424,12 +424,40 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         try
         {
             var list = await ReaderService.SaveSearchHistoryAsync(PickCode, null, query).ConfigureAwait(false);
-            _post(() => SearchHistory = list.Select(h => h.Keyword).ToList());
+            _post(() => { _historyEntries = list; SearchHistory = list.Select(h => h.Keyword).ToList(); });
         }
         catch (Exception ex)
         {
             _post(() => LogAssetWarning(ex.Message));
         }
+    }
+
+    private IReadOnlyList<SearchHistoryEntry> _historyEntries = Array.Empty<SearchHistoryEntry>();
+
+    public void ClearSearch()
+    {
+        SearchQuery = "";
+        RunSearch();
+    }
+
+    public void ClearSearchHistory()
+    {
+        SearchHistory = Array.Empty<string>();
+        _historyEntries = Array.Empty<SearchHistoryEntry>();
+        _ = HistoryCallAsync(() => ReaderService.ClearSearchHistoryAsync(PickCode));
+    }
+
+    public void RemoveSearchHistory(string keyword)
+    {
+        var id = _historyEntries.FirstOrDefault(h => h.Keyword == keyword)?.Id;
+        SearchHistory = SearchHistory.Where(k => k != keyword).ToList();
+        if (id != null) _ = HistoryCallAsync(() => ReaderService.DeleteSearchHistoryAsync(PickCode, null, id));
+    }
+
+    private async Task HistoryCallAsync(Func<Task> call)
+    {
+        try { await call().ConfigureAwait(false); }
+        catch (Exception ex) { _post(() => LogAssetWarning(ex.Message)); }
     }
 
     public void SelectSearchHit(EbookSearchHit hit)
