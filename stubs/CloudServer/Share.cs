@@ -114,11 +114,11 @@ public static class Share
         Route("POST", "/webapi/usershare/add_folder", AddFolder);
         Route("GET", "/webapi/usershare/member", Members);
         Route("POST", "/webapi/usershare/member", MemberAction);
-        Route("POST", "/webapi/usershare/invite", (_, a, args) =>
+        Route("POST", "/webapi/usershare/invite", (ctx, a, args) =>
         {
             if (Space(a, args, out var err) is not { } s) return err;
             if (s.InviteCode.Length == 0) s.InviteCode = State.RandomHex(5);
-            return Api.Ok(new { invite_url = $"https://115.com/usershare/invite?code={s.InviteCode}", invite_code = s.InviteCode });
+            return Api.Ok(new { invite_url = $"https://{State.Domain(ctx)}/usershare/invite?code={s.InviteCode}", invite_code = s.InviteCode });
         });
         Route("GET", "/webapi/usershare/invite", (_, a, args) => State.FamilySpaces.FirstOrDefault(s => s.InviteCode.Length > 0 && s.InviteCode == args.Arg("invite_code")) is { } s
             ? Api.Ok(new

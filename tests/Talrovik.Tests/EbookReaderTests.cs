@@ -17,13 +17,8 @@ namespace Talrovik.Tests;
 /// <summary>The reader's view model over the stub: an EPUB opens, the TOC moves it, progress and a bookmark come back on reopen.</summary>
 public class EbookReaderTests
 {
-    static EbookReaderTests()
-    {
-        // Text layout needs a platform; the headless one with headless drawing is enough.
-        // Set up on its own thread so the test's awaits keep xunit's context.
-        if (Application.Current == null)
-            new Thread(() => AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true }).SetupWithoutStarting()) { IsBackground = true }.Start();
-    }
+    // Text layout needs a platform: one headless session for the whole test assembly.
+    internal static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(EbookReaderTests).Assembly);
 
     public EbookReaderTests() => _ = StubServer.Url;
 
@@ -43,7 +38,7 @@ public class EbookReaderTests
     }
 
     [Fact]
-    public async Task EpubOpensTocMovesAndProgressAndBookmarkSurviveReopening()
+    public Task EpubOpensTocMovesAndProgressAndBookmarkSurviveReopening() => Session.Dispatch(async () =>
     {
         using var client = StubServer.Client();
         await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
@@ -76,7 +71,7 @@ public class EbookReaderTests
         var again = await OpenAsync();
         Assert.Equal((1, 1), (again.CurrentChapterIndex, again.CurrentPageInChapter));
         Assert.Single(again.Annotations.Bookmarks);
-    }
+    }, CancellationToken.None);
 
     [Fact]
     public async Task ReaderViewShowsTheBookItsViewModelOpened()
@@ -89,8 +84,7 @@ public class EbookReaderTests
         var item = Assert.Single((await new FileService(client).ListAsync(dir)).Items);
         var settings = new SettingsStore(Path.Combine(Path.GetTempPath(), $"ev-{Guid.NewGuid():N}.json"));
 
-        using var session = HeadlessUnitTestSession.StartNew(typeof(Application));
-        var (title, texts) = await session.Dispatch(async () =>
+        var (title, texts) = await Session.Dispatch(async () =>
         {
             var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
                 new AvaloniaEbookImageDecoder(), settings, item) { PageSize = new EbookPageSize(300, 200) };

@@ -171,7 +171,7 @@ public class LoginTests
         vm.StartThirdPartyLogin(ThirdPartyProvider.Wechat);
         Assert.True(vm.ShowThirdPartyAuth);
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        using var page = await http.PostAsync(StubServer.Url + "/_h/passportapi.115.com/third_party_login/wechat/authorize",
+        using var page = await http.PostAsync(StubServer.Url + $"/_h/passportapi.{InsecureRedirectUpgrade.OwnDomains[0]}/third_party_login/wechat/authorize",
             new FormUrlEncodedContent(new Dictionary<string, string> { ["identity"] = Guid.NewGuid().ToString("N") }));
         var callback = page.Headers.Location!;
 
@@ -208,7 +208,7 @@ public class LoginTests
             Content = new FormUrlEncodedContent(new Dictionary<string, string>
                 { ["uid"] = token.Uid, ["time"] = token.Time.ToString(), ["sign"] = token.Sign }),
         };
-        request.Headers.Add("Origin", "https://115.com");
+        request.Headers.Add("Origin", "https://" + InsecureRedirectUpgrade.OwnDomains[0]);
         Assert.Equal(System.Net.HttpStatusCode.Accepted, (await http.SendAsync(request)).StatusCode);
         Assert.Null(await coordinator.ConfirmAsync());
 

@@ -57,11 +57,9 @@ public class PreviewTests
     }
 
     [Fact]
-    public async Task PhotoFromTheStubOpensInTheViewer()
+    public Task PhotoFromTheStubOpensInTheViewer() => EbookReaderTests.Session.Dispatch(async () =>
     {
-        // The reader tests' headless platform decodes the bitmap here too.
-        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(EbookReaderTests).TypeHandle);
-        await Until(() => Avalonia.Application.Current != null);
+        // Decoding the bitmap needs the headless platform.
         var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAUAAAADCAIAAADUVFKvAAAAEElEQVR4nGP4z8CAjBgI8AF1yA7yBqYM2wAAAABJRU5ErkJggg==");
         using var client = StubServer.Client();
         await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
@@ -85,7 +83,7 @@ public class PreviewTests
         Assert.Equal((5, 3), (vm.ExifInfo!.Width, vm.ExifInfo.Height));
         vm.Download();
         Assert.Equal([$"{items[0].PickCode} p.png /tmp/dl"], queued);
-    }
+    }, CancellationToken.None);
 
     private sealed class QueueProbe(List<string> queued) : IPhotoDownloadDispatcher
     {

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using System.Web;
+using Zalbelor.Net.Networking;
 
 namespace Zalbelor.Net.Auth;
 
@@ -90,7 +91,7 @@ public static class WebLoginBridge
     /// <summary>Only the service's own pages over https may ask.</summary>
     public static bool IsOriginAllowed(string? origin) =>
         Uri.TryCreate(origin, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps
-        && (uri.Host == "115.com" || uri.Host.EndsWith(".115.com", StringComparison.OrdinalIgnoreCase));
+        && (uri.Host == InsecureRedirectUpgrade.OwnDomains[0] || uri.Host.EndsWith("." + InsecureRedirectUpgrade.OwnDomains[0], StringComparison.OrdinalIgnoreCase));
 
     /// <summary>An HTTP/1.1 answer with JSON body; CORS headers for an allowed origin.</summary>
     public static byte[] Response(int status, string? body, string? origin)

@@ -10,7 +10,7 @@ namespace Zalbelor.Net.Listen;
 /// </summary>
 internal sealed class MultimediaApi(ApiClient client, string library, int channel)
 {
-    private const string Base = "https://webapi.115.com/multimedia/";
+    private static readonly string Base = $"https://webapi.{InsecureRedirectUpgrade.OwnDomains[0]}/multimedia/";
     private readonly ApiClient _client = client ?? throw new ArgumentNullException(nameof(client));
 
     public ApiClient Client => _client;

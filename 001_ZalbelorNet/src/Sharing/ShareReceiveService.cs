@@ -10,7 +10,7 @@ namespace Zalbelor.Net.Sharing;
 /// </summary>
 public sealed class ShareReceiveService
 {
-    private const string Base = "https://webapi.115.com/share";
+    private static readonly string Base = $"https://webapi.{InsecureRedirectUpgrade.OwnDomains[0]}/share";
     private readonly ApiClient _client;
 
     public ShareReceiveService(ApiClient client) => _client = client ?? throw new ArgumentNullException(nameof(client));

@@ -7,11 +7,11 @@ namespace Zalbelor.Net.Video;
 
 /// <summary>
 /// 播放记录：读取与上报某文件的播放进度（秒）。category 1 = 视频，3 = 音频。
-/// <c>GET/POST webapi.115.com/files/play_history</c>。
+/// <c>GET/POST webapi/files/play_history</c>。
 /// </summary>
 public sealed class PlayHistoryService
 {
-    private const string Url = "https://webapi.115.com/files/play_history";
+    private static readonly string Url = $"https://webapi.{InsecureRedirectUpgrade.OwnDomains[0]}/files/play_history";
     private readonly ApiClient _client;
 
     public PlayHistoryService(ApiClient client)

@@ -1,4 +1,5 @@
 using Zalbelor.Net.CloudDownload;
+using Zalbelor.Net.Networking;
 
 namespace Talrovik.Desktop.Features.Cloud;
 
@@ -43,8 +44,8 @@ public interface ICloudTorrentFileAccess
 /// <summary>云下载页打开的网页。</summary>
 public static class CloudDownloadUrls
 {
-    public const string UpgradeVip = "https://115.com/life/mine/vip";
-    public const string BuyQuota = "https://115.com/life/mine/vip#odq";
+    public static readonly string UpgradeVip = $"https://{InsecureRedirectUpgrade.OwnDomains[0]}/life/mine/vip";
+    public static readonly string BuyQuota = UpgradeVip + "#odq";
     public const string QuotaHelp = "https://life.example/cloud-quota.html";
     public const string UserAgreement = "https://life.example/agreement.html";
 }

@@ -122,7 +122,7 @@ public sealed class FamilyShareView : UserControl
         if (vm.ShowFellowPicker)
             layers.Children.Add(new ContactPickerSheetView
             {
-                Service = vm.ContactService, Title = L.T("邀请 115 老乡"), ConfirmTitle = L.T("发送邀请"),
+                Service = vm.ContactService, Title = L.T("邀请老乡"), ConfirmTitle = L.T("发送邀请"),
                 OnCancel = () => vm.ShowFellowPicker = false, OnConfirm = vm.InviteFellows,
             });
         Content = layers;

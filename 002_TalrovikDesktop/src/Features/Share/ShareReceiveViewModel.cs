@@ -195,7 +195,7 @@ public sealed partial class ShareReceiveViewModel : ObservableObject, IDisposabl
         if (Received is { } r) _messenger.Send(new NavigateToFolderMessage(r.Pid));
     }
 
-    public void CopyLink() => _copyText($"https://115.com/s/{ShareCode}" + (ReceiveCode.Length > 0 ? "?password=" + ReceiveCode : ""));
+    public void CopyLink() => _copyText($"https://{InsecureRedirectUpgrade.OwnDomains[0]}/s/{ShareCode}" + (ReceiveCode.Length > 0 ? "?password=" + ReceiveCode : ""));
 
     private void ShowToast(string text)
     {

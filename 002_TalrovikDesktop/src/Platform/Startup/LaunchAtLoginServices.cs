@@ -62,7 +62,7 @@ public sealed class XdgAutostartLaunchAtLogin : ILaunchAtLoginRegistrar
         StringBuilder builder = new();
         builder.Append("[Desktop Entry]\n");
         builder.Append("Type=Application\n");
-        builder.Append("Name=115生活\n");
+        builder.Append("Name=Talrovik\n");
         builder.Append($"Exec={AppExecutablePath.Quote(executablePath)} {StartupArguments.AutostartFlag}\n");
         builder.Append("Icon=talrovik\n");
         builder.Append("Terminal=false\n");
