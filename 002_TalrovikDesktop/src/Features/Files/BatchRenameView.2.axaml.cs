@@ -149,7 +149,7 @@ public partial class BatchRenameView : UserControl
             Content = "取消",
             Padding = new Thickness(16, 6),
             Cursor = new Cursor(StandardCursorType.Hand),
-        }.LocC();
+        }.Loc();
         csvCancel.Click += (_, _) => vm.ShowsCsvDialog = false;
         Grid.SetColumn(csvCancel, 3);
         foot.Children.Add(csvCancel);
@@ -182,7 +182,7 @@ public partial class BatchRenameView : UserControl
             Content = "取消",
             Padding = new Thickness(16, 6),
             Cursor = new Cursor(StandardCursorType.Hand),
-        }.LocC();
+        }.Loc();
         cancel.Click += (_, _) => onCancel();
         buttons.Children.Add(cancel);
 
@@ -214,7 +214,7 @@ public partial class BatchRenameView : UserControl
                 Content = "取消",
                 Padding = new Thickness(16, 6),
                 Cursor = new Cursor(StandardCursorType.Hand),
-            }.LocC();
+            }.Loc();
             cancel.Click += (_, _) => HideDialog();
             buttons.Children.Add(cancel);
         }

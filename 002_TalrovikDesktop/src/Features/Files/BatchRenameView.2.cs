@@ -33,6 +33,7 @@ public partial class BatchRenameView : UserControl
         var vm = Vm;
         // With no view model the footer is emptied, not left showing a stale panel.
         if (vm == null) { FooterHost.Child = null; return; }
+        var actions = new ActionBarContext { vm = vm, view = this };
         var panel = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto"),
@@ -40,11 +41,11 @@ public partial class BatchRenameView : UserControl
         };
         var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         left.Children.Add(Icon(vm.ShowsHistory ? ClientIconAsset.SquiggleArrowLeft : ClientIconAsset.RuleWarning, 12, "X115.TextSub"));
-        left.Children.Add(Text(string.Empty, 12, "X115.TextSub").LocText(() => vm.Navigation));
+        left.Children.Add(Text(string.Empty, 12, "X115.TextSub").LocText(actions.SummaryText));
         Grid.SetColumn(left, 0);
         panel.Children.Add(left);
-        var cancel = new Button { Content = "取消", Padding = new Thickness(16, 6), VerticalAlignment = VerticalAlignment.Center, Cursor = new Cursor(StandardCursorType.Hand) }.LocC();
-        cancel.Click += (_, _) => FinishDrag();
+        var cancel = new Button { Content = "取消", Padding = new Thickness(16, 6), VerticalAlignment = VerticalAlignment.Center, Cursor = new Cursor(StandardCursorType.Hand) }.Loc();
+        cancel.Click += actions.OnCancelClick;
         Grid.SetColumn(cancel, 2);
         panel.Children.Add(cancel);
         Button confirm;
@@ -55,14 +56,14 @@ public partial class BatchRenameView : UserControl
             // arrive before the rebuild.
             bool enabled = vm.SelectedHistoryCount > 0 && !vm.IsRestoringHistory;
             confirm = BuildPrimaryButton(vm.IsRestoringHistory ? L.T("恢复中…") : L.F("恢复 ({0})", vm.SelectedHistoryCount), enabled, 72);
-            confirm.Click += (_, _) => { if (vm.IsRestoringHistory) return; _ = vm.RestoreSelectedHistoryAsync(); };
+            confirm.Click += (s, e) => { if (vm.IsRestoringHistory) return; actions.OnRestoreClick(s, e); };
         }
         else
         {
             confirm = BuildPrimaryButton(vm.IsSubmitting ? L.T("提交中…") : L.T("确定"), !vm.IsSubmitting, 64);
             // Guards against a double submit while IsSubmitting is set. The task is
             // fire-and-forget.
-            confirm.Click += (_, _) => { if (vm.IsSubmitting) return; _ = SubmitAndMaybeCloseAsync(vm); };
+            confirm.Click += (s, e) => { if (vm.IsSubmitting) return; actions.OnSubmitClick(s, e); };
         }
         confirm.Margin = new Thickness(12, 0, 0, 0);
         Grid.SetColumn(confirm, 3);

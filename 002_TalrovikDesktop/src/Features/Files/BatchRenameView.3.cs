@@ -43,10 +43,11 @@ public partial class BatchRenameView : UserControl
     /// </summary>
     internal static readonly TimeSpan BatchRenameToastDuration = TimeSpan.FromSeconds(2);
 
-    private Control BuildTextField(int index, string key, string placeholder, bool showsClear = false)
+    private Control BuildTextField(int index, string key, string placeholder, bool showsClear = false, bool multiline = false)
     {
         var current = SafeConfig(index, key)?.StringValue ?? "";
         var box = StyledTextField(current, placeholder);
+        if (multiline) { box.AcceptsReturn = true; box.TextWrapping = TextWrapping.Wrap; box.Height = double.NaN; box.MinHeight = 30; }
         if (!showsClear)
         {
             // Every keystroke writes to the config at once, so the preview refreshes as the user
@@ -116,11 +117,11 @@ public partial class BatchRenameView : UserControl
         VerticalContentAlignment = VerticalAlignment.Center,
     };
 
-    private NumericUpDown BuildNumberField(int index, string key, int def, int min, int max)
+    private NumericUpDown BuildNumberField(int index, string key, int defaultValue, int min, int max)
     {
         // A stored value outside [min, max] is clamped on display, but it is not written back
         // until the user edits the box.
-        var initial = Math.Clamp(SafeConfig(index, key)?.IntValue ?? def, min, max);
+        var initial = Math.Clamp(SafeConfig(index, key)?.IntValue ?? defaultValue, min, max);
         var box = new NumericUpDown
         {
             Minimum = min,
@@ -150,7 +151,7 @@ public partial class BatchRenameView : UserControl
         return row;
     }
 
-    private ComboBox BuildIntPicker(int index, string key, int def, (int Int, string Label)[] options)
+    private ComboBox BuildIntPicker(int index, string key, int def, params (int Int, string Label)[] options)
     {
         var cur = SafeConfig(index, key)?.IntValue ?? def;
         var picker = StyledPicker();
@@ -229,9 +230,9 @@ public partial class BatchRenameView : UserControl
         var vm = Vm;
         if (vm == null || index < 0 || index >= vm.Rules.Count) return;
         // Changing the type throws away all the old config, since keys from one type need not fit
-        // another. Only RemoveText, Split and Time start with rename_str set to "原文件名".
+        // another. Only Music, Image and AddTime start with rename_str set to "原文件名".
         var cfg = new Dictionary<string, RuleConfigValue>();
-        if (type is RenameRuleType.RemoveText or RenameRuleType.Split or RenameRuleType.Time)
+        if (type is RenameRuleType.Music or RenameRuleType.Image or RenameRuleType.AddTime)
             cfg["rename_str"] = new RuleConfigValue.StringVariant("原文件名");
         ReplaceRule(vm, index, new RenameRule(type, cfg));
         vm.RulesChanged();
@@ -252,10 +253,10 @@ public partial class BatchRenameView : UserControl
     private void AddRule()
     {
         var vm = Vm;
-        // Adding stops at 15 rules. A new rule is appended at the end as OriginalName with empty
+        // Adding stops at 15 rules. A new rule is appended at the end as FindAndReplace with empty
         // config.
         if (vm == null || vm.Rules.Count >= 15) return;
-        var list = new List<RenameRule>(vm.Rules) { new(RenameRuleType.OriginalName) };
+        var list = new List<RenameRule>(vm.Rules) { new(RenameRuleType.FindAndReplace) };
         vm.Rules = list;
         vm.RulesChanged();
     }

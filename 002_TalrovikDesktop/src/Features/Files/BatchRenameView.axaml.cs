@@ -168,7 +168,7 @@ public partial class BatchRenameView
         // AddTime shows no note. Every type other than image or time is treated as audio.
         var limitNote = type switch
         {
-            RenameRuleType.AddImage => L.T("注：当文件不为图片或参数无法获取时，添加不生效。"),
+            RenameRuleType.Image => L.T("注：当文件不为图片或参数无法获取时，添加不生效。"),
             RenameRuleType.AddTime => null,
             _ => L.T("注：当文件不为音频或参数无法获取时，添加不生效。")
         };
@@ -182,7 +182,7 @@ public partial class BatchRenameView
 
         var poolTitle = type switch
         {
-            RenameRuleType.AddImage => L.T("图像参数（点击添加）"),
+            RenameRuleType.Image => L.T("图像参数（点击添加）"),
             RenameRuleType.AddTime => L.T("日期&时间（点击添加）"),
             _ => L.T("音频参数（点击添加）")
         };

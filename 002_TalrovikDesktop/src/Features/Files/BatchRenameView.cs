@@ -9,10 +9,7 @@ using Avalonia.Media;
 using Avalonia.Rendering;
 using Avalonia.VisualTree;
 using Zalbelor.Net.Files;
-using Talrovik.Desktop.Comparers;
-using Talrovik.Desktop.Controls;
 using Talrovik.Desktop.Localization;
-using Talrovik.Desktop.Navigation;
 using Talrovik.Desktop.UI;
 
 namespace Talrovik.Desktop.Features.Files;
@@ -96,20 +93,20 @@ public partial class BatchRenameView
             RenameRuleType.AddStr => BuildAddStrForm(index),
             RenameRuleType.DelStr => BuildDelStrForm(index),
             RenameRuleType.MoveStr => BuildMoveStrForm(index),
-            RenameRuleType.FuncRules => BuildSingleChoiceForm(index, "func",
+            RenameRuleType.CapsLook => BuildSingleChoiceForm(index, "func",
             [
                 (0, L.T("小写转大写")),
                 (1, L.T("大写转小写")),
                 (2, L.T("每个单词首字母大写")),
                 (3, L.T("第一个字母大写")),
             ]),
-            RenameRuleType.ConvertFonts => BuildSingleChoiceForm(index, "convert",
+            RenameRuleType.StChange => BuildSingleChoiceForm(index, "convert",
             [
                 (1, L.T("繁体转简体")),
                 (4, L.T("简体转繁体(香港)")),
                 (2, L.T("简体转繁体(台湾)")),
             ]),
-            RenameRuleType.SymbolReplace => BuildSingleChoiceForm(index, "func",
+            RenameRuleType.ChangeHalfWidth => BuildSingleChoiceForm(index, "func",
             [
                 (1, L.T("全角转中文半角")),
                 (2, L.T("全角转英文半角")),
@@ -118,10 +115,10 @@ public partial class BatchRenameView
             ]),
             RenameRuleType.AddParent => BuildAddParentForm(index),
             RenameRuleType.AddSeparator => BuildAddSeparatorForm(index),
-            RenameRuleType.AddTheExt => BuildTokenComposerForm(index, RenameRuleType.AddTheExt),
-            RenameRuleType.AddDateToName => BuildTokenComposerForm(index, RenameRuleType.AddDateToName),
+            RenameRuleType.Music => BuildTokenComposerForm(index, RenameRuleType.Music),
+            RenameRuleType.Image => BuildTokenComposerForm(index, RenameRuleType.Image),
             RenameRuleType.AddTime => BuildAddTimeForm(index),
-            RenameRuleType.ReplaceFileName => BuildCsvRuleForm(index),
+            RenameRuleType.Csv => BuildCsvRuleForm(index),
             _ => new Panel(),
         };
 
