@@ -90,6 +90,7 @@ public partial class EbookReaderView
         AttachAnnotations(vm);
         if (vm == null) { RefreshAll(); return; }
         vm.PropertyChanged += OnViewModelPropertyChanged;
+        AttachSpeech(vm.Speech);
         vm.CurlHost = this;
         ApplyPageSizeFromBounds();
         RefreshAll();
@@ -131,8 +132,8 @@ public partial class EbookReaderView
         UpdateSidePanel();
         UpdateBookInfo();
         UpdateAutoTurnBar();
-        BrightnessOverlay.Background = ThemeBackgroundBrush(vm.Settings.Theme);
-        BrightnessOverlay.Opacity = 0;
+        UpdateSettingsPanel();
+        BrightnessOverlay.Opacity = (100 - vm.Settings.Brightness) / 100;
         Find<Panel>("BackgroundPanel").Background = ThemeBackgroundBrush(vm.Settings.Theme);
     }
 
@@ -141,6 +142,18 @@ public partial class EbookReaderView
     void ShowTextSpread(EbookReaderViewModel vm)
     {
         if (vm.CurrentLayout is not AvaloniaEbookChapterLayout layout) return;
+        if (!vm.Settings.PageMode.IsPaginated())
+        {
+            if (_scrollHost == null) WireScrollSelection(_scrollHost = new EbookScrollHost());
+            var s = vm.Settings;
+            _scrollHost.Padding = new Thickness(Math.Max(EbookMetrics.ScrollModeMinHorizontalInset, s.Margin.Horizontal()), EbookMetrics.ScrollModeVerticalInset);
+            ShowInContent(_scrollHost);
+            _scrollHost.Apply(layout.FullText, vm.CurrentChapterIndex, s.FontSize, s.FontFamily, s.LineSpacing, s.Theme,
+                EbookTypesetting.Compose(vm.Document!.Chapters[vm.CurrentChapterIndex], s.ChineseVariant).InlineImages, src => vm.ResolveImage(src)!);
+            _scrollHost.SetDecorations(layout.Decorations);
+            SubscribeHighlight(layout);
+            return;
+        }
         if (_textSpread == null)
         {
             _leftTextPage = new EbookTextPage { Name = "EbookLeftTextPage" };

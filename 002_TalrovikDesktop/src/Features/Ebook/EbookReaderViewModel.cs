@@ -198,7 +198,7 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         return layout;
     }
 
-    private EbookPageImage? ResolveImage(string src)
+    internal EbookPageImage? ResolveImage(string src)
         => Document?.ImageData(src) is { } data ? _decoder.Decode(data) : null;
 
     /// <summary>The decoded page of an image book, or null past its end or when it cannot decode.</summary>
