@@ -164,8 +164,8 @@ public static class Ebook
         return new JsonObject
         {
             ["file_id"] = node.Id, ["file_name"] = node.Name, ["file_sha1"] = node.Sha1, ["file_size"] = node.Data?.Length ?? 0,
-            ["file_type"] = 1, ["create_time"] = node.Created.ToUnixTimeMilliseconds(), ["update_time"] = node.Modified.ToUnixTimeMilliseconds(),
-            ["last_open_time"] = book.LastOpen, ["path"] = new JsonArray([.. path.Select(x => (JsonNode)x)]),
+            ["file_type"] = 1, ["create_time"] = node.Created.ToUnixTimeSeconds(), ["update_time"] = node.Modified.ToUnixTimeSeconds(),
+            ["last_open_time"] = book.LastOpen / 1000, ["path"] = new JsonArray([.. path.Select(x => (JsonNode)x)]),
         };
     }
 

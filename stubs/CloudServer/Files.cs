@@ -203,7 +203,7 @@ public static class Files
             }
         });
         Route("GET", "files/exif", (_, a, args) => Find(a, args.Arg("file_id")) is { IsDir: false } n
-            ? Api.Ok(ImageSize(n.Data ?? []) is var (w, h) ? new { w, h, e = new Dictionary<string, string>() } : null) : Missing());
+            ? Api.Ok(ImageSize(n.Data ?? []) is var (w, h) ? new { w, h, e = ExifTags(n.Data ?? []) } : null) : Missing());
         Route("GET", "rb", RecycleList);
         Route("POST", "rb/revert", RecycleRevert);
         Route("POST", "rb/clean", RecycleClean);
@@ -232,6 +232,43 @@ public static class Files
         for (var i = 2; d.Length > 1 && d[0] == 0xFF && d[1] == 0xD8 && i + 9 < d.Length; i += 2 + (d[i + 2] << 8 | d[i + 3]))
             if (d[i + 1] is 0xC0 or 0xC1 or 0xC2) return (d[i + 7] << 8 | d[i + 8], d[i + 5] << 8 | d[i + 6]);
         return (0, 0);
+    }
+
+    /// <summary>The tags of a JPEG's EXIF segment (IFD0 and the Exif IFD) under the names the client reads
+    /// ("Image.Make", "Photo.FNumber"); empty for anything else.</summary>
+    private static Dictionary<string, string> ExifTags(byte[] d)
+    {
+        var names = new Dictionary<int, string> { [0x010F] = "Image.Make", [0x0110] = "Image.Model", [0x829A] = "Photo.ExposureTime",
+            [0x829D] = "Photo.FNumber", [0x8827] = "Photo.ISOSpeedRatings", [0x9003] = "Photo.DateTimeOriginal", [0x9209] = "Photo.Flash",
+            [0x920A] = "Photo.FocalLength", [0xA403] = "Photo.WhiteBalance", [0xA434] = "Photo.LensModel" };
+        var tags = new Dictionary<string, string>();
+        for (var i = 2; d.Length > 3 && d[0] == 0xFF && d[1] == 0xD8 && i + 10 < d.Length; i += 2 + (d[i + 2] << 8 | d[i + 3]))
+        {
+            if (d[i + 1] != 0xE1 || d[i + 4] != 'E' || d[i + 5] != 'x') continue;
+            int t = i + 10;
+            bool le = d[t] == 'I';
+            int U(int at, int n) { var v = 0; for (var k = 0; k < n; k++) v |= d[t + at + k] << (8 * (le ? k : n - 1 - k)); return v; }
+            void Ifd(int at)
+            {
+                for (int e = 0, count = U(at, 2); e < count; e++)
+                {
+                    int p = at + 2 + 12 * e, tag = U(p, 2), type = U(p + 2, 2), n = U(p + 4, 4);
+                    int off = type == 5 || type == 2 && n > 4 ? U(p + 8, 4) : p + 8;
+                    if (tag == 0x8769) Ifd(U(p + 8, 4));
+                    else if (names.TryGetValue(tag, out var name))
+                        tags[name] = type switch
+                        {
+                            2 => System.Text.Encoding.ASCII.GetString(d, t + off, n).TrimEnd('\0'),
+                            3 => U(off, 2).ToString(CultureInfo.InvariantCulture),
+                            5 => $"{(uint)U(off, 4)}/{(uint)U(off + 4, 4)}",
+                            _ => U(off, 4).ToString(CultureInfo.InvariantCulture),
+                        };
+                }
+            }
+            try { Ifd(U(4, 4)); } catch (IndexOutOfRangeException) { }
+            break;
+        }
+        return tags;
     }
 
     // ---- tree helpers

@@ -7,7 +7,7 @@ namespace Zalbelor.Net.Ebook;
 
 /// <summary>
 /// EPUB 2/3 解析器：META-INF/container.xml → OPF（元数据、manifest、spine）→ 每个 spine 项一章
-/// （整份 XHTML，章节范围为 Spine(idref)，源偏移从 0 起）；目录取 EPUB3 nav，缺则 NCX，再缺则按章平铺。
+/// （XHTML 的 &lt;body&gt; 内容，章节范围为 Spine(idref)，源偏移为 body 之前的 UTF-8 字节数）；目录取 EPUB3 nav，缺则 NCX，再缺则按章平铺。
 /// 图片以小写 ZIP 路径与裸文件名两种键放入 Resources。
 /// </summary>
 public static partial class EpubParser
@@ -42,7 +42,9 @@ public static partial class EpubParser
             if (!zip.EntryNames.Contains(entry.Path)) continue;
             var html = zip.GetEntryString(entry.Path);
             chapterByPath[entry.Path] = chapters.Count;
-            chapters.Add(new EbookChapter(idref, FirstTagText(html) ?? $"第 {chapters.Count + 1} 章", html, true, LocatorScope.Spine(idref), 0));
+            var body = BodyTagRegex().Match(html) is { Success: true } b ? b.Index + b.Length : 0;
+            chapters.Add(new EbookChapter(idref, FirstTagText(html) ?? $"第 {chapters.Count + 1} 章", html[body..], true, LocatorScope.Spine(idref),
+                System.Text.Encoding.UTF8.GetByteCount(html.AsSpan(0, body))));
         }
         if (chapters.Count == 0) throw EbookParseException.Empty();
 
@@ -223,4 +225,7 @@ public static partial class EpubParser
 
     [GeneratedRegex("<[^>]*>")]
     private static partial Regex TagRegex();
+
+    [GeneratedRegex(@"<body\b[^>]*>", RegexOptions.IgnoreCase)]
+    private static partial Regex BodyTagRegex();
 }

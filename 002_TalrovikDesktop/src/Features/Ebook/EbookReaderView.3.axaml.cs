@@ -269,7 +269,9 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
             Typeface typeface,
             double lineHeight,
             IBrush foreground,
-            IBrush selection) => new()
+            IBrush selection)
+        {
+            var block = new SelectableTextBlock
             {
                 Text = text,
                 FontFamily = typeface.FontFamily,
@@ -285,6 +287,10 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
                 SelectionForegroundBrush = foreground,
                 ContextFlyout = null,
             };
+            // The paginator measured the page at this size: the app-wide font scale must not enlarge it.
+            AppFontScale.SetFixed(block, TextElement.FontSizeProperty, fontSize);
+            return block;
+        }
     }
 
     private sealed partial class EbookScrollHost : ScrollViewer

@@ -341,8 +341,8 @@ public partial class EbookReaderView
         var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         // Bookmark footers show only the page, since the chapter is already in their top line.
         footer.Children.Add(new TextBlock { Text = type == AnnotationType.Bookmark ? PageLabel(item) : $"{ChapterLabel(item)} · {PageLabel(item)}", FontSize = 11, Foreground = Res("X115.TextMuted"), TextTrimming = TextTrimming.CharacterEllipsis });
-        // UpdatedTime is Unix seconds and is shown in local time.
-        var timeText = new TextBlock { Text = Formatters.FormatDateTime(DateTimeOffset.FromUnixTimeSeconds(item.UpdatedTime).LocalDateTime), FontSize = 11, Foreground = Res("X115.TextMuted") };
+        // UpdatedTime is Unix milliseconds and is shown in local time.
+        var timeText = new TextBlock { Text = Formatters.FormatDateTime(DateTimeOffset.FromUnixTimeMilliseconds(item.UpdatedTime).LocalDateTime), FontSize = 11, Foreground = Res("X115.TextMuted") };
         Grid.SetColumn(timeText, 1);
         footer.Children.Add(timeText);
         content.Children.Add(footer);

@@ -87,6 +87,6 @@ public sealed class PhotoViewerView : UserControl
         _exif.Children.Clear();
         if (_exif.IsVisible && vm.ExifInfo is { } info)
             foreach (var (label, value) in PhotoExifRows.Build(info))
-                _exif.Children.Add(new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, Text = label + "：" + value });
+                _exif.Children.Add(new TextBlock { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, Text = label + value });
     }
 }
