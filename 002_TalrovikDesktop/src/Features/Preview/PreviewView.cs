@@ -18,6 +18,8 @@ public sealed class PreviewView : UserControl
     private readonly Button _next = new() { Content = "›" };
     private readonly ContentControl _body = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
     private PreviewViewModel? _vm;
+    private string? _markdownShown;
+    private Control? _markdownHost;
 
     public event EventHandler? CloseRequested;
 
@@ -37,6 +39,7 @@ public sealed class PreviewView : UserControl
         root.Children.Add(bar);
         root.Children.Add(_body);
         Content = root;
+        DetachedFromVisualTree += (_, _) => (_markdownHost as IDisposable)?.Dispose();
     }
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -64,11 +67,33 @@ public sealed class PreviewView : UserControl
             { IsLoading: true } => Centered(L.T("加载中…")),
             { ErrorMessage: { } error } => Centered(error),
             { Image: IImage image } => new Image { Source = image, Stretch = Stretch.Uniform },
+            { Text: { } md } when MarkdownPreviewHtml.IsMarkdown(vm.Current?.Ext) && Markdown(md) is { } web => web,
             { Text: { } text } => new ScrollViewer { Content = new SelectableTextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(24, 12) } },
             { PdfDocument: IEbookPdfDocument pdf } => PdfPages(pdf),
             { Player: not null } => PlayerControls(vm),
             _ => null,
         };
+    }
+
+    /// <summary>Markdown 灌入 <see cref="MarkdownPreviewHtml"/> 的壳页，在网页视图里渲染；没有网页视图时返回 null（按纯文本显示）。</summary>
+    private Control? Markdown(string markdown)
+    {
+        if (ReferenceEquals(markdown, _markdownShown)) return _markdownHost;
+        (_markdownHost as IDisposable)?.Dispose();
+        var (host, web) = Platform.Web.AppWebViewFactory.Create();
+        _markdownShown = markdown;
+        _markdownHost = host;
+        if (web != null) _ = RenderAsync(web);
+        return host;
+
+        async Task RenderAsync(Platform.Web.IAppWebView view)
+        {
+            if (!await view.WaitUntilReadyAsync()) return;
+            await view.NavigateToStringAsync(MarkdownPreviewHtml.Shell);
+            // The shell answers false until its script has loaded.
+            for (var i = 0; i < 100 && await view.ExecuteScriptAsync(MarkdownPreviewHtml.GuardedRenderScript(markdown)) != "true"; i++)
+                await Task.Delay(50);
+        }
     }
 
     private static Control Centered(string text)
