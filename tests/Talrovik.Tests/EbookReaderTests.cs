@@ -97,4 +97,40 @@ public class EbookReaderTests
         Assert.Equal("书", title);
         Assert.Contains(texts, t => t?.Contains("Hello") == true);
     }
+    [Fact]
+    public async Task SettingsPanelScrollModeSpeechBarAndBookmarkListFillTheirHosts()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var dir = await new FileService(client).CreateFolderReturningIdAsync("0", "es-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=s.epub", new ByteArrayContent(Epub()));
+        var item = Assert.Single((await new FileService(client).ListAsync(dir)).Items);
+        var settings = new SettingsStore(Path.Combine(Path.GetTempPath(), $"es-{Guid.NewGuid():N}.json"));
+
+        var (panel, rows, speechBar, scroll) = await Session.Dispatch(async () =>
+        {
+            var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
+                new AvaloniaEbookImageDecoder(), settings, item) { PageSize = new EbookPageSize(300, 200) };
+            vm.AttachReaderAssets(new BookReaderService(client));
+            var synth = new ProcessSpeechSynthesizer(SystemSpeechJobLaunchers.Create(), dispatch: a => a());
+            var speech = new EbookSpeechViewModel(vm, synth, synth, settings, dispatch: a => a(), post: a => a());
+            await vm.LoadAsync();
+            await vm.BootstrapAssetsAsync();
+            var view = new EbookReaderView { DataContext = vm };
+            await vm.Annotations.ToggleBookmarkAsync();
+            vm.TogglePanel(EbookReaderPanel.Bookmarks);
+            var rows = view.GetLogicalDescendants().OfType<Border>().Count(b => b.Name == "EbookAnnotationRow");
+            vm.ToggleSettingsPanel();
+            var panel = view.FindControl<Panel>("SettingsPanelHost")!;
+            speech.State = EbookSpeechState.Paused;
+            var speechBar = view.FindControl<Panel>("SpeechBarHost")!.Children.Count;
+            vm.Settings.PageMode = EbookPageMode.Scroll;
+            vm.SettingsChanged();
+            return (panel.IsVisible && panel.Children.Count > 0, rows, speechBar,
+                view.FindControl<Panel>("ContentHost")!.Children.OfType<ScrollViewer>().Count());
+        }, CancellationToken.None);
+
+        Assert.Equal((true, 1, 1, 1), (panel, rows, speechBar, scroll));
+    }
 }

@@ -97,4 +97,20 @@ public class PreviewTests
     {
         for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
     }
+    [Fact]
+    public async Task JpegExifRowsComeFromTheStoredImage()
+    {
+        byte[] tiff = [.. "MM\0*"u8, 0, 0, 0, 8, 0, 1, 0x01, 0x0F, 0, 2, 0, 0, 0, 8, 0, 0, 0, 26, 0, 0, 0, 0, .. "TestCam\0"u8];
+        byte[] app1 = [.. "Exif\0\0"u8, .. tiff];
+        byte[] jpeg = [0xFF, 0xD8, 0xFF, 0xE1, 0, (byte)(app1.Length + 2), .. app1, 0xFF, 0xD9];
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(client);
+        var dir = await files.CreateFolderReturningIdAsync("0", "ex-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=e.jpg", new ByteArrayContent(jpeg));
+        var item = Assert.Single((await files.ListAsync(dir)).Items);
+        var info = await files.PhotoExifAsync(item.Id, item.Sha1);
+        Assert.Equal([("设备：", "TestCam")], PhotoExifRows.Build(info!));
+    }
 }

@@ -64,6 +64,8 @@ public class EbookTests
         Assert.Equal(["第一章", "第二节"], doc.Chapters.Select(c => c.Title));
         Assert.Equal(LocatorScope.Spine("c2"), doc.Chapters[1].Scope);
         Assert.Contains("Hello", HTMLTextExtractor.ExtractHtml(doc.Chapters[0].Body, 0).Text);
+        // The chapter is the <body> content (no <head> text), its source offset counting the bytes before it.
+        Assert.Equal(("<h1>", 41), (doc.Chapters[0].Body[..4], doc.Chapters[0].SourceBaseOffset));
         var top = Assert.Single(doc.Toc);
         Assert.Equal((0, 1, 1), (top.ChapterIndex, top.Children.Single().ChapterIndex, top.Children.Single().Level));
         Assert.NotNull(doc.ImageData("../Images/cover.png"));
