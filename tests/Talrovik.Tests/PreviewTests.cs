@@ -1,8 +1,10 @@
 using System.Text;
+using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Ebook;
 using Talrovik.Desktop.Features.Preview;
 using Zalbelor.Net.Auth;
 using Zalbelor.Net.Crypto;
+using Zalbelor.Net.Ebook;
 using Zalbelor.Net.Files;
 using Zalbelor.Net.Tests;
 using Zalbelor.Net.Transfer;
@@ -113,4 +115,20 @@ public class PreviewTests
         var info = await files.PhotoExifAsync(item.Id, item.Sha1);
         Assert.Equal([("设备：", "TestCam")], PhotoExifRows.Build(info!));
     }
+    [Fact]
+    public Task PdfOpensInTheReaderAsRenderedPages() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(client);
+        var dir = await files.CreateFolderReturningIdAsync("0", "rp-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=r.pdf", new ByteArrayContent(Pdf()));
+        var item = Assert.Single((await files.ListAsync(dir)).Items);
+        using var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
+            new AvaloniaEbookImageDecoder(), new SettingsStore(Path.Combine(Path.GetTempPath(), $"rp-{Guid.NewGuid():N}.json")), item);
+        await vm.LoadAsync();
+        Assert.Equal((null, true, 2), (vm.ErrorMessage, vm.IsImageBook, vm.CurrentChapterPageCount));
+        Assert.True(vm.Image(1)!.Width > 0);
+    }, CancellationToken.None);
 }

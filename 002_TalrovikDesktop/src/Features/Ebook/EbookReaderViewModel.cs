@@ -22,6 +22,7 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
     private readonly IEbookLoader _loader;
     private readonly IEbookPaginator _paginator;
     private readonly IEbookImageDecoder _decoder;
+    private IEbookPdfDocument? _pdf;
     private readonly SettingsStore _store;
     private readonly Action<Action> _post;
     private readonly Dictionary<int, IEbookChapterLayout> _layouts = new();
@@ -116,7 +117,9 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         ErrorMessage = null;
         try
         {
-            var content = await _loader.LoadContentAsync(PickCode, Item.Ext, SizeLimit, Item.Name).ConfigureAwait(false);
+            var content = Item.Ext.Equals("pdf", StringComparison.OrdinalIgnoreCase)
+                ? await LoadPdfAsync().ConfigureAwait(false)
+                : await _loader.LoadContentAsync(PickCode, Item.Ext, SizeLimit, Item.Name).ConfigureAwait(false);
             _post(() =>
             {
                 if (content is EbookContent.Text text) Document = text.Document;
@@ -139,6 +142,14 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         {
             _post(() => { IsLoading = false; ErrorMessage = ex.Message; });
         }
+    }
+
+    /// <summary>A PDF reads as an image book whose pages PDFium renders when shown.</summary>
+    private async Task<EbookContent> LoadPdfAsync()
+    {
+        var data = await _loader.DownloadDataAsync(PickCode, Item.Ext, SizeLimit).ConfigureAwait(false);
+        _pdf = _decoder.OpenPdf(data) ?? throw EbookParseException.Corrupted(Item.Name);
+        return new EbookContent.Images(new EbookImageBook(Path.GetFileNameWithoutExtension(Item.Name), Enumerable.Repeat(Array.Empty<byte>(), _pdf.PageCount).ToArray()));
     }
 
     public void AttachReaderAssets(BookReaderService service) => ReaderService = service ?? throw new ArgumentNullException(nameof(service));
@@ -207,7 +218,7 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         if (ImageBook is not { } book || page < 0 || page >= book.PageCount) return null;
         if (!_images.TryGetValue(page, out var image))
         {
-            try { image = _decoder.Decode(book.Pages[page]); } catch (Exception) { image = null; }
+            try { image = _pdf?.RenderPage(page) ?? _decoder.Decode(book.Pages[page]); } catch (Exception) { image = null; }
             _images[page] = image;
         }
         return image;
@@ -574,5 +585,6 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         _progress.Stop();
         foreach (var layout in _layouts.Values) (layout as IDisposable)?.Dispose();
         _layouts.Clear();
+        (_pdf as IDisposable)?.Dispose();
     }
 }
