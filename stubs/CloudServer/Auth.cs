@@ -1,5 +1,5 @@
 // Stands in for the passport (login/account) host, the QR-login host and the account part of the
-// web API: password login (RSA key from login/getKey), SMS codes and SMS login, two-step,
+// web API: password login (RSA key from login/getKey; a captcha after three wrong passwords), SMS codes and SMS login, two-step,
 // register, QR token/status/finish, countries, session renewal and check, user and space info.
 // SMS codes and QR tokens are printed on the console; the "phone" is /_admin/sms and /_admin/qr/*.
 using System.Security.Cryptography;
@@ -30,6 +30,7 @@ public static class Auth
     };
 
     private static readonly Dictionary<long, DateTimeOffset> TwoStepPending = [];
+    private static readonly Dictionary<long, int> Failures = [];
     private static readonly List<Sms> SmsSent = [];
     internal static readonly Dictionary<string, Qr> QrTokens = [];
     private static readonly string QrSecret = State.RandomHex(16);
@@ -137,8 +138,15 @@ public static class Auth
             plain = "";
         }
         // plain = sha1hex(password) + "_" + time, the same time as the form's.
+        // After three wrong passwords the account asks for the captcha (ali_captcha) before it is tried again.
+        if (a is not null && Failures.GetValueOrDefault(a.UserId) >= 3 && args.Arg("ali_captcha").Length == 0)
+            return Api.Fail(40103000, "请完成安全验证");
         if (a is null || args.Arg("cipher_ver") != "2" || plain != $"{a.PasswordSha1}_{args.Arg("time")}")
+        {
+            if (a is not null) Failures[a.UserId] = Failures.GetValueOrDefault(a.UserId) + 1;
             return Api.Fail(40101003, "账号或密码错误");
+        }
+        Failures.Remove(a.UserId);
         if (!a.TwoStep) return SignIn(ctx, a, args);
         TwoStepPending[a.UserId] = State.Now;
         return Api.Fail(40101010, "需要短信验证", new { user_id = a.UserId, mobile = Mask(a.Mobile) });

@@ -132,6 +132,23 @@ public class LoginTests
     }
 
     [Fact]
+    public async Task RepeatedWrongPasswordsAskForTheCaptchaWhichRetriesTheLogin()
+    {
+        var vm = NewViewModel();
+        (vm.Account, vm.Password) = ("tester4", "wrong");
+        for (var i = 0; i < 3; i++) await vm.PasswordLoginAsync(null);
+        Assert.False(vm.ShowCaptcha);
+
+        vm.Password = "test-pass-4";
+        await vm.PasswordLoginAsync(null);
+        Assert.True(vm.ShowCaptcha);
+        vm.CaptchaFinished("captcha-token");
+
+        Assert.Equal(100004, (await _loggedIn.Task.WaitAsync(TimeSpan.FromSeconds(10))).UserId);
+        Assert.False(vm.ShowCaptcha);
+    }
+
+    [Fact]
     public async Task RegisterSignsInTheNewAccount()
     {
         var vm = NewViewModel();
