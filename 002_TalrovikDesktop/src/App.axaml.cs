@@ -73,6 +73,8 @@ public class App : Application
 
             // Assigned before MainWindow is constructed from these services.
             services.Windows = new WindowOrchestrator(services, graph.AppLock);
+            Features.Listen.ListenViewKit.AudioPlayer = new Features.Listen.ListenWindowAudioPlayer();
+            Features.Listen.ListenViewKit.VideoPlayer = new Features.Watch.WatchWindowVideoPlayer();
 
             var mainWindow = new Features.Main.MainWindow(graph.MainViewModel, services, graph.AppLock);
             StartupDiag.Line($"mainWindow.ctor done IsLoggedIn={services.IsLoggedIn} CurrentRoot={graph.MainViewModel.CurrentRoot} " +

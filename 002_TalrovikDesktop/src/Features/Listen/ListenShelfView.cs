@@ -171,9 +171,14 @@ public sealed class ListenShelfView : UserControl
                     ? vm.SelectedTypeIds.Where(x => x != t.Id).ToHashSet() : new HashSet<int>(vm.SelectedTypeIds) { t.Id }, vm.SelectedTypeIds.Contains(t.Id)));
             body.Children.Add(K.Label(this, L.T("类型"), 13, "X115.TextSub"));
             body.Children.Add(types);
-            var newType = K.Field("", "新类型，回车添加", _ => { });
-            newType.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = vm.AddTypeAsync(newType.Text ?? ""); };
-            body.Children.Add(newType);
+            body.Children.Add(K.Action(this, "选择类型", () =>
+            {
+                var page = _host.Content;
+                var picker = new ListenTypePickerView { DataContext = new ListenTypePickerViewModel(Service, vm.SelectedTypeIds) };
+                picker.OnCancel = () => _host.Content = page;
+                picker.OnConfirm = ids => { vm.SelectedTypeIds = new HashSet<int>(ids); _ = vm.LoadMetadataAsync(); Build(); };
+                _host.Content = picker;
+            }));
             body.Children.Add(K.Label(this, L.T("评分"), 13, "X115.TextSub"));
             foreach (var p in Enum.GetValues<ListenRatingPlatform>())
                 body.Children.Add(K.Field(vm.Ratings.GetValueOrDefault((int)p) ?? "", p.Name(), v => vm.SetRating((int)p, v.Trim().Length == 0 ? null : v)));

@@ -55,7 +55,7 @@ public partial class ListenTypePickerView : UserControl
         base.OnAttachedToVisualTree(e);
         // Paired with Demote on detach, so each attach is matched by exactly one release of
         // DialogHost.
-        UI.AppOverlay.Promote(this, DialogHost);
+        UI.AppOverlay.Promote(this, DialogHost, UI.AppOverlay.DialogZIndex);
         // Loads at most once per view, even if it is detached and attached again. If the view
         // model arrives only after attach, this does not start the load.
         if (!_loadTriggered && _vm is { } vm) { _loadTriggered = true; _ = vm.LoadAsync(); }
@@ -236,6 +236,32 @@ public partial class ListenTypePickerView : UserControl
         panel.Children.Add(new ScrollViewer { Content = list });
 
         LeftPanelHost.Child = panel;
+    }
+
+    /// <summary>右栏：当前类型下的分类（随搜索过滤），首格是类型本身；右上「添加分类」。</summary>
+    private void RebuildRightPanel()
+    {
+        if (Vm is not { } vm || vm.ActiveRoot is not int rootId || vm.AllTypes.FirstOrDefault(t => t.Id == rootId) is not { } root)
+        {
+            RightPanelHost.Child = Vm is null ? null : LocBindings.Loc(ListenViewKit.Label(this, "请在左侧选择类型", 13, "DORVIDOR.TextMuted"));
+            return;
+        }
+        var panel = new StackPanel { Margin = new Avalonia.Thickness(16, 12), Spacing = 12 };
+        var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+        header.Children.Add(ListenViewKit.Label(this, root.Name, 14, "DORVIDOR.TextMain", FontWeight.SemiBold));
+        var addCategory = BuildAddLink(() => Talrovik.Desktop.Localization.L.T("添加分类"), () => ShowInputDialog(InputKind.AddCategory));
+        Grid.SetColumn(addCategory, 1);
+        header.Children.Add(addCategory);
+        panel.Children.Add(header);
+        var flow = ListenViewKit.Flow();
+        flow.Children.Add(BuildGridCell(vm, () => Talrovik.Desktop.Localization.L.T("全部"), root.Name, root.Id, renamable: false));
+        foreach (var child in vm.Children(root.Id))
+        {
+            var name = child.Name;
+            flow.Children.Add(BuildGridCell(vm, () => name, name, child.Id, renamable: true));
+        }
+        panel.Children.Add(flow);
+        RightPanelHost.Child = new ScrollViewer { Content = panel };
     }
 
     private Button BuildAddLink(Func<string> text, Action action)

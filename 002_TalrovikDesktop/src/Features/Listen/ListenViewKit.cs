@@ -97,4 +97,42 @@ internal static class ListenViewKit
         box.TextChanged += (_, _) => changed(box.Text ?? "");
         return box;
     }
+
+    // ---- 类型选择器（ListenTypePickerView）用的几块，画法同 WatchViewKit ----
+
+    private static readonly WatchDialogPalette Palette = new("DORVIDOR.Brand", "DORVIDOR.TextMain", "DORVIDOR.TextSub", "DORVIDOR.TextMuted", "DORVIDOR.InputBorder", "DORVIDOR.SurfaceElevated");
+
+    public static WrapPanel Flow() => WatchViewKit.Flow(8);
+
+    public static Control FlowChild(Control child) => child;
+
+    public static TextBox PlainTextBox(string text, string placeholder, double size) =>
+        new() { Text = text, PlaceholderText = placeholder, FontSize = size, MinWidth = 320, BorderThickness = new Thickness(0), Background = Brushes.Transparent, VerticalAlignment = VerticalAlignment.Center };
+
+    public static Border InputBox(Control host, Control content, double height, double radius) =>
+        new() { Height = height, CornerRadius = new CornerRadius(radius), BorderThickness = new Thickness(1), BorderBrush = Brush(host, "DORVIDOR.InputBorder"), Child = content };
+
+    public static Button Chip(Control host, string text, bool selected, Action action) =>
+        WatchViewKit.Chip(host, text, selected, action, "DORVIDOR.Brand", "DORVIDOR.SearchBg", "DORVIDOR.TextMain");
+
+    /// <summary>右键菜单；每项（标题, 是否危险操作, 动作）。</summary>
+    public static void WithLocContextMenu(Control target, params (Func<string> Title, bool Danger, Action Action)[] items)
+    {
+        var menu = new ContextMenu();
+        foreach (var (title, danger, action) in items)
+        {
+            var item = LocBindings.Bind(new MenuItem(), Avalonia.Controls.Primitives.HeaderedSelectingItemsControl.HeaderProperty, title);
+            if (danger) item.Foreground = Brushes.IndianRed;
+            item.Click += (_, _) => action();
+            menu.Items.Add(item);
+        }
+        target.ContextMenu = menu;
+    }
+
+    public static Control InputDialogCard(Control host, string title, string placeholder, string confirm, string initial, Action<string> ok, Action close) =>
+        WatchViewKit.InputDialog(host, () => title, placeholder, () => confirm, initial, ok, close, Palette);
+
+    /// <summary>确认卡片；<paramref name="ok"/> 为 null 时只有一个关闭用的按钮。</summary>
+    public static Control ConfirmDialogCard(Control host, string title, string message, string confirm, bool danger, Action? ok, Action close) =>
+        WatchViewKit.ConfirmDialog(host, () => title, () => message, () => confirm, ok ?? close, close, danger ? Palette with { BrandKey = "DORVIDOR.Danger" } : Palette, showCancel: ok != null);
 }
