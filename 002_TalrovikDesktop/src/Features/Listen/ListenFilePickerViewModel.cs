@@ -16,7 +16,7 @@ namespace Talrovik.Desktop.Features.Listen;
 /// </summary>
 public sealed partial class ListenFilePickerViewModel : ObservableObject
 {
-    public enum PickerMode { AudioMulti, ImageSingle, SubtitleSingle }
+    public enum PickerMode { AudioMulti, ImageSingle, SubtitleSingle, VideoMulti }
 
     public enum SortKey { NameAsc, DateNew, SizeBig, NameDesc, DateOld, SizeSmall }
 
@@ -34,6 +34,12 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
         "ape", "wma", "aiff", "aif", "aifc", "caf", "dsf", "dff", "dsd",
         "ac3", "dts", "tak", "tta", "wv", "mka", "mpc", "ra", "amr",
         "w64", "mp2", "spx", "3ga",
+    };
+
+    /// <summary>看页选视频（添加到合集）用。</summary>
+    private static readonly HashSet<string> VideoExts = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "mp4", "mkv", "avi", "mov", "ts", "flv", "wmv", "rmvb", "m4v", "webm", "iso",
     };
 
     public static readonly IReadOnlySet<string> SubtitleExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -142,6 +148,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
         {
             PickerMode.ImageSingle => ImageExts.Contains(item.Ext),
             PickerMode.SubtitleSingle => SubtitleExts.Contains(item.Ext),
+            PickerMode.VideoMulti => VideoExts.Contains(item.Ext),
             _ => AudioExts.Contains(item.Ext),
         };
     }

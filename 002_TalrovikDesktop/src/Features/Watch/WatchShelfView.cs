@@ -20,7 +20,6 @@ namespace Talrovik.Desktop.Features.Watch;
 /// </summary>
 public sealed class WatchShelfView : UserControl
 {
-    private static readonly string[] VideoExts = ["mp4", "mkv", "avi", "mov", "ts", "flv", "wmv", "rmvb", "m4v", "webm", "iso"];
     private readonly ContentControl _host = new();
     private WatchShelfViewModel? _vm;
 
@@ -201,8 +200,8 @@ public sealed class WatchShelfView : UserControl
 
     private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back)
     {
-        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), ListenFilePickerViewModel.PickerMode.AudioMulti);
-        _host.Content = new ListenFilePickerView(vm, f => !f.IsFolder && VideoExts.Contains(f.Ext.ToLowerInvariant()),
+        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), ListenFilePickerViewModel.PickerMode.VideoMulti);
+        _host.Content = new ListenFilePickerView(vm, null,
             files => { _host.Content = back; picked(files); }, () => _host.Content = back);
         vm.Start();
     }
