@@ -88,4 +88,30 @@ public class MediaTests
         await missing.LoadAsync(reset: true);
         Assert.Empty(missing.Results);
     }
+
+    [Fact]
+    public async Task TypePickerAddsATypeThatIsSelectedAndReadsBack()
+    {
+        var service = await SignedInAsync();
+        var picker = new ListenTypePickerViewModel(service, new HashSet<int>(), new InMemoryListenRecentsStore(), Inline);
+        await picker.LoadAsync();
+        await picker.AddTypeAsync("布鲁斯");
+        var added = Assert.Single(picker.Roots, t => t.Name == "布鲁斯");
+        picker.Toggle(added.Id);
+        Assert.Equal([added.Id], picker.Selected);
+        Assert.Contains(await service.TypeListAsync(null), t => t.Id == added.Id);
+    }
+
+    [Fact]
+    public async Task VideoPickerListsVideoFilesOnly()
+    {
+        var service = await SignedInAsync();
+        await PutAsync("picker-v.mp4");
+        await PutAsync("picker-a.mp3");
+        var picker = new ListenFilePickerViewModel(new Zalbelor.Net.Files.FileService(service.Client), ListenFilePickerViewModel.PickerMode.VideoMulti, Inline);
+        picker.Start();
+        await picker.PendingWork;
+        Assert.Contains(picker.Entries, f => f.Name == "picker-v.mp4");
+        Assert.DoesNotContain(picker.Entries, f => f.Name == "picker-a.mp3");
+    }
 }
