@@ -165,8 +165,13 @@ public sealed class AudioPlayerView : UserControl
         return t;
     }
 
-    internal static Button Btn(string text, Action onClick) =>
-        PlayerPanelKit.TextButton(text, PlayerColors.White(0.9), onClick, fontSize: 13);
+    /// <summary>文字按钮；按钮自身也取白色，内容换成字符串（播放/暂停等）后仍看得清。</summary>
+    internal static Button Btn(string text, Action onClick)
+    {
+        var button = PlayerPanelKit.TextButton(text, PlayerColors.White(0.9), onClick, fontSize: 13);
+        button.Foreground = PlayerColors.White(0.9);
+        return button;
+    }
 
     internal static T Dock<T>(T control, Dock dock) where T : Control
     {

@@ -170,7 +170,7 @@ public sealed class WatchShelfView : UserControl
             return;
         }
         var share = new WatchDetailShareContext(id, WatchChannel.Watch, detail.Title, detail.CoverUrl, playlist.Sum(p => p.Size));
-        void Play(WatchPlaylistEntry entry) => K.VideoPlayer?.Open(AsFile(entry), playlist, share);
+        void Play(WatchPlaylistEntry entry) { K.VideoPlayer?.Open(AsFile(entry), playlist, share); _ = _vm!.MarkRecentWatchedAsync(id, entry.FileId); }
         async void Run(Func<Task> action)
         {
             try { await action().ConfigureAwait(true); ShowDetail(id, collection); }
