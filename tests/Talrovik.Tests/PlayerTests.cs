@@ -202,4 +202,14 @@ public class PlayerTests : IDisposable
         Assert.Equal(mode == AudioPlayMode.SingleLoop ? 1 : 0, engine.Seeks);
         vm.Close();
     }
+
+    [Fact]
+    public async Task DriveSubtitleBytesDownloadFromTheirDownloadAddress()
+    {
+        var api = await SignedInAsync();
+        var info = await AppCrypto.NewDownloadService(api).FetchDownloadInfoAsync(await PutAsync("drive-sub.srt", 64));
+        var cookie = string.Join("; ", info.CdnCookies.Select(kv => kv.Key + "=" + kv.Value));
+        var data = await new HttpMediaDownloader().DownloadAsync(info.Url, new Dictionary<string, string> { ["Cookie"] = cookie });
+        Assert.Equal(64, data.Length);
+    }
 }

@@ -39,7 +39,7 @@ public sealed class HttpMediaDownloader : IMediaDownloader, IDisposable
     {
         ArgumentNullException.ThrowIfNull(url);
 
-        using var request = new HttpRequestMessage(HttpMethod.Get, url);
+        using var request = new HttpRequestMessage(HttpMethod.Get, Zalbelor.Net.Networking.HostOverride.Apply(url));
         if (headers is not null)
         {
             foreach (var (name, value) in headers) // request-scoped headers — never on the client
