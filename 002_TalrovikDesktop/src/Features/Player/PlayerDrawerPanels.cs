@@ -80,6 +80,8 @@ public sealed class PlayerMorePanel : UserControl
     public PlayerMorePanel()
     {
         DataContextChanged += (_, _) => Build();
+        // The host sets DataContext before the action callbacks, so the rows are built again once shown.
+        AttachedToVisualTree += (_, _) => Build();
     }
 
     private void Build()
