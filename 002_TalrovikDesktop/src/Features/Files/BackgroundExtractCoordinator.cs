@@ -97,6 +97,11 @@ public sealed partial class BackgroundExtractCoordinator : ObservableObject
         RunTask = PollAddAsync(extractId, fileName, toPid, cts.Token);
     }
 
+    /// <summary>
+    /// 「后台解压」：进度面板关闭，当前任务照常运行，进度留在状态栏，完成后经 <see cref="CompletedToast"/> 通知。
+    /// </summary>
+    public void Detach() { }
+
     public void Cancel()
     {
         _cts?.Cancel();
