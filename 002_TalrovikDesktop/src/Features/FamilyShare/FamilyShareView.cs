@@ -96,9 +96,9 @@ public sealed class FamilyShareView : UserControl
             DockPanel.SetDock(banner, Dock.Top);
             root.Children.Add(banner);
         }
-        if (vm.Managing is { } managing)
+        if (vm.Managing is not null)
         {
-            var panel = BuildManagePanel(vm, managing);
+            var panel = new ShareManageView { DataContext = vm, OnDismiss = vm.CloseManage, Width = 312 };
             DockPanel.SetDock(panel, Dock.Right);
             root.Children.Add(panel);
         }
@@ -177,46 +177,5 @@ public sealed class FamilyShareView : UserControl
         row.Children.Add(names);
         row.DoubleTapped += (_, _) => vm.OpenedShare = item;
         return row;
-    }
-
-    private Control BuildManagePanel(FamilyShareViewModel vm, FamilyShareItem item)
-    {
-        var panel = new StackPanel { Width = 300, Spacing = 6, Margin = new Thickness(12, 0, 0, 0) };
-        panel.Children.Add(new DockPanel
-        {
-            Children = { Button("✕", vm.CloseManage).Also(b => DockPanel.SetDock(b, Dock.Right)), Text(item.FileName, 14, "X115.TextMain", FontWeight.SemiBold) },
-        });
-        panel.Children.Add(new StackPanel
-        {
-            Orientation = Orientation.Horizontal, Spacing = 6,
-            Children =
-            {
-                Button(L.T("成员"), () => vm.SwitchManageTab(ShareManageTab.Members)),
-                Button(L.T("动态"), () => vm.SwitchManageTab(ShareManageTab.Activity)),
-            },
-        });
-        if (vm.ManageTab == ShareManageTab.Members)
-        {
-            foreach (var member in vm.Members)
-            {
-                var row = new DockPanel();
-                if (vm.ManagingIsCreator && !member.IsCreator)
-                    row.Children.Add(Button(L.T("移除"), () => vm.RemoveMember(member)).Also(b => DockPanel.SetDock(b, Dock.Right)));
-                row.Children.Add(Text(member.IsCreator ? L.F("{0}（创建者）", member.UserName) : member.UserName, 12, "X115.TextMain"));
-                panel.Children.Add(row);
-            }
-            panel.Children.Add(new StackPanel
-            {
-                Orientation = Orientation.Horizontal, Spacing = 6,
-                Children = { Button(L.T("复制邀请链接"), vm.CopyInviteLink), Button(L.T("邀请老乡"), vm.ShareToFellows) },
-            });
-            if (vm.InviteInfo is { } invite) panel.Children.Add(new SelectableTextBlock { Text = invite.InviteUrl, FontSize = 11, TextWrapping = TextWrapping.Wrap });
-        }
-        else
-        {
-            foreach (var action in vm.Actions)
-                panel.Children.Add(Text($"{action.UserName} {action.Detail}", 12, "X115.TextSub"));
-        }
-        return new ScrollViewer { Content = panel };
     }
 }
