@@ -3,7 +3,8 @@
 // lookups from the accounts. Orders are created and kept unpaid: polling answers "unpaid" until the
 // order's time-out, then "expired". Nothing the client sends can pay an order; balance and coin
 // deductions fail. Only a test's own /_admin/order/paid marks an order paid (and /_admin/vip in
-// Auth.cs sets a VIP level).
+// Auth.cs sets a VIP level). Auto-renew signing answers a stand-in QR image and stays unsigned until
+// /_admin/renewal/signed; GET /_admin/order lists the orders.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -20,6 +21,8 @@ public static class Purchase
 
     private static JsonObject _config = new();
     private static readonly Dictionary<long, Order> Orders = [];
+    private static readonly HashSet<long> Signed = [];
+    private static readonly byte[] SignQr = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAICAAAAADhZOFXAAAAEElEQVR42mNg+I8GGcgSAQB8BB/h+harkQAAAABJRU5ErkJggg==");
 
     public static void Map(WebApplication app)
     {
@@ -33,6 +36,8 @@ public static class Purchase
         app.MapGet("/my/proapi/3.0/index.php", (Func<HttpContext, Task<IResult>>)(ctx => Handle(ctx, My)));
         app.MapPost("/_admin/order/paid", (long order_id) => Admin(order_id, o => o.Paid = true));
         app.MapPost("/_admin/order/expire", (long order_id) => Admin(order_id, o => o.Expires = State.Now));
+        app.MapGet("/_admin/order", () => { lock (State.Gate) return Results.Json(Orders.Values.Select(o => new { order_id = o.Id, user_id = o.UserId, product = o.ProductId, amount = o.Amount, o.Payment, paid = o.Paid })); });
+        app.MapPost("/_admin/renewal/signed", (long user_id) => { lock (State.Gate) Signed.Add(user_id); return Results.Json(new { user_id, signed = true }); });
     }
 
     private static string Key => (string?)_config["security_key"] ?? "";
@@ -84,9 +89,13 @@ public static class Purchase
             case ("order", "payspace"):
                 return PreOrder(ctx, a, args);
             case ("order", "renewal"):
-                return args.Arg("renewal_type") == "get_renewal_info" ? Api.Ok(new { renewal_status = 0 }) : Api.Fail(1, "自动续费签约不可用");
+                return args.Arg("renewal_type") == "get_renewal_info" ? Api.Ok(new { renewal_status = Signed.Contains(a.UserId) ? 1 : 0 }) : Results.Bytes(SignQr, "image/png");
+            case ("alipay", "page_sign"):
+                return Api.Ok(Convert.ToBase64String(SignQr));
+            case ("alipay", "sign_result"):
+                return Signed.Contains(a.UserId) ? Api.Ok() : Api.Fail(1, "未签约");
             case (_, "renewal"):
-                return Api.Ok(new { status = 0, third_status = 0 });
+                return Api.Ok(new { renewal_status = Signed.Contains(a.UserId) ? 1 : 0, status = 0, third_status = 0 });
             default:
                 return Results.NotFound();
         }

@@ -53,6 +53,23 @@ public class PurchaseTests
     }
 
     [Fact]
+    public async Task AutoRenewSigningShowsTheSignQrAndEndsOnlyOnceTheAdminSigns()
+    {
+        var vm = await OpenAsync(PurchaseTab.Vip);
+        vm.Select(vm.Catalog!.Product("11"));
+        vm.BeginCheckout();
+        await vm.ConfirmPay();
+        Assert.Equal(PurchasePhase.Paying, vm.Phase);
+        Assert.True(RenewalService.LooksLikeImage(vm.RenewalQr!.ImageData));
+        Assert.False(vm.PollTask!.IsCompleted);
+
+        await StubServer.AdminAsync(HttpMethod.Post, "/_admin/renewal/signed?user_id=100003");
+        await vm.PollTask;
+        Assert.Equal(PurchasePhase.Paid, vm.Phase);
+        Assert.Null(vm.RenewalQr);
+    }
+
+    [Fact]
     public async Task ANonVipMeetsTheVipRequiredBlockAtAVipOnlyProduct()
     {
         var vm = await OpenAsync(PurchaseTab.Space);

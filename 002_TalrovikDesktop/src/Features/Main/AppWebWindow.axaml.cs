@@ -245,6 +245,8 @@ public partial class AppWebWindow : Window
             return;
         }
 
+        // The form posts from a page on the POST target's origin, so both go through HostOverride.
+        url = Zalbelor.Net.Networking.HostOverride.Apply(url);
         int followed = 0;
         int stage = 0; // 0 submitting on blank host, 1 on 115's page, 2 following a link
         webView.NavigationCompleted += async (_, _) =>

@@ -19,6 +19,9 @@ public sealed class PurchaseCenterViewModel : ObservableObject
 
     public static string AutoRenewAgreementUrl => PurchaseService.VipBaseUrl;
 
+    /// <summary>How long the auto-renew signing QR code is polled for.</summary>
+    public static readonly TimeSpan RenewalSignTimeout = TimeSpan.FromMinutes(30);
+
     private readonly ApiClient _client;
     private readonly IPurchaseHost _host;
     private readonly string _userId;
@@ -361,6 +364,7 @@ public sealed class PurchaseCenterViewModel : ObservableObject
         _poller?.Cancel();
         KeyPrompt = null;
         QrText = null;
+        RenewalQr = null;
         Phase = PurchasePhase.Browsing;
     }
 
@@ -370,6 +374,10 @@ public sealed class PurchaseCenterViewModel : ObservableObject
 
     private OrderPollResult? _orderResult;
     public OrderPollResult? OrderResult { get => _orderResult; private set => SetProperty(ref _orderResult, value); }
+
+    /// <summary>The auto-renew signing QR image (WeChat or Alipay), or null.</summary>
+    private CashierSurface.RenewalQr? _renewalQr;
+    public CashierSurface.RenewalQr? RenewalQr { get => _renewalQr; private set => SetProperty(ref _renewalQr, value); }
 
     public Task? PollTask { get; private set; }
 
@@ -381,6 +389,15 @@ public sealed class PurchaseCenterViewModel : ObservableObject
         CheckoutError = null;
         try
         {
+            if (SelectedProduct is { IsAutoRenew: true } renew)
+            {
+                var renewal = new RenewalService(_client);
+                var alipay = MethodOption == PaymentMethodOption.Alipay;
+                RenewalQr = new(alipay ? await renewal.AlipayQrImageAsync(_userId, renew.Id) : await renewal.WechatQrImageAsync(_userId, renew.Id), alipay);
+                Phase = PurchasePhase.Paying;
+                PollTask = PollAsync(async (_, _, ct) => await (alipay ? renewal.AlipaySignedAsync(ct) : renewal.RenewalStatusSignedAsync(_userId, ct)) ? 1 : 0, 0, 0, RenewalSignTimeout);
+                return;
+            }
             BalanceUse? balance = null;
             SafepayForm? safepay = null;
             if (BalanceDeductionCny > 0 || Method.IsDirectDeduct)
@@ -408,7 +425,7 @@ public sealed class PurchaseCenterViewModel : ObservableObject
                     break;
             }
             Phase = PurchasePhase.Paying;
-            PollTask = PollAsync(order);
+            PollTask = PollAsync(_payment.OrderStatusAsync, order.AppId, order.OrderId, TimeSpan.FromSeconds(order.TimeoutSeconds));
         }
         catch (SafepayException e)
         {
@@ -425,12 +442,13 @@ public sealed class PurchaseCenterViewModel : ObservableObject
         }
     }
 
-    private async Task PollAsync(PreOrder order)
+    private async Task PollAsync(Func<int, long, CancellationToken, Task<int>> fetch, int appId, long orderId, TimeSpan timeout)
     {
-        _poller = new OrderPoller(_payment.OrderStatusAsync, (d, ct) => Task.Delay(d * PollDelayScale, ct));
-        var result = await _poller.RunAsync(order.AppId, order.OrderId, TimeSpan.FromSeconds(order.TimeoutSeconds));
+        _poller = new OrderPoller(fetch, (d, ct) => Task.Delay(d * PollDelayScale, ct));
+        var result = await _poller.RunAsync(appId, orderId, timeout);
         OrderResult = result;
         QrText = null;
+        RenewalQr = null;
         _cashier?.CloseWhenSettled();
         if (result.State == OrderPollState.Paid)
         {

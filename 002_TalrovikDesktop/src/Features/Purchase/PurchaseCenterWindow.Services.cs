@@ -5,8 +5,7 @@ using Zalbelor.Net.Purchase;
 
 namespace Talrovik.Desktop.Features.Purchase;
 
-// Builds once AppServices, AppWebWindow, AvatarView (TargetAccountField) and CashierWebWindow do (#4, #5):
-// rename to .cs and bring in TargetAccountField.cs, PurchaseConfirmSheet.cs and CashierWebWindow.cs.
+// The parts that need AppServices: Present from the app, the confirm sheet, the web pages and the cashier.
 public sealed partial class PurchaseCenterWindow
 {
     /// <summary>Opened through AppServices.OnOpenVipPurchase (App.axaml.cs).</summary>
@@ -31,7 +30,7 @@ public sealed partial class PurchaseCenterWindow
 
         public void Notify(string title, string body)
         {
-            services.NotifySpaceUsageChanged();
+            _ = services.RefreshUserProfileAsync();
             services.Messenger.Send(new CloudQuotaChangedMessage());
         }
     }

@@ -79,7 +79,8 @@ public sealed partial class PurchaseCenterWindow : Window
     private void OnVmChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName is nameof(PurchaseCenterViewModel.Catalog) or nameof(PurchaseCenterViewModel.ActiveTab)) RefreshTabs();
-        if (e.PropertyName is nameof(PurchaseCenterViewModel.Phase) or nameof(PurchaseCenterViewModel.QrText) or nameof(PurchaseCenterViewModel.OrderResult))
+        if (e.PropertyName is nameof(PurchaseCenterViewModel.Phase) or nameof(PurchaseCenterViewModel.QrText) or nameof(PurchaseCenterViewModel.RenewalQr)
+            or nameof(PurchaseCenterViewModel.OrderResult))
             RefreshOverlay();
     }
 
@@ -112,7 +113,8 @@ public sealed partial class PurchaseCenterWindow : Window
         _overlay.Children.Clear();
         if (Vm.Phase == PurchasePhase.Browsing) return;
         Control? sheet = null;
-        if (Vm.QrText is { } qr) sheet = QrPanel(qr);
+        if (Vm.QrText is { } qr) sheet = QrPanel(QrCodeImage.MakePngBytes(qr, 240));
+        else if (Vm.RenewalQr is { } renewal) sheet = QrPanel(renewal.ImageData);
         else CreateConfirmSheet(Vm, ref sheet);
         if (sheet is null) return;
         _overlay.Children.Add(new Border { Background = new SolidColorBrush(Color.FromArgb(0x47, 0, 0, 0)) });
@@ -126,10 +128,10 @@ public sealed partial class PurchaseCenterWindow : Window
     /// <summary>The confirm sheet (PurchaseConfirmSheet, in PurchaseCenterWindow.Services.cs with what else needs AppServices).</summary>
     static partial void CreateConfirmSheet(PurchaseCenterViewModel vm, ref Control? sheet);
 
-    /// <summary>The WeChat QR code of the order being paid; it stays until polling ends.</summary>
-    private Control QrPanel(string qr)
+    /// <summary>The WeChat QR code of the order being paid (or the auto-renew signing QR image); it stays until polling ends.</summary>
+    private Control QrPanel(byte[] image)
     {
-        using var png = new MemoryStream(QrCodeImage.MakePngBytes(qr, 240));
+        using var png = new MemoryStream(image);
         var close = PurchaseSection.BorderedButton(L.T("取消支付"), false);
         close.Click += (_, _) => Vm.CancelCheckout();
         close.HorizontalAlignment = HorizontalAlignment.Center;

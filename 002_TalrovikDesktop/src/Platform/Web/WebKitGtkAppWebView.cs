@@ -347,6 +347,8 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
     {
         ArgumentNullException.ThrowIfNull(cookies);
         ArgumentException.ThrowIfNullOrEmpty(domain);
+        // Pages go through HostOverride (NavigateAsync), so the cookies go to the server it names.
+        if (HostOverride.Server is { } server) domain = server.Host;
         // An empty dictionary returns before any GLib-thread work, so CookieBatch never starts
         // with a count of zero.
         if (!await _ready.Task || cookies.Count == 0) return;
