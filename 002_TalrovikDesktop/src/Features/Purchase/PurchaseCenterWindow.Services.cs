@@ -13,7 +13,7 @@ public sealed partial class PurchaseCenterWindow
     {
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         var user = services.CurrentUser;
-        Present(new PurchaseCenterViewModel(services.ApiClient, new Host(services), user?.UserId.ToString() ?? "", services.IsVip, tab), owner);
+        Present(new PurchaseCenterViewModel(services.ApiClient, new Host(services, owner), user?.UserId.ToString() ?? "", services.IsVip, tab), owner);
     }
 
     static partial void CreateConfirmSheet(PurchaseCenterViewModel vm, ref Control? sheet)
@@ -21,7 +21,7 @@ public sealed partial class PurchaseCenterWindow
         sheet = new PurchaseConfirmSheet(vm);
     }
 
-    private sealed class Host(AppServices services) : IPurchaseHost
+    private sealed class Host(AppServices services, Window? owner) : IPurchaseHost
     {
         public void OpenWebPage(string title, Uri url) => AppWebWindow.Present(title, url, services, _current);
 
@@ -32,6 +32,7 @@ public sealed partial class PurchaseCenterWindow
         {
             _ = services.RefreshUserProfileAsync();
             services.Messenger.Send(new CloudQuotaChangedMessage());
+            (owner as MainWindow)?.ShowToast(title);
         }
     }
 }

@@ -111,7 +111,7 @@ public sealed partial class PurchaseCenterWindow : Window
     private void RefreshOverlay()
     {
         _overlay.Children.Clear();
-        if (Vm.Phase == PurchasePhase.Browsing) return;
+        if (Vm.Phase is PurchasePhase.Browsing or PurchasePhase.Paid) return;
         Control? sheet = null;
         if (Vm.QrText is { } qr) sheet = QrPanel(QrCodeImage.MakePngBytes(qr, 240));
         else if (Vm.RenewalQr is { } renewal) sheet = QrPanel(renewal.ImageData);
