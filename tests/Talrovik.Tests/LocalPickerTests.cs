@@ -25,4 +25,14 @@ public class LocalPickerTests : IDisposable
         vm.GoUp();
         Assert.Equal(Path.GetDirectoryName(_dir), vm.CurrentDirectory);
     }
+
+    [Fact]
+    public Task TheWindowOpensBeforeItsFirstLoad() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        var window = new LocalFilePickerWindow(new LocalFilePickerViewModel(SystemLocalFileSystem.Instance, LocalPickerMode.FilesOnly, _dir, true));
+        window.Show();
+        await Task.Yield();
+        window.Close();
+        return 0;
+    }, CancellationToken.None);
 }

@@ -20,8 +20,8 @@ public interface ILocalFileSystem
     /// </summary>
     bool DirectoryExists(string path);
 
-    /// <summary>The parent directory; returns the path itself at the filesystem root.</summary>
-    string Parent(string directoryPath);
+    /// <summary>The parent directory; null at the filesystem root.</summary>
+    string? Parent(string directoryPath);
 
     /// <summary>The initial directory on open: the remembered last location, falling back to home.</summary>
     string DefaultDirectory();

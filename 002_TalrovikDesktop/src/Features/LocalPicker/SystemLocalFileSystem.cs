@@ -49,7 +49,7 @@ public sealed class SystemLocalFileSystem : ILocalFileSystem
 
     public bool DirectoryExists(string path) => Directory.Exists(path);
 
-    public string Parent(string directoryPath) => Directory.GetParent(directoryPath)?.FullName ?? directoryPath;
+    public string? Parent(string directoryPath) => directoryPath.Length == 0 ? null : Directory.GetParent(directoryPath)?.FullName;
 
     public string DefaultDirectory() => Home();
 
