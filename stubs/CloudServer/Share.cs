@@ -136,6 +136,10 @@ public static class Share
             foreach (var u in uids.Except(failed)) a.MessagesSent.Add((long.Parse(u), $"invite {s.InviteCode}", State.Now));
             return Api.Ok(new { sent_count = uids.Length - failed.Count, failed_uids = failed });
         });
+        Route("POST", "/webapi/usershare/download", (ctx, a, args) => Space(a, args, out var err) is not { } s ? err
+            : Below(Owner(s), s.FolderId).FirstOrDefault(n => !n.IsDir && n.Data is not null && n.PickCode == args.Arg("pick_code")) is { } n
+                ? Api.Ok(new { url = Transfer.CdnUrl(State.Domain(ctx), n, State.Now), sha1 = n.Sha1 })
+                : Api.Fail(70004, "文件不存在"));
         Route("GET", "/webapi/usershare/lastjoin", (_, a, _) => State.FamilySpaces.Where(s => s.Members.ContainsKey(a.UserId) && s.OwnerId != a.UserId)
             .OrderByDescending(s => s.Members[a.UserId].Joined).FirstOrDefault() is { } s
             ? Api.Ok(new { invite_url = "", invite_code = s.InviteCode })

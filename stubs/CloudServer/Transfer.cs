@@ -95,7 +95,7 @@ public static class Transfer
     private static string LinkSig(string pc, long t) =>
         Convert.ToHexStringLower(HMACSHA1.HashData(LinkSecret, Encoding.UTF8.GetBytes($"{pc}:{t}")));
 
-    private static string CdnUrl(string domain, Node n, DateTimeOffset now)
+    internal static string CdnUrl(string domain, Node n, DateTimeOffset now)
     {
         var t = Math.Max((now + LinkTtl).ToUnixTimeSeconds(), _expiredUpTo + 1);
         return $"https://cdnstub.{domain}/{n.PickCode}/{Uri.EscapeDataString(n.Name)}?t={t}&s={LinkSig(n.PickCode, t)}";
