@@ -20,7 +20,6 @@ namespace Talrovik.Desktop.Features.Watch;
 /// </summary>
 public sealed class WatchShelfView : UserControl
 {
-    private static readonly string[] VideoExts = ["mp4", "mkv", "avi", "mov", "ts", "flv", "wmv", "rmvb", "m4v", "webm", "iso"];
     private readonly ContentControl _host = new();
     private WatchShelfViewModel? _vm;
 
@@ -171,7 +170,7 @@ public sealed class WatchShelfView : UserControl
             return;
         }
         var share = new WatchDetailShareContext(id, WatchChannel.Watch, detail.Title, detail.CoverUrl, playlist.Sum(p => p.Size));
-        void Play(WatchPlaylistEntry entry) => K.VideoPlayer?.Open(AsFile(entry), playlist, share);
+        void Play(WatchPlaylistEntry entry) { K.VideoPlayer?.Open(AsFile(entry), playlist, share); _ = _vm!.MarkRecentWatchedAsync(id, entry.FileId); }
         async void Run(Func<Task> action)
         {
             try { await action().ConfigureAwait(true); ShowDetail(id, collection); }
@@ -201,8 +200,8 @@ public sealed class WatchShelfView : UserControl
 
     private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back)
     {
-        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), ListenFilePickerViewModel.PickerMode.AudioMulti);
-        _host.Content = new ListenFilePickerView(vm, f => !f.IsFolder && VideoExts.Contains(f.Ext.ToLowerInvariant()),
+        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), ListenFilePickerViewModel.PickerMode.VideoMulti);
+        _host.Content = new ListenFilePickerView(vm, null,
             files => { _host.Content = back; picked(files); }, () => _host.Content = back);
         vm.Start();
     }
