@@ -64,7 +64,7 @@ public static class LocalFileName
     }
 }
 
-/// <summary>Marks a new .part file as sparse where the file system allows (no-op elsewhere).</summary>
+/// <summary>Marks a new .part file as sparse. Only Windows needs the mark; on Linux SetLength already leaves the file sparse, so this does nothing and answers false.</summary>
 internal static class SparseFile
 {
     public static bool TryDeclareSparse(FileStream stream) => false;

@@ -363,7 +363,7 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
                 int attempt = _discRetries;
                 // 链接失效类失败走较长退避，其它按 800ms 递增
                 bool linkExpired =
-                    (_currentEngine?.RecentNetwork403 == true) || kind is PlaybackFailureKind.Forbidden;
+                    (_currentEngine?.RecentNetwork403 == true) || kind is PlaybackFailureKind.Network or PlaybackFailureKind.Forbidden;
                 // The index is capped at 1, so any retry past the second reuses the second backoff
                 // entry.
                 var backoff = linkExpired
