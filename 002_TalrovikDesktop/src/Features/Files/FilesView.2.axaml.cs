@@ -36,7 +36,11 @@ public partial class FilesView : UserControl
         bool ignoreWarn = false, string? safePwd = null, int round = 0)
     {
         var service = new FamilyShareService(api);
-        var result = await service.SetShareAsync(folder.Id, 2, ignoreWarn, safePwd).ConfigureAwait(true);
+        // Share option 1 sets the share (2 cancels it), as FamilyShareViewModel sends it; a refusal
+        // arrives as a server ApiException carrying the errno.
+        (bool Ok, int Code, string? Message) result = (true, 0, null);
+        try { await service.SetShareAsync(folder.Id, 1, ignoreWarn, safePwd).ConfigureAwait(true); }
+        catch (ApiException ex) when (ex.Kind == ApiErrorKind.Server) { result = (false, ex.Code ?? 0, ex.LocalizedMessage); }
         if (!result.Ok)
         {
             // 4100023 is a refusal that no confirmation can clear, so it gets a toast and a
@@ -137,7 +141,7 @@ public partial class FilesView : UserControl
                         // The forgot view is reshown at the export sheet width with unbounded
                         // height once the user confirms the advanced banner, and only then is the
                         // auth code requested.
-                        ShowSheet(forgotView!, Talrovik.Desktop.UI.Preview.PreviewExportController.SheetWidth, double.NaN);
+                        ShowSheet(forgotView!, 560, double.NaN);
                         _ = forgotVm.GenerateAuthCodeAsync();
                     },
                     // 二维码下一步与邮箱路径复用同一终态。
@@ -217,7 +221,7 @@ public partial class FilesView : UserControl
         var service = new FamilyShareService(api);
         var shareVm = new Talrovik.Desktop.Features.FamilyShare.FamilyShareViewModel(
             services, service, new FileService(api), new ContactService(api),
-            clipboardAccess: new CopyTextClipboardAccess(services));
+            clipboard: new CopyTextClipboardAccess(services));
         // shareId may be null; the folder id is passed as well so the view can still locate the
         // share.
         shareVm.OpenManageById(shareId, folder.Name, folder.Id);

@@ -241,7 +241,7 @@ public partial class FilesView : UserControl
             content = BuildLoadingView();
         else if (vm.Items.Count == 0)
             content = BuildEmptyView(vm.IsSearchResult
-                ? () => L.T("没有找到相关文件")
+                ? (Func<string>)(() => L.T("没有找到相关文件"))
                 : vm.IsHistoryList && vm.HistoryKindValue is { } kind
                     ? () => HistoryEmptyHint(kind)
                     : () => L.T("此文件夹为空"));

@@ -205,7 +205,7 @@ public partial class FilesView
     /// </summary>
     private static string? ReviewStatusLabel(FileItem item) => item.ReviewStatus switch
     {
-        ShareFileReviewStatus.Pending => L.T("系统处理中，处理完成后即可共享"),
+        ShareFileReviewStatus.Processing => L.T("系统处理中，处理完成后即可共享"),
         ShareFileReviewStatus.Reviewing => L.T("人工审核中"),
         ShareFileReviewStatus.Violation => L.T("文件内含违规内容"),
         _ => null

@@ -193,8 +193,9 @@ public partial class FilesView : UserControl
                 // or clicks on other row controls then never start a drag.
                 if (!FromDragHandle(e.Source, dragHandles))
                 {
-                    _rowDragGate.Reset(source);
+                    _rowDragGate.Reset();
                 }
+                else _rowDragPointerPressed = e;
             },
             RoutingStrategies.Tunnel,
             handledEventsToo: true);
@@ -207,7 +208,7 @@ public partial class FilesView : UserControl
             // threshold from a press on a handle.
             if (vm.DraggingIds.Count > 0
                 || !args.GetCurrentPoint(source).Properties.IsLeftButtonPressed
-                || !_rowDragGate.Met(source, args, ClipDragCoordinator.DragStartThreshold))
+                || !_rowDragGate.Exceeded(args))
             {
                 return;
             }
@@ -225,12 +226,12 @@ public partial class FilesView : UserControl
                     // before the call returns its task; later completion goes through the
                     // EndInternalRowDrag callback.
                     _ = ClipDragCoordinator.DragOutAsync(
-                        storage,
-                        vm.DragPickCodeForIds(ids),
-                        vm.DragDataForIds(ids),
-                        source,
-                        DragDropEffects.Move,
+                        args,
+                        ids,
                         sourceDirectoryIds,
+                        StartRowDragAsync,
+                        _rowDragPointerPressed,
+                        DragDropEffects.Move,
                         EndInternalRowDrag,
                         sourceDirectoryId => ReloadSourceDirectoryAfterDrag(vm, sourceDirectoryId));
                 }
@@ -263,10 +264,10 @@ public partial class FilesView : UserControl
             DragDrop.DragOverEvent,
             (_, e) =>
             {
-                var internalIds = e.Data.Get(FilesInternalDragOver.Format);
+                var internalIds = e.DataTransfer.TryGetValue(FilesInternalDragOver.Format);
                 // An encoded id list carried in the drag data is preferred. The DraggedIds member
                 // is used when the data has no internal format or no string value.
-                var draggedIds = e.Data.Contains(FilesInternalDragOver.Format) && internalIds is string encoded
+                var draggedIds = e.DataTransfer.Contains(FilesInternalDragOver.Format) && internalIds is string encoded
                     ? EncodedIds(encoded)
                     : DraggedIds;
 
@@ -297,11 +298,11 @@ public partial class FilesView : UserControl
             {
                 // A drop is only taken when this row is the current highlighted target. A drop
                 // that arrives after DragOver rejected the row, or after DragLeave, is ignored.
-                if (!e.Data.Contains(FilesInternalDragOver.Format)
+                if (!e.DataTransfer.Contains(FilesInternalDragOver.Format)
                     || !string.Equals(_internalFolderDropTargetId, item.Id, StringComparison.Ordinal))
                     return;
                 ClearInternalFolderDropTarget(item.Id);
-                var internalIds = e.Data.Get(FilesInternalDragOver.Format);
+                var internalIds = e.DataTransfer.TryGetValue(FilesInternalDragOver.Format);
                 var draggedIds = internalIds is string encoded
                     ? EncodedIds(encoded)
                     : DraggedIds;

@@ -395,7 +395,7 @@ public partial class FilesView : UserControl
                 var full = entered + suffix;
                 if (full != item.Name) _ = vm.RenameAsync(item, full);
             },
-            onBatchReplace: () => { CloseSheet(); ShowBatchRename(vm, [item]); });
+            onAdvanced: () => { CloseSheet(); ShowBatchRename(vm, [item]); });
     }
 
     /// <summary>
@@ -450,7 +450,7 @@ public partial class FilesView : UserControl
             vm.Selection = new HashSet<string>();
             // The cache is dropped before reloading so the new names come from the server and not
             // from stale cached entries.
-            _ = vm.InvalidateCacheAndReloadAsync(null);
+            _ = vm.RefreshAfterOperationAsync();
             vm.ShowToast(L.F("已成功重命名 {0} 个文件", count));
         };
         // Restore follows the same close, clear and reload path as finishing, so the list reflects
@@ -459,7 +459,7 @@ public partial class FilesView : UserControl
         {
             CloseSheet();
             vm.Selection = new HashSet<string>();
-            _ = vm.InvalidateCacheAndReloadAsync(null);
+            _ = vm.RefreshAfterOperationAsync();
             vm.ShowToast(L.F("已恢复 {0} 个文件的名称", count));
         };
         view.OnCancel += () => CloseSheet();

@@ -248,7 +248,7 @@ public partial class FilesView
             ids.Add(vm.Items[i].Id);
         // The toggle needs the item's position in the full item order, not in the mounted window.
         // That is why the id list is taken from every item and not only the visible ones.
-        vm.ApplySelection(SelectionPolicy.Toggle(vm.Selection, ids, ids.IndexOf(item.Id)));
+        vm.ApplyMarqueeSelection(SelectionPolicy.Toggle(vm.Selection, ids, ids.IndexOf(item.Id)));
     }
 
     /// <summary>网格单元格的悬停操作条，锚定在单元格底部居中。</summary>

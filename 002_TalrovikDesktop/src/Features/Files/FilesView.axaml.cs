@@ -391,8 +391,8 @@ public partial class FilesView : UserControl
         // Scores above 5 are capped at five stars; the tooltip also reports the capped count.
         int count = Math.Min(score, 5);
         var row = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        double step = size * FilesLayout.ScoreStarStepRatio;
-        double canvas = size * FilesLayout.ScoreStarCanvasRatio;
+        double step = size * FilesMetrics.ScoreStarOverlapRatio;
+        double canvas = size * FilesMetrics.ScoreStarOutlineRatio;
         for (int i = 0; i < count; i++)
         {
             var cell = new Avalonia.Controls.Panel

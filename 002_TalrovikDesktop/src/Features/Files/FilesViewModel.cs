@@ -20,8 +20,11 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     public enum FileTimeColumn { Modified, Created, Opened }
     public enum HistoryKind { Upload, Receive }
 
-    public sealed record TreeExportRequest(IReadOnlyList<string> FileIds, int? LayerLimit);
-    public sealed record TreeExportResult(DirTreeExport? File, string? Error);
+    public sealed record TreeExportRequest(IReadOnlyList<FileItem> Items, string DirectoryId, string DestinationName);
+    public sealed record TreeExportResult(DirTreeExport? File, string? Error, string Text = "", string DestinationName = "")
+    {
+        public string FileName => File?.FileName ?? "";
+    }
 
     private sealed record ModePage(IReadOnlyList<FileItem> Items, int Total, int Offset, int RawCount,
         IReadOnlyList<PathNode>? Path, long ServerUtime, FilePage? Raw);
@@ -90,6 +93,8 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     [ObservableProperty] private bool _showCover = true;
     [ObservableProperty] private int _thumbnailReloadToken;
     [ObservableProperty] private int _uploadingToCurrentDirectoryCount;
+    [ObservableProperty] private TreeExportRequest? _pendingTreeExport;
+    [ObservableProperty] private TreeExportResult? _treeExportOutcome;
 
     /// <param name="env">服务与回调。</param>
     /// <param name="starredOnly">星标页：只列星标文件。</param>
@@ -632,6 +637,38 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
 
     public Task<bool> SetCoverDisplayAsync(IReadOnlyList<FileItem> items, bool show, CancellationToken ct = default) =>
         RunAsync(() => _env.FileService.SwitchCoverDisplayAsync(IdsOf(items), show, ct), null);
+
+    /// <summary>Asks the view for the depth choice of a tree export saved into the open folder.</summary>
+    public void RequestDirectoryTreeExport(IReadOnlyList<FileItem> items) =>
+        PendingTreeExport = new TreeExportRequest(items, CurrentDirectoryId, Path.Count > 0 ? CurrentFolderName : "根目录");
+
+    /// <summary>Starts the export, polls until the txt file exists, reads its text, and publishes the
+    /// outcome (<see cref="TreeExportOutcome"/>).</summary>
+    public async Task<TreeExportResult> ExportDirectoryTreeAsync(TreeExportRequest request, bool limited, int depth = 25, CancellationToken ct = default)
+    {
+        TreeExportResult result;
+        try
+        {
+            string exportId = await _env.FileService.ExportDirTreeAsync(IdsOf(request.Items), $"U_1_{request.DirectoryId}", limited ? depth : null, ct).ConfigureAwait(false);
+            DirTreeExport? file = null;
+            for (int i = 0; i < 30 && file is null; i++)
+            {
+                if (i > 0) await _env.Delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
+                file = await _env.FileService.GetExportDirStatusAsync(exportId, ct).ConfigureAwait(false);
+            }
+            if (file is null) throw new TimeoutException("导出超时，请稍后在目标文件夹查看");
+            string text = _env.FetchTextFile is { } fetch ? await fetch(file.PickCode, ct).ConfigureAwait(false) : "";
+            result = new TreeExportResult(file, null, text, request.DestinationName);
+            await RefreshAfterOperationAsync(ct).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            Handle(ex);
+            result = new TreeExportResult(null, ApiClient.UserFacingMessage(ex));
+        }
+        Dispatch(() => TreeExportOutcome = result);
+        return result;
+    }
 
     public async Task<bool> VerifyAndEnterHiddenModeAsync(string password, CancellationToken ct = default)
     {
