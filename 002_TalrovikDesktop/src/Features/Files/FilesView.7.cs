@@ -434,7 +434,7 @@
                   HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch,
                   CornerRadius = new CornerRadius(8),
                   Classes = { isPrimary ? "primary" : "secondary" }
-              }.With(b => b.Click += (_, _) => onClick());
+              }.With(b => b.Click += (_, _) => { CloseDialog(); onClick(); });
           }
 
           var content = new StackPanel
