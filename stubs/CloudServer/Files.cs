@@ -352,7 +352,9 @@ public static class Files
     {
         var cid = args.GetValueOrDefault("cid") ?? "0";
         if (cid != "0" && Find(a, cid) is not { IsDir: true }) return Results.Json(new { state = false, errNo = NotFound, error = "目录不存在或已删除" });
-        var nodes = Filter(a, Children(a, cid == "0" ? 0 : long.Parse(cid)), args);
+        long pid = cid == "0" ? 0 : long.Parse(cid);
+        // star=1 (the starred page) lists starred items anywhere under the folder, not only its children.
+        var nodes = Filter(a, args.Arg("star") == "1" ? Alive(a).Where(n => pid == 0 || IsUnder(a, n.ParentId, pid)) : Children(a, pid), args);
         var key = SortKeys.GetValueOrDefault(args.GetValueOrDefault("o") ?? "user_utime") ?? SortKeys["user_utime"];
         var ordered = nodes.OrderByDescending(n => n.Top);
         if (args.Arg("fc_mix") != "1") ordered = ordered.ThenByDescending(n => n.IsDir);
