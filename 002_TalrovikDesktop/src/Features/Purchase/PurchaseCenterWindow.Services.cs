@@ -5,8 +5,7 @@ using Zalbelor.Net.Purchase;
 
 namespace Talrovik.Desktop.Features.Purchase;
 
-// Builds once AppServices, AppWebWindow, AvatarView (TargetAccountField) and CashierWebWindow do (#4, #5):
-// rename to .cs and bring in TargetAccountField.cs, PurchaseConfirmSheet.cs and CashierWebWindow.cs.
+// The parts that need AppServices: Present from the app, the confirm sheet, the web pages and the cashier.
 public sealed partial class PurchaseCenterWindow
 {
     /// <summary>Opened through AppServices.OnOpenVipPurchase (App.axaml.cs).</summary>
@@ -14,7 +13,7 @@ public sealed partial class PurchaseCenterWindow
     {
         var owner = (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
         var user = services.CurrentUser;
-        Present(new PurchaseCenterViewModel(services.ApiClient, new Host(services), user?.UserId.ToString() ?? "", services.IsVip, tab), owner);
+        Present(new PurchaseCenterViewModel(services.ApiClient, new Host(services, owner), user?.UserId.ToString() ?? "", services.IsVip, tab), owner);
     }
 
     static partial void CreateConfirmSheet(PurchaseCenterViewModel vm, ref Control? sheet)
@@ -22,7 +21,7 @@ public sealed partial class PurchaseCenterWindow
         sheet = new PurchaseConfirmSheet(vm);
     }
 
-    private sealed class Host(AppServices services) : IPurchaseHost
+    private sealed class Host(AppServices services, Window? owner) : IPurchaseHost
     {
         public void OpenWebPage(string title, Uri url) => AppWebWindow.Present(title, url, services, _current);
 
@@ -31,8 +30,9 @@ public sealed partial class PurchaseCenterWindow
 
         public void Notify(string title, string body)
         {
-            services.NotifySpaceUsageChanged();
+            _ = services.RefreshUserProfileAsync();
             services.Messenger.Send(new CloudQuotaChangedMessage());
+            (owner as MainWindow)?.ShowToast(title);
         }
     }
 }
