@@ -64,6 +64,21 @@ public class FilesTests : IDisposable
     }
 
     [Fact]
+    public async Task TreeExportIsSavedIntoTheOpenFolder()
+    {
+        var vm = await OpenFreshFolderAsync();
+        Assert.True(await vm.CreateFolderAsync("photos"));
+
+        vm.RequestDirectoryTreeExport([Named(vm, "photos")]);
+        var request = Assert.IsType<FilesViewModel.TreeExportRequest>(vm.PendingTreeExport);
+        var result = await vm.ExportDirectoryTreeAsync(request, limited: true, depth: 2);
+
+        Assert.Null(result.Error);
+        Assert.Same(result, vm.TreeExportOutcome);
+        Assert.Contains(vm.Items, i => i.Name == result.FileName && i.PickCode == result.File!.PickCode);
+    }
+
+    [Fact]
     public async Task MoveConflictIsAskedAndResolved()
     {
         var vm = await OpenFreshFolderAsync();
