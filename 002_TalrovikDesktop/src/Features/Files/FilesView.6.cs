@@ -289,7 +289,8 @@ public partial class FilesView : UserControl
 
         row.AddHandler(
             DragDrop.DragLeaveEvent,
-            (_, _) => ClearInternalFolderDropTarget(item.Id),
+            // A leave raised from a child of the row, with the pointer still inside it, keeps the target.
+            (_, e) => { if (!new Rect(row.Bounds.Size).Contains(e.GetPosition(row))) ClearInternalFolderDropTarget(item.Id); },
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
         row.AddHandler(

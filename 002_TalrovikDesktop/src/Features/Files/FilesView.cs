@@ -303,7 +303,8 @@ public partial class FilesView : UserControl
         // A move payload is checked before local files, so a drag that carries both is treated as
         // a move into the open folder.
         if (Workspace is not null && vm.CanAcceptInternalMoveDrop
-            && DecodeCrumbDrag(args.DataTransfer.TryGetText()) is { } drag)
+            && DecodeCrumbDrag(args.DataTransfer.TryGetText()) is { } drag
+            && !drag.SourceDirectoryIds.All(id => id == vm.CurrentDirectoryId))
         {
             args.Handled = true;
             vm.RequestMoveToPath(drag.Ids, vm.CurrentDirectoryId, vm.CurrentFolderName, drag.SourceDirectoryIds);
