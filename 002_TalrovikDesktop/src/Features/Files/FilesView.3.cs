@@ -385,6 +385,8 @@ public partial class FilesView : UserControl
             isFlyoutOpen = true;
             hit.Background = Brush("X115.BtnHoverBg");
             icon.Foreground = Brush("X115.Brand");
+            // The list is rebuilt on every open, so it shows the folder's current subfolders.
+            flyout.Content = BuildSubfolderList(vm, parentNode.Id, highlightId, () => flyout.Hide());
         };
         flyout.Closed += (_, _) =>
         {
