@@ -451,7 +451,9 @@ public sealed partial class FamilyShareViewModel : ObservableObject
 
     /// Show the no-recovery message for security-key form.
     public void ForgotSharePwd() =>
-        ShowToast(L.T("请前往 115生活网页版，在「设置 → 账号安全」中重置安全密钥。"), false);
+        ShowToast(L.T(ForgotSharePwdHint), false);
+
+    internal const string ForgotSharePwdHint = "请前往 115生活网页版，在「设置 → 账号安全」中重置安全密钥。";
 
     /// Dismiss the level-warning and security-key prompts.
     public void DismissShareWarn()

@@ -48,12 +48,11 @@ public partial class FilesView : UserControl
             if (result.Code == 4100023)
             {
                 // 文件夹已被共享 → 该拒绝不可设共享；详情区自动刷新已拿到正确状态。
-                vm.ShowToast(result.Message ?? (FamilyShareBridge.IsCurrentFlavor ? L.T("该文件夹已加入网家共享") : L.T("文件夹已被共享")), true);
+                vm.ShowToast(result.Message ?? L.T("文件夹已被共享"), true);
                 _ = vm.RefreshAfterOperationAsync();
             }
             else if (round < 8 &&
-                     FamilyShareErrnoRules.Of(result.Code, result.Message) is
-                         { } rule && rule.KeepAlive)
+                     result.Code is FamilyShareService.ShareWarnHasSharedSubFolder or FamilyShareService.ShareWarnHasEncryptedFile)
             {
                 ShowFamilyShareWarnConfirm(vm, services, api, folder, result.Code, result.Message!,
                     round + 1);
@@ -108,54 +107,18 @@ public partial class FilesView : UserControl
     private void ShowFamilyShareSafePwdSheet(FilesViewModel vm, AppServices services,
         ApiClient api, FileItem folder, int round)
     {
-        var service = new FamilyShareService(api);
-        Func<string, Task>? afterVerified = null; // 验证通过后再设共享
         var verifyView = new SecurityVerifyView
         {
             SafetyNotes = FamilyShareSafetyNotes,
+            // The key is checked by sending it with the share call, as FamilyShareViewModel does.
             Verify = async pwd =>
             {
-                var verify = new FamilyShareVerifyController(service, api, msg => vm.ShowToast(msg, true));
-                if (await verify.VerifyPasswordAsync(pwd).ConfigureAwait(true) && afterVerified is not null)
-                {
-                    // afterVerified is never assigned in this method, so a correct key only passes
-                    // verification; the null check keeps that from throwing.
-                    await afterVerified(pwd);
-                }
-                // Returning null leaves the sheet's own error display empty; failures are already
-                // reported by the controller's toast callback.
+                CloseSheet();
+                await SetFamilyShareCoreAsync(vm, services, api, folder, ignoreWarn: true, safePwd: pwd, round: round);
                 return null;
             },
-            OnForgot = () =>
-            {
-                var forgotVm = new ForgotSafePasswordViewModel(api, new CopyTextClipboardAccess(services));
-                // Declared before assignment so the OnContinue lambda can capture the view it
-                // belongs to.
-                ForgotSafePasswordView? forgotView = null;
-                forgotView = new ForgotSafePasswordView
-                {
-                    DataContext = forgotVm,
-                    AdvancedBanner = L.T("即将进入网盘「找回原共享密钥」流程；该操作会影响你的共享进行中，成员短暂无法查看；完成后即可设置新密钥。确认继续？"),
-                    OnContinue = () =>
-                    {
-                        // The forgot view is reshown at the export sheet width with unbounded
-                        // height once the user confirms the advanced banner, and only then is the
-                        // auth code requested.
-                        ShowSheet(forgotView!, 560, double.NaN);
-                        _ = forgotVm.GenerateAuthCodeAsync();
-                    },
-                    // 二维码下一步与邮箱路径复用同一终态。
-                    OnVerified = () => ShowFamilyShareNewKeySheet(service, vm, folder, round,
-                        setVerified: newPwd => forgotVm.SetRecoveryAndVerifyAsync(newPwd)),
-                    // 二维码 code 送邮箱独立确认；成功后同样铺新密钥页。
-                    OnVerifyByEmail = code => forgotVm.VerifyCodeByEmailAsync(code),
-                    OnOpenNewKey = otp => ShowFamilyShareNewKeySheet(service, vm, folder, round,
-                        setVerified: pwd => forgotVm.SetRecoveryAndVerifyAsync(pwd, otp)),
-                    OnCancel = () => { CloseSheet(); ShowInlineFamilyShareSafePwdReturn(vm, services, api, folder, round); },
-                    OnClose = CloseSheet,
-                };
-                ShowSheet(forgotView);
-            },
+            // Resetting the key is done on the web, as FamilyShareViewModel.ForgotSharePwd tells.
+            OnForgot = () => vm.ShowToast(L.T(FamilyShare.FamilyShareViewModel.ForgotSharePwdHint), false),
             OnClose = CloseSheet,
         };
         ShowSheet(verifyView, 420);
