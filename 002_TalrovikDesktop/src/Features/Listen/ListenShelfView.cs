@@ -194,8 +194,7 @@ public sealed class ListenShelfView : UserControl
     internal void ShowPicker(ListenFilePickerViewModel.PickerMode mode, Func<FileItem, bool>? pickable, Action<IReadOnlyList<FileItem>> picked, Control back)
     {
         var vm = new ListenFilePickerViewModel(new FileService(Service.Client), mode);
-        _host.Content = new ListenFilePickerView(vm, pickable, files => { _host.Content = back; picked(files); }, () => _host.Content = back);
-        vm.Start();
+        _host.Content = new ListenFilePickerView { DataContext = vm, Pickable = pickable, OnConfirm = files => { _host.Content = back; picked(files); }, OnCancel = () => _host.Content = back };
     }
 
     internal void Show(Control page) => _host.Content = page;

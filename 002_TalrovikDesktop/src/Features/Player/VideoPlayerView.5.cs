@@ -305,17 +305,22 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
             vm.ShowAddSubtitlePicker = false;
             return;
         }
-        var pickerVm = new ListenFilePickerViewModel(
-            new FileService(services.ApiClient), ListenFilePickerViewModel.PickerMode.SubtitleSingle);
-        var view = new ListenFilePickerView(pickerVm, null, files =>
+        var view = new ListenFilePickerView
+        {
+            DataContext = new ListenFilePickerViewModel(
+                new FileService(services.ApiClient), ListenFilePickerViewModel.PickerMode.SubtitleSingle),
+            Title = "添加字幕",
+            ApiClient = services.ApiClient,
+            OnCancel = () => vm.ShowAddSubtitlePicker = false,
+        };
+        view.OnConfirm = files =>
         {
             // An empty confirmation is treated as a cancel.
             if (files.Count > 0) vm.AddExternalSubtitle(files[0]);
             else vm.ShowAddSubtitlePicker = false;
-        }, () => vm.ShowAddSubtitlePicker = false);
+        };
         _subtitlePickerSheet = view;
         ShowSheet(view, double.NaN, double.NaN);
-        pickerVm.Start();
     }
 
     async Task PickLocalSubtitleAsync()

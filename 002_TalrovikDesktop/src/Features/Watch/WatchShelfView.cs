@@ -201,9 +201,7 @@ public sealed class WatchShelfView : UserControl
     private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back)
     {
         var vm = new ListenFilePickerViewModel(new FileService(Service.Client), ListenFilePickerViewModel.PickerMode.VideoMulti);
-        _host.Content = new ListenFilePickerView(vm, null,
-            files => { _host.Content = back; picked(files); }, () => _host.Content = back);
-        vm.Start();
+        _host.Content = new ListenFilePickerView { DataContext = vm, OnConfirm = files => { _host.Content = back; picked(files); }, OnCancel = () => _host.Content = back };
     }
 
     private void ShowEdit(WatchDetail detail, bool collection)
