@@ -3,16 +3,11 @@ using Zalbelor.Net.Transfer;
 
 namespace Talrovik.Desktop;
 
-/// <summary>打开下载完成的文件的系统外壳（桌面默认程序）。</summary>
-public interface IDownloadCompletionShell
-{
-    void Open(string path);
-}
-
 /// <summary>经系统默认程序打开（Windows 外壳 / macOS open / xdg-open）。</summary>
 public sealed class ProcessDownloadCompletionShell : IDownloadCompletionShell
 {
-    public void Open(string path) => new TransferFileRevealer().OpenFile(path);
+    public void OpenFile(string path) => new TransferFileRevealer().OpenFile(path);
+    public void OpenDirectory(string path) => new TransferFileRevealer().OpenDirectory(path);
 }
 
 /// <summary>设置「下载成功后自动打开文件」(autoOpenAfterDownload) 打开时，单个文件下载完成后用外壳打开它。</summary>
@@ -22,7 +17,7 @@ public sealed class DownloadCompletionAutoOpener(SettingsStore settings, IDownlo
     {
         // Members of a folder download are not opened one by one.
         if (task.GroupId is not null || !settings.GetBool("autoOpenAfterDownload", false)) return;
-        if (File.Exists(task.DestinationPath)) shell.Open(task.DestinationPath);
+        if (File.Exists(task.DestinationPath)) shell.OpenFile(task.DestinationPath);
     }
 }
 

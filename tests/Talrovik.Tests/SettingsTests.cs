@@ -193,4 +193,30 @@ public class SettingsTests : IDisposable
         Assert.Contains("a.zip", shown.Body);
         Assert.False(shown.PlaySound);
     }
+
+    private sealed class RecordingShell : Talrovik.Desktop.Features.Transfer.IDownloadCompletionShell
+    {
+        public List<string> Opened { get; } = [];
+        public void OpenFile(string path) => Opened.Add(path);
+        public void OpenDirectory(string path) => Opened.Add(path + "/");
+    }
+
+    [Fact]
+    public void AutoOpenOpensAFinishedSingleFileOnlyWhenTheSettingIsOn()
+    {
+        using var settings = Store();
+        var shell = new RecordingShell();
+        var opener = new DownloadCompletionAutoOpener(settings, shell);
+        var file = Path.Combine(_dir, "a.txt");
+        File.WriteAllText(file, "a");
+        Zalbelor.Net.Transfer.DownloadTaskState Done(string? group) =>
+            new() { Id = "1", FileName = "a.txt", TotalBytes = 1, DestinationPath = file, AddedAt = DateTime.Now, GroupId = group };
+
+        opener.HandleDownloadCompleted(Done(null));
+        settings.SetBool("autoOpenAfterDownload", true);
+        opener.HandleDownloadCompleted(Done("g"));
+        opener.HandleDownloadCompleted(Done(null));
+
+        Assert.Equal([file], shell.Opened);
+    }
 }
