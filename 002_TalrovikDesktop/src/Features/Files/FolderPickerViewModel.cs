@@ -12,7 +12,7 @@ namespace Talrovik.Desktop.Features.Files;
 /// <summary>
 /// 选择网盘目录（移动/复制/解压/上传目标）：逐级浏览文件夹、新建文件夹，排序偏好按用户记住。
 /// </summary>
-public sealed partial class FolderPickerViewModel : ObservableObject
+public sealed partial class FolderPickerViewModel : ObservableObject, IDisposable
 {
     private const int PageLimit = 1000;
     private readonly FileService _fileService;
@@ -22,6 +22,7 @@ public sealed partial class FolderPickerViewModel : ObservableObject
     private readonly FolderPickerPreferences? _preferences;
     private readonly long? _userId;
     private int _loadEpoch;
+    private readonly CancellationTokenSource _life = new();
 
     [ObservableProperty] private string _currentId = "0";
     [ObservableProperty] private IReadOnlyList<PathNode> _path = [new PathNode("0", "根目录")];
@@ -57,14 +58,18 @@ public sealed partial class FolderPickerViewModel : ObservableObject
 
     public void Wake() => _onWake?.Invoke();
 
+    /// <summary>Cancels the loads still pending.</summary>
+    public void Dispose() => _life.Cancel();
+
     public async Task OpenAsync(string folderId, CancellationToken ct = default)
     {
         if (_hiddenCidForUi.Contains(folderId)) return;
         int epoch = Interlocked.Increment(ref _loadEpoch);
         IsLoading = true;
+        using var life = CancellationTokenSource.CreateLinkedTokenSource(ct, _life.Token);
         try
         {
-            var page = await _fileService.ListAsync(folderId, 0, PageLimit, Sort, ct: ct).ConfigureAwait(true);
+            var page = await _fileService.ListAsync(folderId, 0, PageLimit, Sort, ct: life.Token).ConfigureAwait(true);
             if (epoch != _loadEpoch) return;
             CurrentId = folderId;
             Path = [new PathNode("0", "根目录"), .. page.Path.Where(node => node.Id != "0")];

@@ -121,6 +121,7 @@ public sealed class FloatingUploadTargetPicker : System.IDisposable
 		}
 		_sheet = null;
 		_host = null;
+		_viewModel?.Dispose();
 		_viewModel = null;
 	}
 
