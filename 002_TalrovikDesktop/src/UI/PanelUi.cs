@@ -24,21 +24,7 @@ public static class PanelUi
     public static ClientIcon Icon(ThemeBrush theme, ClientIconAsset asset, double size, string colorKey) =>
         new() { Asset = asset, Size = size, Foreground = theme[colorKey] };
 
-    public static Button PlainButton(Control content, string? tooltip = null)
-    {
-        var button = new Button
-        {
-            Content = content,
-            Background = Brushes.Transparent,
-            BorderThickness = new Thickness(0),
-            Padding = new Thickness(0),
-            MinWidth = 0,
-            MinHeight = 0,
-            Cursor = new Cursor(StandardCursorType.Hand),
-        };
-        if (tooltip is not null) ToolTip.SetTip(button, tooltip);
-        return button;
-    }
+    public static Button PlainButton(Control content, string? tooltip = null) => Features.Watch.WatchViewKit.PlainButton(content, tooltip);
 
     public static Button CloseButton(ThemeBrush theme, Action onClose)
     {
