@@ -42,17 +42,17 @@ public partial class FilesView : UserControl
     private FilesWorkspaceViewModel _workspace;
     private HorizontalDragScroll _shortcutDrag;
     private FilesClipboardState _subscribedClipboard;
-    private readonly ShortcutStore _shortcuts;
+    private readonly ShortcutStore _shortcuts = new();
     private readonly ViewModelSubscription _vmSubscription;
     private bool _shortcutsConfigured;
     private TextBox _searchBox;
     private Button _uploadButton;
     private Button _searchClearButton;
-    private readonly Dictionary<string, Border> _rowVisuals;
-    private readonly Dictionary<string, Border> _checkboxVisuals;
+    private readonly Dictionary<string, Border> _rowVisuals = new();
+    private readonly Dictionary<string, Border> _checkboxVisuals = new();
     private string? _internalFolderDropTargetId;
-    private readonly Dictionary<string, Control> _thumbVisuals;
-    private readonly Dictionary<string, Border> _rowActionBackdrops;
+    private readonly Dictionary<string, Control> _thumbVisuals = new();
+    private readonly Dictionary<string, Border> _rowActionBackdrops = new();
     private Border? _pinnedRowActions;
     private ScrollViewer _contentScroll;
     private Panel _contentSpace;
@@ -61,10 +61,10 @@ public partial class FilesView : UserControl
     private Control? _listHeader;
     private bool _listHeaderRefreshQueued;
     private VirtualWindow _window;
-    private readonly List<List<string>> _windowLineIds;
+    private readonly List<List<string>> _windowLineIds = new();
     private double _contentViewport;
     private double _contentOffset;
-    private readonly Dictionary<FilesView.DirectoryScrollKey, double> _directoryScrollOffsets;
+    private readonly Dictionary<FilesView.DirectoryScrollKey, double> _directoryScrollOffsets = new();
     private FilesView.DirectoryScrollKey? _activeScrollKey;
     private FilesView.DirectoryScrollKey? _pendingRestoreKey;
     private FilesView.DirectoryScrollKey? _frozenScrollKey;
@@ -74,7 +74,7 @@ public partial class FilesView : UserControl
     private Thickness _contentPadding;
     private IReadOnlyList<FileItem> _lastItems;
     private int _contentBranch;
-    private readonly Dictionary<string, MarqueeRect> _gridCellFrames;
+    private readonly Dictionary<string, MarqueeRect> _gridCellFrames = new();
     private Panel _marqueeSpace;
     private Rectangle _marqueeVisual;
     private Point _marqueeStart;
@@ -83,12 +83,12 @@ public partial class FilesView : UserControl
     private IReadOnlySet<string> _marqueeBase;
     private IReadOnlySet<string> _marqueePreview;
     private Point _marqueePointer;
-    private readonly DragThresholdGate _rowDragGate;
+    private readonly DragThresholdGate _rowDragGate = new();
     private static int _rowDragStartedForGesture;
     private PointerPressedEventArgs? _rowDragPointerPressed;
     private DispatcherTimer? _marqueeScrollTimer;
     private int _gridColumns;
-    private readonly FilesClipboardState _detachedClipboard;
+    private readonly FilesClipboardState _detachedClipboard = new();
     private TopLevel? _topLevel;
     private const double CrumbFontSize = 13.0;
     private const double CrumbMaxNameWidth = 150.0;
@@ -303,7 +303,8 @@ public partial class FilesView : UserControl
         // A move payload is checked before local files, so a drag that carries both is treated as
         // a move into the open folder.
         if (Workspace is not null && vm.CanAcceptInternalMoveDrop
-            && DecodeCrumbDrag(args.DataTransfer.TryGetText()) is { } drag)
+            && DecodeCrumbDrag(args.DataTransfer.TryGetText()) is { } drag
+            && !drag.SourceDirectoryIds.All(id => id == vm.CurrentDirectoryId))
         {
             args.Handled = true;
             vm.RequestMoveToPath(drag.Ids, vm.CurrentDirectoryId, vm.CurrentFolderName, drag.SourceDirectoryIds);
