@@ -27,7 +27,7 @@ public static class Login
             Auth.Passport[path] = (ctx, args) => AuthThirdParty(ctx, args, p.Provider, p.Param, p.Tpl);
         Auth.Passport["open/rebind"] = Rebind;
 
-        app.MapGet("/captchaapi/", () => Html(CaptchaPage(State.RandomHex(16))));
+        app.MapGet("/captchaapi/", (string? ticket) => Html(CaptchaPage(State.RandomHex(16), ticket ?? "")));
         app.MapGet("/passportapi/third_party_login/{provider}", (string provider) => Html(AuthorizePage(provider)));
         app.MapPost("/passportapi/third_party_login/{provider}/authorize", async (HttpContext ctx, string provider) =>
         {
@@ -50,8 +50,9 @@ public static class Login
 
     private static IResult Html(string body) => Results.Content(body, "text/html; charset=utf-8");
 
-    /// <summary>The page the captcha dialog loads: "verify" posts the result the way the dialog listens for it.</summary>
-    private static string CaptchaPage(string token) => $$"""
+    /// <summary>The page the captcha dialog loads: "verify" passes a security-verification ticket (Verify.cs), then
+    /// posts the result the way the dialog listens for it.</summary>
+    private static string CaptchaPage(string token, string ticket) => $$"""
         <!doctype html><html><head><meta charset="utf-8"><title>captcha</title></head><body>
         <button id="button" style="display:none">start</button>
         <div id="aliyunCaptcha-window-popup" style="margin:24px;padding:24px;border:1px solid #ccc;border-radius:8px;font:14px sans-serif;text-align:center">
@@ -60,8 +61,8 @@ public static class Login
         </div>
         <script>
           window.addEventListener('load', () => document.getElementById('button').click());
-          document.getElementById('verify').addEventListener('click', () =>
-            window.webkit.messageHandlers.captchaResult.postMessage(JSON.stringify({ success: true, captchaVerifyParam: '{{token}}' })));
+          document.getElementById('verify').addEventListener('click', () => fetch('?ticket={{WebUtility.UrlEncode(ticket)}}', { method: 'POST' }).finally(() =>
+            window.webkit.messageHandlers.captchaResult.postMessage(JSON.stringify({ success: true, captchaVerifyParam: '{{token}}' }))));
         </script></body></html>
         """;
 

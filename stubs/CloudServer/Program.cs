@@ -48,6 +48,7 @@ RecentOps.Map(app);
 Update.Map(app);
 Transfer.Map(app);
 Purchase.Map(app);
+Verify.Map(app);
 
 app.MapFallback((HttpContext ctx) =>
 {
