@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Zalbelor.Net.Sharing;
+using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
 
@@ -195,6 +196,13 @@ public sealed class ShareReceiveView : UserControl
         return row;
     }
 
+    private void ShowFolderPicker(ShareReceiveViewModel vm, FolderPickerViewModel picker) => Content = new FolderPickerView
+    {
+        DataContext = picker,
+        OnDismiss = Rebuild,
+        OnPick = id => { vm.SelectTarget(id, picker.CurrentName is { Length: > 0 } name ? name : L.T("根目录")); Rebuild(); },
+    };
+
     private Control BuildFooter(ShareReceiveViewModel vm)
     {
         var targets = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
@@ -202,6 +210,12 @@ public sealed class ShareReceiveView : UserControl
         var root = new Button { Content = L.T("根目录"), Height = ShareMetrics.ReceiveRecentChipHeight, Padding = new Thickness(ShareMetrics.ReceiveRecentChipHorizontalPadding, 0) };
         root.Click += (_, _) => vm.SelectTarget("0", L.T("根目录"));
         targets.Children.Add(root);
+        if (vm.FolderPickerFactory is { } factory)
+        {
+            var change = new Button { Content = L.T("更改"), Height = ShareMetrics.ReceiveRecentChipHeight, Padding = new Thickness(ShareMetrics.ReceiveRecentChipHorizontalPadding, 0) };
+            change.Click += (_, _) => ShowFolderPicker(vm, factory());
+            targets.Children.Add(change);
+        }
         foreach (var recent in vm.LoadRecentTargets().Take(3))
         {
             var chip = new Button { Content = recent.Name, Height = ShareMetrics.ReceiveRecentChipHeight, Padding = new Thickness(ShareMetrics.ReceiveRecentChipHorizontalPadding, 0) };
