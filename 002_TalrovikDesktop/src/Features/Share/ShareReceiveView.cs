@@ -196,11 +196,16 @@ public sealed class ShareReceiveView : UserControl
         return row;
     }
 
-    private void ShowFolderPicker(ShareReceiveViewModel vm, FolderPickerViewModel picker) => Content = new FolderPickerView
+    private void ShowFolderPicker(ShareReceiveViewModel vm, FolderPickerViewModel picker) => Content = new Border
     {
-        DataContext = picker,
-        OnDismiss = Rebuild,
-        OnPick = id => { vm.SelectTarget(id, picker.CurrentName is { Length: > 0 } name ? name : L.T("根目录")); Rebuild(); },
+        Background = Brush("X115.Surface"),
+        CornerRadius = new CornerRadius(ShareMetrics.ReceiveQrCardCornerRadius),
+        Child = new FolderPickerView
+        {
+            DataContext = picker,
+            OnDismiss = Rebuild,
+            OnPick = id => { vm.SelectTarget(id, picker.CurrentName is { Length: > 0 } name ? name : L.T("根目录")); Rebuild(); },
+        },
     };
 
     private Control BuildFooter(ShareReceiveViewModel vm)
