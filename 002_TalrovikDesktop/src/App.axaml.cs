@@ -287,6 +287,12 @@ public class App : Application
                 },
                 RestoreMainWindow);
             mainWindow.AttachWebDownloadOverlay(webDownload);
+            TransferFolderOrchestrator? webDownloadFolders = null;
+            services.DownloadFromWeb = (files, folders) => new WebDownloadStarter(
+                () => services.Transfers.DownloadEngine,
+                () => webDownloadFolders ??= new TransferFolderOrchestrator(services.ApiClient, services.Transfers.DownloadEngine),
+                (count, _) => new DownloadDestinationPicker(services.Settings, services.DownloadDirectory, () => mainWindow)
+                    .ChooseAsync(L.F("{0} 项", count))).DownloadAsync(files, folders);
 
             // Heal a leftover "shut down after transfers" schedule.
             ShutdownScheduler.ResetOnceIfNeeded(services.Settings);

@@ -131,6 +131,22 @@ public class TransferTests : IDisposable
     }
 
     [Fact]
+    public async Task AWebRequestWithNoSizeTakesTheNameAndSizeFromItsAddress()
+    {
+        using var client = await SignedInAsync();
+        var source = RandomFile("web.bin", 300_000);
+        var pickCode = (await UploadAsync(client, source)).PickCode!;
+        var target = Path.Combine(_dir, "out");
+        using var engine = Downloads(client, "web");
+        engine.EnqueueBatch([new DownloadRequest { PickCode = pickCode, FileName = pickCode, FileSize = 0, DestinationDirectory = target, ResolveNameOnStart = true }], null, null, true);
+
+        await Until(() => engine.GetTask(pickCode)!.TaskStatus is DownloadTaskState.Status.Completed or DownloadTaskState.Status.Failed);
+
+        Assert.Equal(300_000, engine.GetTask(pickCode)!.TotalBytes);
+        Assert.Equal(Sha1(source), Sha1(Path.Combine(target, "web.bin")));
+    }
+
+    [Fact]
     public async Task ExpiredLinkIsRefreshedAndTheDownloadCompletes()
     {
         using var client = await SignedInAsync();

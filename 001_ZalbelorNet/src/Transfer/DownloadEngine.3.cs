@@ -340,6 +340,10 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
             {
                 UpdateLocked(taskId, t => t with { ExpectedSha1 = responseSha1 });
             }
+            if (_tasks[index].TotalBytes <= 0 && fileSize > 0)
+            {
+                UpdateLocked(taskId, t => t with { TotalBytes = fileSize });
+            }
             if (_tasks[index].NeedsNameResolution && !string.IsNullOrEmpty(info.FileName))
             {
                 // 地址拿到时解析文件名
