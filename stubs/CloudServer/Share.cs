@@ -542,7 +542,7 @@ public static class Share
         var owner = Owner(s);
         var to = long.TryParse(args.Arg("to_cid"), out var t) ? t : 0;
         if (to != 0 && !a.Nodes.Any(n => n.Id == to && n.IsDir && !n.Deleted)) return Api.Fail(20004, "目标目录不存在");
-        var nodes = Ids(args.Arg("file_ids")).Select(id => owner.Nodes.FirstOrDefault(n => n.Id == id && !n.Deleted && IsBelow(owner, s.FolderId, n.Id))).ToList();
+        var nodes = Ids(args.Arg("file_ids")).Select(id => owner.Nodes.FirstOrDefault(n => n.Id == id && !n.Deleted && (id == s.FolderId || IsBelow(owner, s.FolderId, n.Id)))).ToList();
         if (nodes.Count == 0 || nodes.Any(n => n is null)) return Api.Fail(4500013, "文件不存在");
         foreach (var n in nodes) CopyTree(owner, n!, a, to);
         s.Actions.Add((State.RandomHex(4), a.UserId, $"复制了 {nodes.Count} 个文件", State.Now));
