@@ -43,7 +43,12 @@ public static class MainDetailFactory
             WriteNotifications = events,
             CurrentUserId = () => services.SessionStore.Session?.UserId,
             DownloadAsync = (item, _) => services.DownloadFile?.Invoke(item) ?? Task.FromResult(false),
-            UploadFiles = (paths, target, toast) => services.Transfers.Uploads.Enqueue(paths, target, null),
+            UploadFiles = (paths, target, toast) =>
+            {
+                // Picked or dropped folders go through the folder upload (tree made on the drive), files to the queue.
+                if (paths.Where(p => !Directory.Exists(p)).ToList() is { Count: > 0 } files) services.Transfers.Uploads.Enqueue(files, target, null);
+                foreach (var folder in paths.Where(Directory.Exists)) _ = UploadFolderAsync(services, services.Transfers, toast, folder, target);
+            },
             CloudModel = Cloud(),
             OpenCloudDownloadPage = () => services.Messenger.Send(new NavigateToCloudDownloadMessage()),
             OnSessionExpired = () => services.Logout(),
