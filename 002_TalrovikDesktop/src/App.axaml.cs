@@ -295,6 +295,19 @@ public class App : Application
                 () => webDownloadFolders ??= new TransferFolderOrchestrator(services.ApiClient, services.Transfers.DownloadEngine),
                 (count, _) => new DownloadDestinationPicker(services.Settings, services.DownloadDirectory, () => mainWindow)
                     .ChooseAsync(L.F("{0} 项", count))).DownloadAsync(files, folders);
+            services.DownloadFile = async item =>
+            {
+                var dir = await new DownloadDestinationPicker(services.Settings, services.DownloadDirectory, () => mainWindow).ChooseAsync(item.Name);
+                if (string.IsNullOrEmpty(dir) || !item.IsFolder && string.IsNullOrEmpty(item.PickCode)) return false;
+                if (!item.IsFolder) services.Transfers.DownloadEngine.Enqueue(item.PickCode!, item.Name, item.Size, dir, expectedSha1: item.Sha1);
+                else
+                {
+                    services.Transfers.DownloadEngine.EnqueuePreparingFolder(item.Id, item.Name, dir);
+                    (webDownloadFolders ??= new TransferFolderOrchestrator(services.ApiClient, services.Transfers.DownloadEngine))
+                        .StartFolderEnumeration(item.Id, item.Name, item.Id, item.PickCode ?? "", System.IO.Path.Combine(dir, item.Name));
+                }
+                return true;
+            };
 
             // Heal a leftover "shut down after transfers" schedule.
             ShutdownScheduler.ResetOnceIfNeeded(services.Settings);
