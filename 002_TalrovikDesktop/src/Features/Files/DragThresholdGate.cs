@@ -46,7 +46,7 @@ internal sealed class DragThresholdGate
     {
         ArgumentNullException.ThrowIfNull(source);
         source.AddHandler(InputElement.PointerPressedEvent, (_, args) =>
-            _origin = canStart is null || canStart(args.Source) ? TopLevelPoint(args) : null);
+            _origin = canStart is null || canStart(args.Source) ? TopLevelPoint(args) : null, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
         source.AddHandler(InputElement.PointerReleasedEvent, (_, _) => Reset());
         // A capture lost without a release would otherwise leave the old origin armed for the next
         // movement on this row.
