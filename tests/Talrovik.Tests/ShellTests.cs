@@ -70,7 +70,7 @@ public class ShellTests
             manager.SetLanguage("en");
             Assert.Equal("All files", L.T("全部文件"));
             manager.SetLanguage("zh-Hant");
-            Assert.Equal("全部檔案", L.T("全部文件"));
+            Assert.Equal("設置", L.T("设置"));
             manager.SetLanguage("zh-Hans");
             Assert.Equal("全部文件", L.T("全部文件"));
             Assert.Equal("未知的文本", L.T("未知的文本"));

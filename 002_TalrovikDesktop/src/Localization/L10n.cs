@@ -2,13 +2,14 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Text.Json;
 using Avalonia.Platform;
+using Zalbelor.Net.Ebook.Reader;
 
 namespace Talrovik.Desktop.Localization;
 
 /// <summary>
 /// The string catalog. Keys are the Simplified-Chinese source texts (plus a few symbolic keys);
-/// the tables for each language are Assets/Strings/{code}.json. A key missing from the current
-/// table falls back to the zh-Hans table, then to the key itself.
+/// the tables are Assets/Strings/{code}.json (zh-Hans, en; zh-Hant is converted from zh-Hans). A key
+/// missing from the current table falls back to the zh-Hans table, then to the key itself.
 /// </summary>
 public sealed class L10n : INotifyPropertyChanged
 {
@@ -18,6 +19,7 @@ public sealed class L10n : INotifyPropertyChanged
     private readonly Dictionary<string, IReadOnlyDictionary<string, string>> _loaded = new(StringComparer.Ordinal);
     private IReadOnlyDictionary<string, string> _table = new Dictionary<string, string>();
     private IReadOnlyDictionary<string, string> _source = new Dictionary<string, string>();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> _traditional = new(StringComparer.Ordinal);
 
     private L10n() => Load();
 
@@ -35,7 +37,9 @@ public sealed class L10n : INotifyPropertyChanged
         {
             if (string.IsNullOrEmpty(key)) return key ?? string.Empty;
             if (_table.TryGetValue(key, out var v)) return v;
-            return _source.TryGetValue(key, out var s) ? s : key;
+            var text = _source.TryGetValue(key, out var s) ? s : key;
+            // Traditional Chinese is the Simplified text through the library's OpenCC conversion.
+            return Language == "zh-Hant" ? _traditional.GetOrAdd(text, t => ChineseVariantConverter.Convert(t, ChineseVariant.Traditional)) : text;
         }
     }
 
