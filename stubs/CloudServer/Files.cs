@@ -1,6 +1,6 @@
 // Stand-in for the service's file endpoints (API host "webapi"): listing, search, folders, rename,
 // move/copy with name conflicts, delete to the recycle bin and back, star/top/hide/score, remarks,
-// labels, shortcuts, file info and paths. Works on each account's folder tree in State (Node); what
+// labels, shortcuts, folder covers and image thumbnails, file info and paths. Works on each account's folder tree in State (Node); what
 // it returns is computed from that tree. /_admin/files puts a file with its bytes on an account.
 using System.Globalization;
 
@@ -15,6 +15,7 @@ public sealed partial class Node
     public int Score { get; set; }
     public string Remark { get; set; } = "";
     public bool ShowPlayLong { get; set; }
+    public long CoverId { get; set; }
     public DateTimeOffset? Opened { get; set; }
     public DateTimeOffset? DeletedAt { get; set; }
     public List<long> LabelIds { get; } = [];
@@ -111,10 +112,10 @@ public static class Files
             }
             return Api.Ok();
         });
-        Route("GET", "label/files", (_, a, args) =>
+        Route("GET", "label/files", (ctx, a, args) =>
         {
             var hits = Alive(a).Where(n => n.LabelIds.Any(l => l.ToString() == args.Arg("label_id"))).OrderBy(n => n.Name, StringComparer.Ordinal).ToList();
-            return Page(a, hits, args, "0");
+            return Page(ctx, a, hits, args, "0");
         });
         Extract.Map(Route);
         BatchRename.Map(Route);
@@ -201,6 +202,12 @@ public static class Files
                 return n is not null && ctx.Request.Cookies["img_token"] == State.Sha1Hex(pickCode)
                     ? Results.Bytes(n.Data ?? [], "image/" + Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant()) : Results.StatusCode(403);
             }
+        });
+        app.MapGet("/webapi/files/thumb/{pickCode}", (string pickCode) =>
+        {
+            lock (State.Gate)
+                return State.Accounts.SelectMany(x => x.Nodes).FirstOrDefault(x => x.PickCode == pickCode && !x.Deleted) is { Data: { } data } n
+                    ? Results.Bytes(data, "image/" + Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant()) : Results.NotFound();
         });
         Route("GET", "files/exif", (_, a, args) => Find(a, args.Arg("file_id")) is { IsDir: false } n
             ? Api.Ok(ImageSize(n.Data ?? []) is var (w, h) ? new { w, h, e = ExifTags(n.Data ?? []) } : null) : Missing());
@@ -335,12 +342,17 @@ public static class Files
         file_count = Alive(a).Count(n => n.LabelIds.Contains(l.Id)),
     };
 
-    private static object Row(Account a, Node n) => new
+    /// <summary>The thumbnail address the list gives ("u"): an image file's own, a folder's cover image's.</summary>
+    private static string Thumb(HttpContext ctx, Account a, Node n) =>
+        (n.IsDir ? Find(a, n.CoverId.ToString()) : n) is { IsDir: false } img && TypeExts["2"].Contains(Path.GetExtension(img.Name).TrimStart('.').ToLowerInvariant())
+            ? $"https://webapi.{State.Domain(ctx)}/files/thumb/{img.PickCode}" : "";
+
+    private static object Row(HttpContext ctx, Account a, Node n) => new
     {
         fid = n.Id.ToString(), pid = n.ParentId.ToString(), n = n.Name, fc = n.IsDir ? 0 : 1, s = Size(a, n),
         ico = n.IsDir ? "" : Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant(), sha = n.Sha1, pc = n.PickCode,
         m = n.Starred ? 1 : 0, top = n.Top ? 1 : 0, hdf = n.Hidden ? 1 : 0, score = n.Score, remark = n.Remark.Trim().Length > 0 ? 1 : 0,
-        show_play_long = n.ShowPlayLong ? 1 : 0,
+        show_play_long = n.ShowPlayLong ? 1 : 0, u = Thumb(ctx, a, n),
         tp = n.Created.ToUnixTimeSeconds(), te = n.Modified.ToUnixTimeSeconds(), to = n.Opened?.ToUnixTimeSeconds() ?? 0,
         star_time = n.StarTime?.ToUnixTimeSeconds() ?? 0,
         fl = n.LabelIds.Select(id => a.Labels.FirstOrDefault(l => l.Id == id)).OfType<Label>().Select(l => LabelJson(a, l)),
@@ -370,14 +382,14 @@ public static class Files
         return nodes;
     }
 
-    private static IResult Page(Account a, List<Node> nodes, Dictionary<string, string> args, string cid, object? extra = null)
+    private static IResult Page(HttpContext ctx, Account a, List<Node> nodes, Dictionary<string, string> args, string cid, object? extra = null)
     {
         int offset = int.TryParse(args.Arg("offset"), out var o) ? o : 0, limit = int.TryParse(args.Arg("limit"), out var l) ? l : 30;
         return Results.Json(new
         {
             state = true, error = "", errNo = 0, count = nodes.Count, offset, cid, page_size = limit,
             path = cid == "0" || !long.TryParse(cid, out var c) ? PathOf(a, -1) : PathOf(a, c),
-            data = nodes.Skip(offset).Take(limit).Select(n => Row(a, n)),
+            data = nodes.Skip(offset).Take(limit).Select(n => Row(ctx, a, n)),
             order = args.GetValueOrDefault("o") ?? "user_utime", is_asc = args.Arg("asc") == "1" ? 1 : 0,
             fc_mix = args.Arg("fc_mix") == "1" ? 1 : 0, last_utime = State.Now.ToUnixTimeSeconds(),
         });
@@ -396,7 +408,7 @@ public static class Files
         var ordered = nodes.OrderByDescending(n => n.Top);
         if (args.Arg("fc_mix") != "1") ordered = ordered.ThenByDescending(n => n.IsDir);
         ordered = args.Arg("asc") == "1" ? ordered.ThenBy(key) : ordered.ThenByDescending(key);
-        return Page(a, ordered.ThenBy(n => n.Id).ToList(), args, cid);
+        return Page(ctx, a, ordered.ThenBy(n => n.Id).ToList(), args, cid);
     }
 
     private static IResult Search(HttpContext ctx, Account a, Dictionary<string, string> args)
@@ -405,7 +417,7 @@ public static class Files
         var keyword = args.Arg("search_value");
         var hits = Filter(a, Alive(a).Where(n => (c == 0 || IsUnder(a, n.ParentId, c)) && n.Name.Contains(keyword, StringComparison.OrdinalIgnoreCase)), args)
             .OrderByDescending(n => n.Modified).ThenBy(n => n.Id).ToList();
-        return Page(a, hits, args, c.ToString());
+        return Page(ctx, a, hits, args, c.ToString());
     }
 
     private static IResult Info(HttpContext ctx, Account a, Dictionary<string, string> args)
@@ -538,6 +550,7 @@ public static class Files
             if (args.TryGetValue("hidden", out var hidden)) n.Hidden = hidden == "1";
             if (args.TryGetValue("score", out var score)) n.Score = Math.Clamp(int.Parse(score), 0, 5);
             if (args.TryGetValue("show_play_long", out var show)) n.ShowPlayLong = show == "1";
+            if (args.TryGetValue("cover", out var cover)) n.CoverId = long.TryParse(cover, out var c) ? c : 0;
         }
         return Api.Ok();
     }

@@ -46,7 +46,7 @@ public sealed class CachedThumbImage : Decorator
 
     private static async Task<ThumbResponse> FetchAsync(Uri url)
     {
-        using var response = await Http.GetAsync(url).ConfigureAwait(false);
+        using var response = await Http.GetAsync(Zalbelor.Net.Networking.HostOverride.Apply(url)).ConfigureAwait(false);
         return new ThumbResponse((int)response.StatusCode, response.Content.Headers.ContentType?.MediaType,
             response.RequestMessage?.RequestUri, await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false));
     }

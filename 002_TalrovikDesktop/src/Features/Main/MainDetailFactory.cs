@@ -32,6 +32,7 @@ public static class MainDetailFactory
         var cache = new FileListCache(fileCacheDirectory);
         CloudDownloadViewModel? cloud = null;
         FileBrowserEventsAdapter? events = null;
+        var textLoader = new Preview.PreviewContentLoader(api, AppCrypto.NewDownloadService(api), new HttpClient());
         CloudDownloadViewModel Cloud() => cloud ??= new CloudDownloadViewModel(services, new CloudDownloadService(api));
         FilesEnvironment Env() => new()
         {
@@ -51,6 +52,8 @@ public static class MainDetailFactory
             },
             CloudModel = Cloud(),
             OpenCloudDownloadPage = () => services.Messenger.Send(new NavigateToCloudDownloadMessage()),
+            FetchTextFile = async (pickCode, ct) => System.Text.Encoding.UTF8.GetString(
+                await textLoader.FetchBytesAsync(await textLoader.ResolveSourceAsync(pickCode, "", ct), ct)),
             OnSessionExpired = () => services.Logout(),
             PresentSpaceGuideIfNeeded = services.PresentSpaceGuideIfNeeded,
         };
