@@ -23,7 +23,7 @@ public class FilesTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private async Task<FilesViewModel> OpenFreshFolderAsync()
+    private async Task<FilesViewModel> OpenFreshFolderAsync(IFileBrowserEvents? events = null)
     {
         _client = StubServer.Client();
         await new AuthService(_client).PasswordLoginAsync("tester", "test-pass-1");
@@ -34,6 +34,7 @@ public class FilesTests : IDisposable
             FileListCache = new FileListCache(Path.Combine(_dir, "cache")),
             Settings = new SettingsStore(Path.Combine(_dir, "settings.json")),
             CurrentUserId = () => 100001,
+            Events = events,
         };
         var vm = new FilesViewModel(env, dispatch: a => a());
         var folder = await files.CreateFolderReturningIdAsync("0", "vm-" + Guid.NewGuid().ToString("N")[..8]);
@@ -169,5 +170,25 @@ public class FilesTests : IDisposable
         await ops.LoadAsync();
 
         Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == id && i.OldName == "before");
+    }
+
+    [Fact]
+    public async Task AnUploadSettledInTheOpenFolderReloadsIt()
+    {
+        var uploads = new Uploads();
+        var vm = await OpenFreshFolderAsync(new FileBrowserEventsAdapter(uploads, new CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger(), a => a()));
+        await new FileService(_client!).CreateFolderReturningIdAsync(vm.CurrentDirectoryId, "arrived");
+
+        uploads.Settle(vm.CurrentDirectoryId);
+        for (int i = 0; i < 50 && vm.Items.Count == 0; i++) await Task.Delay(100);
+
+        Assert.Equal("arrived", Assert.Single(vm.Items).Name);
+    }
+
+    private sealed class Uploads : Talrovik.Desktop.Features.FamilyShare.IUploadCompletionEvents
+    {
+        public event Action<string>? UploadTaskCompleted { add { } remove { } }
+        public event Action<string>? UploadDirectorySettled;
+        public void Settle(string dirId) => UploadDirectorySettled?.Invoke(dirId);
     }
 }

@@ -120,6 +120,13 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         }
         LoadHistory();
         _env.Settings.SettingChanged += OnSettingChanged;
+        if (_env.Events is { } events) { events.UploadDirectorySettled += OnDirectoryWritten; events.ExtractTaskCompleted += OnDirectoryWritten; }
+    }
+
+    /// <summary>An upload or extract into the folder on screen finished: reload it.</summary>
+    private void OnDirectoryWritten(string dirId)
+    {
+        if (dirId == CurrentDirectoryId) _ = RefreshAfterOperationAsync();
     }
 
     /// <summary>Raised with the directory being left, before a navigation.</summary>
@@ -765,6 +772,7 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     public void Dispose()
     {
         _env.Settings.SettingChanged -= OnSettingChanged;
+        if (_env.Events is { } events) { events.UploadDirectorySettled -= OnDirectoryWritten; events.ExtractTaskCompleted -= OnDirectoryWritten; }
         CancelSearchRequest();
     }
 }
