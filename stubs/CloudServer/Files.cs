@@ -236,7 +236,7 @@ public static class Files
 
     /// <summary>The tags of a JPEG's EXIF segment (IFD0 and the Exif IFD) under the names the client reads
     /// ("Image.Make", "Photo.FNumber"); empty for anything else.</summary>
-    private static Dictionary<string, string> ExifTags(byte[] d)
+    internal static Dictionary<string, string> ExifTags(byte[] d)
     {
         var names = new Dictionary<int, string> { [0x010F] = "Image.Make", [0x0110] = "Image.Model", [0x829A] = "Photo.ExposureTime",
             [0x829D] = "Photo.FNumber", [0x8827] = "Photo.ISOSpeedRatings", [0x9003] = "Photo.DateTimeOriginal", [0x9209] = "Photo.Flash",
@@ -353,7 +353,7 @@ public static class Files
         ["star_time"] = n => n.StarTime ?? DateTimeOffset.MinValue,
     };
 
-    private static readonly Dictionary<string, string[]> TypeExts = new()
+    internal static readonly Dictionary<string, string[]> TypeExts = new()
     {
         ["1"] = ["txt", "doc", "docx", "xls", "xlsx", "ppt", "pptx", "pdf", "md"], ["2"] = ["jpg", "jpeg", "png", "gif", "bmp", "webp"],
         ["3"] = ["mp3", "flac", "wav", "aac", "m4a"], ["4"] = ["mp4", "mkv", "avi", "mov", "ts"], ["5"] = ["zip", "rar", "7z", "tar", "gz"],

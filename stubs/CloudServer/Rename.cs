@@ -1,7 +1,10 @@
 // Stand-in for the service's batch rename (API host "webapi", batch_rename/*): a session holds the
 // chosen files; rules (the form's func_list) give each a new name for preview; saving renames the
-// files and keeps a rename history; saved rule combinations are kept per account.
+// files and keeps a rename history; saved rule combinations are kept per account. Music, image and add-time
+// rules compose names from tokens (rename_str) over the listen library's entry or the file name, the stored
+// EXIF shot time or the file's times; a CSV rule reads "old,new" rows from the uploaded file.
 using System.Globalization;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace CloudServer;
@@ -99,6 +102,10 @@ public static class BatchRename
         var stem = name[..^ext.Length];
         string Get(string key) => c.GetValueOrDefault(key) ?? "";
         int Int(string key, int def) => int.TryParse(Get(key), out var v) ? v : def;
+        if (rule == "csv") return CsvNames(a, Get("file_pick_code")).GetValueOrDefault(node.Name) ?? name;
+        var type = ext.TrimStart('.').ToUpperInvariant();
+        var shot = DateTime.TryParseExact(Files.ExifTags(node.Data ?? []).GetValueOrDefault("Photo.DateTimeOriginal"), "yyyy:MM:dd HH:mm:ss",
+            CultureInfo.InvariantCulture, DateTimeStyles.None, out var t) ? t : node.Created.LocalDateTime;
         stem = rule switch
         {
             "findAndReplace" when Get("findStr").Length > 0 => new Regex(Regex.Escape(Get("findStr")), Get("ignore") is "true" or "1" ? RegexOptions.IgnoreCase : RegexOptions.None)
@@ -109,9 +116,48 @@ public static class BatchRename
             "resetAllFileName" => Get("fileName") + (index + Int("startSerial", 1)).ToString(CultureInfo.InvariantCulture).PadLeft(Int("serialLen", 1), '0'),
             "capsLook" => Get("func") switch { "1" => stem.ToUpperInvariant(), "2" => stem.ToLowerInvariant(), _ => CultureInfo.InvariantCulture.TextInfo.ToTitleCase(stem.ToLowerInvariant()) },
             "addParent" => a.Nodes.FirstOrDefault(n => n.Id == node.ParentId)?.Name is { } parent ? (Int("position", 1) == 1 ? parent + "_" + stem : stem + "_" + parent) : stem,
+            "audio" when Files.TypeExts["3"].Contains(type.ToLowerInvariant()) => Compose(Get("rename_str"), Music(a, node, stem, type)),
+            "image" when Files.TypeExts["2"].Contains(type.ToLowerInvariant()) => Compose(Get("rename_str"), new() { ["原文件名"] = stem, ["时间"] = Stamp(shot), ["类型"] = type }),
+            "addTime" => Compose(Get("rename_str"), new()
+            {
+                ["原文件名"] = stem, ["时间"] = Stamp((Int("type", 1) switch { 1 => node.Created, 2 => node.Modified, _ => State.Now }).LocalDateTime),
+            }),
             _ => stem,
         };
         return stem + ext;
+    }
+
+    private static string Stamp(DateTime t) => t.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
+
+    /// <summary>The tokens of rename_str (the client strips its commas) joined by "_"; a token without a value drops out.</summary>
+    private static string Compose(string tokens, Dictionary<string, string?> values) =>
+        string.Join("_", Regex.Matches(tokens, string.Join('|', values.Keys)).Select(m => values[m.Value]).Where(v => !string.IsNullOrEmpty(v))) is { Length: > 0 } s ? s : values["原文件名"]!;
+
+    /// <summary>A song's tags from its listen-library entry (title, first person, the collection relating it, release date),
+    /// else from an "artist - title" file name.</summary>
+    private static Dictionary<string, string?> Music(Account a, Node node, string stem, string type)
+    {
+        var lib = a.Libraries[1].Entries;
+        var entry = lib.FirstOrDefault(e => !e.IsCollection && e.Files.Contains(node.Id));
+        var parts = (entry?.Title ?? stem).Split(" - ", 2);
+        return new()
+        {
+            ["原文件名"] = stem, ["歌名"] = parts[^1], ["艺术家"] = entry?.People.FirstOrDefault().Value ?? (parts.Length > 1 ? parts[0] : null),
+            ["专辑"] = entry is null ? null : lib.FirstOrDefault(e => e.Children.Contains(entry.Id))?.Title, ["时间"] = entry?.ReleaseDate, ["类型"] = type,
+        };
+    }
+
+    /// <summary>The "old name,new name" rows of the uploaded CSV file (quoted cells as the client's template writes them).</summary>
+    private static Dictionary<string, string> CsvNames(Account a, string pickCode)
+    {
+        var rows = new Dictionary<string, string>();
+        var text = a.Nodes.FirstOrDefault(n => !n.Deleted && n.PickCode == pickCode)?.Data is { } d ? Encoding.UTF8.GetString(d).TrimStart('\uFEFF') : "";
+        foreach (var line in text.Split('\n'))
+        {
+            var cells = Regex.Matches(line.TrimEnd('\r'), "(?<=^|,)(\"(?:[^\"]|\"\")*\"|[^,]*)").Select(m => m.Value.StartsWith('"') ? m.Value[1..^1].Replace("\"\"", "\"") : m.Value).ToList();
+            if (cells.Count > 1 && cells[1].Trim().Length > 0) rows.TryAdd(cells[0], cells[1].Trim());
+        }
+        return rows;
     }
 
     private static string ReplaceFirst(string s, string what) => s.IndexOf(what, StringComparison.Ordinal) is var i and >= 0 ? s.Remove(i, what.Length) : s;

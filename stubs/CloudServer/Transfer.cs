@@ -180,7 +180,8 @@ public static class Transfer
             var inner = State.Sha1Hex($"{user.UserId}{f["fileid"]}{f["target"]}{f["appid"]}");
             if (f["sig"] != State.Sha1Hex(UserKey(user.UserId) + inner).ToUpperInvariant())
                 return Api.Fail(10003, "签名无效");
-            if (!long.TryParse(f["target"].Replace("U_1_", ""), out var cid) || cid != 0 && !user.Nodes.Any(n => n.Id == cid && n.IsDir && !n.Deleted))
+            // -11 is the service's hidden folder for rename CSVs: its files stay out of the tree.
+            if (!long.TryParse(f["target"].Replace("U_1_", ""), out var cid) || cid is not (0 or -11) && !user.Nodes.Any(n => n.Id == cid && n.IsDir && !n.Deleted))
                 return Api.Fail(20001, "目标文件夹不存在");
             // An upload path ("a/b") is made (or found) under the target; the file goes into its last folder.
             long? rootCid = null;

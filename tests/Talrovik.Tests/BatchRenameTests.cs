@@ -53,6 +53,22 @@ public class BatchRenameTests : IDisposable
     }
 
     [Fact]
+    public async Task CsvRuleRenamesFromTheImportedFile()
+    {
+        var (vm, _, _) = await OpenAsync("a.txt", "b.txt");
+        var csv = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+        await File.WriteAllTextAsync(csv, "原文件名,新文件名\r\na.txt,\"c, d.txt\"\r\n");
+
+        vm.Rules = [new RenameRule(RenameRuleType.Csv)];
+        await vm.ImportCsvAsync(0, csv);
+        await vm.PreviewTask!;
+        File.Delete(csv);
+
+        Assert.Equal(["c, d.txt", "b.txt"], vm.Rows.Select(r => r.NewName));
+        vm.Finish();
+    }
+
+    [Fact]
     public async Task ManualEditKeepsOnlyTheLastExtension()
     {
         var (vm, _, _) = await OpenAsync(".env", "a.tar.gz");
