@@ -133,10 +133,10 @@ public partial class BatchRenameView
             var chip = PlainButton(BuildTokenChip(captured, all),
                 L.T("拖动排序；点击移除"));
             chip.Margin = new Thickness(0, 0, 8, 8);
-            // Clicking a chip removes it and rebuilds the whole rules UI, so captured lists and
-            // chips never outlive one edit. Remove drops only the first match if a token is
-            // duplicated.
-            chip.Click += (_, _) => { selected.Remove(captured); WriteTokens(index, selected); ApplyRulesToUi(); };
+            // Clicking a chip removes it from the stored list (a drag reorder may have changed it
+            // since this form was built) and rebuilds the whole rules UI. Remove drops only the
+            // first match if a token is duplicated.
+            chip.Click += (_, _) => { var current = ReadTokens(index); current.Remove(captured); WriteTokens(index, current); ApplyRulesToUi(); };
             // Chips are keyed by token text, so a duplicated token leaves only its last chip
             // reachable during reorder.
             chipButtons[captured] = chip;
@@ -197,7 +197,7 @@ public partial class BatchRenameView
             chip.Margin = new Thickness(0, 0, 8, 8);
             // Adding from the pool doesn't check for duplicates, so the same token can be selected
             // more than once.
-            chip.Click += (_, _) => { selected.Add(captured); WriteTokens(index, selected); ApplyRulesToUi(); };
+            chip.Click += (_, _) => { var current = ReadTokens(index); current.Add(captured); WriteTokens(index, current); ApplyRulesToUi(); };
             pool.Children.Add(chip);
         }
         stack.Children.Add(pool);
