@@ -196,4 +196,17 @@ public class TransferTests : IDisposable
         Assert.All(sentAtResume, sent => Assert.True(sent >= 1 << 20));
         Assert.Equal(UploadTaskState.Status.Completed, second.GetTask(id)!.TaskStatus);
     }
+
+    [Fact]
+    public async Task BatchProgressFollowsTheBytesOfARunningUploadBetweenParts()
+    {
+        using var client = await SignedInAsync();
+        var source = RandomFile("batch.bin", 4 << 20);
+        using var up = new UploadEngine(Uploads(client), Path.Combine(_dir, "up-batch")) { SpeedLimitBytesPerSec = 1 << 20 };
+        up.Enqueue([source], "0", null);
+        var id = up.Tasks[0].Id;
+        // Mid-part, the batch the floating ball shows holds the same bytes as the transfer list.
+        await Until(() => up.GetTask(id)!.SentBytes is var sent && sent % (1 << 20) != 0 && up.BatchProgress.DoneBytes == sent);
+        Assert.Equal(4 << 20, up.BatchProgress.TotalBytes);
+    }
 }

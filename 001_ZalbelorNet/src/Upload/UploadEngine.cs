@@ -64,7 +64,7 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
     public IReadOnlyList<UploadTaskState> Tasks { get { lock (_sync) return _tasks.Select(WithLive).ToList(); } }
     public IReadOnlyDictionary<string, long> Speeds { get { lock (_sync) return new Dictionary<string, long>(_speeds); } }
     public long TotalSpeed { get { lock (_sync) return _speeds.Values.Sum(); } }
-    public TransferBatchProgress BatchProgress { get { lock (_sync) return _batch.Progress; } }
+    public TransferBatchProgress BatchProgress { get { lock (_sync) return _batch.Progress with { DoneBytes = _batch.Progress.DoneBytes + _tasks.Sum(t => Live(t) - t.SentBytes) }; } }
     public int TaskCount { get { lock (_sync) return _tasks.Count; } }
     public int PendingTotal { get { lock (_sync) return _tasks.Count(t => t.TaskStatus is UploadTaskState.Status.Waiting or UploadTaskState.Status.Hashing or UploadTaskState.Status.Running); } }
     public int ActiveWorkTotal { get { lock (_sync) return _tasks.Count(t => IsActiveWork(t.TaskStatus)); } }
