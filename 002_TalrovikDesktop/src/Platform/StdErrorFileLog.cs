@@ -19,7 +19,7 @@ internal static class StdErrorFileLog
 
     public static string LogDirectory =>
         Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "Talrovik",
             "logs");
 
