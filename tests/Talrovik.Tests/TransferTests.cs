@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using Talrovik.Desktop.Features.Transfer;
 using Talrovik.Desktop.Features.Upload;
+using Talrovik.Desktop.Localization;
 using Zalbelor.Net.Auth;
 using Zalbelor.Net.Crypto;
 using Zalbelor.Net.Files;
@@ -97,5 +98,10 @@ public class TransferTests : IDisposable
 
         foreach (var rel in sources)
             Assert.Equal(File.ReadAllBytes(Path.Combine(local, rel)), File.ReadAllBytes(Path.Combine(_dir, "out", folderName, rel)));
+
+        using var vm = new TransferViewModel(new DownloadEngineFacade(down), new UploadEngineFacade(up), action => action());
+        using var detail = new TransferDetailViewModel(vm, new TransferDetailTarget("d1", TransferKind.Download), new TransferFileRevealer(), action => action());
+        Assert.Equal(L.F("{0} ({1}个文件)", folderName, 3), detail.HeaderTitle);
+        Assert.Equal(sources.Order(), detail.Blocks.Select(b => b.Label).Order());
     }
 }

@@ -12,6 +12,8 @@ namespace Talrovik.Desktop.Features.Transfer;
 /// <summary>The transfer page: download/upload tabs, queue-wide actions, and one row per task or folder.</summary>
 public sealed class TransferView : UserControl
 {
+    private readonly Border _detail = new() { IsVisible = false, Background = new SolidColorBrush(Colors.Black, 0.3) };
+
     public TransferView()
     {
         var tabs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(16, 12) };
@@ -29,7 +31,20 @@ public sealed class TransferView : UserControl
         DockPanel.SetDock(tabs, Dock.Top);
         root.Children.Add(tabs);
         root.Children.Add(new ScrollViewer { Content = list, Margin = new Thickness(16, 0, 16, 16) });
-        Content = root;
+        Content = new Panel { Children = { root, _detail } };
+    }
+
+    private void ShowDetail(TransferItem item)
+    {
+        if (DataContext is not TransferViewModel model) return;
+        var vm = new TransferDetailViewModel(model, new TransferDetailTarget(item.Id, item.Kind), new TransferFileRevealer());
+        _detail.Child = new TransferDetailView(vm, () =>
+        {
+            vm.Dispose();
+            _detail.Child = null;
+            _detail.IsVisible = false;
+        });
+        _detail.IsVisible = true;
     }
 
     private static Button Command(string text, string command)
@@ -65,6 +80,9 @@ public sealed class TransferView : UserControl
             open.Click += (_, _) => new TransferFileRevealer().RevealFile(path);
             actions.Children.Add(open);
         }
+        var detailButton = new Button { Content = TransferDetailViewModel.PanelTitle };
+        detailButton.Click += (_, _) => ShowDetail(item);
+        actions.Children.Add(detailButton);
         actions.Children.Add(Action(item.Group == TransferGroup.Completed ? L.T("移除") : L.T("取消"), item, vm => vm.CancelCommand));
 
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(0, 6) };
