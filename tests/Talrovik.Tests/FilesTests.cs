@@ -1,4 +1,6 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Talrovik.Desktop;
+using Talrovik.Desktop.Features.FamilyShare;
 using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Features.RecycleBin;
 using Zalbelor.Net.Auth;
@@ -23,7 +25,7 @@ public class FilesTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private async Task<FilesViewModel> OpenFreshFolderAsync()
+    private async Task<FilesViewModel> OpenFreshFolderAsync(IFileBrowserEvents? events = null)
     {
         _client = StubServer.Client();
         await new AuthService(_client).PasswordLoginAsync("tester", "test-pass-1");
@@ -34,6 +36,7 @@ public class FilesTests : IDisposable
             FileListCache = new FileListCache(Path.Combine(_dir, "cache")),
             Settings = new SettingsStore(Path.Combine(_dir, "settings.json")),
             CurrentUserId = () => 100001,
+            Events = events,
         };
         var vm = new FilesViewModel(env, dispatch: a => a());
         var folder = await files.CreateFolderReturningIdAsync("0", "vm-" + Guid.NewGuid().ToString("N")[..8]);
@@ -61,6 +64,26 @@ public class FilesTests : IDisposable
 
         await vm.MoveAsync([Named(vm, "notes")], Named(vm, "target").Id);
         Assert.Equal("target", Assert.Single(vm.Items).Name);
+    }
+
+    private sealed class Uploads : IUploadCompletionEvents
+    {
+        public event Action<string> UploadTaskCompleted = delegate { };
+        public event Action<string> UploadDirectorySettled = delegate { };
+        public void Done(string dir) => UploadTaskCompleted(dir);
+    }
+
+    [Fact]
+    public async Task AnUploadFinishedInTheOpenFolderShowsInTheList()
+    {
+        var uploads = new Uploads();
+        using var events = new FileBrowserEventsAdapter(uploads, new WeakReferenceMessenger(), a => a());
+        var vm = await OpenFreshFolderAsync(events);
+        await new FileService(_client!).CreateFolderReturningIdAsync(vm.CurrentDirectoryId, "arrived");
+
+        uploads.Done(vm.CurrentDirectoryId);
+        for (var i = 0; i < 50 && vm.Items.Count == 0; i++) await Task.Delay(100);
+        Assert.Equal("arrived", Assert.Single(vm.Items).Name);
     }
 
     [Fact]

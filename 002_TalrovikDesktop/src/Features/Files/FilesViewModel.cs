@@ -120,6 +120,19 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         }
         LoadHistory();
         _env.Settings.SettingChanged += OnSettingChanged;
+        if (_env.Events is { } events)
+        {
+            events.UploadTaskCompleted += OnDirectoryWritten;
+            events.UploadDirectorySettled += OnDirectoryWritten;
+            events.ExtractTaskCompleted += OnDirectoryWritten;
+            events.ShareReceiveCompleted += OnDirectoryWritten;
+        }
+    }
+
+    /// <summary>An upload, extraction or received share landed in a directory: the open one lists again.</summary>
+    private void OnDirectoryWritten(string directoryId)
+    {
+        if (!_isHistoryList && directoryId == CurrentDirectoryId) _ = RefreshAfterOperationAsync();
     }
 
     /// <summary>Raised with the directory being left, before a navigation.</summary>
@@ -765,6 +778,13 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     public void Dispose()
     {
         _env.Settings.SettingChanged -= OnSettingChanged;
+        if (_env.Events is { } events)
+        {
+            events.UploadTaskCompleted -= OnDirectoryWritten;
+            events.UploadDirectorySettled -= OnDirectoryWritten;
+            events.ExtractTaskCompleted -= OnDirectoryWritten;
+            events.ShareReceiveCompleted -= OnDirectoryWritten;
+        }
         CancelSearchRequest();
     }
 }
