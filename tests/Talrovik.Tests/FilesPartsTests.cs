@@ -1,4 +1,9 @@
 using System.IO.Compression;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Talrovik.Desktop.Features.Files;
 using Zalbelor.Net.Auth;
 using Zalbelor.Net.Extract;
@@ -37,4 +42,23 @@ public class FilesPartsTests
 
         Assert.Equal(["c.txt", "pack.zip"], (await files.ListAsync(dir)).Items.Select(i => i.Name).Order());
     }
+
+    [Fact]
+    public Task HiddenModeCodeIsTypedAfterClickingTheBoxes() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        string? sent = null;
+        var view = new SecurityVerifyView { Verify = c => Task.FromResult<string?>(sent = c), Delay = _ => Task.CompletedTask };
+        var window = new Window { Content = new UserControl { Focusable = true, Content = new Border { Background = Avalonia.Media.Brushes.White, Child = view } }, Width = 600, Height = 700 };
+        window.Show();
+        await Task.Delay(50);
+        var box = view.GetVisualDescendants().OfType<Border>().First(b => b.Width == 48);
+        var at = box.TranslatePoint(new Point(24, 24), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        window.KeyTextInput("123456");
+        await Task.Delay(50);
+        window.Close();
+        Assert.Equal("123456", sent);
+        return 0;
+    }, CancellationToken.None);
 }

@@ -229,7 +229,7 @@ public partial class SecurityVerifyView : UserControl
             var active = i == _code.Length && _phase == VerifyPhase.Input;
             row.Children.Add(CodeBox(filled, active));
         }
-        var panel = new Panel { Margin = new Thickness(28, 0, 28, 0) };
+        var panel = new Panel { Margin = new Thickness(28, 0, 28, 0), Background = Brushes.Transparent };
         panel.Children.Add(row);
         // Clicking anywhere on the boxes sends keyboard focus back to the hidden field.
         panel.PointerPressed += (_, _) => _hiddenField.Focus();
