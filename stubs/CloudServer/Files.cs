@@ -1,7 +1,8 @@
 // Stand-in for the service's file endpoints (API host "webapi"): listing, search, folders, rename,
 // move/copy with name conflicts, delete to the recycle bin and back, star/top/hide/score, remarks,
-// labels, shortcuts, file info and paths. Works on each account's folder tree in State (Node); what
-// it returns is computed from that tree. /_admin/files puts a file with its bytes on an account.
+// labels, shortcuts, file info and paths, and a plain page standing in for the web document preview.
+// Works on each account's folder tree in State (Node); what it returns is computed from that tree.
+// /_admin/files puts a file with its bytes on an account.
 using System.Globalization;
 
 namespace CloudServer;
@@ -208,6 +209,16 @@ public static class Files
         Route("POST", "rb/revert", RecycleRevert);
         Route("POST", "rb/clean", RecycleClean);
         Route("GET", "user/vip_limit", (_, a, _) => Results.Json(new { state = true, data = new { user_limit = new { limit_numbers = a.VipMark != 0 ? 30 : 15 } } }));
+
+        // The web document preview page (main host, ?ct=preview&ac=location&pickcode=): a plain page naming the file.
+        app.MapGet("/115/", (HttpContext ctx) =>
+        {
+            string? pickCode = ctx.Request.Query["pickcode"];
+            lock (State.Gate)
+                return ctx.Request.Query["ct"] == "preview" && State.Accounts.SelectMany(x => x.Nodes).FirstOrDefault(x => x.PickCode == pickCode && !x.Deleted) is { } n
+                    ? Results.Content($"<html><body><h3>{System.Net.WebUtility.HtmlEncode(n.Name)}</h3><p>{n.Data?.Length ?? 0} B</p></body></html>", "text/html; charset=utf-8")
+                    : Results.NotFound();
+        });
 
         app.MapPost("/_admin/files", async (HttpContext ctx, long user_id, string pid, string name) =>
         {
