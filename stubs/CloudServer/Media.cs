@@ -2,7 +2,8 @@
 // definitions and play_quality_access from the account's level (non-VIP gets SD/HD, 1080P and the original
 // file answer with an upgrade tip), HLS playlists cut over the stored file's bytes, the original file with
 // Range, audio play info, the plain download link (from_play) and audio_info (lyrics from a sibling .lrc file), subtitles (sibling .srt/.ass/.vtt
-// files) and the remembered choice, the definition choice, the media list of a folder, and play history.
+// files) and the remembered choice, the definition choice, the media list of a folder (also as the plain folder
+// list asked for videos), and play history.
 // Media links carry a token; POST /_admin/media/expire makes every link given out so far answer 403, as an
 // expired CDN link does, so the client must fetch fresh play info. POST /_admin/media/put adds a file.
 using System.Globalization;
@@ -53,6 +54,7 @@ public static class Media
             return Api.Ok();
         }));
         app.MapGet("/webapi/files/medialist", (HttpContext ctx) => Locked(ctx, MediaList));
+        app.MapGet("/webapi/files", (HttpContext ctx) => Locked(ctx, FolderVideos));
         app.MapGet("/webapi/files/play_history", (HttpContext ctx) => Locked(ctx, (_, a, q) =>
             Api.Ok(new { time = a.PlayHistory.GetValueOrDefault((q.Arg("pick_code"), Category(q))) })));
         app.MapPost("/webapi/files/play_history", Task<IResult> (HttpContext ctx) => LockedForm(ctx, (a, args) =>
@@ -201,6 +203,23 @@ public static class Media
             return Results.Json(new { state = false, errNo = 50028, error = "文件不存在或不是音频" });
         ctx.Response.Cookies.Append("CDNT", Token(), new CookieOptions { Path = "/" });
         return Results.Json(new { state = true, errNo = 0, error = "", audio_url = Cdn(ctx, n, "file." + Ext(n.Name)) + $"?duration={Duration(n)}" });
+    }
+
+    /// <summary>The plain folder list asked for videos only (type=4): the player's list when it is opened from a folder.</summary>
+    private static IResult FolderVideos(HttpContext ctx, Account a, Dictionary<string, string> q)
+    {
+        var items = a.Nodes.Where(s => !s.IsDir && !s.Deleted && s.ParentId.ToString(CultureInfo.InvariantCulture) == q.Arg("cid")
+            && VideoExt.Contains(Ext(s.Name))).OrderBy(s => s.Name, StringComparer.Ordinal).ToList();
+        int offset = int.TryParse(q.Arg("offset"), out var o) ? o : 0, limit = int.TryParse(q.Arg("limit"), out var l) ? l : 500;
+        return Results.Json(new
+        {
+            state = true, errno = 0, error = "", count = items.Count, offset,
+            data = items.Skip(offset).Take(limit).Select(s => new
+            {
+                fid = s.Id.ToString(CultureInfo.InvariantCulture), n = s.Name, pc = s.PickCode, s = s.Data?.Length ?? 0,
+                play_long = Duration(s), current_time = a.PlayHistory.GetValueOrDefault((s.PickCode, 1)), played_end = 0, u = "", vdi = 2,
+            }),
+        });
     }
 
     private static IEnumerable<Node> Siblings(Account a, Node n) =>
