@@ -1,6 +1,4 @@
-using CommunityToolkit.Mvvm.Messaging;
 using Talrovik.Desktop;
-using Talrovik.Desktop.Features.FamilyShare;
 using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Features.RecycleBin;
 using Zalbelor.Net.Auth;
@@ -64,26 +62,6 @@ public class FilesTests : IDisposable
 
         await vm.MoveAsync([Named(vm, "notes")], Named(vm, "target").Id);
         Assert.Equal("target", Assert.Single(vm.Items).Name);
-    }
-
-    private sealed class Uploads : IUploadCompletionEvents
-    {
-        public event Action<string> UploadTaskCompleted = delegate { };
-        public event Action<string> UploadDirectorySettled = delegate { };
-        public void Done(string dir) => UploadTaskCompleted(dir);
-    }
-
-    [Fact]
-    public async Task AnUploadFinishedInTheOpenFolderShowsInTheList()
-    {
-        var uploads = new Uploads();
-        using var events = new FileBrowserEventsAdapter(uploads, new WeakReferenceMessenger(), a => a());
-        var vm = await OpenFreshFolderAsync(events);
-        await new FileService(_client!).CreateFolderReturningIdAsync(vm.CurrentDirectoryId, "arrived");
-
-        uploads.Done(vm.CurrentDirectoryId);
-        for (var i = 0; i < 50 && vm.Items.Count == 0; i++) await Task.Delay(100);
-        Assert.Equal("arrived", Assert.Single(vm.Items).Name);
     }
 
     [Fact]
@@ -192,5 +170,25 @@ public class FilesTests : IDisposable
         await ops.LoadAsync();
 
         Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == id && i.OldName == "before");
+    }
+
+    [Fact]
+    public async Task AnUploadSettledInTheOpenFolderReloadsIt()
+    {
+        var uploads = new Uploads();
+        var vm = await OpenFreshFolderAsync(new FileBrowserEventsAdapter(uploads, new CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger(), a => a()));
+        await new FileService(_client!).CreateFolderReturningIdAsync(vm.CurrentDirectoryId, "arrived");
+
+        uploads.Settle(vm.CurrentDirectoryId);
+        for (int i = 0; i < 50 && vm.Items.Count == 0; i++) await Task.Delay(100);
+
+        Assert.Equal("arrived", Assert.Single(vm.Items).Name);
+    }
+
+    private sealed class Uploads : Talrovik.Desktop.Features.FamilyShare.IUploadCompletionEvents
+    {
+        public event Action<string>? UploadTaskCompleted { add { } remove { } }
+        public event Action<string>? UploadDirectorySettled;
+        public void Settle(string dirId) => UploadDirectorySettled?.Invoke(dirId);
     }
 }

@@ -120,19 +120,13 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         }
         LoadHistory();
         _env.Settings.SettingChanged += OnSettingChanged;
-        if (_env.Events is { } events)
-        {
-            events.UploadTaskCompleted += OnDirectoryWritten;
-            events.UploadDirectorySettled += OnDirectoryWritten;
-            events.ExtractTaskCompleted += OnDirectoryWritten;
-            events.ShareReceiveCompleted += OnDirectoryWritten;
-        }
+        if (_env.Events is { } events) { events.UploadDirectorySettled += OnDirectoryWritten; events.ExtractTaskCompleted += OnDirectoryWritten; }
     }
 
-    /// <summary>An upload, extraction or received share landed in a directory: the open one lists again.</summary>
-    private void OnDirectoryWritten(string directoryId)
+    /// <summary>An upload or extract into the folder on screen finished: reload it.</summary>
+    private void OnDirectoryWritten(string dirId)
     {
-        if (!_isHistoryList && directoryId == CurrentDirectoryId) _ = RefreshAfterOperationAsync();
+        if (dirId == CurrentDirectoryId) _ = RefreshAfterOperationAsync();
     }
 
     /// <summary>Raised with the directory being left, before a navigation.</summary>
@@ -778,13 +772,7 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     public void Dispose()
     {
         _env.Settings.SettingChanged -= OnSettingChanged;
-        if (_env.Events is { } events)
-        {
-            events.UploadTaskCompleted -= OnDirectoryWritten;
-            events.UploadDirectorySettled -= OnDirectoryWritten;
-            events.ExtractTaskCompleted -= OnDirectoryWritten;
-            events.ShareReceiveCompleted -= OnDirectoryWritten;
-        }
+        if (_env.Events is { } events) { events.UploadDirectorySettled -= OnDirectoryWritten; events.ExtractTaskCompleted -= OnDirectoryWritten; }
         CancelSearchRequest();
     }
 }
