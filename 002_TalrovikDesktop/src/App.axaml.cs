@@ -98,20 +98,6 @@ public class App : Application
                     PurchaseCenterWindow.Present(a.FromAnchor(), services);
             };
 
-            // The download entry of the file pages and the player: a file goes to the download queue
-            // in the chosen folder; a folder, or a cancelled folder choice, queues nothing.
-            services.DownloadFile = async item =>
-            {
-                if (item.IsFolder || string.IsNullOrEmpty(item.PickCode))
-                    return false;
-                var dir = await new DownloadDestinationPicker(services.Settings, services.DownloadDirectory, () => mainWindow).ChooseAsync(item.Name);
-                if (string.IsNullOrEmpty(dir))
-                    return false;
-                services.Transfers.Downloads.Enqueue(item.PickCode, item.Name, item.Size, dir, item.Sha1);
-                services.FlyToTransfers(false, item.Ext);
-                return true;
-            };
-
             services.OnPurchaseQrCodeEvent = e =>
                 Dispatcher.UIThread.Post(() => PurchaseCenterWindow.HandlePushEvent(e));
 
