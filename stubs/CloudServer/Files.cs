@@ -1,7 +1,8 @@
 // Stand-in for the service's file endpoints (API host "webapi"): listing, search, folders, rename,
 // move/copy with name conflicts, delete to the recycle bin and back, star/top/hide/score, remarks,
-// labels, shortcuts, folder covers and image thumbnails, file info and paths. Works on each account's folder tree in State (Node); what
-// it returns is computed from that tree. /_admin/files puts a file with its bytes on an account.
+// labels, shortcuts, folder covers and image thumbnails, file info and paths, and a plain page standing in for the
+// web document preview. Works on each account's folder tree in State (Node); what it returns is computed from that
+// tree. /_admin/files puts a file with its bytes on an account.
 using System.Globalization;
 
 namespace CloudServer;
@@ -216,6 +217,16 @@ public static class Files
         Route("POST", "rb/clean", RecycleClean);
         Route("GET", "user/vip_limit", (_, a, _) => Results.Json(new { state = true, data = new { user_limit = new { limit_numbers = a.VipMark != 0 ? 30 : 15 } } }));
 
+        // The web document preview page (main host, ?ct=preview&ac=location&pickcode=): a plain page naming the file.
+        app.MapGet("/115/", (HttpContext ctx) =>
+        {
+            string? pickCode = ctx.Request.Query["pickcode"];
+            lock (State.Gate)
+                return ctx.Request.Query["ct"] == "preview" && State.Accounts.SelectMany(x => x.Nodes).FirstOrDefault(x => x.PickCode == pickCode && !x.Deleted) is { } n
+                    ? Results.Content($"<html><body><h3>{System.Net.WebUtility.HtmlEncode(n.Name)}</h3><p>{n.Data?.Length ?? 0} B</p></body></html>", "text/html; charset=utf-8")
+                    : Results.NotFound();
+        });
+
         app.MapPost("/_admin/files", async (HttpContext ctx, long user_id, string pid, string name) =>
         {
             using var body = new MemoryStream();
@@ -243,7 +254,7 @@ public static class Files
 
     /// <summary>The tags of a JPEG's EXIF segment (IFD0 and the Exif IFD) under the names the client reads
     /// ("Image.Make", "Photo.FNumber"); empty for anything else.</summary>
-    private static Dictionary<string, string> ExifTags(byte[] d)
+    internal static Dictionary<string, string> ExifTags(byte[] d)
     {
         var names = new Dictionary<int, string> { [0x010F] = "Image.Make", [0x0110] = "Image.Model", [0x829A] = "Photo.ExposureTime",
             [0x829D] = "Photo.FNumber", [0x8827] = "Photo.ISOSpeedRatings", [0x9003] = "Photo.DateTimeOriginal", [0x9209] = "Photo.Flash",
@@ -365,7 +376,7 @@ public static class Files
         ["star_time"] = n => n.StarTime ?? DateTimeOffset.MinValue,
     };
 
-    private static readonly Dictionary<string, string[]> TypeExts = new()
+    internal static readonly Dictionary<string, string[]> TypeExts = new()
     {
         ["1"] = ["txt", "doc", "docx", "xls", "xlsx", "ppt", "pptx", "pdf", "md"], ["2"] = ["jpg", "jpeg", "png", "gif", "bmp", "webp"],
         ["3"] = ["mp3", "flac", "wav", "aac", "m4a"], ["4"] = ["mp4", "mkv", "avi", "mov", "ts"], ["5"] = ["zip", "rar", "7z", "tar", "gz"],
