@@ -1,5 +1,6 @@
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Settings;
+using Talrovik.Desktop.Features.Share;
 using Talrovik.Desktop.Features.Update;
 using Talrovik.Desktop.Platform.Association;
 using Talrovik.Desktop.Platform.Notifications;
@@ -218,5 +219,32 @@ public class SettingsTests : IDisposable
         opener.HandleDownloadCompleted(Done(null));
 
         Assert.Equal([file], shell.Opened);
+    }
+
+    [Fact]
+    public void CopiedMagnetIsOfferedOnceAndNotWithTheSettingOff()
+    {
+        var settings = Store();
+        var board = new TestBoard();
+        var offered = new List<string>();
+        using var clipboard = new AppClipboard(board, board);
+        clipboard.Register(new MagnetClipboardListener(() => true, settings, offered.Add));
+        board.WriteText("magnet:?xt=urn:btih:0123456789abcdef0123456789abcdef01234567");
+        clipboard.Poll();
+        clipboard.Poll();
+        Assert.Single(offered);
+        settings.SetBool("autoDetectMagnet", false);
+        board.WriteText("magnet:?xt=urn:btih:1123456789abcdef0123456789abcdef01234567");
+        clipboard.Poll();
+        Assert.Single(offered);
+    }
+
+    private sealed class TestBoard : IClipboardAccess, IClipboardSequence
+    {
+        private string? _text;
+        private long _sequence;
+        public string? ReadText() => _text;
+        public void WriteText(string text) => (_text, _sequence) = (text, _sequence + 1);
+        public long Current() => _sequence;
     }
 }
