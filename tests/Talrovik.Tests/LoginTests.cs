@@ -1,8 +1,10 @@
 using System.Text.Json;
+using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Login;
 using Talrovik.Desktop.Localization;
 using Zalbelor.Net.Auth;
 using Zalbelor.Net.Networking;
+using Zalbelor.Net.Support;
 using Zalbelor.Net.Tests;
 
 namespace Talrovik.Tests;
@@ -231,5 +233,27 @@ public class LoginTests
 
         Assert.Equal(QrStatus.Confirmed, await new QrLoginService(web).PollStatusAsync(token));
         Assert.Equal(100001, Assert.IsType<LoginOutcome.Success>(await new QrLoginService(web).FinishLoginAsync(token)).Session.UserId);
+    }
+
+    [Fact]
+    public async Task AddedAccountIsSavedAndSwitchingBringsBackTheFirst()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var services = new AppServices(new SettingsStore(Path.Combine(dir, "settings.json")),
+            new SessionStore(SessionStorageFactory.CreateDefault(Path.Combine(dir, "session"))),
+            new ClientInfo("1.0.0", "test-device", "test"), messenger: new CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger(),
+            transferStateDirectory: Path.Combine(dir, "transfer"), dispatch: a => a());
+        async Task<Session> SignInAsync(string account, string password) =>
+            Assert.IsType<LoginOutcome.Success>(await new AuthService(services.ApiClient).PasswordLoginAsync(account, password)).Session;
+
+        services.CompleteLogin(await SignInAsync("tester", "test-pass-1"));
+        services.BeginAddAccount();
+        Assert.False(services.IsLoggedIn);
+        services.CompleteLogin(await SignInAsync("tester3", "test-pass-3"));
+        Assert.Equal(2, services.SavedAccountStore.Accounts.Count);
+
+        await services.SwitchAccountAsync(100001);
+        Assert.Equal(100001, services.SessionStore.Session?.UserId);
+        Assert.True(services.IsLoggedIn);
     }
 }
