@@ -218,11 +218,11 @@ public static class Files
         Route("GET", "user/vip_limit", (_, a, _) => Results.Json(new { state = true, data = new { user_limit = new { limit_numbers = a.VipMark != 0 ? 30 : 15 } } }));
 
         // The web document preview page (main host, ?ct=preview&ac=location&pickcode=): a plain page naming the file.
-        app.MapGet("/115/", (HttpContext ctx) =>
+        app.MapGet("/{label}/", (HttpContext ctx) =>
         {
             string? pickCode = ctx.Request.Query["pickcode"];
             lock (State.Gate)
-                return ctx.Request.Query["ct"] == "preview" && State.Accounts.SelectMany(x => x.Nodes).FirstOrDefault(x => x.PickCode == pickCode && !x.Deleted) is { } n
+                return ctx.Items["host"] is string host && host.Count(c => c == '.') == 1 && ctx.Request.Query["ct"] == "preview" && State.Accounts.SelectMany(x => x.Nodes).FirstOrDefault(x => x.PickCode == pickCode && !x.Deleted) is { } n
                     ? Results.Content($"<html><body><h3>{System.Net.WebUtility.HtmlEncode(n.Name)}</h3><p>{n.Data?.Length ?? 0} B</p></body></html>", "text/html; charset=utf-8")
                     : Results.NotFound();
         });

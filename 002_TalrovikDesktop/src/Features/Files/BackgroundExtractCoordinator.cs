@@ -99,6 +99,7 @@ public sealed partial class BackgroundExtractCoordinator : ObservableObject
 
     /// <summary>
     /// 「后台解压」：进度面板关闭，当前任务照常运行，进度留在状态栏，完成后经 <see cref="CompletedToast"/> 通知。
+    /// 面板由调用方关闭、任务本就在运行，所以这里无事可做。
     /// </summary>
     public void Detach() { }
 
