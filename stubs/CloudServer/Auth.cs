@@ -119,6 +119,7 @@ public static class Auth
         {
             Seid = cookies["SEID"], Cookies = cookies, UserId = a.UserId, DeviceId = args.Arg("device_id"), Renewed = State.Now,
         };
+        a.HiddenMode = false; // the client starts every sign-in outside hidden mode and never reads it back
         foreach (var (name, value) in cookies)
             ctx.Response.Cookies.Append(name, value, new CookieOptions { Domain = "." + State.Domain(ctx), Path = "/", HttpOnly = true });
         Console.WriteLine($"[login] {a.UserName} ({a.UserId}) via {ctx.Request.Path}");

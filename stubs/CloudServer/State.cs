@@ -22,7 +22,7 @@ public sealed partial class Account
     [JsonIgnore] public string VipName { get; set; } = "";
     [JsonIgnore] public DateTimeOffset? VipExpire { get; set; }
     [JsonIgnore] public List<Node> Nodes { get; } = [];
-    [JsonIgnore] public long UsedBytes => Nodes.Where(n => !n.IsDir && !n.Deleted).Sum(n => (long)(n.Data?.Length ?? 0));
+    [JsonIgnore] public long UsedBytes => Nodes.Where(n => !n.IsDir).Sum(n => (long)(n.Data?.Length ?? 0));
 }
 
 /// <summary>A file or folder of an account's tree (id 0 is the root).</summary>

@@ -71,7 +71,7 @@ public sealed class ApiClient : IDisposable
                 (body, response) = await SendOnceAsync(endpoint, url, key, ct).ConfigureAwait(false);
             }
         }
-        Options.OnRequestSucceeded?.Invoke(response.RequestMessage ?? new HttpRequestMessage(new HttpMethod(endpoint.Method), url));
+        Options.OnRequestSucceeded?.Invoke(new HttpRequestMessage(new HttpMethod(endpoint.Method), url));
         return (body, response);
     }
 
