@@ -79,6 +79,14 @@ internal sealed class DragThresholdGate
     }
 
     /// <summary>
+    /// As <see cref="Exceeded"/>, against the caller's <paramref name="threshold"/>; the origin is the
+    /// last accepted press on any element this gate watches, <paramref name="source"/> among them.
+    /// </summary>
+    internal bool Met(InputElement source, PointerEventArgs args, double threshold) =>
+        _origin is { } origin && TopLevelPoint(args) is var now
+        && (Math.Abs(now.X - origin.X) > threshold || Math.Abs(now.Y - origin.Y) > threshold);
+
+    /// <summary>
     /// Top-level-root–relative position, so press and move points share one
     /// coordinate space.
     /// </summary>

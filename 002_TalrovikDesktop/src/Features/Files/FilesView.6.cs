@@ -208,7 +208,7 @@ public partial class FilesView : UserControl
             // threshold from a press on a handle.
             if (vm.DraggingIds.Count > 0
                 || !args.GetCurrentPoint(source).Properties.IsLeftButtonPressed
-                || !_rowDragGate.Exceeded(args))
+                || !_rowDragGate.Met(source, args, ClipDragCoordinator.DragStartThreshold))
             {
                 return;
             }
@@ -226,12 +226,12 @@ public partial class FilesView : UserControl
                     // before the call returns its task; later completion goes through the
                     // EndInternalRowDrag callback.
                     _ = ClipDragCoordinator.DragOutAsync(
-                        args,
-                        ids,
-                        sourceDirectoryIds,
-                        StartRowDragAsync,
-                        _rowDragPointerPressed,
+                        storage,
+                        vm.DragPickCodeForIds(ids),
+                        vm.DragDataForIds(ids),
+                        source,
                         DragDropEffects.Move,
+                        sourceDirectoryIds,
                         EndInternalRowDrag,
                         sourceDirectoryId => ReloadSourceDirectoryAfterDrag(vm, sourceDirectoryId));
                 }

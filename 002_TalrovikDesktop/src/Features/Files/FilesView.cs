@@ -85,7 +85,7 @@ public partial class FilesView : UserControl
     private Point _marqueePointer;
     private readonly DragThresholdGate _rowDragGate = new();
     private static int _rowDragStartedForGesture;
-    private PointerPressedEventArgs? _rowDragPointerPressed;
+    internal PointerPressedEventArgs? _rowDragPointerPressed;
     private DispatcherTimer? _marqueeScrollTimer;
     private int _gridColumns;
     private readonly FilesClipboardState _detachedClipboard = new();

@@ -489,6 +489,13 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     /// <summary>A drag from a selected row carries the whole selection, otherwise just that row.</summary>
     public IReadOnlyList<string> DragIds(string id) => IsSelected(id) ? Items.Where(i => Selection.Contains(i.Id)).Select(i => i.Id).ToList() : [id];
 
+    /// <summary>Pick codes of the dragged files, one a line, for a drop outside the app.</summary>
+    public string DragPickCodeForIds(IReadOnlyList<string> ids) =>
+        string.Join('\n', Items.Where(i => ids.Contains(i.Id) && !string.IsNullOrEmpty(i.PickCode)).Select(i => i.PickCode));
+
+    /// <summary>The dragged ids as the panes and folder rows read them (<see cref="FilesInternalDragOver.Format"/>).</summary>
+    public string DragDataForIds(IReadOnlyList<string> ids) => string.Join(',', ids);
+
     /// <summary>Rows may be dropped into the open folder only while it lists a plain directory.</summary>
     public bool CanAcceptInternalMoveDrop => !IsSearchResult && !IsHistoryList && ActiveLabelFilter is null && !StarredOnly;
 
