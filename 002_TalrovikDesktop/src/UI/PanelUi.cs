@@ -21,6 +21,22 @@ public static class PanelUi
             VerticalAlignment = VerticalAlignment.Center,
         };
 
+    /// <summary>A brush of the control's theme by its full resource key; grey when missing.</summary>
+    public static IBrush ResourceBrush(this Control owner, string key) =>
+        owner.TryFindResource(key, owner.ActualThemeVariant, out var value) && value is IBrush brush ? brush : Brushes.Gray;
+
+    /// <summary>A one-line text in a theme colour, cut with an ellipsis when too long.</summary>
+    public static TextBlock TrimmedText(this Control owner, string text, double size, string colorKey, FontWeight weight = FontWeight.Normal) =>
+        new() { Text = text, FontSize = size, Foreground = owner.ResourceBrush(colorKey), FontWeight = weight, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+
+    /// <summary>A plain text button that runs <paramref name="click"/>.</summary>
+    public static Button TextButton(string text, Action click, bool enabled = true)
+    {
+        var button = new Button { Content = text, IsEnabled = enabled, Padding = new Thickness(10, 4) };
+        button.Click += (_, _) => click();
+        return button;
+    }
+
     public static ClientIcon Icon(ThemeBrush theme, ClientIconAsset asset, double size, string colorKey) =>
         new() { Asset = asset, Size = size, Foreground = theme[colorKey] };
 

@@ -54,8 +54,7 @@ public sealed class ShareReceiveView : UserControl
         if (e.PropertyName is { } name && Watched.Contains(name)) Rebuild();
     }
 
-    private IBrush Brush(string key) =>
-        this.TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush brush ? brush : Brushes.Gray;
+    private IBrush Brush(string key) => this.ResourceBrush(key);
 
     private TextBlock Text(string text, double size, string colorKey, FontWeight weight = FontWeight.Normal) =>
         new() { Text = text, FontSize = size, Foreground = Brush(colorKey), FontWeight = weight, TextTrimming = TextTrimming.CharacterEllipsis };
