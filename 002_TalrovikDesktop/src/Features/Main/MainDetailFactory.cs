@@ -57,6 +57,16 @@ public static class MainDetailFactory
             OnSessionExpired = () => services.Logout(),
             PresentSpaceGuideIfNeeded = services.PresentSpaceGuideIfNeeded,
         };
+        // 云下载「查看」：文件夹任务打开该文件夹，文件任务打开其所在文件夹（文件页的目录导航）
+        async Task ViewCloudTaskFileAsync(CloudDownloadViewModel page, string fileId)
+        {
+            try
+            {
+                var info = await fileService.FileInfoAsync(fileId).ConfigureAwait(true);
+                services.Messenger.Send(new NavigateToFolderMessage(info.IsFolder ? fileId : info.PathNodes.LastOrDefault()?.Id is { Length: > 0 } parent ? parent : "0"));
+            }
+            catch (Exception ex) { page.ErrorMessage = (ex as Zalbelor.Net.Networking.ApiException)?.LocalizedMessage ?? ex.Message; }
+        }
         return route => route switch
         {
             SidebarRoute.AllFiles => new FilesWorkspaceViewModel(Env()),
@@ -71,7 +81,7 @@ public static class MainDetailFactory
             SidebarRoute.Transfer => new TransferViewModel(
                 new DeferredDownloadEngineFacade(services.EnsureTransfers(transferStateDirectory)),
                 new DeferredUploadEngineFacade(services.Transfers)),
-            SidebarRoute.CloudDownload => Cloud(),
+            SidebarRoute.CloudDownload => Cloud().Also(page => page.OnViewFile = id => _ = ViewCloudTaskFileAsync(page, id)),
             SidebarRoute.Share => new ShareListViewModel(services, new ShareService(api), copyToClipboard: services.CopyText),
             SidebarRoute.FamilyShare => new FamilyShareViewModel(services, new FamilyShareService(api), fileService, new ContactService(api),
                 uploadQueue: services.Transfers.Uploads, downloadQueue: services.Transfers.Downloads, uploadEvents: services.Transfers.UploadEvents),
