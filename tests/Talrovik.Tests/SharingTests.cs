@@ -53,6 +53,28 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
+    public async Task ACustomAccessCodeIsSentOnlyWhenItFillsTheFourLetterOrDigitSlots()
+    {
+        var services = await SignInAsync();
+        var service = new ShareService(services.ApiClient);
+        var created = await service.CreateAsync([(await PutAsync("code-me.txt", "hi")).ToString()]);
+        var vm = new ShareListViewModel(services, service, dispatch: a => a());
+        await vm.ReloadAsync();
+        var link = vm.Items.Single(s => s.ShareCode == created.ShareCode);
+
+        foreach (var refused in new[] { "a!", "x" })
+        {
+            await vm.ApplyCustomCodeOneAsync(refused, link);
+            Assert.Equal("请输入4位字母或数字", vm.Toast.Current?.Text);
+        }
+        await vm.ReloadAsync();
+        Assert.Equal(created.ReceiveCode, vm.Items.Single(s => s.ShareCode == created.ShareCode).ReceiveCode);
+
+        await vm.ApplyCustomCodeOneAsync("k9k9", link);
+        Assert.Equal("k9k9", vm.Items.Single(s => s.ShareCode == created.ShareCode).ReceiveCode);
+    }
+
+    [Fact]
     public async Task FamilyShareDetailBrowsesAndMakesAFolder()
     {
         await StubServer.AdminAsync(HttpMethod.Post, "/_admin/vip?user_id=100003&mark=1&name=vip&days=30");

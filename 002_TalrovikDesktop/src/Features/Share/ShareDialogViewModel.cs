@@ -216,13 +216,17 @@ public sealed partial class ShareDialogViewModel : ObservableObject
             _services.ShowMembershipGuide(MembershipGuideConfig.CustomShareCode);
             return;
         }
+        // 自定义访问码经 4 格输入：只收字母与数字，未填满 4 格不发送
+        var slots = new CustomCodeSlots();
+        slots.Reset(custom);
+        if (type == ShareCodeType.Custom && !slots.IsComplete) { ShowToast(L.T("请输入4位字母或数字")); return; }
         try
         {
             string newCode;
             if (type == ShareCodeType.Random) newCode = await _service.ChangeAccessCodeAsync(code).ConfigureAwait(true);
             else
             {
-                newCode = type == ShareCodeType.None ? "" : (custom ?? "").Trim();
+                newCode = type == ShareCodeType.None ? "" : slots.Value;
                 await _service.UpdateAsync([code], receiveCode: newCode).ConfigureAwait(true);
             }
             if (_prefs is not null)

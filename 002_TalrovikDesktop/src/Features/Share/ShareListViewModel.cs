@@ -477,6 +477,11 @@ namespace Talrovik.Desktop.Features.Share {
         }
         internal Task ApplyCustomCodeAsync(string code, CancellationToken ct = default) {
             ArgumentNullException.ThrowIfNull(code);
+            // 自定义访问码经 4 格输入：只收字母与数字，未填满 4 格不发送
+            var slots = new CustomCodeSlots();
+            slots.Reset(code);
+            if (!slots.IsComplete) { ShowToast(L.T("请输入4位字母或数字"), true); return Task.CompletedTask; }
+            code = slots.Value;
             // The codes are captured before the dialog closes, so the request uses the selection
             // the dialog was opened for.
             var codes = SelectedCodes;
@@ -585,6 +590,10 @@ namespace Talrovik.Desktop.Features.Share {
         internal Task ApplyCustomCodeOneAsync(string code, ShareSnapshot link, CancellationToken ct = default) {
             ArgumentNullException.ThrowIfNull(code);
             ArgumentNullException.ThrowIfNull(link);
+            var slots = new CustomCodeSlots();
+            slots.Reset(code);
+            if (!slots.IsComplete) { ShowToast(L.T("请输入4位字母或数字"), true); return Task.CompletedTask; }
+            code = slots.Value;
             CustomCodeTarget = null;
             return RunOneAsync(L.F("访问码已变更为 {0}", code),
                 c => _service.UpdateAsync([link.ShareCode], receiveCode: code, ct: c), ct);
