@@ -437,7 +437,7 @@ public static class Share
         if (!active) return Api.Fail(4100023, "开通会员后可使用共享空间");
         if (a.Nodes.FirstOrDefault(n => n.Id.ToString() == args.Arg("file_id") && n.IsDir && !n.Deleted) is not { } folder)
             return Api.Fail(4500002, "请选择要共享的文件夹");
-        if (args.Arg("share_opt") == "0")
+        if (args.Arg("share_opt") == "2")
         {
             State.FamilySpaces.RemoveAll(s => s.OwnerId == a.UserId && s.FolderId == folder.Id);
             return Api.Ok(new { share_id = "" });
