@@ -64,8 +64,12 @@ public sealed partial class MainViewModel : ObservableObject
         };
         // 多语言广播：已缓存的详情页重新加载内容（异步，不阻塞）
         _services.Messenger.Register<MainViewModel, AppLanguageChangedMessage>(this, (r, _) => r.LastLocalizedContentRefreshTask = r.RefreshLocalizedContentAsync());
-        // 分享列表 → 切到分享主导航
-        _services.Messenger.Register<MainViewModel, NavigateToShareListMessage>(this, (r, _) => r.SelectRoute(SidebarRoute.Share));
+        // 分享列表 → 切到分享主导航，并重载列表（刚建的分享随即列出）
+        _services.Messenger.Register<MainViewModel, NavigateToShareListMessage>(this, (r, m) =>
+        {
+            if (r.ResolveDetail(SidebarRoute.Share) is ShareListViewModel share) _ = share.ReloadAsync();
+            r.SelectRoute(SidebarRoute.Share);
+        });
         // 打开所在目录 → 文件页：导航至目标目录并切主导航
         _services.Messenger.Register<MainViewModel, NavigateToFolderMessage>(this, (r, m) =>
         {
