@@ -44,4 +44,20 @@ public class MainShellTests
             Assert.IsType(expected[route], pages(route));
         Assert.True(pages(SidebarRoute.Starred) is FilesViewModel { StarredOnly: true });
     }
+
+    [Fact]
+    public void FilesPageDownloadGoesToTheAppDownload()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var services = new AppServices(new SettingsStore(Path.Combine(dir, "settings.json")), new SessionStore(SessionStorageFactory.CreateDefault(Path.Combine(dir, "session"))),
+            new ClientInfo("1.0.0", "test-device", "test"), messenger: new WeakReferenceMessenger(), transferStateDirectory: Path.Combine(dir, "transfer"));
+        var asked = new List<Zalbelor.Net.Files.FileItem>();
+        services.DownloadFile = item => { asked.Add(item); return Task.FromResult(true); };
+        var file = new Zalbelor.Net.Files.FileItem { Id = "1", ParentId = "0", Name = "a.docx", IsFolder = false, Size = 5, Ext = "docx", PickCode = "pc1" };
+
+        // The document window and the app menu's Download call the Files page's Environment.Download.
+        var vm = (FilesViewModel)MainDetailFactory.Create(services, Path.Combine(dir, "cache"), Path.Combine(dir, "transfer"))(SidebarRoute.Starred);
+        vm.Environment.Download?.Invoke(file);
+        Assert.Equal([file], asked);
+    }
 }

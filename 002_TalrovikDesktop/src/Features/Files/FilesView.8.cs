@@ -393,7 +393,7 @@ public partial class FilesView : UserControl
         if (editUrl is null) return;
         Docs.DocEditorWindow.Present(services, file, L.T("文档编辑"), editUrl,
             f => vm.Environment.Download?.Invoke(f),
-            null,
+            f => ShowShareDialog(vm, [f]),
             TopLevel.GetTopLevel(this) as Window);
     }
 

@@ -290,7 +290,7 @@ public partial class FilesView : UserControl
         }
         Talrovik.Desktop.Features.Docs.DocEditorWindow.Present(services, item, item.Name, previewUri,
             file => vm.Environment.Download?.Invoke(file),
-            onShare: null,
+            onShare: file => ShowShareDialog(vm, [file]),
             owner: TopLevel.GetTopLevel(this) as Window);
         return true;
     }

@@ -278,7 +278,7 @@ public partial class FilesView
             L.T("文档编辑"),
             url,
             file => vm.Environment.Download?.Invoke(file),
-            null,
+            file => ShowShareDialog(vm, [file]),
             owner: TopLevel.GetTopLevel(this) as Window);
     }
 

@@ -43,6 +43,7 @@ public static class MainDetailFactory
             Events = events ??= new FileBrowserEventsAdapter(services.EnsureTransfers(transferStateDirectory).UploadEvents, services.Messenger),
             WriteNotifications = events,
             CurrentUserId = () => services.SessionStore.Session?.UserId,
+            Download = item => _ = services.DownloadFile?.Invoke(item),
             DownloadAsync = (item, _) => services.DownloadFile?.Invoke(item) ?? Task.FromResult(false),
             UploadFiles = (paths, target, toast) =>
             {
