@@ -1,4 +1,5 @@
 using System.Text;
+using Avalonia.LogicalTree;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Ebook;
 using Talrovik.Desktop.Features.Preview;
@@ -85,6 +86,30 @@ public class PreviewTests
         Assert.Equal((5, 3), (vm.ExifInfo!.Width, vm.ExifInfo.Height));
         vm.Download();
         Assert.Equal([$"{items[0].PickCode} p.png /tmp/dl"], queued);
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task LiveButtonShowsOnlyOnALivePhoto() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(client);
+        var dir = await files.CreateFolderReturningIdAsync("0", "lv-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+            foreach (var name in new[] { "a.jpg", "b.livp" })
+                await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name={name}", new ByteArrayContent([0xFF, 0xD8, 0xFF, 0xD9]));
+        var items = (await files.ListAsync(dir)).Items.OrderBy(i => i.Name).ToList();
+        var family = new Zalbelor.Net.Sharing.FamilyShareService(client);
+        using var vm = new PhotoViewerViewModel(items, 0, null, new PhotoImageLoader(files, new DownloadService(client), family),
+            new AvaloniaImageDecoder(), new LivePhotoPlayer(() => null, () => null!, a => a()),
+            new PhotoDownloader(family, new QueueProbe([]), () => "/tmp/dl"), dispatch: a => a());
+        var view = new PhotoViewerView { DataContext = vm };
+        var live = view.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().Single(b => Equals(b.Content, "Live"));
+
+        Assert.False(live.IsVisible);
+        vm.GoNext();
+        Assert.True(live.IsVisible);
+        return 0;
     }, CancellationToken.None);
 
     private sealed class QueueProbe(List<string> queued) : IPhotoDownloadDispatcher

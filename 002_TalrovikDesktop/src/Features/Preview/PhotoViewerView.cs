@@ -15,6 +15,7 @@ public sealed class PhotoViewerView : UserControl
     private readonly TextBlock _status = new() { Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     private readonly TextBlock _title = new() { Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0) };
     private readonly StackPanel _exif = new() { Width = 240, Margin = new Thickness(12), IsVisible = false };
+    private readonly Button _live;
     private PhotoViewerViewModel? _vm;
 
     public event EventHandler? CloseRequested;
@@ -25,11 +26,12 @@ public sealed class PhotoViewerView : UserControl
     public PhotoViewerView()
     {
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Right };
-        void Add(string text, Action action)
+        Button Add(string text, Action action)
         {
             var b = new Button { Content = L.T(text) };
             b.Click += (_, _) => action();
             buttons.Children.Add(b);
+            return b;
         }
         Add("上一张", () => _vm?.GoPrev());
         Add("下一张", () => _vm?.GoNext());
@@ -39,7 +41,7 @@ public sealed class PhotoViewerView : UserControl
         Add("幻灯片", () => _vm?.ToggleSlideshow());
         Add("星标", () => _vm?.ToggleStar());
         Add("下载", () => _vm?.Download());
-        Add("Live", () => { if (_vm is { IsLivePlaying: true }) _vm.StopLive(); else _vm?.StartLive(); });
+        _live = Add("Live", () => { if (_vm is { IsLivePlaying: true }) _vm.StopLive(); else _vm?.StartLive(); });
         Add("信息", ToggleExif);
         Add("关闭", () => CloseRequested?.Invoke(this, EventArgs.Empty));
         var bar = new DockPanel { Margin = new Thickness(8), Children = { buttons } };
@@ -78,6 +80,7 @@ public sealed class PhotoViewerView : UserControl
     {
         if (_vm is not { } vm) return;
         _title.Text = vm.Current?.Name ?? "";
+        _live.IsVisible = vm.IsLive;
         _image.Source = (vm.Image as AvaloniaDecodedImage)?.Bitmap;
         _image.RenderTransform = new TransformGroup
         {
