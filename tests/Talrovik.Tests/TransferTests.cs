@@ -1,10 +1,13 @@
 using System.Security.Cryptography;
+using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Transfer;
 using Talrovik.Desktop.Features.Upload;
 using Talrovik.Desktop.Localization;
 using Zalbelor.Net.Auth;
 using Zalbelor.Net.Crypto;
 using Zalbelor.Net.Files;
+using Zalbelor.Net.Networking;
+using Zalbelor.Net.Support;
 using Zalbelor.Net.Transfer;
 using Zalbelor.Net.Upload;
 using Zalbelor.Net.Tests;
@@ -51,6 +54,29 @@ public class TransferTests : IDisposable
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(vm.DownloadItems[0].RevealPath!));
         vm.ClearCompletedCommand.Execute(null);
         await Until(() => vm.DownloadItems.Count == 0);
+    }
+
+    [Fact]
+    public async Task TheUploadBallClosedByTheWindowManagerShowsAgainAsANewWindow()
+    {
+        await EbookReaderTests.Session.Dispatch(() =>
+        {
+            var settings = new SettingsStore(Path.Combine(_dir, "settings.json"));
+            settings.SetString("floatingUploadBallMode", "always");
+            var services = new AppServices(settings, new SessionStore(SessionStorageFactory.CreateDefault(Path.Combine(_dir, "session"))),
+                new ClientInfo("1.0.0", "test-device", "test"), messenger: new CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger(),
+                transferStateDirectory: Path.Combine(_dir, "transfer"), dispatch: a => a());
+            using var ball = new FloatingUploadBallController(services, services.Transfers, () => null, () => { });
+            ball.SetAvailable(true);
+            var first = ball.CurrentWindow!;
+            first.Close();
+
+            ball.SetAvailable(false);
+            ball.SetAvailable(true);
+
+            Assert.NotSame(first, ball.CurrentWindow);
+            Assert.True(ball.CurrentWindow!.IsVisible);
+        }, CancellationToken.None);
     }
 
     [Fact]

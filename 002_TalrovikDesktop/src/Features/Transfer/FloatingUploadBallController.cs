@@ -252,6 +252,7 @@ public sealed class FloatingUploadBallController : IDisposable
         var ball = CreateWindow(_view);
         ball.PointerPressed += OnWindowPointerPressed;
         ball.PositionChanged += OnWindowPositionChanged;
+        ball.Closed += OnWindowClosed;
         _window = ball;
         return ball;
     }
@@ -407,6 +408,19 @@ public sealed class FloatingUploadBallController : IDisposable
         if (_positioning || _disposed) return;
         _services.Settings.SetInt("floatingUploadBall.position.x", e.Point.X);
         _services.Settings.SetInt("floatingUploadBall.position.y", e.Point.Y);
+    }
+
+    // A window manager's close (or Alt+F4) ends this window for good, so the next show builds a new one.
+    private void OnWindowClosed(object? sender, EventArgs e)
+    {
+        if (sender is not Window window || !ReferenceEquals(window, _window)) return;
+        window.PointerPressed -= OnWindowPointerPressed;
+        window.PositionChanged -= OnWindowPositionChanged;
+        window.Closed -= OnWindowClosed;
+        _view?.Dispose();
+        _view = null;
+        _window = null;
+        _positioned = false;
     }
 
     private PixelPoint RestoredPosition(Window window)
