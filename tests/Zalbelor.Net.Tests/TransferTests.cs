@@ -198,6 +198,22 @@ public class TransferTests : IDisposable
     }
 
     [Fact]
+    public async Task UploadsRunningTogetherShareOneSpeedLimitThatFollowsItsSetting()
+    {
+        using var client = await SignedInAsync();
+        using var up = new UploadEngine(Uploads(client), Path.Combine(_dir, "up-limit")) { SpeedLimitBytesPerSec = 256 << 10 };
+        up.Enqueue([RandomFile("limit-a.bin", 2000 << 10), RandomFile("limit-b.bin", 2000 << 10)], "0", null);
+        long Sent() => up.Tasks.Sum(t => t.SentBytes);
+        await Until(() => up.Tasks.All(t => t.SentBytes > 0));
+        var before = Sent();
+        await Task.Delay(3000);
+        // Three seconds at 256 KiB/s for both together, plus at most one second's allowance.
+        Assert.InRange(Sent() - before, 1, 4 * (256 << 10));
+        up.SpeedLimitBytesPerSec = 0;
+        await Until(() => up.Tasks.All(t => t.TaskStatus == UploadTaskState.Status.Completed), 2);
+    }
+
+    [Fact]
     public async Task BatchProgressFollowsTheBytesOfARunningUploadBetweenParts()
     {
         using var client = await SignedInAsync();

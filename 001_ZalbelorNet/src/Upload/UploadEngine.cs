@@ -29,6 +29,9 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
     private readonly TransferBatchAggregator _batch = new();
     private readonly Timer _speedTimer;
     private int _maxConcurrent = 3;
+    private double _rateTaken;
+    private double _rateAllowed;
+    private DateTime _rateLastRefill;
     private bool _terminating;
     private bool _disposed;
 
@@ -369,7 +372,7 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
                 pickCode = await _service.SendAsync(task.SourcePath, size, (InitUploadResult.NeedUpload)init, task.Resume,
                     resume => { lock (_sync) Set(id, t => t with { Resume = resume, SentBytes = Live(t) }); },
                     sent => { lock (_sync) if (_running.ContainsKey(id)) _liveSent[id] = sent; },
-                    ct, SpeedLimitBytesPerSec).ConfigureAwait(false);
+                    ct, ThrottleAsync).ConfigureAwait(false);
             }
             lock (_sync)
             {
@@ -510,6 +513,33 @@ public sealed class UploadEngine : IDisposable, INotifyPropertyChanged
             var moved = speeds.Count > 0 || _speeds.Count > 0;
             _speeds = speeds;
             if (moved) NotifyChanged();
+        }
+    }
+
+    /// <summary>
+    /// One limiter for every running upload, read against the limit as it is now: each read takes its place in
+    /// line and waits until the allowance, growing at the limit rate, reaches it, so uploads together keep to the limit.
+    /// </summary>
+    private async Task ThrottleAsync(int byteCount, CancellationToken ct)
+    {
+        double place;
+        lock (_sync) place = _rateTaken += byteCount;
+        while (true)
+        {
+            TimeSpan pause;
+            lock (_sync)
+            {
+                var limit = SpeedLimitBytesPerSec;
+                var now = _clock();
+                // The allowance runs at most one second ahead of what was taken; no limit lets every waiting read go.
+                _rateAllowed = limit <= 0 ? _rateTaken
+                    : Math.Min(_rateTaken + limit, _rateAllowed + Math.Max(0.0, (now - _rateLastRefill).TotalSeconds) * limit);
+                _rateLastRefill = now;
+                if (_rateAllowed >= place) return;
+                // Waited in short steps, so a changed limit applies to running uploads.
+                pause = TimeSpan.FromSeconds(Math.Min(0.2, (place - _rateAllowed) / limit));
+            }
+            await Task.Delay(pause, ct).ConfigureAwait(false);
         }
     }
 

@@ -128,7 +128,7 @@ public sealed class UploadService
     /// </summary>
     public async Task<string> SendAsync(string path, long size, InitUploadResult.NeedUpload target,
         MultipartResumeState? resume, Action<MultipartResumeState>? onResume, Action<long> onSent,
-        CancellationToken ct, long speedLimit = 0)
+        CancellationToken ct, Func<int, CancellationToken, Task>? throttle = null)
     {
         var creds = await TokenAsync(ct).ConfigureAwait(false);
         await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, UploadSourceFile.Share, 1 << 16, true);
@@ -137,7 +137,7 @@ public sealed class UploadService
         if (size < MultipartThreshold)
         {
             using var put = OssRequest(HttpMethod.Put, creds, target.Bucket, target.ObjectKey, "");
-            put.Content = new StreamContent(new ProgressStream(file, size, onSent, speedLimit));
+            put.Content = new StreamContent(new ProgressStream(file, size, onSent, throttle));
             AddCallback(put, target.Callback, target.CallbackVar);
             response = await SendOssAsync(put, ct).ConfigureAwait(false);
         }
@@ -165,7 +165,7 @@ public sealed class UploadService
                 file.Position = offset;
                 var partBase = offset;
                 using var put = OssRequest(HttpMethod.Put, creds, resume.Bucket, resume.ObjectKey, $"partNumber={number}&uploadId={resume.UploadId}");
-                put.Content = new StreamContent(new ProgressStream(file, length, sent => onSent(partBase + sent), speedLimit));
+                put.Content = new StreamContent(new ProgressStream(file, length, sent => onSent(partBase + sent), throttle));
                 using var partResponse = await SendOssAsync(put, ct).ConfigureAwait(false);
                 var etag = partResponse.Headers.ETag?.Tag ?? "";
                 resume = resume with { Parts = [.. resume.Parts, new MultipartResumeState.CompletedPart(number, etag)] };
@@ -228,11 +228,10 @@ public sealed class UploadService
         [property: JsonPropertyName("callback_var")] string? CallbackVar,
         [property: JsonPropertyName("root_cid")] string? RootCid = null);
 
-    /// <summary>Reads <c>length</c> bytes of the file, reporting the count sent and keeping to a speed limit.</summary>
-    private sealed class ProgressStream(Stream inner, long length, Action<long> onSent, long speedLimit) : Stream
+    /// <summary>Reads <c>length</c> bytes of the file, reporting the count sent and waiting on the caller's speed limit.</summary>
+    private sealed class ProgressStream(Stream inner, long length, Action<long> onSent, Func<int, CancellationToken, Task>? throttle) : Stream
     {
         private readonly long _start = inner.Position;
-        private readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
         private long _sent;
 
         public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
@@ -242,11 +241,7 @@ public sealed class UploadService
             var read = await inner.ReadAsync(buffer[..want], ct).ConfigureAwait(false);
             _sent += read;
             onSent(_sent);
-            if (speedLimit > 0)
-            {
-                var ahead = TimeSpan.FromSeconds((double)_sent / speedLimit) - _clock.Elapsed;
-                if (ahead > TimeSpan.Zero) await Task.Delay(ahead, ct).ConfigureAwait(false);
-            }
+            if (throttle is not null) await throttle(read, ct).ConfigureAwait(false);
             return read;
         }
 
