@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Talrovik.Desktop.Localization;
@@ -9,7 +10,7 @@ using Talrovik.Desktop.UI;
 
 namespace Talrovik.Desktop.Features.Transfer;
 
-/// <summary>The transfer page: download/upload tabs, queue-wide actions, and one row per task or folder.</summary>
+/// <summary>The transfer page: download/upload tabs, queue-wide actions, and one row per task or folder under its group's title.</summary>
 public sealed class TransferView : UserControl
 {
     private readonly Border _detail = new() { IsVisible = false, Background = new SolidColorBrush(Colors.Black, 0.3) };
@@ -24,8 +25,11 @@ public sealed class TransferView : UserControl
         tabs.Children.Add(Command(L.T("全部重试"), nameof(TransferViewModel.RetryFailedCommand)));
         tabs.Children.Add(Command(L.T("清除已完成"), nameof(TransferViewModel.ClearCompletedCommand)));
 
-        var list = new ItemsControl { ItemTemplate = new FuncDataTemplate<TransferItem>((item, _) => Row(item), true) };
-        list.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(TransferViewModel.Items)));
+        var list = new ItemsControl { ItemTemplate = new FuncDataTemplate<IGrouping<TransferGroup, TransferItem>>((group, _) => Section(group), true) };
+        list.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(TransferViewModel.Items))
+        {
+            Converter = new FuncValueConverter<IReadOnlyList<TransferItem>?, object?>(items => items?.GroupBy(i => i.Group).OrderBy(g => g.Key).ToList()),
+        });
 
         var root = new DockPanel();
         DockPanel.SetDock(tabs, Dock.Top);
@@ -52,6 +56,14 @@ public sealed class TransferView : UserControl
         var button = new Button { Content = text };
         button.Bind(Button.CommandProperty, new Binding(command));
         return button;
+    }
+
+    private Control Section(IGrouping<TransferGroup, TransferItem>? group)
+    {
+        if (group is null) return new Panel();
+        var title = new TextBlock { Text = group.Key.Title(group.First().Kind), FontWeight = FontWeight.SemiBold, Margin = new Thickness(0, 12, 0, 4) };
+        var rows = new ItemsControl { ItemsSource = group, ItemTemplate = new FuncDataTemplate<TransferItem>((item, _) => Row(item), true) };
+        return new StackPanel { Children = { title, rows } };
     }
 
     private Control Row(TransferItem? item)
