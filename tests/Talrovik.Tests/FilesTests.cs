@@ -1,3 +1,8 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Features.RecycleBin;
@@ -171,6 +176,35 @@ public class FilesTests : IDisposable
 
         Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == id && i.OldName == "before");
     }
+
+    [Fact]
+    public Task ASelectedNameRenamesOnASlowSecondClickAndOnlyOpensOnADoubleClick() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        var vm = await OpenFreshFolderAsync();
+        using var http = new HttpClient();
+        await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={vm.CurrentDirectoryId}&name=data.xyz", new ByteArrayContent([1]));
+        await vm.ReloadAsync();
+        var view = new FilesView { DataContext = vm };
+        var window = new Window { Content = view, Width = 1200, Height = 700 };
+        window.Show();
+        await Task.Delay(100);
+        var at = view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "data.xyz").TranslatePoint(new Point(5, 5), window)!.Value;
+        var sheet = view.FindControl<Panel>("SheetHost")!;
+        void Click() { window.MouseDown(at, MouseButton.Left); window.MouseUp(at, MouseButton.Left); }
+
+        vm.Select(Named(vm, "data.xyz").Id);
+        Click();
+        Click();
+        await Task.Delay(600);
+        Assert.Equal("暂不支持预览该类型文件", vm.Toast?.Text);
+        Assert.False(sheet.IsVisible);
+
+        Click();
+        for (var i = 0; i < 30 && !sheet.IsVisible; i++) await Task.Delay(100);
+        window.Close();
+        Assert.True(sheet.IsVisible);
+        return 0;
+    }, CancellationToken.None);
 
     [Fact]
     public async Task AnUploadSettledInTheOpenFolderReloadsIt()

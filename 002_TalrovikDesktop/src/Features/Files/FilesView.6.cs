@@ -481,6 +481,7 @@ public partial class FilesView : UserControl
         FileItem item)
     {
         name.Background = Brushes.Transparent;
+        var openedByDoubleTap = false;
 
         name.PointerEntered += (_, _) =>
         {
@@ -522,11 +523,14 @@ public partial class FilesView : UserControl
             // 资源管理器式文件名二段点击：已选中的项再点一次时，延迟进入重命名。
             if (vm.IsSelected(item.Id) && vm.Selection.Count == 1)
             {
-                // The delay lets a DoubleTapped open happen first. Rename only starts if the same
-                // single item is still selected and no rename has begun meanwhile.
+                // The delay lets a DoubleTapped open happen first. Rename only starts if no double
+                // tap opened the item, the same single item is still selected and no rename has
+                // begun meanwhile.
+                openedByDoubleTap = false;
                 await Task.Delay(360);
 
-                if (vm.IsSelected(item.Id)
+                if (!openedByDoubleTap
+                    && vm.IsSelected(item.Id)
                     && vm.Selection.Count == 1
                     && !vm.IsRenaming)
                 {
@@ -542,6 +546,7 @@ public partial class FilesView : UserControl
             if (!vm.IsRenaming)
             {
                 e.Handled = true;
+                openedByDoubleTap = true;
                 OpenItem(vm, item);
             }
         };
