@@ -178,6 +178,27 @@ public class FilesTests : IDisposable
     }
 
     [Fact]
+    public Task RecentOperationKindButtonsShowTheirOwnKind() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("before");
+        await vm.RenameAsync(Named(vm, "before"), "after");
+        var ops = new RecentOperationsViewModel(new Zalbelor.Net.RecentOps.RecentOperationsService(_client!), a => a());
+        var view = new RecentOperationsView { DataContext = ops };
+        var window = new Window { Styles = { new Avalonia.Themes.Fluent.FluentTheme() }, Content = view, Width = 1000, Height = 700 };
+        window.Show();
+        for (var i = 0; i < 50 && (ops.Groups.Count == 0 || ops.IsLoading); i++) await Task.Delay(100);
+
+        view.GetVisualDescendants().OfType<Button>().First(b => b.Content is "重命名").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 50 && (ops.SelectedType == 0 || ops.IsLoading); i++) await Task.Delay(100);
+        window.Close();
+
+        Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == Named(vm, "after").Id);
+        Assert.All(ops.Groups, g => Assert.Equal("rename", g.BehaviorType));
+        return 0;
+    }, CancellationToken.None);
+
+    [Fact]
     public Task ASelectedNameRenamesOnASlowSecondClickAndOnlyOpensOnADoubleClick() => EbookReaderTests.Session.Dispatch(async () =>
     {
         var vm = await OpenFreshFolderAsync();

@@ -16,8 +16,13 @@ public sealed class RecentOperationsView : UserControl
     public RecentOperationsView()
     {
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(16, 12) };
-        foreach (var tab in RecentOperationsViewModel.DefaultTabs)
-            bar.Children.Add(Action(tab.Name, vm => vm.SetType(tab.Type)));
+        var tabs = new ItemsControl
+        {
+            ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }),
+            ItemTemplate = new FuncDataTemplate<RecentOperationTab>((tab, _) => tab is null ? new Panel() : Action(tab.Name, vm => vm.SetType(tab.Type)), true),
+        };
+        tabs.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(RecentOperationsViewModel.Tabs)));
+        bar.Children.Add(tabs);
         bar.Children.Add(Action(L.T("删除"), vm => _ = vm.DeleteSelectedAsync()));
         bar.Children.Add(Action(L.T("清空"), vm => _ = vm.ClearAllAsync()));
         var recording = new CheckBox { Content = L.T("记录最近操作") };
