@@ -164,6 +164,29 @@ public class FilesTests : IDisposable
     }
 
     [Fact]
+    public Task TagsPageShowsCurrentCountsWhenShownAgain() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("tagged");
+        var name = "tag-" + Guid.NewGuid().ToString("N")[..6];
+        var page = new TagsPageViewModel(new TagsViewModel(new FileService(_client!)), vm);
+        var view = new TagsPageView { DataContext = page };
+        var window = new Window { Content = view };
+        window.Show();
+        await page.Tags.CreateAsync(name, "");
+        for (var i = 0; i < 50 && !page.Tags.Labels.Any(l => l.Name == name); i++) await Task.Delay(100);
+
+        await vm.AddLabelsAsync([page.Tags.Labels.Single(l => l.Name == name).Id], [Named(vm, "tagged")]);
+        window.Content = null;
+        window.Content = view;
+        for (var i = 0; i < 50 && page.Tags.Labels.Single(l => l.Name == name).FileCount == 0; i++) await Task.Delay(100);
+        window.Close();
+
+        Assert.Equal(1, page.Tags.Labels.Single(l => l.Name == name).FileCount);
+        return 0;
+    }, CancellationToken.None);
+
+    [Fact]
     public async Task RecentOperationsShowARename()
     {
         var vm = await OpenFreshFolderAsync();
