@@ -43,5 +43,6 @@ public class MainShellTests
         foreach (var route in Enum.GetValues<SidebarRoute>())
             Assert.IsType(expected[route], pages(route));
         Assert.True(pages(SidebarRoute.Starred) is FilesViewModel { StarredOnly: true });
+        Assert.True(new MainViewModel(services, a => a(), pages) is { SelectedRoute: SidebarRoute.AllFiles, CurrentDetail: FilesWorkspaceViewModel });
     }
 }

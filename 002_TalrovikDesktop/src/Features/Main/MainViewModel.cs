@@ -27,7 +27,7 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly Func<SidebarRoute, object> _detailFactory;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasDetail))] private object? _currentDetail;
     public bool HasDetail => CurrentDetail is not null;
-    [ObservableProperty] private SidebarRoute _selectedRoute;
+    [ObservableProperty] private SidebarRoute _selectedRoute = SidebarRoute.AllFiles;
     // 主导航传输徽标：跟随 TransferViewModel.ActiveTotal
     [ObservableProperty] private int _transferBadge;
     // 主导航中转徽标：跟随 CloudDownloadViewModel.Counts.Downloading
