@@ -177,14 +177,32 @@ public static class Files
                 } : null),
             });
         });
-        Route("GET", "history/receive_list", (_, _, _) => Api.Ok(new { total = 0, list = Array.Empty<object>() }));
+        Route("GET", "history/receive_list", (_, a, args) =>
+        {
+            var rows = a.Received.Where(r => Find(a, r.NodeId.ToString()) is not null).OrderByDescending(r => r.Time).ToList();
+            int offset = int.TryParse(args.Arg("offset"), out var o) ? o : 0, limit = int.TryParse(args.Arg("limit"), out var l) ? l : 30;
+            return Api.Ok(new
+            {
+                total = rows.Count,
+                list = rows.Skip(offset).Take(limit).Select(r => a.Nodes.First(n => n.Id == r.NodeId) is var n ? new
+                {
+                    id = r.Id.ToString(), file_id = n.Id.ToString(), parent_id = n.ParentId.ToString(), file_name = n.Name, file_category = n.IsDir ? 0 : 1,
+                    file_size = n.Data?.Length ?? 0, sha1 = n.Sha1, pick_code = n.PickCode, ico = Path.GetExtension(n.Name).TrimStart('.'),
+                    create_time = r.Time.ToUnixTimeSeconds(), update_time = r.Time.ToUnixTimeSeconds(), share_state = 1,
+                    parent_name = n.ParentId == 0 ? "" : a.Nodes.FirstOrDefault(p => p.Id == n.ParentId)?.Name ?? "",
+                } : null),
+            });
+        });
         Route("POST", "history/delete", (_, a, args) =>
         {
             var ids = Ids(args, "ids").ToHashSet();
-            var gone = a.Operations.Where(o => o.Behavior == "upload" && (args.Arg("all") == "1" || ids.Contains(o.Id.ToString()))).ToList();
+            var receive = args.Arg("type") == "receive";
+            var gone = a.Operations.Where(o => !receive && o.Behavior == "upload" && (args.Arg("all") == "1" || ids.Contains(o.Id.ToString()))).ToList();
+            var goneReceived = a.Received.Where(r => receive && (args.Arg("all") == "1" || ids.Contains(r.Id.ToString()))).ToList();
             if (args.Arg("delete_source") == "1")
-                foreach (var n in gone.Select(o => Find(a, o.NodeId.ToString())).OfType<Node>()) { n.Deleted = true; n.DeletedAt = State.Now; }
+                foreach (var n in gone.Select(o => o.NodeId).Concat(goneReceived.Select(r => r.NodeId)).Select(id => Find(a, id.ToString())).OfType<Node>()) { n.Deleted = true; n.DeletedAt = State.Now; }
             a.Operations.RemoveAll(gone.Contains);
+            a.Received.RemoveAll(goneReceived.Contains);
             return Api.Ok();
         });
         Route("GET", "files/image", (ctx, a, args) =>

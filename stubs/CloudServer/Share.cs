@@ -43,6 +43,8 @@ public sealed partial class Account
 {
     [System.Text.Json.Serialization.JsonIgnore] public bool ShareProtocolAgreed { get; set; }
     [System.Text.Json.Serialization.JsonIgnore] public List<(long To, string Message, DateTimeOffset Time)> MessagesSent { get; } = [];
+    /// <summary>What the account saved from others' share links (record id, the saved copy, when), for the receive list.</summary>
+    [System.Text.Json.Serialization.JsonIgnore] public List<(long Id, long NodeId, DateTimeOffset Time)> Received { get; } = [];
 }
 
 public static partial class State
@@ -383,6 +385,7 @@ public static class Share
         if (cid != 0 && !a.Nodes.Any(n => n.Id == cid && n.IsDir && !n.Deleted)) return Api.Fail(20004, "目标目录不存在");
         var copies = picked.Select(n => CopyTree(owner, n, a, cid)).ToList();
         link.Receivers.Add(a.UserId);
+        a.Received.AddRange(copies.Select(n => (State.NextId(), n.Id, State.Now)));
         var all = copies.SelectMany(n => Below(a, n.Id).Prepend(n)).ToList();
         return Api.Ok(new
         {
