@@ -1,3 +1,8 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Features.RecycleBin;
@@ -159,6 +164,29 @@ public class FilesTests : IDisposable
     }
 
     [Fact]
+    public Task TagsPageShowsCurrentCountsWhenShownAgain() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("tagged");
+        var name = "tag-" + Guid.NewGuid().ToString("N")[..6];
+        var page = new TagsPageViewModel(new TagsViewModel(new FileService(_client!)), vm);
+        var view = new TagsPageView { DataContext = page };
+        var window = new Window { Content = view };
+        window.Show();
+        await page.Tags.CreateAsync(name, "");
+        for (var i = 0; i < 50 && !page.Tags.Labels.Any(l => l.Name == name); i++) await Task.Delay(100);
+
+        await vm.AddLabelsAsync([page.Tags.Labels.Single(l => l.Name == name).Id], [Named(vm, "tagged")]);
+        window.Content = null;
+        window.Content = view;
+        for (var i = 0; i < 50 && page.Tags.Labels.Single(l => l.Name == name).FileCount == 0; i++) await Task.Delay(100);
+        window.Close();
+
+        Assert.Equal(1, page.Tags.Labels.Single(l => l.Name == name).FileCount);
+        return 0;
+    }, CancellationToken.None);
+
+    [Fact]
     public async Task RecentOperationsShowARename()
     {
         var vm = await OpenFreshFolderAsync();
@@ -171,6 +199,56 @@ public class FilesTests : IDisposable
 
         Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == id && i.OldName == "before");
     }
+
+    [Fact]
+    public Task RecentOperationKindButtonsShowTheirOwnKind() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("before");
+        await vm.RenameAsync(Named(vm, "before"), "after");
+        var ops = new RecentOperationsViewModel(new Zalbelor.Net.RecentOps.RecentOperationsService(_client!), a => a());
+        var view = new RecentOperationsView { DataContext = ops };
+        var window = new Window { Styles = { new Avalonia.Themes.Fluent.FluentTheme() }, Content = view, Width = 1000, Height = 700 };
+        window.Show();
+        for (var i = 0; i < 50 && (ops.Groups.Count == 0 || ops.IsLoading); i++) await Task.Delay(100);
+
+        view.GetVisualDescendants().OfType<Button>().First(b => b.Content is "重命名").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 50 && (ops.SelectedType == 0 || ops.IsLoading); i++) await Task.Delay(100);
+        window.Close();
+
+        Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == Named(vm, "after").Id);
+        Assert.All(ops.Groups, g => Assert.Equal("rename", g.BehaviorType));
+        return 0;
+    }, CancellationToken.None);
+
+    [Fact]
+    public Task ASelectedNameRenamesOnASlowSecondClickAndOnlyOpensOnADoubleClick() => EbookReaderTests.Session.Dispatch(async () =>
+    {
+        var vm = await OpenFreshFolderAsync();
+        using var http = new HttpClient();
+        await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={vm.CurrentDirectoryId}&name=data.xyz", new ByteArrayContent([1]));
+        await vm.ReloadAsync();
+        var view = new FilesView { DataContext = vm };
+        var window = new Window { Content = view, Width = 1200, Height = 700 };
+        window.Show();
+        await Task.Delay(100);
+        var at = view.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "data.xyz").TranslatePoint(new Point(5, 5), window)!.Value;
+        var sheet = view.FindControl<Panel>("SheetHost")!;
+        void Click() { window.MouseDown(at, MouseButton.Left); window.MouseUp(at, MouseButton.Left); }
+
+        vm.Select(Named(vm, "data.xyz").Id);
+        Click();
+        Click();
+        await Task.Delay(600);
+        Assert.Equal("暂不支持预览该类型文件", vm.Toast?.Text);
+        Assert.False(sheet.IsVisible);
+
+        Click();
+        for (var i = 0; i < 30 && !sheet.IsVisible; i++) await Task.Delay(100);
+        window.Close();
+        Assert.True(sheet.IsVisible);
+        return 0;
+    }, CancellationToken.None);
 
     [Fact]
     public async Task AnUploadSettledInTheOpenFolderReloadsIt()
