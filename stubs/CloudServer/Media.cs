@@ -190,7 +190,7 @@ public static class Media
             video_url = Cdn(ctx, n, "master.m3u8") + $"?duration={duration}",
             origin_file_url = Cdn(ctx, n, "file." + Ext(n.Name)) + $"?duration={duration}",
             definition_list = Definitions.ToDictionary(d => d.Vdi.ToString(CultureInfo.InvariantCulture), d => d.Name),
-            definition_index = Definitions.ToDictionary(d => d.Vdi.ToString(CultureInfo.InvariantCulture), d => d.Bitrate),
+            definition_index = Definitions.ToDictionary(d => d.Vdi.ToString(CultureInfo.InvariantCulture), d => d.Bitrate * 1000),
             multitrack_list = new[] { new { title = "Audio 1" } },
             user_def = a.VideoDefinition, prefer_origin_file = 0, user_rotate = 0,
             play_quality_access = access, play_default_definition = 2,

@@ -39,6 +39,7 @@ public class PlayerTests
 
         using var http = new HttpClient();
         var master = await http.GetStringAsync(info.VideoUrl);
+        Assert.Equal(info.Definitions.Select(d => d.Bitrate), info.Definitions.Select(d => HlsVariantSelector.SelectVariant(master, d.Bitrate).SelectedBandwidth));
         var mediaUri = HlsMediaPlaylist.FirstMediaPlaylistUri(master, info.VideoUrl!)!;
         var playlist = HlsMediaPlaylist.TryParse(await http.GetStringAsync(mediaUri), mediaUri)!;
         Assert.True(playlist.IsVod);
