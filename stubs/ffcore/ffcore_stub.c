@@ -197,7 +197,7 @@ static int http_get(const char *url, const char *ua, const char *cookie, const c
         if (hdr_end >= 0 && len - hdr_end >= READ_LEN) break;
     }
     close(fd);
-    *got = len;
+    *got = hdr_end > 0 ? len - hdr_end : 0;
     buf[len] = 0;
     int status = -1;
     if (*abort_io) status = -3;
@@ -239,9 +239,9 @@ static int fetch(ff_t *s, char *body, int cap)
         flog("GET %s @%lld -> %d", url ? url : "(null)", (long long)off, st);
         free(url); free(ua); free(ck); free(rf);
         pthread_mutex_lock(&s->mu);
-        s->bytes += got;
         if (total > 0) s->content_len = total;
         if ((st >= 200 && st < 400) || st == 416) {
+            if (st < 300) s->bytes += got;
             s->net403 = s->reopening = 0;
             s->err[0] = 0;
             pthread_mutex_unlock(&s->mu);
