@@ -248,7 +248,7 @@ public static class Media
             sid = s.Id.ToString(CultureInfo.InvariantCulture), language = "", title = s.Name,
             url = Cdn(ctx, s, s.PickCode + "." + Ext(s.Name)), type = Ext(s.Name), from = 1, sha1 = s.Sha1,
         }).ToList();
-        var auto = a.SubtitleChoice.TryGetValue(pc, out var sid) ? list.FirstOrDefault(s => s.sid == sid) : null;
+        var auto = a.SubtitleChoice.TryGetValue(pc, out var sid) ? list.FirstOrDefault(s => (s.sha1.Length > 0 ? s.sha1 + "___" + s.type : s.sid) == sid) : null;
         return Api.Ok(new { autoload = auto, list });
     }
 

@@ -92,7 +92,7 @@ public class PlayerTests
         var (auto, tracks) = await service.SubtitlesAsync(pc);
         Assert.Null(auto);
         var track = Assert.Single(tracks);
-        await service.RememberSubtitleAsync(pc, track.Sid);
+        await service.RememberSubtitleAsync(pc, track.RememberSid);
         Assert.Equal(track.Sid, (await service.SubtitlesAsync(pc)).Auto?.Sid);
 
         var cues = SubtitleParser.Parse(await http.GetStringAsync(track.Url), track.Type);
