@@ -1,9 +1,15 @@
 using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Talrovik.Desktop.Features.Listen;
+using Talrovik.Desktop.Features.Watch;
 using Zalbelor.Net.Auth;
 using Zalbelor.Net.Contacts;
 using Zalbelor.Net.Listen;
 using Zalbelor.Net.Networking;
+using Zalbelor.Net.Watch;
 using Zalbelor.Net.Tests;
 
 namespace Talrovik.Tests;
@@ -87,6 +93,30 @@ public class MediaTests
         var missing = new ListenSearchViewModel(service, "nowhere-word", Inline);
         await missing.LoadAsync(reset: true);
         Assert.Empty(missing.Results);
+    }
+
+    [Fact]
+    public async Task SearchWithEveryHitShownOffersNoLoadMore()
+    {
+        var service = await SignedInAsync();
+        foreach (var name in new[] { "pairhit-a.mp3", "pairhit-b.mp3", "pairhit-a.mp4", "pairhit-b.mp4" }) await PutAsync(name);
+        await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MediaTests).Assembly).Dispatch(async () =>
+        {
+            foreach (var view in new Control[] { new ListenShelfView { DataContext = new ListenShelfViewModel(service) }, new WatchShelfView { DataContext = new WatchShelfViewModel(new WatchService(service.Client)) } })
+            {
+                var window = new Window { Content = view, Width = 1200, Height = 800 };
+                window.Show();
+                var search = view.GetLogicalDescendants().OfType<TextBox>().First();
+                search.Text = "pairhit";
+                search.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                IEnumerable<string?> Texts() => view.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text);
+                for (var i = 0; i < 50 && Texts().Count(t => t?.StartsWith("pairhit") == true) < 2; i++) await Task.Delay(100);
+                Assert.Equal(2, Texts().Count(t => t?.StartsWith("pairhit") == true));
+                Assert.DoesNotContain("加载更多", Texts());
+                window.Close();
+            }
+            return 0;
+        }, CancellationToken.None);
     }
 
     [Fact]

@@ -78,14 +78,14 @@ public sealed class ListenShelfView : UserControl
     private void ShowList(ListenSection section)
     {
         var vm = new ListenFullListViewModel(Service, section);
-        ItemsPage(L.T(section.Title()), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError);
+        ItemsPage(L.T(section.Title()), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError, () => vm.HasMore);
         _ = vm.LoadAsync();
     }
 
     private void ShowSearch(string keyword)
     {
         var vm = new ListenSearchViewModel(Service, keyword);
-        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => vm.ErrorMessage);
+        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => vm.ErrorMessage, () => vm.HasMore);
         _ = vm.LoadAsync(reset: true);
     }
 
@@ -123,9 +123,9 @@ public sealed class ListenShelfView : UserControl
         return grid;
     }
 
-    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<ListenItem>> items, Action more, Func<string?> error)
+    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<ListenItem>> items, Action more, Func<string?> error, Func<bool> hasMore)
     {
-        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items()), K.Action(this, "加载更多", more) } });
+        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items()), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } });
         vm.PropertyChanged += (_, _) => Build();
         Build();
     }

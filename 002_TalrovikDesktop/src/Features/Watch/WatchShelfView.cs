@@ -89,9 +89,9 @@ public sealed class WatchShelfView : UserControl
         return grid;
     }
 
-    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<WatchItem>> items, Action more, Func<string?> error)
+    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<WatchItem>> items, Action more, Func<string?> error, Func<bool> hasMore)
     {
-        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items()), K.Action(this, "加载更多", more) } });
+        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items()), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } });
         vm.PropertyChanged += (_, _) => Build();
         Build();
     }
@@ -99,14 +99,14 @@ public sealed class WatchShelfView : UserControl
     private void ShowList(WatchSection section)
     {
         var vm = new WatchFullListViewModel(Service, section);
-        ItemsPage(L.T(Title(section)), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError);
+        ItemsPage(L.T(Title(section)), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError, () => vm.HasMore);
         _ = vm.LoadAsync();
     }
 
     private void ShowSearch(string keyword)
     {
         var vm = new WatchSearchViewModel(Service, keyword);
-        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => null);
+        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => null, () => vm.HasMore);
         _ = vm.LoadAsync(reset: true);
     }
 
