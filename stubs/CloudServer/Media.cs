@@ -190,7 +190,7 @@ public static class Media
             video_url = Cdn(ctx, n, "master.m3u8") + $"?duration={duration}",
             origin_file_url = Cdn(ctx, n, "file." + Ext(n.Name)) + $"?duration={duration}",
             definition_list = Definitions.ToDictionary(d => d.Vdi.ToString(CultureInfo.InvariantCulture), d => d.Name),
-            definition_index = Definitions.ToDictionary(d => d.Vdi.ToString(CultureInfo.InvariantCulture), d => d.Bitrate),
+            definition_index = Definitions.ToDictionary(d => d.Vdi.ToString(CultureInfo.InvariantCulture), d => d.Bitrate * 1000),
             multitrack_list = new[] { new { title = "Audio 1" } },
             user_def = a.VideoDefinition, prefer_origin_file = 0, user_rotate = 0,
             play_quality_access = access, play_default_definition = 2,
@@ -248,7 +248,7 @@ public static class Media
             sid = s.Id.ToString(CultureInfo.InvariantCulture), language = "", title = s.Name,
             url = Cdn(ctx, s, s.PickCode + "." + Ext(s.Name)), type = Ext(s.Name), from = 1, sha1 = s.Sha1,
         }).ToList();
-        var auto = a.SubtitleChoice.TryGetValue(pc, out var sid) ? list.FirstOrDefault(s => s.sid == sid) : null;
+        var auto = a.SubtitleChoice.TryGetValue(pc, out var sid) ? list.FirstOrDefault(s => (s.sha1.Length > 0 ? s.sha1 + "___" + s.type : s.sid) == sid) : null;
         return Api.Ok(new { autoload = auto, list });
     }
 

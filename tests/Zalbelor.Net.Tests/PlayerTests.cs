@@ -39,6 +39,7 @@ public class PlayerTests
 
         using var http = new HttpClient();
         var master = await http.GetStringAsync(info.VideoUrl);
+        Assert.Equal(info.Definitions.Select(d => d.Bitrate), info.Definitions.Select(d => HlsVariantSelector.SelectVariant(master, d.Bitrate).SelectedBandwidth));
         var mediaUri = HlsMediaPlaylist.FirstMediaPlaylistUri(master, info.VideoUrl!)!;
         var playlist = HlsMediaPlaylist.TryParse(await http.GetStringAsync(mediaUri), mediaUri)!;
         Assert.True(playlist.IsVod);
@@ -91,7 +92,7 @@ public class PlayerTests
         var (auto, tracks) = await service.SubtitlesAsync(pc);
         Assert.Null(auto);
         var track = Assert.Single(tracks);
-        await service.RememberSubtitleAsync(pc, track.Sid);
+        await service.RememberSubtitleAsync(pc, track.RememberSid);
         Assert.Equal(track.Sid, (await service.SubtitlesAsync(pc)).Auto?.Sid);
 
         var cues = SubtitleParser.Parse(await http.GetStringAsync(track.Url), track.Type);
