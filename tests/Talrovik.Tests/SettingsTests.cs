@@ -1,4 +1,5 @@
 using Talrovik.Desktop;
+using Talrovik.Desktop.Features.About;
 using Talrovik.Desktop.Features.Settings;
 using Talrovik.Desktop.Features.Share;
 using Talrovik.Desktop.Features.Update;
@@ -130,6 +131,14 @@ public class SettingsTests : IDisposable
         Assert.True(File.Exists(inUse));
         Assert.False(Directory.Exists(Path.Combine(video, "b")));
         Assert.True(Directory.Exists(video));
+    }
+
+    [Fact]
+    public void AcknowledgementsShowTheShippedLicenceText()
+    {
+        var acknowledgements = new AcknowledgementsViewModel(new AssetLicenseTextProvider());
+        acknowledgements.Load();
+        Assert.StartsWith("GNU LESSER GENERAL PUBLIC LICENSE", acknowledgements.LicenseText.Trim());
     }
 
     private sealed class Shell(bool trayWorks) : ITrayController, IShellHost
