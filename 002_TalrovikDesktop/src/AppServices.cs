@@ -93,6 +93,10 @@ public sealed partial class AppServices : ObservableObject, IDisposable
         ClientInfo = clientInfo;
         sessionStore.PersistenceEnabled = settings.GetBool("autoLoginEnabled", true);
         ApiClient = new ApiClient(sessionStore, clientInfo, handler);
+        // The developer section's environment switches are kept in the settings (DeveloperEnvironmentAdapter).
+        ApiClient.Options.GrayEnvironment = settings.GetBool("grayEnvironment", false);
+        ApiClient.Options.Ec115Enabled = settings.GetBool("ec115Enabled", true);
+        ApiClient.Options.IntranetEnvironment = settings.GetBool("intranetEnvironment", false);
         AuthService = new AuthService(ApiClient);
         QrLoginService = new QrLoginService(ApiClient);
         PushService = new PushService(ApiClient);

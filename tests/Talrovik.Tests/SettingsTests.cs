@@ -1,3 +1,4 @@
+using CommunityToolkit.Mvvm.Messaging;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.About;
 using Talrovik.Desktop.Features.Settings;
@@ -7,6 +8,8 @@ using Talrovik.Desktop.Platform.Association;
 using Talrovik.Desktop.Platform.Notifications;
 using Talrovik.Desktop.Platform.Startup;
 using Talrovik.Desktop.Platform.Tray;
+using Zalbelor.Net.Networking;
+using Zalbelor.Net.Support;
 using Zalbelor.Net.Update;
 
 namespace Talrovik.Tests;
@@ -131,6 +134,27 @@ public class SettingsTests : IDisposable
         Assert.True(File.Exists(inUse));
         Assert.False(Directory.Exists(Path.Combine(video, "b")));
         Assert.True(Directory.Exists(video));
+    }
+
+    [Fact]
+    public void DeveloperEnvironmentSwitchesAreKeptAcrossARestart()
+    {
+        AppServices Start(SettingsStore settings) => new(settings, new SessionStore(SessionStorageFactory.CreateDefault(Path.Combine(_dir, "session"))),
+            new ClientInfo("1.0.0", "test-device", "test"), messenger: new WeakReferenceMessenger(), transferStateDirectory: Path.Combine(_dir, "transfer"));
+        using (var settings = Store())
+        {
+            var developer = Start(settings).SettingsHost.DeveloperEnvironment;
+            developer.SetGrayEnvironment(true);
+            developer.SetEc115Enabled(false);
+            developer.SetIntranetEnvironment(true);
+            settings.Flush();
+        }
+        using var reopened = Store();
+        var options = Start(reopened).ApiClient.Options;
+
+        Assert.True(options.GrayEnvironment);
+        Assert.False(options.Ec115Enabled);
+        Assert.True(options.IntranetEnvironment);
     }
 
     [Fact]

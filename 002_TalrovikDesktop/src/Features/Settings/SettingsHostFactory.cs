@@ -74,8 +74,9 @@ public static class SettingsHostFactory
             DeveloperEnvironment = new DeveloperEnvironmentAdapter(
                 services.Settings,
                 services.ApiClient.Options,
+                // The folder is made first, as for the player log, so the open has a target while logging is off.
                 revealLogs: () => Task.Run(() => new TransferFileRevealer().OpenDirectory(
-                    TransferHost.FailureLogDirectory(localData))),
+                    Directory.CreateDirectory(TransferHost.FailureLogDirectory(localData)).FullName)),
                 setFailureLoggingEnabled: enabled =>
                     services.ApplyTransferFailureLogging(services.Transfers),
                 readLog: RevealPlayerDiagLog,

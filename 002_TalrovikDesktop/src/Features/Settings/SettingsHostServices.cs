@@ -171,18 +171,32 @@ public sealed class VersionAboutLink(ApiClient client, string appVersion, string
 }
 
 /// <summary>
-/// 「关于」页隐藏的开发者开关：环境开关直接作用到 API 客户端选项；日志开关存入设置。
+/// 「关于」页隐藏的开发者开关：环境开关作用到 API 客户端选项并存入设置（AppServices 启动时读回）；日志开关存入设置。
 /// </summary>
 public sealed class DeveloperEnvironmentAdapter(
     SettingsStore settings, ApiClientOptions options, Action revealLogs,
     Action<bool> setFailureLoggingEnabled, Action readLog, Action openLocation) : IDeveloperEnvironment
 {
     public bool IsGrayEnvironment => options.GrayEnvironment;
-    public void SetGrayEnvironment(bool enabled) => options.GrayEnvironment = enabled;
+    public void SetGrayEnvironment(bool enabled)
+    {
+        settings.SetBool("grayEnvironment", enabled);
+        options.GrayEnvironment = enabled;
+    }
+
     public bool IsEc115Enabled => options.Ec115Enabled;
-    public void SetEc115Enabled(bool enabled) => options.Ec115Enabled = enabled;
+    public void SetEc115Enabled(bool enabled)
+    {
+        settings.SetBool("ec115Enabled", enabled);
+        options.Ec115Enabled = enabled;
+    }
+
     public bool IsIntranetEnvironment => options.IntranetEnvironment;
-    public void SetIntranetEnvironment(bool enabled) => options.IntranetEnvironment = enabled;
+    public void SetIntranetEnvironment(bool enabled)
+    {
+        settings.SetBool("intranetEnvironment", enabled);
+        options.IntranetEnvironment = enabled;
+    }
 
     public bool IsTransferFailureLogEnabled => settings.GetBool("transferFailureLogEnabled", false);
     public void SetTransferFailureLogEnabled(bool enabled)
