@@ -33,7 +33,7 @@ public static class MainDetailFactory
         CloudDownloadViewModel? cloud = null;
         FileBrowserEventsAdapter? events = null;
         var textLoader = new Preview.PreviewContentLoader(api, AppCrypto.NewDownloadService(api), new HttpClient());
-        CloudDownloadViewModel Cloud() => cloud ??= new CloudDownloadViewModel(services, new CloudDownloadService(api));
+        CloudDownloadViewModel Cloud() => cloud ??= new CloudDownloadViewModel(services, new CloudDownloadService(api), new CloudTorrentFileAccess(AppCrypto.NewUploadService(api)));
         FilesEnvironment Env() => new()
         {
             FileService = fileService,
