@@ -1,3 +1,7 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Messaging;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Cloud;
@@ -11,8 +15,10 @@ using Talrovik.Desktop.Features.Share;
 using Talrovik.Desktop.Features.Transfer;
 using Talrovik.Desktop.Features.Upload;
 using Talrovik.Desktop.Features.Watch;
+using Zalbelor.Net.Files;
 using Zalbelor.Net.Networking;
 using Zalbelor.Net.Support;
+using Zalbelor.Net.Tests;
 
 namespace Talrovik.Tests;
 
@@ -44,4 +50,44 @@ public class MainShellTests
             Assert.IsType(expected[route], pages(route));
         Assert.True(pages(SidebarRoute.Starred) is FilesViewModel { StarredOnly: true });
     }
+
+    [Fact]
+    public Task ALocalTorrentShowsItsFilesOnTheCloudPageAndOnlyTheCheckedOneIsDownloaded() =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MainShellTests).Assembly).Dispatch(async () =>
+    {
+        _ = StubServer.Url;
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var services = new AppServices(new SettingsStore(Path.Combine(dir, "settings.json")), new SessionStore(new InMemorySessionStorage()),
+            new ClientInfo("1.0.0", "TESTDEVICE", "test-host"), dispatch: a => a(), transferStateDirectory: Path.Combine(dir, "transfer"));
+        await services.AuthService.PasswordLoginAsync("tester", "test-pass-1");
+        var cloud = (CloudDownloadViewModel)MainDetailFactory.Create(services, Path.Combine(dir, "cache"), Path.Combine(dir, "transfer"))(SidebarRoute.CloudDownload);
+        var name = "bt-" + Guid.NewGuid().ToString("N")[..8];
+        var torrent = Path.Combine(dir, name + ".torrent");
+        File.WriteAllText(torrent, $"d4:infod5:filesld6:lengthi3e4:pathl5:a.mkveed6:lengthi5e4:pathl5:b.txteee4:name{name.Length}:{name}ee");
+        var view = new CloudDownloadView { DataContext = cloud };
+        var window = new Window { Content = view, Width = 1000, Height = 700 };
+        window.Show();
+
+        // Opened as the OS hands a .torrent over: the page reads it, and shows its two files to choose from.
+        cloud.StartBtFlow(torrent);
+        CheckBox[] Files() => view.GetVisualDescendants().OfType<CheckBox>().Where(c => c.Content is TextBlock).ToArray();
+        for (var i = 0; i < 100 && Files().Length < 2 && cloud.ErrorMessage is null; i++) await Task.Delay(100);
+        Assert.Null(cloud.ErrorMessage);
+        Assert.Equal(2, Files().Length);
+        Files()[0].IsChecked = false;
+        view.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "确定").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var files = new FileService(services.ApiClient);
+        IReadOnlyList<string> inFolder = [];
+        for (var i = 0; i < 100 && inFolder.Count == 0; i++)
+        {
+            await Task.Delay(100);
+            if ((await files.ListAsync("0", 0, 1000)).Items.FirstOrDefault(f => f.IsFolder && f.Name == name) is { } folder)
+                inFolder = (await files.ListAsync(folder.Id, 0, 1000)).Items.Select(f => f.Name).ToList();
+        }
+        Assert.Equal(["b.txt"], inFolder);
+        window.Close();
+        Directory.Delete(dir, true);
+        return 0;
+    }, CancellationToken.None);
 }
