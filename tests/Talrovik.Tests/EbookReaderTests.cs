@@ -133,4 +133,52 @@ public class EbookReaderTests
 
         Assert.Equal((true, 1, 1, 1), (panel, rows, speechBar, scroll));
     }
+
+    [Fact]
+    public async Task SearchFindsASimplifiedQueryInATraditionalBookAndAPdfHitOpensItsPage()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(client);
+        var dir = await files.CreateFolderReturningIdAsync("0", "sr-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+        {
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=s.txt", new ByteArrayContent(Encoding.UTF8.GetBytes("这是独角兽的故事。")));
+            // Two pages, the word on the second (PDFium rebuilds the cross-reference table it lacks).
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=s.pdf", new ByteArrayContent(Encoding.ASCII.GetBytes("""
+                %PDF-1.4
+                1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj
+                2 0 obj << /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 /MediaBox [0 0 300 200] /Resources << /Font << /F 5 0 R >> >> >> endobj
+                3 0 obj << /Type /Page /Parent 2 0 R >> endobj
+                4 0 obj << /Type /Page /Parent 2 0 R /Contents 6 0 R >> endobj
+                5 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj
+                6 0 obj << /Length 34 >> stream
+                BT /F 12 Tf 9 9 Td (unicorn) Tj ET
+                endstream endobj
+                trailer << /Root 1 0 R >>
+                %%EOF
+                """)));
+        }
+        var items = (await files.ListAsync(dir)).Items;
+        var settings = new SettingsStore(Path.Combine(Path.GetTempPath(), $"sr-{Guid.NewGuid():N}.json"));
+        EbookReaderViewModel Open(string ext) => new(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
+            new AvaloniaEbookImageDecoder(), settings, items.Single(i => i.Ext == ext)) { PageSize = new EbookPageSize(300, 200) };
+
+        var (snippets, pdfHits, pdfPage) = await Session.Dispatch(async () =>
+        {
+            var book = Open("txt");
+            book.Settings.ChineseVariant = ChineseVariant.Traditional;
+            await book.LoadAsync();
+            book.SubmitToolbarSearch("独角兽");
+            var pdf = Open("pdf");
+            pdf.Settings.Columns = EbookColumns.One;
+            await pdf.LoadAsync();
+            pdf.SubmitToolbarSearch("unicorn");
+            foreach (var hit in pdf.SearchResults) pdf.SelectSearchHit(hit);
+            return (book.SearchResults.Select(h => h.Snippet).ToList(), pdf.SearchResults.Count, pdf.CurrentPageInChapter);
+        }, CancellationToken.None);
+
+        Assert.Contains("獨角獸", Assert.Single(snippets));
+        Assert.Equal((1, 1), (pdfHits, pdfPage));
+    }
 }

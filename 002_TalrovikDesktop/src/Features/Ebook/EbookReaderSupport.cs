@@ -26,7 +26,8 @@ public sealed record EbookSelection(
 /// <param name="ChapterTitle">章节标题。</param>
 /// <param name="CharOffset">章节纯文本内的字符偏移。</param>
 /// <param name="Snippet">搜索上下文片段。</param>
-public sealed record EbookSearchHit(int ChapterIndex, string ChapterTitle, int CharOffset, string Snippet)
+/// <param name="PdfPageIndex">PDF 下命中所在页索引；默认为 null。</param>
+public sealed record EbookSearchHit(int ChapterIndex, string ChapterTitle, int CharOffset, string Snippet, int? PdfPageIndex = null)
 {
     /// <summary>
     /// Each construction draws a new Guid, and record equality compares this field too, so two hits

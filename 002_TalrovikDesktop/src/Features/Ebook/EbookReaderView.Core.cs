@@ -117,7 +117,7 @@ public partial class EbookReaderView
     {
         var vm = _vm;
         TitleText.Text = vm?.Document?.Metadata.Title is { Length: > 0 } title ? title : vm?.Item.Name ?? "";
-        SubtitleText.Text = vm?.CurrentChapterTitle ?? "";
+        SubtitleText.Text = vm?.ChapterTitleText(vm.CurrentChapterTitle) ?? "";
         LoadingOverlay.IsVisible = vm?.IsLoading == true;
         ErrorText.Text = vm?.ErrorMessage ?? "";
         ErrorOverlay.IsVisible = !string.IsNullOrEmpty(vm?.ErrorMessage);
@@ -352,7 +352,7 @@ public partial class EbookReaderView
     static string StyleCaption(BookAnnotation item)
         => item.Style is { } style ? EbookHighlightPalette.DisplayName(style) : "";
 
-    static string ChapterLabel(BookAnnotation item) => item.ChapterTitle;
+    string ChapterLabel(BookAnnotation item) => _vm?.ChapterTitleText(item.ChapterTitle) ?? item.ChapterTitle;
     static string PageLabel(BookAnnotation item) => L.F("第 {0} 页", item.PageNo);
 
     TextBlock BuildExcerptText(AnnotationType type, BookAnnotation item)

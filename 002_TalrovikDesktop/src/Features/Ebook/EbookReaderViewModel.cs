@@ -407,23 +407,25 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
 
     public void UseSearchHistory(string keyword) => SubmitToolbarSearch(keyword);
 
-    /// <summary>Finds the query in every chapter's laid-out text (case-insensitive) and records it in the search history.</summary>
+    /// <summary>Finds the query in every chapter's laid-out text, or every PDF page's text (case-insensitive), and records it in the search history.</summary>
     public void RunSearch()
     {
         var query = SearchQuery.Trim();
-        ActiveSearchQuery = query;
+        // The laid-out text is converted to the reader's Chinese variant; PDF page text is not.
+        var needle = _pdf == null ? ChineseVariantConverter.Convert(query, Settings.ChineseVariant) : query;
+        ActiveSearchQuery = needle;
         OnPropertyChanged(nameof(ShowSearchHistory));
-        if (query.Length == 0 || IsImageBook || Document is not { } doc) { SearchResults = Array.Empty<EbookSearchHit>(); return; }
+        if (query.Length == 0 || (IsImageBook && _pdf == null) || Document is not { } doc) { SearchResults = Array.Empty<EbookSearchHit>(); return; }
         var hits = new List<EbookSearchHit>();
-        for (var i = 0; i < doc.Chapters.Count && hits.Count < 500; i++)
+        for (var i = 0; i < (_pdf?.PageCount ?? doc.Chapters.Count) && hits.Count < 500; i++)
         {
-            var text = RenderedTextFor(i) ?? "";
-            for (var at = text.IndexOf(query, StringComparison.OrdinalIgnoreCase); at >= 0 && hits.Count < 500;
-                 at = text.IndexOf(query, at + query.Length, StringComparison.OrdinalIgnoreCase))
+            var text = (_pdf != null ? _pdf.LoadPageText(i)?.Text : RenderedTextFor(i)) ?? "";
+            for (var at = text.IndexOf(needle, StringComparison.OrdinalIgnoreCase); at >= 0 && hits.Count < 500;
+                 at = text.IndexOf(needle, at + needle.Length, StringComparison.OrdinalIgnoreCase))
             {
                 var start = Math.Max(0, at - 20);
-                var snippet = text.Substring(start, Math.Min(text.Length, at + query.Length + 40) - start).Replace('\n', ' ');
-                hits.Add(new EbookSearchHit(i, doc.Chapters[i].Title, at, snippet));
+                var snippet = text.Substring(start, Math.Min(text.Length, at + needle.Length + 40) - start).Replace('\n', ' ');
+                hits.Add(_pdf != null ? new EbookSearchHit(0, L.F("第 {0} 页", i + 1), at, snippet, i) : new EbookSearchHit(i, ChapterTitleText(doc.Chapters[i].Title), at, snippet));
             }
         }
         SearchResults = hits;
@@ -475,7 +477,7 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
     {
         ArgumentNullException.ThrowIfNull(hit);
         CurrentChapterIndex = hit.ChapterIndex;
-        CurrentPageInChapter = AlignPage(CurrentLayout?.PageContaining(hit.CharOffset) ?? 0);
+        CurrentPageInChapter = AlignPage(hit.PdfPageIndex ?? CurrentLayout?.PageContaining(hit.CharOffset) ?? 0);
         PositionChanged();
     }
 
