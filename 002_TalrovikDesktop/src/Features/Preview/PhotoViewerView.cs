@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Talrovik.Desktop.Localization;
 
 namespace Talrovik.Desktop.Features.Preview;
@@ -72,7 +73,12 @@ public sealed class PhotoViewerView : UserControl
         Refresh();
     }
 
-    private void OnVmChanged(object? sender, PropertyChangedEventArgs e) => Refresh();
+    private void OnVmChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // Load() clears the EXIF on every image change, so an open 信息 panel loads the new image's after it.
+        if (e.PropertyName == nameof(PhotoViewerViewModel.Current) && _exif.IsVisible) Dispatcher.UIThread.Post(() => _vm?.LoadExif());
+        Refresh();
+    }
 
     private void Refresh()
     {
