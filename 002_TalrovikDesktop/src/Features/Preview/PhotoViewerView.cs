@@ -2,6 +2,8 @@ using System;
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -53,6 +55,10 @@ public sealed class PhotoViewerView : UserControl
         root.Children.Add(_exif);
         root.Children.Add(new Panel { ClipToBounds = true, Children = { _image, LiveVideoSink, _status } });
         Content = root;
+        Focusable = true;
+        // Tunnel routing sees the key before a focused button; focus is posted so keys reach the view once shown.
+        AddHandler(KeyDownEvent, OnKeyPressed, RoutingStrategies.Tunnel);
+        AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() => Focus());
     }
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -71,6 +77,22 @@ public sealed class PhotoViewerView : UserControl
         _exif.IsVisible = !_exif.IsVisible;
         if (_exif.IsVisible) _vm?.LoadExif();
         Refresh();
+    }
+
+    private void OnKeyPressed(object? sender, KeyEventArgs e)
+    {
+        // The view has no text input, delete confirmation or grid; the 信息 panel is its only overlay.
+        switch (PhotoKeyBindings.Resolve(e.Key, e.KeyModifiers, new PhotoKeyContext(false, false, _exif.IsVisible, false)))
+        {
+            case PhotoShortcutAction.CloseInfo: ToggleExif(); break;
+            case PhotoShortcutAction.CloseViewer: CloseRequested?.Invoke(this, EventArgs.Empty); break;
+            case PhotoShortcutAction.Prev: _vm?.GoPrev(); break;
+            case PhotoShortcutAction.Next: _vm?.GoNext(); break;
+            case PhotoShortcutAction.ZoomIn: _vm?.ZoomIn(); break;
+            case PhotoShortcutAction.ZoomOut: _vm?.ZoomOut(); break;
+            default: return;
+        }
+        e.Handled = true;
     }
 
     private void OnVmChanged(object? sender, PropertyChangedEventArgs e)

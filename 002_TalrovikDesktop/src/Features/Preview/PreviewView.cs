@@ -2,8 +2,11 @@ using System;
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Talrovik.Desktop.Features.Ebook;
 using Talrovik.Desktop.Localization;
 
@@ -40,6 +43,26 @@ public sealed class PreviewView : UserControl
         root.Children.Add(_body);
         Content = root;
         DetachedFromVisualTree += (_, _) => (_markdownHost as IDisposable)?.Dispose();
+        Focusable = true;
+        // Tunnel routing sees the key before a focused button; focus is posted so keys reach the view once shown.
+        AddHandler(KeyDownEvent, OnKeyPressed, RoutingStrategies.Tunnel);
+        AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() => Focus());
+    }
+
+    private void OnKeyPressed(object? sender, KeyEventArgs e)
+    {
+        var window = TopLevel.GetTopLevel(this) as Window;
+        // The view has no text input of its own.
+        switch (PreviewKeyBindings.Resolve(e.Key, e.KeyModifiers, false, window?.WindowState == WindowState.FullScreen))
+        {
+            case PreviewShortcutAction.GoPrev: _vm?.GoPrev(); break;
+            case PreviewShortcutAction.GoNext: _vm?.GoNext(); break;
+            case PreviewShortcutAction.Close: CloseRequested?.Invoke(this, EventArgs.Empty); break;
+            case PreviewShortcutAction.CloseFullScreen: window!.WindowState = WindowState.Normal; break;
+            case PreviewShortcutAction.Swallow: break;
+            default: return;
+        }
+        e.Handled = true;
     }
 
     protected override void OnDataContextChanged(EventArgs e)
