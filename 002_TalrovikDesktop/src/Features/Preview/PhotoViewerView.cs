@@ -2,8 +2,11 @@ using System;
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Talrovik.Desktop.Localization;
 
 namespace Talrovik.Desktop.Features.Preview;
@@ -54,6 +57,10 @@ public sealed class PhotoViewerView : UserControl
         root.Children.Add(_exif);
         root.Children.Add(new Panel { ClipToBounds = true, Children = { _image, LiveVideoSink, _status } });
         Content = root;
+        Focusable = true;
+        // Tunnel routing sees the key before a focused button; focus is posted so keys reach the view once shown.
+        AddHandler(KeyDownEvent, OnKeyPressed, RoutingStrategies.Tunnel);
+        AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() => Focus());
     }
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -74,7 +81,28 @@ public sealed class PhotoViewerView : UserControl
         Refresh();
     }
 
-    private void OnVmChanged(object? sender, PropertyChangedEventArgs e) => Refresh();
+    private void OnKeyPressed(object? sender, KeyEventArgs e)
+    {
+        // The view has no text input, delete confirmation or grid; the 信息 panel is its only overlay.
+        switch (PhotoKeyBindings.Resolve(e.Key, e.KeyModifiers, new PhotoKeyContext(false, false, _exif.IsVisible, false)))
+        {
+            case PhotoShortcutAction.CloseInfo: ToggleExif(); break;
+            case PhotoShortcutAction.CloseViewer: CloseRequested?.Invoke(this, EventArgs.Empty); break;
+            case PhotoShortcutAction.Prev: _vm?.GoPrev(); break;
+            case PhotoShortcutAction.Next: _vm?.GoNext(); break;
+            case PhotoShortcutAction.ZoomIn: _vm?.ZoomIn(); break;
+            case PhotoShortcutAction.ZoomOut: _vm?.ZoomOut(); break;
+            default: return;
+        }
+        e.Handled = true;
+    }
+
+    private void OnVmChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // Load() clears the EXIF on every image change, so an open 信息 panel loads the new image's after it.
+        if (e.PropertyName == nameof(PhotoViewerViewModel.Current) && _exif.IsVisible) Dispatcher.UIThread.Post(() => _vm?.LoadExif());
+        Refresh();
+    }
 
     private void Refresh()
     {
