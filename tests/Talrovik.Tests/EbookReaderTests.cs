@@ -71,6 +71,7 @@ public class EbookReaderTests
         var again = await OpenAsync();
         Assert.Equal((1, 1), (again.CurrentChapterIndex, again.CurrentPageInChapter));
         Assert.Single(again.Annotations.Bookmarks);
+        return 0;
     }, CancellationToken.None);
 
     [Fact]

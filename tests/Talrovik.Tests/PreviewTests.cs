@@ -86,6 +86,7 @@ public class PreviewTests
         Assert.Equal((5, 3), (vm.ExifInfo!.Width, vm.ExifInfo.Height));
         vm.Download();
         Assert.Equal([$"{items[0].PickCode} p.png /tmp/dl"], queued);
+        return 0;
     }, CancellationToken.None);
 
     [Fact]
@@ -155,5 +156,6 @@ public class PreviewTests
         await vm.LoadAsync();
         Assert.Equal((null, true, 2), (vm.ErrorMessage, vm.IsImageBook, vm.CurrentChapterPageCount));
         Assert.True(vm.Image(1)!.Width > 0);
+        return 0;
     }, CancellationToken.None);
 }
