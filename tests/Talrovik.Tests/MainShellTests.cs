@@ -25,7 +25,7 @@ namespace Talrovik.Tests;
 public class MainShellTests
 {
     [Fact]
-    public void EachSidebarRouteGetsItsPage()
+    public Task EachSidebarRouteGetsItsPage() => EbookReaderTests.Session.Dispatch(() =>
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var settings = new SettingsStore(Path.Combine(dir, "settings.json"));
@@ -50,7 +50,7 @@ public class MainShellTests
             Assert.IsType(expected[route], pages(route));
         Assert.True(pages(SidebarRoute.Starred) is FilesViewModel { StarredOnly: true });
         Assert.True(new MainViewModel(services, a => a(), pages) is { SelectedRoute: SidebarRoute.AllFiles, CurrentDetail: FilesWorkspaceViewModel });
-    }
+    }, CancellationToken.None);
 
     [Fact]
     public void FilesPageDownloadGoesToTheAppDownload()
