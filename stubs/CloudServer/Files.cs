@@ -162,24 +162,10 @@ public static class Files
                 parent_name = x.ParentId == 0 ? "根目录" : a.Nodes.FirstOrDefault(p => p.Id == x.ParentId)?.Name ?? "",
             }))
             : Missing());
-        Route("GET", "history/list", (_, a, args) =>
+        // The upload history and the receive list: one page of (record id, node, time) rows, newest first.
+        static IResult HistoryPage(Account a, Dictionary<string, string> args, IEnumerable<(long Id, long NodeId, DateTimeOffset Time)> records)
         {
-            var rows = a.Operations.Where(o => o.Behavior == "upload" && Find(a, o.NodeId.ToString()) is not null).OrderByDescending(o => o.Time).ToList();
-            int offset = int.TryParse(args.Arg("offset"), out var o) ? o : 0, limit = int.TryParse(args.Arg("limit"), out var l) ? l : 30;
-            return Api.Ok(new
-            {
-                total = rows.Count,
-                list = rows.Skip(offset).Take(limit).Select(op => a.Nodes.First(n => n.Id == op.NodeId) is var n ? new
-                {
-                    id = op.Id.ToString(), file_id = n.Id.ToString(), parent_id = n.ParentId.ToString(), file_name = n.Name, file_category = n.IsDir ? 0 : 1,
-                    file_size = n.Data?.Length ?? 0, sha1 = n.Sha1, pick_code = n.PickCode, ico = Path.GetExtension(n.Name).TrimStart('.'),
-                    update_time = op.Time.ToUnixTimeSeconds(), parent_name = n.ParentId == 0 ? "" : a.Nodes.FirstOrDefault(p => p.Id == n.ParentId)?.Name ?? "",
-                } : null),
-            });
-        });
-        Route("GET", "history/receive_list", (_, a, args) =>
-        {
-            var rows = a.Received.Where(r => Find(a, r.NodeId.ToString()) is not null).OrderByDescending(r => r.Time).ToList();
+            var rows = records.Where(r => Find(a, r.NodeId.ToString()) is not null).OrderByDescending(r => r.Time).ToList();
             int offset = int.TryParse(args.Arg("offset"), out var o) ? o : 0, limit = int.TryParse(args.Arg("limit"), out var l) ? l : 30;
             return Api.Ok(new
             {
@@ -192,7 +178,10 @@ public static class Files
                     parent_name = n.ParentId == 0 ? "" : a.Nodes.FirstOrDefault(p => p.Id == n.ParentId)?.Name ?? "",
                 } : null),
             });
-        });
+        }
+        Route("GET", "history/list", (_, a, args) =>
+            HistoryPage(a, args, a.Operations.Where(o => o.Behavior == "upload").Select(o => (o.Id, o.NodeId, o.Time))));
+        Route("GET", "history/receive_list", (_, a, args) => HistoryPage(a, args, a.Received));
         Route("POST", "history/delete", (_, a, args) =>
         {
             var ids = Ids(args, "ids").ToHashSet();

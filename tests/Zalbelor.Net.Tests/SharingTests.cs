@@ -66,6 +66,7 @@ public class SharingTests
         Assert.Equal("tester3", snap.Owner.UserName);
         Assert.Equal(1, result.FileCount);
         Assert.Contains("received.txt", await NamesAsync(100004));
+        Assert.Equal(["received.txt"], (await new Zalbelor.Net.Files.FileService(receiver).ListReceiveAsync()).Items.Select(i => i.Name));
     }
 
     [Fact]
