@@ -135,6 +135,8 @@ public class App : Application
                     $"MainHost={mainWindow.MainHostIsVisibleForDiag} desktop.MainWindow={desktop.MainWindow?.GetType().Name ?? "null"}");
             }
 
+            // The session kind is read now, before any web window can change the environment.
+            _ = FileDragWatchers.SupportsCurrentPlatform;
             var floatingUploadBall = new FloatingUploadBallController(services, services.Transfers,
                 graph.MainViewModel.ResolveFloatingUploadModel, closeCoordinator.QuitApplication);
             // Kept in a variable so the Exit handler can unsubscribe this exact delegate.

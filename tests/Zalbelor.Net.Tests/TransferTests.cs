@@ -170,6 +170,23 @@ public class TransferTests : IDisposable
     }
 
     [Fact]
+    public async Task AFileDownloadedAgainWhileItsFinishedTaskIsListedArrivesAgain()
+    {
+        using var client = await SignedInAsync();
+        var source = RandomFile("again.bin", 300_000);
+        var pickCode = (await UploadAsync(client, source)).PickCode!;
+        var target = Path.Combine(_dir, "out");
+        using var engine = Downloads(client, "again");
+        for (var round = 0; round < 2; round++)
+        {
+            engine.Enqueue(pickCode, "again.bin", 300_000, target);
+            await Until(() => engine.GetTask(pickCode)!.TaskStatus is DownloadTaskState.Status.Completed or DownloadTaskState.Status.Failed);
+            Assert.Equal(Sha1(source), Sha1(Path.Combine(target, "again.bin")));
+            File.Delete(Path.Combine(target, "again.bin"));
+        }
+    }
+
+    [Fact]
     public async Task UploadRestoredAfterEngineRestartContinuesFromItsParts()
     {
         using var client = await SignedInAsync();

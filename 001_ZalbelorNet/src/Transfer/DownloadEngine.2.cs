@@ -690,20 +690,10 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
             }
             NotifyChanged();
             _tasks.RemoveAll(t => idSet.Contains(t.Id));
-            // Every per-task cache and recovery entry is dropped, so an id that is enqueued again
-            // starts from a clean state.
             foreach (string id in ids)
             {
-                _downloadUrls.Remove(id);
-                _downloadInfoCache.Remove(id);
-                _segmentResetAttempts.Remove(id);
                 _resolvers.Remove(id);
-                ResetHttpRecoveryStateLocked(id, resetAttempts: true);
-                ResetBlockSchedulingStateLocked(id);
-                _taskStartedAt.Remove(id);
-                _pendingFailure.Remove(id);
-                _addressAttempts.Remove(id);
-                RemoveLiveReceivedForTaskLocked(id);
+                DropTaskEntriesLocked(id);
             }
             RebuildIndex();
             RebuildStats();
@@ -744,6 +734,23 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
         {
             // 删除失败（如文件被占用）时忽略
         }
+    }
+
+    /// <summary>
+    /// Every per-task cache and recovery entry is dropped, so an id that is enqueued again
+    /// starts from a clean state.
+    /// </summary>
+    private void DropTaskEntriesLocked(string id)
+    {
+        _downloadUrls.Remove(id);
+        _downloadInfoCache.Remove(id);
+        _segmentResetAttempts.Remove(id);
+        ResetHttpRecoveryStateLocked(id, resetAttempts: true);
+        ResetBlockSchedulingStateLocked(id);
+        _taskStartedAt.Remove(id);
+        _pendingFailure.Remove(id);
+        _addressAttempts.Remove(id);
+        RemoveLiveReceivedForTaskLocked(id);
     }
 
     /// <summary>原地修改一个任务（不改 Id）并落盘。锁内调用。</summary>

@@ -605,9 +605,11 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
                 TaskStatus = DownloadTaskState.Status.Waiting
             };
             NotifyChanged();
-            // Any earlier entry with the same id is removed before the new task is inserted at the
-            // front. The index must be rebuilt because every position after 0 shifts.
+            // Any earlier entry with the same id is removed, with its per-task entries (the resolver
+            // stored for this call stays), before the new task is inserted at the front. The index
+            // must be rebuilt because every position after 0 shifts.
             _tasks.RemoveAll(t => t.Id == pickCode);
+            DropTaskEntriesLocked(pickCode);
             _tasks.Insert(0, task);
             RebuildIndex();
             RebuildStats();

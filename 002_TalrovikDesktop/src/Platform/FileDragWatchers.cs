@@ -10,7 +10,7 @@ namespace Talrovik.Desktop.Platform;
 public static class FileDragWatchers
 {
     public static bool SupportsCurrentPlatform =>
-        OperatingSystem.IsWindows() || IsLinuxX11Session();
+        OperatingSystem.IsWindows() || IsLinuxX11Session;
 
     public static IFileDragWatcher? Create(Action<bool> onChange)
     {
@@ -20,12 +20,14 @@ public static class FileDragWatchers
             return new WindowsFileDragWatcher(onChange);
         // Wayland and other non-X11 sessions return null, so callers must handle a missing
         // watcher.
-        if (!IsLinuxX11Session())
+        if (!IsLinuxX11Session)
             return null;
         return new X11FileDragWatcher(onChange);
     }
 
-    private static bool IsLinuxX11Session() =>
+    // Judged once, when the app first asks at start-up: a web window later starts GTK, and Avalonia
+    // then puts a fake WAYLAND_DISPLAY into this process's environment.
+    private static readonly bool IsLinuxX11Session =
         OperatingSystem.IsLinux() &&
         IsX11Session(
             Environment.GetEnvironmentVariable("XDG_SESSION_TYPE"),

@@ -21,7 +21,8 @@ public static class DocEditorWindow
         var window = AppWebWindow.Present(title, url, services, owner);
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(8, 4) };
         if (onDownload is not null) bar.Children.Add(PanelUi.TextButton(L.T("下载"), () => onDownload(item)));
-        if (onShare is not null) bar.Children.Add(PanelUi.TextButton(L.T("分享"), () => onShare(item)));
+        // The share dialog is a sheet of the main window, so the main window comes to the front with it.
+        if (onShare is not null) bar.Children.Add(PanelUi.TextButton(L.T("分享"), () => { onShare(item); MainWindowActivator.Raise(); }));
         // The bar goes just above the page, which is the window's last (filling) child.
         if (bar.Children.Count > 0 && window.Content is DockPanel page)
         {

@@ -274,8 +274,9 @@ public sealed class FloatingUploadBallController : IDisposable
         // already has the height that RestoredPosition reads.
         if (_window is { } window && _model is { } model)
             ResizeToLines(window, model.ActiveLineCount);
-        // The mode may auto-show the ball the moment a transfer appears.
-        if (Mode == FloatingBallDisplayMode.WhileDragging) UpdateVisibility();
+        // The mode may auto-show the ball the moment a transfer appears, and Always shows it again
+        // after its window was closed.
+        UpdateVisibility();
     }
 
     // The window grows upward as lines appear, keeping its bottom edge anchored.
