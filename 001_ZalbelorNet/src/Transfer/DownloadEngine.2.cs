@@ -214,6 +214,7 @@ public sealed partial class DownloadEngine : IDisposable, INotifyPropertyChanged
                 if (replacedIds.Count > 0)
                 {
                     _tasks.RemoveAll(task => replacedIds.Contains(task.Id));
+                    foreach (string id in replacedIds) DropTaskEntriesLocked(id);
                 }
                 // New tasks go to the top of the list in the same order as the batch.
                 for (int i = 0; i < fresh.Count; i++)
