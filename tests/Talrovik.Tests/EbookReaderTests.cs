@@ -3,7 +3,9 @@ using System.Text;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.Ebook;
 using Zalbelor.Net.Auth;
@@ -181,5 +183,56 @@ public class EbookReaderTests
 
         Assert.Contains("獨角獸", Assert.Single(snippets));
         Assert.Equal((1, 1), (pdfHits, pdfPage));
+    }
+
+    [Fact]
+    public async Task DragOverPdfWordsSavesTheirBytesAsAHighlight()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(client);
+        var dir = await files.CreateFolderReturningIdAsync("0", "ph-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=h.pdf", new ByteArrayContent(Encoding.ASCII.GetBytes("""
+                %PDF-1.4
+                1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj
+                2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 300 200] /Resources << /Font << /F 4 0 R >> >> >> endobj
+                3 0 obj << /Type /Page /Parent 2 0 R /Contents 5 0 R >> endobj
+                4 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj
+                5 0 obj << /Length 36 >> stream
+                BT /F 24 Tf 20 90 Td (unicorn) Tj ET
+                endstream endobj
+                trailer << /Root 1 0 R >>
+                %%EOF
+                """)));
+        var item = Assert.Single((await files.ListAsync(dir)).Items);
+        var settings = new SettingsStore(Path.Combine(Path.GetTempPath(), $"ph-{Guid.NewGuid():N}.json"));
+
+        var saved = await Session.Dispatch(async () =>
+        {
+            var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
+                new AvaloniaEbookImageDecoder(), settings, item);
+            vm.Settings.Columns = EbookColumns.One;
+            vm.AttachReaderAssets(new BookReaderService(client));
+            await vm.LoadAsync();
+            await vm.BootstrapAssetsAsync();
+            var window = new Window { Width = 800, Height = 600, Content = new EbookReaderView { DataContext = vm } };
+            window.Show();
+            await Task.Delay(100);
+            // Drags over "corn": from the left edge of its first box to the right edge of its last.
+            var page = window.GetVisualDescendants().OfType<EbookPdfPageView>().First();
+            var text = page.PageText!.Value;
+            var scale = Math.Min(page.Bounds.Width / text.PageWidth, page.Bounds.Height / text.PageHeight);
+            var origin = new Point((page.Bounds.Width - text.PageWidth * scale) / 2, (page.Bounds.Height - text.PageHeight * scale) / 2);
+            Point At(double x, double y) => page.TranslatePoint(origin + new Point(x * scale, y * scale), window)!.Value;
+            window.MouseDown(At(text.Boxes[3].Left, text.Boxes[3].Top - 4), MouseButton.Left);
+            window.MouseMove(At(text.Boxes[6].Right, text.Boxes[6].Bottom + 4));
+            window.MouseUp(At(text.Boxes[6].Right, text.Boxes[6].Bottom + 4), MouseButton.Left);
+            await vm.Selection.ApplyHighlightAsync(HighlightStyle.Background, HighlightColor.Red);
+            window.Close();
+            return vm.Annotations.Highlights.Select(h => (h.Excerpt, h.Locator.Format, h.Locator.Start, h.Locator.End)).ToList();
+        }, CancellationToken.None);
+
+        Assert.Equal(("corn", LocatorFormat.Pdf, (int?)3, (int?)7), Assert.Single(saved));
     }
 }

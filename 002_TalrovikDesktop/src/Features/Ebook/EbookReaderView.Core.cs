@@ -186,6 +186,8 @@ public partial class EbookReaderView
         {
             _leftImageView = new EbookPdfPageView();
             _rightImageView = new EbookPdfPageView();
+            WirePdfSelection(_leftImageView);
+            WirePdfSelection(_rightImageView);
             _imageSpread = new StackPanel
             {
                 Orientation = Orientation.Horizontal, Spacing = 24,
@@ -202,8 +204,10 @@ public partial class EbookReaderView
         double width = right is null ? Math.Max(0, Math.Min(size.Width - 24, size.Height * 0.75)) : Math.Max(0, (size.Width - 24) / 2 - 12);
         _leftImageView!.PageIndex = page;
         _leftImageView.Source = vm.Image(page)?.Native as IImage;
+        _leftImageView.PageText = vm.PageText(page);
         _rightImageView!.PageIndex = page + 1;
         _rightImageView.Source = right;
+        _rightImageView.PageText = right != null ? vm.PageText(page + 1) : null;
         _rightImageView.IsVisible = right != null;
         foreach (var view in new[] { _leftImageView, _rightImageView }) { view.Width = width; view.Height = height; }
     }

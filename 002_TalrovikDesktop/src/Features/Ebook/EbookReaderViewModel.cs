@@ -224,6 +224,9 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         return image;
     }
 
+    /// <summary>The text layer of a PDF page, or null for other books.</summary>
+    public PdfiumDocument.PdfPageText? PageText(int page) => _pdf?.LoadPageText(page);
+
     public string? RenderedTextFor(int chapterIndex) => Layout(chapterIndex)?.FullText;
 
     public SourceOffsetMap SourceMapFor(int chapterIndex) => Layout(chapterIndex)?.SourceMap ?? SourceOffsetMap.Empty;
@@ -493,7 +496,7 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
 
     // ---------------- 位置（IEbookAnnotationHost / IEbookProgressHost） ----------------
 
-    LocatorFormat Format => Document?.Metadata.Format switch
+    LocatorFormat Format => _pdf != null ? LocatorFormat.Pdf : Document?.Metadata.Format switch
     {
         EbookFormat.Txt => LocatorFormat.Txt,
         EbookFormat.Mobi => LocatorFormat.Mobi,
@@ -503,10 +506,11 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         _ => LocatorFormat.Epub,
     };
 
-    /// <summary>EPUB names the chapter's spine item; MOBI its stream; CBZ the image page; TXT and FB2 the whole book.</summary>
+    /// <summary>EPUB names the chapter's spine item; MOBI its stream; CBZ the image page; PDF the page; TXT and FB2 the whole book.</summary>
     LocatorScope ScopeFor(int page) => Format switch
     {
         LocatorFormat.Cbz => LocatorScope.ImagePage(page),
+        LocatorFormat.Pdf => LocatorScope.Page(page),
         LocatorFormat.Mobi => LocatorScope.Stream("mobi6"),
         LocatorFormat.Azw3 => LocatorScope.Stream("kf8"),
         LocatorFormat.Epub when Document is { } d && CurrentChapterIndex < d.Chapters.Count => LocatorScope.Spine(d.Chapters[CurrentChapterIndex].Id),

@@ -117,9 +117,8 @@ public sealed partial class EbookSelectionController : ObservableObject
         var location = Math.Clamp(charLocation, 0, pageText.Length);
         var length = Math.Clamp(charLength, 0, pageText.Length - location);
         var excerpt = pageText.Substring(location, length).Replace('\n', ' ');
-        // ByteRange returns an end-exclusive pair, so the length is the difference: (10, 25)
-        // becomes start 10, length 15.
-        var sourceRange = new SourceByteRange(bytes.Start, bytes.EndExclusive - bytes.Start);
+        // ByteRange returns an end-exclusive pair, which SourceByteRange keeps as Start and End.
+        var sourceRange = new SourceByteRange(bytes.Start, bytes.EndExclusive);
         Selection = new EbookSelection(
             _model.CurrentChapterIndex,
             new EbookTextRange(location, length),

@@ -106,6 +106,7 @@ public sealed class PreviewView : UserControl
         var (host, web) = Platform.Web.AppWebViewFactory.Create();
         _markdownShown = markdown;
         _markdownHost = host;
+        if (web != null) web.EscapePressed += (_, _) => CloseRequested?.Invoke(this, EventArgs.Empty);
         if (web != null) _ = RenderAsync(web);
         return host;
 
