@@ -69,6 +69,44 @@ public class MainShellTests
     }
 
     [Fact]
+    public void EachAccountGetsItsOwnCloudDownloadPageSharedWithItsFilesPages()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var store = new SessionStore(new InMemorySessionStorage());
+        var services = new AppServices(new SettingsStore(Path.Combine(dir, "settings.json")), store,
+            new ClientInfo("1.0.0", "test-device", "test"), messenger: new WeakReferenceMessenger(), transferStateDirectory: Path.Combine(dir, "transfer"));
+        var pages = MainDetailFactory.Create(services, Path.Combine(dir, "cache"), Path.Combine(dir, "transfer"));
+        store.Save(new Session(new Dictionary<string, string>(), 100001));
+        var first = pages(SidebarRoute.CloudDownload);
+
+        // An account switch disposes the previous account's pages, so the next account gets a page of its own.
+        store.Save(new Session(new Dictionary<string, string>(), 100003));
+        var second = pages(SidebarRoute.CloudDownload);
+        Assert.NotSame(first, second);
+        Assert.Same(second, ((FilesViewModel)pages(SidebarRoute.Starred)).Environment.CloudModel);
+    }
+
+    [Fact]
+    public async Task BadgePollingGoesOnWhileATaskDownloads()
+    {
+        _ = StubServer.Url;
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var services = new AppServices(new SettingsStore(Path.Combine(dir, "settings.json")), new SessionStore(new InMemorySessionStorage()),
+            new ClientInfo("1.0.0", "TESTDEVICE", "test-host"), dispatch: a => a(), transferStateDirectory: Path.Combine(dir, "transfer"));
+        await services.AuthService.PasswordLoginAsync("tester3", "test-pass-3");
+        var service = new Zalbelor.Net.CloudDownload.CloudDownloadService(services.ApiClient);
+        await service.PauseAsync((await service.AddTaskAsync($"{StubServer.Url}/_cloud/src/badge-{Guid.NewGuid():N}.bin", "0")).InfoHash);
+
+        // Counts is posted to the UI thread (here never run), so the loop must go by the counts it fetched.
+        var waits = 0;
+        var cloud = new CloudDownloadViewModel(services, service, dispatch: _ => { }, delay: (_, _) => { waits++; throw new OperationCanceledException(); });
+        cloud.StartBadgePolling();
+        await cloud.BadgePollingLoopTask!;
+        Assert.Equal(1, waits);
+        Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public Task ALocalTorrentShowsItsFilesOnTheCloudPageAndOnlyTheCheckedOneIsDownloaded() =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MainShellTests).Assembly).Dispatch(async () =>
     {

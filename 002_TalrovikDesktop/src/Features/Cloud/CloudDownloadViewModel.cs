@@ -202,7 +202,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
             Tab = CloudTab.Downloading;
             Page = 1;
         });
-        LastFireAndForgetTask = ReloadAsync();
+        LastFireAndForgetTask = ReloadAsync(CloudTab.Downloading, 1, PageSize, CancellationToken.None);
         StartBadgePolling();
     }
 
@@ -892,16 +892,17 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
     }
 
     /// <summary>全局计数刷新（不触任务列表）：已完成数增加时广播 <see cref="SpaceDidChangeMessage"/>。</summary>
-    public async Task RefreshCountsAsync(CancellationToken ct = default)
+    public async Task<CloudTaskCounts?> RefreshCountsAsync(CancellationToken ct = default)
     {
         var counts = await TryTaskCountsAsync(ct).ConfigureAwait(true);
-        if (counts is null) return;
+        if (counts is null) return null;
         // The first successful call only records a baseline and sends no message. After that, only
         // a rise in the finished count sends SpaceDidChangeMessage, not a drop.
         if (_lastFinishedCount is int prev && counts.Finished > prev)
             _messenger.Send(new SpaceDidChangeMessage());
         _lastFinishedCount = counts.Finished;
         _dispatch(() => Counts = counts);
+        return counts;
     }
 
     /// <summary>启动全局计数轮询。</summary>
@@ -917,15 +918,16 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
     /// 轮询，直到「下载中」归零或取消。</summary>
     private async Task BadgePollingLoopAsync(CancellationToken ct)
     {
-        await RefreshCountsAsync(ct).ConfigureAwait(true);
-        // The loop ends once the downloading count reaches 0. A failed count fetch leaves Counts
-        // unchanged, so polling continues on the old value.
-        while (!ct.IsCancellationRequested && Counts.Downloading > 0)
+        var counts = await RefreshCountsAsync(ct).ConfigureAwait(true) ?? Counts;
+        // The loop ends once the downloading count reaches 0. It tests the fetched counts, because
+        // the posted Counts may not be set yet. A failed fetch keeps the old value, so polling
+        // continues on it.
+        while (!ct.IsCancellationRequested && counts.Downloading > 0)
         {
             try { await _delay(BadgePollInterval, ct).ConfigureAwait(true); }
             catch (OperationCanceledException) { return; }
             if (ct.IsCancellationRequested) return;
-            await RefreshCountsAsync(ct).ConfigureAwait(true);
+            counts = await RefreshCountsAsync(ct).ConfigureAwait(true) ?? counts;
         }
     }
 

@@ -31,9 +31,16 @@ public static class MainDetailFactory
         var fileService = new FileService(api);
         var cache = new FileListCache(fileCacheDirectory);
         CloudDownloadViewModel? cloud = null;
+        long? cloudUserId = null;
         FileBrowserEventsAdapter? events = null;
         var textLoader = new Preview.PreviewContentLoader(api, AppCrypto.NewDownloadService(api), new HttpClient());
-        CloudDownloadViewModel Cloud() => cloud ??= new CloudDownloadViewModel(services, new CloudDownloadService(api), new CloudTorrentFileAccess(AppCrypto.NewUploadService(api)));
+        // 每个账号一个云下载模型（切号时旧账号的页面已被释放）；文件页的 CloudModel 与云下载页共用它
+        CloudDownloadViewModel Cloud()
+        {
+            if (cloud is null || cloudUserId != services.SessionStore.Session?.UserId)
+                (cloud, cloudUserId) = (new CloudDownloadViewModel(services, new CloudDownloadService(api), new CloudTorrentFileAccess(AppCrypto.NewUploadService(api))), services.SessionStore.Session?.UserId);
+            return cloud;
+        }
         FilesEnvironment Env() => new()
         {
             FileService = fileService,
