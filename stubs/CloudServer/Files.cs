@@ -370,7 +370,7 @@ public static class Files
         fid = n.Id.ToString(), pid = n.ParentId.ToString(), n = n.Name, fc = n.IsDir ? 0 : 1, s = Size(a, n),
         ico = n.IsDir ? "" : Path.GetExtension(n.Name).TrimStart('.').ToLowerInvariant(), sha = n.Sha1, pc = n.PickCode,
         m = n.Starred ? 1 : 0, top = n.Top ? 1 : 0, hdf = n.Hidden ? 1 : 0, score = n.Score, remark = n.Remark.Trim().Length > 0 ? 1 : 0,
-        show_play_long = n.ShowPlayLong ? 1 : 0, u = Thumb(ctx, a, n),
+        show_play_long = n.ShowPlayLong ? 1 : 0, u = Thumb(ctx, a, n), is_share = State.FamilySpaces.Any(s => s.OwnerId == a.UserId && s.FolderId == n.Id) ? 1 : 0,
         tp = n.Created.ToUnixTimeSeconds(), te = n.Modified.ToUnixTimeSeconds(), to = n.Opened?.ToUnixTimeSeconds() ?? 0,
         star_time = n.StarTime?.ToUnixTimeSeconds() ?? 0,
         fl = n.LabelIds.Select(id => a.Labels.FirstOrDefault(l => l.Id == id)).OfType<Label>().Select(l => LabelJson(a, l)),

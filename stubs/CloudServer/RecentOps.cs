@@ -1,6 +1,6 @@
 // Stand-in for the service's "recent operations" log (life host): the file endpoints record what the
 // user did (new folder, upload, rename, move, copy, delete); this lists it grouped by day and kind,
-// lists a group's files, deletes groups, clears the log and keeps the record-or-not option.
+// lists a group's files, deletes groups or single records, clears the log and keeps the record-or-not option.
 using System.Text.Json;
 
 namespace CloudServer;
@@ -106,7 +106,7 @@ public static class RecentOps
         foreach (var e in doc.RootElement.EnumerateArray())
         {
             var relation = e.GetProperty("relation_id").GetString();
-            a.Operations.RemoveAll(o => $"{Day(o)}|{o.Behavior}" == relation);
+            a.Operations.RemoveAll(o => $"{Day(o)}|{o.Behavior}" == relation || o.Id.ToString() == relation);
         }
         return Api.Ok();
     }

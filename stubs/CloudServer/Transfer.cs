@@ -275,6 +275,7 @@ public static class Transfer
     {
         var node = Files.NewNode(user, cid, name, false);
         node.Data = data;
+        RecentOps.Record(user, "upload", node);
         return node;
     }
 

@@ -197,7 +197,23 @@ public class FilesTests : IDisposable
         var ops = new RecentOperationsViewModel(new Zalbelor.Net.RecentOps.RecentOperationsService(_client!), a => a());
         await ops.LoadAsync();
 
-        Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == id && i.OldName == "before");
+        Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.FileItem.Id == id && i.OldName == "before");
+    }
+
+    [Fact]
+    public async Task DeletingATickedRecentOperationRemovesThatRecordOnly()
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("before");
+        await vm.RenameAsync(Named(vm, "before"), "after");
+        var id = Named(vm, "after").Id;
+        var ops = new RecentOperationsViewModel(new Zalbelor.Net.RecentOps.RecentOperationsService(_client!), a => a());
+        await ops.LoadAsync();
+
+        ops.ToggleSelect(ops.Groups.SelectMany(g => g.Items).Single(i => i.FileItem.Id == id && i.OldName == "before").Id);
+        await ops.DeleteSelectedAsync();
+
+        Assert.Equal(["new_folder"], ops.Groups.Where(g => g.Items.Any(i => i.FileItem.Id == id)).Select(g => g.BehaviorType));
     }
 
     [Fact]
@@ -216,7 +232,7 @@ public class FilesTests : IDisposable
         for (var i = 0; i < 50 && (ops.SelectedType == 0 || ops.IsLoading); i++) await Task.Delay(100);
         window.Close();
 
-        Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.Id == Named(vm, "after").Id);
+        Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.FileItem.Id == Named(vm, "after").Id);
         Assert.All(ops.Groups, g => Assert.Equal("rename", g.BehaviorType));
         return 0;
     }, CancellationToken.None);
@@ -261,6 +277,21 @@ public class FilesTests : IDisposable
         for (int i = 0; i < 50 && vm.Items.Count == 0; i++) await Task.Delay(100);
 
         Assert.Equal("arrived", Assert.Single(vm.Items).Name);
+    }
+
+    [Fact]
+    public async Task ARenameSentByAnotherFilesModelReloadsTheOpenFolder()
+    {
+        var events = new FileBrowserEventsAdapter(new Uploads(), new CommunityToolkit.Mvvm.Messaging.StrongReferenceMessenger(), a => a());
+        var vm = await OpenFreshFolderAsync(events);
+        var id = await new FileService(_client!).CreateFolderReturningIdAsync(vm.CurrentDirectoryId, "before");
+        await vm.RefreshAfterOperationAsync();
+        await new FileService(_client!).RenameAsync(id, "after");
+
+        events.NotifyFileRenamed(new object(), vm.CurrentDirectoryId);
+        for (int i = 0; i < 50 && vm.Items[0].Name != "after"; i++) await Task.Delay(100);
+
+        Assert.Equal("after", Assert.Single(vm.Items).Name);
     }
 
     private sealed class Uploads : Talrovik.Desktop.Features.FamilyShare.IUploadCompletionEvents

@@ -9,8 +9,8 @@ public sealed record RecentOperationsPage(int Count, string? LastData, IReadOnly
 public sealed record RecentOperationGroup(int Total, DateTime? UpdateTime, string Source, string Date, string BehaviorType,
     string TabTitle, string RelationId, IReadOnlyList<RecentOperationItem> Items);
 
-/// <summary>一次操作涉及的文件；改名时带旧名。</summary>
+/// <summary>一次操作涉及的文件；改名时带旧名。Id 是这条记录的 id（删除记录时的 relation_id）。</summary>
 public sealed record RecentOperationItem(FileItem FileItem, string? OldName)
 {
-    public string Id => FileItem.Id;
+    public string Id => FileItem.HistoryId ?? FileItem.Id;
 }

@@ -120,14 +120,22 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         }
         LoadHistory();
         _env.Settings.SettingChanged += OnSettingChanged;
-        if (_env.Events is { } events) { events.UploadDirectorySettled += OnDirectoryWritten; events.ExtractTaskCompleted += OnDirectoryWritten; }
+        if (_env.Events is { } events) { events.UploadDirectorySettled += OnDirectoryWritten; events.ExtractTaskCompleted += OnDirectoryWritten; events.ShareReceiveCompleted += OnDirectoryWritten; events.FileDeleted += OnDirectoryWritten;
+            events.VideoProgressReported += OnDirectoryWritten; events.FamilyShareDirectoryChanged += OnDirectoryWritten; events.RecycleBinReverted += OnDirectoriesWritten; events.FileRenamed += OnFileRenamed; events.FilesMoved += OnFilesMoved; }
     }
 
-    /// <summary>An upload or extract into the folder on screen finished: reload it.</summary>
+    /// <summary>An upload, extract, restore, share save or other write into the folder on screen finished: reload it.</summary>
     private void OnDirectoryWritten(string dirId)
     {
         if (dirId == CurrentDirectoryId) _ = RefreshAfterOperationAsync();
     }
+
+    private void OnDirectoriesWritten(IReadOnlyList<string> dirIds) { if (dirIds.Contains(CurrentDirectoryId)) OnDirectoryWritten(CurrentDirectoryId); }
+
+    /// <summary>A rename or move made by another Files page model (this one reloads its own).</summary>
+    private void OnFileRenamed(object sender, string dirId) { if (sender != this) OnDirectoryWritten(dirId); }
+
+    private void OnFilesMoved(object sender, IReadOnlyList<string> dirIds, IReadOnlyList<string> movedIds) { if (sender != this) OnDirectoriesWritten(dirIds); }
 
     /// <summary>Raised with the directory being left, before a navigation.</summary>
     public event Action<string>? WillNavigateDirectory;
@@ -779,7 +787,8 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     public void Dispose()
     {
         _env.Settings.SettingChanged -= OnSettingChanged;
-        if (_env.Events is { } events) { events.UploadDirectorySettled -= OnDirectoryWritten; events.ExtractTaskCompleted -= OnDirectoryWritten; }
+        if (_env.Events is { } events) { events.UploadDirectorySettled -= OnDirectoryWritten; events.ExtractTaskCompleted -= OnDirectoryWritten; events.ShareReceiveCompleted -= OnDirectoryWritten; events.FileDeleted -= OnDirectoryWritten;
+            events.VideoProgressReported -= OnDirectoryWritten; events.FamilyShareDirectoryChanged -= OnDirectoryWritten; events.RecycleBinReverted -= OnDirectoriesWritten; events.FileRenamed -= OnFileRenamed; events.FilesMoved -= OnFilesMoved; }
         CancelSearchRequest();
     }
 }

@@ -182,7 +182,7 @@ public sealed partial class ShareReceiveViewModel : ObservableObject, IDisposabl
             RecentTargets?.Record(targetId, targetName, RecentTargetFolders.Scope.Transfer, _services.SessionStore.Session?.UserId);
             _dispatch(() => Received = result);
             ShowToast(L.F("已保存到「{0}」", targetName));
-            _services.NotifySpaceUsageChanged();
+            _messenger.Send(new ShareReceiveDidCompleteMessage(targetId)); // the space usage and the Files page showing the folder refresh
         }
         catch (ApiException ex) when (_services.PresentSpaceGuideIfNeeded(ex)) { }
         catch (Exception ex) { Handle(ex); }
