@@ -187,26 +187,13 @@ public class FilesTests : IDisposable
     }, CancellationToken.None);
 
     [Fact]
-    public async Task RecentOperationsShowARename()
+    public async Task RecentOperationsShowARenameAndDeleteATickedRecordOnly()
     {
         var vm = await OpenFreshFolderAsync();
         await vm.CreateFolderAsync("before");
         await vm.RenameAsync(Named(vm, "before"), "after");
         var id = Named(vm, "after").Id;
 
-        var ops = new RecentOperationsViewModel(new Zalbelor.Net.RecentOps.RecentOperationsService(_client!), a => a());
-        await ops.LoadAsync();
-
-        Assert.Contains(ops.Groups.SelectMany(g => g.Items), i => i.FileItem.Id == id && i.OldName == "before");
-    }
-
-    [Fact]
-    public async Task DeletingATickedRecentOperationRemovesThatRecordOnly()
-    {
-        var vm = await OpenFreshFolderAsync();
-        await vm.CreateFolderAsync("before");
-        await vm.RenameAsync(Named(vm, "before"), "after");
-        var id = Named(vm, "after").Id;
         var ops = new RecentOperationsViewModel(new Zalbelor.Net.RecentOps.RecentOperationsService(_client!), a => a());
         await ops.LoadAsync();
 
