@@ -196,12 +196,13 @@ public class EbookReaderTests
             await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=h.pdf", new ByteArrayContent(Encoding.ASCII.GetBytes("""
                 %PDF-1.4
                 1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj
-                2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 /MediaBox [0 0 300 200] /Resources << /Font << /F 4 0 R >> >> >> endobj
+                2 0 obj << /Type /Pages /Kids [6 0 R 3 0 R] /Count 2 /MediaBox [0 0 300 200] /Resources << /Font << /F 4 0 R >> >> >> endobj
                 3 0 obj << /Type /Page /Parent 2 0 R /Contents 5 0 R >> endobj
                 4 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj
                 5 0 obj << /Length 36 >> stream
                 BT /F 24 Tf 20 90 Td (unicorn) Tj ET
                 endstream endobj
+                6 0 obj << /Type /Page /Parent 2 0 R >> endobj
                 trailer << /Root 1 0 R >>
                 %%EOF
                 """)));
@@ -212,15 +213,15 @@ public class EbookReaderTests
         {
             var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
                 new AvaloniaEbookImageDecoder(), settings, item);
-            vm.Settings.Columns = EbookColumns.One;
+            vm.Settings.Columns = EbookColumns.Two;
             vm.AttachReaderAssets(new BookReaderService(client));
             await vm.LoadAsync();
             await vm.BootstrapAssetsAsync();
             var window = new Window { Width = 800, Height = 600, Content = new EbookReaderView { DataContext = vm } };
             window.Show();
             await Task.Delay(100);
-            // Drags over "corn": from the left edge of its first box to the right edge of its last.
-            var page = window.GetVisualDescendants().OfType<EbookPdfPageView>().First();
+            // Drags over "corn" on the spread's right page: from the left edge of its first box to the right edge of its last.
+            var page = window.GetVisualDescendants().OfType<EbookPdfPageView>().Last();
             var text = page.PageText!.Value;
             var scale = Math.Min(page.Bounds.Width / text.PageWidth, page.Bounds.Height / text.PageHeight);
             var origin = new Point((page.Bounds.Width - text.PageWidth * scale) / 2, (page.Bounds.Height - text.PageHeight * scale) / 2);
@@ -230,9 +231,9 @@ public class EbookReaderTests
             window.MouseUp(At(text.Boxes[6].Right, text.Boxes[6].Bottom + 4), MouseButton.Left);
             await vm.Selection.ApplyHighlightAsync(HighlightStyle.Background, HighlightColor.Red);
             window.Close();
-            return vm.Annotations.Highlights.Select(h => (h.Excerpt, h.Locator.Format, h.Locator.Start, h.Locator.End)).ToList();
+            return vm.Annotations.Highlights.Select(h => (h.Excerpt, h.Locator.Format, h.Locator.Start, h.Locator.End, h.Locator.Scope.PageIndex, h.PageNo)).ToList();
         }, CancellationToken.None);
 
-        Assert.Equal(("corn", LocatorFormat.Pdf, (int?)3, (int?)7), Assert.Single(saved));
+        Assert.Equal(("corn", LocatorFormat.Pdf, (int?)3, (int?)7, 1, 2), Assert.Single(saved));
     }
 }

@@ -424,7 +424,7 @@ public sealed partial class EbookAnnotationStore : ObservableObject
     }
 
     /// <summary>新划线与已加载的相交划线合并：删除重叠项后按并集保存。</summary>
-    public async Task AddHighlightAsync(SourceByteRange sourceRange, string excerpt, HighlightStyle style, HighlightColor color)
+    public async Task AddHighlightAsync(SourceByteRange sourceRange, string excerpt, HighlightStyle style, HighlightColor color, int? page = null)
     {
         var service = _host.ReaderService;
         if (service is null || !_host.AssetsAvailable || string.IsNullOrEmpty(_host.PickCode))
@@ -433,7 +433,7 @@ public sealed partial class EbookAnnotationStore : ObservableObject
             return;
         }
         var pickCode = _host.PickCode!;
-        var overlapping = OverlappingHighlights(sourceRange);
+        var overlapping = OverlappingHighlights(sourceRange, page);
         var union = sourceRange;
         foreach (var existing in overlapping)
         {
@@ -456,7 +456,7 @@ public sealed partial class EbookAnnotationStore : ObservableObject
                 overlapping[0].Excerpt, style, color, null).ConfigureAwait(true);
             return;
         }
-        var locator = _host.RangeLocator(union);
+        var locator = _host.RangeLocator(union, page);
         if (locator is null)
         {
             LastError = L.T("当前选区无法划线");
@@ -490,9 +490,9 @@ public sealed partial class EbookAnnotationStore : ObservableObject
             null).ConfigureAwait(true);
     }
 
-    private List<BookAnnotation> OverlappingHighlights(SourceByteRange source)
+    private List<BookAnnotation> OverlappingHighlights(SourceByteRange source, int? page)
     {
-        var probe = _host.RangeLocator(source);
+        var probe = _host.RangeLocator(source, page);
         if (probe is null)
         {
             return [];
@@ -517,11 +517,11 @@ public sealed partial class EbookAnnotationStore : ObservableObject
     }
 
     /// <summary>保存记事：沿用选区定位（含原锚点字节区间）；<paramref name="contentHtml"/> 为富文本。</summary>
-    public Task SaveNoteAsync(string? id, SourceByteRange? sourceRange, BookLocator? existingLocator, string excerpt, string contentHtml)
+    public Task SaveNoteAsync(string? id, SourceByteRange? sourceRange, BookLocator? existingLocator, string excerpt, string contentHtml, int? page = null)
     {
         // An existing locator wins over the selection range so an edited note keeps its original
         // anchor.
-        var locator = existingLocator ?? (sourceRange is { } range ? _host.RangeLocator(range) : null);
+        var locator = existingLocator ?? (sourceRange is { } range ? _host.RangeLocator(range, page) : null);
         if (locator is null)
         {
             LastError = L.T("当前选区无法添加记事");
@@ -601,7 +601,7 @@ public sealed partial class EbookAnnotationStore : ObservableObject
                 locator,
                 _host.CurrentChapterIndex,
                 _host.CurrentChapterTitle,
-                _host.PageNoForServer,
+                locator.Scope.Kind == LocatorScopeKind.Page ? locator.Scope.PageIndex + 1 : _host.PageNoForServer,
                 excerpt,
                 style,
                 color,

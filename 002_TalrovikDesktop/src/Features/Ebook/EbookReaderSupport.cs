@@ -43,9 +43,11 @@ public sealed record EbookSearchHit(int ChapterIndex, string ChapterTitle, int C
 /// <param name="SourceRange">对应的章节源码字节区间。</param>
 /// <param name="ExistingLocator">编辑已有注释时的原始锚点。</param>
 /// <param name="ContentHtml">笔记富文本 HTML。</param>
+/// <param name="PdfPageIndex">PDF 下选区所在页索引；默认为 null。</param>
 public sealed record EbookNoteDraft(
     string? AnnotationId,
     string Excerpt,
     SourceByteRange? SourceRange,
     BookLocator? ExistingLocator,
-    string ContentHtml);
+    string ContentHtml,
+    int? PdfPageIndex = null);

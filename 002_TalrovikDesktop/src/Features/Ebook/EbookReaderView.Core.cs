@@ -300,7 +300,7 @@ public partial class EbookReaderView
     {
         if (_vm == null) return;
         _vm.SelectTocEntry(new TocNode { Title = item.ChapterTitle, ChapterIndex = (int)item.ChapterIndex, Level = 0 });
-        if (item.PageNo > 1 && item.PageNo <= _vm.CurrentChapterPageCount) _vm.CurrentPageInChapter = item.PageNo - 1;
+        if (item.PageNo > 1 && item.PageNo <= _vm.CurrentChapterPageCount) _vm.CurrentPageInChapter = _vm.AlignPage(item.PageNo - 1);
         _vm.ClosePanel();
     }
 

@@ -96,7 +96,7 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
     public int CurrentChapterPageCount => ImageBook?.PageCount ?? CurrentLayout?.PageCount ?? 0;
     public bool CanNextPage => CurrentPageInChapter + Step < CurrentChapterPageCount || CurrentChapterIndex + 1 < ChapterCount;
     public bool CanPrevPage => CurrentPageInChapter > 0 || CurrentChapterIndex > 0;
-    public string FormatBadge => (Document?.Metadata.Format.ToString() ?? (IsImageBook ? "CBZ" : Item.Ext)).ToUpperInvariant();
+    public string FormatBadge => (_pdf != null ? Item.Ext : Document?.Metadata.Format.ToString() ?? (IsImageBook ? "CBZ" : Item.Ext)).ToUpperInvariant();
 
     public IReadOnlyList<EbookReaderPanel> AvailablePanels => Document == null
         ? Array.Empty<EbookReaderPanel>()
@@ -261,7 +261,7 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
         PositionChanged();
     }
 
-    int AlignPage(int page) => Math.Max(0, TwoUp ? page - page % 2 : page);
+    public int AlignPage(int page) => Math.Max(0, TwoUp ? page - page % 2 : page);
 
     // ---------------- 翻页 ----------------
 
@@ -549,7 +549,7 @@ public sealed partial class EbookReaderViewModel : ObservableObject, IEbookProgr
     public BookLocator RightPageRangeLocator()
         => TwoUp && SourceRangeOfPage(CurrentPageInChapter + 1) is { } r ? RangeLocator(r) : null!;
 
-    public BookLocator RangeLocator(SourceByteRange source) => BookLocator.Range(Format, ScopeFor(CurrentPageInChapter), source.Start, source.End);
+    public BookLocator RangeLocator(SourceByteRange source, int? page = null) => BookLocator.Range(Format, ScopeFor(page ?? CurrentPageInChapter), source.Start, source.End);
 
     public string CurrentPageExcerpt()
         => CurrentLayout is { } l && VisibleCharacterRange() is { } r ? Clip(l.FullText, r.Location, r.Length) : CurrentChapterTitle;

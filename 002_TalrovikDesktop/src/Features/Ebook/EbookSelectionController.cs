@@ -125,7 +125,7 @@ public sealed partial class EbookSelectionController : ObservableObject
             sourceRange,
             excerpt,
             anchorRect,
-            HitHighlight(sourceRange),
+            HitHighlight(sourceRange, pdfPageIndex),
             pdfPageIndex);
     }
 
@@ -152,9 +152,9 @@ public sealed partial class EbookSelectionController : ObservableObject
     /// Half-open overlap test: ranges that only touch, such as [0,5) and [5,9), do not count as
     /// overlapping.
     /// </summary>
-    private BookAnnotation? HitHighlight(SourceByteRange source) =>
+    private BookAnnotation? HitHighlight(SourceByteRange source, int? page = null) =>
         _store.VisibleAnnotations.FirstOrDefault(a =>
-            a.Type == AnnotationType.Highlight
+            a.Type == AnnotationType.Highlight && a.Locator.Scope == _model.RangeLocator(source, page).Scope
             && a.Locator.Start is { } start && a.Locator.End is { } endExclusive
             && start < source.End && endExclusive > source.Start);
 
@@ -173,7 +173,7 @@ public sealed partial class EbookSelectionController : ObservableObject
         // The bar closes before the store call starts, so a slow or failing save does not keep the
         // bar open.
         Clear();
-        return _store.AddHighlightAsync(sourceRange, excerpt, style, color);
+        return _store.AddHighlightAsync(sourceRange, excerpt, style, color, selection.PdfPageIndex);
     }
 
     public Task RemoveHighlightAsync()
@@ -202,7 +202,8 @@ public sealed partial class EbookSelectionController : ObservableObject
             Excerpt: selection.Excerpt,
             SourceRange: selection.SourceRange,
             ExistingLocator: null,
-            ContentHtml: "");
+            ContentHtml: "",
+            PdfPageIndex: selection.PdfPageIndex);
         Clear();
     }
 
@@ -230,7 +231,7 @@ public sealed partial class EbookSelectionController : ObservableObject
         // The draft is cleared before saving, so a second save while the first one is still
         // running does nothing.
         NoteDraft = null;
-        return _store.SaveNoteAsync(draft.AnnotationId, draft.SourceRange, draft.ExistingLocator, draft.Excerpt, contentHtml ?? "");
+        return _store.SaveNoteAsync(draft.AnnotationId, draft.SourceRange, draft.ExistingLocator, draft.Excerpt, contentHtml ?? "", draft.PdfPageIndex);
     }
 
     /// Popup bar 复制: copies the selection's excerpt, closes the bar and shows a

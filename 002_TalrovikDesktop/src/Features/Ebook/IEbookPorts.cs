@@ -24,7 +24,7 @@ public interface IEbookAnnotationHost
     BookLocator CurrentRangeLocator();
     BookLocator RightPageLocator();
     BookLocator RightPageRangeLocator();
-    BookLocator RangeLocator(SourceByteRange source);
+    BookLocator RangeLocator(SourceByteRange source, int? page = null);
     string CurrentPageExcerpt();
     string Excerpt(SourceByteRange source);
     void RefreshLayoutDecorations();
