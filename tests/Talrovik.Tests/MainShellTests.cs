@@ -69,7 +69,7 @@ public class MainShellTests
     }
 
     [Fact]
-    public void EachAccountGetsItsOwnCloudDownloadPageSharedWithItsFilesPages()
+    public void EachSignInGetsItsOwnCloudDownloadPageSharedWithItsFilesPages()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         var store = new SessionStore(new InMemorySessionStorage());
@@ -79,10 +79,15 @@ public class MainShellTests
         store.Save(new Session(new Dictionary<string, string>(), 100001));
         var first = pages(SidebarRoute.CloudDownload);
 
+        // A sign-out disposes the account's pages, so the same account signing in again gets a page of its own.
+        ((IDisposable)first).Dispose();
+        var again = pages(SidebarRoute.CloudDownload);
+        Assert.NotSame(first, again);
+
         // An account switch disposes the previous account's pages, so the next account gets a page of its own.
         store.Save(new Session(new Dictionary<string, string>(), 100003));
         var second = pages(SidebarRoute.CloudDownload);
-        Assert.NotSame(first, second);
+        Assert.NotSame(again, second);
         Assert.Same(second, ((FilesViewModel)pages(SidebarRoute.Starred)).Environment.CloudModel);
     }
 

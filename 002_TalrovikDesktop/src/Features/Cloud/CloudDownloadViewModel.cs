@@ -55,6 +55,9 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
     /// <summary>最近一次 fire-and-forget 的异步操作，供测试 await（生产忽略）。</summary>
     internal Task? LastFireAndForgetTask { get; private set; }
 
+    /// <summary>已释放（退出登录 / 切号时）：工厂不再交出此模型。</summary>
+    internal bool IsDisposed { get; private set; }
+
     public CloudDownloadViewModel(AppServices env, CloudDownloadService service,
         ICloudTorrentFileAccess? torrentFiles = null,
         IMessenger? messenger = null,
@@ -1035,6 +1038,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
         // Unhooking both sources lets a disposed view model stop reacting to settings and quota
         // messages.
         _messenger.UnregisterAll(this);
+        IsDisposed = true;
     }
 
     // MARK: - Generated properties

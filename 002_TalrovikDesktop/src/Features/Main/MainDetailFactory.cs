@@ -34,10 +34,10 @@ public static class MainDetailFactory
         long? cloudUserId = null;
         FileBrowserEventsAdapter? events = null;
         var textLoader = new Preview.PreviewContentLoader(api, AppCrypto.NewDownloadService(api), new HttpClient());
-        // 每个账号一个云下载模型（切号时旧账号的页面已被释放）；文件页的 CloudModel 与云下载页共用它
+        // 每次登录一个云下载模型（退出登录、切号时旧页面已被释放）；文件页的 CloudModel 与云下载页共用它
         CloudDownloadViewModel Cloud()
         {
-            if (cloud is null || cloudUserId != services.SessionStore.Session?.UserId)
+            if (cloud is null || cloud.IsDisposed || cloudUserId != services.SessionStore.Session?.UserId)
                 (cloud, cloudUserId) = (new CloudDownloadViewModel(services, new CloudDownloadService(api), new CloudTorrentFileAccess(AppCrypto.NewUploadService(api))), services.SessionStore.Session?.UserId);
             return cloud;
         }
