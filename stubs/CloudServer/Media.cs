@@ -1,7 +1,7 @@
 // Stands in for the media part of the web API and for the media CDN: video play info (/files/video) with
 // definitions and play_quality_access from the account's level (non-VIP gets SD/HD, 1080P and the original
 // file answer with an upgrade tip), HLS playlists cut over the stored file's bytes, the original file with
-// Range, audio play info, the plain download link (from_play) and audio_info (lyrics from a sibling .lrc file), subtitles (sibling .srt/.ass/.vtt
+// Range, audio play info, the plain download link (from_play) and audio_info (lyrics from a sibling .lrc file, a WAV's silent runs), subtitles (sibling .srt/.ass/.vtt
 // files) and the remembered choice, the definition choice, the media list of a folder (also as the plain folder
 // list asked for videos), and play history.
 // Media links carry a token; POST /_admin/media/expire makes every link given out so far answer 403, as an
@@ -235,8 +235,48 @@ public static class Media
         {
             title = parts[^1], artist = parts.Length > 1 ? parts[0] : "", album = "",
             lyric = new { lyric = lrc?.Data is { } d ? Encoding.UTF8.GetString(d) : "" },
-            album_pic = "", silence_segment = Array.Empty<object>(),
+            album_pic = "", silence_segment = SilentRuns(n),
         });
+    }
+
+    /// <summary>A WAV's silent runs in ms: at least 0.5 s where every channel stays under 1 % of full scale. Other files have none.</summary>
+    private static List<object> SilentRuns(Node n)
+    {
+        var runs = new List<object>();
+        var d = n.Data;
+        if (d is null || d.Length < 12 || Encoding.ASCII.GetString(d, 0, 4) != "RIFF" || Encoding.ASCII.GetString(d, 8, 4) != "WAVE") return runs;
+        int format = 0, channels = 0, rate = 0, width = 0;
+        for (int p = 12; p + 8 <= d.Length;)
+        {
+            string id = Encoding.ASCII.GetString(d, p, 4);
+            int size = (int)Math.Min(BitConverter.ToUInt32(d, p + 4), (uint)d.Length), body = p + 8;
+            if (id == "fmt " && body + 16 <= d.Length)
+                (format, channels, rate, width) = (BitConverter.ToUInt16(d, body), BitConverter.ToUInt16(d, body + 2), BitConverter.ToInt32(d, body + 4), BitConverter.ToUInt16(d, body + 14) / 8);
+            else if (id == "data" && channels > 0 && rate > 0 && width > 0)
+            {
+                int frame = width * channels, frames = Math.Min(size, d.Length - body) / frame;
+                long start = -1;
+                for (long f = 0; f <= frames; f++)
+                {
+                    bool silent = f < frames;
+                    for (int c = 0; silent && c < channels; c++)
+                    {
+                        int at = body + (int)f * frame + c * width;
+                        double v = format == 3 && width == 4 ? BitConverter.ToSingle(d, at) : width == 1 ? (d[at] - 128) / 128.0 : BitConverter.ToInt16(d, at + width - 2) / 32768.0;
+                        silent = Math.Abs(v) < 0.01;
+                    }
+                    if (silent && start < 0) start = f;
+                    else if (!silent && start >= 0)
+                    {
+                        if (f - start >= rate / 2) runs.Add(new { start = start * 1000 / rate, end = f * 1000 / rate });
+                        start = -1;
+                    }
+                }
+                break;
+            }
+            p = body + size + (size & 1);
+        }
+        return runs;
     }
 
     private static IResult Subtitles(HttpContext ctx, Account a, Dictionary<string, string> q)

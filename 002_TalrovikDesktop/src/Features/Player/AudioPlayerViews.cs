@@ -23,6 +23,8 @@ public sealed class AudioPlayerView : UserControl
     private readonly Button _speedButton;
     private readonly Button _starButton;
     private readonly Button _sleepButton;
+    private readonly Button _moreButton;
+    private readonly Slider _volume = new() { Minimum = 0, Maximum = 1, Width = 90, VerticalAlignment = VerticalAlignment.Center };
     private readonly Border _tipBar = new() { IsVisible = false, Padding = new Thickness(12, 8), CornerRadius = new CornerRadius(6), Background = PlayerColors.UpgradeCardBg };
     private bool _syncing;
     private readonly Panel _root = new();
@@ -39,6 +41,11 @@ public sealed class AudioPlayerView : UserControl
         _speedButton = Btn("", () => _vm?.CycleSpeed());
         _starButton = Btn("", () => _vm?.ToggleStar());
         _sleepButton = Btn("", () => _vm?.SetSleepTimer(_vm.SleepRemaining is null ? 30 : 0));
+        _moreButton = Btn(L.T("更多"), ShowMoreMenu);
+        _volume.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty && !_syncing && _vm != null) _vm.Volume = (float)_volume.Value;
+        };
         _progress.PropertyChanged += (_, e) =>
         {
             if (e.Property == Avalonia.Controls.Primitives.RangeBase.ValueProperty && !_syncing && _vm is { Duration: > 0 } vm) vm.Seek(_progress.Value * vm.Duration);
@@ -78,8 +85,9 @@ public sealed class AudioPlayerView : UserControl
             Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center,
             Children =
             {
-                _modeButton, Btn(L.T("上一首"), () => _vm?.PlayPrevious()), _playButton, Btn(L.T("下一首"), () => _vm?.PlayNext()),
-                _speedButton, Btn(L.T("静音"), () => _vm?.ToggleMute()), _starButton, _sleepButton, Btn(L.T("均衡器"), ShowEqualizer),
+                _modeButton, Btn(L.T("上一首"), () => _vm?.PlayPrevious()), Btn(L.F("快退 {0} 秒", 15), () => _vm?.Skip(-15)), _playButton,
+                Btn(L.F("快进 {0} 秒", 15), () => _vm?.Skip(15)), Btn(L.T("下一首"), () => _vm?.PlayNext()),
+                _speedButton, Btn(L.T("静音"), () => _vm?.ToggleMute()), _volume, _starButton, _sleepButton, Btn(L.T("均衡器"), ShowEqualizer), _moreButton,
             },
         };
         var bottom = new StackPanel { Margin = new Thickness(24, 8, 24, 16), Children = { _progress, _timeText, controls } };
@@ -105,6 +113,27 @@ public sealed class AudioPlayerView : UserControl
         var eq = new EqualizerView { DataContext = _vm };
         eq.Closed = () => _root.Children.Remove(eq);
         _root.Children.Add(eq);
+    }
+
+    /// <summary>更多：跳过静音 / 片头静音 / 记住播放位置三个开关与定时关闭档位。</summary>
+    private void ShowMoreMenu()
+    {
+        if (_vm is not { } vm) return;
+        var menu = new MenuFlyout();
+        void Add(ItemCollection items, string title, bool isChecked, Action run)
+        {
+            var item = new MenuItem { Header = title, ToggleType = MenuItemToggleType.CheckBox, IsChecked = isChecked };
+            item.Click += (_, _) => run();
+            items.Add(item);
+        }
+        Add(menu.Items, L.T("跳过所有静音"), vm.SkipSilence, vm.ToggleSkipSilence);
+        Add(menu.Items, L.T("跳过片头静音"), vm.SkipIntroSilence, vm.ToggleSkipIntroSilence);
+        Add(menu.Items, L.T("记住播放位置"), vm.RememberPosition, vm.ToggleRememberPosition);
+        var sleep = new MenuItem { Header = L.T("定时关闭") };
+        foreach (var minutes in AudioPlayerViewModel.SleepPresets)
+            Add(sleep.Items, L.F("{0} 分钟", minutes), vm.SleepMinutes == minutes, () => vm.SetSleepTimer(minutes));
+        menu.Items.Add(sleep);
+        menu.ShowAt(_moreButton);
     }
 
     private void Attach(AudioPlayerViewModel? vm)
@@ -135,6 +164,7 @@ public sealed class AudioPlayerView : UserControl
             _modeButton.Content = vm.PlayMode.Label();
             _speedButton.Content = vm.SpeedText + "x";
             _starButton.Content = vm.IsStarred ? L.T("已星标") : L.T("星标");
+            _volume.Value = vm.Volume;
             _sleepButton.Content = vm.SleepRemaining is { } s ? L.F("定时 {0}", Clock(s)) : L.T("定时关闭");
             _tipBar.IsVisible = vm.PlayTip is { IsUpgrade: true };
             if (!ReferenceEquals(_lyrics.ItemsSource, vm.LyricLines)) _lyrics.ItemsSource = vm.LyricLines;
