@@ -205,6 +205,8 @@ public sealed class WindowOrchestrator
             streamCache: AppStreamCache.Shared,
             localSubtitleStore: new LocalSubtitleStore(_services.Settings),
             currentUserId: () => _services.ApiClient.SessionStore.Session?.UserId);
+        // The saved play mode replaces the list-sequential default passed above.
+        vm.SyncPlayModeFromPreferences();
         vm.ProgressReported = dirId =>
             _services.Messenger.Send(new VideoProgressReportedMessage(dirId));
 

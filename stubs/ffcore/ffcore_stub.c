@@ -20,7 +20,8 @@
  *  - audio: no sound device. audio_clock_sec is the output clock (CLOCK_MONOTONIC, advancing while the
  *    output runs and is not paused); media time advances at `rate` times it, and each rate change made
  *    while the output runs is reported by audio_out_take_rate_switches. Seek sets both clocks to the
- *    target. read_audio_pcm returns silence; volume and the equalizer are stored (silence stays silent).
+ *    target. read_audio_pcm returns silence; volume and the equalizer are stored (silence stays silent), and
+ *    each equalizer call is logged.
  *  - external subtitles (ffext_*): create returns NULL, so the program uses its own text path.
  *  - GPU output: unsupported (set_gpu_output -1, gpu_output_active 0).
  * The refresh callback runs on the caller's or the worker's thread without the session lock held; removing
@@ -558,6 +559,9 @@ int ffcore_set_equalizer(ff_t *s, int on, float preamp, const float *gains)
     s->eq_on = on;
     s->preamp = preamp;
     if (gains) memcpy(s->gains, gains, sizeof s->gains);
+    float *g = s->gains;
+    flog("equalizer on=%d preamp=%.1f gains=%.1f,%.1f,%.1f,%.1f,%.1f,%.1f,%.1f,%.1f,%.1f,%.1f", on, preamp,
+         g[0], g[1], g[2], g[3], g[4], g[5], g[6], g[7], g[8], g[9]);
     pthread_mutex_unlock(&s->mu);
     return 0;
 }
