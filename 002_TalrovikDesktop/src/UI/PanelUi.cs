@@ -37,6 +37,17 @@ public static class PanelUi
         return button;
     }
 
+    /// <summary>
+    /// Gives the panel these children in this order. Ones it already holds stay attached (so they keep focus and
+    /// scroll position); they must come in the order they are already in.
+    /// </summary>
+    public static void SetChildren(this Panel panel, IReadOnlyList<Control> children)
+    {
+        panel.Children.RemoveAll(panel.Children.Except(children).ToList());
+        for (var i = 0; i < children.Count; i++)
+            if (i == panel.Children.Count || panel.Children[i] != children[i]) panel.Children.Insert(i, children[i]);
+    }
+
     public static ClientIcon Icon(ThemeBrush theme, ClientIconAsset asset, double size, string colorKey) =>
         new() { Asset = asset, Size = size, Foreground = theme[colorKey] };
 
