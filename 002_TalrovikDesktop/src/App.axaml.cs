@@ -173,12 +173,13 @@ public class App : Application
             services.Messenger.Register<App, AppLanguageChangedMessage>(this, (_, _) =>
                 shellIntegration.InstallAsync());
 
-            // Completion notifications.
-            TransferNotificationWiring.Attach(
-                new TransferCompletionNotifier(
-                    SystemNotifierFactory.CreateForCurrentPlatform(),
-                    new SettingsNotificationPreferences(services.Settings)),
-                services.Transfers);
+            // Completion notifications, and the cloud extraction's.
+            var completionNotifier = new TransferCompletionNotifier(
+                SystemNotifierFactory.CreateForCurrentPlatform(),
+                new SettingsNotificationPreferences(services.Settings));
+            TransferNotificationWiring.Attach(completionNotifier, services.Transfers);
+            services.Messenger.Register<TransferCompletionNotifier, ExtractTaskCompletedMessage>(
+                completionNotifier, (notifier, message) => notifier.HandleExtractCompleted(message.FileName));
 
             // Download-complete auto-open, separate from the notification pipeline above.
             DownloadAutoOpenWiring.Attach(
@@ -297,6 +298,8 @@ public class App : Application
                 () => webDownloadFolders ??= new TransferFolderOrchestrator(services.ApiClient, services.Transfers.DownloadEngine),
                 (count, _) => new DownloadDestinationPicker(services.Settings, services.DownloadDirectory, () => mainWindow)
                     .ChooseAsync(L.F("{0} 项", count))).DownloadAsync(files, folders);
+            services.TransferFolders = new DeferredTransferFolderOrchestrator(
+                () => webDownloadFolders ??= new TransferFolderOrchestrator(services.ApiClient, services.Transfers.DownloadEngine), action => action());
             services.DownloadFile = async item =>
             {
                 var dir = await new DownloadDestinationPicker(services.Settings, services.DownloadDirectory, () => mainWindow).ChooseAsync(item.Name);
@@ -493,8 +496,10 @@ public class App : Application
             // The bar is installed hidden.
             appMenuBar.IsVisible = false;
             StartupDiag.Line("menu: after Install");
-            IDisposable? menuVisibility = null;
-            IDisposable? menuLockVisibility = null;
+            // Shown while signed in and the app lock is not showing.
+            bool MenuBarVisible() => services.IsLoggedIn && !graph.AppLock.IsLocked;
+            var menuVisibility = AppMenuBarInstaller.BindVisibility(appMenuBar, services, MenuBarVisible, nameof(AppServices.IsLoggedIn));
+            var menuLockVisibility = AppMenuBarInstaller.BindVisibility(appMenuBar, graph.AppLock, MenuBarVisible, nameof(AppLockManager.IsLocked));
             StartupDiag.Line("before HandleColdStart");
             // Decides whether the first Apply happens now. False means an autostart launch that
             // waits for the tray result.

@@ -397,6 +397,9 @@ public sealed partial class AppServices : ObservableObject, IDisposable
     public Func<IReadOnlyList<WebDownloadScheme.FileEntry>, IReadOnlyList<WebDownloadScheme.FolderEntry>,
         Task<int>>? DownloadFromWeb { get; set; }
 
+    /// <summary>传输页停续、取消文件夹展开所经的调度（由装配注入）。</summary>
+    public ITransferFolderOrchestrator? TransferFolders { get; set; }
+
     public ShutdownScheduler? ShutdownScheduler { get; set; }
 
     public WindowOrchestrator? Windows { get; set; }

@@ -3,9 +3,9 @@ using CommunityToolkit.Mvvm.Messaging;
 namespace Talrovik.Desktop;
 
 /// <summary>
-/// Sent when an extract task finishes.
+/// Sent when an extract task finishes; carries the archive's file name.
 /// </summary>
-public sealed record ExtractTaskCompletedMessage(string DirId);
+public sealed record ExtractTaskCompletedMessage(string DirId, string FileName);
 /// <summary>
 /// Sent when a family share folder changes.
 /// </summary>

@@ -53,6 +53,19 @@ public class MainShellTests
     }, CancellationToken.None);
 
     [Fact]
+    public Task TheAppMenuBarInstalledOverTheWindowIsDrawn() => EbookReaderTests.Session.Dispatch(() =>
+    {
+        var bar = new AppMenuBar();
+        bar.Attach(new AppMenuViewModel(new WeakReferenceMessenger(), () => true));
+        var window = new Window { Styles = { new Avalonia.Themes.Fluent.FluentTheme() }, Content = new Panel(), Width = 800, Height = 600 };
+        AppMenuBarInstaller.Install(window, bar);
+        window.Show();
+        window.UpdateLayout();
+        Assert.True(bar.Bounds.Height > 0);
+        window.Close();
+    }, CancellationToken.None);
+
+    [Fact]
     public void FilesPageDownloadGoesToTheAppDownload()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;

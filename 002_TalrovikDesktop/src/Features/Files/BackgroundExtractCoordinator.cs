@@ -252,7 +252,7 @@ public sealed partial class BackgroundExtractCoordinator : ObservableObject
                 Current = null;
                 CompletedToast = L.F("「{0}」已解压完成", fileName);
             });
-            _messenger.Send(new ExtractTaskCompletedMessage(toPid)); // VM 监听：目标目录云端刷新
+            _messenger.Send(new ExtractTaskCompletedMessage(toPid, fileName)); // VM 监听：目标目录云端刷新
         }
         catch (OperationCanceledException) { /* 已被 Cancel()/重启取代 */ }
         catch (Exception ex)

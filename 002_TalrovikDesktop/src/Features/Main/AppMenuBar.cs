@@ -36,6 +36,9 @@ public sealed class AppMenuBar : Menu
     private readonly List<(MenuItem Item, AppMenuCommand Command)> _items = new();
     private AppMenuViewModel? _vm;
 
+    // Drawn with the Menu theme; a subclass has no theme of its own.
+    protected override Type StyleKeyOverride => typeof(Menu);
+
     public void Attach(AppMenuViewModel vm)
     {
         ArgumentNullException.ThrowIfNull(vm);

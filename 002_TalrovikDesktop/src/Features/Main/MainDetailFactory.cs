@@ -88,7 +88,7 @@ public static class MainDetailFactory
             SidebarRoute.Watch => new WatchShelfViewModel(new WatchService(api)),
             SidebarRoute.Transfer => new TransferViewModel(
                 new DeferredDownloadEngineFacade(services.EnsureTransfers(transferStateDirectory)),
-                new DeferredUploadEngineFacade(services.Transfers)),
+                new DeferredUploadEngineFacade(services.Transfers), folders: services.TransferFolders),
             SidebarRoute.CloudDownload => Cloud().Also(page => page.OnViewFile = id => _ = ViewCloudTaskFileAsync(page, id)),
             SidebarRoute.Share => new ShareListViewModel(services, new ShareService(api), copyToClipboard: services.CopyText),
             SidebarRoute.FamilyShare => new FamilyShareViewModel(services, new FamilyShareService(api), fileService, new ContactService(api),

@@ -24,6 +24,17 @@ public sealed class TransferView : UserControl
         tabs.Children.Add(Command(L.T("全部开始"), nameof(TransferViewModel.ResumeAllCommand)));
         tabs.Children.Add(Command(L.T("全部重试"), nameof(TransferViewModel.RetryFailedCommand)));
         tabs.Children.Add(Command(L.T("清除已完成"), nameof(TransferViewModel.ClearCompletedCommand)));
+        var sortMenu = new MenuFlyout();
+        foreach (var (label, key) in SortOptions)
+        {
+            var entry = new MenuItem();
+            entry.Click += (_, _) => (DataContext as TransferViewModel)?.SortByCommand.Execute(key);
+            // Read on each opening, so the current key carries its direction.
+            sortMenu.Opening += (_, _) => entry.Header = L.T(label)
+                + (DataContext is TransferViewModel { Sort: var sort } && sort.Key == key ? (sort.Descending ? " ↓" : " ↑") : "");
+            sortMenu.Items.Add(entry);
+        }
+        tabs.Children.Add(new Button { Content = L.T("排序"), Flyout = sortMenu });
 
         var list = new ItemsControl { ItemTemplate = new FuncDataTemplate<IGrouping<TransferGroup, TransferItem>>((group, _) => Section(group), true) };
         list.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(TransferViewModel.Items))
@@ -37,6 +48,9 @@ public sealed class TransferView : UserControl
         root.Children.Add(new ScrollViewer { Content = list, Margin = new Thickness(16, 0, 16, 16) });
         Content = new Panel { Children = { root, _detail } };
     }
+
+    private static readonly (string Label, TransferSortKey Key)[] SortOptions =
+        [("文件名", TransferSortKey.FileName), ("添加时间", TransferSortKey.AddedAt), ("状态", TransferSortKey.StatusLabel), ("大小", TransferSortKey.TotalBytes)];
 
     private void ShowDetail(TransferItem item)
     {
@@ -88,8 +102,17 @@ public sealed class TransferView : UserControl
             actions.Children.Add(Action(L.T("重试"), item, vm => vm.ResumeCommand));
         if (item.Group == TransferGroup.Completed && item.Kind == TransferKind.Download && item.RevealPath is { } path)
         {
-            var open = new Button { Content = L.T("打开所在文件夹") };
-            open.Click += (_, _) => new TransferFileRevealer().RevealFile(path);
+            var revealer = new TransferFileRevealer();
+            // Both are off once the downloaded file or folder is gone.
+            var exists = revealer.FileExists(path);
+            if (!item.IsFolder)
+            {
+                var openFile = new Button { Content = L.T("打开文件"), IsEnabled = exists };
+                openFile.Click += (_, _) => revealer.OpenFile(path);
+                actions.Children.Add(openFile);
+            }
+            var open = new Button { Content = L.T("打开所在文件夹"), IsEnabled = exists };
+            open.Click += (_, _) => revealer.RevealFile(path);
             actions.Children.Add(open);
         }
         var detailButton = new Button { Content = TransferDetailViewModel.PanelTitle };

@@ -17,6 +17,7 @@ public sealed partial class TransferViewModel : ObservableObject, IDisposable
     private readonly IUploadEngineFacade _uploads;
     private readonly Action<Action> _dispatch;
     private readonly Func<IReadOnlyList<string>, CancellationToken, Task<IReadOnlyDictionary<string, string>>>? _lookupNames;
+    private readonly ITransferFolderOrchestrator? _folders;
     private int _refreshQueued;
 
     [ObservableProperty]
@@ -38,14 +39,20 @@ public sealed partial class TransferViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private long _uploadSpeed;
 
+    [ObservableProperty]
+    private TransferSortDescriptor _sort = new(TransferSortKey.AddedAt, true);
+
     /// <param name="lookupNames">Pick codes to file names, for folder members queued before their names were known.</param>
+    /// <param name="folders">The folder listing behind folder downloads, suspended, resumed and cancelled with their rows.</param>
     public TransferViewModel(IDownloadEngineFacade downloads, IUploadEngineFacade uploads, Action<Action>? dispatch = null,
-        Func<IReadOnlyList<string>, CancellationToken, Task<IReadOnlyDictionary<string, string>>>? lookupNames = null)
+        Func<IReadOnlyList<string>, CancellationToken, Task<IReadOnlyDictionary<string, string>>>? lookupNames = null,
+        ITransferFolderOrchestrator? folders = null)
     {
         _downloads = downloads ?? throw new ArgumentNullException(nameof(downloads));
         _uploads = uploads ?? throw new ArgumentNullException(nameof(uploads));
         _dispatch = dispatch ?? (action => Dispatcher.UIThread.Post(action));
         _lookupNames = lookupNames;
+        _folders = folders;
         _downloads.Changed += QueueRefresh;
         _uploads.Changed += QueueRefresh;
         Refresh();
@@ -80,28 +87,34 @@ public sealed partial class TransferViewModel : ObservableObject, IDisposable
     [RelayCommand]
     private void ShowUploads() => Kind = TransferKind.Upload;
 
+    /// <summary>The current key again turns the direction; a new key starts A→Z for names, largest or newest first otherwise.</summary>
     [RelayCommand]
-    private void Pause(TransferItem item) => Act(item, _downloads.Pause, _uploads.Pause);
+    private void SortBy(TransferSortKey key) => Sort = new(key, key == Sort.Key ? !Sort.Descending : key != TransferSortKey.FileName);
+
+    partial void OnSortChanged(TransferSortDescriptor value) => Refresh();
+
+    [RelayCommand]
+    private void Pause(TransferItem item) => Act(item, _downloads.Pause, _uploads.Pause, _folders!.SuspendFolderEnumeration);
 
     /// <summary>Resumes a paused row, or retries a failed one.</summary>
     [RelayCommand]
-    private void Resume(TransferItem item) => Act(item, _downloads.Resume, _uploads.Resume);
+    private void Resume(TransferItem item) => Act(item, _downloads.Resume, _uploads.Resume, _folders!.ResumeFolderEnumeration);
 
     [RelayCommand]
-    private void Cancel(TransferItem item) => Act(item, _downloads.Cancel, _uploads.Cancel);
+    private void Cancel(TransferItem item) => Act(item, _downloads.Cancel, _uploads.Cancel, _folders!.CancelFolderEnumeration);
 
     [RelayCommand]
     private void PauseAll()
     {
-        if (Kind == TransferKind.Upload) _uploads.PauseAll();
-        else _downloads.Pause(_downloads.Tasks.Where(t => t.TaskStatus is DownloadTaskState.Status.Waiting or DownloadTaskState.Status.Running or DownloadTaskState.Status.Preparing).Select(t => t.Id).ToList());
+        if (Kind == TransferKind.Upload) TransferBulkActions.PauseAllUploads(_uploads, _folders!);
+        else TransferBulkActions.PauseAllDownloads(_downloads, _folders!);
     }
 
     [RelayCommand]
     private void ResumeAll()
     {
-        if (Kind == TransferKind.Upload) _uploads.ResumeAll();
-        else _downloads.Resume(_downloads.Tasks.Where(t => t.TaskStatus == DownloadTaskState.Status.Paused).Select(t => t.Id).ToList());
+        if (Kind == TransferKind.Upload) TransferBulkActions.ResumeAllUploads(_uploads, _folders!);
+        else TransferBulkActions.ResumeAllDownloads(_downloads, _folders!);
     }
 
     [RelayCommand]
@@ -118,9 +131,10 @@ public sealed partial class TransferViewModel : ObservableObject, IDisposable
         else _downloads.ClearCompleted();
     }
 
-    /// <summary>A row's engine ids: the task itself, or every member of a folder row.</summary>
-    private void Act(TransferItem item, Action<IReadOnlyList<string>> download, Action<IReadOnlyList<string>> upload)
+    /// <summary>A row's engine ids: the task itself, or every member of a folder row (whose listing is acted on first).</summary>
+    private void Act(TransferItem item, Action<IReadOnlyList<string>> download, Action<IReadOnlyList<string>> upload, Action<string> folderListing)
     {
+        if (item is { Kind: TransferKind.Download, IsFolder: true }) folderListing(item.Id);
         if (item.Kind == TransferKind.Download)
             download(item.IsFolder ? _downloads.Tasks.Where(t => t.GroupId == item.Id).Select(t => t.Id).ToList() : [item.Id]);
         else
@@ -207,7 +221,7 @@ public sealed partial class TransferViewModel : ObservableObject, IDisposable
                 IsPreparing = g.PreparingCount > 0,
             });
         }
-        return rows.OrderByDescending(r => r.AddedAt).ToList();
+        return Sorted(rows);
     }
 
     private IReadOnlyList<TransferItem> BuildUploads()
@@ -245,7 +259,19 @@ public sealed partial class TransferViewModel : ObservableObject, IDisposable
                 FileCount = g.MemberCount, IsPreparing = g.PreparingCount > 0,
             });
         }
-        return rows.OrderByDescending(r => r.AddedAt).ToList();
+        return Sorted(rows);
+    }
+
+    private List<TransferItem> Sorted(List<TransferItem> rows)
+    {
+        Func<TransferItem, IComparable> key = Sort.Key switch
+        {
+            TransferSortKey.FileName => r => r.FileName,
+            TransferSortKey.StatusLabel => r => r.StatusLabel,
+            TransferSortKey.TotalBytes => r => r.TotalBytes,
+            _ => r => r.AddedAt,
+        };
+        return (Sort.Descending ? rows.OrderByDescending(key) : rows.OrderBy(key)).ToList();
     }
 
     /// <summary>The group's folder: the first member's path with its relative depth taken off.</summary>
