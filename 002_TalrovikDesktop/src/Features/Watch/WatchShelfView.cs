@@ -82,16 +82,16 @@ public sealed class WatchShelfView : UserControl
         _ = _vm!.LoadAsync(force: true);
     }
 
-    private WrapPanel Grid(IEnumerable<WatchItem> items)
+    private WrapPanel Grid(IEnumerable<WatchItem> items, Action<Control, WatchItem>? menu = null)
     {
         var grid = new WrapPanel();
-        foreach (var item in items) grid.Children.Add(ItemCard(item, false));
+        foreach (var item in items) { var card = ItemCard(item, false); menu?.Invoke(card, item); grid.Children.Add(card); }
         return grid;
     }
 
-    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<WatchItem>> items, Action more, Func<string?> error, Func<bool> hasMore)
+    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<WatchItem>> items, Action more, Func<string?> error, Func<bool> hasMore, Func<Control[]>? actions = null, Action<Control, WatchItem>? menu = null)
     {
-        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items()), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } });
+        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items(), menu), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } }, actions?.Invoke() ?? []);
         vm.PropertyChanged += (_, _) => Build();
         Build();
     }
@@ -99,14 +99,19 @@ public sealed class WatchShelfView : UserControl
     private void ShowList(WatchSection section)
     {
         var vm = new WatchFullListViewModel(Service, section);
-        ItemsPage(L.T(Title(section)), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError, () => vm.HasMore);
+        ItemsPage(L.T(Title(section)), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError, () => vm.HasMore, () => section switch
+        {
+            WatchSection.Recent => [K.Action(this, "清空", () => _ = vm.ClearRecentAsync())],
+            WatchSection.Added => [K.Action(this, "最新在前", () => vm.SetAsc(false), !vm.Asc), K.Action(this, "最早在前", () => vm.SetAsc(true), vm.Asc)],
+            _ => [],
+        }, section == WatchSection.Recent ? (card, item) => K.WithLocContextMenu(card, (() => L.T("删除记录"), true, () => _ = vm.DeleteRecentAsync(item))) : null);
         _ = vm.LoadAsync();
     }
 
     private void ShowSearch(string keyword)
     {
         var vm = new WatchSearchViewModel(Service, keyword);
-        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => null, () => vm.HasMore);
+        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => vm.ErrorMessage, () => vm.HasMore);
         _ = vm.LoadAsync(reset: true);
     }
 
@@ -121,15 +126,35 @@ public sealed class WatchShelfView : UserControl
                 kinds.Children.Add(K.Action(this, k switch { WatchFilterViewModel.Kind.Style => "类型", WatchFilterViewModel.Kind.Artist => "人物", _ => "年代" }, () => ShowFilter(k), k == kind));
             body.Children.Add(kinds);
             var options = new WrapPanel { Margin = new Thickness(0, 8) };
+            var more = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+            var extra = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             if (kind == WatchFilterViewModel.Kind.Style)
+            {
                 foreach (var t in vm.StyleRoots) options.Children.Add(K.Action(this, t.Name, () => vm.SelectStyle(t.Id), vm.SelectedStyle == t.Id));
+                foreach (var t in vm.StyleChildren) more.Children.Add(K.Action(this, t.Name, () => vm.SelectSubType(t.Id), vm.SelectedSubType == t.Id));
+            }
             else if (kind == WatchFilterViewModel.Kind.Artist)
-                foreach (var n in vm.Names) options.Children.Add(K.Action(this, n, () => vm.SelectName(n), vm.SelectedName == n));
+            {
+                options.Children.Add(K.Action(this, "全部", () => vm.SelectCategory(null), vm.SelectedCategoryId == null));
+                foreach (var c in vm.Categories) options.Children.Add(K.Action(this, c.Name, () => vm.SelectCategory(c.Id), vm.SelectedCategoryId == c.Id));
+                foreach (var r in vm.Regions) more.Children.Add(K.Action(this, r, () => vm.SelectCountry(r), vm.SelectedCountry == r));
+                foreach (var n in vm.Names) extra.Children.Add(K.Action(this, n, () => vm.SelectName(n), vm.SelectedName == n));
+            }
             else
-                foreach (var y in vm.Years) options.Children.Add(K.Action(this, y, () => vm.SelectYear(y), vm.SelectedYear == y));
+            {
+                options.Children.Add(K.Action(this, "全部", () => vm.SelectCollection(null), vm.SelectedCollection == null));
+                options.Children.Add(K.Action(this, "合集", () => vm.SelectCollection(1), vm.SelectedCollection == 1));
+                foreach (var y in vm.Years) more.Children.Add(K.Action(this, y, () => vm.SelectYear(y), vm.SelectedYear == y));
+            }
             body.Children.Add(options);
+            body.Children.Add(more);
+            body.Children.Add(extra);
+            body.Children.Add(K.Error(this, vm.ErrorMessage));
             body.Children.Add(Grid(vm.Results));
-            _host.Content = K.Page(this, L.T("筛选"), Back, body);
+            body.Children.Add(new ContentControl { Content = vm.HasMore ? K.Action(this, "加载更多", () => vm.LoadMoreIfNeeded(vm.Results.Count - 1)) : null });
+            var keyword = new TextBox { Width = 220, PlaceholderText = L.T("搜索"), Text = vm.Keyword };
+            keyword.KeyDown += (_, e) => { if (e.Key == Key.Enter) { vm.Keyword = keyword.Text?.Trim() ?? ""; vm.SubmitKeyword(); } };
+            _host.Content = K.Page(this, L.T("筛选"), Back, body, keyword);
         }
         vm.PropertyChanged += (_, _) => Build();
         Build();
