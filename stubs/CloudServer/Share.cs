@@ -1,9 +1,9 @@
 // Stands in for the web API's sharing part: share links (/share/*: create, list, update, cancel,
 // reactivate, renew, skip-login download, receive with a receive code), family-share spaces
 // (/usershare/*: a shared folder of its creator's tree, members by invite, file list, add folder,
-// copy out, delete, activity) and the message host's contacts (friends = the other accounts) and
-// messages. Everything works on the accounts' folder trees in State. /_admin/node puts a file or
-// folder into an account's tree (test set-up) and lists the tree.
+// copy out, copy in from the caller's drive, delete, activity) and the message host's contacts
+// (friends = the other accounts) and messages. Everything works on the accounts' folder trees in
+// State. /_admin/node puts a file or folder into an account's tree (test set-up) and lists the tree.
 using System.Text;
 
 namespace CloudServer;
@@ -541,14 +541,28 @@ public static class Share
     private static IResult CopyOut(HttpContext ctx, Account a, Dictionary<string, string> args)
     {
         if (Space(a, args, out var err) is not { } s) return err;
-        if (!Can(s, a, 8)) return Api.Fail(4500012, "没有复制权限");
         var owner = Owner(s);
+        if (args.Arg("copy_type") == "1") return CopyIn(s, a, owner, args);
+        if (!Can(s, a, 8)) return Api.Fail(4500012, "没有复制权限");
         var to = long.TryParse(args.Arg("to_cid"), out var t) ? t : 0;
         if (to != 0 && !a.Nodes.Any(n => n.Id == to && n.IsDir && !n.Deleted)) return Api.Fail(20004, "目标目录不存在");
         var nodes = Ids(args.Arg("file_ids")).Select(id => owner.Nodes.FirstOrDefault(n => n.Id == id && !n.Deleted && (id == s.FolderId || IsBelow(owner, s.FolderId, n.Id)))).ToList();
         if (nodes.Count == 0 || nodes.Any(n => n is null)) return Api.Fail(4500013, "文件不存在");
         foreach (var n in nodes) CopyTree(owner, n!, a, to);
         s.Actions.Add((State.RandomHex(4), a.UserId, $"复制了 {nodes.Count} 个文件", State.Now));
+        return Api.Ok();
+    }
+
+    /// <summary>copy_type 1: copies the caller's own files into the share's folder to_cid (the share's root for "" or "0").</summary>
+    private static IResult CopyIn(FamilySpace s, Account a, Account owner, Dictionary<string, string> args)
+    {
+        if (!Can(s, a, 2)) return Api.Fail(4500011, "没有上传权限");
+        var into = args.Arg("to_cid") is "" or "0" ? s.FolderId : long.TryParse(args.Arg("to_cid"), out var t) ? t : -1;
+        if (into != s.FolderId && !IsBelow(owner, s.FolderId, into)) return Api.Fail(20004, "目标目录不存在");
+        var nodes = Ids(args.Arg("file_ids")).Select(id => a.Nodes.FirstOrDefault(n => n.Id == id && !n.Deleted)).ToList();
+        if (nodes.Count == 0 || nodes.Any(n => n is null)) return Api.Fail(4500013, "文件不存在");
+        foreach (var n in nodes) CopyTree(a, n!, owner, into);
+        s.Actions.Add((State.RandomHex(4), a.UserId, $"添加了 {nodes.Count} 个文件", State.Now));
         return Api.Ok();
     }
 }
