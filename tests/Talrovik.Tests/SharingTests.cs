@@ -75,6 +75,18 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
+    public async Task ThePermissionFormStartsFromTheRightsTheMemberHolds()
+    {
+        var services = await SignInAsync();
+        var page = new FamilyShareViewModel(services, new FamilyShareService(services.ApiClient), new FileService(services.ApiClient), new ContactService(services.ApiClient), dispatch: a => a());
+        var held = SharePrivilege.Preview | SharePrivilege.Download | SharePrivilege.Copy;
+
+        page.OpenPermission(new ShareMember("100004", "100004", "tester4", new Uri(StubServer.Url), ShareMemberRole.Member, held));
+
+        Assert.Equal(held, page.EditingPrivileges);
+    }
+
+    [Fact]
     public async Task FamilyShareDetailBrowsesAndMakesAFolder()
     {
         await StubServer.AdminAsync(HttpMethod.Post, "/_admin/vip?user_id=100003&mark=1&name=vip&days=30");

@@ -672,14 +672,14 @@ public sealed partial class FamilyShareViewModel : ObservableObject
         }
     }
 
-    /// Open permission form for one member.
+    /// Open permission form for one member, starting from the rights the server holds (转存 included).
     public void OpenPermission(ShareMember member)
     {
         ArgumentNullException.ThrowIfNull(member);
         _dispatch(() =>
         {
             PermissionTarget = member;
-            EditingPrivileges = member.Privileges.Effective();
+            EditingPrivileges = member.Privileges;
         });
     }
 
