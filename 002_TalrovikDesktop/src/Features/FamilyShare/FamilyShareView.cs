@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Zalbelor.Net.Sharing;
+using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Features.Share;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
@@ -12,14 +13,16 @@ namespace Talrovik.Desktop.Features.FamilyShare;
 
 /// <summary>
 /// 家庭共享页（<see cref="FamilyShareViewModel"/>）：全部 / 我的 / 别人的共享，新建共享文件夹，逐条打开、管理、
-/// 取消或退出、转存；管理面板列出成员与动态并可邀请；共享警告与安全密钥提示。打开的共享由
-/// <see cref="FamilyShareDetailViewModel"/> 的视图显示。界面在视图模型属性变化时重建。
+/// 取消或退出、转存到所选文件夹；管理面板列出成员与动态并可邀请（老乡选择与微信二维码在本页浮层）；共享警告与安全密钥提示。
+/// 打开的共享由 <see cref="FamilyShareDetailViewModel"/> 的视图显示。界面在视图模型属性变化时重建。
 /// </summary>
 public sealed class FamilyShareView : UserControl
 {
     private FamilyShareViewModel? _vm;
     private string _newName = "";
     private string _safePwd = "";
+    private FamilyShareItem? _shownShare;
+    private Control? _dialog;
 
     protected override void OnDataContextChanged(EventArgs e)
     {
@@ -55,6 +58,9 @@ public sealed class FamilyShareView : UserControl
         }
         if (vm.OpenedShare is { } opened)
         {
+            // The open share keeps its detail model through later rebuilds (a toast, a reload), so its folder and ticks stay.
+            if (ReferenceEquals(opened, _shownShare)) return;
+            _shownShare = opened;
             var back = Button(L.T("返回"), () => vm.OpenedShare = null);
             var detail = new DockPanel();
             DockPanel.SetDock(back, Dock.Top);
@@ -64,6 +70,7 @@ public sealed class FamilyShareView : UserControl
             Content = detail;
             return;
         }
+        _shownShare = null;
         var root = new DockPanel { Margin = new Thickness(16) };
         var tabs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         foreach (var (tab, label) in new[] { (ShareTypeTab.All, "全部"), (ShareTypeTab.Mine, "我的共享"), (ShareTypeTab.Others, "加入的共享") })
@@ -119,6 +126,13 @@ public sealed class FamilyShareView : UserControl
                 Service = vm.ContactService, Title = L.T("邀请老乡"), ConfirmTitle = L.T("发送邀请"),
                 OnCancel = () => vm.ShowFellowPicker = false, OnConfirm = vm.InviteFellows,
             });
+        if (vm.ShowWechatQR && vm.InviteInfo is { } invite)
+            layers.Children.Add(new WechatQrShareSheetView { ShareUrl = invite.InviteUrl, OnClose = () => vm.ShowWechatQR = false });
+        if (_dialog is not null)
+        {
+            (_dialog.Parent as Panel)?.Children.Remove(_dialog);
+            layers.Children.Add(_dialog);
+        }
         Content = layers;
     }
 
@@ -154,7 +168,7 @@ public sealed class FamilyShareView : UserControl
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
         actions.Children.Add(Button(L.T("打开"), () => vm.OpenedShare = item));
         actions.Children.Add(Button(L.T("管理"), () => vm.OpenManage(item)));
-        actions.Children.Add(Button(L.T("转存"), () => vm.CopyToMyDisk(item, "0")));
+        actions.Children.Add(Button(L.T("转存"), () => ShowTransferPicker(vm, item)));
         actions.Children.Add(item.IsCreator ? Button(L.T("取消共享"), () => vm.CancelShare(item)) : Button(L.T("退出"), () => vm.QuitShare(item, false)));
         var names = new StackPanel
         {
@@ -171,5 +185,31 @@ public sealed class FamilyShareView : UserControl
         row.Children.Add(names);
         row.DoubleTapped += (_, _) => vm.OpenedShare = item;
         return row;
+    }
+
+    /// <summary>转存目标文件夹选择（同共享详情页的转存）。</summary>
+    private void ShowTransferPicker(FamilyShareViewModel vm, FamilyShareItem item)
+    {
+        var picker = new FolderPickerView
+        {
+            DataContext = vm.CreateTransferPickerViewModel(),
+            PickerMode = FolderPickerView.Mode.Copy,
+            SelectedItemCount = 1,
+            OnDismiss = HideDialog,
+            OnPick = cid => { HideDialog(); vm.CopyToMyDisk(item, cid); },
+        };
+        _dialog = new Border
+        {
+            Background = Brush("X115.SurfaceElevated"), CornerRadius = new CornerRadius(12),
+            HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
+            Child = new Border { Width = 560, Height = 540, Padding = new Thickness(16), Child = picker },
+        };
+        Rebuild();
+    }
+
+    private void HideDialog()
+    {
+        _dialog = null;
+        Rebuild();
     }
 }
