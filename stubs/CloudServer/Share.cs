@@ -78,6 +78,7 @@ public static class Share
         {
             (l.StateCode, l.Days) = (1, l.Days + (int)(State.Now - l.Created).TotalDays);
             if (args.ContainsKey("auto_renewal")) l.AutoRenewal = args.Arg("auto_renewal") == "1";
+            if (args.ContainsKey("renewal_skip_login")) l.SkipLogin = args.Arg("renewal_skip_login") == "1" ? 1 : 0;
         }) ?? Api.Ok());
         Route("POST", "/webapi/share/skip_login_down", (_, a, args) =>
         {
@@ -88,7 +89,7 @@ public static class Share
         Route("GET", "/webapi/share/shareinfo", (_, a, args) => Find(a, args.Arg("share_code")) is { } l
             ? Api.Ok(new
             {
-                skip_login_state = l.SkipLogin, skip_login_down_flow = 0, skip_login_down_flow_limit = l.FlowLimit,
+                skip_login_state = l.SkipLogin, skip_login_down_flow = 0, skip_login_down_flow_limit = FlowText(l.FlowLimit),
                 receive_count = l.Receivers.Count, receive_user_nums = l.Receivers.Count, share_duration = l.Days, share_duration_options = Durations,
             })
             : Api.Fail(4100008, "分享不存在"));
@@ -254,7 +255,16 @@ public static class Share
     private static ShareLink? Find(Account a, string code) =>
         State.ShareLinks.FirstOrDefault(l => l.Code == code && l.OwnerId == a.UserId && !l.Deleted);
 
-    private static int StateOf(ShareLink l) => l.StateCode == 1 && l.Expire < State.Now ? 2 : l.StateCode;
+    /// <summary>7 is an expired link (the one the list offers to renew).</summary>
+    private static int StateOf(ShareLink l) => l.StateCode == 1 && l.Expire < State.Now ? 7 : l.StateCode;
+
+    /// <summary>A flow limit as shareinfo shows it ("2 GB"); "" for none.</summary>
+    private static string FlowText(long bytes)
+    {
+        var (value, unit) = (bytes / 1024.0, 0);
+        for (; value >= 1024 && unit < 3; unit++) value /= 1024;
+        return bytes <= 0 ? "" : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{value:0.##} {new[] { "KB", "MB", "GB", "TB" }[unit]}");
+    }
 
     /// <summary>Applies change to every link of share_code (csv); null when done, else the error.</summary>
     private static IResult? Each(Account a, Dictionary<string, string> args, Action<ShareLink> change)
@@ -305,7 +315,7 @@ public static class Share
                     receive_code = l.ReceiveCode, file_size = Size(a, roots), file_category = roots.FirstOrDefault()?.IsDir == true ? 0 : 1,
                     folder_count = roots.Count(n => n.IsDir), file_count = roots.Count(n => !n.IsDir), create_time = l.Created.ToUnixTimeSeconds(),
                     share_ex_time = l.Expire?.ToUnixTimeSeconds() ?? 0, share_state = StateOf(l),
-                    share_state_text = StateOf(l) switch { 1 => "分享中", 2 => "已过期", _ => "已取消" },
+                    share_state_text = StateOf(l) switch { 1 => "分享中", 7 => "已过期", _ => "已取消" },
                     receive_count = l.Receivers.Count, receive_user_limit = l.ReceiveUserLimit, receive_user_nums = l.Receivers.Count,
                     access_user_nums = l.AccessUserIds.Count, access_user_ids = string.Join(",", l.AccessUserIds), skip_login_state = l.SkipLogin,
                     skip_login_down_flow = 0, skip_login_down_flow_limit = l.FlowLimit, auto_renewal = l.AutoRenewal ? 1 : 0,
