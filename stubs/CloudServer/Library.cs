@@ -42,6 +42,8 @@ public static class Library
     private static readonly string[] AudioExt = ["mp3", "flac", "m4a", "wav", "ogg", "aac", "ape"];
     private static readonly string[] VideoExt = ["mp4", "mkv", "avi", "mov", "ts", "flv", "wmv", "rmvb", "m4v", "webm", "iso"];
     private static int _nextId = 1000;
+    /// <summary>The request's domain, for cover addresses (set under the lock in Run).</summary>
+    private static string _domain = "";
 
     public static void Map(WebApplication app)
     {
@@ -61,6 +63,7 @@ public static class Library
         lock (State.Gate)
         {
             if (State.User(ctx, out var error) is not { } a) return error;
+            _domain = State.Domain(ctx);
             var lib = a.Libraries[channel];
             var held = lib.Entries.SelectMany(e => e.Files).ToHashSet();
             foreach (var n in Files.Alive(a).Where(n => !n.IsDir && !held.Contains(n.Id) && (channel == 1 ? AudioExt : VideoExt).Contains(Ext(n.Name))))
@@ -276,7 +279,7 @@ public static class Library
         var n = Node(a, e.LastFile) ?? e.Files.Select(id => Node(a, id)).FirstOrDefault(x => x != null);
         return new
         {
-            id = e.Id, multimedia_id = e.Id, title = e.Title, file_name = e.Files.Count == 1 ? n?.Name : null, cover = e.Cover,
+            id = e.Id, multimedia_id = e.Id, title = e.Title, file_name = e.Files.Count == 1 ? n?.Name : null, cover = e.Cover, cover_url = CoverUrl(a, e),
             duration = e.Duration ?? e.Files.Sum(id => Node(a, id) is { } x ? Seconds(x) : 0), files_count = e.Files.Count,
             file_id = n?.Id.ToString(CultureInfo.InvariantCulture), pick_code = n?.PickCode, sha1 = n?.Sha1, file_size = n?.Data?.Length,
             created_time = e.Created.ToUnixTimeSeconds(), visited_time = e.Visited?.ToUnixTimeSeconds(), is_mark = e.IsCollection,
@@ -285,7 +288,7 @@ public static class Library
 
     private static object Detail(Account a, Lib lib, LibEntry e) => new
     {
-        id = e.Id, parent_id = e.ParentId, title = e.Title, cover = e.Cover, description = e.Description, country = e.Country,
+        id = e.Id, parent_id = e.ParentId, title = e.Title, cover = e.Cover, cover_url = CoverUrl(a, e), description = e.Description, country = e.Country,
         language = e.Language, release_date = e.ReleaseDate, duration = e.Duration, created_time = e.Created.ToUnixTimeSeconds(),
         updated_time = e.Updated.ToUnixTimeSeconds(), visited_time = e.Visited?.ToUnixTimeSeconds(),
         last_file_id = e.LastFile > 0 ? e.LastFile.ToString(CultureInfo.InvariantCulture) : "",
@@ -297,6 +300,11 @@ public static class Library
 
     private static LibEntry? Entry(Lib lib, Dictionary<string, string> args) =>
         lib.Entries.FirstOrDefault(e => e.Id.ToString(CultureInfo.InvariantCulture) == args.Arg("multimedia_id"));
+
+    /// <summary>The stored cover image's thumbnail address, as the file list gives an image's; none for another file.</summary>
+    private static string? CoverUrl(Account a, LibEntry e) =>
+        Files.Alive(a).FirstOrDefault(n => n.PickCode == e.Cover && !n.IsDir) is { } n && Files.TypeExts["2"].Contains(Ext(n.Name))
+            ? $"https://webapi.{_domain}/files/thumb/{n.PickCode}" : null;
 
     private static Node? Node(Account a, long id) => Files.Alive(a).FirstOrDefault(n => n.Id == id);
 

@@ -1,8 +1,10 @@
 using System.ComponentModel;
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Talrovik.Desktop.Features.Watch;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
 using Zalbelor.Net.Contacts;
@@ -145,11 +147,13 @@ public sealed class ListenShelfView : UserControl
             var body = new StackPanel { Width = 420, HorizontalAlignment = HorizontalAlignment.Left };
             body.Children.Add(K.Field(vm.Title, "听单名称", t => vm.Title = t));
             body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
+            body.Children.Add(new WrapPanel { Margin = new Thickness(0, 0, 0, 8), Children = { K.Action(this, "选择封面", () => ShowPicker(ListenFilePickerViewModel.PickerMode.ImageSingle, null, f => { if (f.Count > 0) vm.SetCover(f[0]); }, (Control)_host.Content!)),
+                K.Action(this, "清除", vm.ClearCover), K.Label(this, vm.CoverName ?? "", 13, "X115.TextSub") } });
             body.Children.Add(K.Error(this, vm.ErrorMessage));
             body.Children.Add(K.Action(this, "创建", () => _ = vm.CreateAsync(id => ShowDetail(id, vm.Title.Trim(), null, true)), true));
             _host.Content = K.Page(this, L.T("新建听单"), Back, body);
         }
-        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.ErrorMessage)) Build(); };
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.ErrorMessage) or nameof(vm.CoverName)) Build(); };
         Build();
     }
 
@@ -157,17 +161,25 @@ public sealed class ListenShelfView : UserControl
     {
         if (detail.Detail is not { } d) return;
         var vm = new ListenEditViewModel(Service, d);
+        string? coverName = null;
+        int? role = null;
         void Build()
         {
             var body = new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left };
             body.Children.Add(K.Field(vm.Title, "名称", t => vm.Title = t));
             body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
-            body.Children.Add(K.Field(vm.Country, "国家/地区", t => vm.Country = t));
-            body.Children.Add(K.Field(vm.Language, "语言", t => vm.Language = t));
-            body.Children.Add(K.Field(vm.ReleaseDate, "发行日期", t => vm.ReleaseDate = t));
+            body.Children.Add(new WrapPanel { Children = { K.Action(this, "选择封面", () => ShowPicker(ListenFilePickerViewModel.PickerMode.ImageSingle, null, f => { if (f.Count > 0) { coverName = f[0].Name; vm.SetCover(f[0]); } }, (Control)_host.Content!)),
+                K.Label(this, coverName ?? "", 13, "X115.TextSub") } });
+            body.Children.Add(new WrapPanel { Margin = new Thickness(0, 4, 0, 8), Children =
+            {
+                K.Action(this, vm.Country.Length > 0 ? vm.Country : "国家/地区", () => _host.Content = new WatchCountryRegionPickerPanel(vm.Country) { OnSelect = v => { vm.Country = v; Build(); }, OnCancel = Build }),
+                K.Action(this, vm.Language.Length > 0 ? vm.Language : "语言", () => _host.Content = new WatchLanguagePickerPanel(vm.Language) { OnSelect = v => { vm.Language = v; Build(); }, OnCancel = Build }),
+                K.Action(this, vm.ReleaseDate.Length > 0 ? vm.ReleaseDate : "发行日期", () => _host.Content = new ListenDatePickerPanel(DateTime.TryParse(vm.ReleaseDate, CultureInfo.InvariantCulture, out var day) ? day : DateTime.Today)
+                    { OnConfirm = v => { vm.ReleaseDate = v.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); Build(); }, OnCancel = Build }),
+            } });
             var types = new WrapPanel();
             foreach (var t in vm.AllTypes)
-                types.Children.Add(K.Action(this, t.Name ?? "", () => vm.SelectedTypeIds = vm.SelectedTypeIds.Contains(t.Id)
+                types.Children.Add(K.Action(this, vm.TypeName(t.Id), () => vm.SelectedTypeIds = vm.SelectedTypeIds.Contains(t.Id)
                     ? vm.SelectedTypeIds.Where(x => x != t.Id).ToHashSet() : new HashSet<int>(vm.SelectedTypeIds) { t.Id }, vm.SelectedTypeIds.Contains(t.Id)));
             body.Children.Add(K.Label(this, L.T("类型"), 13, "X115.TextSub"));
             body.Children.Add(types);
@@ -179,6 +191,18 @@ public sealed class ListenShelfView : UserControl
                 picker.OnConfirm = ids => { vm.SelectedTypeIds = new HashSet<int>(ids); _ = vm.LoadMetadataAsync(); Build(); };
                 _host.Content = picker;
             }));
+            body.Children.Add(K.Label(this, L.T("人物"), 13, "X115.TextSub"));
+            foreach (var p in vm.People)
+                body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { K.Label(this, $"{vm.CategoryName(p.CategoryId)}  {p.Name}", 14, "X115.TextMain"), K.Action(this, "删除", () => vm.RemovePerson(p.Id)) } });
+            var roles = new WrapPanel { Margin = new Thickness(0, 4) };
+            foreach (var c in vm.Categories) roles.Children.Add(K.Action(this, c.Name, () => { role = c.Id; Build(); }, role == c.Id));
+            body.Children.Add(roles);
+            var person = K.Field("", "人名，回车添加到所选角色", _ => { });
+            person.KeyDown += (_, e) => { if (e.Key == Key.Enter && role is int r) vm.AddPerson(r, person.Text ?? ""); };
+            var newRole = K.Field("", "新角色，回车添加", _ => { });
+            newRole.KeyDown += async (_, e) => { if (e.Key == Key.Enter && await vm.AddCategoryAsync(newRole.Text ?? "") is int id) { role = id; Build(); } };
+            body.Children.Add(person);
+            body.Children.Add(newRole);
             body.Children.Add(K.Label(this, L.T("评分"), 13, "X115.TextSub"));
             foreach (var p in Enum.GetValues<ListenRatingPlatform>())
                 body.Children.Add(K.Field(vm.Ratings.GetValueOrDefault((int)p) ?? "", p.Name(), v => vm.SetRating((int)p, v.Trim().Length == 0 ? null : v)));
@@ -186,7 +210,7 @@ public sealed class ListenShelfView : UserControl
             body.Children.Add(K.Action(this, "保存", () => _ = vm.SaveAsync(() => ShowDetail(d.Id, vm.Title, d.CoverUrl, detail.IsCollection)), true));
             _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(d.Id, d.Title ?? "", d.CoverUrl, detail.IsCollection), body);
         }
-        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage)) Build(); };
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage) or nameof(vm.CoverPickCode) or nameof(vm.People) or nameof(vm.Categories)) Build(); };
         Build();
         _ = vm.LoadMetadataAsync();
     }
@@ -195,6 +219,30 @@ public sealed class ListenShelfView : UserControl
     {
         var vm = new ListenFilePickerViewModel(new FileService(Service.Client), mode);
         _host.Content = new ListenFilePickerView { DataContext = vm, Pickable = pickable, OnConfirm = files => { _host.Content = back; picked(files); }, OnCancel = () => _host.Content = back };
+    }
+
+    /// <summary>添加子集：按关键词搜（排除 <paramref name="excludeId"/>），勾选后确定交回。</summary>
+    internal void ShowRelatePicker(int excludeId, Action<IReadOnlyList<int>> picked, Control back)
+    {
+        var vm = new ListenRelateDetailPickerViewModel(Service, excludeId);
+        var ticked = new HashSet<int>();
+        void Build()
+        {
+            var keyword = new TextBox { Width = 220, PlaceholderText = L.T("搜索"), Text = vm.Keyword };
+            keyword.KeyDown += (_, e) => { if (e.Key == Key.Enter) { vm.Keyword = keyword.Text?.Trim() ?? ""; vm.SubmitKeyword(); } };
+            var body = new StackPanel { Children = { K.Error(this, vm.ErrorMessage) } };
+            foreach (var item in vm.Results)
+            {
+                var check = new CheckBox { Content = item.DisplayTitle, IsChecked = ticked.Contains(item.MultimediaId), Margin = new Thickness(0, 2) };
+                check.IsCheckedChanged += (_, _) => { if (check.IsChecked == true) ticked.Add(item.MultimediaId); else ticked.Remove(item.MultimediaId); };
+                body.Children.Add(check);
+            }
+            if (vm.HasMore) body.Children.Add(K.Action(this, "加载更多", vm.LoadMore));
+            _host.Content = K.Page(this, L.T("添加子集"), () => _host.Content = back, body, keyword, K.Action(this, "确定", () => { _host.Content = back; picked([.. ticked]); }, true));
+        }
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.Results) or nameof(vm.HasMore) or nameof(vm.ErrorMessage)) Build(); };
+        Build();
+        _ = vm.StartAsync();
     }
 
     internal void Show(Control page) => _host.Content = page;

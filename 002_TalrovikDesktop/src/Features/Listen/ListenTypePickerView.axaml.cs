@@ -3,6 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Zalbelor.Net.Listen;
+using Zalbelor.Net.Watch;
 using Talrovik.Desktop.Localization;
 using Talrovik.Desktop.UI;
 using Avalonia.Controls.Primitives;
@@ -11,17 +12,18 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Talrovik.Desktop;
+using Talrovik.Desktop.Features.Watch;
 
 namespace Talrovik.Desktop.Features.Listen;
 
-/// <summary>左类型 + 右分类，多选，带右键重命名/删除与二级弹窗。</summary>
+/// <summary>左类型 + 右分类，多选，带右键重命名/删除与二级弹窗；DataContext 为听或看的类型选择模型。</summary>
 public partial class ListenTypePickerView : UserControl
 {
     /// <summary>
     /// Holds the view model this view is subscribed to, so the handler can be removed from the same
     /// instance when DataContext changes.
     /// </summary>
-    private ListenTypePickerViewModel? _vm;
+    private Model? _vm;
     private bool _loadTriggered;
 
     public ListenTypePickerView()
@@ -35,17 +37,17 @@ public partial class ListenTypePickerView : UserControl
     public Action? OnCancel { get; set; }
     public Zalbelor.Net.Networking.ApiClient? ApiClient { get; set; }
 
-    private ListenTypePickerViewModel? Vm => _vm;
+    private Model? Vm => _vm;
 
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
         // Unsubscribe from the previous view model first; otherwise its changes would still
         // rebuild this view and the handler would be attached twice.
-        if (_vm is not null) _vm.PropertyChanged -= OnViewModelPropertyChanged;
-        _vm = DataContext as ListenTypePickerViewModel;
-        if (_vm is not null) _vm.PropertyChanged += OnViewModelPropertyChanged;
-        // Runs even when the new DataContext is not a ListenTypePickerViewModel, so every host
+        if (_vm is not null) _vm.Source.PropertyChanged -= OnViewModelPropertyChanged;
+        _vm = DataContext switch { ListenTypePickerViewModel l => new Model(l, null), WatchTypePickerViewModel w => new Model(null, w), _ => null };
+        if (_vm is not null) _vm.Source.PropertyChanged += OnViewModelPropertyChanged;
+        // Runs even when the new DataContext is neither picker model, so every host
         // drops content built for the old view model.
         RebuildAll();
     }
@@ -151,7 +153,7 @@ public partial class ListenTypePickerView : UserControl
         SelectedBarHost.Child = panel;
     }
 
-    private Border BuildSelectedChip(ListenTypePickerViewModel vm, int id)
+    private Border BuildSelectedChip(Model vm, int id)
     {
         var chip = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
         chip.Children.Add(ListenViewKit.Label(this, vm.DisplayName(id), 12, "DORVIDOR.Brand"));
@@ -274,7 +276,7 @@ public partial class ListenTypePickerView : UserControl
         return b;
     }
 
-    private Button BuildRootRow(ListenTypePickerViewModel vm, ListenType root)
+    private Button BuildRootRow(Model vm, ListenType root)
     {
         var active = vm.ActiveRoot == root.Id;
         var label = new TextBlock
@@ -302,7 +304,7 @@ public partial class ListenTypePickerView : UserControl
         return btn;
     }
 
-    private Button BuildGridCell(ListenTypePickerViewModel vm, Func<string> title, string rawName, int id, bool renamable)
+    private Button BuildGridCell(Model vm, Func<string> title, string rawName, int id, bool renamable)
     {
         var selected = vm.Selected.Contains(id);
         var tb = new TextBlock
@@ -419,4 +421,31 @@ public partial class ListenTypePickerView : UserControl
     /// model.
     /// </summary>
     private void HideDialog() { DialogHost.IsVisible = false; DialogHost.Child = null; }
+
+    /// <summary>听的 <see cref="ListenTypePickerViewModel"/> 或看的 <see cref="WatchTypePickerViewModel"/>：本视图所用的成员，看的类型按听的类型画。</summary>
+    private sealed class Model(ListenTypePickerViewModel? l, WatchTypePickerViewModel? w)
+    {
+        public INotifyPropertyChanged Source => (INotifyPropertyChanged?)l ?? w!;
+        public IReadOnlyList<ListenType> AllTypes => l?.AllTypes ?? [.. w!.AllTypes.Select(AsListen)];
+        public IReadOnlyList<ListenType> Roots => [.. AllTypes.Where(t => t.ParentId == 0)];
+        public IReadOnlyList<ListenType> Children(int root) => l?.Children(root) ?? [.. w!.Children(root).Select(AsListen)];
+        public IReadOnlySet<int> Selected => l?.Selected ?? w!.Selected;
+        public int SelectedCount => Selected.Count;
+        public IReadOnlyList<int> Recents => l?.Recents ?? w!.Recents;
+        public bool IsLoading => l?.IsLoading ?? w!.IsLoading;
+        public int? ActiveRoot { get => l != null ? l.ActiveRoot : w!.ActiveRoot; set { if (l != null) l.ActiveRoot = value; else w!.ActiveRoot = value; } }
+        public string Search { get => l?.Search ?? w!.Search; set { if (l != null) l.Search = value; else w!.Search = value; } }
+        public string? ErrorMessage { get => l != null ? l.ErrorMessage : w!.ErrorMessage; set { if (l != null) l.ErrorMessage = value; else w!.ErrorMessage = value; } }
+        public string DisplayName(int id) => l?.DisplayName(id) ?? w!.DisplayName(id);
+        public bool HasChildren(int id) => l?.HasChildren(id) ?? w!.HasChildren(id);
+        public void Toggle(int id) { if (l != null) l.Toggle(id); else w!.Toggle(id); }
+        public void ClearSelection() { if (l != null) l.ClearSelection(); else w!.Selected = new HashSet<int>(); }
+        public void PersistRecents() { if (l != null) l.PersistRecents(); else w!.PersistRecents(); }
+        public Task LoadAsync() => l?.LoadAsync() ?? w!.LoadAsync();
+        public Task AddTypeAsync(string name) => l?.AddTypeAsync(name) ?? w!.AddTypeAsync(name);
+        public Task AddCategoryAsync(string name) => l?.AddCategoryAsync(name) ?? w!.AddCategoryAsync(name);
+        public Task RenameAsync(int id, string name) => l?.RenameAsync(id, name) ?? w!.RenameAsync(id, name);
+        public Task DeleteTypeAsync(int id) => l?.DeleteTypeAsync(id) ?? w!.DeleteTypeAsync(id);
+        private static ListenType AsListen(WatchType t) => new(t.Id, t.Name, t.ParentId);
+    }
 }

@@ -144,11 +144,13 @@ public sealed class WatchShelfView : UserControl
             var body = new StackPanel { Width = 420, HorizontalAlignment = HorizontalAlignment.Left };
             body.Children.Add(K.Field(vm.Title, "合集名称", t => vm.Title = t));
             body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
+            body.Children.Add(new WrapPanel { Margin = new Thickness(0, 0, 0, 8), Children = { K.Action(this, "选择封面", () => ShowPicker(f => { if (f.Count > 0) vm.SetCover(f[0]); }, _host.Content as Control, ListenFilePickerViewModel.PickerMode.ImageSingle)),
+                K.Action(this, "清除", vm.ClearCover), K.Label(this, vm.CoverName ?? "", 13, "X115.TextSub") } });
             body.Children.Add(K.Error(this, vm.ErrorMessage));
             body.Children.Add(K.Action(this, "创建", () => _ = vm.CreateAsync(id => ShowDetail(id, true)), true));
             _host.Content = K.Page(this, L.T("新建合集"), Back, body);
         }
-        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.ErrorMessage)) Build(); };
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.ErrorMessage) or nameof(vm.CoverName)) Build(); };
         Build();
     }
 
@@ -198,32 +200,50 @@ public sealed class WatchShelfView : UserControl
         Ext = WatchItem.DeriveExt(entry.Name), ThumbUrl = entry.CoverUrl, PlayDuration = (int)entry.PlayDuration, VideoDefinition = entry.Definition,
     };
 
-    private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back)
+    private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back, ListenFilePickerViewModel.PickerMode mode = ListenFilePickerViewModel.PickerMode.VideoMulti)
     {
-        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), ListenFilePickerViewModel.PickerMode.VideoMulti);
+        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), mode);
         _host.Content = new ListenFilePickerView { DataContext = vm, OnConfirm = files => { _host.Content = back; picked(files); }, OnCancel = () => _host.Content = back };
     }
 
     private void ShowEdit(WatchDetail detail, bool collection)
     {
         var vm = new WatchEditViewModel(Service, detail);
+        string? coverName = null;
         void Build()
         {
             var body = new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left };
             body.Children.Add(K.Field(vm.Title, "名称", t => vm.Title = t));
             body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
-            body.Children.Add(K.Field(vm.Country, "国家/地区", t => vm.Country = t));
-            body.Children.Add(K.Field(vm.Language, "语言", t => vm.Language = t));
-            body.Children.Add(K.Field(vm.ReleaseDate, "上映日期", t => vm.ReleaseDate = t));
+            body.Children.Add(new WrapPanel { Children = { K.Action(this, "选择封面", () => ShowPicker(f => { if (f.Count > 0) { coverName = f[0].Name; vm.SetCover(f[0]); } }, _host.Content as Control, ListenFilePickerViewModel.PickerMode.ImageSingle)),
+                K.Label(this, coverName ?? "", 13, "X115.TextSub") } });
+            body.Children.Add(new WrapPanel { Margin = new Thickness(0, 4, 0, 8), Children =
+            {
+                K.Action(this, vm.Country.Length > 0 ? vm.Country : "国家/地区", () => _host.Content = new WatchCountryRegionPickerPanel(vm.Country) { OnSelect = v => { vm.Country = v; Build(); }, OnCancel = Build }),
+                K.Action(this, vm.Language.Length > 0 ? vm.Language : "语言", () => _host.Content = new WatchLanguagePickerPanel(vm.Language) { OnSelect = v => { vm.Language = v; Build(); }, OnCancel = Build }),
+                K.Action(this, vm.ReleaseDate.Length > 0 ? vm.ReleaseDate : "上映日期", () => _host.Content = new ListenDatePickerPanel(DateTime.TryParse(vm.ReleaseDate, CultureInfo.InvariantCulture, out var day) ? day : DateTime.Today)
+                    { OnConfirm = v => { vm.ReleaseDate = v.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); Build(); }, OnCancel = Build }),
+            } });
             var types = new WrapPanel();
             foreach (var t in vm.AllTypes)
-                types.Children.Add(K.Action(this, t.Name, () => vm.SelectedTypeIds = vm.SelectedTypeIds.Contains(t.Id)
+                types.Children.Add(K.Action(this, vm.TypeName(t.Id), () => vm.SelectedTypeIds = vm.SelectedTypeIds.Contains(t.Id)
                     ? vm.SelectedTypeIds.Where(x => x != t.Id).ToHashSet() : new HashSet<int>(vm.SelectedTypeIds) { t.Id }, vm.SelectedTypeIds.Contains(t.Id)));
             body.Children.Add(K.Label(this, L.T("类型"), 13, "X115.TextSub"));
             body.Children.Add(types);
             var newType = K.Field("", "新类型，回车添加", _ => { });
             newType.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = vm.AddTypeAsync(newType.Text ?? ""); };
             body.Children.Add(newType);
+            body.Children.Add(K.Action(this, "选择类型", () =>
+            {
+                var page = _host.Content;
+                var picker = new ListenTypePickerView { DataContext = new WatchTypePickerViewModel(Service, vm.SelectedTypeIds) };
+                picker.OnCancel = () => _host.Content = page;
+                picker.OnConfirm = ids => { vm.SelectedTypeIds = new HashSet<int>(ids); _ = vm.LoadMetadataAsync(); Build(); };
+                _host.Content = picker;
+            }));
+            body.Children.Add(K.Label(this, L.T("人物"), 13, "X115.TextSub"));
+            foreach (var p in vm.People) body.Children.Add(K.Label(this, $"{vm.CategoryName(p.CategoryId)}  {p.Name}", 14, "X115.TextMain"));
+            body.Children.Add(K.Action(this, "选择人物", () => ShowPersonPicker(vm, () => { _ = vm.LoadMetadataAsync(); Build(); })));
             body.Children.Add(K.Label(this, L.T("评分"), 13, "X115.TextSub"));
             foreach (var p in Enum.GetValues<WatchRatingPlatform>())
                 body.Children.Add(K.Field(vm.Ratings.GetValueOrDefault((int)p) ?? "", p.Name(), v =>
@@ -236,8 +256,61 @@ public sealed class WatchShelfView : UserControl
             body.Children.Add(K.Action(this, "保存", () => _ = vm.SaveAsync(() => ShowDetail(detail.Id, collection)), true));
             _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(detail.Id, collection), body);
         }
-        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage) or nameof(vm.ValidationMessage)) Build(); };
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage) or nameof(vm.ValidationMessage) or nameof(vm.CoverPickCode) or nameof(vm.Categories)) Build(); };
         Build();
         _ = vm.LoadMetadataAsync();
+    }
+
+    /// <summary>人物：角色与人名（右键重命名、删除），勾选后「确定」把所选交回编辑页并记入最近使用。</summary>
+    private void ShowPersonPicker(WatchEditViewModel edit, Action done)
+    {
+        var page = _host.Content;
+        var vm = new WatchPersonPickerViewModel(Service, edit.People.Select(p => (p.CategoryId, p.Name)));
+        (string Title, string Name, Func<string, Task> Ok)? ask = null;
+        void Ask(string title, string name, Func<string, Task> ok) { ask = (title, name, ok); Build(); }
+        void Chip(WrapPanel panel, string text, Action click, bool on, string renameTitle, string name, Func<string, Task> rename, Func<Task> delete)
+        {
+            var chip = K.Action(this, text, click, on);
+            K.WithLocContextMenu(chip, (() => L.T("重命名"), false, () => Ask(renameTitle, name, rename)), (() => L.T("删除"), true, () => _ = delete()));
+            panel.Children.Add(chip);
+        }
+        void Build()
+        {
+            var body = new StackPanel();
+            body.Children.Add(K.Error(this, vm.ErrorMessage));
+            var recents = new WrapPanel();
+            foreach (var p in vm.Recents.Select(vm.PersonById).OfType<WatchPersonEntry>())
+                recents.Children.Add(K.Action(this, p.Name, () => vm.Toggle(p.Id), vm.Selected.Contains(p.Id)));
+            if (recents.Children.Count > 0) body.Children.Add(new StackPanel { Children = { K.Label(this, L.T("最近使用"), 13, "X115.TextSub"), recents } });
+            var roles = new WrapPanel { Margin = new Thickness(0, 8) };
+            roles.Children.Add(K.Action(this, "全部", () => vm.ActiveRole = null, vm.ActiveRole == null));
+            foreach (var c in vm.Categories)
+                Chip(roles, c.Name, () => vm.ActiveRole = c.Id, vm.ActiveRole == c.Id, "重命名角色", c.Name, t => vm.RenameRoleAsync(c.Id, t), () => vm.DeleteRoleAsync(c.Id));
+            body.Children.Add(roles);
+            var people = new WrapPanel();
+            foreach (var p in vm.VisiblePersons)
+                Chip(people, $"{vm.RoleName(p.CategoryId)} {p.Name}", () => vm.Toggle(p.Id), vm.Selected.Contains(p.Id), "重命名人物", p.Name,
+                    t => vm.RenamePersonAsync(p.CategoryId, p.Name, t), () => vm.DeletePersonAsync(p.CategoryId, p.Name));
+            body.Children.Add(people);
+            var name = K.Field("", "人名，回车添加到所选角色", _ => { });
+            name.KeyDown += (_, e) => { if (e.Key == Key.Enter) vm.AddPerson(name.Text ?? ""); };
+            var role = K.Field("", "新角色，回车添加", _ => { });
+            role.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = vm.AddRoleAsync(role.Text ?? ""); };
+            body.Children.Add(new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left, Children = { name, role } });
+            var view = K.Page(this, L.T("选择人物"), () => _host.Content = page, body, K.Action(this, "确定", () =>
+            {
+                vm.PersistRecents();
+                edit.People = [];
+                foreach (var (c, n) in vm.Result) edit.AddPerson(c, n);
+                done();
+            }, true));
+            _host.Content = ask is not { } a ? view : new Panel
+            {
+                Children = { view, K.InputDialogCard(this, L.T(a.Title), "名称", L.T("保存"), a.Name, t => { ask = null; _ = a.Ok(t); Build(); }, () => { ask = null; Build(); }) },
+            };
+        }
+        vm.PropertyChanged += (_, _) => Build();
+        Build();
+        _ = vm.LoadAsync();
     }
 }
