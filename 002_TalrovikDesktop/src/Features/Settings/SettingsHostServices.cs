@@ -73,13 +73,22 @@ public sealed class VideoCacheSettingsService(SettingsStore settings, Func<strin
         Directory.CreateDirectory(directory);
         settings.SetString("videoCacheDir", directory);
         VideoCachePreferences.RememberVolume(settings, directory);
+        Player.AppStreamCache.ApplySettings(settings);
         return true;
     }
 
-    public void ResetDirectory() => settings.SetString("videoCacheDir", "");
+    public void ResetDirectory()
+    {
+        settings.SetString("videoCacheDir", "");
+        Player.AppStreamCache.ApplySettings(settings);
+    }
 
-    public void SetLimitGB(int value) =>
+    /// <summary>Stores the cap and applies it at once, so a lower cap trims the cache without a player.</summary>
+    public void SetLimitGB(int value)
+    {
         settings.SetInt("videoCacheLimitGB", VideoCachePreferences.AllowedLimitGB.Contains(value) ? value : 0);
+        Player.AppStreamCache.ApplySettings(settings);
+    }
 }
 
 /// <summary>本程序的缓存目录。</summary>
