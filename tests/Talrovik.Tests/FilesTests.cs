@@ -201,6 +201,15 @@ public class FilesTests : IDisposable
         await ops.DeleteSelectedAsync();
 
         Assert.Equal(["new_folder"], ops.Groups.Where(g => g.Items.Any(i => i.FileItem.Id == id)).Select(g => g.BehaviorType));
+
+        // A record the group's page leaves out, listed by 查看全部 and ticked alone.
+        for (var i = 0; i < 5; i++) await vm.CreateFolderAsync("more" + i);
+        await ops.ReloadAsync();
+        var group = ops.Groups.First(g => g.BehaviorType == "new_folder");
+        var hidden = (await ops.LoadItemsAsync(group.Date, group.BehaviorType)).First(r => group.Items.All(i => i.Id != r.Id));
+        ops.ToggleSelect(hidden.Id);
+        await ops.DeleteSelectedAsync();
+        Assert.DoesNotContain(await ops.LoadItemsAsync(group.Date, group.BehaviorType), r => r.Id == hidden.Id);
     }
 
     [Fact]

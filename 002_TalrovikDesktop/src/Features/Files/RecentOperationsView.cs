@@ -1,8 +1,10 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Talrovik.Desktop.Localization;
@@ -60,20 +62,51 @@ public sealed class RecentOperationsView : UserControl
 
     private Control Group(RecentOperationGroup? group)
     {
-        if (group is null) return new Panel();
+        if (group is null || DataContext is not RecentOperationsViewModel vm) return new Panel();
         var check = new CheckBox
         {
             Content = $"{group.Date}  {group.TabTitle}  ({group.Total})",
-            IsChecked = (DataContext as RecentOperationsViewModel)?.IsGroupSelected(group) == true,
+            [!ToggleButton.IsCheckedProperty] = Selected(vm, _ => vm.IsGroupSelected(group)),
             FontWeight = FontWeight.SemiBold,
         };
-        check.Click += (_, _) => { if (DataContext is RecentOperationsViewModel vm) vm.ToggleGroup(group); };
-        var block = new StackPanel { Margin = new Thickness(0, 8), Children = { check } };
-        foreach (var item in group.Items)
+        check.Click += (_, _) => vm.ToggleGroup(group);
+        var records = new StackPanel();
+        foreach (var item in group.Items) records.Children.Add(Record(vm, item));
+        var block = new StackPanel { Margin = new Thickness(0, 8), Children = { check, records } };
+        // 分组只带回前几条：「查看全部」取回该组的全部记录。
+        if (group.Total > group.Items.Count)
         {
-            var line = item.OldName is { Length: > 0 } old ? $"{old} → {item.FileItem.Name}" : item.FileItem.Name;
-            block.Children.Add(new TextBlock { Text = line, Margin = new Thickness(28, 2, 0, 2), TextTrimming = TextTrimming.CharacterEllipsis });
+            var all = new Button { Content = L.T("查看全部"), Margin = new Thickness(28, 2, 0, 2) };
+            all.Click += async (_, _) =>
+            {
+                var items = await vm.LoadItemsAsync(group.Date, group.BehaviorType);
+                if (items.Count == 0) return;
+                records.Children.Clear();
+                foreach (var item in items) records.Children.Add(Record(vm, item));
+                all.IsVisible = false;
+            };
+            block.Children.Add(all);
         }
         return new Border { Child = block, BorderThickness = new Thickness(0, 0, 0, 1), BorderBrush = Brushes.Gainsboro };
     }
+
+    /// <summary>One record line: a box ticking that record alone.</summary>
+    private static CheckBox Record(RecentOperationsViewModel vm, RecentOperationItem item)
+    {
+        var box = new CheckBox
+        {
+            Content = item.OldName is { Length: > 0 } old ? $"{old} → {item.FileItem.Name}" : item.FileItem.Name,
+            Margin = new Thickness(28, 2, 0, 2),
+            [!ToggleButton.IsCheckedProperty] = Selected(vm, ids => ids.Contains(item.Id)),
+        };
+        box.Click += (_, _) => vm.ToggleSelect(item.Id);
+        return box;
+    }
+
+    /// <summary>A box's tick, re-read whenever the selection changes.</summary>
+    private static Binding Selected(RecentOperationsViewModel vm, Func<IReadOnlySet<string>, bool> isChecked) =>
+        new(nameof(RecentOperationsViewModel.SelectedIds))
+        {
+            Source = vm, Mode = BindingMode.OneWay, Converter = new FuncValueConverter<IReadOnlySet<string>, bool>(ids => ids is not null && isChecked(ids)),
+        };
 }

@@ -375,6 +375,8 @@ public sealed partial class RecentOperationsViewModel : ObservableObject
             var (items, _) = await _service
                 .ItemsAsync(date, behaviorType, 0, ItemsPageSize, ct)
                 .ConfigureAwait(true);
+            // Indexed like a listed page's items, so a record ticked from here can be deleted.
+            foreach (var item in items) _behaviorIndex[item.Id] = behaviorType;
             return items;
         }
         catch (Exception ex)
