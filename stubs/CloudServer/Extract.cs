@@ -1,6 +1,7 @@
 // Stand-in for the service's cloud extraction of archives (API host "webapi", files/extract/*): reads a
 // zip the account holds, lists its entries page by page and unpacks chosen files and folders into the
-// account's tree. Other archive kinds report "unsupported".
+// account's tree; a membership that has run out is refused with the service's wording. Other archive kinds
+// report "unsupported".
 using System.IO.Compression;
 
 namespace CloudServer;
@@ -67,6 +68,7 @@ public static class Extract
 
     private static IResult Add(HttpContext ctx, Account a, Dictionary<string, string> args)
     {
+        if (a.VipMark != 0 && !a.IsVip) return Api.Fail(990040, "会员已过期，续费会员后即可使用云解压");
         if (Archive(a, args.Arg("pick_code")) is not { } node || Open(node) is not { } zip) return Files.Missing();
         var pid = long.TryParse(args.Arg("to_pid"), out var p) ? p : 0;
         var prefix = args.Arg("paths").Trim('/') is { Length: > 0 } d ? d + "/" : "";

@@ -131,7 +131,7 @@ public partial class FilesView : UserControl
                 services.BackgroundExtract.RunDetached(extractId, fileName, toPid);
                 vm.ShowToast(L.F("「{0}」解压已转后台", fileName));
             },
-            OnVipRequired = _ => AppServices.Instance?.ShowMembershipGuide(MembershipGuideConfig.CloudArchive),
+            OnVipRequired = ShowCloudArchiveGuide,
             OnSpaceInsufficient = () =>
             {
                 // This reads AppServices.Instance again when the callback fires rather than

@@ -222,11 +222,19 @@ public partial class FilesView
         // Row bounds are published on every layout pass, so hit-testing for the marquee uses
         // positions from the current scroll and the current column count.
         cell.LayoutUpdated += (_, _) => PublishRowBounds(item.Id, cell);
-        cell.PointerEntered += (_, _) => HoverRow(item.Id);
+        // The hover bar is built on the first hover and only shown or hidden after that.
+        Border? hoverActions = null;
+        cell.PointerEntered += (_, _) =>
+        {
+            HoverRow(item.Id);
+            if (hoverActions is null) cellBody.Children.Add(hoverActions = BuildGridHoverActions(vm, item));
+            hoverActions.IsVisible = true;
+        };
         cell.PointerExited += (_, _) =>
         {
             UnhoverRow(item.Id);
             SetSelectionHovered(false);
+            if (hoverActions is not null) hoverActions.IsVisible = false;
         };
         // If the tap handler gets back every item, that is treated as select-all. Any other case
         // goes to ApplyGridTap.

@@ -121,8 +121,13 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
         LoadHistory();
         _env.Settings.SettingChanged += OnSettingChanged;
         if (_env.Events is { } events) { events.UploadDirectorySettled += OnDirectoryWritten; events.ExtractTaskCompleted += OnDirectoryWritten; events.ShareReceiveCompleted += OnDirectoryWritten; events.FileDeleted += OnDirectoryWritten;
-            events.VideoProgressReported += OnDirectoryWritten; events.FamilyShareDirectoryChanged += OnDirectoryWritten; events.RecycleBinReverted += OnDirectoriesWritten; events.FileRenamed += OnFileRenamed; events.FilesMoved += OnFilesMoved; }
+            events.VideoProgressReported += OnDirectoryWritten; events.FamilyShareDirectoryChanged += OnDirectoryWritten; events.RecycleBinReverted += OnDirectoriesWritten; events.FileRenamed += OnFileRenamed; events.FilesMoved += OnFilesMoved; events.FilesViewModeChanged += OnFilesViewModeChanged; }
     }
+
+    /// <summary>List / grid is one choice for every Files page model: a switch here reaches the others.</summary>
+    partial void OnViewModeChanged(FileViewMode value) => _env.WriteNotifications?.NotifyFilesViewModeChanged(this, value);
+
+    private void OnFilesViewModeChanged(object sender, FileViewMode mode) { if (sender != this) ViewMode = mode; }
 
     /// <summary>An upload, extract, restore, share save or other write into the folder on screen finished: reload it.</summary>
     private void OnDirectoryWritten(string dirId)
@@ -788,7 +793,7 @@ public sealed partial class FilesViewModel : ObservableObject, ILabelDialogHost,
     {
         _env.Settings.SettingChanged -= OnSettingChanged;
         if (_env.Events is { } events) { events.UploadDirectorySettled -= OnDirectoryWritten; events.ExtractTaskCompleted -= OnDirectoryWritten; events.ShareReceiveCompleted -= OnDirectoryWritten; events.FileDeleted -= OnDirectoryWritten;
-            events.VideoProgressReported -= OnDirectoryWritten; events.FamilyShareDirectoryChanged -= OnDirectoryWritten; events.RecycleBinReverted -= OnDirectoriesWritten; events.FileRenamed -= OnFileRenamed; events.FilesMoved -= OnFilesMoved; }
+            events.VideoProgressReported -= OnDirectoryWritten; events.FamilyShareDirectoryChanged -= OnDirectoryWritten; events.RecycleBinReverted -= OnDirectoriesWritten; events.FileRenamed -= OnFileRenamed; events.FilesMoved -= OnFilesMoved; events.FilesViewModeChanged -= OnFilesViewModeChanged; }
         CancelSearchRequest();
     }
 }

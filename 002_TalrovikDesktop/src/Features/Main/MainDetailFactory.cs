@@ -50,10 +50,20 @@ public static class MainDetailFactory
             Events = events ??= new FileBrowserEventsAdapter(services.EnsureTransfers(transferStateDirectory).UploadEvents, services.Messenger),
             WriteNotifications = events,
             CurrentUserId = () => services.SessionStore.Session?.UserId,
+            SortMemory = new FolderSortMemory(services.Settings),
+            // A queued transfer's fly starts at the pinned row or upload button; null drops the pin.
+            PinTransferFlyOrigin = (visual, point) => { if (!services.TransferFlyAnchors.PinAt(visual, point)) services.TransferFlyAnchors.ClearPin(); },
             Download = item => _ = services.DownloadFile?.Invoke(item),
-            DownloadAsync = (item, _) => services.DownloadFile?.Invoke(item) ?? Task.FromResult(false),
+            DownloadAsync = async (item, _) =>
+            {
+                // A queued download flies to 传输管理 from the pinned origin (the row's thumbnail).
+                if (services.DownloadFile is not { } download || !await download(item)) return false;
+                services.FlyToTransfers(item.IsFolder, Path.GetExtension(item.Name).TrimStart('.'));
+                return true;
+            },
             UploadFiles = (paths, target, toast) =>
             {
+                services.FlyToTransfers(paths.Select(p => (Directory.Exists(p), Path.GetExtension(p).TrimStart('.'))).ToList());
                 // Picked or dropped folders go through the folder upload (tree made on the drive), files to the queue.
                 if (paths.Where(p => !Directory.Exists(p)).ToList() is { Count: > 0 } files) services.Transfers.Uploads.Enqueue(files, target, null);
                 foreach (var folder in paths.Where(Directory.Exists)) _ = UploadFolderAsync(services, services.Transfers, toast, folder, target);
