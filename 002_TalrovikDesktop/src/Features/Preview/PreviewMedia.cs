@@ -137,7 +137,8 @@ public sealed class PreviewAudioPlayer : IPreviewAudioPlayer {
         var engine = _engineFactory();
         if (engine is null) throw new InvalidOperationException("音频引擎工厂返回了 null。");
 
-        engine.Load(url, headers, startAt: 0.0);
+        // The core reads the address itself, so it goes where the app's own requests for the service's hosts go.
+        engine.Load(HostOverride.Apply(url), headers, startAt: 0.0);
         engine.Play();
         return engine;
     }

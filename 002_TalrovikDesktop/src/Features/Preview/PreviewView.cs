@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -23,6 +24,8 @@ public sealed class PreviewView : UserControl
     private PreviewViewModel? _vm;
     private string? _markdownShown;
     private Control? _markdownHost;
+    private IEbookPdfDocument? _pdfShown;
+    private Control? _pdfHost;
 
     public event EventHandler? CloseRequested;
 
@@ -42,7 +45,8 @@ public sealed class PreviewView : UserControl
         root.Children.Add(bar);
         root.Children.Add(_body);
         Content = root;
-        DetachedFromVisualTree += (_, _) => (_markdownHost as IDisposable)?.Dispose();
+        // Closing stops the player and releases the PDF.
+        DetachedFromVisualTree += (_, _) => { (_markdownHost as IDisposable)?.Dispose(); _vm?.Stop(); };
         Focusable = true;
         // Tunnel routing sees the key before a focused button; focus is posted so keys reach the view once shown.
         AddHandler(KeyDownEvent, OnKeyPressed, RoutingStrategies.Tunnel);
@@ -92,7 +96,7 @@ public sealed class PreviewView : UserControl
             { Image: IImage image } => new Image { Source = image, Stretch = Stretch.Uniform },
             { Text: { } md } when MarkdownPreviewHtml.IsMarkdown(vm.Current?.Ext) && Markdown(md) is { } web => web,
             { Text: { } text } => new ScrollViewer { Content = new SelectableTextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(24, 12) } },
-            { PdfDocument: IEbookPdfDocument pdf } => PdfPages(pdf),
+            { PdfDocument: IEbookPdfDocument pdf } => ReferenceEquals(pdf, _pdfShown) ? _pdfHost : _pdfHost = PdfPages(_pdfShown = pdf),
             { Player: not null } => PlayerControls(vm),
             _ => null,
         };
@@ -123,23 +127,47 @@ public sealed class PreviewView : UserControl
     private static Control Centered(string text)
         => new TextBlock { Text = text, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap };
 
-    /// <summary>The document's pages one under another (at most 50, the rest stay unrendered).</summary>
+    /// <summary>The document one page at a time with ‹ n/N ›; <see cref="PdfPageScheduler"/> renders off the UI thread, the current page first.</summary>
     private static Control PdfPages(IEbookPdfDocument pdf)
     {
-        var pages = new StackPanel { Spacing = 12, Margin = new Thickness(12), HorizontalAlignment = HorizontalAlignment.Center };
-        for (var i = 0; i < Math.Min(pdf.PageCount, 50); i++)
-            if (pdf.RenderPage(i).Native is IImage page) pages.Children.Add(new Image { Source = page, Stretch = Stretch.None });
-        return new ScrollViewer { Content = pages };
+        var image = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(12) };
+        var number = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        PdfPageScheduler? scheduler = null;
+        void Show(int page)
+        {
+            scheduler!.GoTo(page, pdf.PageCount);
+            number.Text = $"{scheduler.Current + 1}/{pdf.PageCount}";
+            image.Source = scheduler.TryGetRendered(scheduler.Current, out var rendered) ? rendered?.Native as IImage : null;
+        }
+        scheduler = new PdfPageScheduler(i => Task.Run(() => pdf.RenderPage(i)), i => Show(i), a => Dispatcher.UIThread.Post(a));
+        var prev = new Button { Content = "‹" };
+        prev.Click += (_, _) => Show(scheduler.Current - 1);
+        var next = new Button { Content = "›" };
+        next.Click += (_, _) => Show(scheduler.Current + 1);
+        var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(8), Children = { prev, number, next } };
+        DockPanel.SetDock(bar, Dock.Bottom);
+        Show(0);
+        return new DockPanel { Children = { bar, image } };
     }
 
     private static Control PlayerControls(PreviewViewModel vm)
     {
         var time = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        vm.ObservePlayerProgress((position, duration) => time.Text = $"{TimeSpan.FromSeconds(position):mm\\:ss} / {TimeSpan.FromSeconds(duration):mm\\:ss}");
+        var seek = new Slider { Width = 320, VerticalAlignment = VerticalAlignment.Center };
+        var syncing = false;
+        vm.ObservePlayerProgress((position, duration) =>
+        {
+            time.Text = $"{TimeSpan.FromSeconds(position):mm\\:ss} / {TimeSpan.FromSeconds(duration):mm\\:ss}";
+            // The slider follows the player; only a user's move seeks.
+            syncing = true;
+            (seek.Maximum, seek.Value) = (duration, position);
+            syncing = false;
+        });
+        seek.PropertyChanged += (_, e) => { if (e.Property == RangeBase.ValueProperty && !syncing) vm.SeekPlayer(seek.Value); };
         var play = new Button { Content = L.T("播放") };
         play.Click += (_, _) => vm.ResumePlayer();
         var pause = new Button { Content = L.T("暂停") };
         pause.Click += (_, _) => vm.PausePlayerForTransport();
-        return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Children = { play, pause, time } };
+        return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Children = { play, pause, seek, time } };
     }
 }
