@@ -56,7 +56,11 @@ public class PreviewTests
         Assert.Equal((PreviewKind.Text, "# 标题\n正文"), (vm.Kind, vm.Text));
         vm.GoNext();
         await Until(() => vm.PdfDocument != null || vm.ErrorMessage != null);
-        Assert.Equal(2, Assert.IsType<PdfiumDocument>(vm.PdfDocument).PageCount);
+        var pdf = Assert.IsType<PdfiumDocument>(vm.PdfDocument);
+        Assert.Equal(2, pdf.PageCount);
+        // Closing releases the document (PDFium's handle and the pinned bytes); a released one has no pages.
+        vm.Stop();
+        Assert.Equal(0, pdf.PageCount);
     }
 
     [Fact]

@@ -6,7 +6,7 @@ using Avalonia.Platform;
 namespace Talrovik.Desktop.Features.Ebook;
 
 /// <summary>打包 PDFium。</summary>
-public sealed class PdfiumDocument : IEbookPdfDocument
+public sealed class PdfiumDocument : IEbookPdfDocument, IDisposable
 {
     /// <summary>
     /// Page points are multiplied by this to get pixels, unless MaxRenderEdge caps the longer side
