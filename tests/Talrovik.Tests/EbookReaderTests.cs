@@ -101,6 +101,49 @@ public class EbookReaderTests
         Assert.Contains(texts, t => t?.Contains("Hello") == true);
     }
     [Fact]
+    public async Task KeysAndAWheelGestureTurnOnePageAndEscapeClosesAPanelBeforeTheReader()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var dir = await new FileService(client).CreateFolderReturningIdAsync("0", "ek-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=k.epub", new ByteArrayContent(Epub()));
+        var item = Assert.Single((await new FileService(client).ListAsync(dir)).Items);
+        var settings = new SettingsStore(Path.Combine(Path.GetTempPath(), $"ek-{Guid.NewGuid():N}.json"));
+
+        var pages = await Session.Dispatch(async () =>
+        {
+            var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
+                new AvaloniaEbookImageDecoder(), settings, item);
+            (vm.Settings.Columns, vm.Settings.PageMode) = (EbookColumns.One, EbookPageMode.Slide);
+            await vm.LoadAsync();
+            var view = new EbookReaderView { DataContext = vm };
+            var window = new Window { Width = 800, Height = 600, Content = view };
+            var closed = 0;
+            view.CloseRequested += (_, _) => closed++;
+            window.Show();
+            vm.SelectTocEntry(vm.FlattenedToc()[1]);
+            window.KeyPressQwerty(PhysicalKey.ArrowRight, RawInputModifiers.None);
+            var pages = new List<int> { vm.CurrentPageInChapter };
+            // One gesture: three notches inside the idle gap turn one page; after the gap the next gesture turns again.
+            for (var i = 0; i < 3; i++) window.MouseWheel(new Point(400, 300), new Vector(0, -1));
+            pages.Add(vm.CurrentPageInChapter);
+            await Task.Delay(EbookReaderView.WheelIdle * 3);
+            window.MouseWheel(new Point(400, 300), new Vector(0, 1));
+            pages.Add(vm.CurrentPageInChapter);
+            vm.TogglePanel(EbookReaderPanel.Highlights);
+            window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+            pages.Add(vm.ActivePanel == null ? closed : -1);
+            window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+            pages.Add(closed);
+            window.Close();
+            return pages;
+        }, CancellationToken.None);
+
+        Assert.Equal([1, 2, 1, 0, 1], pages);
+    }
+
+    [Fact]
     public async Task SettingsPanelScrollModeSpeechBarAndBookmarkListFillTheirHosts()
     {
         using var client = StubServer.Client();

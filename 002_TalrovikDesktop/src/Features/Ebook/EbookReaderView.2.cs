@@ -14,6 +14,19 @@ namespace Talrovik.Desktop.Features.Ebook;
 
 public partial class EbookReaderView : UserControl, Talrovik.Desktop.UI.IWindowChromeHost, IEbookPageCurlHost
 {
+    void AttachAutoTurn(EbookAutoTurnController? autoTurn)
+    {
+        if (_autoTurn != null) _autoTurn.PropertyChanged -= OnAutoTurnPropertyChanged;
+        _autoTurn = autoTurn;
+        if (autoTurn != null) autoTurn.PropertyChanged += OnAutoTurnPropertyChanged;
+        UpdateAutoTurnBar();
+    }
+
+    void OnAutoTurnPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(EbookAutoTurnController.IsRunning) or nameof(EbookAutoTurnController.IsPaused) or nameof(EbookAutoTurnController.Speed)) UpdateAutoTurnBar();
+    }
+
     void UpdateAutoTurnBar()
     {
         var auto = _vm?.ActiveAutoTurn;

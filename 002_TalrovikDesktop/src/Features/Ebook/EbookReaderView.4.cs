@@ -152,6 +152,24 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
 
     internal Func<TimeSpan, CancellationToken, Task>? WheelIdleDelay { get; set; }
 
+    /// <summary>Paged modes turn one page per wheel gesture: its first notch turns (the curl grabbed at the pointer), the
+    /// rest only keep the gesture open until <see cref="WheelIdle"/> passes without one.</summary>
+    private void OnContentWheel(object? sender, PointerWheelEventArgs e)
+    {
+        if (_vm is not { } vm || !vm.Settings.PageMode.IsPaginated()) return;
+        e.Handled = true;
+        _pointerGrab = e.GetPosition(ContentHost);
+        var phase = _wheelGesture is null ? EbookScrollPhase.Began : EbookScrollPhase.Changed;
+        if (EbookWheelTrace.IsEnabled) EbookWheelTrace.Wheel(e.Delta.X, e.Delta.Y, phase, _curlLayer?.Progress ?? -1);
+        if (phase == EbookScrollPhase.Began)
+        {
+            _curlGrabFromPointer = true;
+            vm.HandleScroll(e.Delta.X, e.Delta.Y, phase);
+            _curlGrabFromPointer = false;
+        }
+        RestartWheelIdle();
+    }
+
     private void RestartWheelIdle()
     {
         // The new source is stored before the old one is cancelled, so the old waiter's identity

@@ -2,6 +2,8 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
@@ -79,6 +81,48 @@ public partial class EbookReaderView
         SizeChanged += OnRootSizeChanged;
         DetachedFromVisualTree += OnDetached;
         DataContextChanged += (_, _) => AttachViewModel();
+        ContentHost.PointerWheelChanged += OnContentWheel;
+        // Keys are heard at the window, tunnelling ahead of a focused button and of the window's Escape-closes, so they
+        // reach the reader wherever focus is (a rebuilt panel drops it).
+        AttachedToVisualTree += (_, _) => TopLevel.GetTopLevel(this)?.AddHandler(KeyDownEvent, OnReaderKeyDown, RoutingStrategies.Tunnel);
+        DetachedFromVisualTree += (_, _) => TopLevel.GetTopLevel(this)?.RemoveHandler(KeyDownEvent, OnReaderKeyDown);
+    }
+
+    /// <summary>阅读器按键（文本框有焦点时不接管）：←↑ 上一页，→↓ 空格 下一页，Esc 先关开着的面板、否则关阅读器，F 缩放，T 自动翻页。</summary>
+    void OnReaderKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is TextBox) return;
+        var key = e.KeyModifiers != KeyModifiers.None ? EbookReaderKey.Other : e.Key switch
+        {
+            Key.Left => EbookReaderKey.Left, Key.Up => EbookReaderKey.Up, Key.Right => EbookReaderKey.Right, Key.Down => EbookReaderKey.Down,
+            Key.Space => EbookReaderKey.Space, Key.Escape => EbookReaderKey.Escape, Key.F => EbookReaderKey.F, Key.T => EbookReaderKey.T,
+            _ => EbookReaderKey.Other,
+        };
+        switch (HandleKey(key))
+        {
+            case EbookKeyOutcome.PassThrough: return;
+            case EbookKeyOutcome.RequestZoom: RaiseZoom(); break;
+            case EbookKeyOutcome.RequestClose: RaiseClose(); break;
+        }
+        e.Handled = true;
+    }
+
+    EbookKeyOutcome HandleKey(EbookReaderKey key)
+    {
+        if (_vm is not { } vm) return EbookKeyOutcome.PassThrough;
+        switch (key)
+        {
+            case EbookReaderKey.Left or EbookReaderKey.Up: vm.TurnPage(false); break;
+            case EbookReaderKey.Right or EbookReaderKey.Down or EbookReaderKey.Space: vm.TurnPage(true); break;
+            case EbookReaderKey.Escape when vm.ActivePanel != null: vm.ClosePanel(); break;
+            case EbookReaderKey.Escape when vm.ShowSettings: vm.ToggleSettingsPanel(); break;
+            case EbookReaderKey.Escape when vm.ShowBookInfo: vm.CloseBookInfoSheet(); break;
+            case EbookReaderKey.Escape: return EbookKeyOutcome.RequestClose;
+            case EbookReaderKey.F: return EbookKeyOutcome.RequestZoom;
+            case EbookReaderKey.T: vm.AutoTurn.ToggleRunning(); break;
+            default: return EbookKeyOutcome.PassThrough;
+        }
+        return EbookKeyOutcome.Handled;
     }
 
     void AttachViewModel()
@@ -91,6 +135,7 @@ public partial class EbookReaderView
         if (vm == null) { RefreshAll(); return; }
         vm.PropertyChanged += OnViewModelPropertyChanged;
         AttachSpeech(vm.Speech);
+        AttachAutoTurn(vm.AutoTurn);
         vm.CurlHost = this;
         ApplyPageSizeFromBounds();
         RefreshAll();
@@ -103,6 +148,7 @@ public partial class EbookReaderView
         {
             case nameof(EbookReaderViewModel.ToastMessage): UpdateToast(); break;
             case nameof(EbookReaderViewModel.SearchQuery): break;
+            case nameof(EbookReaderViewModel.PageSize): _speech?.RelayoutIfActive(); RefreshAll(); break;
             case nameof(EbookReaderViewModel.SearchResults):
             case nameof(EbookReaderViewModel.SearchHistory):
             case nameof(EbookReaderViewModel.ActiveSearchQuery):

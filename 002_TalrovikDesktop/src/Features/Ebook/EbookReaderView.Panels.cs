@@ -31,7 +31,7 @@ public partial class EbookReaderView
         if (_settingsShown == vm.Settings) return;
         _settingsShown = vm.Settings with { };
         var s = vm.Settings;
-        void Change(Action<EbookSettings> set) { set(vm.Settings); vm.SettingsChanged(); }
+        void Change(Action<EbookSettings> set) { set(vm.Settings); vm.SettingsChanged(); _speech?.RelayoutIfActive(); }
 
         var body = new StackPanel { Spacing = SettingsSectionSpacing, Margin = new Thickness(SettingsSectionPadding) };
         var header = new DockPanel();
@@ -137,10 +137,12 @@ public partial class EbookReaderView
 
     void OnSpeechPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(EbookSpeechViewModel.State) or nameof(EbookSpeechViewModel.Rate)) UpdateSpeechBar();
+        if (e.PropertyName is nameof(EbookSpeechViewModel.State) or nameof(EbookSpeechViewModel.Rate)
+            or nameof(EbookSpeechViewModel.ZhVoices) or nameof(EbookSpeechViewModel.EnVoices)
+            or nameof(EbookSpeechViewModel.ZhVoiceId) or nameof(EbookSpeechViewModel.EnVoiceId)) UpdateSpeechBar();
     }
 
-    /// <summary>朗读进行中（含暂停）时显示：播放/暂停、停止、语速菜单。</summary>
+    /// <summary>朗读进行中（含暂停）时显示：播放/暂停、停止、语速菜单、音色菜单（中文 / 英语各一组）。</summary>
     void UpdateSpeechBar()
     {
         SpeechBarHost.Children.Clear();
@@ -169,6 +171,24 @@ public partial class EbookReaderView
         row.Children.Add(stop);
         row.Children.Add(new Border { Width = 1, Height = SpeechDividerHeight, Background = Res("X115Eb.PanelDivider"), VerticalAlignment = VerticalAlignment.Center });
         row.Children.Add(rateButton);
+        var voices = new MenuFlyout();
+        foreach (var (title, list, current, pick) in new (string, IReadOnlyList<EbookSpeechVoice>, string?, Action<string>)[]
+                 { ("中文", speech.ZhVoices, speech.ZhVoiceId, id => speech.ZhVoiceId = id), ("英语", speech.EnVoices, speech.EnVoiceId, id => speech.EnVoiceId = id) })
+        {
+            var group = new MenuItem().LocBind(MenuItem.HeaderProperty, title);
+            foreach (var voice in list)
+            {
+                var item = new MenuItem { Header = voice.Name, ToggleType = MenuItemToggleType.Radio, IsChecked = voice.Identifier == current };
+                item.Click += (_, _) => pick(voice.Identifier);
+                group.Items.Add(item);
+            }
+            voices.Items.Add(group);
+        }
+        row.Children.Add(new Button
+        {
+            Name = "EbookSpeechVoice", Content = L.T("音色"), FontSize = SpeechBarFontSize, Foreground = text,
+            Background = Brushes.Transparent, BorderThickness = new Thickness(0), Flyout = voices, VerticalAlignment = VerticalAlignment.Center,
+        });
         SpeechBarHost.Children.Add(new Border
         {
             Name = "EbookSpeechBar", Background = Res("X115Eb.PanelBg"), CornerRadius = new CornerRadius(20),
