@@ -147,6 +147,8 @@ public partial class AddTaskResultView : UserControl
             text.Children.Add(LocBindings.LocText(Text(string.Empty, 12, "X115C.Green"), () => L.F("{0}个任务创建成功", vm.Succeeded.Count)));
         summary.Children.Add(text);
         summary.Margin = new Thickness(0, 0, 0, 8);
+        // The summary sits above the lines, which start below it (the virtualizer's top padding).
+        summary.VerticalAlignment = VerticalAlignment.Top;
 
         // Builds one flat list: a title row, the failed items, another title row, then the
         // succeeded items. A section is skipped when it is empty. With 3 failed and 2 succeeded
@@ -212,7 +214,7 @@ public partial class AddTaskResultView : UserControl
             Grid.SetRow(sep, 1);
             line.Children.Add(sep);
             return line;
-        });
+        }, topPadding: 48);
 
         virtualizer.AddOverlay(summary);
         _contentVirtualizer = virtualizer;
