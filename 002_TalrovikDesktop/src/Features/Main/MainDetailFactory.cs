@@ -38,7 +38,10 @@ public static class MainDetailFactory
         CloudDownloadViewModel Cloud()
         {
             if (cloud is null || cloud.IsDisposed || cloudUserId != services.SessionStore.Session?.UserId)
-                (cloud, cloudUserId) = (new CloudDownloadViewModel(services, new CloudDownloadService(api), new CloudTorrentFileAccess(AppCrypto.NewUploadService(api))), services.SessionStore.Session?.UserId);
+                (cloud, cloudUserId) = (new CloudDownloadViewModel(services, new CloudDownloadService(api), new CloudTorrentFileAccess(AppCrypto.NewUploadService(api)),
+                    copyToClipboard: services.CopyText, openWebPage: page => AppWebWindow.Present(page.Title, new Uri(page.Url), services,
+                        (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow)),
+                    services.SessionStore.Session?.UserId);
             return cloud;
         }
         FilesEnvironment Env() => new()
