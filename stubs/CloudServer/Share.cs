@@ -1,9 +1,9 @@
 // Stands in for the web API's sharing part: share links (/share/*: create, list, update, cancel,
 // reactivate, renew, skip-login download, receive with a receive code), family-share spaces
 // (/usershare/*: a shared folder of its creator's tree, members by invite, file list, add folder,
-// copy out, delete, activity) and the message host's contacts (friends = the other accounts) and
-// messages. Everything works on the accounts' folder trees in State. /_admin/node puts a file or
-// folder into an account's tree (test set-up) and lists the tree.
+// copy out, copy in from the caller's drive, delete, activity) and the message host's contacts
+// (friends = the other accounts) and messages. Everything works on the accounts' folder trees in
+// State. /_admin/node puts a file or folder into an account's tree (test set-up) and lists the tree.
 using System.Text;
 
 namespace CloudServer;
@@ -78,6 +78,7 @@ public static class Share
         {
             (l.StateCode, l.Days) = (1, l.Days + (int)(State.Now - l.Created).TotalDays);
             if (args.ContainsKey("auto_renewal")) l.AutoRenewal = args.Arg("auto_renewal") == "1";
+            if (args.ContainsKey("renewal_skip_login")) l.SkipLogin = args.Arg("renewal_skip_login") == "1" ? 1 : 0;
         }) ?? Api.Ok());
         Route("POST", "/webapi/share/skip_login_down", (_, a, args) =>
         {
@@ -88,7 +89,7 @@ public static class Share
         Route("GET", "/webapi/share/shareinfo", (_, a, args) => Find(a, args.Arg("share_code")) is { } l
             ? Api.Ok(new
             {
-                skip_login_state = l.SkipLogin, skip_login_down_flow = 0, skip_login_down_flow_limit = l.FlowLimit,
+                skip_login_state = l.SkipLogin, skip_login_down_flow = 0, skip_login_down_flow_limit = FlowText(l.FlowLimit),
                 receive_count = l.Receivers.Count, receive_user_nums = l.Receivers.Count, share_duration = l.Days, share_duration_options = Durations,
             })
             : Api.Fail(4100008, "分享不存在"));
@@ -254,7 +255,16 @@ public static class Share
     private static ShareLink? Find(Account a, string code) =>
         State.ShareLinks.FirstOrDefault(l => l.Code == code && l.OwnerId == a.UserId && !l.Deleted);
 
-    private static int StateOf(ShareLink l) => l.StateCode == 1 && l.Expire < State.Now ? 2 : l.StateCode;
+    /// <summary>7 is an expired link (the one the list offers to renew).</summary>
+    private static int StateOf(ShareLink l) => l.StateCode == 1 && l.Expire < State.Now ? 7 : l.StateCode;
+
+    /// <summary>A flow limit as shareinfo shows it ("2 GB"); "" for none.</summary>
+    private static string FlowText(long bytes)
+    {
+        var (value, unit) = (bytes / 1024.0, 0);
+        for (; value >= 1024 && unit < 3; unit++) value /= 1024;
+        return bytes <= 0 ? "" : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{value:0.##} {new[] { "KB", "MB", "GB", "TB" }[unit]}");
+    }
 
     /// <summary>Applies change to every link of share_code (csv); null when done, else the error.</summary>
     private static IResult? Each(Account a, Dictionary<string, string> args, Action<ShareLink> change)
@@ -305,7 +315,7 @@ public static class Share
                     receive_code = l.ReceiveCode, file_size = Size(a, roots), file_category = roots.FirstOrDefault()?.IsDir == true ? 0 : 1,
                     folder_count = roots.Count(n => n.IsDir), file_count = roots.Count(n => !n.IsDir), create_time = l.Created.ToUnixTimeSeconds(),
                     share_ex_time = l.Expire?.ToUnixTimeSeconds() ?? 0, share_state = StateOf(l),
-                    share_state_text = StateOf(l) switch { 1 => "分享中", 2 => "已过期", _ => "已取消" },
+                    share_state_text = StateOf(l) switch { 1 => "分享中", 7 => "已过期", _ => "已取消" },
                     receive_count = l.Receivers.Count, receive_user_limit = l.ReceiveUserLimit, receive_user_nums = l.Receivers.Count,
                     access_user_nums = l.AccessUserIds.Count, access_user_ids = string.Join(",", l.AccessUserIds), skip_login_state = l.SkipLogin,
                     skip_login_down_flow = 0, skip_login_down_flow_limit = l.FlowLimit, auto_renewal = l.AutoRenewal ? 1 : 0,
@@ -541,14 +551,28 @@ public static class Share
     private static IResult CopyOut(HttpContext ctx, Account a, Dictionary<string, string> args)
     {
         if (Space(a, args, out var err) is not { } s) return err;
-        if (!Can(s, a, 8)) return Api.Fail(4500012, "没有复制权限");
         var owner = Owner(s);
+        if (args.Arg("copy_type") == "1") return CopyIn(s, a, owner, args);
+        if (!Can(s, a, 8)) return Api.Fail(4500012, "没有复制权限");
         var to = long.TryParse(args.Arg("to_cid"), out var t) ? t : 0;
         if (to != 0 && !a.Nodes.Any(n => n.Id == to && n.IsDir && !n.Deleted)) return Api.Fail(20004, "目标目录不存在");
         var nodes = Ids(args.Arg("file_ids")).Select(id => owner.Nodes.FirstOrDefault(n => n.Id == id && !n.Deleted && (id == s.FolderId || IsBelow(owner, s.FolderId, n.Id)))).ToList();
         if (nodes.Count == 0 || nodes.Any(n => n is null)) return Api.Fail(4500013, "文件不存在");
         foreach (var n in nodes) CopyTree(owner, n!, a, to);
         s.Actions.Add((State.RandomHex(4), a.UserId, $"复制了 {nodes.Count} 个文件", State.Now));
+        return Api.Ok();
+    }
+
+    /// <summary>copy_type 1: copies the caller's own files into the share's folder to_cid (the share's root for "" or "0").</summary>
+    private static IResult CopyIn(FamilySpace s, Account a, Account owner, Dictionary<string, string> args)
+    {
+        if (!Can(s, a, 2)) return Api.Fail(4500011, "没有上传权限");
+        var into = args.Arg("to_cid") is "" or "0" ? s.FolderId : long.TryParse(args.Arg("to_cid"), out var t) ? t : -1;
+        if (into != s.FolderId && !IsBelow(owner, s.FolderId, into)) return Api.Fail(20004, "目标目录不存在");
+        var nodes = Ids(args.Arg("file_ids")).Select(id => a.Nodes.FirstOrDefault(n => n.Id == id && !n.Deleted)).ToList();
+        if (nodes.Count == 0 || nodes.Any(n => n is null)) return Api.Fail(4500013, "文件不存在");
+        foreach (var n in nodes) CopyTree(a, n!, owner, into);
+        s.Actions.Add((State.RandomHex(4), a.UserId, $"添加了 {nodes.Count} 个文件", State.Now));
         return Api.Ok();
     }
 }

@@ -82,16 +82,16 @@ public sealed class WatchShelfView : UserControl
         _ = _vm!.LoadAsync(force: true);
     }
 
-    private WrapPanel Grid(IEnumerable<WatchItem> items)
+    private WrapPanel Grid(IEnumerable<WatchItem> items, Action<Control, WatchItem>? menu = null)
     {
         var grid = new WrapPanel();
-        foreach (var item in items) grid.Children.Add(ItemCard(item, false));
+        foreach (var item in items) { var card = ItemCard(item, false); menu?.Invoke(card, item); grid.Children.Add(card); }
         return grid;
     }
 
-    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<WatchItem>> items, Action more, Func<string?> error, Func<bool> hasMore)
+    private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<WatchItem>> items, Action more, Func<string?> error, Func<bool> hasMore, Func<Control[]>? actions = null, Action<Control, WatchItem>? menu = null)
     {
-        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items()), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } });
+        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items(), menu), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } }, actions?.Invoke() ?? []);
         vm.PropertyChanged += (_, _) => Build();
         Build();
     }
@@ -99,14 +99,19 @@ public sealed class WatchShelfView : UserControl
     private void ShowList(WatchSection section)
     {
         var vm = new WatchFullListViewModel(Service, section);
-        ItemsPage(L.T(Title(section)), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError, () => vm.HasMore);
+        ItemsPage(L.T(Title(section)), vm, () => vm.Items, vm.LoadMore, () => vm.ErrorMessage ?? vm.ActionError, () => vm.HasMore, () => section switch
+        {
+            WatchSection.Recent => [K.Action(this, "清空", () => _ = vm.ClearRecentAsync())],
+            WatchSection.Added => [K.Action(this, "最新在前", () => vm.SetAsc(false), !vm.Asc), K.Action(this, "最早在前", () => vm.SetAsc(true), vm.Asc)],
+            _ => [],
+        }, section == WatchSection.Recent ? (card, item) => K.WithLocContextMenu(card, (() => L.T("删除记录"), true, () => _ = vm.DeleteRecentAsync(item))) : null);
         _ = vm.LoadAsync();
     }
 
     private void ShowSearch(string keyword)
     {
         var vm = new WatchSearchViewModel(Service, keyword);
-        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => null, () => vm.HasMore);
+        ItemsPage(L.F("搜索「{0}」", keyword), vm, () => vm.Results, vm.LoadMore, () => vm.ErrorMessage, () => vm.HasMore);
         _ = vm.LoadAsync(reset: true);
     }
 
@@ -121,15 +126,35 @@ public sealed class WatchShelfView : UserControl
                 kinds.Children.Add(K.Action(this, k switch { WatchFilterViewModel.Kind.Style => "类型", WatchFilterViewModel.Kind.Artist => "人物", _ => "年代" }, () => ShowFilter(k), k == kind));
             body.Children.Add(kinds);
             var options = new WrapPanel { Margin = new Thickness(0, 8) };
+            var more = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+            var extra = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             if (kind == WatchFilterViewModel.Kind.Style)
+            {
                 foreach (var t in vm.StyleRoots) options.Children.Add(K.Action(this, t.Name, () => vm.SelectStyle(t.Id), vm.SelectedStyle == t.Id));
+                foreach (var t in vm.StyleChildren) more.Children.Add(K.Action(this, t.Name, () => vm.SelectSubType(t.Id), vm.SelectedSubType == t.Id));
+            }
             else if (kind == WatchFilterViewModel.Kind.Artist)
-                foreach (var n in vm.Names) options.Children.Add(K.Action(this, n, () => vm.SelectName(n), vm.SelectedName == n));
+            {
+                options.Children.Add(K.Action(this, "全部", () => vm.SelectCategory(null), vm.SelectedCategoryId == null));
+                foreach (var c in vm.Categories) options.Children.Add(K.Action(this, c.Name, () => vm.SelectCategory(c.Id), vm.SelectedCategoryId == c.Id));
+                foreach (var r in vm.Regions) more.Children.Add(K.Action(this, r, () => vm.SelectCountry(r), vm.SelectedCountry == r));
+                foreach (var n in vm.Names) extra.Children.Add(K.Action(this, n, () => vm.SelectName(n), vm.SelectedName == n));
+            }
             else
-                foreach (var y in vm.Years) options.Children.Add(K.Action(this, y, () => vm.SelectYear(y), vm.SelectedYear == y));
+            {
+                options.Children.Add(K.Action(this, "全部", () => vm.SelectCollection(null), vm.SelectedCollection == null));
+                options.Children.Add(K.Action(this, "合集", () => vm.SelectCollection(1), vm.SelectedCollection == 1));
+                foreach (var y in vm.Years) more.Children.Add(K.Action(this, y, () => vm.SelectYear(y), vm.SelectedYear == y));
+            }
             body.Children.Add(options);
+            body.Children.Add(more);
+            body.Children.Add(extra);
+            body.Children.Add(K.Error(this, vm.ErrorMessage));
             body.Children.Add(Grid(vm.Results));
-            _host.Content = K.Page(this, L.T("筛选"), Back, body);
+            body.Children.Add(new ContentControl { Content = vm.HasMore ? K.Action(this, "加载更多", () => vm.LoadMoreIfNeeded(vm.Results.Count - 1)) : null });
+            var keyword = new TextBox { Width = 220, PlaceholderText = L.T("搜索"), Text = vm.Keyword };
+            keyword.KeyDown += (_, e) => { if (e.Key == Key.Enter) { vm.Keyword = keyword.Text?.Trim() ?? ""; vm.SubmitKeyword(); } };
+            _host.Content = K.Page(this, L.T("筛选"), Back, body, keyword);
         }
         vm.PropertyChanged += (_, _) => Build();
         Build();
@@ -144,11 +169,13 @@ public sealed class WatchShelfView : UserControl
             var body = new StackPanel { Width = 420, HorizontalAlignment = HorizontalAlignment.Left };
             body.Children.Add(K.Field(vm.Title, "合集名称", t => vm.Title = t));
             body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
+            body.Children.Add(new WrapPanel { Margin = new Thickness(0, 0, 0, 8), Children = { K.Action(this, "选择封面", () => ShowPicker(f => { if (f.Count > 0) vm.SetCover(f[0]); }, _host.Content as Control, ListenFilePickerViewModel.PickerMode.ImageSingle)),
+                K.Action(this, "清除", vm.ClearCover), K.Label(this, vm.CoverName ?? "", 13, "X115.TextSub") } });
             body.Children.Add(K.Error(this, vm.ErrorMessage));
             body.Children.Add(K.Action(this, "创建", () => _ = vm.CreateAsync(id => ShowDetail(id, true)), true));
             _host.Content = K.Page(this, L.T("新建合集"), Back, body);
         }
-        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.ErrorMessage)) Build(); };
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.ErrorMessage) or nameof(vm.CoverName)) Build(); };
         Build();
     }
 
@@ -198,32 +225,50 @@ public sealed class WatchShelfView : UserControl
         Ext = WatchItem.DeriveExt(entry.Name), ThumbUrl = entry.CoverUrl, PlayDuration = (int)entry.PlayDuration, VideoDefinition = entry.Definition,
     };
 
-    private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back)
+    private void ShowPicker(Action<IReadOnlyList<FileItem>> picked, Control? back, ListenFilePickerViewModel.PickerMode mode = ListenFilePickerViewModel.PickerMode.VideoMulti)
     {
-        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), ListenFilePickerViewModel.PickerMode.VideoMulti);
+        var vm = new ListenFilePickerViewModel(new FileService(Service.Client), mode);
         _host.Content = new ListenFilePickerView { DataContext = vm, OnConfirm = files => { _host.Content = back; picked(files); }, OnCancel = () => _host.Content = back };
     }
 
     private void ShowEdit(WatchDetail detail, bool collection)
     {
         var vm = new WatchEditViewModel(Service, detail);
+        string? coverName = null;
         void Build()
         {
             var body = new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left };
             body.Children.Add(K.Field(vm.Title, "名称", t => vm.Title = t));
             body.Children.Add(K.Field(vm.Description, "简介", t => vm.Description = t, true));
-            body.Children.Add(K.Field(vm.Country, "国家/地区", t => vm.Country = t));
-            body.Children.Add(K.Field(vm.Language, "语言", t => vm.Language = t));
-            body.Children.Add(K.Field(vm.ReleaseDate, "上映日期", t => vm.ReleaseDate = t));
+            body.Children.Add(new WrapPanel { Children = { K.Action(this, "选择封面", () => ShowPicker(f => { if (f.Count > 0) { coverName = f[0].Name; vm.SetCover(f[0]); } }, _host.Content as Control, ListenFilePickerViewModel.PickerMode.ImageSingle)),
+                K.Label(this, coverName ?? "", 13, "X115.TextSub") } });
+            body.Children.Add(new WrapPanel { Margin = new Thickness(0, 4, 0, 8), Children =
+            {
+                K.Action(this, vm.Country.Length > 0 ? vm.Country : "国家/地区", () => _host.Content = new WatchCountryRegionPickerPanel(vm.Country) { OnSelect = v => { vm.Country = v; Build(); }, OnCancel = Build }),
+                K.Action(this, vm.Language.Length > 0 ? vm.Language : "语言", () => _host.Content = new WatchLanguagePickerPanel(vm.Language) { OnSelect = v => { vm.Language = v; Build(); }, OnCancel = Build }),
+                K.Action(this, vm.ReleaseDate.Length > 0 ? vm.ReleaseDate : "上映日期", () => _host.Content = new ListenDatePickerPanel(DateTime.TryParse(vm.ReleaseDate, CultureInfo.InvariantCulture, out var day) ? day : DateTime.Today)
+                    { OnConfirm = v => { vm.ReleaseDate = v.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); Build(); }, OnCancel = Build }),
+            } });
             var types = new WrapPanel();
             foreach (var t in vm.AllTypes)
-                types.Children.Add(K.Action(this, t.Name, () => vm.SelectedTypeIds = vm.SelectedTypeIds.Contains(t.Id)
+                types.Children.Add(K.Action(this, vm.TypeName(t.Id), () => vm.SelectedTypeIds = vm.SelectedTypeIds.Contains(t.Id)
                     ? vm.SelectedTypeIds.Where(x => x != t.Id).ToHashSet() : new HashSet<int>(vm.SelectedTypeIds) { t.Id }, vm.SelectedTypeIds.Contains(t.Id)));
             body.Children.Add(K.Label(this, L.T("类型"), 13, "X115.TextSub"));
             body.Children.Add(types);
             var newType = K.Field("", "新类型，回车添加", _ => { });
             newType.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = vm.AddTypeAsync(newType.Text ?? ""); };
             body.Children.Add(newType);
+            body.Children.Add(K.Action(this, "选择类型", () =>
+            {
+                var page = _host.Content;
+                var picker = new ListenTypePickerView { DataContext = new WatchTypePickerViewModel(Service, vm.SelectedTypeIds) };
+                picker.OnCancel = () => _host.Content = page;
+                picker.OnConfirm = ids => { vm.SelectedTypeIds = new HashSet<int>(ids); _ = vm.LoadMetadataAsync(); Build(); };
+                _host.Content = picker;
+            }));
+            body.Children.Add(K.Label(this, L.T("人物"), 13, "X115.TextSub"));
+            foreach (var p in vm.People) body.Children.Add(K.Label(this, $"{vm.CategoryName(p.CategoryId)}  {p.Name}", 14, "X115.TextMain"));
+            body.Children.Add(K.Action(this, "选择人物", () => ShowPersonPicker(vm, () => { _ = vm.LoadMetadataAsync(); Build(); })));
             body.Children.Add(K.Label(this, L.T("评分"), 13, "X115.TextSub"));
             foreach (var p in Enum.GetValues<WatchRatingPlatform>())
                 body.Children.Add(K.Field(vm.Ratings.GetValueOrDefault((int)p) ?? "", p.Name(), v =>
@@ -236,8 +281,61 @@ public sealed class WatchShelfView : UserControl
             body.Children.Add(K.Action(this, "保存", () => _ = vm.SaveAsync(() => ShowDetail(detail.Id, collection)), true));
             _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(detail.Id, collection), body);
         }
-        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage) or nameof(vm.ValidationMessage)) Build(); };
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage) or nameof(vm.ValidationMessage) or nameof(vm.CoverPickCode) or nameof(vm.Categories)) Build(); };
         Build();
         _ = vm.LoadMetadataAsync();
+    }
+
+    /// <summary>人物：角色与人名（右键重命名、删除），勾选后「确定」把所选交回编辑页并记入最近使用。</summary>
+    private void ShowPersonPicker(WatchEditViewModel edit, Action done)
+    {
+        var page = _host.Content;
+        var vm = new WatchPersonPickerViewModel(Service, edit.People.Select(p => (p.CategoryId, p.Name)));
+        (string Title, string Name, Func<string, Task> Ok)? ask = null;
+        void Ask(string title, string name, Func<string, Task> ok) { ask = (title, name, ok); Build(); }
+        void Chip(WrapPanel panel, string text, Action click, bool on, string renameTitle, string name, Func<string, Task> rename, Func<Task> delete)
+        {
+            var chip = K.Action(this, text, click, on);
+            K.WithLocContextMenu(chip, (() => L.T("重命名"), false, () => Ask(renameTitle, name, rename)), (() => L.T("删除"), true, () => _ = delete()));
+            panel.Children.Add(chip);
+        }
+        void Build()
+        {
+            var body = new StackPanel();
+            body.Children.Add(K.Error(this, vm.ErrorMessage));
+            var recents = new WrapPanel();
+            foreach (var p in vm.Recents.Select(vm.PersonById).OfType<WatchPersonEntry>())
+                recents.Children.Add(K.Action(this, p.Name, () => vm.Toggle(p.Id), vm.Selected.Contains(p.Id)));
+            if (recents.Children.Count > 0) body.Children.Add(new StackPanel { Children = { K.Label(this, L.T("最近使用"), 13, "X115.TextSub"), recents } });
+            var roles = new WrapPanel { Margin = new Thickness(0, 8) };
+            roles.Children.Add(K.Action(this, "全部", () => vm.ActiveRole = null, vm.ActiveRole == null));
+            foreach (var c in vm.Categories)
+                Chip(roles, c.Name, () => vm.ActiveRole = c.Id, vm.ActiveRole == c.Id, "重命名角色", c.Name, t => vm.RenameRoleAsync(c.Id, t), () => vm.DeleteRoleAsync(c.Id));
+            body.Children.Add(roles);
+            var people = new WrapPanel();
+            foreach (var p in vm.VisiblePersons)
+                Chip(people, $"{vm.RoleName(p.CategoryId)} {p.Name}", () => vm.Toggle(p.Id), vm.Selected.Contains(p.Id), "重命名人物", p.Name,
+                    t => vm.RenamePersonAsync(p.CategoryId, p.Name, t), () => vm.DeletePersonAsync(p.CategoryId, p.Name));
+            body.Children.Add(people);
+            var name = K.Field("", "人名，回车添加到所选角色", _ => { });
+            name.KeyDown += (_, e) => { if (e.Key == Key.Enter) vm.AddPerson(name.Text ?? ""); };
+            var role = K.Field("", "新角色，回车添加", _ => { });
+            role.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = vm.AddRoleAsync(role.Text ?? ""); };
+            body.Children.Add(new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left, Children = { name, role } });
+            var view = K.Page(this, L.T("选择人物"), () => _host.Content = page, body, K.Action(this, "确定", () =>
+            {
+                vm.PersistRecents();
+                edit.People = [];
+                foreach (var (c, n) in vm.Result) edit.AddPerson(c, n);
+                done();
+            }, true));
+            _host.Content = ask is not { } a ? view : new Panel
+            {
+                Children = { view, K.InputDialogCard(this, L.T(a.Title), "名称", L.T("保存"), a.Name, t => { ask = null; _ = a.Ok(t); Build(); }, () => { ask = null; Build(); }) },
+            };
+        }
+        vm.PropertyChanged += (_, _) => Build();
+        Build();
+        _ = vm.LoadAsync();
     }
 }
