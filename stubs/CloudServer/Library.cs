@@ -93,7 +93,7 @@ public static class Library
                     && (q.Arg("type_id") is not { Length: > 0 } t || e.TypeIds.Contains(int.Parse(t, CultureInfo.InvariantCulture)))
                     && (q.Arg("name") is not { Length: > 0 } p || e.People.Any(x => x.Value == p))
                     && e.ReleaseDate.StartsWith(q.Arg("year"), StringComparison.Ordinal)
-                    && (q.Arg("country") is not { Length: > 0 } c || e.Country == c)
+                    && (q.Arg("country") is not { Length: > 0 } c || e.Country.Contains(c, StringComparison.Ordinal))
                     && (q.Arg("is_collection") is not { Length: > 0 } ic || e.IsCollection == (ic == "1"))
                     && e.Id.ToString(CultureInfo.InvariantCulture) != q.Arg("exclude_id"));
                 return Page(a, hits.OrderByDescending(e => e.Updated).ToList(), offset, limit);
