@@ -109,7 +109,7 @@ public sealed class FolderPickerView : UserControl
         foreach (var node in _vm.Path)
         {
             if (_crumbs.Children.Count > 0) _crumbs.Children.Add(new TextBlock { Text = "›", VerticalAlignment = VerticalAlignment.Center });
-            var crumb = new Button { Content = node.Name, Background = Brushes.Transparent };
+            var crumb = new Button { Content = new TextBlock { Text = node.Name }, Background = Brushes.Transparent };
             crumb.Click += (_, _) => _ = _vm?.OpenAsync(node.Id);
             _crumbs.Children.Add(crumb);
         }
@@ -120,7 +120,7 @@ public sealed class FolderPickerView : UserControl
         _recent.Children.Clear();
         foreach (var entry in _recentTargets)
         {
-            var go = new Button { Content = entry.Name };
+            var go = new Button { Content = new TextBlock { Text = entry.Name } };
             go.Click += (_, _) => _ = _vm?.OpenAsync(entry.Id);
             var remove = new Button { Content = "×" };
             remove.Click += (_, _) => OnRemoveRecent?.Invoke(entry.Id);
@@ -133,7 +133,7 @@ public sealed class FolderPickerView : UserControl
         if (item is null) return new Panel();
         var open = new Button
         {
-            Content = item.Name,
+            Content = new TextBlock { Text = item.Name },
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Left,
             Background = Brushes.Transparent,

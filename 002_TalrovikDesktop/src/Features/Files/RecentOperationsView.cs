@@ -95,7 +95,7 @@ public sealed class RecentOperationsView : UserControl
     {
         var box = new CheckBox
         {
-            Content = item.OldName is { Length: > 0 } old ? $"{old} → {item.FileItem.Name}" : item.FileItem.Name,
+            Content = new TextBlock { Text = item.OldName is { Length: > 0 } old ? $"{old} → {item.FileItem.Name}" : item.FileItem.Name },
             Margin = new Thickness(28, 2, 0, 2),
             [!ToggleButton.IsCheckedProperty] = Selected(vm, ids => ids.Contains(item.Id)),
         };

@@ -19,6 +19,7 @@ public sealed class ListenDetailView : UserControl
 {
     private readonly ListenDetailViewModel _vm;
     private readonly ListenShelfView _shelf;
+    private readonly ScrollViewer _scroll = new();
 
     public ListenDetailView(ListenDetailViewModel vm, ListenShelfView shelf)
     {
@@ -91,6 +92,6 @@ public sealed class ListenDetailView : UserControl
             K.WithLocContextMenu(row, (() => L.T("解除关联"), true, () => _ = vm.RemoveChildAsync(child)));
             body.Children.Add(row);
         }
-        Content = K.Page(this, d?.Title ?? vm.InitialTitle, _shelf.BackToShelf, body);
+        Content = K.Page(this, d?.Title ?? vm.InitialTitle, _shelf.BackToShelf, _scroll, body);
     }
 }

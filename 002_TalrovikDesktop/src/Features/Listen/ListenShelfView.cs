@@ -99,6 +99,7 @@ public sealed class ListenShelfView : UserControl
     private void ShowFilter(ListenFilterViewModel.FilterKind kind = ListenFilterViewModel.FilterKind.Style)
     {
         var vm = new ListenFilterViewModel(Service, kind, new DefaultPinyinInitialProvider());
+        var scroll = new ScrollViewer();
         void Build()
         {
             var body = new StackPanel();
@@ -118,6 +119,7 @@ public sealed class ListenShelfView : UserControl
             {
                 options.Children.Add(K.Action(this, "全部", () => vm.SelectCategory(null), vm.SelectedCategoryId == null));
                 foreach (var c in vm.Categories) options.Children.Add(K.Action(this, c.Name ?? "", () => vm.SelectCategory(c.Id), vm.SelectedCategoryId == c.Id));
+                more.Children.Add(K.Action(this, "全部", () => vm.SelectCountry(null), vm.SelectedCountry == null));
                 foreach (var r in vm.Regions) more.Children.Add(K.Action(this, r, () => vm.SelectCountry(r), vm.SelectedCountry == r));
                 foreach (var n in vm.VisibleNames) extra.Children.Add(K.Action(this, n, () => vm.SelectName(n), vm.SelectedName == n));
                 if (vm.FilteredNames.Count > vm.VisibleNames.Count) extra.Children.Add(K.Action(this, "更多", vm.ShowMorePeople));
@@ -126,6 +128,7 @@ public sealed class ListenShelfView : UserControl
             {
                 options.Children.Add(K.Action(this, "全部", () => vm.SelectCollection(null), vm.SelectedCollection == null));
                 options.Children.Add(K.Action(this, "合集", () => vm.SelectCollection(1), vm.SelectedCollection == 1));
+                more.Children.Add(K.Action(this, "全部", () => vm.SelectYear(null), vm.SelectedYear == null));
                 foreach (var y in vm.Years) more.Children.Add(K.Action(this, y, () => vm.SelectYear(y), vm.SelectedYear == y));
             }
             body.Children.Add(options);
@@ -136,7 +139,7 @@ public sealed class ListenShelfView : UserControl
             body.Children.Add(new ContentControl { Content = vm.HasMore ? K.Action(this, "加载更多", () => vm.LoadMoreIfNeeded(vm.Results.Count - 1)) : null });
             var keyword = new TextBox { Width = 220, PlaceholderText = L.T("搜索"), Text = vm.Keyword };
             keyword.KeyDown += (_, e) => { if (e.Key == Key.Enter) { vm.Keyword = keyword.Text?.Trim() ?? ""; vm.SubmitKeyword(); } };
-            _host.Content = K.Page(this, L.T("筛选"), Back, body, keyword);
+            _host.Content = K.Page(this, L.T("筛选"), Back, scroll, body, keyword);
         }
         vm.PropertyChanged += (_, _) => Build();
         Build();
@@ -152,7 +155,8 @@ public sealed class ListenShelfView : UserControl
 
     private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<ListenItem>> items, Action more, Func<string?> error, Func<bool> hasMore, Func<Control[]>? actions = null, Action<Control, ListenItem>? menu = null)
     {
-        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items(), menu), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } }, actions?.Invoke() ?? []);
+        var scroll = new ScrollViewer();
+        void Build() => _host.Content = K.Page(this, title, Back, scroll, new StackPanel { Children = { K.Error(this, error()), Grid(items(), menu), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } }, actions?.Invoke() ?? []);
         vm.PropertyChanged += (_, _) => Build();
         Build();
     }
@@ -188,6 +192,7 @@ public sealed class ListenShelfView : UserControl
         var vm = new ListenEditViewModel(Service, d);
         string? coverName = null;
         int? role = null;
+        var scroll = new ScrollViewer();
         void Build()
         {
             var body = new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left };
@@ -233,7 +238,7 @@ public sealed class ListenShelfView : UserControl
                 body.Children.Add(K.Field(vm.Ratings.GetValueOrDefault((int)p) ?? "", p.Name(), v => vm.SetRating((int)p, v.Trim().Length == 0 ? null : v)));
             body.Children.Add(K.Error(this, vm.ErrorMessage));
             body.Children.Add(K.Action(this, "保存", () => _ = vm.SaveAsync(() => ShowDetail(d.Id, vm.Title, d.CoverUrl, detail.IsCollection)), true));
-            _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(d.Id, d.Title ?? "", d.CoverUrl, detail.IsCollection), body);
+            _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(d.Id, d.Title ?? "", d.CoverUrl, detail.IsCollection), scroll, body);
         }
         vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage) or nameof(vm.CoverPickCode) or nameof(vm.People) or nameof(vm.Categories)) Build(); };
         Build();
@@ -251,6 +256,7 @@ public sealed class ListenShelfView : UserControl
     {
         var vm = new ListenRelateDetailPickerViewModel(Service, excludeId);
         var ticked = new HashSet<int>();
+        var scroll = new ScrollViewer();
         void Build()
         {
             var keyword = new TextBox { Width = 220, PlaceholderText = L.T("搜索"), Text = vm.Keyword };
@@ -258,12 +264,12 @@ public sealed class ListenShelfView : UserControl
             var body = new StackPanel { Children = { K.Error(this, vm.ErrorMessage) } };
             foreach (var item in vm.Results)
             {
-                var check = new CheckBox { Content = item.DisplayTitle, IsChecked = ticked.Contains(item.MultimediaId), Margin = new Thickness(0, 2) };
+                var check = new CheckBox { Content = new TextBlock { Text = item.DisplayTitle }, IsChecked = ticked.Contains(item.MultimediaId), Margin = new Thickness(0, 2) };
                 check.IsCheckedChanged += (_, _) => { if (check.IsChecked == true) ticked.Add(item.MultimediaId); else ticked.Remove(item.MultimediaId); };
                 body.Children.Add(check);
             }
             if (vm.HasMore) body.Children.Add(K.Action(this, "加载更多", vm.LoadMore));
-            _host.Content = K.Page(this, L.T("添加子集"), () => _host.Content = back, body, keyword, K.Action(this, "确定", () => { _host.Content = back; picked([.. ticked]); }, true));
+            _host.Content = K.Page(this, L.T("添加子集"), () => _host.Content = back, scroll, body, keyword, K.Action(this, "确定", () => { _host.Content = back; picked([.. ticked]); }, true));
         }
         vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.Results) or nameof(vm.HasMore) or nameof(vm.ErrorMessage)) Build(); };
         Build();

@@ -43,7 +43,10 @@ internal static class ListenViewKit
     }
 
     /// <summary>页：返回 + 标题栏，下接可滚动的正文。</summary>
-    public static DockPanel Page(Control host, string title, Action? back, Control body, params Control[] actions)
+    public static DockPanel Page(Control host, string title, Action? back, Control body, params Control[] actions) => Page(host, title, back, new ScrollViewer(), body, actions);
+
+    /// <summary>同上；同一页重建时传回同一个 <paramref name="scroll"/>，滚动位置不变。</summary>
+    public static DockPanel Page(Control host, string title, Action? back, ScrollViewer scroll, Control body, params Control[] actions)
     {
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(24, 16, 24, 12), Spacing = 12 };
         if (back != null) bar.Children.Add(WatchViewKit.IconButton(host, ClientIconAsset.ArrowLeft, () => L.T("返回"), back, "X115.TextMain"));
@@ -52,7 +55,10 @@ internal static class ListenViewKit
         var page = new DockPanel();
         DockPanel.SetDock(bar, Dock.Top);
         page.Children.Add(bar);
-        page.Children.Add(new ScrollViewer { Content = new Border { Padding = new Thickness(24, 0, 24, 24), Child = body } });
+        (scroll.Parent as Panel)?.Children.Remove(scroll);
+        if (scroll.Content is not Border box) scroll.Content = box = new Border { Padding = new Thickness(24, 0, 24, 24) };
+        box.Child = body;
+        page.Children.Add(scroll);
         return page;
     }
 

@@ -149,7 +149,7 @@ public sealed class ShareReceiveView : UserControl
         for (var i = -1; i < vm.Path.Count; i++)
         {
             var index = i;
-            var crumb = new Button { Content = i < 0 ? L.T("全部文件") : vm.Path[i].Name, FontSize = ShareMetrics.ReceiveCrumbFontSize, Padding = new Thickness(4, 2) };
+            var crumb = new Button { Content = new TextBlock { Text = i < 0 ? L.T("全部文件") : vm.Path[i].Name }, FontSize = ShareMetrics.ReceiveCrumbFontSize, Padding = new Thickness(4, 2) };
             crumb.Click += (_, _) => vm.GoToCrumb(index);
             if (i >= 0) crumbs.Children.Add(Text("›", ShareMetrics.ReceiveCrumbFontSize, "X115.TextMuted").Also(t => t.VerticalAlignment = VerticalAlignment.Center));
             crumbs.Children.Add(crumb);
@@ -222,7 +222,7 @@ public sealed class ShareReceiveView : UserControl
         }
         foreach (var recent in vm.LoadRecentTargets().Take(3))
         {
-            var chip = new Button { Content = recent.Name, Height = ShareMetrics.ReceiveRecentChipHeight, Padding = new Thickness(ShareMetrics.ReceiveRecentChipHorizontalPadding, 0) };
+            var chip = new Button { Content = new TextBlock { Text = recent.Name }, Height = ShareMetrics.ReceiveRecentChipHeight, Padding = new Thickness(ShareMetrics.ReceiveRecentChipHorizontalPadding, 0) };
             chip.Click += (_, _) => vm.SelectTarget(recent.Id, recent.Name);
             targets.Children.Add(chip);
         }

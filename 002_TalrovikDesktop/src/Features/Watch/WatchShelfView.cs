@@ -91,7 +91,8 @@ public sealed class WatchShelfView : UserControl
 
     private void ItemsPage(string title, INotifyPropertyChanged vm, Func<IReadOnlyList<WatchItem>> items, Action more, Func<string?> error, Func<bool> hasMore, Func<Control[]>? actions = null, Action<Control, WatchItem>? menu = null)
     {
-        void Build() => _host.Content = K.Page(this, title, Back, new StackPanel { Children = { K.Error(this, error()), Grid(items(), menu), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } }, actions?.Invoke() ?? []);
+        var scroll = new ScrollViewer();
+        void Build() => _host.Content = K.Page(this, title, Back, scroll, new StackPanel { Children = { K.Error(this, error()), Grid(items(), menu), new ContentControl { Content = hasMore() ? K.Action(this, "加载更多", more) : null } } }, actions?.Invoke() ?? []);
         vm.PropertyChanged += (_, _) => Build();
         Build();
     }
@@ -118,6 +119,7 @@ public sealed class WatchShelfView : UserControl
     private void ShowFilter(WatchFilterViewModel.Kind kind)
     {
         var vm = new WatchFilterViewModel(Service, kind);
+        var scroll = new ScrollViewer();
         void Build()
         {
             var body = new StackPanel();
@@ -137,6 +139,7 @@ public sealed class WatchShelfView : UserControl
             {
                 options.Children.Add(K.Action(this, "全部", () => vm.SelectCategory(null), vm.SelectedCategoryId == null));
                 foreach (var c in vm.Categories) options.Children.Add(K.Action(this, c.Name, () => vm.SelectCategory(c.Id), vm.SelectedCategoryId == c.Id));
+                more.Children.Add(K.Action(this, "全部", () => vm.SelectCountry(null), vm.SelectedCountry == null));
                 foreach (var r in vm.Regions) more.Children.Add(K.Action(this, r, () => vm.SelectCountry(r), vm.SelectedCountry == r));
                 foreach (var n in vm.Names) extra.Children.Add(K.Action(this, n, () => vm.SelectName(n), vm.SelectedName == n));
             }
@@ -144,6 +147,7 @@ public sealed class WatchShelfView : UserControl
             {
                 options.Children.Add(K.Action(this, "全部", () => vm.SelectCollection(null), vm.SelectedCollection == null));
                 options.Children.Add(K.Action(this, "合集", () => vm.SelectCollection(1), vm.SelectedCollection == 1));
+                more.Children.Add(K.Action(this, "全部", () => vm.SelectYear(null), vm.SelectedYear == null));
                 foreach (var y in vm.Years) more.Children.Add(K.Action(this, y, () => vm.SelectYear(y), vm.SelectedYear == y));
             }
             body.Children.Add(options);
@@ -154,7 +158,7 @@ public sealed class WatchShelfView : UserControl
             body.Children.Add(new ContentControl { Content = vm.HasMore ? K.Action(this, "加载更多", () => vm.LoadMoreIfNeeded(vm.Results.Count - 1)) : null });
             var keyword = new TextBox { Width = 220, PlaceholderText = L.T("搜索"), Text = vm.Keyword };
             keyword.KeyDown += (_, e) => { if (e.Key == Key.Enter) { vm.Keyword = keyword.Text?.Trim() ?? ""; vm.SubmitKeyword(); } };
-            _host.Content = K.Page(this, L.T("筛选"), Back, body, keyword);
+            _host.Content = K.Page(this, L.T("筛选"), Back, scroll, body, keyword);
         }
         vm.PropertyChanged += (_, _) => Build();
         Build();
@@ -235,6 +239,7 @@ public sealed class WatchShelfView : UserControl
     {
         var vm = new WatchEditViewModel(Service, detail);
         string? coverName = null;
+        var scroll = new ScrollViewer();
         void Build()
         {
             var body = new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left };
@@ -279,7 +284,7 @@ public sealed class WatchShelfView : UserControl
                 }));
             body.Children.Add(K.Error(this, vm.ValidationMessage ?? vm.ErrorMessage));
             body.Children.Add(K.Action(this, "保存", () => _ = vm.SaveAsync(() => ShowDetail(detail.Id, collection)), true));
-            _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(detail.Id, collection), body);
+            _host.Content = K.Page(this, L.T("编辑"), () => ShowDetail(detail.Id, collection), scroll, body);
         }
         vm.PropertyChanged += (_, e) => { if (e.PropertyName is nameof(vm.AllTypes) or nameof(vm.SelectedTypeIds) or nameof(vm.ErrorMessage) or nameof(vm.ValidationMessage) or nameof(vm.CoverPickCode) or nameof(vm.Categories)) Build(); };
         Build();
@@ -292,6 +297,7 @@ public sealed class WatchShelfView : UserControl
         var page = _host.Content;
         var vm = new WatchPersonPickerViewModel(Service, edit.People.Select(p => (p.CategoryId, p.Name)));
         (string Title, string Name, Func<string, Task> Ok)? ask = null;
+        var scroll = new ScrollViewer();
         void Ask(string title, string name, Func<string, Task> ok) { ask = (title, name, ok); Build(); }
         void Chip(WrapPanel panel, string text, Action click, bool on, string renameTitle, string name, Func<string, Task> rename, Func<Task> delete)
         {
@@ -322,7 +328,7 @@ public sealed class WatchShelfView : UserControl
             var role = K.Field("", "新角色，回车添加", _ => { });
             role.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = vm.AddRoleAsync(role.Text ?? ""); };
             body.Children.Add(new StackPanel { Width = 480, HorizontalAlignment = HorizontalAlignment.Left, Children = { name, role } });
-            var view = K.Page(this, L.T("选择人物"), () => _host.Content = page, body, K.Action(this, "确定", () =>
+            var view = K.Page(this, L.T("选择人物"), () => _host.Content = page, scroll, body, K.Action(this, "确定", () =>
             {
                 vm.PersistRecents();
                 edit.People = [];
