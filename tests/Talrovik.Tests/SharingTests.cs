@@ -1,4 +1,7 @@
 using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using CommunityToolkit.Mvvm.Messaging;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.FamilyShare;
 using Talrovik.Desktop.Features.Share;
@@ -25,7 +28,7 @@ public class SharingTests : IDisposable
     {
         _services = new AppServices(new SettingsStore(Path.Combine(_dir, "settings.json")),
             new SessionStore(new InMemorySessionStorage()), new ClientInfo("1.0.0", "TESTDEVICE", "test-host"),
-            dispatch: a => a(), transferStateDirectory: Path.Combine(_dir, "transfer"));
+            dispatch: a => a(), transferStateDirectory: Path.Combine(_dir, "transfer"), messenger: new WeakReferenceMessenger());
         await _services.AuthService.PasswordLoginAsync("tester3", "test-pass-3");
         return _services;
     }
@@ -112,5 +115,41 @@ public class SharingTests : IDisposable
         vm.Navigate(0);
         await vm.LoadFilesAsync();
         Assert.Equal("inner", Assert.Single(vm.Files).Name);
+    }
+
+    [Fact]
+    public async Task TheOpenShareKeepsItsModelWhileThePageIsAwayUntilThePageDropsIt()
+    {
+        await StubServer.AdminAsync(HttpMethod.Post, "/_admin/vip?user_id=100003&mark=1&name=vip&days=30");
+        var services = await SignInAsync();
+        var service = new FamilyShareService(services.ApiClient);
+        var shareId = await service.SetShareAsync((await PutAsync("kept-" + Guid.NewGuid().ToString("N")[..6])).ToString(), 1);
+        var page = new FamilyShareViewModel(services, service, new FileService(services.ApiClient), new ContactService(services.ApiClient), dispatch: a => a());
+        await page.ReloadAsync();
+        await EbookReaderTests.Session.Dispatch(() =>
+        {
+            var view = new FamilyShareView { DataContext = page };
+            var window = new Window { DataTemplates = { new ViewLocator() }, Content = view, Width = 1000, Height = 700 };
+            window.Show();
+            FamilyShareDetailViewModel Open()
+            {
+                page.OpenedShare = page.FilteredItems.Single(i => i.ShareId == shareId);
+                window.UpdateLayout();
+                return (FamilyShareDetailViewModel)view.GetVisualDescendants().OfType<ShareDetailView>().Single().DataContext!;
+            }
+            var detail = Open();
+
+            // Another page and back: the same model shows the share again, still listening.
+            window.Content = null;
+            window.Content = view;
+            Assert.True(detail.IsAlive);
+            // 返回 drops it, and so does a sign-out.
+            page.OpenedShare = null;
+            Assert.False(detail.IsAlive);
+            detail = Open();
+            services.Logout();
+            Assert.False(detail.IsAlive);
+            window.Close();
+        }, CancellationToken.None);
     }
 }

@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using CommunityToolkit.Mvvm.Messaging;
 using Zalbelor.Net.Sharing;
 using Talrovik.Desktop.Features.Files;
 using Talrovik.Desktop.Features.Share;
@@ -22,6 +23,7 @@ public sealed class FamilyShareView : UserControl
     private string _newName = "";
     private string _safePwd = "";
     private FamilyShareItem? _shownShare;
+    private FamilyShareDetailViewModel? _shownDetail;
     private Control? _dialog;
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -58,19 +60,24 @@ public sealed class FamilyShareView : UserControl
         }
         if (vm.OpenedShare is { } opened)
         {
-            // The open share keeps its detail model through later rebuilds (a toast, a reload), so its folder and ticks stay.
+            // The open share keeps its detail model through later rebuilds (a toast, a reload) and while the page is off screen,
+            // so its folder and ticks stay; the page disposes it when it drops it (返回, another share, sign-out).
             if (ReferenceEquals(opened, _shownShare)) return;
+            DropDetail();
             _shownShare = opened;
+            _shownDetail = vm.CreateDetailViewModel(opened);
+            if (!_shownDetail.Env.Messenger.IsRegistered<UserDidLogoutMessage>(this))
+                _shownDetail.Env.Messenger.Register<FamilyShareView, UserDidLogoutMessage>(this, (view, _) => view.DropDetail());
             var back = Button(L.T("返回"), () => vm.OpenedShare = null);
             var detail = new DockPanel();
             DockPanel.SetDock(back, Dock.Top);
             back.HorizontalAlignment = HorizontalAlignment.Left;
             detail.Children.Add(back);
-            detail.Children.Add(new ContentControl { Content = vm.CreateDetailViewModel(opened) });
+            detail.Children.Add(new ContentControl { Content = _shownDetail });
             Content = detail;
             return;
         }
-        _shownShare = null;
+        DropDetail();
         var root = new DockPanel { Margin = new Thickness(16) };
         var tabs = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         foreach (var (tab, label) in new[] { (ShareTypeTab.All, "全部"), (ShareTypeTab.Mine, "我的共享"), (ShareTypeTab.Others, "加入的共享") })
@@ -134,6 +141,13 @@ public sealed class FamilyShareView : UserControl
             layers.Children.Add(_dialog);
         }
         Content = layers;
+    }
+
+    private void DropDetail()
+    {
+        _shownShare = null;
+        _shownDetail?.Dispose();
+        _shownDetail = null;
     }
 
     private IEnumerable<Control> Banners(FamilyShareViewModel vm)
