@@ -48,7 +48,7 @@ internal sealed class FFCoreVideoPlayerEngine : IVideoPlayerEngine
     private ColorEQ? _colorEq;
     private PlayerVideoGravity _gravity;
     private float _rate = 1f;
-    private float _volume = 100f;
+    private float _volume = 1f;
     private string? _cookie;
     private int _audioTrack = -1;
     private int _subtitleTrack = -1;
@@ -148,8 +148,8 @@ internal sealed class FFCoreVideoPlayerEngine : IVideoPlayerEngine
         get => _volume;
         set
         {
-            _volume = Math.Clamp(value, 0f, 100f);
-            float v = _volume / 100f;
+            _volume = Math.Clamp(value, 0f, 2f);
+            float v = _volume;
             if (Current() is { } s) QueueSessionControl(s, () => s.AudioOutSetVolume(v));
         }
     }
@@ -227,7 +227,7 @@ internal sealed class FFCoreVideoPlayerEngine : IVideoPlayerEngine
                     startRc = session.HasAudio || session.HasVideo ? session.AudioOutStart() : -1;
                     if (startRc == 0)
                     {
-                        session.AudioOutSetVolume(_volume / 100f);
+                        session.AudioOutSetVolume(_volume);
                         if (!_playRequested) session.AudioOutPause(true);
                         _session = session;
                         _duration = duration;

@@ -38,7 +38,7 @@ public interface IVideoPlayerEngine
     /// <summary>Playback rate.</summary>
     float Rate { get; set; }
 
-    /// <summary>Volume 0-100.</summary>
+    /// <summary>Volume 0-1 (1 = full); up to 2 with the audio gain.</summary>
     float Volume { get; set; }
 
     /// <summary>Titles of the audio tracks, in track order.</summary>
