@@ -112,6 +112,37 @@ public class PlayerTests : IDisposable
     }
 
     [Fact]
+    public async Task StarAndDeleteActOnTheEpisodeChosenFromThePlaylist()
+    {
+        var api = await SignedInAsync();
+        using var http = new HttpClient();
+        var list = new List<MediaListItem>();
+        foreach (var name in new[] { "pick-ep01.mp4", "pick-ep02.mp4" })
+        {
+            using var put = await http.PostAsync($"{StubServer.Url}/_admin/media/put?user_id=100001&parent=0&name={name}", new ByteArrayContent(new byte[100 * 1024]));
+            using var doc = JsonDocument.Parse(await put.Content.ReadAsStringAsync());
+            var ids = doc.RootElement;
+            list.Add(new MediaListItem { FileId = ids.GetProperty("file_id").GetInt64().ToString(), Name = name, PickCode = ids.GetProperty("pick_code").GetString()!, Size = 100 * 1024, PlayDuration = 25 });
+        }
+        var files = new FileService(api);
+        var vm = VideoPlayer(api, new Sink());
+        Diag = () => $"{vm.EngineState} err={vm.ErrorMessage} file={vm.FileName}";
+        vm.Open(new FileItem { Id = list[0].FileId, ParentId = "0", Name = list[0].Name, IsFolder = false, Size = list[0].Size, Ext = "mp4", PickCode = list[0].PickCode }, list);
+        await Until(() => vm.EngineState == EngineState.Playing, "first plays");
+
+        vm.PlayItem(1);
+        await Until(() => vm.FileName == list[1].Name && vm.EngineState == EngineState.Playing && vm.LastFilePropsTask is not { IsCompleted: false }, "second plays");
+        vm.ToggleStar();
+        await Until(() => files.FileInfoAsync(list[1].FileId).Result.IsStarred, "the playing episode is starred");
+        Assert.False((await files.FileInfoAsync(list[0].FileId)).IsStarred);
+        Assert.IsType<VideoPlayerViewModel.DeleteOutcome.Success>(await vm.DeleteCurrentAsync());
+        var left = await http.GetStringAsync($"{StubServer.Url}/_admin/node?user_id=100001");
+        Assert.DoesNotContain(list[1].Name, left);
+        Assert.Contains(list[0].Name, left);
+        vm.Close();
+    }
+
+    [Fact]
     public async Task ExpiredOriginLinkAsksForOneFreshLinkAndPlaysOn()
     {
         var api = await SignedInAsync();

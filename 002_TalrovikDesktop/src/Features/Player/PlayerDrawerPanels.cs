@@ -83,7 +83,14 @@ public sealed class PlayerMorePanel : UserControl
     {
         DataContextChanged += (_, _) => Build();
         // The host sets DataContext before the action callbacks, so the rows are built again once shown.
-        AttachedToVisualTree += (_, _) => Build();
+        AttachedToVisualTree += (_, _) => { if (DataContext is VideoPlayerViewModel vm) vm.PropertyChanged += OnVmChanged; Build(); };
+        DetachedFromVisualTree += (_, _) => { if (DataContext is VideoPlayerViewModel vm) vm.PropertyChanged -= OnVmChanged; };
+    }
+
+    // 星标 行随当前文件的星标状态（切集、星标回填）重建。
+    private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(VideoPlayerViewModel.IsStarred)) Build();
     }
 
     private void Build()

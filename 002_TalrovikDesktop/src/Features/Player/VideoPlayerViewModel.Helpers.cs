@@ -44,7 +44,15 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
         var item = Playlist[index];
         int? progress = item.IsPlayedEnd || item.CurrentPlayTime <= 0 ? null : item.CurrentPlayTime;
         StartOpen(new OpenRequest(item.PickCode, item.Name, progress, _presetPlaylist, _playlistProvider, _listSort, _listCid,
-            () => PlaylistIndex = index));
+            () =>
+            {
+                PlaylistIndex = index;
+                _currentFileId = item.FileId;
+                IsStarred = false;
+                CurrentItem = new FileItem { Id = item.FileId, ParentId = OwningDirectoryId() ?? "", Name = item.Name, IsFolder = false, Size = item.Size, Ext = PathExtension(item.Name), PickCode = item.PickCode };
+                FileProps = null;
+                RefreshFileProps(); // 星标等详情随新条目回填
+            }));
     }
 
     /// <summary>自然播完：单集循环从头再播；列表顺序/循环进入自动连播倒计时；单集播放停在末尾。</summary>
