@@ -1,4 +1,8 @@
 using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Talrovik.Desktop;
 using Talrovik.Desktop.Features.FamilyShare;
 using Talrovik.Desktop.Features.Share;
@@ -72,6 +76,26 @@ public class SharingTests : IDisposable
 
         await vm.ApplyCustomCodeOneAsync("k9k9", link);
         Assert.Equal("k9k9", vm.Items.Single(s => s.ShareCode == created.ShareCode).ReceiveCode);
+    }
+
+    [Fact]
+    public async Task AnExistingLinksDialogIsDrawnInTheThemeColoursOnceShown()
+    {
+        var services = await SignInAsync();
+        var service = new ShareService(services.ApiClient);
+        var created = await service.CreateAsync([(await PutAsync("colour-me.txt", "hi")).ToString()]);
+        var vm = new ShareListViewModel(services, service, dispatch: a => a());
+        await vm.ReloadAsync();
+        await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SharingTests).Assembly).Dispatch(() =>
+        {
+            var view = new ShareDialogView { DataContext = vm.CreateShareDialogViewModel(vm.Items.Single(s => s.ShareCode == created.ShareCode)) };
+            var brush = new SolidColorBrush(Colors.Navy);
+            var window = new Window { Resources = { ["X115.TextMain"] = brush }, Content = view };
+            window.Show();
+            Assert.Same(brush, view.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == "colour-me.txt").Foreground);
+            window.Close();
+            return 0;
+        }, CancellationToken.None);
     }
 
     [Fact]
