@@ -40,6 +40,29 @@ public class EbookReaderTests
     }
 
     [Fact]
+    public void EspeakVoicesTakeTheirLanguageFromTheListedLanguagesSoChineseVoicesAreZh()
+    {
+        var dir = Directory.CreateTempSubdirectory("espeak-").FullName;
+        var script = Path.Combine(dir, "espeak-ng");
+        File.WriteAllText(script, """
+            #!/bin/sh
+            echo 'Pty Language       Age/Gender VoiceName          File                 Other Languages'
+            echo ' 5  cmn             --/M      Chinese_(Mandarin,_latin_as_English) sit/cmn              (zh-cmn 5)(zh 5)'
+            echo ' 5  yue             --/M      Chinese_(Cantonese) sit/yue              (zh-yue 5)(zh 8)'
+            echo ' 5  en-us-nyc       --/M      English_(America,_New_York_City) gmw/en-US-nyc        '
+            """);
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+        try
+        {
+            Assert.Equal(["cmn zh-cmn", "yue zh-yue", "en-us-nyc en-us-nyc"],
+                SystemSpeechJobLaunchers.ListSayVoices().Select(v => $"{v.Identifier} {v.Language}"));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    [Fact]
     public Task EpubOpensTocMovesAndProgressAndBookmarkSurviveReopening() => Session.Dispatch(async () =>
     {
         using var client = StubServer.Client();
