@@ -49,6 +49,7 @@ public class EbookReaderTests
             echo 'Pty Language       Age/Gender VoiceName          File                 Other Languages'
             echo ' 5  cmn             --/M      Chinese_(Mandarin,_latin_as_English) sit/cmn              (zh-cmn 5)(zh 5)'
             echo ' 5  yue             --/M      Chinese_(Cantonese) sit/yue              (zh-yue 5)(zh 8)'
+            echo ' 5  yue             --/M      Chinese_(Cantonese,_latin_as_Jyutping) sit/yue-Latn-jyutping (zh-yue 5)(zh 8)'
             echo ' 5  en-us-nyc       --/M      English_(America,_New_York_City) gmw/en-US-nyc        '
             """);
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserExecute);
@@ -56,7 +57,7 @@ public class EbookReaderTests
         Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
         try
         {
-            Assert.Equal(["cmn zh-cmn", "yue zh-yue", "en-us-nyc en-us-nyc"],
+            Assert.Equal(["cmn zh-cmn", "yue zh-yue", "yue-Latn-jyutping zh-yue", "en-US-nyc en-us-nyc"],
                 SystemSpeechJobLaunchers.ListSayVoices().Select(v => $"{v.Identifier} {v.Language}"));
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }

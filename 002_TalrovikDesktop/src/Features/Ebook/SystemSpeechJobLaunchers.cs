@@ -56,12 +56,14 @@ public static class SystemSpeechJobLaunchers
                 var name = lang == null ? "" : line[..line.IndexOf(lang, StringComparison.Ordinal)].Trim();
                 if (name.Length > 0) voices.Add(new EbookSpeechVoice(name, name, lang!.Replace('_', '-')));
             }
-            // " 5  cmn             --/M      Chinese_(Mandarin) sit/cmn  (zh-cmn 5)(zh 5)": the language is the
-            // first of the listed ones ("zh-cmn"), else the second column.
+            // " 5  cmn             --/M      Chinese_(Mandarin) sit/cmn  (zh-cmn 5)(zh 5)": the voice is its file
+            // ("cmn"; both Cantonese voices list the language "yue"), the language the first of the listed ones
+            // ("zh-cmn"), else the second column.
             else if (parts.Length >= 4 && int.TryParse(parts[0], out _))
             {
                 var lang = parts.Length > 5 && parts[5].StartsWith('(') ? parts[5][1..] : parts[1];
-                voices.Add(new EbookSpeechVoice(parts[1], parts[3].Replace('_', ' '), lang));
+                var id = parts.Length > 4 ? parts[4][(parts[4].LastIndexOf('/') + 1)..] : parts[1];
+                voices.Add(new EbookSpeechVoice(id, parts[3].Replace('_', ' '), lang));
             }
         }
         process.WaitForExit();
