@@ -1,5 +1,8 @@
 using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.VisualTree;
 using CommunityToolkit.Mvvm.Messaging;
 using Talrovik.Desktop;
@@ -78,6 +81,26 @@ public class SharingTests : IDisposable
     }
 
     [Fact]
+    public async Task AnExistingLinksDialogIsDrawnInTheThemeColoursOnceShown()
+    {
+        var services = await SignInAsync();
+        var service = new ShareService(services.ApiClient);
+        var created = await service.CreateAsync([(await PutAsync("colour-me.txt", "hi")).ToString()]);
+        var vm = new ShareListViewModel(services, service, dispatch: a => a());
+        await vm.ReloadAsync();
+        await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SharingTests).Assembly).Dispatch(() =>
+        {
+            var view = new ShareDialogView { DataContext = vm.CreateShareDialogViewModel(vm.Items.Single(s => s.ShareCode == created.ShareCode)) };
+            var brush = new SolidColorBrush(Colors.Navy);
+            var window = new Window { Resources = { ["X115.TextMain"] = brush }, Content = view };
+            window.Show();
+            Assert.Same(brush, view.GetLogicalDescendants().OfType<TextBlock>().Single(t => t.Text == "colour-me.txt").Foreground);
+            window.Close();
+            return 0;
+        }, CancellationToken.None);
+    }
+
+    [Fact]
     public async Task ThePermissionFormStartsFromTheRightsTheMemberHolds()
     {
         var services = await SignInAsync();
@@ -126,7 +149,7 @@ public class SharingTests : IDisposable
         var shareId = await service.SetShareAsync((await PutAsync("kept-" + Guid.NewGuid().ToString("N")[..6])).ToString(), 1);
         var page = new FamilyShareViewModel(services, service, new FileService(services.ApiClient), new ContactService(services.ApiClient), dispatch: a => a());
         await page.ReloadAsync();
-        await EbookReaderTests.Session.Dispatch(() =>
+        await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(SharingTests).Assembly).Dispatch(() =>
         {
             var view = new FamilyShareView { DataContext = page };
             var window = new Window { DataTemplates = { new ViewLocator() }, Content = view, Width = 1000, Height = 700 };
