@@ -82,4 +82,8 @@ public class PurchaseTests
         Assert.Equal(PurchasePhase.Browsing, vm.Phase);
         Assert.Null(vm.PollTask);
     }
+
+    [Fact]
+    public void EachTabsBannerNamesItsOwnProduct() =>
+        Assert.Equal(PurchaseTabExtensions.All.Count, PurchaseTabExtensions.All.Select(t => PurchaseTabTheme.For(t).Keyword).Distinct().Count());
 }

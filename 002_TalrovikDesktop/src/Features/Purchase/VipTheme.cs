@@ -80,11 +80,15 @@ public sealed record PurchaseTabTheme(
         Color.FromRgb(0x2B, 0x22, 0x18), Color.FromRgb(0xF8, 0xD9, 0xA0), "VIP", "会员 尊享特权", "更大空间，更快传输，更多权益", "Purchase/gem_vip");
     public static readonly PurchaseTabTheme Space = Vip with { KeywordColor = VipTheme.Brand, SelectedBorder = Color.FromRgb(0x6C, 0x9B, 0xFA), PayButtonBg = VipTheme.Brand,
         PayButtonText = Colors.White, Keyword = "空间", Line1Suffix = " 按需扩容", Line2 = "存储空间按量购买", GemImage = "Purchase/gem_space" };
+    public static readonly PurchaseTabTheme Odq = Space with { Keyword = "离线配额", Line2 = "请购买云下载配额" };
+    public static readonly PurchaseTabTheme Nld = Space with { Keyword = "流量", Line2 = "请购买流量套餐包获得更多的免登录下载流量" };
     public static readonly PurchaseTabTheme Fengbi = Vip with { KeywordColor = VipTheme.Warning, Keyword = "枫币", Line1Suffix = " 充值", Line2 = "1元=100枫币，长期可用", GemImage = "Purchase/gem_fengbi" };
 
     public static PurchaseTabTheme For(PurchaseTab tab) => tab switch
     {
-        PurchaseTab.Space or PurchaseTab.Odq or PurchaseTab.Nld => Space,
+        PurchaseTab.Space => Space,
+        PurchaseTab.Odq => Odq,
+        PurchaseTab.Nld => Nld,
         PurchaseTab.Fengbi => Fengbi,
         _ => Vip,
     };
