@@ -2,6 +2,7 @@ using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Talrovik.Desktop.Features.Listen;
 using Talrovik.Desktop.Features.Watch;
@@ -143,5 +144,31 @@ public class MediaTests
         await picker.PendingWork;
         Assert.Contains(picker.Entries, f => f.Name == "picker-v.mp4");
         Assert.DoesNotContain(picker.Entries, f => f.Name == "picker-a.mp3");
+    }
+
+    [Fact]
+    public async Task WatchDeleteLandsOnTheShelfWithoutTheEntry()
+    {
+        var watch = new WatchService((await SignedInAsync()).Client);
+        await watch.SetCollectionAsync(await watch.EditDetailAsync(new WatchDetailEdit { Title = "gone-watch" }), true);
+        await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MediaTests).Assembly).Dispatch(async () =>
+        {
+            var view = new WatchShelfView { DataContext = new WatchShelfViewModel(watch) };
+            var window = new Window { Content = view, Width = 1200, Height = 800 };
+            window.Show();
+            IEnumerable<string?> Texts() => view.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text);
+            async Task Press(string text)
+            {
+                for (var i = 0; i < 50 && !Texts().Contains(text); i++) await Task.Delay(100);
+                view.GetLogicalDescendants().OfType<Button>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            }
+            await Press("gone-watch");
+            await Press("删除");
+            for (var i = 0; i < 50 && !Texts().Contains("详情不存在") && (Texts().Contains("gone-watch") || !Texts().Contains("新建合集")); i++) await Task.Delay(100);
+            Assert.Contains("新建合集", Texts());
+            Assert.DoesNotContain("gone-watch", Texts());
+            window.Close();
+            return 0;
+        }, CancellationToken.None);
     }
 }

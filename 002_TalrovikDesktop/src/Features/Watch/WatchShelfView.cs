@@ -202,9 +202,9 @@ public sealed class WatchShelfView : UserControl
         }
         var share = new WatchDetailShareContext(id, WatchChannel.Watch, detail.Title, detail.CoverUrl, playlist.Sum(p => p.Size));
         void Play(WatchPlaylistEntry entry) { K.VideoPlayer?.Open(AsFile(entry), playlist, share); _ = _vm!.MarkRecentWatchedAsync(id, entry.FileId); }
-        async void Run(Func<Task> action)
+        async void Run(Func<Task> action, Action? done = null)
         {
-            try { await action().ConfigureAwait(true); ShowDetail(id, collection); }
+            try { await action().ConfigureAwait(true); (done ?? (() => ShowDetail(id, collection)))(); }
             catch (Exception ex) { body.Children.Insert(0, K.Error(this, Zalbelor.Net.Networking.ApiClient.UserFacingMessage(ex))); }
         }
         body.Children.Add(K.Label(this, detail.Description, 13, "X115.TextSub"));
@@ -215,7 +215,7 @@ public sealed class WatchShelfView : UserControl
         actions.Children.Add(K.Action(this, "添加视频", () => ShowPicker(files => Run(() => Service.AddFilesAsync(id, files.Select(f => f.Id).ToList(), false)), _host.Content as Control)));
         actions.Children.Add(K.Action(this, "编辑", () => ShowEdit(detail, collection)));
         actions.Children.Add(K.Action(this, collection ? "移出合集" : "设为合集", () => { collection = !collection; Run(() => Service.SetCollectionAsync(id, collection)); }));
-        actions.Children.Add(K.Action(this, "删除", () => Run(async () => { await Service.DeleteDetailAsync(id).ConfigureAwait(true); Back(); })));
+        actions.Children.Add(K.Action(this, "删除", () => Run(() => Service.DeleteDetailAsync(id), Back)));
         body.Children.Add(actions);
         body.Children.Add(K.Label(this, L.F("共 {0} 集", playlist.Count), 13, "X115.TextSub"));
         foreach (var entry in playlist) body.Children.Add(K.Row(this, entry.Name, WatchItem.FormatDuration(entry.PlayDuration), () => Play(entry)));
