@@ -1,8 +1,8 @@
 // Stands in for the listen and watch libraries of the web API (/multimedia/listen, /multimedia/watch and
 // /multimedia/relate_file; channel 1 = listen, 5 = watch). Every audio (listen) or video (watch) file of the
-// account that no entry holds yet becomes an entry of its own; playlists and collections are entries made with
-// op=save and filled from drive files. Reads are GET ?ac=…, writes POST op=…; shelves: 0 recent, 1 collection,
-// 2 added, 3 not yet played. Types, role categories, people, ratings and covers are kept per library.
+// account that no entry holds yet becomes an entry of its own, once (a deleted entry stays deleted); playlists and
+// collections are entries made with op=save and filled from drive files. Reads are GET ?ac=…, writes POST op=…;
+// shelves: 0 recent, 1 collection, 2 added, 3 not yet played. Types, role categories, people, ratings and covers are kept per library.
 using System.Globalization;
 using System.Text.Json;
 
@@ -30,6 +30,7 @@ public sealed class Lib
     public List<(int Id, string Name, int ParentId)> Types = [];
     public List<(int Id, string Name)> Categories = [];
     public int CoversToday;
+    public HashSet<long> Seeded = [];
 }
 
 public sealed partial class Account
@@ -66,7 +67,7 @@ public static class Library
             _domain = State.Domain(ctx);
             var lib = a.Libraries[channel];
             var held = lib.Entries.SelectMany(e => e.Files).ToHashSet();
-            foreach (var n in Files.Alive(a).Where(n => !n.IsDir && !held.Contains(n.Id) && (channel == 1 ? AudioExt : VideoExt).Contains(Ext(n.Name))))
+            foreach (var n in Files.Alive(a).Where(n => !n.IsDir && !held.Contains(n.Id) && (channel == 1 ? AudioExt : VideoExt).Contains(Ext(n.Name)) && lib.Seeded.Add(n.Id)))
                 lib.Entries.Add(new LibEntry { Id = ++_nextId, Title = Path.GetFileNameWithoutExtension(n.Name), Files = [n.Id], Created = n.Created, Updated = n.Created, Duration = Seconds(n) });
             return handler(a, lib, args);
         }
