@@ -209,7 +209,7 @@ public partial class ShareDetailView : UserControl
             // The index is read once, outside the click handler, so each menu item keeps its own
             // level. An unparsable Id gives -1, and that value is passed to Navigate unchanged.
             var index = PathIndexOf(node);
-            var item = new MenuItem { Header = node.Name };
+            var item = new MenuItem { Header = new TextBlock { Text = node.Name } };
             item.Click += (_, _) => vm.Navigate(index);
             flyout.Items.Add(item);
         }

@@ -41,7 +41,7 @@ public partial class FilesView : UserControl
         foreach (var node in collapsed)
         {
             var id = node.Id;
-            var item = new MenuItem { Header = node.Name };
+            var item = new MenuItem { Header = new TextBlock { Text = node.Name } };
             item.Click += (_, _) => vm.OpenDirectoryAsync(id);
             flyout.Items.Add(item);
         }

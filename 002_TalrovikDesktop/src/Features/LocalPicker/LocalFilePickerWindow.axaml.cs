@@ -424,7 +424,7 @@ public sealed class LocalFilePickerWindow : Window
             var flyout = new MenuFlyout();
             foreach (var segment in segments.Take(hiddenCount))
             {
-                var item = new MenuItem { Header = segment.Name };
+                var item = new MenuItem { Header = new TextBlock { Text = segment.Name } };
                 var path = segment.Path;
                 item.Click += (_, _) => RunVmOperation(() => _vm.OpenAsync(path));
                 flyout.Items.Add(item);
