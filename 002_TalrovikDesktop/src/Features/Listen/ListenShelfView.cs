@@ -112,7 +112,9 @@ public sealed class ListenShelfView : UserControl
             var extra = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             if (kind == ListenFilterViewModel.FilterKind.Style)
             {
+                options.Children.Add(K.Action(this, "全部", () => vm.SelectStyle(null), vm.SelectedStyle == null));
                 foreach (var t in vm.StyleRoots) options.Children.Add(K.Action(this, t.Name ?? "", () => vm.SelectStyle(t.Id), vm.SelectedStyle == t.Id));
+                more.Children.Add(K.Action(this, "全部", () => vm.SelectSubType(null), vm.SelectedSubType == null));
                 foreach (var t in vm.StyleChildren) more.Children.Add(K.Action(this, t.Name ?? "", () => vm.SelectSubType(t.Id), vm.SelectedSubType == t.Id));
             }
             else if (kind == ListenFilterViewModel.FilterKind.Artist)
