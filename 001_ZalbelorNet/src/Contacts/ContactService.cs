@@ -44,6 +44,11 @@ public sealed class ContactService
     /// <returns>Page.</returns>
     public async Task<ContactPage> FriendListAsync(int page = 0, int limit = 50, CancellationToken ct = default)
     {
+        return (await FriendListPageAsync(page, limit, ct).ConfigureAwait(false)).Page;
+    }
+
+    private async Task<(ContactPage Page, int RawCount)> FriendListPageAsync(int page, int limit, CancellationToken ct)
+    {
         Dictionary<string, string> form = new()
         {
             ["page"] = page.ToString(CultureInfo.InvariantCulture),
@@ -78,7 +83,7 @@ public sealed class ContactService
 
         // When the response has no cnt, the total falls back to the count of kept rows on this
         // page, which makes the loop in FriendListAllAsync stop after that page.
-        return new ContactPage(items, envelope.Data?.Cnt?.Value ?? items.Count);
+        return (new ContactPage(items, envelope.Data?.Cnt?.Value ?? items.Count), envelope.Data?.List?.Count ?? 0);
     }
 
     /// <summary>
@@ -99,7 +104,7 @@ public sealed class ContactService
         // less returns an empty list without any request.
         while (page < pageCap)
         {
-            ContactPage pageData = await FriendListAsync(page, pageSize, ct).ConfigureAwait(false);
+            (ContactPage pageData, int rawCount) = await FriendListPageAsync(page, pageSize, ct).ConfigureAwait(false);
             foreach (Contact contact in pageData.Items)
             {
                 // Pages can overlap if the list shifts between requests, so a contact id is kept
@@ -110,10 +115,11 @@ public sealed class ContactService
                 }
             }
 
-            // Stops on a short page, or once the unique count reaches the reported total. A page
-            // that comes back exactly full keeps the loop going, so with 250 friends and pageSize
-            // 100 it fetches pages 0, 1 and 2 and stops at 2 because 50 is less than 100.
-            if (pageData.Items.Count < pageSize || all.Count >= pageData.Total)
+            // Stops on a short page (rows counted before bad ones are dropped), or once the unique
+            // count reaches the reported total. A page that comes back exactly full keeps the loop
+            // going, so with 250 friends and pageSize 100 it fetches pages 0, 1 and 2 and stops at
+            // 2 because 50 is less than 100.
+            if (rawCount < pageSize || all.Count >= pageData.Total)
             {
                 break;
             }
