@@ -116,6 +116,15 @@ public class EbookTests
         Assert.Contains("first é", HTMLTextExtractor.ExtractHtml(doc.Chapters[0].Body, 0).Text);
     }
 
+    [Fact]
+    public void MobiWithCommonHeaderLengthStripsTrailingEntries()
+    {
+        var data = Mobi("T", "<h1>Alpha</h1><p>one</p><mbp:pagebreak/><h1>Beta</h1><p>two</p>");
+        data[96 + 0xF3] = 2;
+        var doc = Parse([.. data, .. "junk"u8, 0x85], "k.mobi");
+        Assert.Equal("Beta\ntwo", HTMLTextExtractor.ExtractHtml(doc.Chapters[1].Body, 0).Text.Trim());
+    }
+
     /// <summary>A MOBI 6 file: PalmDB header, record 0 (PalmDOC + MOBI header, UTF-8), one PalmDOC-compressed
     /// text record (bytes 0x09..0x7F literal, others escaped with a 0x01 count byte).</summary>
     private static byte[] Mobi(string title, string html)

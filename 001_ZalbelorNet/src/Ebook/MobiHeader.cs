@@ -118,8 +118,8 @@ internal sealed class MobiHeader
         HasMobiMagic = hasMobi; MobiHeaderLength = mobiLen; TextEncoding = encoding;
         FileVersion = ver; FirstImageIndex = firstImg; FullName = fullName;
 
-        // 仅在头部够长（>= 0xF4）时读取 [0xF2..0xF3] 的 ExtraDataFlags。
-        if (hasMobi && mobiLen >= 0xF4)
+        // 仅在头部够长（16 + mobi_length >= 0xF4，即 mobi_length >= 0xE4）时读取 [0xF2..0xF3] 的 ExtraDataFlags。
+        if (hasMobi && mobiLen >= 0xE4)
         {
             var tf = PalmDB.U16(d, 0xF2);
             TrailingFlags = tf ?? 0;
