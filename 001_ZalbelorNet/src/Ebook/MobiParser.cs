@@ -54,7 +54,7 @@ public sealed class MobiParser : IEbookParsing
                 // Reading positions in the table of contents are fractions of this length. With an
                 // empty file list, the raw text length is used instead.
                 int totalBytes = last == null ? raw!.Length : last.Start + last.Body.Length;
-                toc = Kf8Toc(palm, files, totalBytes, chapters);
+                toc = Kf8Toc(palm, files.Where(f => MobiHeader.DecodeText(f.Body, header.TextEncoding) is { } h && h.Trim().Length > 0).ToList(), totalBytes, chapters);
                 // This runs after Kf8Toc because that call writes table-of-contents titles into
                 // the chapters. The merge compares those titles and renumbers the nodes' chapter
                 // indexes.
