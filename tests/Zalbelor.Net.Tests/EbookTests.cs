@@ -93,6 +93,13 @@ public class EbookTests
     }
 
     [Fact]
+    public void TxtWithUtf8BomKeepsFirstHeading()
+    {
+        var doc = Parse([0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes("第一章 开始\n正文一\n第二章 继续\n正文二\n")], "b.txt");
+        Assert.Equal(["第一章 开始", "第二章 继续"], doc.Toc.Select(t => t.Title));
+    }
+
+    [Fact]
     public void Fb2GivesTitleAuthorAndSections()
     {
         var fb2 = """

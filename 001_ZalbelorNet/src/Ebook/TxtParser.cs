@@ -77,7 +77,7 @@ public static partial class TxtParser
         // Order matters: bytes valid under both UTF-8 and GB18030 are taken as UTF-8, so
         // ASCII-only files end here.
         string? utf8 = TryDecodeStrict(data, Encoding.UTF8.CodePage);
-        if (utf8 != null) return utf8;
+        if (utf8 != null) return utf8.StartsWith('\uFEFF') ? utf8[1..] : utf8;
 
         string? gb = TryDecodeStrict(data, Gb18030CodePage);
         if (gb != null) return gb;

@@ -507,7 +507,7 @@ public sealed partial class PreviewViewModel : ObservableObject, IDisposable
         string? text2 = TryDecode(data, StrictUtf8);
         if (text2 != null)
         {
-            return text2;
+            return text2.StartsWith('\uFEFF') ? text2[1..] : text2;
         }
         // The order matters: strict UTF-8 first, then GB18030, then UTF-16 LE without a mark.
         string? text3 = TryDecode(data, Encoding.GetEncoding("GB18030"));
