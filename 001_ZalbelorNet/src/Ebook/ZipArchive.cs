@@ -267,8 +267,8 @@ internal sealed class ZipArchive
         {
             using var source = new MemoryStream(input, writable: false);
             using var deflate = new DeflateStream(source, CompressionMode.Decompress);
-            // Preallocates the declared size only when it fits in an int.
-            using var output = new MemoryStream(expectedSize > 0 && expectedSize < int.MaxValue ? (int)expectedSize : 0);
+            // Grows with the data actually read rather than preallocating the declared size.
+            using var output = new MemoryStream();
             byte[] buffer = new byte[81920];
             long total = 0;
             int read;
