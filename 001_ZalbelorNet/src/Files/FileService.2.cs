@@ -18,19 +18,19 @@ public sealed partial class FileService
             TotalCount = response.Count ?? 0,
             Offset = response.Offset ?? requestedOffset,
             Path = response.Path?.Select(static node => new PathNode(node.Cid?.Value ?? "", node.Name ?? "")).ToList() ?? [],
-            UsedCache = response.UseCache == 1
+            UsedCache = response.UseCache == 1,
+            // An empty cid is treated the same as a missing one, so DirectoryId is either a non-empty
+            // id or null.
+            DirectoryId = response.Cid?.Value is { Length: > 0 } cidText ? cidText : null,
+            ServerUtime = response.LastUtime?.Value ?? 0,
+            ServerOrder = string.IsNullOrEmpty(response.Order) ? null : response.Order,
+            // is_asc 1 means ascending. A missing field gives null so callers can tell "not reported"
+            // from "descending".
+            ServerAscending = response.IsAsc is { } ascending ? ascending.Value == 1 : null,
+            // fc_mix 0 means folders first, matching what ListAsync sends. If the field is absent, the
+            // value stays null instead of guessing a default.
+            ServerFolderFirst = response.FcMix is { } fcMix ? fcMix.Value == 0 : null
         };
-        // An empty cid is treated the same as a missing one, so DirectoryId is either a non-empty
-        // id or null.
-        page.DirectoryId = response.Cid?.Value is { Length: > 0 } cidText ? cidText : null;
-        page.ServerUtime = response.LastUtime?.Value ?? 0;
-        page.ServerOrder = string.IsNullOrEmpty(response.Order) ? null : response.Order;
-        // is_asc 1 means ascending. A missing field gives null so callers can tell "not reported"
-        // from "descending".
-        page.ServerAscending = response.IsAsc is { } ascending ? ascending.Value == 1 : null;
-        // fc_mix 0 means folders first, matching what ListAsync sends. If the field is absent, the
-        // value stays null instead of guessing a default.
-        page.ServerFolderFirst = response.FcMix is { } fcMix ? fcMix.Value == 0 : null;
         return page;
     }
 
@@ -227,13 +227,13 @@ public sealed partial class FileService
 
         FilePage page = new()
         {
-            Items = env.Data?.List?.Select(static e => e.ToFileItem()).ToList() ?? []
+            Items = env.Data?.List?.Select(static e => e.ToFileItem()).ToList() ?? [],
+            TotalCount = env.Data?.Total?.Value ?? 0,
+            // This response carries no offset or path, so the requested offset is echoed back and the
+            // path is left empty.
+            Offset = offset,
+            Path = []
         };
-        page.TotalCount = env.Data?.Total?.Value ?? 0;
-        // This response carries no offset or path, so the requested offset is echoed back and the
-        // path is left empty.
-        page.Offset = offset;
-        page.Path = [];
         return page;
     }
 
@@ -263,13 +263,13 @@ public sealed partial class FileService
 
         FilePage page = new()
         {
-            Items = env.Data?.List?.Select(static e => e.ToFileItem()).ToList() ?? []
+            Items = env.Data?.List?.Select(static e => e.ToFileItem()).ToList() ?? [],
+            TotalCount = env.Data?.Total?.Value ?? 0,
+            // As with the receive list, offset and path are filled locally rather than from the
+            // response.
+            Offset = offset,
+            Path = []
         };
-        page.TotalCount = env.Data?.Total?.Value ?? 0;
-        // As with the receive list, offset and path are filled locally rather than from the
-        // response.
-        page.Offset = offset;
-        page.Path = [];
         return page;
     }
 
