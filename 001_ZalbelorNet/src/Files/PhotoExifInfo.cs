@@ -68,10 +68,18 @@ public sealed class PhotoExifInfoJsonConverter : JsonConverter<PhotoExifInfo>
         ArgumentNullException.ThrowIfNull(value);
 
         writer.WriteStartObject();
-        // Only w and h are written, so location, tag and the EXIF map are lost when this output is
-        // read back.
+        // All fields are written under the same keys that Read expects.
         writer.WriteNumber("w", value.Width);
         writer.WriteNumber("h", value.Height);
+        writer.WriteString("location", value.Location);
+        writer.WriteString("tag", value.Tag);
+        writer.WriteStartObject("e");
+        foreach (var pair in value.Exif)
+        {
+            writer.WriteString(pair.Key, pair.Value);
+        }
+
+        writer.WriteEndObject();
         writer.WriteEndObject();
     }
 
