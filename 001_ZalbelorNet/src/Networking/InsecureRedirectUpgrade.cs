@@ -97,9 +97,9 @@ public static class InsecureRedirectUpgrade
             // redirects.
             if (target is null || hop >= MaxHops) return response;
             var upgraded = Upgraded(target);
-            // Only a target still on http after upgrading stops the walk. Targets on https are
-            // followed whatever their host.
-            if (string.Equals(upgraded.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase)) return response; // Not upgradeable → returned as is
+            // Only a target on https within an own domain after upgrading continues the walk. Any
+            // other scheme or host stops it.
+            if (!string.Equals(upgraded.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) || !IsOwnDomain(upgraded.Host)) return response; // Not upgradeable → returned as is
             // The superseded redirect is disposed before the next send. Only the returned response
             // belongs to the caller.
             response.Dispose();
