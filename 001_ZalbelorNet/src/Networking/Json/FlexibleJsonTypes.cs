@@ -372,7 +372,7 @@ public sealed class FlexibleStringListConverter : JsonConverter<FlexibleStringLi
         // Always written as an array, so a value read from a single string comes back as a
         // one-element array.
         writer.WriteStartArray();
-        foreach (var item in value.Values)
+        foreach (var item in value.Values ?? [])
         {
             writer.WriteStringValue(item);
         }
