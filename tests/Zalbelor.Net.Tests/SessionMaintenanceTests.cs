@@ -40,4 +40,30 @@ public class SessionMaintenanceTests
             await auth.SmsLoginAsync(mobile, await LastSmsCodeAsync(mobile));
         }
     }
+
+    [Fact]
+    public async Task AFailedHeartbeatOnAConnectionThatStillReceivesReconnects()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var sockets = new List<FakeSocket>();
+        using var connection = new PushConnection(new PushService(client), client.ClientInfo, client.RequestCookieHeader,
+            () => { lock (sockets) { sockets.Add(new FakeSocket(sendFails: sockets.Count == 0)); return sockets[^1]; } },
+            (span, ct) => Task.Delay(10, ct), TimeSpan.FromMilliseconds(50));
+
+        connection.Start();
+        for (var i = 0; i < 100 && sockets.Count < 2; i++) await Task.Delay(50);
+        await connection.StopAsync();
+
+        Assert.Equal(2, sockets.Count);
+    }
+
+    private sealed class FakeSocket(bool sendFails) : IPushSocket
+    {
+        public Task ConnectAsync(Uri url, IReadOnlyDictionary<string, string> headers, CancellationToken ct) => Task.CompletedTask;
+        public Task SendTextAsync(string text, CancellationToken ct) => sendFails ? throw new IOException("broken pipe") : Task.CompletedTask;
+        public async Task<string?> ReceiveTextAsync(CancellationToken ct) { await Task.Delay(Timeout.Infinite, ct); return null; }
+        public Task CloseAsync(CancellationToken ct) => Task.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
 }

@@ -344,14 +344,16 @@ public sealed class PushConnection : IDisposable
 
     /// <summary>
     /// Schedules a reconnect with capped exponential backoff; the delay doubles up to 60 seconds.
+    /// A failure reported for a socket that is no longer current (another path already reconnects)
+    /// is ignored.
     /// </summary>
-    internal async Task ScheduleReconnectAsync(CancellationToken ct)
+    internal async Task ScheduleReconnectAsync(CancellationToken ct, IPushSocket? failed = null)
     {
         TimeSpan delayTime;
         await _gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         try
         {
-            if (!_running)
+            if (!_running || failed is not null && !ReferenceEquals(failed, _socket))
             {
                 return;
             }
@@ -433,9 +435,11 @@ public sealed class PushConnection : IDisposable
         // network send.
         await _gate.WaitAsync(CancellationToken.None).ConfigureAwait(false);
         IPushSocket? socket;
+        CancellationToken runToken;
         try
         {
             socket = _socket;
+            runToken = _runCts?.Token ?? CancellationToken.None;
         }
         finally
         {
@@ -453,7 +457,7 @@ public sealed class PushConnection : IDisposable
         }
         catch
         {
-            await ScheduleReconnectAsync(ct).ConfigureAwait(false);
+            await ScheduleReconnectAsync(runToken, socket).ConfigureAwait(false);
         }
     }
 
@@ -494,14 +498,14 @@ public sealed class PushConnection : IDisposable
             }
             catch
             {
-                await ScheduleReconnectAsync(ct).ConfigureAwait(false);
+                await ScheduleReconnectAsync(ct, socket).ConfigureAwait(false);
                 return;
             }
 
             // Null means the peer sent a close frame; it is handled like a receive failure.
             if (message is null)
             {
-                await ScheduleReconnectAsync(ct).ConfigureAwait(false);
+                await ScheduleReconnectAsync(ct, socket).ConfigureAwait(false);
                 return;
             }
 
