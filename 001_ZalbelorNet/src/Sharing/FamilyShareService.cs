@@ -911,7 +911,7 @@ public sealed class FamilyShareService : IDisposable
             ["file_id"] = fileId,
             ["user_order"] = order,
             ["user_asc"] = asc ? "1" : "0",
-            ["fc_mix"] = folderFirst ? "1" : "0",
+            ["fc_mix"] = folderFirst ? "0" : "1",
             ["format"] = "json",
         };
         var envelope = await _client.EnvelopeAsync<EmptyData>(
