@@ -309,7 +309,7 @@ public sealed class DownloadService
         if (outcome.Addresses.TryGetValue(pickCode, out DownloadAddress? address)
             || outcome.Addresses.TryGetValue(string.Empty, out address)
             || outcome.Addresses.Count > 0 && (address = outcome.Addresses.Values.First()) is not null)
-            return ToDownloadInfo(address!, outcome.CdnCookies);
+            return ToDownloadInfo(address!, outcome.CdnCookies, outcome.IsBatchResponse);
         throw outcome.Failures.TryGetValue(pickCode, out ApiException? failure)
             ? failure
             : ApiException.Server(70004, "获取下载地址失败");
