@@ -283,6 +283,11 @@ public sealed class TransferFailureLogger
         // If this move fails, the oversized file stays in place and the next append keeps growing
         // it. The roll is retried on the next record.
         TryMove(_fileUrl, RolledPath(1));
+        if (File.Exists(_fileUrl))
+        {
+            return;
+        }
+
         try
         {
             // Recreates failures.log empty right after the roll. If that fails, the next append
