@@ -55,9 +55,12 @@ public static partial class SubtitleParser
         Encoding? preferred = ResolveEncoding(encodingName);
         if (preferred is not null)
         {
-            // The declared encoding sees the bytes with any BOM still present. If it fails strict
-            // decoding, automatic detection still runs.
-            string? attempt = TryDecodeStrict(data, preferred.CodePage);
+            // The declared encoding sees the bytes with any BOM still present, except that a
+            // declared UTF-8 gets the UTF-8 BOM removed. If it fails strict decoding, automatic
+            // detection still runs.
+            string? attempt = TryDecodeStrict(
+                preferred.CodePage == Encoding.UTF8.CodePage ? StripUtf8Bom(data) : data,
+                preferred.CodePage);
             if (attempt is not null)
             {
                 return attempt;
