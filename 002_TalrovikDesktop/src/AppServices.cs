@@ -437,6 +437,9 @@ public sealed partial class AppServices : ObservableObject, IDisposable
 
         // Both requests start before either is awaited, so they run in parallel. Each failure
         // turns into null, so one failing request does not discard the other's result.
+        // The user id is captured before awaiting, so results for an account that is no longer
+        // current are dropped.
+        var userId = SessionStore.Session?.UserId;
         var userTask = TryAsync(UserService.UserInfoAsync(ct));
         var spaceTask = TryAsync(UserService.SpaceInfoAsync(ct));
         var user = await userTask.ConfigureAwait(true);
@@ -444,16 +447,20 @@ public sealed partial class AppServices : ObservableObject, IDisposable
 
         // Setting CurrentUser also rebinds transfers and updates the saved account, through
         // OnCurrentUserChanged.
-        if (user is not null) _dispatch(() => CurrentUser = user);
-        if (space is not null) CommitSpace(space);
+        if (user is not null) _dispatch(() =>
+        {
+            if (IsLoggedIn && SessionStore.Session?.UserId == userId) CurrentUser = user;
+        });
+        if (space is not null && SessionStore.Session?.UserId == userId) CommitSpace(space);
     }
 
     /// <summary>单独刷新空间容量。</summary>
     public async Task RefreshSpaceAsync(CancellationToken ct = default)
     {
         if (!IsLoggedIn) return;
+        var userId = SessionStore.Session?.UserId;
         var space = await TryAsync(UserService.SpaceInfoAsync(ct)).ConfigureAwait(true);
-        if (space is not null) CommitSpace(space);
+        if (space is not null && SessionStore.Session?.UserId == userId) CommitSpace(space);
     }
 
     /// <summary>最近一次空间变更触发的防抖刷新任务。</summary>
@@ -773,8 +780,9 @@ public sealed partial class AppServices : ObservableObject, IDisposable
             // The state is checked again after each wait, because another refresh or a logout may
             // have happened during the delay.
             if (_spaceLoadedOnce || !IsLoggedIn) return;             // 已由其它刷新取得 / 已登出：停止
+            var userId = SessionStore.Session?.UserId;
             var space = await TryAsync(UserService.SpaceInfoAsync(ct)).ConfigureAwait(true);
-            if (space is not null) { CommitSpace(space); return; }
+            if (space is not null && SessionStore.Session?.UserId == userId) { CommitSpace(space); return; }
         }
     }
 
@@ -788,8 +796,12 @@ public sealed partial class AppServices : ObservableObject, IDisposable
     /// <summary>加载用户信息并尽量返回；空/失败返回 null。</summary>
     private async Task<UserInfo?> LoadUserInfoCoreAsync(CancellationToken ct)
     {
+        var userId = SessionStore.Session?.UserId;
         var user = await TryAsync(UserService.UserInfoAsync(ct)).ConfigureAwait(true);
-        if (user is not null) _dispatch(() => CurrentUser = user);
+        if (user is not null) _dispatch(() =>
+        {
+            if (IsLoggedIn && SessionStore.Session?.UserId == userId) CurrentUser = user;
+        });
         return user;
     }
 
