@@ -32,6 +32,7 @@ public sealed partial class EbookAnnotationStore : ObservableObject
     private readonly Dictionary<AnnotationType, string?> _cursors = new();
     private readonly Dictionary<AnnotationType, string> _keywords = new();
     private readonly Dictionary<AnnotationType, int> _counts = new();
+    private readonly Dictionary<AnnotationType, int> _loadGenerations = new();
 
     [ObservableProperty]
     private IReadOnlyList<BookAnnotation> _bookmarks = Array.Empty<BookAnnotation>();
@@ -133,6 +134,7 @@ public sealed partial class EbookAnnotationStore : ObservableObject
         // Distinct keeps the type listed once even if two loads of the same type overlap; the
         // finally removes it whatever the outcome.
         Loading = [.. Loading.Append(type).Distinct()];
+        var generation = _loadGenerations[type] = (_loadGenerations.TryGetValue(type, out var last) ? last : 0) + 1;
         try
         {
             var page = await service.AnnotationsAsync(
@@ -142,6 +144,10 @@ public sealed partial class EbookAnnotationStore : ObservableObject
                 Keyword(type) is { Length: > 0 } keyword ? keyword : null,
                 reset ? null : _cursors.TryGetValue(type, out var cursor) ? cursor : null,
                 PageLimit).ConfigureAwait(true);
+            if (generation != _loadGenerations[type])
+            {
+                return;
+            }
             // A reset replaces the list; otherwise the new page is appended to what is already
             // loaded.
             IReadOnlyList<BookAnnotation> items = reset ? page.List : [.. List(type), .. page.List];
@@ -155,7 +161,10 @@ public sealed partial class EbookAnnotationStore : ObservableObject
         }
         finally
         {
-            Loading = [.. Loading.Where(item => item != type)];
+            if (generation == _loadGenerations[type])
+            {
+                Loading = [.. Loading.Where(item => item != type)];
+            }
         }
     }
 
@@ -462,10 +471,26 @@ public sealed partial class EbookAnnotationStore : ObservableObject
             LastError = L.T("当前选区无法划线");
             return;
         }
+        // The caller's excerpt matches only the original selection, so a widened union asks the
+        // host for fresh text, falling back to the caller's excerpt when that is empty.
+        var mergedExcerpt = union == sourceRange ? excerpt : _host.Excerpt(union);
         try
         {
-            // Overlapping highlights are deleted one by one before the merged one is saved; if a
-            // delete fails the method stops, leaving earlier deletes done and no union saved.
+            // The merged highlight is saved first; overlapping highlights are then deleted one by
+            // one, so a failed save leaves them all in place.
+            await service.SaveAnnotationAsync(
+                pickCode,
+                _host.ShareId,
+                null,
+                AnnotationType.Highlight,
+                locator,
+                _host.CurrentChapterIndex,
+                _host.CurrentChapterTitle,
+                locator.Scope.Kind == LocatorScopeKind.Page ? locator.Scope.PageIndex + 1 : _host.PageNoForServer,
+                string.IsNullOrEmpty(mergedExcerpt) ? excerpt : mergedExcerpt,
+                style,
+                color,
+                null).ConfigureAwait(true);
             foreach (var item in overlapping)
             {
                 await service.DeleteAnnotationAsync(pickCode, _host.ShareId, item.Id).ConfigureAwait(true);
@@ -475,19 +500,9 @@ public sealed partial class EbookAnnotationStore : ObservableObject
         catch (Exception error)
         {
             await ReportAsync(error).ConfigureAwait(true);
-            return;
         }
-        // The caller's excerpt matches only the original selection, so a widened union asks the
-        // host for fresh text, falling back to the caller's excerpt when that is empty.
-        var mergedExcerpt = union == sourceRange ? excerpt : _host.Excerpt(union);
-        await SaveAsync(
-            AnnotationType.Highlight,
-            null,
-            locator,
-            string.IsNullOrEmpty(mergedExcerpt) ? excerpt : mergedExcerpt,
-            style,
-            color,
-            null).ConfigureAwait(true);
+        await ReloadAsync(AnnotationType.Highlight).ConfigureAwait(true);
+        await RefreshCurrentPositionAsync().ConfigureAwait(true);
     }
 
     private List<BookAnnotation> OverlappingHighlights(SourceByteRange source, int? page)
