@@ -100,10 +100,11 @@ public sealed partial class EbookAutoTurnController : ObservableObject
     /// <summary>外部改了阅读位置（翻页 / 书签 / 目录 / 跨章）后：段落游标归零，从当前屏开头重新读。</summary>
     public void PositionDidChange()
     {
-        // Ignored while stopped or paused; a resume starts the loop again anyway.
-        if (!IsRunning || IsPaused || _isSelfAdvancing) return;   // 自家换页有循环接管，不重复起计时
+        if (_isSelfAdvancing) return;   // 自家换页有循环接管，不重复起计时
 
         _paragraphCursor = 0;
+        // While stopped or paused only the cursor is reset; a resume starts the loop again anyway.
+        if (!IsRunning || IsPaused) return;
         RestartTimer();
     }
 
