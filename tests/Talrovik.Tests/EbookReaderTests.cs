@@ -168,6 +168,43 @@ public class EbookReaderTests
     }
 
     [Fact]
+    public async Task SearchClearButtonShowsWhileTypingAndClearsTheBox()
+    {
+        using var client = StubServer.Client();
+        await new AuthService(client).PasswordLoginAsync("tester", "test-pass-1");
+        var dir = await new FileService(client).CreateFolderReturningIdAsync("0", "ec-" + Guid.NewGuid().ToString("N")[..8]);
+        using (var http = new HttpClient())
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={dir}&name=c.epub", new ByteArrayContent(Epub()));
+        var item = Assert.Single((await new FileService(client).ListAsync(dir)).Items);
+        var settings = new SettingsStore(Path.Combine(Path.GetTempPath(), $"ec-{Guid.NewGuid():N}.json"));
+
+        var states = await Session.Dispatch(async () =>
+        {
+            var vm = new EbookReaderViewModel(new EbookServiceLoader(new EbookService(client)), new AvaloniaEbookPaginator(),
+                new AvaloniaEbookImageDecoder(), settings, item);
+            await vm.LoadAsync();
+            var view = new EbookReaderView { DataContext = vm };
+            var window = new Window { Width = 800, Height = 600, Content = view };
+            window.Show();
+            vm.SelectPanel(EbookReaderPanel.Search);
+            var box = view.FindControl<Panel>("SidePanelHost")!.GetLogicalDescendants().OfType<TextBox>().Single();
+            var clear = ((Grid)box.Parent!).Children.OfType<Button>().Single();
+            var states = new List<(string?, bool)> { (box.Text, clear.IsVisible) };
+            // TextChanged is raised from the dispatcher queue, so each step runs it before reading.
+            box.Text = "Line";
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            states.Add((box.Text, clear.IsVisible));
+            clear.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            states.Add((box.Text, clear.IsVisible));
+            window.Close();
+            return states;
+        }, CancellationToken.None);
+
+        Assert.Equal([("", false), ("Line", true), ("", false)], states);
+    }
+
+    [Fact]
     public async Task SettingsPanelScrollModeSpeechBarAndBookmarkListFillTheirHosts()
     {
         using var client = StubServer.Client();

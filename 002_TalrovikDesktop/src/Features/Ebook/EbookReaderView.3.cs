@@ -35,9 +35,10 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
         Grid.SetColumn(box, 1);
         searchGrid.Children.Add(box);
         var clear = MakeIconButton(ClientIconAsset.Close, 12, null);
-        // Visibility is set only once here, from the query at build time.
+        // Visibility starts from the query at build time and then follows the box text.
         clear.IsVisible = (_vm?.SearchQuery.Length ?? 0) > 0;
-        clear.Click += (_, _) => _vm?.ClearSearch();
+        box.TextChanged += (_, _) => clear.IsVisible = (box.Text?.Length ?? 0) > 0;
+        clear.Click += (_, _) => { box.Text = ""; _vm?.ClearSearch(); };
         Grid.SetColumn(clear, 2);
         searchGrid.Children.Add(clear);
 
