@@ -6,6 +6,7 @@ public sealed class ProcessSpeechSynthesizer : ISpeechSynthesizer, ISpeechVoiceC
     private readonly SpeechJobLauncher _launcher;
     private readonly Action<Action> _dispatch;
     private readonly Lock _voiceGate = new();
+    private readonly Lock _jobGate = new();
 
     private IReadOnlyList<EbookSpeechVoice> _voices;
     private ISpeechJob? _current;
@@ -93,14 +94,17 @@ public sealed class ProcessSpeechSynthesizer : ISpeechSynthesizer, ISpeechVoiceC
             return false;
         }
 
-        _current = job;
-        _currentUtterance = utterance;
-        _paused = false;
+        using (_jobGate.EnterScope())
+        {
+            _current = job;
+            _currentUtterance = utterance;
+            _paused = false;
 
-        // Captures this job so a late Finished event from a replaced job is ignored in
-        // OnJobFinished.
-        _currentHandler = (_, ok) => OnJobFinished(job, utterance, ok);
-        job.Finished += _currentHandler;
+            // Captures this job so a late Finished event from a replaced job is ignored in
+            // OnJobFinished.
+            _currentHandler = (_, ok) => OnJobFinished(job, utterance, ok);
+            job.Finished += _currentHandler;
+        }
 
         // One range event covers the whole text; no word-level progress is reported.
         _dispatch(() => WillSpeakRange?.Invoke(this,
@@ -112,24 +116,25 @@ public sealed class ProcessSpeechSynthesizer : ISpeechSynthesizer, ISpeechVoiceC
     /// <inheritdoc />
     public void Pause()
     {
-        if (_current is null)
+        // Read once: the job's completion thread may clear _current between a check and a call.
+        if (_current is not { } job)
         {
             return;
         }
 
-        _current.Suspend();
+        job.Suspend();
         _paused = true;
     }
 
     /// <inheritdoc />
     public void ContinueSpeaking()
     {
-        if (_current is null)
+        if (_current is not { } job)
         {
             return;
         }
 
-        _current.ResumeSpeaking();
+        job.ResumeSpeaking();
         _paused = false;
     }
 
@@ -144,16 +149,20 @@ public sealed class ProcessSpeechSynthesizer : ISpeechSynthesizer, ISpeechVoiceC
 
     private void OnJobFinished(ISpeechJob job, EbookSpeechUtterance utterance, bool succeeded)
     {
-        // Ignores completion from a job that has already been replaced or stopped.
-        if (!ReferenceEquals(job, _current))
+        using (_jobGate.EnterScope())
         {
-            return;
+            // Ignores completion from a job that has already been replaced or stopped.
+            if (!ReferenceEquals(job, _current))
+            {
+                return;
+            }
+
+            _current = null;
+            _currentUtterance = null;
+            _currentHandler = null;
+            _paused = false;
         }
 
-        _current = null;
-        _currentUtterance = null;
-        _currentHandler = null;
-        _paused = false;
         _dispatch(() => DidFinish?.Invoke(this, new EbookSpeechFinishedEventArgs(utterance, succeeded)));
     }
 
@@ -163,12 +172,18 @@ public sealed class ProcessSpeechSynthesizer : ISpeechSynthesizer, ISpeechVoiceC
     /// </summary>
     private void DetachAndTerminate()
     {
-        var job = _current;
-        var handler = _currentHandler;
-        _current = null;
-        _currentUtterance = null;
-        _currentHandler = null;
-        _paused = false;
+        ISpeechJob? job;
+        EventHandler<bool>? handler;
+        using (_jobGate.EnterScope())
+        {
+            job = _current;
+            handler = _currentHandler;
+            _current = null;
+            _currentUtterance = null;
+            _currentHandler = null;
+            _paused = false;
+        }
+
         if (job is null)
         {
             return;
