@@ -31,6 +31,8 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
     private System.Threading.CancellationTokenSource? _uploadDebounceCts;
     private System.Threading.CancellationTokenSource? _toastCts;
     private PlayHistoryService? _playHistory;
+    // Bumped on every listing request; only the newest request may publish its result.
+    private int _loadGeneration;
     private const int WatchProbeConcurrency = 4;
 
     public FamilyShareItem Share { get; }
@@ -229,6 +231,7 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
     {
         // The finally below resets IsLoading even when the listing fails.
         _dispatch(() => IsLoading = true);
+        var generation = Interlocked.Increment(ref _loadGeneration);
         try
         {
             // Paging, counts and selection all work locally over this single request: offset 0, at
@@ -237,6 +240,8 @@ public sealed partial class FamilyShareDetailViewModel : ObservableObject, Syste
                 SortField.ToApiValue(), SortAsc, (int)TypeFilter, ct).ConfigureAwait(true);
             _dispatch(() =>
             {
+                // A newer listing request has started since this one; its result wins.
+                if (generation != Volatile.Read(ref _loadGeneration)) return;
                 // Progress is cleared before the new listing is published, so every video in it is
                 // probed again. Clearing the in-flight set lets those pickcodes be re-requested.
                 _watchCache.Clear();
