@@ -15,6 +15,7 @@ public sealed partial class RecentOperationsViewModel : ObservableObject
     private readonly Func<DateTime> _now;
     private string? _lastData;
     private DateTime _lastLoadedAt = DateTime.MinValue;
+    private int _reloadVersion;
     /// <summary>
     /// Maps item id to behavior type, which the delete request needs for each entry.
     /// </summary>
@@ -85,6 +86,7 @@ public sealed partial class RecentOperationsViewModel : ObservableObject
     {
         // Reset the paging cursor and offset before the request, so a reload never continues an
         // earlier listing.
+        var version = ++_reloadVersion;
         _lastData = null;
         _loadedGroupCount = 0;
         _dispatch(() => Tabs = DefaultTabs);
@@ -94,6 +96,8 @@ public sealed partial class RecentOperationsViewModel : ObservableObject
             var page = await _service
                 .ListAsync(0, 0, 0, PageSize, null, operationType, ct)
                 .ConfigureAwait(true);
+            // A newer reload has started since this request; its result wins.
+            if (version != _reloadVersion) return;
             Apply(page, reset: true);
             // Stamped only after a successful load, so a failed or cancelled load stays stale.
             _lastLoadedAt = _now();
@@ -107,7 +111,7 @@ public sealed partial class RecentOperationsViewModel : ObservableObject
         }
         finally
         {
-            _dispatch(() => IsLoading = false);
+            if (version == _reloadVersion) _dispatch(() => IsLoading = false);
             // Bumped even on failure or cancellation so the view always re-requests thumbnails.
             _dispatch(() => ThumbnailReloadToken++);
         }
@@ -127,12 +131,15 @@ public sealed partial class RecentOperationsViewModel : ObservableObject
     public async Task LoadMoreAsync(CancellationToken ct = default)
     {
         if (!HasMore || IsLoadingMore || IsLoading) return;
+        var version = _reloadVersion;
         _dispatch(() => IsLoadingMore = true);
         try
         {
             var page = await _service
                 .ListAsync(0, 0, _loadedGroupCount, PageSize, _lastData, SelectedType, ct)
                 .ConfigureAwait(true);
+            // A reload started meanwhile; this page belongs to the listing it replaced.
+            if (version != _reloadVersion) return;
             Apply(page, reset: false);
         }
         catch (OperationCanceledException)
@@ -415,7 +422,7 @@ public sealed partial class RecentOperationsViewModel : ObservableObject
         {
             // Folder rows carry only the folder id; deleting by the day instead wipes
             // every record of that day, not just the folder.
-            var folderId = string.IsNullOrEmpty(group.RelationId) ? group.Date : group.RelationId;
+            var folderId = group.RelationId;
             // With no id there are no entries, and the delete returns without a request.
             entries = string.IsNullOrEmpty(folderId)
                 ? new List<(string, string)>()
