@@ -258,10 +258,21 @@ internal static class RemarkEditorHtml
     if(cfg.quote){ q.textContent = cfg.quote; q.classList.add('show'); }
     else { q.classList.remove('show'); }
   };
+  function clean(h){
+    var d=new DOMParser().parseFromString(h,'text/html').body;
+    d.querySelectorAll('script,iframe,frame,frameset,object,embed,base,meta,link,form,svg,math,template').forEach(function(n){ n.remove(); });
+    d.querySelectorAll('*').forEach(function(n){
+      Array.prototype.slice.call(n.attributes).forEach(function(a){
+        var nm=a.name.toLowerCase(), v=(a.value||'').replace(/[\s\u0000-\u001f]/g,'');
+        if(nm.indexOf('on')===0 || ((nm==='href'||nm==='src'||nm==='action'||nm==='formaction'||nm==='xlink:href') && /^(javascript|vbscript):/i.test(v))) n.removeAttribute(a.name);
+      });
+    });
+    return d.innerHTML;
+  }
   window.__setContent=function(s){
-    if(looksHtml(s)){ ed.innerHTML=s; }                 // 富文本备注：原样载入，样式完整保留
-    else if(s.indexOf('\n')>=0 || /[*_~`#>-]/.test(s)){ ed.innerHTML=mdToHtml(s); }  // 纯 Markdown：还原
-    else { ed.innerHTML=mdToHtml(s); }
+    if(looksHtml(s)){ ed.innerHTML=clean(s); }                 // 富文本备注：去除脚本后载入，样式保留
+    else if(s.indexOf('\n')>=0 || /[*_~`#>-]/.test(s)){ ed.innerHTML=clean(mdToHtml(s)); }  // 纯 Markdown：还原
+    else { ed.innerHTML=clean(mdToHtml(s)); }
     setTimeout(function(){ ed.focus(); }, 50);
   };
   var API={
