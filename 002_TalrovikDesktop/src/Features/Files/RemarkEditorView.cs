@@ -305,6 +305,7 @@ namespace Talrovik.Desktop.Features.Files
             footerRight.Children.Add(FooterButton(L.T("取消"), false, () => OnCancel?.Invoke()));
             var saveButton = FooterButton(L.T("保存"), true, Save);
             saveButton.Margin = new Thickness(4, 0, 0, 0);
+            saveButton.IsEnabled = _initialMarkdown != null;
             footerRight.Children.Add(saveButton);
             Grid.SetColumn(footerRight, 2);
             footer.Children.Add(footerRight);
