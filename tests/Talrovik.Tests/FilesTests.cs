@@ -213,6 +213,22 @@ public class FilesTests : IDisposable
     }
 
     [Fact]
+    public async Task ARemarkSavedAsMarkdownKeepsItsTextAndLinkAcrossSaves()
+    {
+        var vm = await OpenFreshFolderAsync();
+        await vm.CreateFolderAsync("noted");
+        var item = Named(vm, "noted");
+        // The plain editor's path: Markdown is stored as HTML and read back as Markdown.
+        await vm.SetRemarkAsync(item, RemarkMarkdown.MdToHtml("1<2 & [x](https://a.example/?a=1&b=2)").Trim());
+        var first = await vm.LoadRemarkAsync(item);
+        var markdown = RemarkMarkdown.HtmlToMd(first);
+        Assert.StartsWith("1<2 & [x](", markdown);
+        await vm.SetRemarkAsync(item, RemarkMarkdown.MdToHtml(markdown.Trim()).Trim());
+
+        Assert.Equal(first, await vm.LoadRemarkAsync(item));
+    }
+
+    [Fact]
     public Task RecentOperationKindButtonsShowTheirOwnKind() => EbookReaderTests.Session.Dispatch(async () =>
     {
         var vm = await OpenFreshFolderAsync();

@@ -225,6 +225,7 @@ internal static class RemarkEditorHtml
     return md;
   }
   function inlineMd(t){
+    t=t.replace(/&/g,'&amp;').replace(/</g,'&lt;');
     t=t.replace(/\*\*([^*]+)\*\*/g,'<b>$1</b>');
     t=t.replace(/(^|[^*])\*([^*\n]+)\*/g,'$1<i>$2</i>');
     t=t.replace(/~~([^~]+)~~/g,'<s>$1</s>');

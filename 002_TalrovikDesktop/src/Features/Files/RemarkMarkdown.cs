@@ -16,7 +16,9 @@ internal static partial class RemarkMarkdown
 
     private static string InlineMd(string text)
     {
-        var t = BoldRegex().Replace(text, "<b>$1</b>");
+        var t = BareAmpersandRegex().Replace(text, "&amp;");
+        t = LiteralLessThanRegex().Replace(t, "&lt;");
+        t = BoldRegex().Replace(t, "<b>$1</b>");
         t = ItalicRegex().Replace(t, "$1<i>$2</i>");
         t = StrikeRegex().Replace(t, "<s>$1</s>");
         t = LinkRegex().Replace(t, "<a href=\"$2\">$1</a>");
@@ -257,4 +259,13 @@ internal static partial class RemarkMarkdown
 
     [GeneratedRegex(@"color|background", RegexOptions.IgnoreCase)]
     private static partial Regex ColorStyleRegex();
+
+    // A '&' that does not start an entity; attribute values kept in Markdown (href, span style)
+    // are still entity-encoded, and escaping them again would grow on every save.
+    [GeneratedRegex(@"&(?!(?:[A-Za-z][A-Za-z0-9]*|#[0-9]+|#[xX][0-9A-Fa-f]+);)")]
+    private static partial Regex BareAmpersandRegex();
+
+    // A '<' that does not start one of the tags kept in Markdown (<u>, <span>).
+    [GeneratedRegex(@"<(?!/?(?:u|span)\b)", RegexOptions.IgnoreCase)]
+    private static partial Regex LiteralLessThanRegex();
 }
