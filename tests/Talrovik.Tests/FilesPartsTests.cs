@@ -61,4 +61,20 @@ public class FilesPartsTests
         Assert.Equal("123456", sent);
         return 0;
     }, CancellationToken.None);
+
+    [Fact]
+    public Task AVerifyThatThrowsShowsAnErrorAndLetsTheCodeBeTriedAgain() => EbookReaderTests.Session.Dispatch(() =>
+    {
+        var calls = 0;
+        var view = new SecurityVerifyView
+        {
+            Verify = _ => ++calls == 1 ? Task.FromException<string?>(new HttpRequestException("offline")) : Task.FromResult<string?>(null),
+            Delay = _ => Task.CompletedTask,
+        };
+        view.OnCodeInput("123456");
+        var afterFailure = view.Phase;
+        view.OnCodeInput("123456");
+        Assert.Equal((SecurityVerifyView.VerifyPhase.Input, SecurityVerifyView.VerifyPhase.Success, 2), (afterFailure, view.Phase, calls));
+        return Task.FromResult(0);
+    }, CancellationToken.None);
 }

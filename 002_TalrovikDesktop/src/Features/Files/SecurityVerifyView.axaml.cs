@@ -125,7 +125,9 @@ public partial class SecurityVerifyView : UserControl
         _phase = VerifyPhase.Verifying; Rebuild();
         // With no Verify delegate, the code counts as accepted. ConfigureAwait(true) resumes on
         // the UI thread, which Rebuild and the focus calls need.
-        var error = Verify is null ? null : await Verify(_code).ConfigureAwait(true);
+        string? error;
+        try { error = Verify is null ? null : await Verify(_code).ConfigureAwait(true); }
+        catch (Exception) { error = L.T("操作失败"); }
         if (error is null)
         {
             _phase = VerifyPhase.Success; Rebuild();
