@@ -107,10 +107,12 @@ public sealed partial class ListenDetailViewModel : ObservableObject
         // content visible.
         _dispatch(() => IsLoading = force || Detail == null);
         _dispatch(() => ErrorMessage = null);
+        ListenFileSort sort = Sort;
+        bool asc = Asc;
         try
         {
             Task<ListenDetail> detailTask = _service.DetailAsync(MultimediaId, ct);
-            Task<IReadOnlyList<ListenFile>> filesTask = FetchAllFilesAsync(Sort, Asc, ct);
+            Task<IReadOnlyList<ListenFile>> filesTask = FetchAllFilesAsync(sort, asc, ct);
             Task<IReadOnlyList<ListenItem>> childrenTask = FetchChildrenAsync(ct);
             Task<IReadOnlyList<ListenRelatedCategory>> categoriesTask = FetchCategoriesAsync(ct);
             // Children and categories swallow their own errors, so only a failure of the detail or
@@ -126,7 +128,11 @@ public sealed partial class ListenDetailViewModel : ObservableObject
             {
                 Detail = detail;
                 ShowCover = detail.ShowCover;
-                Files = files;
+                // Files fetched for a sort that is no longer current are left to that sort's reload.
+                if (sort == Sort && asc == Asc)
+                {
+                    Files = files;
+                }
                 Children = children;
                 RelatedCategories = categories;
             });
@@ -305,7 +311,14 @@ public sealed partial class ListenDetailViewModel : ObservableObject
         try
         {
             IReadOnlyList<ListenFile> files = await FetchAllFilesAsync(sort, asc, ct).ConfigureAwait(true);
-            _dispatch(() => Files = files);
+            _dispatch(() =>
+            {
+                // A reload for a sort that is no longer current is dropped.
+                if (sort == Sort && asc == Asc)
+                {
+                    Files = files;
+                }
+            });
         }
         catch (Exception exception) when (IsCancellation(exception))
         {

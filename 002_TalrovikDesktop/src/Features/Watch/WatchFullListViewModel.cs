@@ -130,6 +130,11 @@ public sealed partial class WatchFullListViewModel : ObservableObject
                 : Items.Concat(page.Items).ToArray();
             _dispatch(() =>
             {
+                // A page fetched for an order that Asc no longer has is dropped.
+                if (asc != Asc)
+                {
+                    return;
+                }
                 Items = newItems;
                 TotalCount = page.TotalCount;
                 ErrorMessage = null;
