@@ -55,6 +55,9 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
     private readonly Func<TimeSpan, System.Threading.CancellationToken, Task> _delay;
     private int _searchOffset;
     private int _searchTotal;
+    private int _loadGeneration;
+    private int _searchGeneration;
+    private int _debounceGeneration;
 
     public PickerMode Mode { get; }
 
@@ -175,12 +178,14 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(id);
         CurrentId = id;
-        // Only the latest load is tracked. An earlier load is not cancelled.
+        _loadGeneration++;
+        // Only the latest load is tracked. An earlier load is not cancelled; its results are discarded.
         PendingWork = LoadAsync(id);
     }
 
     private async Task LoadAsync(string id)
     {
+        var gen = _loadGeneration;
         _dispatch(() => IsLoading = true);
         try
         {
@@ -191,17 +196,34 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
             var entries = page.Items.Where(i => i.IsFolder || IsTargetFile(i)).ToList();
             _dispatch(() =>
             {
+                if (gen != _loadGeneration)
+                {
+                    return;
+                }
                 Entries = entries;
                 Path = page.Path;
+                ErrorMessage = null;
             });
         }
         catch (Exception ex)
         {
-            _dispatch(() => ErrorMessage = Localized(ex));
+            _dispatch(() =>
+            {
+                if (gen == _loadGeneration)
+                {
+                    ErrorMessage = Localized(ex);
+                }
+            });
         }
         finally
         {
-            _dispatch(() => IsLoading = false);
+            _dispatch(() =>
+            {
+                if (gen == _loadGeneration)
+                {
+                    IsLoading = false;
+                }
+            });
         }
     }
 
@@ -209,6 +231,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
     {
         if (IsSearching)
         {
+            _dispatch(() => Searching = true);
             RunSearch();
         }
         else
@@ -228,6 +251,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
 
     private void ScheduleSearch()
     {
+        _debounceGeneration++;
         if (!IsSearching)
         {
             _dispatch(() =>
@@ -246,10 +270,11 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
 
     private async Task DebouncedSearchAsync()
     {
+        var gen = _debounceGeneration;
         try
         {
-            // Each keystroke starts its own wait. Afterwards the search uses the text current at
-            // that moment, not the text that triggered it.
+            // Each keystroke starts its own wait; only the latest wait goes on to search, using
+            // the text current at that moment.
             await _delay(SearchDebounce, System.Threading.CancellationToken.None).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
@@ -257,7 +282,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
             // The keyword check below still decides whether to search.
         }
         // A clear that landed during the wait has already reset the search state.
-        if (Search.Trim().Length == 0)
+        if (gen != _debounceGeneration || Search.Trim().Length == 0)
         {
             return;
         }
@@ -280,6 +305,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
             return;
         }
         // Paging restarts at the first page for each new keyword or sort change.
+        var gen = System.Threading.Interlocked.Increment(ref _searchGeneration);
         _searchOffset = 0;
         _searchTotal = 0;
         // FetchSearchPageAsync only appends, so old results must be cleared before the first page.
@@ -290,7 +316,13 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
         }
         finally
         {
-            _dispatch(() => Searching = false);
+            _dispatch(() =>
+            {
+                if (gen == _searchGeneration)
+                {
+                    Searching = false;
+                }
+            });
         }
     }
 
@@ -308,7 +340,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
         {
             return;
         }
-        _dispatch(() => LoadingMoreSearch = true);
+        LoadingMoreSearch = true;
         PendingWork = LoadMoreSearchAsync(keyword);
     }
 
@@ -326,6 +358,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
 
     private async Task FetchSearchPageAsync(string keyword)
     {
+        var gen = _searchGeneration;
         try
         {
             while (true)
@@ -334,7 +367,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
                 var page = await _fileService.SearchAsync(keyword, "0", _searchOffset, SearchPageSize).ConfigureAwait(false);
                 // Superseded by a keyword change / new search while awaiting: drop it,
                 // don't touch the offset/paging state of the search in flight.
-                if (keyword != Search.Trim())
+                if (keyword != Search.Trim() || gen != _searchGeneration)
                 {
                     return;
                 }
@@ -353,6 +386,7 @@ public sealed partial class ListenFilePickerViewModel : ObservableObject
                     // RunSearchAsync clears it first, so a fresh search starts from empty.
                     SearchResults = [.. SearchResults, .. matched];
                     SearchHasMore = hasMore;
+                    ErrorMessage = null;
                 });
                 // A page with nothing pickable while more remains would sit on
                 // "load more": publish then fetch the next page instead.
