@@ -124,7 +124,10 @@ public sealed partial class ListenFilterViewModel : ObservableObject
         if (_didStart) return;
         _didStart = true;
         await LoadOptionsAsync(ct).ConfigureAwait(false);
-        await SearchAsync(reset: true, ct: ct).ConfigureAwait(false);
+        _searchCts?.Cancel();
+        var searchCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _searchCts = searchCts;
+        await SearchAsync(reset: true, ct: searchCts.Token).ConfigureAwait(false);
         // The name preload starts only after the first search finishes, and it is not awaited.
         if (Kind == FilterKind.Artist)
             PendingWork = LoadAllRelatedNamesAsync(ct); // preload full name list for the picker
@@ -183,7 +186,7 @@ public sealed partial class ListenFilterViewModel : ObservableObject
             {
                 // The full list is kept so that clearing the category restores it.
                 _allNames = ordered;
-                Names = ordered;
+                if (SelectedCategoryId is null) Names = ordered;
                 RoleByName = roles.ToDictionary(kv => kv.Key, kv => string.Join("/", kv.Value));
                 // Keys are unique because ordered is already de-duplicated.
                 InitialByName = ordered.ToDictionary(n => n, n => _pinyin.Initial(n));
@@ -249,11 +252,15 @@ public sealed partial class ListenFilterViewModel : ObservableObject
 
     private async Task FetchCategoryNamesThenSearchAsync(int categoryId)
     {
+        _searchCts?.Cancel();
+        var cts = new CancellationTokenSource();
+        _searchCts = cts;
+        var ct = cts.Token;
         IReadOnlyList<string> fetched;
         try
         {
-            // CancellationToken.None means this fetch and the search after it are not tied to
-            // _searchCts, so a later filter change does not cancel them.
+            // The names stay wanted while this category is selected. Only the search after them
+            // is tied to _searchCts, so a later filter change cancels it.
             fetched = await _service.RelatedNamesAsync(categoryId, CancellationToken.None)
                 .ConfigureAwait(false);
         }
@@ -263,6 +270,7 @@ public sealed partial class ListenFilterViewModel : ObservableObject
         }
         _dispatch(() =>
         {
+            if (SelectedCategoryId != categoryId) return;
             Names = fetched;
             // Initials already known are kept and only new names are computed. A new dictionary is
             // assigned so the change notification fires.
@@ -270,7 +278,8 @@ public sealed partial class ListenFilterViewModel : ObservableObject
             foreach (var n in fetched) if (!map.ContainsKey(n)) map[n] = _pinyin.Initial(n);
             InitialByName = map;
         });
-        await SearchAsync(reset: true, ct: CancellationToken.None).ConfigureAwait(false);
+        if (ct.IsCancellationRequested) return;
+        await SearchAsync(reset: true, ct: ct).ConfigureAwait(false);
     }
 
     public void SelectName(string? name) { SelectedName = name; ScheduleSearch(reset: true); }
@@ -358,7 +367,7 @@ public sealed partial class ListenFilterViewModel : ObservableObject
 
     private async Task LoadMoreAsync()
     {
-        await SearchAsync(reset: false, ct: CancellationToken.None).ConfigureAwait(false);
+        await SearchAsync(reset: false, ct: _searchCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
         // SearchAsync catches request failures, so LoadingMore is cleared after both success and
         // error.
         _dispatch(() => LoadingMore = false);
