@@ -41,6 +41,9 @@ public sealed partial class ListenFullListViewModel : ObservableObject
     // Asc 变更触发的重载任务；SetAscAsync 返回它，供调用方等待「改排序」后的加载结果。
     private Task _pendingAscReload = Task.CompletedTask;
 
+    // Set synchronously when a load-more starts; cleared through _dispatch after the new Items land.
+    private bool _loadMoreInFlight;
+
     /// <param name="service">ListenService 门面。</param>
     /// <param name="section">最近收听 / 收藏 / 最近添加 / 未听列表。</param>
     /// <param name="dispatch">
@@ -99,16 +102,21 @@ public sealed partial class ListenFullListViewModel : ObservableObject
 
     internal async Task LoadMoreAsync(CancellationToken ct)
     {
-        // The flags are only set through _dispatch, which by default posts, so a second call made
-        // right away can pass this check.
-        if (!HasMore || LoadingMore || IsLoading)
+        // The observable flags are only set through _dispatch, which by default posts, so
+        // _loadMoreInFlight is set right away to stop a second call made before they land.
+        if (!HasMore || LoadingMore || IsLoading || _loadMoreInFlight)
         {
             return;
         }
 
+        _loadMoreInFlight = true;
         _dispatch(() => LoadingMore = true);
         await FetchAsync(reset: false, ct).ConfigureAwait(true);
-        _dispatch(() => LoadingMore = false);
+        _dispatch(() =>
+        {
+            LoadingMore = false;
+            _loadMoreInFlight = false;
+        });
     }
 
     /// <summary>
@@ -132,12 +140,18 @@ public sealed partial class ListenFullListViewModel : ObservableObject
             // Appending uses the loaded count as the offset. With 120 items loaded, the next
             // request asks for 60 items starting at offset 120.
             var offset = reset ? 0 : Items.Count;
+            var asc = Asc;
             var page = await PageRequestAsync(offset, ct).ConfigureAwait(true);
             var newItems = reset
                 ? page.Items.ToList()
                 : Items.Concat(page.Items).ToList();
             _dispatch(() =>
             {
+                // A page fetched for an order that Asc no longer has is dropped.
+                if (asc != Asc)
+                {
+                    return;
+                }
                 Items = newItems;
                 TotalCount = page.TotalCount;
                 ErrorMessage = null;
