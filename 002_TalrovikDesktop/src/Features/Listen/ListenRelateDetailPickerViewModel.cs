@@ -10,6 +10,7 @@ public sealed partial class ListenRelateDetailPickerViewModel : ObservableObject
     private const int PageSize = 40;
     private readonly ListenService _service;
     private readonly Action<Action> _dispatch;
+    private int _generation;
 
     [ObservableProperty]
     private bool _isLoading;
@@ -66,6 +67,9 @@ public sealed partial class ListenRelateDetailPickerViewModel : ObservableObject
 
     public async Task SearchAsync(bool reset, CancellationToken ct = default)
     {
+        var generation = reset
+            ? Interlocked.Increment(ref _generation)
+            : Volatile.Read(ref _generation);
         if (reset)
         {
             _dispatch(() =>
@@ -89,6 +93,10 @@ public sealed partial class ListenRelateDetailPickerViewModel : ObservableObject
 
             _dispatch(() =>
             {
+                if (generation != Volatile.Read(ref _generation))
+                {
+                    return;
+                }
                 var combined = reset
                     ? page.Items.ToList()
                     : Results.Concat(page.Items).ToList();
@@ -109,13 +117,25 @@ public sealed partial class ListenRelateDetailPickerViewModel : ObservableObject
         }
         catch (Exception exception)
         {
-            _dispatch(() => ErrorMessage = Localized(exception));
+            _dispatch(() =>
+            {
+                if (generation == Volatile.Read(ref _generation))
+                {
+                    ErrorMessage = Localized(exception);
+                }
+            });
         }
         finally
         {
             // Runs after success, failure and swallowed cancellation alike, so the loading flag
             // always clears.
-            _dispatch(() => IsLoading = false);
+            _dispatch(() =>
+            {
+                if (generation == Volatile.Read(ref _generation))
+                {
+                    IsLoading = false;
+                }
+            });
         }
     }
 
