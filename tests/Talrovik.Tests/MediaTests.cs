@@ -134,6 +134,18 @@ public class MediaTests
     }
 
     [Fact]
+    public async Task TypePickersThatCannotLoadSayWhy()
+    {
+        var anonymous = new ListenService(StubServer.Client());
+        var listen = new ListenTypePickerViewModel(anonymous, new HashSet<int>(), new InMemoryListenRecentsStore(), Inline);
+        await listen.LoadAsync();
+        Assert.NotNull(listen.ErrorMessage);
+        var watch = new WatchTypePickerViewModel(new WatchService(anonymous.Client), [], Inline, () => [], _ => { });
+        await watch.LoadAsync();
+        Assert.NotNull(watch.ErrorMessage);
+    }
+
+    [Fact]
     public async Task VideoPickerListsVideoFilesOnly()
     {
         var service = await SignedInAsync();

@@ -123,9 +123,14 @@ public sealed partial class ListenTypePickerViewModel : ObservableObject
                     .TypeListAsync(cancellationToken: ct)
                     .ConfigureAwait(false);
             }
-            catch
+            catch (Exception ex)
             {
-                fetched = Array.Empty<ListenType>();
+                _dispatch(() =>
+                {
+                    ErrorMessage = Localized(ex);
+                    IsLoading = false;
+                });
+                return;
             }
             _dispatch(() =>
             {

@@ -88,8 +88,8 @@ namespace Talrovik.Desktop.Features.Watch
         public IReadOnlyList<int> Recents => _readRecents();
 
         /// <summary>
-        /// Loads the flat set (one call; on failure the set is empty). If no root is active yet,
-        /// the first root becomes active.
+        /// Loads the flat set (one call; on failure the set is kept and ErrorMessage is set). If
+        /// no root is active yet, the first root becomes active.
         /// </summary>
         public async Task LoadAsync(CancellationToken ct = default)
         {
@@ -97,9 +97,16 @@ namespace Talrovik.Desktop.Features.Watch
             // continue off the UI thread.
             _dispatch(() => IsLoading = true);
             IReadOnlyList<WatchType> types;
-            // Any failure, cancellation included, leaves an empty set and sets no ErrorMessage.
             try { types = await _service.TypeListAsync(ct: ct).ConfigureAwait(false); }
-            catch (Exception) { types = Array.Empty<WatchType>(); }
+            catch (Exception ex)
+            {
+                _dispatch(() =>
+                {
+                    ErrorMessage = Localized(ex);
+                    IsLoading = false;
+                });
+                return;
+            }
 
             _dispatch(() =>
             {
