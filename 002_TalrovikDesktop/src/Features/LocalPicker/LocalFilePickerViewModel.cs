@@ -681,7 +681,9 @@ public sealed partial class LocalFilePickerViewModel : ObservableObject, System.
         for (var i = 0; i < parts.Length; i++)
         {
             cumulative = i == 0
-                ? (separator == '\\' ? parts[0] + separator : separator + parts[0])
+                ? (separator == '\\'
+                    ? (path.StartsWith(@"\\", System.StringComparison.Ordinal) ? @"\\" : string.Empty) + parts[0] + separator
+                    : separator + parts[0])
                 : $"{cumulative.TrimEnd(separator)}{separator}{parts[i]}";
             var name = i == 0 ? RootName(cumulative, parts[0]) : parts[i];
             crumbs.Add(new BreadcrumbSegment(name, cumulative));
