@@ -21,6 +21,7 @@ public partial class TwoStepView : UserControl
         DataContextChanged += OnDataContextChanged;
         // Detach on unload so the view model stops holding and calling this view.
         Unloaded += (_, _) => Unsubscribe();
+        Loaded += (_, _) => OnDataContextChanged(this, System.EventArgs.Empty);
     }
 
     private LoginViewModel? Vm => DataContext as LoginViewModel;
