@@ -207,13 +207,14 @@ public class AvatarView : Border
         }
         catch (global::System.Exception)
         {
-            return;
+            bytes = null;
         }
 
         var b = bytes;
         // If the URL changed during the download, the bytes are not decoded at all, so a stale
         // avatar cannot replace the newer one.
-        if (b is null || AvatarUrl != url) return;
+        if (AvatarUrl != url) return;
+        if (b is null) { _image.Source = null; _image.IsVisible = false; return; }
 
         try
         {
