@@ -53,6 +53,16 @@ public class MainShellTests
     }, CancellationToken.None);
 
     [Fact]
+    public Task TheCapacityBarSpansItsRowAndFillsTheUsedShare() => EbookReaderTests.Session.Dispatch(() =>
+    {
+        var bar = new CapacityBar { Ratio = 0.3 };
+        var row = new StackPanel { Width = 200, Children = { bar } };
+        row.Measure(new Avalonia.Size(200, 20));
+        row.Arrange(new Avalonia.Rect(0, 0, 200, 20));
+        Assert.Equal((200d, 60d), (bar.Bounds.Width, bar.Indicator.Bounds.Width));
+    }, CancellationToken.None);
+
+    [Fact]
     public Task TheAppMenuBarInstalledOverTheWindowIsDrawn() => EbookReaderTests.Session.Dispatch(() =>
     {
         var bar = new AppMenuBar();

@@ -33,12 +33,12 @@ public class CapacityBar : Border
         CornerRadius = new CornerRadius(MainMetrics.ProgressCornerRadius);
         Bind(BackgroundProperty, this.GetResourceObservable("X115.InputBorder"));
         ClipToBounds = true;
-        HorizontalAlignment = HorizontalAlignment.Left;
+        HorizontalAlignment = HorizontalAlignment.Stretch;
 
         _indicator = new Border
         {
             CornerRadius = new CornerRadius(MainMetrics.ProgressCornerRadius),
-            HorizontalAlignment = HorizontalAlignment.Left
+            HorizontalAlignment = HorizontalAlignment.Stretch
         };
 
         var grid = new Grid();
