@@ -949,7 +949,7 @@ public sealed partial class AudioPlayerViewModel : ObservableObject, IDisposable
             if (ct.IsCancellationRequested) return;
             // The stall check runs only on these 10 s ticks, so a stall is handled once it has
             // lasted more than 15 s but no later than about 25 s.
-            CheckBufferingRecovery(); // 缓冲卡住时的兜底检查
+            _dispatch(() => { if (!ct.IsCancellationRequested) CheckBufferingRecovery(); }); // 缓冲卡住时的兜底检查
             await ReportProgressAsync().ConfigureAwait(false);
         }
     }
@@ -1191,7 +1191,7 @@ public sealed partial class AudioPlayerViewModel : ObservableObject, IDisposable
                 // 防盗链或网络不可达时直接进入失败页。
                 if (verdict == DirectLinkVerdict.AntiLeech || verdict == DirectLinkVerdict.Network)
                 {
-                    EnterTerminalFailure(message, kind);
+                    _dispatch(() => { if (generation == _loadGeneration) EnterTerminalFailure(message, kind); });
                     return;
                 }
             }
@@ -1213,7 +1213,7 @@ public sealed partial class AudioPlayerViewModel : ObservableObject, IDisposable
         {
             // Any other error ends recovery and is reported as a network failure.
             if (!ct.IsCancellationRequested && generation == _loadGeneration)
-                EnterTerminalFailure(ex is ApiException a ? a.LocalizedMessage : ex.Message, PlaybackFailureKind.Network);
+                _dispatch(() => { if (generation == _loadGeneration) EnterTerminalFailure(ex is ApiException a ? a.LocalizedMessage : ex.Message, PlaybackFailureKind.Network); });
         }
         finally
         {
