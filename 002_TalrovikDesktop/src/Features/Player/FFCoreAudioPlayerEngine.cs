@@ -473,11 +473,14 @@ internal sealed class FFCoreAudioPlayerEngine : IAudioPlayerEngine
     /// <summary>停泵：取消并释放当前取消源。</summary>
     private void StopPolling()
     {
-        CancellationTokenSource? cts = _pollCts;
-        if (cts is null) return;
-        cts.Cancel();
-        cts.Dispose();
-        _pollCts = null;
+        lock (_sessionGate)
+        {
+            CancellationTokenSource? cts = _pollCts;
+            if (cts is null) return;
+            cts.Cancel();
+            cts.Dispose();
+            _pollCts = null;
+        }
     }
 
     /// <summary>
