@@ -243,4 +243,33 @@ public class PlayerTests : IDisposable
         var data = await new HttpMediaDownloader().DownloadAsync(info.Url, new Dictionary<string, string> { ["Cookie"] = cookie });
         Assert.Equal(64, data.Length);
     }
+
+    private sealed class FixedDownloader : IMediaDownloader
+    {
+        public int Calls;
+        public Task<byte[]> DownloadAsync(Uri url, IReadOnlyDictionary<string, string>? headers, CancellationToken ct = default)
+        {
+            Interlocked.Increment(ref Calls);
+            return Task.FromResult(new byte[188]);
+        }
+    }
+
+    [Fact]
+    public async Task HlsPrefetchBacksOffWhenTheCacheFolderIsGone()
+    {
+        var playlist = HlsMediaPlaylist.TryParse("#EXTM3U\n#EXT-X-TARGETDURATION:6\n#EXTINF:6,\n0.ts\n#EXT-X-ENDLIST\n", new Uri("http://127.0.0.1/v/index.m3u8"))!;
+        var dir = Path.Combine(_dir, "hls");
+        var waits = new List<TimeSpan>();
+        var downloader = new FixedDownloader();
+        using var session = new HlsSegmentCacheSession(dir, playlist, null, downloader, 1 << 20, (wait, _) =>
+        {
+            waits.Add(wait);
+            return waits.Count < 3 ? Task.CompletedTask : throw new OperationCanceledException();
+        });
+        Directory.Delete(dir, true);
+        session.StartPrefetch();
+        await session.PrefetchTask!;
+        Assert.Equal(3, downloader.Calls);
+        Assert.Equal(HlsSegmentCacheSession.PrefetchFailureBackoffs, waits);
+    }
 }

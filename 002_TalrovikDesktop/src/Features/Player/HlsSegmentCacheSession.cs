@@ -211,6 +211,8 @@ public sealed class HlsSegmentCacheSession : IHlsLoopbackContent, IDisposable
                     try { data = await _downloader.DownloadAsync(_segments[seq].Url, _headers, ct).ConfigureAwait(false); }
                     finally { _net.Release(); }
                     Store(seq, data);
+                    if (!IsCached(seq) && Volatile.Read(ref _bytesCached) < _budgetBytes)
+                        throw new IOException("segment not stored");
                     consecutiveFailures = 0;
                     // The gap is applied only after a success. Failures use the back-off below
                     // instead.
