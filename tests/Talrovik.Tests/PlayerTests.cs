@@ -244,6 +244,18 @@ public class PlayerTests : IDisposable
         Assert.Equal(64, data.Length);
     }
 
+    [Fact]
+    public async Task MediaDownloadOfADeletedFileFailsInsteadOfReturningTheErrorBody()
+    {
+        var api = await SignedInAsync();
+        using var http = new HttpClient();
+        using var put = await http.PostAsync($"{StubServer.Url}/_admin/media/put?user_id=100001&parent=0&name=gone-sub.srt", new ByteArrayContent(new byte[64]));
+        using var doc = JsonDocument.Parse(await put.Content.ReadAsStringAsync());
+        var info = await AppCrypto.NewDownloadService(api).FetchDownloadInfoAsync(doc.RootElement.GetProperty("pick_code").GetString()!);
+        await new FileService(api).DeleteAsync([doc.RootElement.GetProperty("file_id").GetInt64().ToString()]);
+        await Assert.ThrowsAsync<HttpRequestException>(() => new HttpMediaDownloader().DownloadAsync(info.Url, null));
+    }
+
     private sealed class FixedDownloader : IMediaDownloader
     {
         public int Calls;

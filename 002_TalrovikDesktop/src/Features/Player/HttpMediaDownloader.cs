@@ -49,6 +49,7 @@ public sealed class HttpMediaDownloader : IMediaDownloader, IDisposable
         // The default completion option buffers the entire body, so each download is held fully in
         // memory.
         using var response = await _client.SendAsync(request, ct).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false);
     }
 
