@@ -133,18 +133,22 @@ internal sealed class VideoMiniPlayerController
             Dispatcher.UIThread.Post(() =>
             {
                 if (!_vm.IsMiniPlayer)
+                {
                     Enter();
+                    _regularState = WindowState.FullScreen;
+                }
             });
             return;
         }
 
+        var previousState = _window.WindowState;
         if (_window.WindowState != WindowState.Normal)
             _window.WindowState = WindowState.Normal;
         // Width is NaN until set explicitly, so fall back to the laid-out bounds.
         _regularWidth = double.IsNaN(_window.Width) ? _window.Bounds.Width : _window.Width;
         _regularHeight = double.IsNaN(_window.Height) ? _window.Bounds.Height : _window.Height;
         _regularPosition = _window.Position;
-        _regularState = WindowState.Normal;
+        _regularState = previousState == WindowState.Maximized ? WindowState.Maximized : WindowState.Normal;
         _regularDecorations = _window.WindowDecorations;
         // Without a positive size, Restore leaves the current size and position alone.
         _hasRegularFrame = _regularWidth > 0 && _regularHeight > 0;
