@@ -607,7 +607,7 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
 
     private static string FormatRateCn(float rate)
     {
-        var formatted = rate.ToString(System.Math.Abs(System.Math.Round(rate * 100f) % SeekPreviewBubbleGap) > 0.0001
+        var formatted = rate.ToString(System.Math.Abs(System.Math.Round(rate * 100f) % 10) > 0.0001
             ? "0.00"
             : "0.0", CultureInfo.InvariantCulture);
         return L.F("{0}倍", formatted);

@@ -50,10 +50,10 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
                 vm.Seek(Math.Min(vm.Duration, vm.CurrentTime + 5));
                 break;
             case VideoShortcutAction.SeekBackward10:
-                vm.Seek(Math.Max(0, vm.CurrentTime - SeekPreviewBubbleGap));
+                vm.Seek(Math.Max(0, vm.CurrentTime - 10));
                 break;
             case VideoShortcutAction.SeekForward10:
-                vm.Seek(Math.Min(vm.Duration, vm.CurrentTime + SeekPreviewBubbleGap));
+                vm.Seek(Math.Min(vm.Duration, vm.CurrentTime + 10));
                 break;
             case VideoShortcutAction.VolumeUp:
                 // Volume is kept within 0 to 1 in steps of 0.1.
