@@ -98,13 +98,15 @@ public static class MarkdownPreviewHtml
             // 行内代码先占位，避免内部被其它规则破坏
             var codes=[]; t=t.replace(/`([^`]+)`/g,function(_,c){ codes.push(c); return '\u0000'+(codes.length-1)+'\u0000'; });
             t=esc(t);
-            t=t.replace(/!\[([^\]]*)\]\(([^)\s]+)[^)]*\)/g,function(_,a,u){ return '<img alt="'+a+'" src="'+linkUrl(u,true)+'">'; });
-            t=t.replace(/\[([^\]]+)\]\(([^)\s]+)[^)]*\)/g,function(_,a,u){ return '<a href="'+linkUrl(u,false)+'">'+a+'</a>'; });
+            var urls=[]; function keep(v){ urls.push(v); return '\u0001'+(urls.length-1)+'\u0001'; }
+            t=t.replace(/!\[([^\]]*)\]\(([^)\s]+)[^)]*\)/g,function(_,a,u){ return '<img alt="'+keep(a)+'" src="'+keep(linkUrl(u,true))+'">'; });
+            t=t.replace(/\[([^\]]+)\]\(([^)\s]+)[^)]*\)/g,function(_,a,u){ return '<a href="'+keep(linkUrl(u,false))+'">'+a+'</a>'; });
             t=t.replace(/\*\*([^*]+)\*\*/g,'<strong>$1</strong>');
             t=t.replace(/__([^_]+)__/g,'<strong>$1</strong>');
             t=t.replace(/(^|[^*])\*([^*\n]+)\*/g,'$1<em>$2</em>');
             t=t.replace(/(^|[^_])_([^_\n]+)_/g,'$1<em>$2</em>');
             t=t.replace(/~~([^~]+)~~/g,'<del>$1</del>');
+            t=t.replace(/\u0001(\d+)\u0001/g,function(_,i){ return urls[i]; });
             t=t.replace(/\u0000(\d+)\u0000/g,function(_,i){ return '<code>'+esc(codes[i])+'</code>'; });
             return t;
           }
