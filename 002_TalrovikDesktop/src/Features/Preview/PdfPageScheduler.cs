@@ -50,7 +50,7 @@ internal sealed class PdfPageScheduler
     public int Current { get; private set; }
 
     /// <summary>取已渲染并缓存的页面位图。</summary>
-    public bool TryGetRendered(int page, out EbookPageImage image) => _cache.TryGetValue(page, out image);
+    public bool TryGetRendered(int page, out EbookPageImage image) => _cache.TryGetValue(page, out image) && image is not null;
 
     /// <summary>跳转到页（越界会被钳制），必要时重排渲染队列（当前页插队）。</summary>
     public void GoTo(int page, int pageCount)
