@@ -117,6 +117,52 @@ public class PreviewTests
         return 0;
     }, CancellationToken.None);
 
+    [Fact]
+    public async Task APhotoWhoseCancelledPreloadItJoinedStillShowsItsOriginal()
+    {
+        var loader = new GatedLoader();
+        FileItem Photo(string id) => new() { Id = id, ParentId = "0", Name = id + ".jpg", IsFolder = false, Size = 1, Ext = "jpg", PickCode = "pc" + id };
+        using var vm = new PhotoViewerViewModel([Photo("a"), Photo("b")], 0, null, loader, new OneFrameDecoder(),
+            new LivePhotoPlayer(() => null, () => null!, a => a()), new PhotoDownloader(null!, new QueueProbe([]), () => "/tmp/dl"), dispatch: a => a());
+
+        vm.Load();
+        await vm.LoadTaskForTests;
+        await Until(() => loader.BFetches == 1);
+        // Moving on cancels the neighbour's preload while its download is still in flight; the load joins it.
+        vm.GoNext();
+        loader.Gate.SetResult();
+        await Task.WhenAny(vm.LoadTaskForTests);
+
+        Assert.Equal((true, false, 2), (vm.Image != null, vm.IsLoading, loader.BFetches));
+    }
+
+    private sealed class GatedLoader : IPhotoImageLoader
+    {
+        public readonly TaskCompletionSource Gate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public int BFetches;
+        public Task<ImagePreviewInfo> ImagePreviewAsync(string pickCode, CancellationToken ct = default) =>
+            Task.FromResult(new ImagePreviewInfo { OriginUrl = new Uri($"http://photo.test/{pickCode}") });
+        public async Task<byte[]> FetchDataAsync(Uri url, CancellationToken ct = default)
+        {
+            if (url.AbsolutePath == "/pcb" && Interlocked.Increment(ref BFetches) == 1)
+            {
+                await Gate.Task;
+                ct.ThrowIfCancellationRequested();
+            }
+            return [1];
+        }
+        public Task<byte[]> FetchShareDataAsync(string pickCode, string shareId, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task SetStarAsync(IReadOnlyList<string> ids, bool starred, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<PhotoExifInfo> PhotoExifAsync(string fileId, string sha1, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<LivePhotoAsset> PrepareLiveVideoAsync(string id, string pickCode, CancellationToken ct = default) => throw new NotSupportedException();
+    }
+
+    private sealed class OneFrameDecoder : IImageDecoder
+    {
+        public IDecodedImage Decode(byte[] data) => new Frame();
+        private sealed class Frame : IDecodedImage { public int FrameCount => 1; }
+    }
+
     private sealed class QueueProbe(List<string> queued) : IPhotoDownloadDispatcher
     {
         public void Enqueue(DownloadEngine.DownloadResolver resolver, string id, string fileName, long fileSize, string destinationDirectory) =>

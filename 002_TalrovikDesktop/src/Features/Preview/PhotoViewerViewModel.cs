@@ -684,13 +684,13 @@ public sealed partial class PhotoViewerViewModel : ObservableObject, IDisposable
     /// goes through <see cref="LoadShareImageAsync"/>.</summary>
     internal async Task LoadFlowAsync(FileItem item, string pickCode, int generation, bool havePlaceholder, CancellationToken ct)
     {
-        if (IsShareMode)
-        {
-            await LoadShareImageAsync(item, pickCode, generation, havePlaceholder, ct).ConfigureAwait(false);
-            return;
-        }
         try
         {
+            if (IsShareMode)
+            {
+                await LoadShareImageAsync(item, pickCode, generation, havePlaceholder, ct).ConfigureAwait(false);
+                return;
+            }
             ImagePreviewInfo? cachedInfo;
             lock (_cacheLock)
             {
@@ -981,7 +981,22 @@ public sealed partial class PhotoViewerViewModel : ObservableObject, IDisposable
         {
             // A caller that joins an existing download returns the shared result without caching
             // it. The caller that started the download caches it once in its finally block.
-            return await shared.ConfigureAwait(false);
+            try
+            {
+                return await shared.ConfigureAwait(false);
+            }
+            catch (Exception ex) when (IsCancellation(ex) && !ct.IsCancellationRequested)
+            {
+                // The joined download was cancelled by its starter; download again with this token.
+                lock (_cacheLock)
+                {
+                    if (_originalDataInFlight.TryGetValue(id, out var current) && current == shared)
+                    {
+                        _originalDataInFlight.Remove(id);
+                    }
+                }
+                return await FetchOriginalDataAsync(id, url, ct).ConfigureAwait(false);
+            }
         }
         byte[]? data = null;
         try
@@ -1030,7 +1045,21 @@ public sealed partial class PhotoViewerViewModel : ObservableObject, IDisposable
         }
         if (shared != null)
         {
-            return await shared.ConfigureAwait(false);
+            try
+            {
+                return await shared.ConfigureAwait(false);
+            }
+            catch (Exception ex) when (IsCancellation(ex) && !ct.IsCancellationRequested)
+            {
+                lock (_cacheLock)
+                {
+                    if (_originalDataInFlight.TryGetValue(id, out var current) && current == shared)
+                    {
+                        _originalDataInFlight.Remove(id);
+                    }
+                }
+                return await FetchShareOriginalDataAsync(id, pickCode, ct).ConfigureAwait(false);
+            }
         }
         byte[]? data = null;
         try
