@@ -1179,10 +1179,20 @@ public sealed partial class SettingsViewModel : ObservableObject, IDisposable
                     + (clearTmp ? TmpCacheBytes ?? 0 : 0);
         // The scopes are cleared in the order video, temporary files, web, each one awaited before
         // the next.
-        if (clearVideo) await _host.Cache.ClearVideoCacheAsync(ct).ConfigureAwait(true);
-        if (clearTmp) await _host.Cache.ClearTemporaryFilesAsync(ct).ConfigureAwait(true);
-        if (clearWeb) await _host.Cache.ClearWebCacheAsync(ct).ConfigureAwait(true);
-        var sizes = await _host.Cache.ComputeSizesAsync(ct).ConfigureAwait(true);
+        CacheSizes sizes;
+        try
+        {
+            if (clearVideo) await _host.Cache.ClearVideoCacheAsync(ct).ConfigureAwait(true);
+            if (clearTmp) await _host.Cache.ClearTemporaryFilesAsync(ct).ConfigureAwait(true);
+            if (clearWeb) await _host.Cache.ClearWebCacheAsync(ct).ConfigureAwait(true);
+            sizes = await _host.Cache.ComputeSizesAsync(ct).ConfigureAwait(true);
+        }
+        catch
+        {
+            // A failed clear or re-measure still ends the clearing state.
+            _dispatch(() => ClearingScope = null);
+            throw;
+        }
         // Only the cleared scopes count toward the after total, matching how before was built.
         long after = (clearVideo ? sizes.Video : 0) + (clearWeb ? sizes.Web : 0) + (clearTmp ? sizes.Tmp : 0);
         // Clamped so a cache that grew during the clear reports zero freed bytes, never a negative
