@@ -80,6 +80,20 @@ public class TransferTests : IDisposable
     }
 
     [Fact]
+    public async Task AFolderWhoseListingEndsAtOnceFinishesPreparing()
+    {
+        using var client = StubServer.Client();
+        var crypto = CryptoServices.Create();
+        using var down = new DownloadEngine(new DownloadService(client, crypto.M115, crypto.Ec115), Path.Combine(_dir, "down"));
+        down.EnqueuePreparingFolder("d0", "empty", Path.Combine(_dir, "out"));
+        var orchestrator = new TransferFolderOrchestrator(down, (_, _) => Task.CompletedTask);
+
+        orchestrator.StartFolderEnumeration("d0", "empty", "1", "pc", Path.Combine(_dir, "out", "empty"));
+
+        await Until(() => orchestrator.FolderEnumerationCountForTesting == 0);
+    }
+
+    [Fact]
     public async Task FolderWithASubfolderUploadsAndDownloadsBackWhole()
     {
         using var client = StubServer.Client();

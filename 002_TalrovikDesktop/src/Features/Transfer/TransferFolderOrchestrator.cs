@@ -73,9 +73,9 @@ public sealed class TransferFolderOrchestrator : ITransferFolderOrchestrator
             var ownCts = new CancellationTokenSource();
             e.Cts = ownCts;
             var context = new FolderEnumerationContext(e.DirectoryId, e.PickCode, groupId, e.GroupName, e.DestRoot);
-            // The run can reach an await before this line assigns e.Task; _sync is not reentered
-            // there, so its completion helpers block until this lock is released.
-            e.Task = RunEnumerationAsync(groupId, context, ownCts);
+            // The run starts on the thread pool, so _sync is not reentered by it; its completion
+            // helpers block until this lock is released.
+            e.Task = Task.Run(() => RunEnumerationAsync(groupId, context, ownCts));
             _folderEnumerations[groupId] = e;
         }
     }
