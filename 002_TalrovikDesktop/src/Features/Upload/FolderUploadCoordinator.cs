@@ -258,7 +258,7 @@ public sealed class FolderUploadCoordinator
     }
 
     bool IsGroupSuspended(string groupId)
-        => _env.IsGroupSuspended?.Invoke(groupId) ?? false
+        => (_env.IsGroupSuspended?.Invoke(groupId) ?? false)
            || _env.Engine.IsGroupSuspended(groupId);
 
     /// <summary>
