@@ -129,7 +129,10 @@ public sealed partial class WatchFilterViewModel : ObservableObject
         if (_didStart) return;
         _didStart = true;
         await LoadOptionsAsync(ct).ConfigureAwait(false);
-        await SearchAsync(reset: true, ct: ct).ConfigureAwait(false);
+        _searchCts?.Cancel();
+        var searchCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _searchCts = searchCts;
+        await SearchAsync(reset: true, ct: searchCts.Token).ConfigureAwait(false);
         // The full name list is fetched after the first search and not awaited, so results appear
         // without waiting for it.
         if (FilterKind == Kind.Artist) _ = LoadAllRelatedNamesAsync(ct);
@@ -201,7 +204,7 @@ public sealed partial class WatchFilterViewModel : ObservableObject
             _dispatch(() =>
             {
                 _allNames     = ordered;
-                Names         = ordered;
+                if (SelectedCategoryId is null) Names = ordered;
                 RoleByName    = roleByName;
                 InitialByName = initialByName;
             });
@@ -267,6 +270,7 @@ public sealed partial class WatchFilterViewModel : ObservableObject
         }
         _dispatch(() =>
         {
+            if (SelectedCategoryId != categoryId) return;
             // A failed fetch leaves an empty name list instead of the old one.
             Names = fetched;
             // Existing initials are kept and only unseen names are computed; a new dictionary is
@@ -277,7 +281,7 @@ public sealed partial class WatchFilterViewModel : ObservableObject
                     map[n] = _pinyinInitial(n);
             InitialByName = map;
         });
-        await SearchAsync(reset: true).ConfigureAwait(false);
+        _dispatch(() => ScheduleSearch(true));
     }
 
     public void SelectName(string name)          { SelectedName = name;       ScheduleSearch(true); }
@@ -354,7 +358,7 @@ public sealed partial class WatchFilterViewModel : ObservableObject
         // Only reaching the last row triggers the next page; repeated calls while a load runs are
         // ignored.
         if (index != Results.Count - 1) return;
-        _dispatch(() => LoadingMore = true);
+        LoadingMore = true;
 #pragma warning disable CS4014
         LoadMoreCoreAsync();
 #pragma warning restore CS4014
@@ -362,7 +366,8 @@ public sealed partial class WatchFilterViewModel : ObservableObject
 
     private async Task LoadMoreCoreAsync()
     {
-        await SearchAsync(reset: false).ConfigureAwait(false);
+        _searchCts ??= new CancellationTokenSource();
+        await SearchAsync(reset: false, _searchCts.Token).ConfigureAwait(false);
         _dispatch(() => LoadingMore = false);
     }
 
