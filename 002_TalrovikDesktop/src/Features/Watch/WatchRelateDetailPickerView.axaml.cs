@@ -10,6 +10,9 @@ namespace Talrovik.Desktop.Features.Watch {
     using Avalonia.Layout;
     using Avalonia.Markup.Xaml;
     using Avalonia.Media;
+    using Avalonia.Threading;
+    using Avalonia.VisualTree;
+    using System.Linq;
     using Zalbelor.Net.Watch;
     using Talrovik.Desktop.Localization;
     using Talrovik.Desktop.UI;
@@ -90,7 +93,7 @@ namespace Talrovik.Desktop.Features.Watch {
                 case nameof(WatchRelateDetailPickerViewModel.Selected):
                 case nameof(WatchRelateDetailPickerViewModel.SelectedCount):
                     RebuildHeader();
-                    RebuildContent();
+                    RebuildContentKeepingScroll();
                     RebuildFooter();
                     break;
                 // Any other property, such as results or loading flags, only touches the list.
@@ -99,6 +102,24 @@ namespace Talrovik.Desktop.Features.Watch {
                     break;
             }
         }
+
+        private void RebuildContentKeepingScroll() {
+            ScrollViewer old = FindContentScroll();
+            Vector offset = old != null ? old.Offset : default;
+            RebuildContent();
+            if (offset != default) {
+                // The new list has no extent until it is laid out, so the offset is applied afterwards.
+                Dispatcher.UIThread.Post(() => {
+                    ScrollViewer fresh = FindContentScroll();
+                    if (fresh != null) {
+                        fresh.Offset = offset;
+                    }
+                }, DispatcherPriority.Background);
+            }
+        }
+
+        private ScrollViewer FindContentScroll() =>
+            ContentHost.GetVisualDescendants().OfType<ScrollViewer>().FirstOrDefault();
 
         private void RebuildAll() {
             RebuildHeader();
