@@ -12,6 +12,7 @@ public sealed partial class WatchRelateDetailPickerViewModel : ObservableObject
     private const int PageSize = 40;
     private readonly WatchService _service;
     private readonly Action<Action> _dispatch;
+    private int _searchGeneration;
 
     [ObservableProperty] private bool _isLoading;
     [ObservableProperty] private bool _loadingMore;
@@ -54,6 +55,9 @@ public sealed partial class WatchRelateDetailPickerViewModel : ObservableObject
                 IsLoading = true;
                 ReachedEnd = false;
             });
+        var generation = reset
+            ? Interlocked.Increment(ref _searchGeneration)
+            : Volatile.Read(ref _searchGeneration);
         // Captured before the await so the end check can tell whether this append grew Results.
         var previousCount = Results.Count;
         // Reset restarts at offset 0, while load-more continues from the count already held.
@@ -69,6 +73,7 @@ public sealed partial class WatchRelateDetailPickerViewModel : ObservableObject
             _dispatch(
                 () =>
                 {
+                    if (generation != Volatile.Read(ref _searchGeneration)) return;
                     Results = reset ? page.Items : [.. Results, .. page.Items];
                     Total = page.TotalCount;
                     // A page shorter than PageSize, or an append that adds nothing, ends paging
@@ -83,13 +88,21 @@ public sealed partial class WatchRelateDetailPickerViewModel : ObservableObject
         catch (Exception exception) when (IsCancellation(exception)) { }
         catch (Exception exception)
         {
-            _dispatch(() => ErrorMessage = Localized(exception));
+            _dispatch(() =>
+            {
+                if (generation == Volatile.Read(ref _searchGeneration))
+                    ErrorMessage = Localized(exception);
+            });
         }
         finally
         {
             // This also runs after a cancellation, which clears IsLoading but leaves ErrorMessage
             // unchanged.
-            _dispatch(() => IsLoading = false);
+            _dispatch(() =>
+            {
+                if (generation == Volatile.Read(ref _searchGeneration))
+                    IsLoading = false;
+            });
         }
     }
 
@@ -97,7 +110,7 @@ public sealed partial class WatchRelateDetailPickerViewModel : ObservableObject
     {
         // Skips the request when no more results are expected or a search is still in flight.
         if (!HasMore || LoadingMore || IsLoading) return;
-        _dispatch(() => LoadingMore = true);
+        LoadingMore = true;
         LastSearchForTests = LoadMoreCoreAsync();
     }
 
