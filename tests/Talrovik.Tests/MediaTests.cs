@@ -146,6 +146,28 @@ public class MediaTests
     }
 
     [Fact]
+    public async Task WatchSearchLoadMoreTwiceAppendsTheNextPageOnce()
+    {
+        var client = (await SignedInAsync()).Client;
+        var dir = await new Zalbelor.Net.Files.FileService(client).CreateFolderReturningIdAsync("0", "ws-" + Guid.NewGuid().ToString("N")[..8]);
+        using var http = new HttpClient();
+        for (var i = 0; i < 61; i++)
+            (await http.PostAsync($"{StubServer.Url}/_admin/media/put?user_id=100001&parent={dir}&name=twice-{i}.mp4", new ByteArrayContent(new byte[1000]))).Dispose();
+        var posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        void Drain() { while (posted.TryDequeue(out var a)) a(); }
+        var search = new WatchSearchViewModel(new WatchService(client), "twice-", posted.Enqueue);
+        await search.LoadAsync(reset: true);
+        Drain();
+        search.LoadMore();
+        search.LoadMore();
+        await search.LastLoadMoreForTests;
+        await Task.Delay(300);
+        Drain();
+        Assert.Equal(61, search.Results.Select(r => r.MultimediaId).Distinct().Count());
+        Assert.Equal(61, search.Results.Count);
+    }
+
+    [Fact]
     public async Task VideoPickerListsVideoFilesOnly()
     {
         var service = await SignedInAsync();

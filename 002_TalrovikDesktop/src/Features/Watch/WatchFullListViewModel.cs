@@ -90,7 +90,7 @@ public sealed partial class WatchFullListViewModel : ObservableObject
             return;
         }
 
-        _dispatch(() => LoadingMore = true);
+        LoadingMore = true;
         _ = LoadMoreFlowAsync();
     }
 

@@ -67,7 +67,7 @@ public sealed partial class WatchSearchViewModel : ObservableObject
     public void LoadMore()
     {
         if (!HasMore || LoadingMore || IsLoading) return;
-        _dispatch(() => LoadingMore = true);
+        LoadingMore = true;
         LastLoadMoreForTests = LoadMoreCoreAsync();
     }
     private async Task LoadMoreCoreAsync()
