@@ -119,6 +119,9 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
     private GtkEmbed? _embed;
     private bool _disposed;
 
+    /// <summary>Set once the embed from _embedTask has been torn down; it must not be handed out again.</summary>
+    private bool _embedDestroyed;
+
     /// <summary>挂载前先收下的 UserScript，建窗后补齐；挂载后的脚本立即下发。</summary>
     private bool _scriptsFlushed;
 
@@ -781,7 +784,8 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
         }
     }
 
-    private GtkEmbed? WaitForEmbed() => TryWait(_embedTask, EmbedCreateTimeout, out var embed) ? embed : null;
+    private GtkEmbed? WaitForEmbed() =>
+        !Volatile.Read(in _embedDestroyed) && TryWait(_embedTask, EmbedCreateTimeout, out var embed) ? embed : null;
 
     /// <summary>断开信号后把 GtkWindow 交回 GLib 线程销毁（GTK X 线程硬约束）。</summary>
     private void DestroyEmbed()
@@ -793,6 +797,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
         // window was created, waiters still get an answer.
         CompleteReady(false);
         if (embed is null) return;
+        Volatile.Write(ref _embedDestroyed, true);
         List<(nint Instance, ulong HandlerId)> signals;
         lock (_scriptLock)
         {
@@ -1077,10 +1082,16 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
         if (handler is null) return;
         PostToUi(async () =>
         {
-            var request = new WebNewWindowRequest(uri);
-            await handler(request);
-            // 是否留在当前视图打开由调用方决定（TLD1 §4.16 — 新开窗）
-            if (request.KeepInCurrentView && uri is not null) await NavigateAsync(uri);
+            try
+            {
+                var request = new WebNewWindowRequest(uri);
+                await handler(request);
+                // 是否留在当前视图打开由调用方决定（TLD1 §4.16 — 新开窗）
+                if (request.KeepInCurrentView && uri is not null) await NavigateAsync(uri);
+            }
+            catch (Exception)
+            {
+            }
         });
     }
 
@@ -1482,7 +1493,11 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
             // The file name is the last path segment of the URI. It is null when the URI could not
             // be parsed.
             var fileName = parsed is null ? null : Path.GetFileName(parsed.LocalPath);
-            PostToUi(async () => await handler(new WebDownloadRequest(parsed, fileName)));
+            PostToUi(async () =>
+            {
+                try { await handler(new WebDownloadRequest(parsed, fileName)); }
+                catch (Exception) { }
+            });
         });
     }
 
