@@ -95,14 +95,17 @@ public static class ClientIconGeometry
 
     private static LinearGradientBrush? BuildLinearGradient(XElement g)
     {
+        var unit = (string?)g.Attribute("gradientUnits") == "userSpaceOnUse"
+            ? RelativeUnit.Absolute
+            : RelativeUnit.Relative;
         var brush = new LinearGradientBrush
         {
             StartPoint = new RelativePoint(
                 ParseGradientCoord(g.Attribute("x1")?.Value, 0), ParseGradientCoord(g.Attribute("y1")?.Value, 0),
-                RelativeUnit.Relative),
+                unit),
             EndPoint = new RelativePoint(
                 ParseGradientCoord(g.Attribute("x2")?.Value, 1), ParseGradientCoord(g.Attribute("y2")?.Value, 0),
-                RelativeUnit.Relative),
+                unit),
         };
         AppendGradientStops(brush, g);
         // A gradient with no stops is not registered. A url() reference to it therefore resolves
@@ -115,14 +118,17 @@ public static class ClientIconGeometry
         var cx = ParseGradientCoord(g.Attribute("cx")?.Value, 0.5);
         var cy = ParseGradientCoord(g.Attribute("cy")?.Value, 0.5);
         var r = ParseGradientCoord(g.Attribute("r")?.Value, 0.5);
+        var unit = (string?)g.Attribute("gradientUnits") == "userSpaceOnUse"
+            ? RelativeUnit.Absolute
+            : RelativeUnit.Relative;
         var brush = new RadialGradientBrush
         {
-            Center = new RelativePoint(cx, cy, RelativeUnit.Relative),
+            Center = new RelativePoint(cx, cy, unit),
             GradientOrigin = new RelativePoint(
                 ParseGradientCoord(g.Attribute("fx")?.Value, cx),
-                ParseGradientCoord(g.Attribute("fy")?.Value, cy), RelativeUnit.Relative),
-            RadiusX = new RelativeScalar(r, RelativeUnit.Relative),
-            RadiusY = new RelativeScalar(r, RelativeUnit.Relative),
+                ParseGradientCoord(g.Attribute("fy")?.Value, cy), unit),
+            RadiusX = new RelativeScalar(r, unit),
+            RadiusY = new RelativeScalar(r, unit),
         };
         AppendGradientStops(brush, g);
         return brush.GradientStops.Count > 0 ? brush : null;
@@ -660,7 +666,12 @@ public static class ClientIconGeometry
             var start = i;
             // A sign starts a new number, so "0-.5" splits into 0 and -0.5.
             if (s[i] == '+' || s[i] == '-') i++;
-            while (i < length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
+            var seenDot = false;
+            while (i < length && (char.IsDigit(s[i]) || (s[i] == '.' && !seenDot)))
+            {
+                if (s[i] == '.') seenDot = true;
+                i++;
+            }
             // An exponent is consumed as part of the same number, so "1e+2" gives 100 instead of 1
             // followed by +2.
             if (i < length && (s[i] == 'e' || s[i] == 'E'))
