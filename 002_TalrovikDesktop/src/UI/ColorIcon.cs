@@ -65,7 +65,7 @@ namespace Talrovik.Desktop.UI
         {
             // Asset, tint and interpolation changes rebuild the whole child, because the tint and
             // the interpolation mode are baked into the shapes and image when they are built.
-            AssetPathProperty.Changed.AddClassHandler<ColorIcon>((x, _) => x.Rebuild());
+            AssetPathProperty.Changed.AddClassHandler<ColorIcon>((x, _) => { x.Rebuild(); if (x.PreserveAspect) x.ApplySize(x.Size); });
             TintProperty.Changed.AddClassHandler<ColorIcon>((x, _) => x.Rebuild());
             BitmapInterpolationModeProperty.Changed.AddClassHandler<ColorIcon>((x, _) => x.Rebuild());
             // Size and aspect changes only resize the icon; the child is kept and the Uniform
@@ -92,9 +92,8 @@ namespace Talrovik.Desktop.UI
         {
             if (PreserveAspect)
             {
-                // This resolves before AssetPath is set too, so a graphic set first and a path set
-                // later still resizes through the PreserveAspect handler only; changing AssetPath
-                // alone does not rerun this.
+                // This resolves before AssetPath is set too, and changing AssetPath reruns this,
+                // so the width follows the current asset.
                 ClientIconGraphic? graphic = ResolveGraphicForAspect();
                 Height = size;
                 Width = graphic is { IntrinsicWidth: > 0, IntrinsicHeight: > 0 }
