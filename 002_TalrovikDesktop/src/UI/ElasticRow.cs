@@ -95,7 +95,7 @@ namespace Talrovik.Desktop.UI
                 for (int i = 0; i < children.Count; i++)
                 {
                     Control child = children[i];
-                    if (!child.IsVisible || !GetFlexible(child)) continue;
+                    if (!child.IsVisible || !GetFlexible(child) || GetFiller(child)) continue;
                     flexibleChildren.Add(child);
                 }
 
