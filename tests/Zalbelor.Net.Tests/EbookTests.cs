@@ -93,6 +93,13 @@ public class EbookTests
     }
 
     [Fact]
+    public void TxtWithUtf8BomKeepsFirstHeading()
+    {
+        var doc = Parse([0xEF, 0xBB, 0xBF, .. Encoding.UTF8.GetBytes("第一章 开始\n正文一\n第二章 继续\n正文二\n")], "b.txt");
+        Assert.Equal(["第一章 开始", "第二章 继续"], doc.Toc.Select(t => t.Title));
+    }
+
+    [Fact]
     public void Fb2GivesTitleAuthorAndSections()
     {
         var fb2 = """
@@ -114,6 +121,15 @@ public class EbookTests
         Assert.Equal(("Kindle Tale", EbookFormat.Mobi), (doc.Metadata.Title, doc.Metadata.Format));
         Assert.Equal(["Alpha", "Beta"], doc.Toc.Select(t => t.Title));
         Assert.Contains("first é", HTMLTextExtractor.ExtractHtml(doc.Chapters[0].Body, 0).Text);
+    }
+
+    [Fact]
+    public void MobiWithCommonHeaderLengthStripsTrailingEntries()
+    {
+        var data = Mobi("T", "<h1>Alpha</h1><p>one</p><mbp:pagebreak/><h1>Beta</h1><p>two</p>");
+        data[96 + 0xF3] = 2;
+        var doc = Parse([.. data, .. "junk"u8, 0x85], "k.mobi");
+        Assert.Equal("Beta\ntwo", HTMLTextExtractor.ExtractHtml(doc.Chapters[1].Body, 0).Text.Trim());
     }
 
     /// <summary>A MOBI 6 file: PalmDB header, record 0 (PalmDOC + MOBI header, UTF-8), one PalmDOC-compressed
