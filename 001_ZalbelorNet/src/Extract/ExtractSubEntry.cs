@@ -1,6 +1,6 @@
 namespace Zalbelor.Net.Extract;
 
-/// <summary>One leaf inside the Paths picker (Step 3 in the architecture doc).</summary>
+/// <summary>One leaf inside the Paths picker.</summary>
 /// <param name="FileName">Leaf name.</param>
 /// <param name="Size">Size in bytes; current schema always 0 (no field in the response).</param>
 /// <param name="Path">Full path relative to the archive root, with the drive letter prefix
