@@ -407,9 +407,9 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     // MARK: Subtitle style
 
     public bool IsSubtitleStyleDirty =>
-        SubtitleFontSizePt != 22 || SubtitlePositionIndex != 0
-        || Math.Abs(SubtitleSyncOffset) > 0.001 || SubtitleColorHex != 0xFFFFFF
-        || SubtitleEffectIndex != 1 || !string.Equals(SubtitleEncoding, "auto", StringComparison.Ordinal);
+        SubtitleFontSizePt != SubtitleStyle.DefaultFontSize || SubtitlePositionIndex != SubtitleStyle.DefaultPosition
+        || Math.Abs(SubtitleSyncOffset) > 0.001 || SubtitleColorHex != SubtitleStyle.DefaultColor
+        || SubtitleEffectIndex != SubtitleStyle.DefaultEffect || !string.Equals(SubtitleEncoding, SubtitleStyle.DefaultEncoding, StringComparison.Ordinal);
 
     private void PersistSubtitleStyle() => _prefs.SetSubtitleStyle(new SubtitleStyleSettings(
         SubtitleFontSizePt,
@@ -421,14 +421,14 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     /// <summary>样式复位（22pt/位置 0/同步 0/白色/效果 1），字幕编码回到 auto。</summary>
     public void ResetSubtitleStyle()
     {
-        SubtitleFontSizePt = 22;
-        SubtitlePositionIndex = 0;
+        SubtitleFontSizePt = SubtitleStyle.DefaultFontSize;
+        SubtitlePositionIndex = SubtitleStyle.DefaultPosition;
         SubtitleSyncOffset = 0;
-        SubtitleColorHex = 0xFFFFFF;
-        SubtitleEffectIndex = 1;
+        SubtitleColorHex = SubtitleStyle.DefaultColor;
+        SubtitleEffectIndex = SubtitleStyle.DefaultEffect;
         // Assigned only when different, so an unchanged encoding never runs the setter.
-        if (!string.Equals(SubtitleEncoding, "auto", StringComparison.Ordinal))
-            SubtitleEncoding = "auto";
+        if (!string.Equals(SubtitleEncoding, SubtitleStyle.DefaultEncoding, StringComparison.Ordinal))
+            SubtitleEncoding = SubtitleStyle.DefaultEncoding;
     }
 
     /// <summary>

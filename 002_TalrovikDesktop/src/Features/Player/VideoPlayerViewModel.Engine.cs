@@ -83,12 +83,12 @@ public sealed partial class VideoPlayerViewModel : ObservableObject, IDisposable
     private int _audioTrackRestoreGeneration = -1;
 
     // ===== 字幕设置（样式 / 偏移 / 编码覆盖） =====
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSubtitleStyleDirty))] private int _subtitleFontSizePt = 22;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSubtitleStyleDirty))] private int _subtitleFontSizePt = SubtitleStyle.DefaultFontSize;
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSubtitleStyleDirty))] private int _subtitleColorHex = 0xFFFFFF;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSubtitleStyleDirty))] private int _subtitleEffectIndex = 1;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSubtitleStyleDirty))] private int _subtitleColorHex = SubtitleStyle.DefaultColor;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSubtitleStyleDirty))] private int _subtitleEffectIndex = SubtitleStyle.DefaultEffect;
     /// <summary>字幕编码覆盖（auto 或 codepage 名）。</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSubtitleStyleDirty))] private string _subtitleEncoding = "auto";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSubtitleStyleDirty))] private string _subtitleEncoding = SubtitleStyle.DefaultEncoding;
     // ===== 视频 =====
     [ObservableProperty] private bool _bottomProgressEnabled = true;
 

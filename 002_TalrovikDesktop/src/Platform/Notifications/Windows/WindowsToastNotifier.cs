@@ -356,7 +356,7 @@ public sealed class WindowsToastNotifier : ISystemNotifier, ISystemNotificationA
         var hr = WinRtNative.RoInitialize(1); // RO_INIT_MULTITHREADED = 1
         // Non-negative HRESULTs (S_FALSE included) and RPC_E_CHANGED_MODE count as initialised.
         // Any other result leaves the flag false, so the next call on this thread tries again.
-        if (hr >= 0 || hr == 1 || hr == unchecked((int)0x80010106))
+        if (hr >= 0 || hr == 1 || hr == WinRtNative.RpcEChangedMode)
         {
             _roInitialized = true;
             return true;
