@@ -108,8 +108,7 @@ public sealed class HlsSegmentCacheSession : IHlsLoopbackContent, IDisposable
     /// </summary>
     public async Task<byte[]?> GetSegmentAsync(int seq, CancellationToken ct)
     {
-        var num = _segments.Count;
-        if (_disposed || seq < 0 || seq >= num) return null;
+        if (_disposed || seq < 0 || seq >= _segments.Count) return null;
         // Moving the playhead on each valid request makes prefetch continue from the latest
         // position played.
         Volatile.Write(ref _playhead, seq);

@@ -289,10 +289,10 @@ public sealed partial class PreviewViewModel : ObservableObject, IDisposable
             return;
         }
         PreviewKind kind = PreviewKindClassifier.Of(current);
-        long? num = InlineLimit(kind);
+        long? limit = InlineLimit(kind);
         // The size is checked before any network call. Kinds without a limit are never rejected
         // here.
-        if (num.HasValue && current.Size > num.Value)
+        if (limit.HasValue && current.Size > limit.Value)
         {
             ErrorMessage = L.F("文件较大（{0}），请下载后查看", Formatters.FormatBytes(current.Size));
             return;
@@ -496,29 +496,29 @@ public sealed partial class PreviewViewModel : ObservableObject, IDisposable
         if (data.Length >= 2 && ((data[0] == byte.MaxValue && data[1] == 254) || (data[0] == 254 && data[1] == 255)))
         {
             Encoding encoding = ((data[0] == byte.MaxValue) ? Encoding.Unicode : Encoding.BigEndianUnicode);
-            string? text = TryDecode(data.AsSpan(2), encoding);
+            string? markedText = TryDecode(data.AsSpan(2), encoding);
             // If the data after the mark does not decode, e.g. it has an odd byte count, the
             // charset guesses below are tried on the full data.
-            if (text != null)
+            if (markedText != null)
             {
-                return text;
+                return markedText;
             }
         }
-        string? text2 = TryDecode(data, StrictUtf8);
-        if (text2 != null)
+        string? utf8Text = TryDecode(data, StrictUtf8);
+        if (utf8Text != null)
         {
-            return text2.StartsWith('\uFEFF') ? text2[1..] : text2;
+            return utf8Text.StartsWith('\uFEFF') ? utf8Text[1..] : utf8Text;
         }
         // The order matters: strict UTF-8 first, then GB18030, then UTF-16 LE without a mark.
-        string? text3 = TryDecode(data, Encoding.GetEncoding("GB18030"));
-        if (text3 != null)
+        string? gbText = TryDecode(data, Encoding.GetEncoding("GB18030"));
+        if (gbText != null)
         {
-            return text3;
+            return gbText;
         }
-        string? text4 = TryDecode(data, Encoding.Unicode);
-        if (text4 != null)
+        string? utf16Text = TryDecode(data, Encoding.Unicode);
+        if (utf16Text != null)
         {
-            return text4;
+            return utf16Text;
         }
         // This last fallback substitutes invalid bytes instead of throwing, so DecodeText always
         // returns a string.
