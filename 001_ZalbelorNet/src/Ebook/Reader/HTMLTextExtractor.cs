@@ -422,25 +422,25 @@ public static class HTMLTextExtractor
             {
                 // 9 is the byte length of "<![CDATA[". The section body is emitted verbatim with
                 // no entity decoding or whitespace collapsing.
-                int start2 = _pos + 9;
-                if (IndexOf("]]>", start2) is int end2)
+                int bodyStart = _pos + 9;
+                if (IndexOf("]]>", bodyStart) is int bodyEnd)
                 {
-                    if (start2 < end2)
+                    if (bodyStart < bodyEnd)
                     {
                         FlushPendingSpace();
-                        EmitVerbatim(Decode(start2, end2), start2, end2 - start2);
+                        EmitVerbatim(Decode(bodyStart, bodyEnd), bodyStart, bodyEnd - bodyStart);
                     }
 
-                    // IndexOf only matches where all three bytes fit, so end2 + 3 stays within the
+                    // IndexOf only matches where all three bytes fit, so bodyEnd + 3 stays within the
                     // input.
-                    _pos = Math.Min(end2 + 3, _bytes.Length);
+                    _pos = Math.Min(bodyEnd + 3, _bytes.Length);
                 }
                 else
                 {
-                    if (start2 < _bytes.Length)
+                    if (bodyStart < _bytes.Length)
                     {
                         FlushPendingSpace();
-                        EmitVerbatim(Decode(start2, _bytes.Length), start2, _bytes.Length - start2);
+                        EmitVerbatim(Decode(bodyStart, _bytes.Length), bodyStart, _bytes.Length - bodyStart);
                     }
 
                     _pos = _bytes.Length;

@@ -136,11 +136,11 @@ internal static partial class RemarkMarkdown
             bool selfClosing = tag.EndsWith('/');
             if (selfClosing) tag = tag[..^1].Trim();
             var space = tag.IndexOfAny(new[] { ' ', '\t', '\n', '\r' });
-            var name2 = (space < 0 ? tag : tag.Substring(0, space)).ToLowerInvariant();
+            var tagName = (space < 0 ? tag : tag.Substring(0, space)).ToLowerInvariant();
             var attrs = space < 0 ? "" : tag.Substring(space + 1);
-            var node = new Node { Tag = name2, Attributes = attrs };
+            var node = new Node { Tag = tagName, Attributes = attrs };
             stack.Peek().Children.Add(node);
-            if (!selfClosing && !VoidTags.Contains(name2)) stack.Push(node);
+            if (!selfClosing && !VoidTags.Contains(tagName)) stack.Push(node);
         }
 
         FlushText();

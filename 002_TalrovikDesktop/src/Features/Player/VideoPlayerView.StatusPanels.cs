@@ -329,7 +329,7 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
                 Foreground = PlayerColors.White(isActive ? 1.0 : 0.5),
                 VerticalAlignment = VerticalAlignment.Center
             });
-            var title2 = new TextBlock
+            var titleText = new TextBlock
             {
                 Text = title,
                 FontSize = 14,
@@ -338,8 +338,8 @@ public partial class VideoPlayerView : UserControl, IWindowChromeHost
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(title2, 1);
-            inner.Children.Add(title2);
+            Grid.SetColumn(titleText, 1);
+            inner.Children.Add(titleText);
             var button = new Button { Content = inner, Background = isActive ? PlayerColors.Brand : Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(14, 0), HorizontalAlignment = Layout.HorizontalAlignment.Stretch, HorizontalContentAlignment = Layout.HorizontalAlignment.Stretch, Focusable = false, Cursor = new Cursor(StandardCursorType.Hand) };
             button.Click += (_, _) => { _vm?.Seek(start); flyout?.Hide(); };
             return button;
