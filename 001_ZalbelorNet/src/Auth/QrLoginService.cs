@@ -7,7 +7,7 @@ using Zalbelor.Net.Support;
 namespace Zalbelor.Net.Auth;
 
 /// <summary>
-/// 扫码登录（计划.md §4.10）：获取二维码 token → 轮询扫码状态（0 等待 / 1 已扫码 /
+/// 扫码登录：获取二维码 token → 轮询扫码状态（0 等待 / 1 已扫码 /
 /// <c>2</c> 已确认 / <c>-1</c> 二维码过期 / <c>-2</c> 中途取消）→ 完成登录拿取会话。
 /// </summary>
 public sealed class QrLoginService

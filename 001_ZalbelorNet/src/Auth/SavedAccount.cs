@@ -5,7 +5,7 @@ using Zalbelor.Net.Networking;
 namespace Zalbelor.Net.Auth;
 
 /// <summary>
-/// 已记住的账号（§4.3）：免重新登录的会话，附带本地资料快照（最后已知资料）。
+/// 已记住的账号：免重新登录的会话，附带本地资料快照（最后已知资料）。
 /// </summary>
 public sealed record SavedAccount
 {

@@ -6,7 +6,7 @@ using Zalbelor.Net.Networking;
 namespace Zalbelor.Net.Auth;
 
 /// <summary>
-/// 已保存的登录凭据（§7.4）：「记住登录」时由存储层落盘。
+/// 已保存的登录凭据：「记住登录」时由存储层落盘。
 /// </summary>
 public sealed record SavedLoginCredential
 {
@@ -50,7 +50,7 @@ public sealed record SavedLoginCredential
     public bool BelongsTo(long userId) => UserId is null || UserId == userId;
 }
 
-/// <summary>已保存登录凭据的落库存储（§7.4）：读写 <see cref="SavedLoginCredential"/>。线程安全。</summary>
+/// <summary>已保存登录凭据的落库存储：读写 <see cref="SavedLoginCredential"/>。线程安全。</summary>
 public sealed class SavedLoginStore
 {
     private readonly ISessionStorage _storage;

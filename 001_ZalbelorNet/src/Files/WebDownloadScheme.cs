@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace Zalbelor.Net.Files;
 
-/// <summary>Parser for talrovik:// scheme (architecture/talrovik-download-scheme.md).</summary>
+/// <summary>Parser for talrovik:// scheme.</summary>
 public static class WebDownloadScheme {
   public const string Prefix = "talrovik://download";
 

@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace Zalbelor.Net.Ebook.Reader;
 
-/// <summary>阅读进度：图书级，以权威定位点为总锚点。对应 capability 垂直切片 §7.2 的 progress。</summary>
+/// <summary>阅读进度：图书级，以权威定位点为总锚点。</summary>
 /// <param name="Id">进度行 id。</param>
 /// <param name="FileId">文件 id。</param>
 /// <param name="Locator">权威总定位点。</param>
@@ -30,7 +30,7 @@ public sealed record ReadingProgress(
     long CreatedTime,
     long UpdatedTime)
 {
-    /// <summary>从服务端进度 JSON 构建（§7.2）。locator 缺失 → Decode；locator 内容违反 §6.6 → 映射 Decode。</summary>
+    /// <summary>从服务端进度 JSON 构建。locator 缺失 → Decode；locator 内容非法 → 映射 Decode。</summary>
     internal static ReadingProgress Decode(JsonElement o)
     {
         BookLocator locator;
@@ -68,8 +68,7 @@ public sealed record ReadingProgress(
     }
 }
 
-/// <summary>一项标注（与进度独立共存）。高光必带样式与颜色；批注另有 content_preview，可能 null（不持久化全文）。
-/// 对应 capability 垂直切片 §7.2 的 annotation。</summary>
+/// <summary>一项标注（与进度独立共存）。高光必带样式与颜色；批注另有 content_preview，可能 null（不持久化全文）。</summary>
 /// <param name="Id">标注 id。</param>
 /// <param name="Type">类型。</param>
 /// <param name="FileId">文件 id。</param>
@@ -78,9 +77,9 @@ public sealed record ReadingProgress(
 /// <param name="ChapterTitle">章节标题。</param>
 /// <param name="PageNo">页序号。</param>
 /// <param name="Excerpt">摘录文本。</param>
-/// <param name="Style">高光样式（仅高光；§7.1）。</param>
+/// <param name="Style">高光样式（仅高光）。</param>
 /// <param name="Color">高光颜色（仅高光）。</param>
-/// <param name="ContentPreview">批注内容预览（可能 null；§7.1 content_preview）。</param>
+/// <param name="ContentPreview">批注内容预览（可能 null；content_preview）。</param>
 /// <param name="ContentTruncated">是否截断。</param>
 /// <param name="CreatedTime">创建日期：Unix 毫秒 UTC。</param>
 /// <param name="UpdatedTime">更新日期：Unix 毫秒 UTC。</param>
@@ -100,7 +99,7 @@ public sealed record BookAnnotation(
     long CreatedTime,
     long UpdatedTime)
 {
-    /// <summary>从服务端标注 JSON 构建（§7.2）。type/locator 缺失或非法 → Decode。</summary>
+    /// <summary>从服务端标注 JSON 构建。type/locator 缺失或非法 → Decode。</summary>
     internal static BookAnnotation Decode(JsonElement o)
     {
         // The type is checked before the locator, so a record with both wrong reports the type
@@ -145,7 +144,7 @@ public sealed record BookAnnotation(
     }
 }
 
-/// <summary>一页标注（§8.18）：<paramref name="List"/> 为一批 <see cref="BookAnnotation"/>；<paramref name="NextCursor"/> 为再
+/// <summary>一页标注：<paramref name="List"/> 为一批 <see cref="BookAnnotation"/>；<paramref name="NextCursor"/> 为再
 /// 下一页的提取位置（null 或 <paramref name="HasMore"/>=false 即无更多）；<paramref name="Count"/> 为本页条数。</summary>
 /// <param name="List">本页标注。</param>
 /// <param name="Count">本页条数（服务端给出时取之，否则等于 <paramref name="List"/>.Count）。</param>
@@ -160,7 +159,7 @@ public sealed record AnnotationPage(
     /// <summary>空页常量：无标注、无更多页。返回库内部唯一真源，消费者只读（record 值语义，绝不可变更），不每次分配。</summary>
     public static AnnotationPage Empty { get; } = new(Array.Empty<BookAnnotation>(), 0, false, null);
 
-    /// <summary>宽松解码：对象含 list 数组、元素非对象或解码失败即丢弃（§7.4）、
+    /// <summary>宽松解码：对象含 list 数组、元素非对象或解码失败即丢弃、
     /// count（缺则长度）、next_cursor（null/缺 → 无更多）、has_more（缺则 false）；非对象/空 → <see cref="Empty"/>。</summary>
     internal static AnnotationPage Decode(JsonElement? o)
     {

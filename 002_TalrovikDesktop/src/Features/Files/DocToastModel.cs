@@ -5,9 +5,9 @@ namespace Talrovik.Desktop.Features.Files;
 
 /// <summary>
 /// The short-lived confirmation line the view shows after the desktop
-/// placed a file (onworkstart.md § 8.3 describes it where stored, named, or
+/// placed a file (stored, named, or
 /// exported). One outcome, one observable text — the user sees a brief line,
-/// never a dialog (doc/depot/ui.md § Foundations).
+/// never a dialog.
 /// </summary>
 /// <remarks>
 /// <para>

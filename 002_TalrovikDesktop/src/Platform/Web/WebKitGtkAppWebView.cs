@@ -11,7 +11,7 @@ using Zalbelor.Net.Networking;
 namespace Talrovik.Desktop.Platform.Web;
 
 /// <summary>
-/// Avalonia 端唯一的 WebKitGTK 成员（WKC-F4 阶段 2）。
+/// Avalonia 端唯一的 WebKitGTK 成员。
 /// 以 <see cref="NativeControlHost" /> 内嵌一枚顶层 <c>GtkWindow</c>，窗口句柄经
 /// <c>gdk_x11_window_get_xid</c> 交给 Avalonia。
 /// X 上的 GtkWindow 必须在创建它的同一线程上销毁，故整个生命周期钉在
@@ -22,7 +22,7 @@ namespace Talrovik.Desktop.Platform.Web;
 [System.Runtime.Versioning.SupportedOSPlatform("linux")]
 public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDisposable
 {
-    /// <summary>WKC-F4 阶段 2 接线已完成。</summary>
+    /// <summary>接线已完成。</summary>
     private const bool Stage2Wired = true;
 
     /// <summary>等 GTK 建窗的上限。建窗只发生在首次挂载，慢就是卡住——超时即降级到平台控件。</summary>
@@ -91,7 +91,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
     private readonly WebKitGtkInterop.GdkEventCallback _onWebViewButtonTrace;
     private readonly WebKitGtkInterop.GdkEventCallback _onToplevelButtonTrace;
 
-    /// <summary>web-process-terminated 自动重载只允许一次（防崩溃循环），TLD1 §4.8 C。</summary>
+    /// <summary>web-process-terminated 自动重载只允许一次（防崩溃循环）。</summary>
     private bool _crashAutoReloaded;
 
     private readonly Task<GtkEmbed?> _embedTask;
@@ -472,7 +472,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
 
     /// <summary>
     /// 把 Avalonia 给出的逻辑尺寸换算成设备像素暂存，再投递到 GLib 线程执行 GTK 窗口调整；
-    /// 高分屏缩放必须保留（WKC-F4 风险 §4）。GTK 只有在 Avalonia holder 可见后才改尺寸。
+    /// 高分屏缩放必须保留。GTK 只有在 Avalonia holder 可见后才改尺寸。
     /// </summary>
     private void SyncGtkSize(Size size)
     {
@@ -684,7 +684,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
         }
     }
 
-    // ---- 建窗（GLib 线程专属，TLD1 §4.4 L1-07） ----
+    // ---- 建窗（GLib 线程专属） ----
 
     private Task<GtkEmbed?> StartCreateEmbedAsync()
     {
@@ -887,7 +887,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
         Connect(userContentManager, "script-message-received::" + name, _onScriptMessage);
     }
 
-    /// <summary>必须在 GLib 线程执行；回调委托由本类持有强引用保活（TLD1 §4.4）。</summary>
+    /// <summary>必须在 GLib 线程执行；回调委托由本类持有强引用保活。</summary>
     private void Connect(IntPtr instance, string signal, Delegate callback)
     {
         // A zero instance is skipped silently, which is why the manager and context connections
@@ -911,7 +911,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
         }
     }
 
-    /// <summary>已收下的脚本补齐到新建的 UCM，之后的脚本改走运行期追加（§4.4）。</summary>
+    /// <summary>已收下的脚本补齐到新建的 UCM，之后的脚本改走运行期追加。</summary>
     private void FlushPendingScriptsOnGlibThread(GtkEmbed embed)
     {
         if (embed.UserContentManager == IntPtr.Zero || !WebKitGtkInterop.HasUserScripts) return;
@@ -973,7 +973,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
         Dispatcher.UIThread.Post(() => SafeCallback(action));
     }
 
-    /// <summary>必须在 GLib 线程执行的信号回调；先更新当前 URL，事件经 PostToUi 派发（TLD1 §4.4）。</summary>
+    /// <summary>必须在 GLib 线程执行的信号回调；先更新当前 URL，事件经 PostToUi 派发。</summary>
     private void OnLoadChanged(IntPtr webView, int loadEvent, IntPtr userData) =>
         SafeCallback(() =>
         {
@@ -991,7 +991,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
 
     /// <summary>
     /// web-process-terminated 自动重载只允许一次。
-    /// 非 TERMINATED_BY_API 的终止自动 reload 一次（防崩溃循环）；其余情况补发导航完成（TLD1 §4.8 C）。
+    /// 非 TERMINATED_BY_API 的终止自动 reload 一次（防崩溃循环）；其余情况补发导航完成。
     /// </summary>
     private void OnWebProcessTerminated(IntPtr webView, int reason, IntPtr userData) =>
         SafeCallback(() =>
@@ -1006,7 +1006,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
             }
             else
             {
-                // 终止后不会再有 Finished，补发导航完成（TLD1 §4.8 C）
+                // 终止后不会再有 Finished，补发导航完成
                 PostToUi(RaiseNavigationCompleted);
             }
         });
@@ -1032,7 +1032,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
                     Trace($"decide-policy navigation uri={WebKitGtkNavigationPolicy.DescribeForTrace(uri)} 三方回调={fast}");
                     // A matching callback address is blocked synchronously, before anything
                     // reaches the UI thread, so the page never loads it.
-                    if (fast) // 在派发到 UI 之前同步判定（TLD1 §4.4）
+                    if (fast) // 在派发到 UI 之前同步判定
                     {
                         WebKitGtkInterop.webkit_policy_decision_ignore(decision);
                         handled = 1;
@@ -1073,7 +1073,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
             : null;
     }
 
-    /// <summary>必须在 GLib 线程执行；无 NewWindowHandler 时直接忽略，不派发（TLD1 §4.8 B）。</summary>
+    /// <summary>必须在 GLib 线程执行；无 NewWindowHandler 时直接忽略，不派发。</summary>
     private void HandleNewWindow(Uri? uri)
     {
         var handler = NewWindowHandler;
@@ -1086,7 +1086,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
             {
                 var request = new WebNewWindowRequest(uri);
                 await handler(request);
-                // 是否留在当前视图打开由调用方决定（TLD1 §4.16 — 新开窗）
+                // 是否留在当前视图打开由调用方决定
                 if (request.KeepInCurrentView && uri is not null) await NavigateAsync(uri);
             }
             catch (Exception)
@@ -1116,7 +1116,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
                 HandleNewWindow(Uri.TryCreate(uri, UriKind.Absolute, out var u) ? u : null);
             }
         });
-        // create 返回 NULL = 不创建新 view（TLD1 §4.8 B）
+        // create 返回 NULL = 不创建新 view
         return IntPtr.Zero;
     }
 
@@ -1336,7 +1336,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
     private void OnCloseSignal(IntPtr instance, IntPtr userData) =>
         SafeCallback(() => PostToUi(RaiseWindowCloseRequested));
 
-    /// <summary>必须在 GLib 线程执行；取一次标题，UI 侧只收字符串（TLD1 §4.10 AX-S5⑤）。</summary>
+    /// <summary>必须在 GLib 线程执行；取一次标题，UI 侧只收字符串。</summary>
     private void OnNotifyTitle(IntPtr instance, IntPtr paramSpec, IntPtr userData) =>
         SafeCallback(() =>
         {
@@ -1344,7 +1344,7 @@ public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDispo
             PostToUi(() => RaiseDocumentTitleChanged(title));
         });
 
-    /// <summary>必须在 GLib 线程执行；Esc 键派发为 EscapePressed（TLD1 §4.9）。</summary>
+    /// <summary>必须在 GLib 线程执行；Esc 键派发为 EscapePressed。</summary>
     private int OnKeyPress(IntPtr widget, IntPtr gdkEvent, IntPtr userData)
     {
         SafeCallback(() =>
