@@ -231,7 +231,7 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
 
     /// <summary>Grab-height ratio for a one-shot keyboard curl, read under the
     /// pointer so the page peels from its corner the way the reference does
-    /// instead of from dead centre (P8.9).</summary>
+    /// instead of from dead centre.</summary>
     private double PointerGrabRatio(bool forward)
     {
         if (_pointerGrab is not { } grab || _vm is not { } vm) return 0.5;
@@ -297,7 +297,7 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
 
     /// <summary>Drag begin: same draping, but the grab height is read from the
     /// point the finger went down so the animated tail unwraps from the same
-    /// edge instead of jumping (P8.4).</summary>
+    /// edge instead of jumping.</summary>
     bool IEbookPageCurlHost.BeginInteractiveCurl(bool forward, Point grabPoint)
     {
         if (_vm is not { } vm) return false;
@@ -309,7 +309,7 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
         return BeginCurl(forward, ratio);
     }
 
-    /// <summary>Wheel begin: the grab edge tracks the pointer (P8.9).</summary>
+    /// <summary>Wheel begin: the grab edge tracks the pointer.</summary>
     bool IEbookPageCurlHost.BeginInteractiveCurlAtPointer(bool forward)
     {
         return BeginCurl(forward, PointerGrabRatio(forward));
@@ -352,7 +352,7 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
         // One Loaded-priority cycle later - past the arrange/measure/render
         // passes of the page swap the GotoPage populated - the layer comes
         // off, so the page it shows cross-fades underneath it rather than
-        // seeing a navigate-plus-destroy clear race (P8.4).
+        // seeing a navigate-plus-destroy clear race.
         Dispatcher.UIThread.Post(() =>
         {
             // Teardown runs one Loaded-priority cycle after the page turn, so the new page is laid
@@ -432,7 +432,7 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
 
     /// <summary>What the turned-to spread will look like - the page drawn under
     /// the curl, and the one the reference paints behind it (EPUBPageCurlView
-    /// drawRect copies `_nextCurlView`, rendered before the animation: P8.1).
+    /// drawRect copies `_nextCurlView`, rendered before the animation).
     /// The layout is read-only here; the live reader keeps its own page.</summary>
     private static RenderTargetBitmap? RenderTargetSpread(
         EbookReaderViewModel vm, bool forward, Size size, double scaling)
@@ -450,7 +450,7 @@ public partial class EbookReaderView : UserControl, IWindowChromeHost, IEbookPag
         var pane = new EbookTextPage();
         pane.Apply(layout, leftPage, text, highlight, pageSize);
         // Same composition as the live two-up spread - pages face the spine
-        // and the gap between them is the real gutter (P8.2) - so the shot
+        // and the gap between them is the real gutter - so the shot
         // the curl shows is the page it lands on.
         var spread = new StackPanel
         {

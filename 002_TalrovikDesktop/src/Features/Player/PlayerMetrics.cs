@@ -99,7 +99,7 @@ internal static class PlayerMetrics
         /// <summary>Chapter-boundary tick white opacity 65 %.</summary>
         public const double ChapterTickWhite = 0.65;
 
-        /// <summary>Chapter boundaries under 0.5 s are dropped (Swift HIDE-11 noise filter).</summary>
+        /// <summary>Chapter boundaries under 0.5 s are dropped (Swift noise filter).</summary>
         public const double ChapterTickMinStart = 0.5;
 
         // ── Control row (Figma 131:2674) ──────────────────────────────────
@@ -122,7 +122,7 @@ internal static class PlayerMetrics
         /// bar — dimming is manual).</summary>
         public const double ControlIconWhiteDisabled = 0.3;
 
-        /// <summary>Prev/next row minimum playlist size (WIDGET-06). VIP Figma shows上/下一集 —
+        /// <summary>Prev/next row minimum playlist size. VIP Figma shows上/下一集 —
         /// the knowledge-base variant throws it away per its own prototype.</summary>
         public const int PrevNextMinPlaylist = 2;
 
@@ -252,7 +252,7 @@ internal static class PlayerMetrics
         /// <summary>Right padding pt of the video-details / settings group.</summary>
         public const double AccessoryGroupPaddingRight = 12;
 
-        /// <summary>Accessory strip height pt (Figma 130:1843). PM-PLAYER-4 removed the
+        /// <summary>Accessory strip height pt (Figma 130:1843). The redesign removed the
         /// ˄˅ toggle the strip used to carry; 28 from the bottom-row redesign.</summary>
         public const double AccessoryGroupHeight = 28;
 
@@ -280,7 +280,7 @@ internal static class PlayerMetrics
         /// <summary>Loading elapsed-counter white opacity 55 %.</summary>
         public const double LoadingElapsedWhite = 0.55;
 
-        /// <summary>Elapsed counter appears after 2.0 s of an active load (SNAP-09).</summary>
+        /// <summary>Elapsed counter appears after 2.0 s of an active load.</summary>
         public const int LoadingElapsedThreshold = 2;
 
         /// <summary>Buffer hint font size pt.</summary>
@@ -349,17 +349,17 @@ internal static class PlayerMetrics
         /// <summary>Toast vertical padding pt.</summary>
         public const double ToastPaddingV = 9;
 
-        /// <summary>Toast background black opacity 70 % (KB SENSE-01 — opacity step).</summary>
+        /// <summary>Toast background black opacity 70 % (opacity step).</summary>
         public const double ToastScrimOpacity = 0.7;
 
-        /// <summary>Toast top margin inside the overlay (KB SENSE-01 — 100 → 72, Education
+        /// <summary>Toast top margin inside the overlay (100 → 72, Education
         /// clears the title hover zone like VIP).</summary>
         public const double ToastTopInset = 72;
 
         /// <summary>Toast auto-dismiss delay, seconds.</summary>
         public const int ToastLifetimeSeconds = 3;
 
-        // ── Auto-next countdown (COUNTDOWN-01) — static layout pins ───────
+        // ── Auto-next countdown — static layout pins ───────
         /// <summary>Info-row ↔ cancel-button spacing pt.</summary>
         public const double AutoNextSpacing = 12;
 
@@ -381,14 +381,14 @@ internal static class PlayerMetrics
         /// <summary>Countdown bottom inset pt (320-px design bottom-slot).</summary>
         public const double AutoNextBottomInset = 80;
 
-        // ── Thin progress strip (Figma 131:2893 — PM-PLAYER-4 floating strip) ─────
+        // ── Thin progress strip (Figma 131:2893 — floating strip) ─────
         /// <summary>Strip height pt (4 px design; 6 px hit area comes from the row height).</summary>
         public const double ThinProgressHeight = 3;
 
         /// <summary>Remaining-track white 18 % (panel design language).</summary>
         public const double ThinProgressTrackWhite = 0.18;
 
-        // ── Chapter drawer (INTERACT-01) — port of TVTopShelfStyle.swift:67-72 + DrawerPanel ──
+        // ── Chapter drawer — port of TVTopShelfStyle.swift:67-72 + DrawerPanel ──
 
         /// <summary>Drawer panel width pt.</summary>
         public const double DrawerWidth = 380;
@@ -450,13 +450,13 @@ internal static class PlayerMetrics
         /// <summary>Central cover disc size, pt (Figma 251; the layout adds +20 px for a larger video).</summary>
         public const double CoverDiscSize = 251;
 
-        /// <summary>Cover disc soft shadow blur radius, pt (COVER-01).</summary>
+        /// <summary>Cover disc soft shadow blur radius, pt.</summary>
         public const double CoverDiscShadowRadius = 35;
 
-        /// <summary>Cover disc soft shadow y-offset, pt (iOS 21 + 3 — COVER-01).</summary>
+        /// <summary>Cover disc soft shadow y-offset, pt (iOS 21 + 3).</summary>
         public const double CoverDiscShadowOffsetY = 24;
 
-        /// <summary>Cover disc soft shadow black opacity, 80 % of iOS 0.5 (S18 — at
+        /// <summary>Cover disc soft shadow black opacity, 80 % of iOS 0.5 (at
         /// 0.5 the 35-pt-blur umbra reads as a hard ring out to ±22 px).</summary>
         public const double CoverDiscShadowBlack = 0.4;
 
@@ -639,7 +639,7 @@ internal static class PlayerMetrics
         /// <summary>Play/pause glyph size, pt (Figma 64).</summary>
         public const double PlayPauseGlyphSize = 64;
 
-        /// <summary>Speed-cycle label font size, pt — iOS 13/bold (AudioPlayerOverlayView.swift:1172, DIFF-29 retint).</summary>
+        /// <summary>Speed-cycle label font size, pt — iOS 13/bold (AudioPlayerOverlayView.swift:1172, retint).</summary>
         public const double SpeedTextFontSize = 13;
 
         /// <summary>Speed dropdown menu width, pt (iOS overlaySpeedMenuWidth 120).</summary>
@@ -1067,7 +1067,7 @@ internal static class PlayerMetrics
     internal static class Panels
     {
         // ── Settings menu background (Figma 131:3001) ──────────────
-        /// <summary>Fullscreen backdrop black 72 % (KB SETTINGS-MENU — darker wash so the glass card reads, and VIP-bar tint).</summary>
+        /// <summary>Fullscreen backdrop black 72 % (darker wash so the glass card reads, and VIP-bar tint).</summary>
         public const double MenuScrimOpacity = 0.72;
 
         /// <summary>Card padding, pt.</summary>
@@ -1310,7 +1310,7 @@ internal static class PlayerMetrics
         /// <summary>Info row height (Figma 44).</summary>
         public const double InfoRowHeight = 44;
 
-        /// <summary>Info row label column width. SPRINT-2026-07-31-PLAYER P0: iOS 36
+        /// <summary>Info row label column width. iOS 36
         /// everywhere — the wider Desktop width stole ~8 px from every title-column
         /// ellipsis without buying anything.</summary>
         public const double InfoRowLabelWidth = 36;
@@ -1362,7 +1362,7 @@ internal static class PlayerMetrics
         /// <summary>Section group sub-header underline width, pt.</summary>
         public const double TabUnderlineWidth = 24;
 
-        /// <summary>Section group sub-header underline height, pt (Figma 131:3024 — 2 px = design-320 0.625 → 2; physically invisible at PM12 scale-back).</summary>
+        /// <summary>Section group sub-header underline height, pt (Figma 131:3024 — 2 px = design-320 0.625 → 2; physically invisible at the scale-back).</summary>
         public const double TabUnderlineHeight = 2;
 
         /// <summary>EQ board content height (Figma H 132).</summary>
