@@ -23,7 +23,7 @@ namespace Talrovik.Desktop.Platform.Web;
 public sealed class WebKitGtkAppWebView : NativeControlHost, IAppWebView, IDisposable
 {
     /// <summary>接线已完成。</summary>
-    private const bool Stage2Wired = true;
+    private const bool Wired = true;
 
     /// <summary>等 GTK 建窗的上限。建窗只发生在首次挂载，慢就是卡住——超时即降级到平台控件。</summary>
     private static readonly TimeSpan EmbedCreateTimeout = TimeSpan.FromSeconds(10);
