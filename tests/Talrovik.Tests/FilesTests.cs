@@ -213,20 +213,27 @@ public class FilesTests : IDisposable
     }
 
     [Fact]
-    public async Task ARemarkSavedAsMarkdownKeepsItsTextAndLinkAcrossSaves()
+    public Task ARemarkSavedAsMarkdownKeepsItsTextAndLinkAcrossSaves() => EbookReaderTests.Session.Dispatch(async () =>
     {
         var vm = await OpenFreshFolderAsync();
         await vm.CreateFolderAsync("noted");
         var item = Named(vm, "noted");
         // The plain editor's path: Markdown is stored as HTML and read back as Markdown.
-        await vm.SetRemarkAsync(item, RemarkMarkdown.MdToHtml("1<2 & [x](https://a.example/?a=1&b=2)").Trim());
+        string? saved = null;
+        RemarkEditorView Editor(string markdown) => new() { InitialMarkdown = markdown, OnSave = md => saved = RemarkMarkdown.MdToHtml(md).Trim() };
+        var editor = Editor("");
+        editor.EditorText = "1<2 & [x](https://a.example/?a=1&b=2)";
+        editor.Save();
+        await vm.SetRemarkAsync(item, saved!);
         var first = await vm.LoadRemarkAsync(item);
         var markdown = RemarkMarkdown.HtmlToMd(first);
         Assert.StartsWith("1<2 & [x](", markdown);
-        await vm.SetRemarkAsync(item, RemarkMarkdown.MdToHtml(markdown.Trim()).Trim());
+        Editor(markdown).Save();
+        await vm.SetRemarkAsync(item, saved!);
 
         Assert.Equal(first, await vm.LoadRemarkAsync(item));
-    }
+        return 0;
+    }, CancellationToken.None);
 
     [Fact]
     public Task RecentOperationKindButtonsShowTheirOwnKind() => EbookReaderTests.Session.Dispatch(async () =>

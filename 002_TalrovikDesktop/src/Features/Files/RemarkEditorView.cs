@@ -32,7 +32,16 @@ namespace Talrovik.Desktop.Features.Files
 
         string _initialMarkdown;
         string _title;
-        string _quote;
+        string _quote = "";
+
+        public RemarkEditorView()
+        {
+            InitializeComponent();
+            _theme = new ThemeBrush(this);
+            _editor = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap };
+            KeyDown += OnKeyDown;
+            Rebuild();
+        }
 
         public string InitialMarkdown
         {
