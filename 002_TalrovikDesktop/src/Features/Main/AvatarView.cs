@@ -133,8 +133,8 @@ public class AvatarView : Border
         {
             using var response = await InsecureRedirectUpgrade.SendFollowingAsync(
                 Http, url, MakeRequest).ConfigureAwait(true);
-            // Error status codes are not filtered here, so the body of such a response is returned
-            // as bytes and later fails to decode.
+            // An error status counts as a failed load, so its body is neither decoded nor cached.
+            response.EnsureSuccessStatusCode();
             return await response.Content.ReadAsByteArrayAsync().ConfigureAwait(true);
         }
         catch (global::System.Net.Http.HttpRequestException) { return null; }
