@@ -785,7 +785,7 @@ public sealed partial class CloudDownloadViewModel : ObservableObject, IDisposab
 
     private async Task LoadMoreCoreAsync(CancellationToken ct)
     {
-        _dispatch(() => IsLoadingMore = true);
+        IsLoadingMore = true;
         try
         {
             var next = _loadedScrollPages + 1;
