@@ -817,8 +817,9 @@ public sealed partial class AppServices : ObservableObject, IDisposable
         // does not fit, a fresh value is fetched, since space may have been freed.
         if (Space is { } cached && bytes <= cached.RemainBytes) return null;   // 明显装得下：无需网络
 
+        var userId = SessionStore.Session?.UserId;
         var fresh = await TryAsync(UserService.SpaceInfoAsync(ct)).ConfigureAwait(true);
-        if (fresh is not null) CommitSpace(fresh);
+        if (fresh is not null && SessionStore.Session?.UserId == userId) CommitSpace(fresh);
         var info = fresh ?? Space;
         // When space cannot be determined at all, the upload is allowed rather than blocked.
         if (info is null || bytes <= info.RemainBytes) return null;            // 无法判定或实时判定够用
