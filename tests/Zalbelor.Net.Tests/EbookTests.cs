@@ -132,6 +132,22 @@ public class EbookTests
         Assert.Equal("Beta\ntwo", HTMLTextExtractor.ExtractHtml(doc.Chapters[1].Body, 0).Text.Trim());
     }
 
+    [Fact]
+    public void HtmlEndingInABreakInsideClosedSpansKeepsOffsetsWithinTheText()
+    {
+        // The trailing break is trimmed: spans closed after it end at the text's end, and ones that styled
+        // only the break are gone, as are marks of blocks that start after it.
+        var bold = HTMLTextExtractor.ExtractHtml("<p><b>bold<br/></b></p>", 0);
+        Assert.Equal(("bold", 4), (bold.Text, bold.Map.RenderedLength));
+        Assert.Equal(new StyleSpan(StyleKind.Bold, 0, 4), Assert.Single(bold.Styles));
+        Assert.Equal([0], bold.Map.Blocks.Select(b => b.RenderedStart));
+
+        var empty = HTMLTextExtractor.ExtractHtml("<p>one<i><br/></i></p><p></p>", 0);
+        Assert.Equal("one", empty.Text);
+        Assert.Empty(empty.Styles);
+        Assert.Equal([0], empty.Map.Blocks.Select(b => b.RenderedStart));
+    }
+
     /// <summary>A MOBI 6 file: PalmDB header, record 0 (PalmDOC + MOBI header, UTF-8), one PalmDOC-compressed
     /// text record (bytes 0x09..0x7F literal, others escaped with a 0x01 count byte).</summary>
     private static byte[] Mobi(string title, string html)

@@ -291,6 +291,19 @@ public static class HTMLTextExtractor
                 _renderedLen--;
             }
 
+            // Spans already closed past the trimmed end now end at the final length, or are
+            // dropped when nothing of them is left; block marks past it are dropped.
+            _styles.RemoveAll(s => s.RenderedStart >= _renderedLen && s.RenderedEnd > _renderedLen);
+            for (int i = 0; i < _styles.Count; i++)
+            {
+                if (_styles[i].RenderedEnd > _renderedLen)
+                {
+                    _styles[i] = _styles[i] with { RenderedEnd = _renderedLen };
+                }
+            }
+
+            _blocks.RemoveAll(b => b.RenderedStart > _renderedLen);
+
             // Close any spans left open (unclosed markup) at the final length.
             foreach (OpenInline open in _openInline)
             {
