@@ -27,10 +27,10 @@ public class SharingTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private async Task<AppServices> SignInAsync()
+    private async Task<AppServices> SignInAsync(HttpMessageHandler? handler = null)
     {
         _services = new AppServices(new SettingsStore(Path.Combine(_dir, "settings.json")),
-            new SessionStore(new InMemorySessionStorage()), new ClientInfo("1.0.0", "TESTDEVICE", "test-host"),
+            new SessionStore(new InMemorySessionStorage()), new ClientInfo("1.0.0", "TESTDEVICE", "test-host"), handler,
             dispatch: a => a(), transferStateDirectory: Path.Combine(_dir, "transfer"), messenger: new WeakReferenceMessenger());
         await _services.AuthService.PasswordLoginAsync("tester3", "test-pass-3");
         return _services;
@@ -174,5 +174,45 @@ public class SharingTests : IDisposable
             Assert.False(detail.IsAlive);
             window.Close();
         }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task AnAddPickerFolderLeftBeforeItsListingCameKeepsTheFolderReturnedTo()
+    {
+        var held = new HoldingHandler();
+        var services = await SignInAsync(held);
+        var parent = await PutAsync("pick-" + Guid.NewGuid().ToString("N")[..6]);
+        var slow = await PutAsync("slow", parent: parent);
+        await PutAsync("inside-slow", parent: slow);
+        await PutAsync("other", parent: parent);
+        var vm = new ShareAddPickerViewModel(new FileService(services.ApiClient), foldersOnly: false, singleSelect: false, dispatch: a => a());
+        vm.Load(parent.ToString(), reset: true);
+        await vm.LoadTask;
+
+        // Into "slow", whose listing is held, then straight back up by its breadcrumb.
+        held.Cid = slow.ToString();
+        vm.EnterFolder(vm.Items.Single(i => i.Name == "slow"));
+        var late = vm.LoadTask;
+        vm.Goto(vm.Path[^2]);
+        await vm.LoadTask;
+        held.Gate.SetResult();
+        await late;
+
+        Assert.Equal(parent.ToString(), vm.CurrentId);
+        Assert.Equal(["other", "slow"], vm.Items.Select(i => i.Name).Order());
+        Assert.Equal(parent.ToString(), vm.Path[^1].Id);
+    }
+
+    /// <summary>Holds the listing requests of one folder until <see cref="Gate"/> opens.</summary>
+    private sealed class HoldingHandler() : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })
+    {
+        public readonly TaskCompletionSource Gate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public string? Cid;
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (Cid is not null && System.Web.HttpUtility.ParseQueryString(request.RequestUri!.Query)["cid"] == Cid) await Gate.Task;
+            return await base.SendAsync(request, ct);
+        }
     }
 }

@@ -216,7 +216,7 @@ public sealed partial class ShareAddPickerViewModel : ObservableObject
         LoadTask = LoadCoreAsync(folder.Id, clearErrorOnSuccess: false);
     }
 
-    /// <summary>Fetches the first page of a folder and shows it.</summary>
+    /// <summary>Fetches the first page of a folder and shows it, unless navigation moved on meanwhile.</summary>
     private async Task LoadCoreAsync(string id, bool clearErrorOnSuccess)
     {
         _dispatch(() => IsLoading = true);
@@ -228,6 +228,9 @@ public sealed partial class ShareAddPickerViewModel : ObservableObject
                     PageSize,
                     CurrentFileSort,
                     EffectiveType).ConfigureAwait(false);
+            // The user moved to another folder while this page was in flight: drop it rather than
+            // show this folder's items and path under the new id. The finally still clears IsLoading.
+            if (id != CurrentId) return;
             // _fetched counts the page as the server sent it, not the folder-filtered list, so the
             // next offset stays in step with the server's paging. For example, a page of 100 with
             // 30 folders shows 30 items but sets _fetched to 100, and with a total of 250 HasMore
