@@ -313,6 +313,88 @@ public class FilesTests : IDisposable
         Assert.Equal("after", Assert.Single(vm.Items).Name);
     }
 
+    [Fact]
+    public async Task CoverPickerKeepsTheLatestFolderAndListsEachSearchHitOnce()
+    {
+        var held = new HeldRequests();
+        _client = new ApiClient(new SessionStore(new InMemorySessionStorage()), new ClientInfo("1.0.0", "TESTDEVICE", "test-host"), held);
+        await new AuthService(_client).PasswordLoginAsync("tester", "test-pass-1");
+        var files = new FileService(_client);
+        var root = await files.CreateFolderReturningIdAsync("0", "cp-" + Guid.NewGuid().ToString("N")[..8]);
+        var a = await files.CreateFolderReturningIdAsync(root, "a");
+        var b = await files.CreateFolderReturningIdAsync(root, "b");
+        var word = "kw" + Guid.NewGuid().ToString("N")[..8];
+        using var http = new HttpClient();
+        for (var i = 0; i < 101; i++)
+            await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={a}&name={word}-{i}.jpg", new ByteArrayContent([1]));
+        await http.PostAsync($"{StubServer.Url}/_admin/files?user_id=100001&pid={b}&name=b.jpg", new ByteArrayContent([1]));
+        var debounce = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var vm = new CoverPickerViewModel(files, x => x(), (_, _) => debounce.Task);
+
+        // Folder a answers after folder b, opened next: b stays shown.
+        held.Hold($"cid={a}&");
+        vm.Load(a);
+        var slow = vm.LoadTask!;
+        vm.Load(b);
+        await vm.LoadTask!;
+        held.Free();
+        await slow;
+        Assert.Equal("b.jpg", Assert.Single(vm.Entries).Name);
+        Assert.Equal(b, vm.Path[^1].Id);
+
+        // Three keystrokes within the debounce: one search, one first page.
+        var typing = new List<Task>();
+        foreach (var text in new[] { word[..3], word[..6], word })
+        {
+            vm.Search = text;
+            typing.Add(vm.SearchTask!);
+        }
+        debounce.SetResult();
+        await Task.WhenAll(typing);
+        Assert.Equal(1, held.Searches);
+        Assert.Equal(100, vm.SearchResults.Count);
+
+        // The sort changed twice and 加载更多 pressed while the reruns are out: one first page, then the last hit.
+        held.Hold("search_value");
+        vm.Sort = CoverPickerViewModel.SortKey.NameAsc;
+        var rerun = vm.SearchTask!;
+        vm.Sort = CoverPickerViewModel.SortKey.SizeBig;
+        var latest = vm.SearchTask!;
+        vm.LoadMoreSearch();
+        var more = vm.SearchTask!;
+        held.Free();
+        await Task.WhenAll(rerun, latest, more);
+        Assert.Equal(100, vm.SearchResults.Count);
+        vm.LoadMoreSearch();
+        await vm.SearchTask!;
+        Assert.Equal(101, vm.SearchResults.Select(f => f.Id).Distinct().Count());
+        Assert.Equal(101, vm.SearchResults.Count);
+    }
+
+    /// <summary>Sends through to the stub, holding requests whose URL has the marker until freed, and counts searches.</summary>
+    private sealed class HeldRequests() : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })
+    {
+        private string? _marker;
+        private TaskCompletionSource _release = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public int Searches;
+
+        public void Hold(string marker)
+        {
+            _release = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            _marker = marker;
+        }
+
+        public void Free() => _release.SetResult();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var url = request.RequestUri!.ToString();
+            if (url.Contains("search_value")) Interlocked.Increment(ref Searches);
+            if (_marker is { } marker && url.Contains(marker)) await _release.Task;
+            return await base.SendAsync(request, ct);
+        }
+    }
+
     private sealed class Uploads : Talrovik.Desktop.Features.FamilyShare.IUploadCompletionEvents
     {
         public event Action<string>? UploadTaskCompleted { add { } remove { } }

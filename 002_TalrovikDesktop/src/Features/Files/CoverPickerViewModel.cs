@@ -25,6 +25,9 @@ public sealed partial class CoverPickerViewModel : ObservableObject
 
     private int _searchOffset;
     private int _searchTotal;
+    private int _loadGeneration;
+    private int _searchGeneration;
+    private int _debounceGeneration;
 
     public string CurrentId { get; private set; } = "0";
 
@@ -94,6 +97,8 @@ public sealed partial class CoverPickerViewModel : ObservableObject
     {
         // Set before the request so a sort change reloads this folder even if the load fails.
         CurrentId = id;
+        // A later Load supersedes this one, so its entries are dropped if they arrive last.
+        var generation = ++_loadGeneration;
         _dispatch(() => IsLoading = true);
 
         try
@@ -110,6 +115,11 @@ public sealed partial class CoverPickerViewModel : ObservableObject
 
             _dispatch(() =>
             {
+                if (generation != _loadGeneration)
+                {
+                    return;
+                }
+
                 Entries = entries;
                 Path = page.Path;
             });
@@ -128,6 +138,7 @@ public sealed partial class CoverPickerViewModel : ObservableObject
     {
         if (IsSearching)
         {
+            _dispatch(() => Searching = true);
             RunSearch();
             return;
         }
@@ -162,10 +173,11 @@ public sealed partial class CoverPickerViewModel : ObservableObject
 
     private async Task RunSearchDebounceAsync()
     {
+        var generation = ++_debounceGeneration;
         await _delay(SearchDebounce, CancellationToken.None).ConfigureAwait(false);
-        // Re-reads the current text after the wait, so clearing the box during the delay cancels
-        // the pending run.
-        if (string.IsNullOrEmpty(Search.Trim()))
+        // Only the last keystroke's wait goes on to search. It re-reads the current text, so
+        // clearing the box during the delay cancels the pending run.
+        if (generation != _debounceGeneration || string.IsNullOrEmpty(Search.Trim()))
         {
             return;
         }
@@ -189,6 +201,7 @@ public sealed partial class CoverPickerViewModel : ObservableObject
             return;
         }
 
+        var generation = Interlocked.Increment(ref _searchGeneration);
         _searchOffset = 0;
         _searchTotal = 0;
         _dispatch(() => SearchResults = Array.Empty<FileItem>());
@@ -199,7 +212,14 @@ public sealed partial class CoverPickerViewModel : ObservableObject
         }
         finally
         {
-            _dispatch(() => Searching = false);
+            _dispatch(() =>
+            {
+                // A newer run is still fetching, so the flag stays set for it.
+                if (generation == _searchGeneration)
+                {
+                    Searching = false;
+                }
+            });
         }
     }
 
@@ -236,6 +256,7 @@ public sealed partial class CoverPickerViewModel : ObservableObject
 
     private async Task FetchSearchPageAsync(string keyword)
     {
+        var generation = _searchGeneration;
         try
         {
             var page = await _fileService.SearchAsync(
@@ -245,9 +266,10 @@ public sealed partial class CoverPickerViewModel : ObservableObject
                 limit: SearchPageSize,
                 typeFilter: FileTypeFilter.Image).ConfigureAwait(false);
 
-            // Drops the page if the search text changed while the request was in flight, leaving
-            // offset and total untouched so the newer search starts clean.
-            if (keyword != Search.Trim())
+            // Drops the page if the search text changed or a newer search started while the
+            // request was in flight, leaving offset and total untouched so the newer search starts
+            // clean.
+            if (keyword != Search.Trim() || generation != _searchGeneration)
             {
                 return;
             }
