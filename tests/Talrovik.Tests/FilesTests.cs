@@ -372,7 +372,7 @@ public class FilesTests : IDisposable
     }
 
     /// <summary>Sends through to the stub, holding requests whose URL has the marker until freed, and counts searches.</summary>
-    private sealed class HeldRequests() : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })
+    internal sealed class HeldRequests() : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })
     {
         private string? _marker;
         private TaskCompletionSource _release = new(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -179,7 +179,7 @@ public class SharingTests : IDisposable
     [Fact]
     public async Task AnAddPickerFolderLeftBeforeItsListingCameKeepsTheFolderReturnedTo()
     {
-        var held = new HoldingHandler();
+        var held = new FilesTests.HeldRequests();
         var services = await SignInAsync(held);
         var parent = await PutAsync("pick-" + Guid.NewGuid().ToString("N")[..6]);
         var slow = await PutAsync("slow", parent: parent);
@@ -190,29 +190,16 @@ public class SharingTests : IDisposable
         await vm.LoadTask;
 
         // Into "slow", whose listing is held, then straight back up by its breadcrumb.
-        held.Cid = slow.ToString();
+        held.Hold($"cid={slow}&");
         vm.EnterFolder(vm.Items.Single(i => i.Name == "slow"));
         var late = vm.LoadTask;
         vm.Goto(vm.Path[^2]);
         await vm.LoadTask;
-        held.Gate.SetResult();
+        held.Free();
         await late;
 
         Assert.Equal(parent.ToString(), vm.CurrentId);
         Assert.Equal(["other", "slow"], vm.Items.Select(i => i.Name).Order());
         Assert.Equal(parent.ToString(), vm.Path[^1].Id);
-    }
-
-    /// <summary>Holds the listing requests of one folder until <see cref="Gate"/> opens.</summary>
-    private sealed class HoldingHandler() : DelegatingHandler(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })
-    {
-        public readonly TaskCompletionSource Gate = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        public string? Cid;
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            if (Cid is not null && System.Web.HttpUtility.ParseQueryString(request.RequestUri!.Query)["cid"] == Cid) await Gate.Task;
-            return await base.SendAsync(request, ct);
-        }
     }
 }
